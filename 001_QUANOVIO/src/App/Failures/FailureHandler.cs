@@ -1,0 +1,32 @@
+namespace App.Failures
+{
+    using System.Linq;
+    using Autodesk.Revit.DB;
+
+    /// <summary>
+    /// 경고는 삭제하고 그 밖의 실패는 해결 처리하는 실패 전처리기.
+    /// </summary>
+    internal sealed class FailureHandler : IFailuresPreprocessor
+    {
+        /// <summary>
+        /// Every message is handled: warnings are deleted and all others resolved. Continue is
+        /// returned so the transaction goes on without stopping for input.
+        /// </summary>
+        public FailureProcessingResult PreprocessFailures(FailuresAccessor accessor)
+        {
+            foreach (FailureMessageAccessor message in accessor.GetFailureMessages().ToList())
+            {
+                if (message.GetSeverity() == FailureSeverity.Warning)
+                {
+                    accessor.DeleteWarning(message);
+                }
+                else
+                {
+                    accessor.ResolveFailure(message);
+                }
+            }
+
+            return FailureProcessingResult.Continue;
+        }
+    }
+}

@@ -1,0 +1,601 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using QUANOVIO.Shared;
+namespace App.Geometry
+{
+    internal sealed partial class BackgroundSettingsPanel
+    {
+        private void SaveCache()
+        {
+            try
+            {
+                ColorSerializer serializer = new ColorSerializer();
+                if (cacheFilePath != null)
+                {
+                    // WriteAllLines does not create folders, so the directory is made first.
+                    Directory.CreateDirectory(Path.GetDirectoryName(cacheFilePath));
+                    // Invariant culture keeps the written colours the same under any user locale.
+                    serializer.Culture = CultureInfo.InvariantCulture;
+                    File.WriteAllLines(cacheFilePath, cacheEntries.Select(serializer.Serialize).ToArray());
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private static string BgFile => Path.Combine(GeometryCache.CacheDir, Resources.Strings.CPj());
+
+        private static int LoadSavedIndex()
+        {
+            try
+            {
+                // Any failure, a missing file, unparsable text, or an index beyond the current
+                // preset count falls back to preset 0. A stale index from a longer list is
+                // rejected this way.
+                if (File.Exists(BgFile) && int.TryParse(File.ReadAllText(BgFile).Trim(), out var result) && result >= 0 && result < backgroundPresets.Length)
+                {
+                    return result;
+                }
+            }
+            catch
+            {
+            }
+            return 0;
+        }
+
+        private void SelectBackground(int index)
+        {
+            // Out-of-range indexes select preset 0 rather than throwing.
+            if (index < 0 || index >= backgroundPresets.Length)
+            {
+                index = 0;
+            }
+            selectedBackground = index;
+            sceneHost.SetGradientColors(ParseColor(backgroundPresets[index].Item2), ParseColor(backgroundPresets[index].Item3));
+            // Relies on actionButtons[i] being the swatch for preset i, as BuildContent adds them
+            // in preset order.
+            for (int i = 0; i < actionButtons.Count; i++)
+            {
+                actionButtons[i].BorderBrush = ((i == index) ? ToBrush(accentColor) : ToBrush(borderColor));
+            }
+            // Saving the choice is best effort. A write failure leaves the new background applied
+            // but unsaved.
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(BgFile));
+                File.WriteAllText(BgFile, index.ToString());
+            }
+            catch
+            {
+            }
+        }
+
+        private UIElement BuildContent()
+        {
+            ListActions actions = new ListActions();
+            actions.View = this;
+            Grid grid = new Grid();
+            grid.RowDefinitions.Add(new RowDefinition
+            {
+                Height = GridLength.Auto
+            });
+            grid.RowDefinitions.Add(new RowDefinition
+            {
+                Height = GridLength.Auto
+            });
+            grid.RowDefinitions.Add(new RowDefinition
+            {
+                Height = GridLength.Auto
+            });
+            grid.RowDefinitions.Add(new RowDefinition
+            {
+                Height = GridLength.Auto
+            });
+            // The last row definition is kept in a field so its height can be changed after
+            // building.
+            lastRowDefinition = new RowDefinition
+            {
+                Height = GridLength.Auto
+            };
+            grid.RowDefinitions.Add(lastRowDefinition);
+            StackPanel stackPanel = new StackPanel();
+            stackPanel.Children.Add(CreateHeading(Lang.T(Resources.Strings.CPK(), Resources.Strings.Bf())));
+            WrapPanel wrapPanel;
+            (wrapPanel = new WrapPanel()).Margin = new Thickness(0.0, 0.0, 0.0, 14.0);
+            // One swatch per preset, added to actionButtons in preset order. SelectBackground
+            // depends on that order for its highlight.
+            for (int i = 0; i < backgroundPresets.Length; i++)
+            {
+                SwatchClickHandler swatch = new SwatchClickHandler();
+                swatch.Actions = actions;
+                swatch.Index = i;
+                Border border2 = new Border();
+                border2.Width = 34.0;
+                border2.Height = 24.0;
+                border2.CornerRadius = new CornerRadius(4.0);
+                border2.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
+                border2.Cursor = Cursors.Hand;
+                border2.BorderThickness = new Thickness(2.0);
+                border2.Background = new LinearGradientBrush(ParseColor(backgroundPresets[i].Item2), ParseColor(backgroundPresets[i].Item3), 90.0);
+                border2.ToolTip = backgroundPresets[i].Item1;
+                Border border = border2;
+                border.MouseLeftButtonUp += swatch.OnSwatchClick;
+                actionButtons.Add(border);
+                wrapPanel.Children.Add(border);
+            }
+            stackPanel.Children.Add(wrapPanel);
+            modeCombo = new ComboBox
+            {
+                FontSize = 12.0,
+                Margin = new Thickness(0.0, 0.0, 0.0, 14.0),
+                ToolTip = Lang.T(Resources.Strings.CPk(), Resources.Strings.CPL())
+            };
+            modeCombo.SelectionChanged += actions.OnSelectionChanged;
+            // The level combo is created and wired in every mode, but it is only placed in the
+            // panel when Revit is present.
+            if (SceneManager.HasRevit)
+            {
+                stackPanel.Children.Add(CreateHeading(Lang.T(Resources.Strings.CPl(), Resources.Strings.CPM())));
+                stackPanel.Children.Add(modeCombo);
+            }
+            countText = CreateHeading(Lang.T(Resources.Strings.CPm(), Resources.Strings.CPN()));
+            stackPanel.Children.Add(countText);
+            footerPanel = new StackPanel();
+            stackPanel.Children.Add(new ScrollViewer
+            {
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+                MaxHeight = 170.0,
+                Padding = scrollPadding,
+                Content = footerPanel
+            });
+            StackPanel stackPanel2 = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
+            };
+            stackPanel2.Children.Add(CreateButton(Lang.T(Resources.Strings.CPn(), Resources.Strings.CPO()), actions.SelectAllRows, false, null));
+            stackPanel2.Children.Add(CreateButton(Lang.T(Resources.Strings.CPo(), Resources.Strings.CPP()), actions.AssignColors, false, null));
+            stackPanel.Children.Add(stackPanel2);
+            grid.Children.Add(CreateCard(stackPanel));
+            StackPanel stackPanel3 = new StackPanel();
+            stackPanel3.Children.Add(CreateHeading(Lang.T(Resources.Strings.CPp(), Resources.Strings.CPQ())));
+            CheckBox checkBox = new CheckBox();
+            checkBox.Content = Lang.T(Resources.Strings.CPq(), Resources.Strings.CPR());
+            checkBox.IsChecked = isFlagChecked;
+            checkBox.Foreground = ToBrush(textColor);
+            checkBox.FontSize = 12.0;
+            checkBox.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
+            checkBox.VerticalContentAlignment = VerticalAlignment.Center;
+            checkBox.ToolTip = Lang.T(Resources.Strings.CPr(), Resources.Strings.CPS());
+            actions.Box = checkBox;
+            actions.Box.Click += actions.OnColorToggle;
+            stackPanel3.Children.Add(actions.Box);
+            stackPanel3.Children.Add(CreateCaption(Lang.T(Resources.Strings.CPs(), Resources.Strings.CPT())));
+            StackPanel stackPanel4;
+            (stackPanel4 = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Margin = new Thickness(0.0, 10.0, 0.0, 0.0)
+            }).Children.Add(CreateButton(Lang.T(Resources.Strings.CPn(), Resources.Strings.CPO()), actions.ResetFilters, false, null));
+            stackPanel4.Children.Add(CreateButton(Lang.T(Resources.Strings.CPo(), Resources.Strings.CPP()), actions.ApplyCheckedColors, false, null));
+            stackPanel3.Children.Add(stackPanel4);
+            Border border3 = CreateCard(stackPanel3);
+            Grid.SetRow(border3, 1);
+            grid.Children.Add(border3);
+            groupPanel = new StackPanel();
+            ScrollViewer scrollViewer = WrapInScrollViewer(groupPanel);
+            scrollViewer.MaxHeight = 360.0;
+            Grid.SetRow(scrollViewer, 2);
+            grid.Children.Add(scrollViewer);
+            StackPanel stackPanel5 = new StackPanel();
+            stackPanel5.Children.Add(CreateHeading(Lang.T(Resources.Strings.CPt(), Resources.Strings.CPU())));
+            TextBlock textBlock = CreateCaption(Lang.T(Resources.Strings.CPu(), Resources.Strings.CPV()));
+            textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
+            stackPanel5.Children.Add(textBlock);
+            StackPanel stackPanel6;
+            (stackPanel6 = new StackPanel
+            {
+                Orientation = Orientation.Horizontal
+            }).Children.Add(CreateButton(Lang.T(Resources.Strings.CPv(), Resources.Strings.CPW()), ReloadFromRevit, true, null));
+            stackPanel6.Children.Add(CreateButton(Lang.T(Resources.Strings.CPw(), Resources.Strings.CPX()), actions.CheckAllRows, false, null));
+            stackPanel5.Children.Add(stackPanel6);
+            Border border4 = CreateCard(stackPanel5);
+            border4.Margin = new Thickness(0.0, 8.0, 0.0, 8.0);
+            // Rows 3 and 4 get their positions set in any case, but they are added to the grid
+            // only when Revit is present. Without Revit those rows stay empty.
+            Grid.SetRow(border4, 3);
+            if (SceneManager.HasRevit)
+            {
+                grid.Children.Add(border4);
+            }
+            extraPanel = new StackPanel();
+            ScrollViewer scrollViewer2 = WrapInScrollViewer(extraPanel);
+            scrollViewer2.MaxHeight = 300.0;
+            Grid.SetRow(scrollViewer2, 4);
+            if (SceneManager.HasRevit)
+            {
+                grid.Children.Add(scrollViewer2);
+            }
+            return new ScrollViewer
+            {
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                Padding = scrollPadding,
+                Content = grid
+            };
+        }
+
+        private List<GroupRow> GetRelatedRows(GroupRow row)
+        {
+            // A row outside collapsedNames, or a lone one inside it, acts only on itself.
+            // Otherwise every row that passes IsNameHidden is acted on together.
+            if (!collapsedNames.Contains(row.Key) || collapsedNames.Count <= 1)
+            {
+                return new List<GroupRow>
+                {
+                    row
+                };
+            }
+            return groupRows.Where(IsNameHidden).ToList();
+        }
+
+        private void RefreshRowColors()
+        {
+            foreach (GroupRow item in groupRows)
+            {
+                // Rows whose key is in collapsedNames get selectedColor, so this must run after
+                // collapsedNames changes.
+                item.RowGrid.Background = (collapsedNames.Contains(item.Key) ? ToBrush(selectedColor) : ToBrush(cardBackground));
+            }
+        }
+
+        private void RefreshLevelList()
+        {
+            MeshModel scene = sceneHost.Scene;
+            if (modeCombo == null || scene == null)
+            {
+                return;
+            }
+            // isLoaded stays true while items are replaced, so ApplySelectedLevelRange does
+            // nothing during the Clear and the reset to index 0.
+            isLoaded = true;
+            modeCombo.Items.Clear();
+            modeCombo.Items.Add(Lang.T(Resources.Strings.CPx(), Resources.Strings.CPY()));
+            foreach (KeyValuePair<string, double> level in scene.Statistics)
+            {
+                // The label adds OriginZ to show the elevation, while ApplySelectedLevelRange uses
+                // the raw value without the offset.
+                modeCombo.Items.Add(level.Key + Resources.Strings.gn() + ProjUnits.Len(level.Value + scene.OriginZ, true) + Resources.Strings.bA());
+            }
+            modeCombo.SelectedIndex = 0;
+            // With no levels, only the "all" entry remains and the combo is disabled.
+            modeCombo.IsEnabled = scene.Statistics.Count > 0;
+            isLoaded = false;
+        }
+
+        private void ApplySelectedLevelRange()
+        {
+            MeshModel scene = sceneHost.Scene;
+            if (!isLoaded && scene != null && modeCombo.SelectedIndex >= 0)
+            {
+                // Item 0 is the "all levels" entry added by RefreshLevelList, so level k sits at
+                // combo index k + 1. A negative result clears the height band.
+                int num = modeCombo.SelectedIndex - 1;
+                if (num < 0)
+                {
+                    sceneHost.SetBoxHeightRange(null, null);
+                    return;
+                }
+                double value = scene.Statistics[num].Value;
+                // The band runs from 0.1 below this level to 0.1 above the next one. Example:
+                // levels at 0 and 3 give -0.1 to 3.1 for the first. The top level reaches the
+                // model's MaxZ, or at least 10 above its own elevation.
+                double top = ((num + 1 < scene.Statistics.Count) ? (scene.Statistics[num + 1].Value + 0.1) : Math.Max(scene.MaxZ, value + 10.0));
+                sceneHost.SetBoxHeightRange(value - 0.1, top);
+            }
+        }
+
+        private void RefreshRows()
+        {
+            CheckStateUpdater updater = new CheckStateUpdater();
+            updater.View = this;
+            updater.Scene = sceneHost.Scene;
+            if (footerPanel == null || updater.Scene == null)
+            {
+                return;
+            }
+            footerPanel.Children.Clear();
+            // Maps each group id from GetGroupId to the element indexes in Bounds that carry it. A
+            // source with no entry has no geometry.
+            Dictionary<int, List<int>> dictionary = Enumerable.Range(0, updater.Scene.Bounds.Count).GroupBy(updater.GetGroupId).ToDictionary((IGrouping<int, int> g) => g.Key, (IGrouping<int, int> g) => g.ToList());
+            if (countText != null)
+            {
+                int num = updater.Scene.Sources.Count((PartInfo part) => part.IsHidden);
+                int num2 = updater.Scene.Sources.Count((PartInfo part) => part.IsSelected);
+                // In Revit mode the count shows hidden sources. Otherwise it shows selected ones.
+                countText.Text = (SceneManager.HasRevit ? Lang.T(Resources.Strings.CpA() + num + Resources.Strings.Tb(), Resources.Strings.Cpa() + num + Resources.Strings.aHg()) : Lang.T(Resources.Strings.CPy() + num2 + Resources.Strings.Tb(), Resources.Strings.CPZ() + num2 + Resources.Strings.CPz()));
+            }
+            updater.Boxes = new List<CheckBox>();
+            updater.RowGroups = new List<List<int>>();
+            for (int i = 0; i < updater.Scene.Sources.Count; i++)
+            {
+                SubgroupToggle toggle = new SubgroupToggle();
+                toggle.Owner = updater;
+                PartInfo node = toggle.Owner.Scene.Sources[i];
+                // Sources without geometry get a plain text line instead of a check box. Because
+                // of this, Boxes and RowGroups are not indexed by source.
+                if (!dictionary.TryGetValue(i, out toggle.Rows))
+                {
+                    TextBlock emptyText = new TextBlock
+                    {
+                        Text = ((node.IsHidden ? Resources.Strings.bDc() : (node.IsSelected ? Resources.Strings.CpB() : Resources.Strings.aau())) + node.Title + Resources.Strings.gT()),
+                        Foreground = ToBrush(detailForeground),
+                        FontSize = 12.0,
+                        Margin = new Thickness(20.0, 2.0, 0.0, 2.0),
+                        ToolTip = Lang.T(Resources.Strings.Cpb(), Resources.Strings.CpC())
+                    };
+                    emptyText.Inlines.Add(new Run(Resources.Strings.v())
+                    {
+                        FontSize = 11.0
+                    });
+                    footerPanel.Children.Add(emptyText);
+                    continue;
+                }
+                SubgroupToggle toggle2 = toggle;
+                CheckBox val;
+                (val = new CheckBox()).IsChecked = !toggle.Rows.All(sceneHost.IsHidden);
+                val.Foreground = ToBrush(textColor);
+                val.FontSize = 12.0;
+                val.Margin = new Thickness(0.0, 2.0, 0.0, 2.0);
+                val.VerticalAlignment = VerticalAlignment.Center;
+                toggle2.Box = val;
+                TextBlock textBlock;
+                (textBlock = new TextBlock
+                {
+                    Text = ((node.IsHidden ? Resources.Strings.bDc() : (node.IsSelected ? Resources.Strings.CpB() : Resources.Strings.aau())) + node.Title + Resources.Strings.gT())
+                }).Inlines.Add(new Run(toggle.Rows.Count.ToString(Resources.Strings.zJ()))
+                {
+                    Foreground = ToBrush(detailForeground),
+                    FontSize = 11.0
+                });
+                toggle.Box.Content = textBlock;
+                toggle.Box.Click += toggle.OnBoxToggled;
+                // Boxes and RowGroups are appended together, so position k in one matches position
+                // k in the other. SetRowsChecked receives both through updater.
+                toggle.Owner.Boxes.Add(toggle.Box);
+                toggle.Owner.RowGroups.Add(toggle.Rows);
+                toggle.Key = GetNodeLabel(node);
+                bool hasColor = colorByKey.TryGetValue(toggle.Key, out var value);
+                toggle.Border = new Border
+                {
+                    Width = 14.0,
+                    Height = 14.0,
+                    CornerRadius = new CornerRadius(3.0),
+                    BorderBrush = ToBrush(detailForeground),
+                    BorderThickness = new Thickness(1.0),
+                    Cursor = Cursors.Hand,
+                    Background = (hasColor ? ToBrush(value) : Brushes.Transparent),
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Margin = new Thickness(0.0, 0.0, 6.0, 0.0),
+                    ToolTip = Lang.T(Resources.Strings.Cpc(), Resources.Strings.CpD())
+                };
+                toggle.Border.MouseLeftButtonUp += toggle.OnBorderClick;
+                StackPanel stackPanel;
+                (stackPanel = new StackPanel
+                {
+                    Orientation = Orientation.Horizontal
+                }).Children.Add(toggle.Border);
+                stackPanel.Children.Add(toggle.Box);
+                footerPanel.Children.Add(stackPanel);
+            }
+            AddBulkToggle(Resources.Strings.Cpd(), updater.Boxes, updater.SetRowsChecked);
+        }
+
+        private static List<Color> GeneratePalette(int count)
+        {
+            List<Color> list = new List<Color>();
+            double num = new Random().NextDouble();
+            for (int i = 0; i < count; i++)
+            {
+                // Steps the hue by the golden-ratio fraction, so consecutive colours land far
+                // apart on the wheel. The start hue is random, so each call gives a different
+                // palette. A count of zero or less returns an empty list.
+                num = (num + 0.618033988749895) % 1.0;
+                double num2 = ((i % 2 == 0) ? 0.65 : 0.5);
+                double num3 = ((i % 3 == 0) ? 0.95 : 0.82);
+                // HSV to RGB: num is the hue, num2 the saturation (0.65 on even i, 0.5 on odd i),
+                // and num3 the value (0.95 when i is a multiple of 3, else 0.82). num5 is the
+                // sextant and num6 the fraction within it. Example: hue 0.25, s 0.65, v 0.95 gives
+                // sextant 1 and f 0.5, so RGB is (0.641, 0.95, 0.3325), which is (163, 242, 84).
+                double num4 = num * 6.0;
+                int num5 = (int)Math.Floor(num4) % 6;
+                double num6 = num4 - Math.Floor(num4);
+                double num7 = num3 * (1.0 - num2);
+                double num8 = num3 * (1.0 - num2 * num6);
+                double num9 = num3 * (1.0 - num2 * (1.0 - num6));
+                double num10;
+                double num11;
+                double num12;
+                switch (num5)
+                {
+                    case 0:
+                        num10 = num3;
+                        num11 = num9;
+                        num12 = num7;
+                        break;
+                    case 1:
+                        num10 = num8;
+                        num11 = num3;
+                        num12 = num7;
+                        break;
+                    case 2:
+                        num10 = num7;
+                        num11 = num3;
+                        num12 = num9;
+                        break;
+                    case 3:
+                        num10 = num7;
+                        num11 = num8;
+                        num12 = num3;
+                        break;
+                    case 4:
+                        num10 = num9;
+                        num11 = num7;
+                        num12 = num3;
+                        break;
+                    default:
+                        num10 = num3;
+                        num11 = num7;
+                        num12 = num8;
+                        break;
+                }
+                // Every component is at most 0.95, so the byte cast truncates to 242 at most and
+                // never wraps.
+                list.Add(Color.FromRgb((byte)(num10 * 255.0), (byte)(num11 * 255.0), (byte)(num12 * 255.0)));
+            }
+            return list;
+        }
+
+        private void ShowColorMenu(string key, Border target)
+        {
+            ColorResetHandler reset = new ColorResetHandler();
+            reset.View = this;
+            reset.Key = key;
+            reset.Border = target;
+            reset.Menu = new ContextMenu();
+            WrapPanel wrapPanel = new WrapPanel
+            {
+                Width = 182.0
+            };
+            string[] array = fieldNames;
+            foreach (string hex in array)
+            {
+                ColorPickHandler pick = new ColorPickHandler();
+                pick.Owner = reset;
+                pick.Color = ParseColor(hex);
+                Border border = new Border
+                {
+                    Width = 20.0,
+                    Height = 20.0,
+                    Margin = new Thickness(3.0),
+                    CornerRadius = new CornerRadius(3.0),
+                    Background = ToBrush(pick.Color),
+                    Cursor = Cursors.Hand
+                };
+                border.MouseLeftButtonUp += pick.OnPickColor;
+                wrapPanel.Children.Add(border);
+            }
+            // StaysOpenOnClick keeps the menu open when the swatch grid item itself is clicked.
+            reset.Menu.Items.Add(new MenuItem
+            {
+                Header = wrapPanel,
+                StaysOpenOnClick = true
+            });
+            MenuItem menuItem;
+            (menuItem = new MenuItem()).Header = Lang.T(Resources.Strings.CPn(), Resources.Strings.CPO());
+            menuItem.Click += reset.OnClearColor;
+            reset.Menu.Items.Add(menuItem);
+            // Opens the menu at the colour square that was clicked.
+            reset.Menu.PlacementTarget = reset.Border;
+            reset.Menu.IsOpen = true;
+        }
+
+        private void SyncCheckStates()
+        {
+            foreach (GroupRow item in groupRows)
+            {
+                // A row with no members also gets All() == true and therefore shows unchecked.
+                item.RowCheck.IsChecked = !item.MemberIndexes.All(sceneHost.IsHidden);
+            }
+            foreach (EntryState item2 in entries)
+            {
+                if (item2.Toggle != null && item2.ElementIndexes.Count > 0)
+                {
+                    // ElementIndexes must be non-empty here, because All() is true on an empty set
+                    // and would mark the entry suppressed. Entries without elements keep their
+                    // current state.
+                    item2.IsSuppressed = item2.ElementIndexes.All(sceneHost.IsHidden);
+                    item2.Toggle.IsChecked = !item2.IsSuppressed;
+                }
+            }
+        }
+
+        private ScrollViewer WrapInScrollViewer(FrameworkElement content)
+        {
+            ScrollForwarder forwarder = new ScrollForwarder();
+            forwarder.View = this;
+            ScrollForwarder forwarder2 = forwarder;
+            forwarder2.Viewer = new ScrollViewer
+            {
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                Content = content
+            };
+            // Registers the pair so AlignScrollbarGutter can adjust this content's margin.
+            scrollPairs.Add(new KeyValuePair<ScrollViewer, FrameworkElement>(forwarder.Viewer, content));
+            forwarder.Viewer.ScrollChanged += forwarder.OnScrollChanged;
+            forwarder.Viewer.SizeChanged += forwarder.OnSizeChanged;
+            forwarder.Viewer.PreviewMouseWheel += forwarder.OnPreviewWheel;
+            return forwarder.Viewer;
+        }
+
+        private void AlignScrollbarGutter()
+        {
+            foreach (KeyValuePair<ScrollViewer, FrameworkElement> item in scrollPairs)
+            {
+                // Takes the scroll bar width from any viewer that currently shows one. The 1.0
+                // margin ignores rounding noise. If none shows a bar, scrollBarWidth keeps its
+                // earlier value.
+                if (item.Key.ComputedVerticalScrollBarVisibility == Visibility.Visible && item.Key.ActualWidth > item.Key.ViewportWidth + 1.0)
+                {
+                    scrollBarWidth = item.Key.ActualWidth - item.Key.ViewportWidth;
+                }
+            }
+            foreach (KeyValuePair<ScrollViewer, FrameworkElement> item2 in scrollPairs)
+            {
+                // Viewers without a visible bar pad their content by the bar width, so columns
+                // line up with viewers that have one.
+                Thickness margin = new Thickness(0.0, 0.0, (item2.Key.ComputedVerticalScrollBarVisibility == Visibility.Visible) ? 0.0 : scrollBarWidth, 0.0);
+                if (item2.Value.Margin != margin)
+                {
+                    item2.Value.Margin = margin;
+                }
+            }
+        }
+
+        private void MoveSection(EntryState entry, int offset)
+        {
+            int num = entries.IndexOf(entry);
+            int num2 = num + offset;
+            // Does nothing when the entry is not in the list or the target position is out of
+            // range. Otherwise it swaps with the neighbour at offset.
+            if (num >= 0 && num2 >= 0 && num2 < entries.Count)
+            {
+                entries[num] = entries[num2];
+                entries[num2] = entry;
+                ApplyFilterVisibility();
+                RebuildSlotRows();
+                // Runs after ApplyFilterVisibility, so the boxes read the hidden state it leaves.
+                SyncCheckStates();
+                RefreshRows();
+                ApplyColorBuffer();
+            }
+        }
+
+        private void ReloadFromRevit()
+        {
+            // The status text is set before the work is handed to SceneManager.RunWithApplication.
+            SetStatus(Lang.T(Resources.Strings.CpE(), Resources.Strings.Cpe()));
+            SceneManager.RunWithApplication(SyncWithRevit);
+        }
+    }
+}

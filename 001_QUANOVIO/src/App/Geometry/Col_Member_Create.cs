@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Media;
+using ACadSharp;
+using ACadSharp.IO;
+using ACadSharp.Entities;
+using ACadSharp.Tables;
+using CSMath;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB.Analysis;
+using Autodesk.Revit.UI.Selection;
+using Autodesk.Revit.DB.ExtensibleStorage;
+using Autodesk.Revit.DB.Structure.StructuralSections;
+using static Autodesk.Revit.UI.TaskDialog;
+using System.Security.Policy;
+using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.DB.Mechanical;
+
+namespace App.Geometry
+{
+    internal class LabelInfo
+    {
+        public string Text { get; set; }
+        public XYZ CenterPoint { get; set; }
+        public string Handle { get; set; }
+    }
+
+    internal class ExportData
+    {
+        /// <summary>
+        /// Both lists start empty rather than null, so callers can add to them right after
+        /// construction.
+        /// </summary>
+        public List<LabelInfo> Elements = new List<LabelInfo>();
+        public List<PolylineData> Polylines = new List<PolylineData>();
+        public string DefaultLabel = "Unknown";
+    }
+
+    internal class PolylineData
+    {
+        public List<XYZ> Points { get; set; }
+        public string Handle { get; set; }
+        /// <summary>
+        /// Unlike Points, Circle has no initial value and stays null until assigned, so check it
+        /// before reading.
+        /// </summary>
+        public double[] Circle { get; set; }
+
+        public PolylineData()
+        {
+            // Points starts empty, so an outline with no vertices reads as a zero-count list, not
+            // null.
+            Points = new List<XYZ>();
+        }
+    }
+
+    internal class ColumnMetrics
+    {
+        /// <summary>
+        /// Anchor stays null until assigned, and Notes is the only field here given a starting
+        /// value.
+        /// </summary>
+        public LabelInfo Anchor;
+        public double Length;
+        public double Height;
+        public double Depth;
+        public double Offset;
+        public double Radius;
+        public bool IncludeTop;
+        public bool IncludeBottom;
+        public bool Reversed;
+        public bool Hidden;
+        public double Angle;
+        public double Thickness;
+        public double Spacing;
+        public double Tolerance;
+        public List<string> Notes = new List<string>();
+    }
+
+    internal class LinkedFileInfo
+    {
+        public string FilePath { get; set; }
+        public Transform Transform { get; set; }
+        public ElementId TypeId { get; set; }
+    }
+}

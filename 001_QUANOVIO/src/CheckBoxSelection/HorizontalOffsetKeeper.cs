@@ -1,0 +1,68 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+
+namespace CheckBoxSelection
+{
+    /// <summary>
+    /// Corrige el salto horizontal que ocurre al hacer click en un item de un
+    /// ListBox o fila de DataGrid contenido en un ScrollViewer con scroll
+    /// horizontal. WPF llama internamente a BringIntoView sobre el container
+    /// (ListBoxItem / DataGridRow / DataGridCell) cuando recibe foco, y eso
+    /// dispara un scroll horizontal forzado. Un handler de clase restaura el
+    /// desplazamiento horizontal anterior.
+    /// </summary>
+    internal static class HorizontalOffsetKeeper
+    {
+        private static bool initialized;
+
+        public static void Initialize()
+        {
+            if (initialized) return;
+            initialized = true;
+            RequestBringIntoViewEventHandler handler = new RequestBringIntoViewEventHandler(OnRequestBringIntoView);
+            // Registered with handledEventsToo, so a request that is already handled still records
+            // the offset.
+            EventManager.RegisterClassHandler(typeof(ListBoxItem), FrameworkElement.RequestBringIntoViewEvent, handler, true);
+            EventManager.RegisterClassHandler(typeof(DataGridRow), FrameworkElement.RequestBringIntoViewEvent, handler, true);
+            EventManager.RegisterClassHandler(typeof(DataGridCell), FrameworkElement.RequestBringIntoViewEvent, handler, true);
+        }
+
+        /// <summary>
+        /// Acts only while a mouse button is down, so keyboard navigation still scrolls
+        /// horizontally.
+        /// </summary>
+        private static void OnRequestBringIntoView(object aa, RequestBringIntoViewEventArgs ab)
+        {
+            try
+            {
+                if (Mouse.LeftButton != MouseButtonState.Pressed && Mouse.RightButton != MouseButtonState.Pressed) return;
+                DependencyObject bb = aa as DependencyObject;
+                if (bb == null || !SelectionBehaviors.IsOwnedByThisAssembly(bb)) return;
+                System.Windows.Controls.ScrollViewer cc = null;
+                // The nearest ScrollViewer ancestor is the one whose offset is kept.
+                for (DependencyObject dd = VisualTreeHelper.GetParent(bb); dd != null; dd = VisualTreeHelper.GetParent(dd))
+                {
+                    if (dd is System.Windows.Controls.ScrollViewer ee) { cc = ee; break; }
+                }
+                if (cc == null) return;
+                // Read before the bring-into-view scroll takes effect, then restored at Loaded
+                // priority once it has. The 0.5 tolerance skips subpixel differences. Vertical
+                // scrolling is left untouched.
+                double ff = cc.HorizontalOffset;
+                cc.Dispatcher.BeginInvoke((Action)delegate
+                {
+                    try
+                    {
+                        if (Math.Abs(cc.HorizontalOffset - ff) > 0.5) cc.ScrollToHorizontalOffset(ff);
+                    }
+                    catch { }
+                }, System.Windows.Threading.DispatcherPriority.Loaded);
+            }
+            catch { }
+        }
+    }
+}
