@@ -1,0 +1,10 @@
+// Replacement for ACadSharp: what a CSMath bounding box covers.
+namespace CSMath;
+
+public enum BoundingBoxExtent
+{
+    Null,
+    Point,
+    Finite,
+    Infinite
+}
