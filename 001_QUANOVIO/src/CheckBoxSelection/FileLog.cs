@@ -50,6 +50,10 @@ namespace CheckBoxSelection
         internal static string Format(double value) =>
             value.ToString(Resources.Strings.UJ(), System.Globalization.CultureInfo.InvariantCulture);
 
+        internal static void A(string message) => Write(message);
+
+        internal static string A(double value) => Format(value);
+
         /// <summary>
         /// Every Write is a no-op until something sets this to true.
         /// </summary>

@@ -6,6 +6,8 @@ namespace Autodesk.Revit.DB
         public static ElementId InvalidElementId { get; } = new ElementId(-1L);
 
         public ElementId(long id) { Value = id; }
+        public ElementId(BuiltInParameter parameterId) { Value = (long)parameterId; }
+        public ElementId(BuiltInCategory categoryId) { Value = (long)categoryId; }
 
         public long Value { get; }
 

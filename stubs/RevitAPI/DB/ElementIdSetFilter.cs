@@ -1,0 +1,14 @@
+// Stand-in for Revit's API: Autodesk.Revit.DB.ElementIdSetFilter, elements whose ids are in a set.
+namespace Autodesk.Revit.DB
+{
+    public class ElementIdSetFilter : ElementFilter
+    {
+        private readonly HashSet<ElementId> _ids;
+
+        public ElementIdSetFilter(ICollection<ElementId> ids) : base(false) { _ids = new HashSet<ElementId>(ids); }
+
+        public ICollection<ElementId> GetIdsInFilter() => _ids.ToList();
+
+        internal override bool Matches(Element element) => _ids.Contains(element.Id);
+    }
+}

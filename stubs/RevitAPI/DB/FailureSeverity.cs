@@ -1,0 +1,10 @@
+// Stand-in for Revit's API: Autodesk.Revit.DB.FailureSeverity.
+namespace Autodesk.Revit.DB
+{
+    public enum FailureSeverity
+    {
+        None = 0,
+        Warning = 1,
+        Error = 2,
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for Revit's API: Autodesk.Revit.DB.FindReferenceTarget.
+namespace Autodesk.Revit.DB
+{
+    public enum FindReferenceTarget
+    {
+        Element = 0,
+        Face = 2,
+    }
+}

@@ -1,0 +1,24 @@
+// Stand-in for Revit's API: Autodesk.Revit.DB.LinkElementId, an element of the host or of a linked model.
+namespace Autodesk.Revit.DB
+{
+    public class LinkElementId
+    {
+        public LinkElementId(ElementId hostElementId)
+        {
+            HostElementId = hostElementId;
+            LinkInstanceId = ElementId.InvalidElementId;
+            LinkedElementId = ElementId.InvalidElementId;
+        }
+
+        public LinkElementId(ElementId linkInstanceId, ElementId linkedElementId)
+        {
+            HostElementId = ElementId.InvalidElementId;
+            LinkInstanceId = linkInstanceId;
+            LinkedElementId = linkedElementId;
+        }
+
+        public ElementId HostElementId { get; }
+        public ElementId LinkInstanceId { get; }
+        public ElementId LinkedElementId { get; }
+    }
+}

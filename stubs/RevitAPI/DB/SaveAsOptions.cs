@@ -1,0 +1,15 @@
+// Stand-in for Revit's API: Autodesk.Revit.DB.SaveAsOptions.
+namespace Autodesk.Revit.DB
+{
+    public class SaveAsOptions
+    {
+        private WorksharingSaveAsOptions _worksharing;
+
+        public bool OverwriteExistingFile { get; set; }
+        public bool Compact { get; set; }
+        public int MaximumBackups { get; set; } = 3;
+
+        public WorksharingSaveAsOptions GetWorksharingOptions() => _worksharing;
+        public void SetWorksharingOptions(WorksharingSaveAsOptions options) => _worksharing = options;
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for Revit's API: Autodesk.Revit.DB.ScheduleHeadingOrientation, a schedule column heading's orientation.
+namespace Autodesk.Revit.DB
+{
+    public enum ScheduleHeadingOrientation
+    {
+        Horizontal,
+        Vertical
+    }
+}

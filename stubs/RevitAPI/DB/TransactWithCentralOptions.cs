@@ -1,0 +1,7 @@
+// Stand-in for Revit's API: Autodesk.Revit.DB.TransactWithCentralOptions.
+namespace Autodesk.Revit.DB
+{
+    public class TransactWithCentralOptions
+    {
+    }
+}
