@@ -7,12 +7,9 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<CurveArray> _arrays = new List<CurveArray>();
 
-        public CurveArrArray() { }
+        internal CurveArrArray() { }
 
-        public int Size => _arrays.Count;
-        public bool IsEmpty => _arrays.Count == 0;
-        public void Append(CurveArray curveArray) => _arrays.Add(curveArray);
-        public CurveArray get_Item(int index) => _arrays[index];
+        internal void Append(CurveArray curveArray) => _arrays.Add(curveArray);
 
         public IEnumerator GetEnumerator() => _arrays.GetEnumerator();
     }

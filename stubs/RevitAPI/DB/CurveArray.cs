@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
         public int Size => _curves.Count;
         public bool IsEmpty => _curves.Count == 0;
         public void Append(Curve curve) => _curves.Add(curve);
-        public Curve get_Item(int index) => _curves[index];
 
         public IEnumerator GetEnumerator() => _curves.GetEnumerator();
     }

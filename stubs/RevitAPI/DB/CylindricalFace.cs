@@ -4,16 +4,14 @@ namespace Autodesk.Revit.DB
     public class CylindricalFace : Face
     {
         private readonly double _area;
-
         private readonly XYZ _radiusX;
         private readonly XYZ _radiusY;
 
-        internal CylindricalFace(XYZ origin, XYZ axis, XYZ radiusX, XYZ radiusY, double area, IEnumerable<CurveLoop> loops) : base(loops)
+        internal CylindricalFace(XYZ axis, XYZ radiusX, XYZ radiusY, double area, IEnumerable<CurveLoop> loops) : base(loops)
         {
-            Origin = origin; Axis = axis; _radiusX = radiusX; _radiusY = radiusY; _area = area;
+            Axis = axis; _radiusX = radiusX; _radiusY = radiusY; _area = area;
         }
 
-        public XYZ Origin { get; }
         public XYZ Axis { get; }
         /// <summary>The two radius vectors of the cylinder's frame (length = radius).</summary>
         public XYZ get_Radius(int index) => index == 0 ? _radiusX : index == 1 ? _radiusY : throw new ArgumentOutOfRangeException(nameof(index));

@@ -9,10 +9,6 @@ namespace Autodesk.Revit.DB
 
         internal EdgeArray(IEnumerable<Edge> edges) { _edges = edges.ToList(); }
 
-        public int Size => _edges.Count;
-        public bool IsEmpty => _edges.Count == 0;
-        public Edge get_Item(int index) => _edges[index];
-
         public IEnumerator GetEnumerator() => _edges.GetEnumerator();
     }
 }

@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
         protected Face(IEnumerable<CurveLoop> loops) { _loops = loops.ToList(); }
 
         public abstract double Area { get; }
-        public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
+        public ElementId MaterialElementId { get; } = ElementId.InvalidElementId;
 
         public IList<CurveLoop> GetEdgesAsCurveLoops() =>
             _loops.Select(l => CurveLoop.Create(l.Select(c => c.Clone()).ToList())).ToList();

@@ -10,8 +10,6 @@ namespace Autodesk.Revit.DB
         internal FaceArray(IEnumerable<Face> faces) { _faces = faces.ToList(); }
 
         public int Size => _faces.Count;
-        public bool IsEmpty => _faces.Count == 0;
-        public Face get_Item(int index) => _faces[index];
 
         public IEnumerator GetEnumerator() => _faces.GetEnumerator();
     }

@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
 
         internal const double ShortCurveTolerance = 0.00256;
 
-        public XYZ Origin { get; }
+        internal XYZ Origin { get; }
         /// <summary>Unit direction.</summary>
         public XYZ Direction { get; }
 

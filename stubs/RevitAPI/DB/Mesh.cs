@@ -1,4 +1,5 @@
 // Stand-in for Revit's API: Autodesk.Revit.DB.Mesh, a triangle mesh (vertices and index triples).
+// Meshes come from Revit's own engine (face triangulation, shape building), so the stand-in's are empty.
 namespace Autodesk.Revit.DB
 {
     public class Mesh : GeometryObject
@@ -14,7 +15,7 @@ namespace Autodesk.Revit.DB
 
         public IList<XYZ> Vertices => _vertices;
         public int NumTriangles => _triangles.Count;
-        public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
+        public ElementId MaterialElementId { get; } = ElementId.InvalidElementId;
 
         public MeshTriangle get_Triangle(int index)
         {

@@ -3,6 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public class PlanarFace : Face
     {
+        private readonly XYZ _x;
+        private readonly XYZ _y;
+
         internal PlanarFace(XYZ origin, XYZ normal, IEnumerable<CurveLoop> loops) : base(loops)
         {
             Plane plane = Plane.CreateByNormalAndOrigin(normal, origin);
@@ -11,8 +14,6 @@ namespace Autodesk.Revit.DB
 
         public XYZ Origin { get; }
         public XYZ FaceNormal { get; }
-        private readonly XYZ _x;
-        private readonly XYZ _y;
 
         /// <summary>Area enclosed by the outer loop less the inner ones.</summary>
         public override double Area

@@ -24,11 +24,9 @@ namespace Autodesk.Revit.DB
             return areas.Count == 0 ? 0 : 2 * areas.Max() - areas.Sum();
         }
 
-        private XYZ ProfileNormal()
-        {
-            CurveLoop outer = _profile.OrderByDescending(l => CurveLoop.AreaVector(l).GetLength()).First();
-            return CurveLoop.AreaVector(outer).Normalize();
-        }
+        private CurveLoop Outer() => _profile.OrderByDescending(l => CurveLoop.AreaVector(l).GetLength()).First();
+
+        private XYZ ProfileNormal() => CurveLoop.AreaVector(Outer()).Normalize();
 
         public double Volume => IsEmpty ? 0 : ProfileArea() * Math.Abs(_extrusion.DotProduct(ProfileNormal()));
 
@@ -39,11 +37,12 @@ namespace Autodesk.Revit.DB
             get
             {
                 var edges = new List<Edge>();
+                Transform up = Transform.CreateTranslation(_extrusion);
                 foreach (CurveLoop loop in _profile)
                     foreach (Curve c in loop)
                     {
                         edges.Add(new Edge(c));
-                        edges.Add(new Edge(c.CreateTransformed(Transform.CreateTranslation(_extrusion))));
+                        edges.Add(new Edge(c.CreateTransformed(up)));
                         edges.Add(new Edge(Line.CreateBound(c.GetEndPoint(0), c.GetEndPoint(0) + _extrusion)));
                     }
                 return new EdgeArray(edges);
@@ -59,7 +58,7 @@ namespace Autodesk.Revit.DB
             XYZ origin = _profile[0].First().GetEndPoint(0);
             yield return new PlanarFace(origin, -outward, _profile);
             yield return new PlanarFace(origin + _extrusion, outward, _profile.Select(l => CurveLoop.Create(l.Select(c => c.CreateTransformed(up)).ToList())).ToList());
-            CurveLoop outer = _profile.OrderByDescending(l => CurveLoop.AreaVector(l).GetLength()).First();
+            CurveLoop outer = Outer();
             foreach (CurveLoop loop in _profile)
             {
                 // Side normals leave the solid: away from the outer loop's inside, into each hole.
@@ -76,7 +75,7 @@ namespace Autodesk.Revit.DB
                     {
                         XYZ axis = _extrusion.Normalize();
                         double area = a.Length * Math.Abs(_extrusion.DotProduct(a.Normal));
-                        yield return new CylindricalFace(a.Center, axis, a.XDirection * a.Radius, a.YDirection * a.Radius, area, new[] { side });
+                        yield return new CylindricalFace(axis, a.XDirection * a.Radius, a.YDirection * a.Radius, area, new[] { side });
                     }
                     else
                     {

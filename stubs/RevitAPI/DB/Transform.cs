@@ -3,11 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class Transform
     {
-        public Transform(Transform source)
-        {
-            Origin = source.Origin; BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ;
-        }
-
         private Transform(XYZ bx, XYZ by, XYZ bz, XYZ origin)
         {
             BasisX = bx; BasisY = by; BasisZ = bz; Origin = origin;
