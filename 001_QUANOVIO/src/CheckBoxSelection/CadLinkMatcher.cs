@@ -5,6 +5,7 @@ using System.Linq;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.IO;
+using DwgReader = ACadSharp.IO.DwgReader;
 using App.Geometry;
 using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
@@ -89,9 +90,9 @@ namespace CheckBoxSelection
                             entry.Label = insert.Handle.ToString(Resources.Strings.Bbn());
                             entry.Code = blockName;
                             entry.OriginX = insert.InsertPoint.X;
-                            // reg holds the insert Y, and Width holds the rotation normalised to
+                            // OriginY holds the insert Y, and Width holds the rotation normalised to
                             // [0, 2π).
-                            entry.reg = insert.InsertPoint.Y;
+                            entry.OriginY = insert.InsertPoint.Y;
                             entry.Width = NormalizeAngle(insert.Rotation);
                             // One negative axis scale means a mirrored insert. Both negative is
                             // only a 180° turn, hence the product test.
@@ -118,7 +119,7 @@ namespace CheckBoxSelection
                                 Func<double, double, double[]> toCorner = (px, py) => new double[2]
                                 {
                                     entry.OriginX + px * scaleX * cos - py * scaleY * sin,
-                                    entry.reg + px * scaleX * sin + py * scaleY * cos
+                                    entry.OriginY + px * scaleX * sin + py * scaleY * cos
                                 };
                                 double[][] corners = new double[4][]
                                 {
@@ -261,7 +262,7 @@ namespace CheckBoxSelection
                 double margin = MmToCadUnits(BoundsMarginMm);
                 return x >= block.Angle - margin && x <= block.Offset + margin && y >= block.Scale - margin && y <= block.Weight + margin;
             }
-            distance = Math.Sqrt((x - block.OriginX) * (x - block.OriginX) + (y - block.reg) * (y - block.reg));
+            distance = Math.Sqrt((x - block.OriginX) * (x - block.OriginX) + (y - block.OriginY) * (y - block.OriginY));
             return distance <= MmToCadUnits(300d);
         }
 
@@ -321,7 +322,7 @@ namespace CheckBoxSelection
             LocationPoint location = instance.Location as LocationPoint;
             XYZ local = transform.Inverse.OfPoint(location.Point);
             double dx = local.X * MM - block.OriginX;
-            double dy = local.Y * MM - block.reg;
+            double dy = local.Y * MM - block.OriginY;
             double cos = Math.Cos(-block.Width);
             double sin = Math.Sin(-block.Width);
             placement.OffsetY = Math.Round(dx * cos - dy * sin, 1);
@@ -685,7 +686,7 @@ namespace CheckBoxSelection
                     FamilySymbol symbol = ((placement != null) ? ResolveSymbol(doc, placement) : null);
                     // Thresholds are 1 mm of movement and 0.1° (π/1800) of rotation. Rotation is
                     // ignored in side views.
-                    double distance = Math.Sqrt((block.OriginX - tag.OffsetX) * (block.OriginX - tag.OffsetX) + (block.reg - tag.OffsetY) * (block.reg - tag.OffsetY));
+                    double distance = Math.Sqrt((block.OriginX - tag.OffsetX) * (block.OriginX - tag.OffsetX) + (block.OriginY - tag.OffsetY) * (block.OriginY - tag.OffsetY));
                     bool moved = distance > MmToCadUnits(1d);
                     bool rotated = !sideView && AngleDifference(block.Width, tag.Height) > 0.0017453292519943296;
                     // A type change counts only when the placement resolves to a symbol.
@@ -702,7 +703,7 @@ namespace CheckBoxSelection
                     if (moved)
                     {
                         details.Add(sideView
-                            ? Lang.T(Resources.Strings.CJP() + ProjUnits.LenMm((block.OriginX - tag.OffsetX) * mmPerUnit, true) + Resources.Strings.CJp() + ProjUnits.LenMm((block.reg - tag.OffsetY) * mmPerUnit, true), Resources.Strings.CJQ() + ProjUnits.LenMm((block.OriginX - tag.OffsetX) * mmPerUnit, true) + Resources.Strings.CJq() + ProjUnits.LenMm((block.reg - tag.OffsetY) * mmPerUnit, true))
+                            ? Lang.T(Resources.Strings.CJP() + ProjUnits.LenMm((block.OriginX - tag.OffsetX) * mmPerUnit, true) + Resources.Strings.CJp() + ProjUnits.LenMm((block.OriginY - tag.OffsetY) * mmPerUnit, true), Resources.Strings.CJQ() + ProjUnits.LenMm((block.OriginX - tag.OffsetX) * mmPerUnit, true) + Resources.Strings.CJq() + ProjUnits.LenMm((block.OriginY - tag.OffsetY) * mmPerUnit, true))
                             : Lang.T(ProjUnits.LenMm(distance * mmPerUnit, true) + Resources.Strings.CJO(), Resources.Strings.CJo() + ProjUnits.LenMm(distance * mmPerUnit, true)));
                     }
                     if (rotated)
@@ -865,7 +866,7 @@ namespace CheckBoxSelection
                     FamilyInstance rowInstance = doc.GetElement(row.TypeId) as FamilyInstance;
                     if (rowInstance != null)
                     {
-                        placedSources.Add(Tuple.Create(row.snapshot.Code, row.snapshot.OriginX, row.snapshot.reg, rowInstance));
+                        placedSources.Add(Tuple.Create(row.snapshot.Code, row.snapshot.OriginX, row.snapshot.OriginY, rowInstance));
                     }
                 }
                 foreach (Tuple<RowSnapshot, PlacedBlock, FamilySymbol> item in deferred)
@@ -875,7 +876,7 @@ namespace CheckBoxSelection
                     // enough for ordering.
                     Tuple<string, double, double, FamilyInstance> source = placedSources
                         .Where((Tuple<string, double, double, FamilyInstance> candidate) => string.Equals(candidate.Item1, target.Code, StringComparison.OrdinalIgnoreCase) && candidate.Item4.Location is LocationPoint)
-                        .OrderBy((Tuple<string, double, double, FamilyInstance> candidate) => (candidate.Item2 - target.OriginX) * (candidate.Item2 - target.OriginX) + (candidate.Item3 - target.reg) * (candidate.Item3 - target.reg))
+                        .OrderBy((Tuple<string, double, double, FamilyInstance> candidate) => (candidate.Item2 - target.OriginX) * (candidate.Item2 - target.OriginX) + (candidate.Item3 - target.OriginY) * (candidate.Item3 - target.OriginY))
                         .FirstOrDefault();
                     if (source == null)
                     {
@@ -953,7 +954,7 @@ namespace CheckBoxSelection
             double bestDistance = maxDistance;
             Transform inverse = transform.Inverse;
             double targetX = (block.IsHiddenRow ? block.Height : block.OriginX);
-            double targetY = (block.IsHiddenRow ? block.Depth : block.reg);
+            double targetY = (block.IsHiddenRow ? block.Depth : block.OriginY);
             foreach (FamilyInstance candidate in candidates)
             {
                 if (claimed.Contains(candidate.Id) || candidate.Symbol.Family.Id != symbol.Family.Id || !TryGetInstanceCenter(candidate, inverse, out var x, out var y))
@@ -1018,7 +1019,7 @@ namespace CheckBoxSelection
             List<string> errors = new List<string>();
             Dictionary<string, JArray> drift = new Dictionary<string, JArray>(StringComparer.OrdinalIgnoreCase);
             BlockLinkMap map = BlockLinkStorage.LoadMap(doc);
-            RevitUpdater.ric = true;
+            RevitUpdater.trackDrift = true;
             string result;
             try
             {
@@ -1149,7 +1150,7 @@ namespace CheckBoxSelection
             }
             finally
             {
-                RevitUpdater.ric = false;
+                RevitUpdater.trackDrift = false;
             }
             // Reached only after a successful commit.
             WriteDriftLogs(drift);
@@ -1212,10 +1213,10 @@ namespace CheckBoxSelection
                 // offsets) is used when there is none.
                 PlacedBlock placement = group?.FindPlacement(tag.Description) ?? new PlacedBlock();
                 ComputeFromState(instance, tag, placement, link.Transform, sideView, out var x, out var y, out var angle);
-                double distance = Math.Sqrt((x - block.OriginX) * (x - block.OriginX) + (y - block.reg) * (y - block.reg));
+                double distance = Math.Sqrt((x - block.OriginX) * (x - block.OriginX) + (y - block.OriginY) * (y - block.OriginY));
                 bool rotated = !sideView && AngleDifference(angle, block.Width) > 0.0017453292519943296;
                 XYZ point = location.Point;
-                FileLog.A(Resources.Strings.gT() + tag.Id + Resources.Strings.CKc() + instance.Id + Resources.Strings.gI() + tag.Description + Resources.Strings.CKE() + FileLog.A(tag.OffsetX) + Resources.Strings.T() + FileLog.A(tag.OffsetY) + Resources.Strings.CKe() + FileLog.A(tag.Height) + Resources.Strings.CKF() + FileLog.A(tag.Angle * MM) + Resources.Strings.T() + FileLog.A(tag.LeaderX * MM) + Resources.Strings.CKf() + FileLog.A(point.X * MM) + Resources.Strings.T() + FileLog.A(point.Y * MM) + Resources.Strings.CKG() + FileLog.A(x) + Resources.Strings.T() + FileLog.A(y) + Resources.Strings.CKe() + FileLog.A(angle) + Resources.Strings.CKg() + FileLog.A(block.OriginX) + Resources.Strings.T() + FileLog.A(block.reg) + Resources.Strings.CKe() + FileLog.A(block.Width) + Resources.Strings.CKH() + FileLog.A(distance) + Resources.Strings.acF());
+                FileLog.A(Resources.Strings.gT() + tag.Id + Resources.Strings.CKc() + instance.Id + Resources.Strings.gI() + tag.Description + Resources.Strings.CKE() + FileLog.A(tag.OffsetX) + Resources.Strings.T() + FileLog.A(tag.OffsetY) + Resources.Strings.CKe() + FileLog.A(tag.Height) + Resources.Strings.CKF() + FileLog.A(tag.Angle * MM) + Resources.Strings.T() + FileLog.A(tag.LeaderX * MM) + Resources.Strings.CKf() + FileLog.A(point.X * MM) + Resources.Strings.T() + FileLog.A(point.Y * MM) + Resources.Strings.CKG() + FileLog.A(x) + Resources.Strings.T() + FileLog.A(y) + Resources.Strings.CKe() + FileLog.A(angle) + Resources.Strings.CKg() + FileLog.A(block.OriginX) + Resources.Strings.T() + FileLog.A(block.OriginY) + Resources.Strings.CKe() + FileLog.A(block.Width) + Resources.Strings.CKH() + FileLog.A(distance) + Resources.Strings.acF());
                 if (distance <= MmToCadUnits(1d) && !rotated)
                 {
                     unchanged++;
@@ -1241,7 +1242,7 @@ namespace CheckBoxSelection
                         Label = tag.Id,
                         Code = tag.Description,
                         OriginX = x,
-                        reg = y,
+                        OriginY = y,
                         Width = angle,
                         IsFixed = tag.IsVisible
                     },
@@ -1299,7 +1300,7 @@ namespace CheckBoxSelection
             bool sideView = IsSideView(link.Transform);
             JArray moved = new JArray();
             List<string> restored = selected.Where((BlockRevisionRow row) => row.typeInfo == MatchLevel.High && row.snapshot?.Label != null).Select((BlockRevisionRow row) => row.snapshot.Label).ToList();
-            RevitUpdater.ric = true;
+            RevitUpdater.trackDrift = true;
             try
             {
                 using (Transaction transaction = new Transaction(doc, Resources.Strings.CKR()))
@@ -1316,12 +1317,12 @@ namespace CheckBoxSelection
                         {
                             [Resources.Strings.CKr()] = row.snapshot.Label,
                             [Resources.Strings.PU()] = row.snapshot.OriginX,
-                            [Resources.Strings.Pu()] = row.snapshot.reg,
+                            [Resources.Strings.Pu()] = row.snapshot.OriginY,
                             [Resources.Strings.BcT()] = row.snapshot.Width
                         });
                         TagRecord updatedTag = row.tag.Copy();
                         updatedTag.OffsetX = row.snapshot.OriginX;
-                        updatedTag.OffsetY = row.snapshot.reg;
+                        updatedTag.OffsetY = row.snapshot.OriginY;
                         updatedTag.Height = row.snapshot.Width;
                         updatedTag.IsLeader = sideView;
                         // The current instance point becomes the new reference for later movement.
@@ -1346,12 +1347,12 @@ namespace CheckBoxSelection
             }
             finally
             {
-                RevitUpdater.ric = false;
+                RevitUpdater.trackDrift = false;
             }
             // Runs only after a successful commit.
             if (moved.Count > 0)
             {
-                RevitServer.A(link.FilePath, new JObject
+                RevitServer.Selection(link.FilePath, new JObject
                 {
                     [Resources.Strings.Bcn()] = Resources.Strings.CKS(),
                     [Resources.Strings.CKs()] = link.FilePath,
@@ -1360,7 +1361,7 @@ namespace CheckBoxSelection
             }
             if (restored.Count > 0)
             {
-                RevitServer.A(link.FilePath, new JObject
+                RevitServer.Selection(link.FilePath, new JObject
                 {
                     [Resources.Strings.Bcn()] = Resources.Strings.CKT(),
                     [Resources.Strings.CKs()] = link.FilePath,
@@ -1400,7 +1401,7 @@ namespace CheckBoxSelection
             int count = 0;
             bool calibrated = false;
             HashSet<string> ignored = null;
-            RevitUpdater.ric = true;
+            RevitUpdater.trackDrift = true;
             try
             {
                 using (Transaction transaction = new Transaction(doc, Resources.Strings.CKW()))
@@ -1425,7 +1426,7 @@ namespace CheckBoxSelection
                                 PlacedBlock effective = placement ?? group.FindPlacement(tag.Description) ?? new PlacedBlock();
                                 FamilySymbol symbol = ((placement != null) ? ResolveSymbol(doc, placement) : null);
                                 // Tolerances here are 0.5 drawing units and 0.05° (π/3600).
-                                bool moved = Math.Abs(block.OriginX - tag.OffsetX) > 0.5 || Math.Abs(block.reg - tag.OffsetY) > 0.5;
+                                bool moved = Math.Abs(block.OriginX - tag.OffsetX) > 0.5 || Math.Abs(block.OriginY - tag.OffsetY) > 0.5;
                                 bool rotated = !sideView && AngleDifference(block.Width, tag.Height) > 0.0008726646259971648;
                                 bool typeChanged = symbol != null && instance.Symbol.Id != symbol.Id;
                                 if (!moved && !rotated && !typeChanged)
@@ -1475,7 +1476,7 @@ namespace CheckBoxSelection
                                         // stored block point is nearest.
                                         KeyValuePair<FamilyInstance, TagRecord>? source = linked.Values
                                             .Where((KeyValuePair<FamilyInstance, TagRecord> entry) => string.Equals(entry.Value.Description, block.Code, StringComparison.OrdinalIgnoreCase) && entry.Key.Location is LocationPoint)
-                                            .OrderBy((KeyValuePair<FamilyInstance, TagRecord> entry) => (entry.Value.OffsetX - block.OriginX) * (entry.Value.OffsetX - block.OriginX) + (entry.Value.OffsetY - block.reg) * (entry.Value.OffsetY - block.reg))
+                                            .OrderBy((KeyValuePair<FamilyInstance, TagRecord> entry) => (entry.Value.OffsetX - block.OriginX) * (entry.Value.OffsetX - block.OriginX) + (entry.Value.OffsetY - block.OriginY) * (entry.Value.OffsetY - block.OriginY))
                                             .Select((KeyValuePair<FamilyInstance, TagRecord> entry) => new KeyValuePair<FamilyInstance, TagRecord>?(entry))
                                             .FirstOrDefault();
                                         if (!source.HasValue)
@@ -1508,7 +1509,7 @@ namespace CheckBoxSelection
             }
             finally
             {
-                RevitUpdater.ric = false;
+                RevitUpdater.trackDrift = false;
             }
             WriteDriftLogs(drift);
             return count;
@@ -1532,12 +1533,12 @@ namespace CheckBoxSelection
                 {
                     continue;
                 }
-                if (!RevitServer.A(tag.Name))
+                if (!RevitServer.Connected(tag.Name))
                 {
                     FileLog.A(Resources.Strings.CKw() + tag.Id + Resources.Strings.CKc() + instance.Id + Resources.Strings.oZ() + tag.Name + Resources.Strings.CKX());
                     if (skipPath == null)
                     {
-                        RevitServer.A();
+                        RevitServer.NotifyChanged();
                     }
                     continue;
                 }
@@ -1594,7 +1595,7 @@ namespace CheckBoxSelection
             {
                 if (entry.Value.Count > 0)
                 {
-                    RevitServer.A(entry.Key, new JObject
+                    RevitServer.Selection(entry.Key, new JObject
                     {
                         [Resources.Strings.Bcn()] = Resources.Strings.CKS(),
                         [Resources.Strings.CKs()] = entry.Key,
@@ -1621,7 +1622,7 @@ namespace CheckBoxSelection
                 }
                 instance.Symbol = symbol;
             }
-            ComputeBlockPoint(block.OriginX, block.reg, block.Width, placement, transform, out var target, out var rotation);
+            ComputeBlockPoint(block.OriginX, block.OriginY, block.Width, placement, transform, out var target, out var rotation);
             LocationPoint location = instance.Location as LocationPoint;
             if (location == null)
             {
@@ -1675,7 +1676,7 @@ namespace CheckBoxSelection
             XYZ point = location.Point;
             // Example: in a millimetre drawing, a block moved 500 units along link X gives a
             // target 500 / 304.8 ≈ 1.64 ft along link X from the stored point.
-            XYZ delta = new XYZ(tag.Angle, tag.LeaderX, tag.LeaderY) + transform.OfVector(new XYZ((block.OriginX - tag.OffsetX) / MM, (block.reg - tag.OffsetY) / MM, 0d)) - point;
+            XYZ delta = new XYZ(tag.Angle, tag.LeaderX, tag.LeaderY) + transform.OfVector(new XYZ((block.OriginX - tag.OffsetX) / MM, (block.OriginY - tag.OffsetY) / MM, 0d)) - point;
             XYZ move = (sideView ? (transform.BasisX * delta.DotProduct(transform.BasisX) + transform.BasisY * delta.DotProduct(transform.BasisY)) : new XYZ(delta.X, delta.Y, 0d));
             if (move.GetLength() > 1E-06)
             {
@@ -1706,7 +1707,7 @@ namespace CheckBoxSelection
             }
             // Without a stored location, the current source point stands in, so the offset is just
             // the block displacement.
-            XYZ delta = (HasStoredLocation(tag) ? new XYZ(tag.Angle, tag.LeaderX, tag.LeaderY) : location.Point) + transform.OfVector(new XYZ((block.OriginX - tag.OffsetX) / MM, (block.reg - tag.OffsetY) / MM, 0.0)) - location.Point;
+            XYZ delta = (HasStoredLocation(tag) ? new XYZ(tag.Angle, tag.LeaderX, tag.LeaderY) : location.Point) + transform.OfVector(new XYZ((block.OriginX - tag.OffsetX) / MM, (block.OriginY - tag.OffsetY) / MM, 0.0)) - location.Point;
             // Only the in-plane part of the move is applied, so the copy stays at the source's
             // depth.
             XYZ move = transform.BasisX * delta.DotProduct(transform.BasisX) + transform.BasisY * delta.DotProduct(transform.BasisY);
@@ -1751,7 +1752,7 @@ namespace CheckBoxSelection
                 symbol.Activate();
                 doc.Regenerate();
             }
-            ComputeBlockPoint(block.OriginX, block.reg, block.Width, placement, transform, out var point, out var rotation);
+            ComputeBlockPoint(block.OriginX, block.OriginY, block.Width, placement, transform, out var point, out var rotation);
             point = new XYZ(point.X, point.Y, level.Elevation);
             Autodesk.Revit.DB.Structure.StructuralType structuralType = Autodesk.Revit.DB.Structure.StructuralType.NonStructural;
             ElementId categoryId = symbol.Category?.Id;
@@ -1788,7 +1789,7 @@ namespace CheckBoxSelection
                 Id = block.Label,
                 Description = block.Code,
                 OffsetX = block.OriginX,
-                OffsetY = block.reg,
+                OffsetY = block.OriginY,
                 Height = NormalizeAngle(block.Width),
                 IsVisible = block.IsFixed,
                 IsLeader = sideView,

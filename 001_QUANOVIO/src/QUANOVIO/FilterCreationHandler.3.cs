@@ -351,8 +351,8 @@ public partial class FilterCreationHandler : IExternalEventHandler
     {
         // Links without a loaded document are skipped, and a document reached through several
         // links is searched once.
-        List<Document> docs = (linkDocs ?? new List<LinkedDocRef>()).Where(l => l.Doc != null)
-                                      .Select(l => l.Doc!)
+        List<Document> docs = (linkDocs ?? new List<LinkedDocRef>()).Where(l => l.Document != null)
+                                      .Select(l => l.Document!)
                                       .Distinct()
                                       .ToList();
 

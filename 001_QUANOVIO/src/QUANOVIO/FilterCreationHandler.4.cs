@@ -27,7 +27,7 @@ namespace QUANOVIO
             // searched twice.
             var docs = new List<Document> { doc };
             if (scopeDocs != null)
-                docs.AddRange(scopeDocs.Where(d => d != null && !d.IsActive && d.Doc != null).Select(d => d.Doc).Distinct());
+                docs.AddRange(scopeDocs.Where(d => d != null && d.Document != doc && d.Document != null).Select(d => d.Document).Distinct());
 
             foreach (var sourceDoc in docs)
             {

@@ -251,7 +251,7 @@ namespace QUANOVIO
                         $"{Resources.Strings.cy()}{flaggedEntries.Count}{Resources.Strings.cZ()}{string.Join(Resources.Strings.Bz(), flaggedEntries.Take(12).Select(DelegateCache.Instance.ElementTitleText))}{(flaggedEntries.Count > 12 ? Resources.Strings.cs() : Resources.Strings.p())}");
                 }
 
-                List<DuplicatePair>? selected = SelectItems<DuplicatePair>(
+                List<DuplicatePair>? selected = ShowPickDialog<DuplicatePair>(
                     Lang.T(Resources.Strings.cz(), Resources.Strings.DA()),
                     prompt,
                     pairs,

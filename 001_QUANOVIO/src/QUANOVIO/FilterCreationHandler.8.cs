@@ -238,7 +238,7 @@ namespace QUANOVIO
                     new FilteredElementCollector(doc)
                         .WherePasses(new ElementMulticategoryFilter(categories))
                         .WherePasses(f)
-                        .Select(e => ElementIdHelper.Int64Value(e.Id))
+                        .Select(e => ElementIdHelper.GetValue(e.Id))
                         .ToHashSet();
 
                 var got = matched(merged);

@@ -599,7 +599,7 @@ namespace QUANOVIO
 
             string english = $"{Resources.Strings.BD()}{candidates.Count}{Resources.Strings.Bd()}";
 
-            return A(title,
+            return ShowPickDialog(title,
 
                      Shared.Lang.T(dutch, english),
 

@@ -207,8 +207,8 @@ public partial class SelectionWindow : Window
         int total = items.Count;
         int selected = items.Count(x => x.IsChecked);
 
-        matchCountBlock.Text = QUANOVIO.Shared.Lang.T($"{selected}{global::Resources.Strings.DefaultSelectedSuffix()}", $"{selected}{global::Resources.Strings.DefaultSelectedSuffixLocalized()}");
+        matchCountBlock.Text = QUANOVIO.Shared.Lang.T($"{selected}{(global::Resources.Strings.DefaultSelectedSuffix())}", $"{selected}{(global::Resources.Strings.DefaultSelectedSuffixLocalized())}");
         // With 3 of 10 items ticked, this shows "3", the separator, then "10".
-        countSummaryBlock.Text = $"{selected}{global::Resources.Strings.DefaultCountSeparator()}{total}";
+        countSummaryBlock.Text = $"{selected}{(global::Resources.Strings.DefaultCountSeparator())}{total}";
     }
 }

@@ -18,8 +18,6 @@ namespace Autodesk.Revit.ApplicationServices
         public DocumentSet Documents => new DocumentSet(_documents);
 
         public string VersionNumber { get; set; } = "2026";
-        public string VersionName { get; set; } = "Autodesk Revit 2026";
-        public string VersionBuild { get; set; } = string.Empty;
         public string Username { get; set; } = Environment.UserName;
         public LanguageType Language { get; set; }
         public double ShortCurveTolerance => 1.0 / 256 / 12 * 2;

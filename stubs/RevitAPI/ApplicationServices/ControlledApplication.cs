@@ -12,7 +12,6 @@ namespace Autodesk.Revit.ApplicationServices
         public ControlledApplication(Application application) { _application = application; }
 
         public string VersionNumber => _application.VersionNumber;
-        public string VersionName => _application.VersionName;
         public LanguageType Language => _application.Language;
         public Autodesk.Revit.Creation.Application Create => _application.Create;
         public string SharedParametersFilename { get => _application.SharedParametersFilename; set => _application.SharedParametersFilename = value; }

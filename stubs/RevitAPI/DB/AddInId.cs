@@ -6,7 +6,5 @@ namespace Autodesk.Revit.DB
         public AddInId(Guid val) { Guid = val; }
 
         internal Guid Guid { get; }
-
-        public Guid GetGUID() => Guid;
     }
 }

@@ -18,11 +18,7 @@ namespace Autodesk.Revit.DB
 
         public bool Contains(Definition key) => IndexOf(key) >= 0;
 
-        public Binding get_Item(Definition key)
-        {
-            int i = IndexOf(key);
-            return i < 0 ? null : _items[i].Value;
-        }
+        public Binding this[Definition key] { get { int i = IndexOf(key); return i < 0 ? null : _items[i].Value; } }
 
         public bool Insert(Definition key, Binding item) => Insert(key, item, null);
 

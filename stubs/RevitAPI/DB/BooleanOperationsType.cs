@@ -3,7 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public enum BooleanOperationsType
     {
-        Union = 0,
         Difference = 1,
         Intersect = 2,
     }

@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         INVALID = -1,
         OST_Walls = -2000011,
         OST_Floors = -2000032,
+        OST_Roofs = -2000035,
         OST_Ceilings = -2000038,
         OST_RoomSeparationLines = -2000066,
         OST_AreaSchemeLines = -2000079,

@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
         {
             var id = new FailureDefinitionId(new Guid(guid));
             var definition = FailureDefinition.CreateFailureDefinition(id, severity, string.Empty);
-            foreach (var r in resolutions) definition.AddResolutionType(r, string.Empty, null);
+            foreach (var r in resolutions) definition.AddResolutionType(r);
             return id;
         }
     }

@@ -51,5 +51,8 @@ namespace Autodesk.Revit.DB
         WALL_TOP_IS_ATTACHED = -1190044,
         WALL_TOP_OFFSET = -1190045,
         WALL_USER_HEIGHT_PARAM = -1190046,
+        HOST_VOLUME_COMPUTED = -1190047,
+        HOST_AREA_COMPUTED = -1190048,
+        CURVE_ELEM_LENGTH = -1190049,
     }
 }

@@ -18,16 +18,6 @@ namespace Autodesk.Revit.DB
             CategoryType = Annotations.Contains(builtInCategory) ? CategoryType.Annotation : CategoryType.Model;
         }
 
-        internal Category(Document document, Category parent, string name)
-        {
-            Document = document;
-            Parent = parent;
-            BuiltInCategory = BuiltInCategory.INVALID;
-            Id = new ElementId(document.TakeId());
-            Name = name;
-            CategoryType = parent.CategoryType;
-        }
-
         internal Document Document { get; }
         public ElementId Id { get; }
         public string Name { get; set; }
@@ -41,7 +31,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Settable here so that a test can make a category that takes no bound parameters.</summary>
         public bool AllowsBoundParameters { get; set; } = true;
 
-        public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
+        public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.Find(categoryId);
 
         public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories.Find(categoryId);
     }

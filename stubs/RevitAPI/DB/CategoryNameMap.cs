@@ -12,9 +12,7 @@ namespace Autodesk.Revit.DB
 
         public bool Contains(string key) => _items.Any(c => c.Name == key);
 
-        public Category get_Item(string key) => _items.FirstOrDefault(c => c.Name == key);
-
-        public bool Insert(string key, Category item)
+        internal bool Insert(string key, Category item)
         {
             if (Contains(key)) return false;
             _items.Add(item);

@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
             Groups = new DefinitionGroups(this);
         }
 
-        public string Filename { get; }
+        internal string Filename { get; }
         public DefinitionGroups Groups { get; }
 
         internal static DefinitionFile Open(string filename)

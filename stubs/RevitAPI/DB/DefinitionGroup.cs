@@ -6,7 +6,7 @@ namespace Autodesk.Revit.DB
         internal DefinitionGroup(DefinitionFile file, string name)
         {
             Name = name;
-            Definitions = new Definitions(file, this);
+            Definitions = new Definitions(file);
         }
 
         public string Name { get; }

@@ -15,11 +15,11 @@ namespace Autodesk.Revit.DB
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
 
-        public DefinitionGroup get_Item(string name) => _items.FirstOrDefault(g => g.Name == name);
+        private DefinitionGroup Find(string name) => _items.FirstOrDefault(g => g.Name == name);
 
         public DefinitionGroup Create(string name)
         {
-            if (get_Item(name) != null) throw new ArgumentException("A group of this name exists.", nameof(name));
+            if (Find(name) != null) throw new ArgumentException("A group of this name exists.", nameof(name));
             var g = Add(name);
             _file.Write();
             return g;

@@ -22,6 +22,7 @@ namespace Autodesk.Revit.DB
             Settings = new Settings(this);
             Create = new Autodesk.Revit.Creation.Document(this);
             ParameterBindings = new BindingMap(this);
+            AddElement(new ProjectInfo());
         }
 
         /// <summary>Stand-in only: gives the element an id in this document and keeps it.</summary>
@@ -38,10 +39,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: every element the document holds, in creation order.</summary>
         public IEnumerable<Element> AllElements => _elements.Values;
 
-        internal long TakeId() => _nextId++;
         internal bool Contains(ElementId id) => id != null && _elements.ContainsKey(id.Value);
         internal bool RemoveElement(ElementId id) => id != null && _elements.Remove(id.Value);
-        internal void PutBack(Element element) => _elements[element.Id.Value] = element;
 
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
         public Element GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
@@ -90,7 +89,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Settable: the UI (or a test) makes a view the active one.</summary>
         public View ActiveView { get; set; }
 
-        public ProjectInfo ProjectInformation => _elements.Values.OfType<ProjectInfo>().FirstOrDefault() ?? AddElement(new ProjectInfo());
+        public ProjectInfo ProjectInformation => _elements.Values.OfType<ProjectInfo>().FirstOrDefault();
 
         public PhaseArray Phases => new PhaseArray(_elements.Values.OfType<Phase>());
 
@@ -136,17 +135,16 @@ namespace Autodesk.Revit.DB
 
         internal void KeepWarnings(IEnumerable<FailureMessage> warnings) => _warnings.AddRange(warnings);
 
-
-        // ---- Revit's own engine: nothing is done ----
-
-        public void Regenerate() { }
-
         /// <summary>Stand-in only: the session-wide number that the close events report as DocumentId.</summary>
         internal int RuntimeId { get; } = System.Threading.Interlocked.Increment(ref _runtimeIds);
         private static int _runtimeIds;
 
         private int _saves;
         private Guid _version = Guid.NewGuid();
+
+        // ---- saving and exporting: the model's version changes; no file is written (Revit's own engine) ----
+
+        public void Regenerate() { }
 
         public static DocumentVersion GetDocumentVersion(Document document) => new DocumentVersion(document._version, document._saves);
 
@@ -200,8 +198,6 @@ namespace Autodesk.Revit.DB
             Saved();
             Application.OnDocumentSaved(this);
         }
-
-        public void SaveAs(string filepath) => SaveAs(filepath, new SaveAsOptions());
 
         public void SaveAs(string filepath, SaveAsOptions options)
         {

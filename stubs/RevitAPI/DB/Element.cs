@@ -43,6 +43,11 @@ namespace Autodesk.Revit.DB
         /// <summary>Geometry extraction is Revit's own engine: none unless an element kind gives it.</summary>
         public virtual GeometryElement get_Geometry(Options options) => null;
 
+        /// <summary>Materials come from geometry (Revit's engine): none unless an element kind gives them; areas and volumes are 0.</summary>
+        public virtual ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => new List<ElementId>();
+        public double GetMaterialArea(ElementId materialId, bool usePaintMaterial) => 0.0;
+        public double GetMaterialVolume(ElementId materialId) => 0.0;
+
         /// <summary>Geometry is Revit's own engine: no object for any reference.</summary>
         public GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
 
@@ -92,8 +97,6 @@ namespace Autodesk.Revit.DB
 
         public ParameterSet Parameters => new ParameterSet(_parameters);
 
-        public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
-
         public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
 
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
@@ -126,25 +129,20 @@ namespace Autodesk.Revit.DB
 
         public bool DeleteEntity(Schema schema) => schema != null && _entities.Remove(schema.GUID);
 
-        public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
-
         // ---- relations held by the store ----
 
-        /// <summary>The elements whose owner, host or type is this element (and this element itself), as Revit lists them.</summary>
+        /// <summary>This element and the elements that go with it when it is deleted (its instances, members, view-owned and level-based elements...).</summary>
         public IList<ElementId> GetDependentElements(ElementFilter filter)
         {
-            var ids = new List<ElementId> { Id };
-            if (Document == null) return ids;
-            foreach (var e in Document.AllElements)
-            {
-                if (e == this) continue;
-                if (e.DependsOn(Id) && (filter == null || filter.PassesFilter(e))) ids.Add(e.Id);
-            }
-            return ids;
+            var found = new List<Element> { this };
+            if (Document != null)
+                for (int i = 0; i < found.Count; i++)
+                    found.AddRange(Document.AllElements.Where(e => !found.Contains(e) && e.DependsOn(found[i].Id)));
+            return found.Where(e => filter == null || filter.PassesFilter(e)).Select(e => e.Id).ToList();
         }
 
         /// <summary>Stand-in only: whether deleting the element with this id takes this element with it.</summary>
-        protected internal virtual bool DependsOn(ElementId id) => GroupId == id || OwnerViewId == id;
+        protected internal virtual bool DependsOn(ElementId id) => GroupId == id || OwnerViewId == id || TypeId == id || LevelId == id;
 
         /// <summary>Stand-in only: an unplaced copy with the same values and a copy of every parameter.</summary>
         protected internal virtual Element CopyElement()
@@ -152,6 +150,7 @@ namespace Autodesk.Revit.DB
             var copy = (Element)MemberwiseClone();
             copy.Document = null!;
             copy.Id = ElementId.InvalidElementId;
+            copy.UniqueId = string.Empty;
             copy._entities = new Dictionary<Guid, Entity>(_entities);
             copy.Location = Location?.Copy();
             copy._parameters = new List<Parameter>();

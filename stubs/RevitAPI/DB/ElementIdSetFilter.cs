@@ -7,8 +7,6 @@ namespace Autodesk.Revit.DB
 
         public ElementIdSetFilter(ICollection<ElementId> ids) : base(false) { _ids = new HashSet<ElementId>(ids); }
 
-        public ICollection<ElementId> GetIdsInFilter() => _ids.ToList();
-
         internal override bool Matches(Element element) => _ids.Contains(element.Id);
     }
 }

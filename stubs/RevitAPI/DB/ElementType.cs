@@ -8,8 +8,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Set by the kinds that have a family (a family symbol's family name, "Basic Wall"...).</summary>
         public virtual string FamilyName { get; set; } = string.Empty;
 
-        public bool CanBeRenamed => true;
-
         /// <summary>A copy of this type with its parameter values, under a new name that no other type of its class has.</summary>
         public virtual ElementType Duplicate(string name)
         {
@@ -17,11 +15,7 @@ namespace Autodesk.Revit.DB
                 throw new ArgumentException("The name is already in use.", nameof(name));
             var copy = (ElementType)CopyElement();
             copy.Name = name;
-            copy.UniqueId = string.Empty;
             return Document.AddElement(copy);
         }
-
-        public ICollection<ElementId> GetSimilarTypes() =>
-            Document.AllElements.OfType<ElementType>().Where(t => t.GetType() == GetType() && t.Category?.Id == Category?.Id).Select(t => t.Id).ToList();
     }
 }

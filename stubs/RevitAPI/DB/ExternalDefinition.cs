@@ -3,20 +3,18 @@ namespace Autodesk.Revit.DB
 {
     public class ExternalDefinition : Definition
     {
-        internal ExternalDefinition(ExternalDefinitionCreationOptions options, DefinitionGroup ownerGroup)
+        internal ExternalDefinition(ExternalDefinitionCreationOptions options)
             : base(options.Name, options.Type)
         {
             GUID = options.GUID ?? Guid.NewGuid();
             Description = options.Description ?? string.Empty;
             Visible = options.Visible;
             UserModifiable = options.UserModifiable;
-            OwnerGroup = ownerGroup;
         }
 
         public Guid GUID { get; }
         public string Description { get; }
         public bool Visible { get; }
         public bool UserModifiable { get; }
-        public DefinitionGroup OwnerGroup { get; }
     }
 }

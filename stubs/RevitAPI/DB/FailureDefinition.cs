@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
             return Registry[id.Guid] = new FailureDefinition(id, severity, messageString);
         }
 
-        public FailureDefinition AddResolutionType(FailureResolutionType type, string caption, Type resolutionClass)
+        internal FailureDefinition AddResolutionType(FailureResolutionType type)
         {
             if (!_resolutions.Contains(type)) _resolutions.Add(type);
             return this;

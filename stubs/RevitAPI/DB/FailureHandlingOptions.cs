@@ -4,17 +4,15 @@ namespace Autodesk.Revit.DB
     public class FailureHandlingOptions
     {
         private IFailuresPreprocessor _preprocessor;
-        private bool _clearAfterRollback;
-        private bool _forcedModalHandling = true;
 
         internal FailureHandlingOptions() { }
 
-        public IFailuresPreprocessor GetFailuresPreprocessor() => _preprocessor;
+        internal IFailuresPreprocessor GetFailuresPreprocessor() => _preprocessor;
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { _preprocessor = preprocessor; return this; }
-        public bool GetClearAfterRollback() => _clearAfterRollback;
-        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) { _clearAfterRollback = clearAfterRollback; return this; }
-        public bool GetForcedModalHandling() => _forcedModalHandling;
-        public FailureHandlingOptions SetForcedModalHandling(bool value) { _forcedModalHandling = value; return this; }
+
+        /// <summary>Failures are not shown in dialogs here, so these options change nothing.</summary>
+        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) => this;
+        public FailureHandlingOptions SetForcedModalHandling(bool value) => this;
 
         internal FailureHandlingOptions Copy() => (FailureHandlingOptions)MemberwiseClone();
     }

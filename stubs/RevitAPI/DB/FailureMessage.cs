@@ -4,7 +4,6 @@ namespace Autodesk.Revit.DB
     public class FailureMessage
     {
         private readonly List<ElementId> _failing = new List<ElementId>();
-        private readonly List<ElementId> _additional = new List<ElementId>();
 
         public FailureMessage(FailureDefinitionId id) { FailureDefinitionId = id; }
 
@@ -17,21 +16,7 @@ namespace Autodesk.Revit.DB
         public string GetDescriptionText() => FailureDefinition.Find(FailureDefinitionId)?.DescriptionText ?? string.Empty;
 
         public ICollection<ElementId> GetFailingElements() => _failing.ToList();
-        public ICollection<ElementId> GetAdditionalElements() => _additional.ToList();
-
-        public FailureMessage SetAdditionalElements(ICollection<ElementId> ids)
-        {
-            _additional.Clear();
-            _additional.AddRange(ids);
-            return this;
-        }
-
-        public FailureMessage SetFailingElement(ElementId id)
-        {
-            _failing.Clear();
-            _failing.Add(id);
-            return this;
-        }
+        public ICollection<ElementId> GetAdditionalElements() => new List<ElementId>();
 
         public FailureMessage SetFailingElements(ICollection<ElementId> ids)
         {

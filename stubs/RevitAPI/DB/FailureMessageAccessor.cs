@@ -18,7 +18,7 @@ namespace Autodesk.Revit.DB
         public FailureSeverity GetSeverity() => _message.GetSeverity();
         public string GetDescriptionText() => _message.GetDescriptionText();
         public FailureDefinitionId GetFailureDefinitionId() => _message.FailureDefinitionId;
-        public ICollection<ElementId> GetFailingElementIds() => _message.GetFailingElements();
+        internal ICollection<ElementId> GetFailingElementIds() => _message.GetFailingElements();
 
         public bool HasResolutions() => FailureDefinition.Find(_message.FailureDefinitionId)?.Resolutions.Count > 0;
 
@@ -30,7 +30,5 @@ namespace Autodesk.Revit.DB
             if (!HasResolutionOfType(type)) throw new ArgumentException("The failure has no resolution of this type.", nameof(type));
             CurrentResolutionType = type;
         }
-
-        public FailureResolutionType GetCurrentResolutionType() => CurrentResolutionType;
     }
 }

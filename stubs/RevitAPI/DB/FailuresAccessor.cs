@@ -6,19 +6,16 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document _document;
         private readonly List<FailureMessageAccessor> _messages;
-        private readonly string _transactionName;
         private FailureHandlingOptions _options;
 
-        internal FailuresAccessor(Document document, List<FailureMessageAccessor> messages, string transactionName, FailureHandlingOptions options)
+        internal FailuresAccessor(Document document, List<FailureMessageAccessor> messages, FailureHandlingOptions options)
         {
             _document = document;
             _messages = messages;
-            _transactionName = transactionName;
             _options = options;
         }
 
         public Document GetDocument() => _document;
-        public string GetTransactionName() => _transactionName;
 
         public IList<FailureMessageAccessor> GetFailureMessages() => _messages.Where(m => !m.Deleted && !m.Resolved).ToList();
 
@@ -30,11 +27,6 @@ namespace Autodesk.Revit.DB
         {
             if (failure.GetSeverity() != FailureSeverity.Warning) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The failure is not a warning.");
             failure.Deleted = true;
-        }
-
-        public void DeleteAllWarnings()
-        {
-            foreach (var m in GetFailureMessages(FailureSeverity.Warning)) m.Deleted = true;
         }
 
         public void ResolveFailure(FailureMessageAccessor failure)

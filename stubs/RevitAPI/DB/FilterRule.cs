@@ -6,8 +6,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in only: whether the element passes the rule.</summary>
         internal abstract bool ElementPasses(Element element);
 
-        public bool ElementPasses(Document document, ElementId id) => ElementPasses(document.GetElement(id));
-
         public ElementId GetRuleParameter() => RuleParameter;
 
         internal virtual ElementId RuleParameter => ElementId.InvalidElementId;

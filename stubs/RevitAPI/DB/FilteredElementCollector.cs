@@ -51,7 +51,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WhereElementIsElementType() => Add(e => e is ElementType);
         public FilteredElementCollector WhereElementIsNotElementType() => Add(e => !(e is ElementType));
         public FilteredElementCollector WhereElementIsViewIndependent() => Add(e => !e.ViewSpecific);
-        public FilteredElementCollector OwnedByView(ElementId viewId) => Add(e => e.OwnerViewId == viewId);
         public FilteredElementCollector WherePasses(ElementFilter filter) => Add(filter.PassesFilter);
 
         public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude)
@@ -69,16 +68,9 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
-        public FilteredElementCollector IntersectWith(FilteredElementCollector other)
-        {
-            var ids = new HashSet<ElementId>(other.Select(e => e.Id));
-            return Add(e => ids.Contains(e.Id));
-        }
-
         public IList<Element> ToElements() => this.ToList();
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
-        public Element FirstElement() => this.FirstOrDefault();
-        public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
+        public ElementId FirstElementId() => this.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
         public int GetElementCount() => this.Count();
 
         public IEnumerator<Element> GetEnumerator() =>

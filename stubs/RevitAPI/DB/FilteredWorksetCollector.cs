@@ -17,7 +17,6 @@ namespace Autodesk.Revit.DB
         }
 
         public IList<Workset> ToWorksets() => this.ToList();
-        public ICollection<WorksetId> ToWorksetIds() => this.Select(w => w.Id).ToList();
 
         public IEnumerator<Workset> GetEnumerator() =>
             _document.GetWorksetTable().Worksets.Where(w => _kind == null || w.Kind == _kind).ToList().GetEnumerator();

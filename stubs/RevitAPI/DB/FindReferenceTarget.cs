@@ -3,7 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public enum FindReferenceTarget
     {
-        Element = 0,
         Face = 2,
     }
 }

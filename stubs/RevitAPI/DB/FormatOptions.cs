@@ -26,7 +26,6 @@ namespace Autodesk.Revit.DB
         public bool UseDigitGrouping { get; set; }
 
         public ForgeTypeId GetUnitTypeId() => _unit ?? new ForgeTypeId();
-        public void SetUnitTypeId(ForgeTypeId unitTypeId) => _unit = unitTypeId;
         public ForgeTypeId GetSymbolTypeId() => _symbol;
         public void SetSymbolTypeId(ForgeTypeId symbolTypeId) => _symbol = symbolTypeId ?? new ForgeTypeId();
     }

@@ -3,21 +3,12 @@ namespace Autodesk.Revit.DB
 {
     public class LinkElementId
     {
-        public LinkElementId(ElementId hostElementId)
-        {
-            HostElementId = hostElementId;
-            LinkInstanceId = ElementId.InvalidElementId;
-            LinkedElementId = ElementId.InvalidElementId;
-        }
-
         public LinkElementId(ElementId linkInstanceId, ElementId linkedElementId)
         {
-            HostElementId = ElementId.InvalidElementId;
             LinkInstanceId = linkInstanceId;
             LinkedElementId = linkedElementId;
         }
 
-        public ElementId HostElementId { get; }
         public ElementId LinkInstanceId { get; }
         public ElementId LinkedElementId { get; }
     }

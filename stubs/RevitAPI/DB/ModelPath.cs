@@ -9,6 +9,5 @@ namespace Autodesk.Revit.DB
 
         public bool Empty => Path.Length == 0;
         public bool ServerPath => Path.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase) || Path.StartsWith("BIM 360://", StringComparison.OrdinalIgnoreCase);
-        public bool CloudPath => Path.StartsWith("BIM 360://", StringComparison.OrdinalIgnoreCase) || Path.StartsWith("Autodesk Docs://", StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
         public bool Audit { get; set; }
         public bool AllowOpeningLocalByWrongUser { get; set; }
 
-        public WorksetConfiguration GetOpenWorksetsConfiguration() => _worksets;
         public void SetOpenWorksetsConfiguration(WorksetConfiguration config) => _worksets = config;
     }
 }

@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB
         public bool HasValue => _value != null;
 
         public bool IsShared => _guid.HasValue;
-        public Guid GUID => _guid ?? throw new InvalidOperationException("The parameter is not a shared parameter.");
+        public Guid GUID => _guid ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is not a shared parameter.");
 
         public ElementId Id => (Definition as InternalDefinition)?.Id ?? ElementId.InvalidElementId;
 
@@ -48,7 +48,7 @@ namespace Autodesk.Revit.DB
             var spec = Definition.GetDataType();
             var units = Element?.Document?.GetUnits();
             if (StorageType != StorageType.Double || units == null || !UnitUtils.IsMeasurableSpec(spec))
-                throw new InvalidOperationException("The parameter does not have a unit.");
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter does not have a unit.");
             return units.GetFormatOptions(spec).GetUnitTypeId();
         }
 
@@ -102,8 +102,8 @@ namespace Autodesk.Revit.DB
 
         private bool Store(StorageType type, object value)
         {
-            if (IsReadOnly) throw new InvalidOperationException("The parameter is read-only.");
-            if (StorageType != type) throw new InvalidOperationException("The storage type of the parameter is not " + type + ".");
+            if (IsReadOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
+            if (StorageType != type) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The storage type of the parameter is not " + type + ".");
             _value = value;
             return true;
         }

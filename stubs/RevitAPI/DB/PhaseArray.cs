@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
 
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
-        public Phase get_Item(int index) => _items[index];
 
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }

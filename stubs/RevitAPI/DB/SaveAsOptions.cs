@@ -6,10 +6,8 @@ namespace Autodesk.Revit.DB
         private WorksharingSaveAsOptions _worksharing;
 
         public bool OverwriteExistingFile { get; set; }
-        public bool Compact { get; set; }
         public int MaximumBackups { get; set; } = 3;
 
-        public WorksharingSaveAsOptions GetWorksharingOptions() => _worksharing;
         public void SetWorksharingOptions(WorksharingSaveAsOptions options) => _worksharing = options;
     }
 }

@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
         public bool SaveLocalBefore { get; set; } = true;
         public bool SaveLocalAfter { get; set; } = true;
 
-        public RelinquishOptions GetRelinquishOptions() => _relinquish;
         public void SetRelinquishOptions(RelinquishOptions options) => _relinquish = options;
     }
 }

@@ -26,7 +26,6 @@ namespace Autodesk.Revit.DB
         public bool IsValidObject => true;
 
         public string GetName() => _name;
-        public void SetName(string name) => _name = name;
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
@@ -62,7 +61,7 @@ namespace Autodesk.Revit.DB
             var messages = PostedFailures.Select(f => new FailureMessageAccessor(f)).ToList();
             if (messages.Count > 0)
             {
-                var accessor = new FailuresAccessor(_document, messages, _name, options);
+                var accessor = new FailuresAccessor(_document, messages, options);
                 var result = options.GetFailuresPreprocessor()?.PreprocessFailures(accessor) ?? FailureProcessingResult.Continue;
                 if (result != FailureProcessingResult.ProceedWithRollBack)
                     result = _document.Application.OnFailuresProcessing(accessor) ?? result;
@@ -74,13 +73,11 @@ namespace Autodesk.Revit.DB
             _document.CurrentTransaction = null;
             _status = TransactionStatus.Committed;
             if (added.Count + deleted.Count + modified.Count > 0) _document.IsModified = true;
-            _document.Application.OnDocumentChanged(new DocumentChangedEventArgs(_document, _name, added, deleted, modified));
+            _document.Application.OnDocumentChanged(new DocumentChangedEventArgs(_document, added, deleted, modified));
             return _status;
         }
 
-        public TransactionStatus RollBack() => RollBack(_options);
-
-        public TransactionStatus RollBack(FailureHandlingOptions options)
+        public TransactionStatus RollBack()
         {
             if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
             _document.Restore(_snapshot);

@@ -18,7 +18,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsValidObject => true;
         public string GetName() => _name;
-        public void SetName(string name) => _name = name;
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;

@@ -12,8 +12,6 @@ namespace Autodesk.Revit.DB
         internal AddInId AddInId { get; }
         internal Guid Guid { get; }
 
-        public Guid GetGUID() => Guid;
-
         public override bool Equals(object obj) => obj is UpdaterId o && o.Guid == Guid;
         public override int GetHashCode() => Guid.GetHashCode();
     }

@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
         {
             public IUpdater Updater;
             public Document Document;
-            public bool Enabled = true;
             public readonly List<(ElementFilter Filter, ChangeType Change)> Triggers = new List<(ElementFilter, ChangeType)>();
         }
 
@@ -27,8 +26,6 @@ namespace Autodesk.Revit.DB
             Entries.Add(new Entry { Updater = updater, Document = document });
         }
 
-        public static bool IsUpdaterRegistered(UpdaterId id) => Find(id) != null;
-
         public static void UnregisterUpdater(UpdaterId id)
         {
             var e = Find(id) ?? throw new ArgumentException("The updater is not registered.", nameof(id));
@@ -41,14 +38,9 @@ namespace Autodesk.Revit.DB
             e.Triggers.Add((filter, change));
         }
 
-        public static void RemoveAllTriggers(UpdaterId id) => Find(id)?.Triggers.Clear();
-
-        public static void EnableUpdater(UpdaterId id) => Find(id).Enabled = true;
-        public static void DisableUpdater(UpdaterId id) => Find(id).Enabled = false;
-
         internal static void Run(Document document, List<ElementId> added, List<ElementId> deleted, List<ElementId> modified)
         {
-            foreach (var e in Entries.Where(x => x.Enabled && (x.Document == null || x.Document == document))
+            foreach (var e in Entries.Where(x => (x.Document == null || x.Document == document))
                                      .OrderBy(x => x.Updater.GetChangePriority()).ToList())
             {
                 bool Passes(ElementFilter f, ElementId id) => f == null || f.PassesFilter(document, id);

@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class WorksetId : IEquatable<WorksetId>
     {
-        public static WorksetId InvalidWorksetId { get; } = new WorksetId(-1);
+        internal static WorksetId InvalidWorksetId { get; } = new WorksetId(-1);
 
         public WorksetId(int id) { IntegerValue = id; }
 

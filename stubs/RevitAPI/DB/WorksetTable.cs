@@ -4,7 +4,6 @@ namespace Autodesk.Revit.DB
     public class WorksetTable
     {
         private readonly List<Workset> _worksets = new List<Workset>();
-        private WorksetId _active = WorksetId.InvalidWorksetId;
 
         internal WorksetTable(Document document) { }
 
@@ -14,17 +13,9 @@ namespace Autodesk.Revit.DB
         {
             var w = new Workset(new WorksetId(_worksets.Count + 1), name, kind);
             _worksets.Add(w);
-            if (_active == WorksetId.InvalidWorksetId && kind == WorksetKind.UserWorkset) _active = w.Id;
             return w;
         }
 
         public Workset GetWorkset(WorksetId id) => _worksets.FirstOrDefault(w => w.Id == id);
-        public WorksetId GetActiveWorksetId() => _active;
-        public void SetActiveWorksetId(WorksetId id) => _active = id;
-
-        public static bool IsWorksetNameUnique(Document document, string name) =>
-            document.GetWorksetTable()._worksets.All(w => w.Name != name);
-
-        public static void RenameWorkset(Document document, WorksetId id, string name) => document.GetWorksetTable().GetWorkset(id).Name = name;
     }
 }

@@ -90,6 +90,16 @@ namespace App.Failures
             }
         }
 
+        /// <summary>
+        /// Candidates by rank, then by score (highest first); the sort is stable, so earlier tie-breaks stay. A key seen
+        /// again (case ignored) is dropped, so each file is offered once.
+        /// </summary>
+        public static List<T> Order<T>(List<T> items, Func<T, int> rank, Func<T, double> score, Func<T, string> key)
+        {
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            return items.Where(i => seen.Add(key(i) ?? string.Empty)).OrderBy(rank).ThenByDescending(score).ToList();
+        }
+
         public static int LongestCommonSubsequence(string first, string second)
         {
             if (string.IsNullOrEmpty(first) || string.IsNullOrEmpty(second))

@@ -6,6 +6,8 @@ using ACadSharp.IO;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
+using XYZ = Autodesk.Revit.DB.XYZ;
+using Transform = Autodesk.Revit.DB.Transform;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;

@@ -105,6 +105,23 @@ namespace App.Geometry
         }
 
         /// <summary>
+        /// Keeps the items whose stored source path is the given one: sourcePath when set, else the
+        /// drawing's own path. When none match on the primary side but items from other drawings
+        /// exist, the user picks one of their paths; cancelling gives null.
+        /// </summary>
+        internal static System.Collections.Generic.List<T> FilterBySource<T>(System.Collections.Generic.List<T> items, Func<T, string> pathOf, string cadPath, RevisionSide side, string sourcePath, string title)
+        {
+            string path = sourcePath ?? cadPath;
+            var matched = items.Where(item => AreSamePath(pathOf(item), path)).ToList();
+            if (matched.Count > 0 || sourcePath != null || side != RevisionSide.Primary || items.Count == 0)
+                return matched;
+            string picked = PickSourcePath(items.Select(pathOf), cadPath, title);
+            if (picked == null)
+                return null;
+            return items.Where(item => AreSamePath(pathOf(item), picked)).ToList();
+        }
+
+        /// <summary>
         /// This does nothing if the id is null or does not name a CAD link type, and it never
         /// throws.
         /// </summary>

@@ -803,8 +803,8 @@ internal static class SceneManager
                 FoundElementId = QUANOVIO.IssueRecord.Utils.ElementIdHelper.Create(ic.FirstKey),
                 CategoryName = ic.Name,
                 ElementName = ic.Description,
-                HostMin = new XYZ(ic.MinX + scene.OriginX, ic.MinY + scene.rnd, ic.MinZ + scene.OriginZ),
-                HostMax = new XYZ(ic.MaxX + scene.OriginX, ic.MaxY + scene.rnd, ic.MaxZ + scene.OriginZ)
+                HostMin = new XYZ(ic.MinX + scene.OriginX, ic.MinY + scene.OriginY, ic.MinZ + scene.OriginZ),
+                HostMax = new XYZ(ic.MaxX + scene.OriginX, ic.MaxY + scene.OriginY, ic.MaxZ + scene.OriginZ)
             });
         }
         if (matches.Count == 0) return new List<ElementId>();
@@ -1210,8 +1210,8 @@ internal static class SceneManager
         UIView view = uidoc.GetOpenUIViews().FirstOrDefault(v => v.ViewId == uidoc.ActiveView.Id);
         if (view == null) return false;
         view.ZoomAndCenterRectangle(
-            new XYZ(xMin + scene.OriginX - 1, yMin + scene.rnd - 1, zMin + scene.OriginZ - 1),
-            new XYZ(xMax + scene.OriginX + 1, yMax + scene.rnd + 1, zMax + scene.OriginZ + 1));
+            new XYZ(xMin + scene.OriginX - 1, yMin + scene.OriginY - 1, zMin + scene.OriginZ - 1),
+            new XYZ(xMax + scene.OriginX + 1, yMax + scene.OriginY + 1, zMax + scene.OriginZ + 1));
         return true;
     }
     /// <summary>

@@ -224,13 +224,13 @@ namespace App.Geometry
                 info.WndProc2 = Marshal.GetFunctionPointerForDelegate<WndProcFn>(ViewportHost.windowProc);
                 info.Instance = ViewportHost.GetModuleHandle(null);
                 info.Cursor = ViewportHost.LoadCursor(IntPtr.Zero, 32512);
-                info.ClassName = global::App.Resources.Strings.CmQ();
+                info.ClassName = global::Resources.Strings.CmQ();
                 ViewportHost.RegisterClassEx(ref info);
                 ViewportHost.classRegistered = true;
             }
             // 1442840576 = 0x56000000 = WS_CHILD | WS_VISIBLE | WS_CLIPSIBLINGS | WS_CLIPCHILDREN.
             // The 100 × 100 size is only initial; the real size arrives with WM_SIZE.
-            this.windowHandle = ViewportHost.CreateWindowEx(0u, global::App.Resources.Strings.CmQ(), global::App.Resources.Strings.p(), 1442840576u, 0, 0, 100, 100, parent.Handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+            this.windowHandle = ViewportHost.CreateWindowEx(0u, global::Resources.Strings.CmQ(), global::Resources.Strings.p(), 1442840576u, 0, 0, 100, 100, parent.Handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
             // InitGl needs the window handle, so it must follow CreateWindowEx.
             this.InitGl();
             return new HandleRef(this, this.windowHandle);
@@ -288,12 +288,12 @@ namespace App.Geometry
                 string? loadError = GlNative.LoadFunctions();
                 if (loadError != null)
                 {
-                    this.glError = Lang.T(global::App.Resources.Strings.Cmq() + loadError + global::App.Resources.Strings.VP(), global::App.Resources.Strings.CmR() + loadError + global::App.Resources.Strings.VP());
+                    this.glError = Lang.T(global::Resources.Strings.Cmq() + loadError + global::Resources.Strings.VP(), global::Resources.Strings.CmR() + loadError + global::Resources.Strings.VP());
                     return;
                 }
-                this.meshProgram = GlNative.CompileProgram(global::App.Resources.Strings.Cmr(), global::App.Resources.Strings.CmS());
-                this.lineProgram = GlNative.CompileProgram(global::App.Resources.Strings.Cms(), global::App.Resources.Strings.CmT());
-                this.backgroundProgram = GlNative.CompileProgram(global::App.Resources.Strings.Cmt(), global::App.Resources.Strings.CmU());
+                this.meshProgram = GlNative.CompileProgram(global::Resources.Strings.Cmr(), global::Resources.Strings.CmS());
+                this.lineProgram = GlNative.CompileProgram(global::Resources.Strings.Cms(), global::Resources.Strings.CmT());
+                this.backgroundProgram = GlNative.CompileProgram(global::Resources.Strings.Cmt(), global::Resources.Strings.CmU());
                 this.InitViewCube();
                 // One vertex array and buffer serve all overlay drawing. Attribute 0 is three
                 // floats with stride 12, so every array given to DrawDynamic must be packed xyz
@@ -391,7 +391,7 @@ namespace App.Geometry
         private static string ItemKey(MeshModel model, int index)
         {
             PartBounds part = model.Bounds[index];
-            return (model.Sources[part.PartIndex].Code ?? model.Sources[part.PartIndex].Title) + global::App.Resources.Strings.gS() + model.Sources[part.PartIndex].Path + global::App.Resources.Strings.gS() + part.FirstKey.ToString();
+            return (model.Sources[part.PartIndex].Code ?? model.Sources[part.PartIndex].Title) + global::Resources.Strings.gS() + model.Sources[part.PartIndex].Path + global::Resources.Strings.gS() + part.FirstKey.ToString();
         }
 
         /// <summary>
@@ -660,17 +660,17 @@ namespace App.Geometry
                 GlNative.DepthMask(true);
             }
             GlNative.DeleteProgramFn(this.meshProgram);
-            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.meshProgram, global::App.Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(mvp));
-            GlNative.Uniform3fFn(GlNative.GetAttribLocationFn(this.meshProgram, global::App.Resources.Strings.CmV()), (float)this.eye.X, (float)this.eye.Y, (float)this.eye.Z);
-            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.meshProgram, global::App.Resources.Strings.Cmv()), pass);
-            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.meshProgram, global::App.Resources.Strings.CmW()), this.BoxOn ? 1 : 0);
-            GlNative.Uniform3fFn(GlNative.GetAttribLocationFn(this.meshProgram, global::App.Resources.Strings.Cmw()), this.boxMin[0], this.boxMin[1], this.boxMin[2]);
-            GlNative.Uniform3fFn(GlNative.GetAttribLocationFn(this.meshProgram, global::App.Resources.Strings.CmX()), this.boxMax[0], this.boxMax[1], this.boxMax[2]);
+            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(mvp));
+            GlNative.Uniform3fFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.CmV()), (float)this.eye.X, (float)this.eye.Y, (float)this.eye.Z);
+            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.Cmv()), pass);
+            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.CmW()), this.BoxOn ? 1 : 0);
+            GlNative.Uniform3fFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.Cmw()), this.boxMin[0], this.boxMin[1], this.boxMin[2]);
+            GlNative.Uniform3fFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.CmX()), this.boxMax[0], this.boxMax[1], this.boxMax[2]);
             // The two sampler uniforms are set to units 0 and 1. Below, 33985 (GL_TEXTURE1) gets
             // the color texture and 33984 (GL_TEXTURE0) the state texture. Change both sides
             // together.
-            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.meshProgram, global::App.Resources.Strings.Cmx()), 0);
-            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.meshProgram, global::App.Resources.Strings.CmY()), 1);
+            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.Cmx()), 0);
+            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.CmY()), 1);
             GlNative.DeleteHandleFn(33985u);
             GlNative.BindTexture(35882u, this.colorTexture);
             GlNative.DeleteHandleFn(33984u);
@@ -724,7 +724,7 @@ namespace App.Geometry
             // Depth test off, so the box and its handles draw over the model.
             GlNative.Disable(2929u);
             GlNative.DeleteProgramFn(this.lineProgram);
-            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::App.Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(mvp));
+            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(mvp));
             GlNative.ValidateProgramFn(this.dynamicVao);
             GlNative.BindBufferFn(34962u, this.dynamicVbo);
             float[] data = lines.ToArray();
@@ -737,7 +737,7 @@ namespace App.Geometry
             {
                 pin.Free();
             }
-            int colorLocation = GlNative.GetAttribLocationFn(this.lineProgram, global::App.Resources.Strings.Cmy());
+            int colorLocation = GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmy());
             GlNative.Uniform4fFn(colorLocation, 0.95f, 0.55f, 0.1f, 1f);
             GlNative.LineWidth(1.5f);
             // 1 is GL_LINES. The handles are drawn one at a time as GL_POINTS (0) so the hovered
@@ -780,8 +780,8 @@ namespace App.Geometry
             GlNative.Disable(2929u);
             GlNative.DepthMask(false);
             GlNative.DeleteProgramFn(this.backgroundProgram);
-            GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.backgroundProgram, global::App.Resources.Strings.CmZ()), this.gradientTop[0], this.gradientTop[1], this.gradientTop[2], 1f);
-            GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.backgroundProgram, global::App.Resources.Strings.Cmz()), this.gradientBottom[0], this.gradientBottom[1], this.gradientBottom[2], 1f);
+            GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.backgroundProgram, global::Resources.Strings.CmZ()), this.gradientTop[0], this.gradientTop[1], this.gradientTop[2], 1f);
+            GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.backgroundProgram, global::Resources.Strings.Cmz()), this.gradientBottom[0], this.gradientBottom[1], this.gradientBottom[2], 1f);
             this.DrawDynamic(new float[] { -1f, -1f, 0f, 1f, -1f, 0f, 1f, 1f, 0f, -1f, -1f, 0f, 1f, 1f, 0f, -1f, 1f, 0f }, 4u);
             GlNative.DepthMask(true);
             GlNative.Enable(2929u);
@@ -815,8 +815,8 @@ namespace App.Geometry
         {
             GlNative.Disable(2929u);
             GlNative.DeleteProgramFn(this.lineProgram);
-            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::App.Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(mvp));
-            int colorLocation = GlNative.GetAttribLocationFn(this.lineProgram, global::App.Resources.Strings.Cmy());
+            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(mvp));
+            int colorLocation = GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmy());
             Vector3D start = this.measureStart!.Value;
             float[] points;
             if (this.measureEnd.HasValue)
@@ -854,14 +854,14 @@ namespace App.Geometry
             {
                 this.measureStart = point;
                 this.measureEnd = null;
-                this.MeasureTextReported?.Invoke(Lang.T(global::App.Resources.Strings.CNA(), global::App.Resources.Strings.CNa()));
+                this.MeasureTextReported?.Invoke(Lang.T(global::Resources.Strings.CNA(), global::Resources.Strings.CNa()));
             }
             else
             {
                 this.measureEnd = point;
                 Vector3D delta = this.measureEnd.Value - this.measureStart.Value;
                 // For example, from (0,0,0) to (3,4,0) it reports 5, then 3, 4 and 0 for the axes.
-                this.MeasureTextReported?.Invoke(Lang.T(global::App.Resources.Strings.CNB(), global::App.Resources.Strings.CNb()) + ProjUnits.Len(delta.Len, true) + global::App.Resources.Strings.CNC() + ProjUnits.Len(Math.Abs(delta.X), true) + global::App.Resources.Strings.CNc() + ProjUnits.Len(Math.Abs(delta.Y), true) + global::App.Resources.Strings.CND() + ProjUnits.Len(Math.Abs(delta.Z), true));
+                this.MeasureTextReported?.Invoke(Lang.T(global::Resources.Strings.CNB(), global::Resources.Strings.CNb()) + ProjUnits.Len(delta.Len, true) + global::Resources.Strings.CNC() + ProjUnits.Len(Math.Abs(delta.X), true) + global::Resources.Strings.CNc() + ProjUnits.Len(Math.Abs(delta.Y), true) + global::Resources.Strings.CND() + ProjUnits.Len(Math.Abs(delta.Z), true));
             }
             this.Invalidate();
         }
@@ -1141,8 +1141,8 @@ namespace App.Geometry
             double[] identity = { 1d, 0d, 0d, 0d, 0d, 1d, 0d, 0d, 0d, 0d, 1d, 0d, 0d, 0d, 0d, 1d };
             GlNative.Disable(2929u);
             GlNative.DeleteProgramFn(this.lineProgram);
-            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::App.Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(identity));
-            GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.lineProgram, global::App.Resources.Strings.Cmy()), mirrored ? 0.15f : 0.12f, mirrored ? 0.7f : 0.5f, mirrored ? 0.35f : 1f, 1f);
+            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(identity));
+            GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmy()), mirrored ? 0.15f : 0.12f, mirrored ? 0.7f : 0.5f, mirrored ? 0.35f : 1f, 1f);
             GlNative.ValidateProgramFn(this.dynamicVao);
             GlNative.BindBufferFn(34962u, this.dynamicVbo);
             float[] data = vertices.ToArray();
@@ -1622,7 +1622,7 @@ namespace App.Geometry
                 case LetterGroup.Alpha:
                     if (this.selection.Count == 0)
                     {
-                        this.ShowStatus(Lang.T(global::App.Resources.Strings.CNd(), global::App.Resources.Strings.CNE()));
+                        this.ShowStatus(Lang.T(global::Resources.Strings.CNd(), global::Resources.Strings.CNE()));
                         return;
                     }
                     foreach (int index in this.selection)
@@ -1636,7 +1636,7 @@ namespace App.Geometry
                 case LetterGroup.AlphaLower:
                     if (this.selection.Count == 0)
                     {
-                        this.ShowStatus(Lang.T(global::App.Resources.Strings.CNe(), global::App.Resources.Strings.CNF()));
+                        this.ShowStatus(Lang.T(global::Resources.Strings.CNe(), global::Resources.Strings.CNF()));
                         return;
                     }
                     for (int i = 0; i < count; i++)
@@ -1652,7 +1652,7 @@ namespace App.Geometry
                     {
                         if (this.selection.Count == 0)
                         {
-                            this.ShowStatus(Lang.T(global::App.Resources.Strings.CNf(), global::App.Resources.Strings.CNG()));
+                            this.ShowStatus(Lang.T(global::Resources.Strings.CNf(), global::Resources.Strings.CNG()));
                             return;
                         }
                         HashSet<string> names = new HashSet<string>(this.selection.Select(i => this.scene.Bounds[i].Name));
@@ -2131,7 +2131,7 @@ namespace App.Geometry
                     {
                         // Uppercased for the comparison only; the original character is forwarded.
                         char typed = char.ToUpperInvariant((char)wParam.ToInt64());
-                        if (this.Mode == LinkKind.End && global::App.Resources.Strings.CNg().IndexOf(typed) >= 0)
+                        if (this.Mode == LinkKind.End && global::Resources.Strings.CNg().IndexOf(typed) >= 0)
                         {
                             handled = true;
                             return IntPtr.Zero;
@@ -2279,7 +2279,7 @@ namespace App.Geometry
         /// </summary>
         private static string CubeFaceLabel(int face)
         {
-            return new string[] { global::App.Resources.Strings.CNH(), global::App.Resources.Strings.CNh(), global::App.Resources.Strings.CNI(), global::App.Resources.Strings.CNi(), global::App.Resources.Strings.CNJ(), global::App.Resources.Strings.CNj() }[face];
+            return new string[] { global::Resources.Strings.CNH(), global::Resources.Strings.CNh(), global::Resources.Strings.CNI(), global::Resources.Strings.CNi(), global::Resources.Strings.CNJ(), global::Resources.Strings.CNj() }[face];
         }
 
         /// <summary>
@@ -2290,7 +2290,7 @@ namespace App.Geometry
         {
             try
             {
-                this.cubeProgram = GlNative.CompileProgram(global::App.Resources.Strings.CNK(), global::App.Resources.Strings.CNk());
+                this.cubeProgram = GlNative.CompileProgram(global::Resources.Strings.CNK(), global::Resources.Strings.CNk());
                 List<float> cubeVertices = new List<float>();
                 void AddVertex(Vector3D p, float u, float v)
                 {
@@ -2369,7 +2369,7 @@ namespace App.Geometry
             using (System.Windows.Media.DrawingContext context = visual.RenderOpen())
             {
                 context.DrawRectangle(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(236, 239, 243)), new System.Windows.Media.Pen(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(154, 163, 174)), 6.0), new System.Windows.Rect(0.0, 0.0, 128.0, 128.0));
-                System.Windows.Media.FormattedText formatted = new System.Windows.Media.FormattedText(text, System.Globalization.CultureInfo.CurrentUICulture, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily(global::App.Resources.Strings.BJ()), System.Windows.FontStyles.Normal, System.Windows.FontWeights.SemiBold, System.Windows.FontStretches.Normal), text.Length > 4 ? 22.0 : 26.0, new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(43, 49, 58)), 1.0);
+                System.Windows.Media.FormattedText formatted = new System.Windows.Media.FormattedText(text, System.Globalization.CultureInfo.CurrentUICulture, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily(global::Resources.Strings.BJ()), System.Windows.FontStyles.Normal, System.Windows.FontWeights.SemiBold, System.Windows.FontStretches.Normal), text.Length > 4 ? 22.0 : 26.0, new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(43, 49, 58)), 1.0);
                 context.DrawText(formatted, new System.Windows.Point((128.0 - formatted.Width) / 2.0, (128.0 - formatted.Height) / 2.0));
             }
             System.Windows.Media.Imaging.RenderTargetBitmap bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(128, 128, 96.0, 96.0, System.Windows.Media.PixelFormats.Pbgra32);
@@ -2414,8 +2414,8 @@ namespace App.Geometry
             GlNative.DepthFunc(515u);
             float[] mvp = ViewportHost.ToFloats(this.CubeViewProjection());
             GlNative.DeleteProgramFn(this.cubeProgram);
-            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.cubeProgram, global::App.Resources.Strings.Cmu()), 1, false, mvp);
-            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.cubeProgram, global::App.Resources.Strings.CNL()), 0);
+            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.cubeProgram, global::Resources.Strings.Cmu()), 1, false, mvp);
+            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.cubeProgram, global::Resources.Strings.CNL()), 0);
             GlNative.DeleteHandleFn(33984u);
             GlNative.ValidateProgramFn(this.cubeVao);
             for (int face = 0; face < 6; face++)
@@ -2428,8 +2428,8 @@ namespace App.Geometry
             if (this.cubeHover)
             {
                 GlNative.DeleteProgramFn(this.lineProgram);
-                GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::App.Resources.Strings.Cmu()), 1, false, mvp);
-                GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.lineProgram, global::App.Resources.Strings.Cmy()), 0.13f, 0.55f, 0.95f, 0.55f);
+                GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, mvp);
+                GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmy()), 0.13f, 0.55f, 0.95f, 0.55f);
                 GlNative.Enable(3042u);
                 GlNative.BlendFunc(770u, 771u);
                 GlNative.DepthMask(false);
@@ -2491,14 +2491,14 @@ namespace App.Geometry
             double[] identity = { 1.0, 0.0, 0.0, 0.0, 0.0, 1.0, 0.0, 0.0, 0.0, 0.0, 1.0, 0.0, 0.0, 0.0, 0.0, 1.0 };
             GlNative.Disable(2929u);
             GlNative.DeleteProgramFn(this.lineProgram);
-            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::App.Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(identity));
+            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(identity));
             if (this.homeHover)
             {
-                GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.lineProgram, global::App.Resources.Strings.Cmy()), 0.13f, 0.55f, 0.95f, 1f);
+                GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmy()), 0.13f, 0.55f, 0.95f, 1f);
             }
             else
             {
-                GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.lineProgram, global::App.Resources.Strings.Cmy()), 0.62f, 0.66f, 0.72f, 1f);
+                GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmy()), 0.62f, 0.66f, 0.72f, 1f);
             }
             GlNative.LineWidth(1.6f);
             this.DrawDynamic(vertices.ToArray(), 1u);

@@ -48,7 +48,7 @@ namespace QUANOVIO.AutoLink
                                   n.EndsWith(o, StringComparison.Ordinal));
 
                 int lcs = FuzzyMatch.LongestCommonSubsequence(o, n);
-                double fuzzyScore = FuzzyMatch.Match(o, n, false, false, true).score;
+                double fuzzyScore = FuzzyMatch.Match(o, n, false, false, true).Score;
 
                 MatchKind kind;
                 double score;

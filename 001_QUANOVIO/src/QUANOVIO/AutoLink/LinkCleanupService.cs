@@ -644,7 +644,7 @@ namespace QUANOVIO.AutoLink
                 }
 
                 if (progress.IsCancelled)
-                    undoNote = progress.Undo.A(null);
+                    undoNote = progress.Undo.A((Document)null);
                 global::QUANOVIO.Shared.SplitRun.EndActive();
 
                 int reloaded = 0;

@@ -204,7 +204,7 @@ namespace QUANOVIO.AutoStructure
             List<LabelSource> rows;
             if (Kind == TypeMemberKind.Column || Kind == TypeMemberKind.Footing)
             {
-                rows = CollectPlacements(rd, Kind == TypeMemberKind.Column && IsHSection, Kind == TypeMemberKind.Column && IsSrc);
+                rows = BuildColumnCandidates(rd, Kind == TypeMemberKind.Column && IsHSection, Kind == TypeMemberKind.Column && IsSrc);
             }
             else
             {
@@ -212,7 +212,7 @@ namespace QUANOVIO.AutoStructure
                 // Leader segments are read only for walls and only when a leader colour is chosen
                 // (>= 0).
                 List<double[][]> pairs = cs && LeaderColor >= 0
-                    ? CollectSegments(ReadSegmentsByColor(cadFilePath, LeaderColor, cadMmPerUnit)) : null;
+                    ? ReadSegmentsByColor(cadFilePath, LeaderColor, cadMmPerUnit) : null;
                 // Structure outlines are read a second time with StructColor only for walls in
                 // single-line mode.
                 List<BoundsRecord> groups = cs && SingleLine
@@ -234,12 +234,12 @@ namespace QUANOVIO.AutoStructure
                 List<LabelSource> rowsU;
                 if (Kind == TypeMemberKind.Column || Kind == TypeMemberKind.Footing)
                 {
-                    rowsU = CollectPlacements(rdU, Kind == TypeMemberKind.Column && IsHSection, Kind == TypeMemberKind.Column && IsSrc);
+                    rowsU = BuildColumnCandidates(rdU, Kind == TypeMemberKind.Column && IsHSection, Kind == TypeMemberKind.Column && IsSrc);
                 }
                 else
                 {
                     bool cs = Kind == TypeMemberKind.Wall;
-                    List<double[][]> pr = cs && LeaderColor >= 0 ? CollectSegments(ReadSegmentsByColor(cadFilePath, LeaderColor, 1.0)) : null;
+                    List<double[][]> pr = cs && LeaderColor >= 0 ? ReadSegmentsByColor(cadFilePath, LeaderColor, 1.0) : null;
                     List<BoundsRecord> gr = cs && SingleLine ? CollectSegments(readerU.ReadCadFile(cadFilePath, TextColor, StructColor).Polylines) : null;
                     rowsU = PlanTypeRows(rdU, cs, pr, gr);
                 }
@@ -340,7 +340,7 @@ namespace QUANOVIO.AutoStructure
             // Outputs default to zero, with lx = 1 and ly = 0, so a false return still leaves
             // defined values.
             w = h = th = fi = 0; lx = 1; ly = 0;
-            var ee = run.Where(e => !e.IsCircle).SelectMany(e => e.Points)
+            var ee = run.Where(e => e.Circle == null).SelectMany(e => e.Points)
                 .Select(v => new[] { v.X, v.Y }).ToList();
             // Fewer than 8 non-circle vertices are not measured and return false.
             if (ee.Count < 8) return false;

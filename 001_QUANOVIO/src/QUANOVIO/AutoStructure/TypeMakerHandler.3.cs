@@ -29,7 +29,7 @@ public partial class TypeMakerHandler : IExternalEventHandler
         {
             var steelLines = new ColumnEventHandler { CadMmPerUnit = cadMmPerUnit, ReadCircles = false }
                 .ReadCadFile(cadFilePath, TextColor, SteelColor).Polylines;
-            candidateSet.CandidateEntries = steelLines.Where(IsPolylineShape).ToList();
+            candidateSet.CandidateEntries = steelLines.Where(DelegateCache.Instance.IsPolylineShape).ToList();
         }
 
         Func<List<PolylineData>, List<PolylineData>> restrict = candidateSet.AppendContainedEntries;
@@ -91,7 +91,7 @@ public partial class TypeMakerHandler : IExternalEventHandler
                     nearby = restrict(nearby);
                 }
 
-                var fallback = BuildOutlineItem(name, nearby.Select(ShapeVertexArrays).ToList(), measureSection, useSteel);
+                var fallback = BuildOutlineItem(name, nearby.Select(DelegateCache.Instance.ShapeVertexArrays).ToList(), measureSection, useSteel);
                 if (fallback != null)
                 {
                     candidates.Add(fallback);
@@ -108,7 +108,7 @@ public partial class TypeMakerHandler : IExternalEventHandler
     /// </summary>
     private static LabelSource? BuildOutlineItem(string name, List<List<double[]>> shapes, bool measureSection, bool useSteel)
     {
-        var points = shapes.SelectMany(ArrayItems).ToList();
+        var points = shapes.SelectMany(DelegateCache.Instance.ArrayItems).ToList();
         if (points.Count < 3)
         {
             return null;
@@ -127,7 +127,7 @@ public partial class TypeMakerHandler : IExternalEventHandler
             // The threshold is 0.3% of the larger span, so a span of 600 gives 1.8. The 1e-06
             // keeps it positive when both spans are zero.
             filter.Threshold = Math.Max(spanX, spanY) * 0.003 + 1e-06;
-            var inner = shapes.Where(filter.AnyPointAbove).SelectMany(ArrayItemsCopy).ToList();
+            var inner = shapes.Where(filter.AnyPointAbove).SelectMany(DelegateCache.Instance.ArrayItemsCopy).ToList();
             var item = new LabelSource
             {
                 Key = name,
@@ -351,7 +351,7 @@ public partial class TypeMakerHandler : IExternalEventHandler
 
         scale = scanner.ScaleFactor;
         // Only the ten most frequent layer colours are listed.
-        var topColors = string.Join(Strings.Bz(), scanner.LayerColorCounts.OrderByDescending(PairValue).Take(10).Select(PairDescription));
+        var topColors = string.Join(Strings.Bz(), scanner.LayerColorCounts.OrderByDescending(DelegateCache.Instance.PairValue).Take(10).Select(DelegateCache.Instance.PairDescription));
         var zh = Strings.amk() + scanner.EntityCounter + Strings.Csr() + scanner.DimensionCounter + Strings.CsS() + topColors + Strings.aC();
         var en = Strings.Cgw() + scanner.EntityCounter + Strings.Css() + scanner.DimensionCounter + Strings.CsT() + topColors + Strings.aC();
         diag = QUANOVIO.Shared.Lang.T(zh, en)
@@ -460,7 +460,7 @@ public partial class TypeMakerHandler : IExternalEventHandler
         bool isWall = Kind == TypeMemberKind.Wall;
         bool isColumn = Kind == TypeMemberKind.Column;
         bool useLevels = LevelColor >= 0;
-        foreach (var reference in items.Where(HasKnownLengthParam).ToList())
+        foreach (var reference in items.Where(DelegateCache.Instance.HasKnownLengthParam).ToList())
         {
             var labelCandidate = new LabelCandidate();
             labelCandidate.ReferenceItem = reference;
@@ -486,7 +486,7 @@ public partial class TypeMakerHandler : IExternalEventHandler
             finder.Candidates2 = finder.Items.Concat(new[] { finder.Context.ReferenceItem }).ToList();
             finder.KeySelector = finder.Nearest;
             finder.Tolerance = 1e-06;
-            var edges = (edgeLines ?? new List<double[]>()).Where(finder.Overlaps).Select(FirstCoordinate).Distinct().ToList();
+            var edges = (edgeLines ?? new List<double[]>()).Where(finder.Overlaps).Select(DelegateCache.Instance.FirstCoordinate).Distinct().ToList();
             finder.ResultItems = items.Where(finder.IsBeyondLimit).ToList();
             var matches = finder.ResultItems.Where(finder.IsMatch).ToList();
             var results = new List<LabelSource>();
@@ -505,7 +505,7 @@ public partial class TypeMakerHandler : IExternalEventHandler
                 // Level names are paired only when a level colour is set. Otherwise the list is
                 // empty.
                 range.Items = useLevels ? inRange(area) : new List<CadSegment>();
-                range.LabelSelector = ProfileLabelOrNull;
+                range.LabelSelector = DelegateCache.Instance.ProfileLabelOrNull;
                 range.TextSelector = range.ResolveLabel;
                 Func<List<CadSegment>, List<KeyValuePair<CadSegment, string>>> pairUp = range.BuildLabelPairs;
                 var typeKey = range.Filter.Pivot.TypeName.Trim();
@@ -593,7 +593,7 @@ public partial class TypeMakerHandler : IExternalEventHandler
 
             if (results.Count != 0)
             {
-                var grouped = results.GroupBy(LayerKey).Select(CountGroupItems).ToList();
+                var grouped = results.GroupBy(DelegateCache.Instance.LayerKey).Select(DelegateCache.Instance.CountGroupItems).ToList();
                 var anchorName = (anchor ?? end)!.TypeName;
                 var zh = Strings.Csy() + finder.Context.ReferenceItem.TypeName + Strings.CsZ() + anchorName + Strings.Bv()
                     + (area != null ? Strings.Csz() + area.TypeName + Strings.Bv() : Strings.p())

@@ -12,14 +12,14 @@ namespace QUANOVIO.AutoStructure
         public System.Func<List<TypePlanRow>, bool> ConfirmPlan { get => planConfirmer; set => planConfirmer = value; }
 
         // Pairs parallel drawn lines near each label into a width; masonry falls back to the wall lines.
-        List<TypeMakerHandler.LabelSource> PlanTypeRows(App.Geometry.ExportData z, bool aa, List<double[][]> ab, List<TypeMakerHandler.BoundsRecord> ac)
+        List<TypeMakerHandler.LabelSource> PlanTypeRows(global::App.Geometry.ExportData z, bool aa, List<double[][]> ab, List<TypeMakerHandler.BoundsRecord> ac)
         {
             List<TypeMakerHandler.BoundsRecord> ad = CollectSegments(z.Polylines);
             double ae = 1.0;
             double af = (aa ? 50.0 : 100.0) / ae;
             double ag = (aa ? 1500.0 : 2000.0) / ae;
             double ah = 600.0 / ae;
-            var ai = z.Elements.Select(TypeMakerHandler.DelegateCache.Instance.ToLabelEntry).Where(TypeMakerHandler.DelegateCache.Instance.CreateTextEntry).ToList();
+            var ai = z.Elements.Select(TypeMakerHandler.DelegateCache.Instance.CreateTextEntry).Where(TypeMakerHandler.DelegateCache.Instance.HasLabel).ToList();
             var aj = new List<TypeMakerHandler.LabelSource>();
             foreach (var ak in ai)
             {
@@ -53,7 +53,7 @@ namespace QUANOVIO.AutoStructure
                 // the non-masonry limits, the radius is 8000 instead of 2300.
                 al.Radius = am ? ag + 300.0 / ae : ag * 4.0;
                 // Caps the search at the 16 nearest segments, which is at most 120 pairs.
-                var an = ad.Select(al.Measure).Where(al.IsInRange).OrderBy(TypeMakerHandler.DelegateCache.Instance.GetEntryDistance).Take(16).Select(TypeMakerHandler.DelegateCache.Instance.GetEntryItem).ToList();
+                var an = ad.Select(al.Measure).Where(al.IsWithinRadius).OrderBy(TypeMakerHandler.DelegateCache.Instance.GetEntryDistance).Take(16).Select(TypeMakerHandler.DelegateCache.Instance.GetEntryItem).ToList();
                 double ao = double.MaxValue;
                 double ap = 0.0;
                 for (int az = 0; az < an.Count; az++)

@@ -6,6 +6,7 @@ using System.Text;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.IO;
+using DwgReader = ACadSharp.IO.DwgReader;
 using App.Geometry;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -24,12 +25,6 @@ namespace QUANOVIO.AutoWall
         // ────────────────────────────────────────────────────────────────
         // DWG parsing
         // ────────────────────────────────────────────────────────────────
-
-        public short LineColorIndex { get; set; }
-        public short TextColorIndex { get; set; }
-        public double MinWallWidthMm { get; set; }
-        public double MaxWallWidthMm { get; set; }
-        public double AngleToleranceDeg { get; set; }
 
         private (List<LineSegment> lines, List<WallQuery> labels) ReadCadGeometry()
         {

@@ -41,7 +41,7 @@ namespace QUANOVIO.AutoWall
                 // Reset before matching so an aborted match (null result) leaves the count at
                 // zero.
                 MatchedCount = 0;
-                var moves = RevisionUtilities.A(
+                var moves = RevisionUtilities.FilterBySource(
                     walls.Where(w => !w.wall.IsStackedWallMember).ToList(),
                     w => w.record.layerName,
                     cadLinkSource.FilePath, applyMode, contextName, Resources.Strings.hD());

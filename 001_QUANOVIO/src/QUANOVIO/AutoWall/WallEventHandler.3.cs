@@ -63,7 +63,7 @@ namespace QUANOVIO.AutoWall
         {
             try
             {
-                var rows = RevisionRows.OfType<WallRevisionRow>().Where(r => r.HasEdit).ToList();
+                var rows = RevisionRows.OfType<WallRevisionRow>().Where(r => r.IsChecked).ToList();
 
                 int moved = 0, replaced = 0, punched = 0, deleted = 0, failed = 0, merged = 0;
 
@@ -81,7 +81,7 @@ namespace QUANOVIO.AutoWall
 
                     // Each row has its own try, so one failure is counted and the rest still
                     // apply. Edits, inserts and deletes run in this order within one transaction.
-                    foreach (var result in rows.Where(r => r.Kind == ActionKind.Edit))
+                    foreach (var result in rows.Where(r => r.typeInfo == MatchLevel.Low))
                     {
                         try
                         {
@@ -113,7 +113,7 @@ namespace QUANOVIO.AutoWall
                             if (result.isSelected || result.IsLocked)
                                 mergePool.Add(wall.Id);
 
-                            var original = result.Original.Clone();
+                            var original = result.record.Clone();
                             original.ApplySegment(result.segment);
                             original.wallTypeName = cadLinkSource.FilePath;
                             // This is read after the move, so the record stores the final
@@ -129,7 +129,7 @@ namespace QUANOVIO.AutoWall
                         catch (Exception ex) { failed++; failedReasons.Add($"{result.Label}{Resources.Strings.oZ()}{ex.Message}"); }
                     }
 
-                    foreach (var result in rows.Where(r => r.Kind == ActionKind.Insert))
+                    foreach (var result in rows.Where(r => r.typeInfo == MatchLevel.LowAlt))
                     {
                         try
                         {
@@ -166,7 +166,7 @@ namespace QUANOVIO.AutoWall
                                 try { created.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET).Set(topOffset); } catch { }
                             }
 
-                            var record = WallRecord.Create(result.segment, cadLinkSource.FilePath, result.Original.wallKind, result.Original.parameters, startP, endP, wallType);
+                            var record = WallRecord.Create(result.segment, cadLinkSource.FilePath, result.record.wallKind, result.record.parameters, startP, endP, wallType);
                             WallRecord.SaveTo(created, record);
                             mergePool.Add(created.Id);
                             punched++;
@@ -174,7 +174,7 @@ namespace QUANOVIO.AutoWall
                         catch (Exception ex) { failed++; failedReasons.Add($"{result.Label}{Resources.Strings.oZ()}{ex.Message}"); }
                     }
 
-                    foreach (var result in rows.Where(r => r.Kind == ActionKind.Delete))
+                    foreach (var result in rows.Where(r => r.typeInfo == MatchLevel.High))
                     {
                         try { doc.Delete(result.TypeId); deleted++; }
                         catch (Exception ex) { failed++; failedReasons.Add($"{result.Label}{Resources.Strings.oZ()}{ex.Message}"); }

@@ -7,6 +7,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using QUANOVIO.Column;
+using WallCADFilter = QUANOVIO.Column.CADSelectionFilter;
 
 namespace QUANOVIO.AutoWall
 {
@@ -413,18 +414,18 @@ namespace QUANOVIO.AutoWall
                 .GroupBy(x => (x.Item1, x.Item2, x.Item3))
                 .Select(g => new QUANOVIO.Column.ColumnResultRow
                 {
-                    Name = g.Key.Item1,
-                    Size = g.Key.Item2,
+                    Text = g.Key.Item1,
+                    SizeText = g.Key.Item2,
                     Status = g.Key.Item3,
                     Count = g.Count()
                 })
-                .OrderBy(r => r.Name)
+                .OrderBy(r => r.Text)
                 .ToList();
 
             SkippedRows = skippedReasons
                 .Select(kv => new QUANOVIO.Column.ColumnResultRow
                 {
-                    Name = kv.Key,
+                    Text = kv.Key,
                     Count = kv.Value
                 })
                 .OrderByDescending(r => r.Count)

@@ -147,7 +147,7 @@ namespace QUANOVIO.AutoWall
             // segments are filtered together.
             segments = FilterRedundantLeaders(segments, skipReasons);
             AssignLabelsToSegments(segments, labels, usedLabels, leaderLabeled);
-            Func<WallSegment, ElementId> defaultResolver = segment => FindMatchingWallType(segment, wallTypes);
+            Func<WallSegment, ElementId> defaultResolver = segment => FindMatchingWallType(segment, wallTypes)?.Id;
             // The default type is resolved before the override is called, so the override can fall
             // back to it.
             segments = Analyze(segments, resolveOverride == null

@@ -2,6 +2,7 @@ using System;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.IO;
+using DwgReader = ACadSharp.IO.DwgReader;
 using ACadSharp.Tables;
 using System.Collections.Generic;
 using System.IO;
@@ -240,11 +241,11 @@ namespace QUANOVIO.AutoWall
             // Placed rows are merged by name, width text and status, with a count per group.
             PlacedRows = rows
                 .GroupBy(r => new { Name = r.Item1, Width = r.Item2, Status = r.Item3 })
-                .Select(g => new ColumnResultRow { Name = g.Key.Name, Size = g.Key.Width, Status = g.Key.Status, Count = g.Count() })
-                .OrderBy(r => r.Name)
+                .Select(g => new ColumnResultRow { Text = g.Key.Name, SizeText = g.Key.Width, Status = g.Key.Status, Count = g.Count() })
+                .OrderBy(r => r.Text)
                 .ToList();
             SkippedRows = skipped
-                .Select(pair => new ColumnResultRow { Name = pair.Key, Count = pair.Value })
+                .Select(pair => new ColumnResultRow { Text = pair.Key, Count = pair.Value })
                 .OrderByDescending(r => r.Count)
                 .ToList();
 

@@ -33,6 +33,7 @@ using SolidColorBrush = System.Windows.Media.SolidColorBrush;
 using Colors = System.Windows.Media.Colors;
 using Brush = System.Windows.Media.Brush;
 using Visibility = System.Windows.Visibility;
+using WallColorOption = QUANOVIO.Column.ColorOption;
 
 namespace QUANOVIO.AutoWall
 {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using ACadSharp.IO;
+using DwgReader = ACadSharp.IO.DwgReader;
 using App.Geometry;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;

@@ -66,7 +66,7 @@ namespace QUANOVIO.Beam
             {
                 // Only structural framing can be picked. Any error while reading the category
                 // rejects the element.
-                try { return e?.Category != null && e.Category.Id.GetValue() == (long)BuiltInCategory.OST_StructuralFraming; }
+                try { return e?.Category != null && ElementIdHelper.GetValue(e.Category.Id) == (long)BuiltInCategory.OST_StructuralFraming; }
                 catch { return false; }
             }
             public bool AllowReference(Reference r, XYZ p) => false;

@@ -43,7 +43,7 @@ public partial class BlockLinkWindow : Window
         _queue = queue;
         ThemeManager.Initialize();
         ApplyTheme(ThemeManager.ForWindow(this));
-        RevitServer.A(OnServerStatusChanged);
+        RevitServer.OnConnectionChanged += OnServerStatusChanged;
         RefreshServerStatus();
         _queue.Post(LoadProjectData);
     }
@@ -57,7 +57,7 @@ public partial class BlockLinkWindow : Window
             return;
         }
 
-        RevitUpdater.rih();
+        RevitUpdater.Register();
 
         List<Level> levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToList();
         List<SymbolChoice> choices = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
@@ -258,12 +258,12 @@ public partial class BlockLinkWindow : Window
             {
                 double margin = CadLinkMatcher.MmToCadUnits(300d);
                 // When IsEnabled is set, the box spans Angle..Offset in X and Scale..Weight in Y.
-                // Otherwise it is a square around OriginX, reg. Either way it is widened by 300 mm
+                // Otherwise it is a square around OriginX, OriginY. Either way it is widened by 300 mm
                 // on each side.
                 double minX = block.IsEnabled ? block.Angle - margin : block.OriginX - margin;
                 double maxX = block.IsEnabled ? block.Offset + margin : block.OriginX + margin;
-                double minY = block.IsEnabled ? block.Scale - margin : block.reg - margin;
-                double maxY = block.IsEnabled ? block.Weight + margin : block.reg + margin;
+                double minY = block.IsEnabled ? block.Scale - margin : block.OriginY - margin;
+                double maxY = block.IsEnabled ? block.Weight + margin : block.OriginY + margin;
 
                 ElementId? nearest = null;
                 double nearestDistance = double.MaxValue;
@@ -500,8 +500,8 @@ public partial class BlockLinkWindow : Window
             Document? doc = app.ActiveUIDocument?.Document;
             if (doc == null) return;
             SaveGroup(doc, state.FilePath, group);
-            RevitUpdater.rih();
-            RevitServer.A(app, state.FilePath);
+            RevitUpdater.Register();
+            RevitServer.Assistant(app, state.FilePath);
             Dispatcher.Invoke(() => SetHint(Lang.T(Strings.cLs() + group.Placements.Count + Strings.cLn(), Strings.cLT() + group.Placements.Count + Strings.cLO())));
         });
     }
@@ -563,8 +563,8 @@ public partial class BlockLinkWindow : Window
                         });
                     }
                 }
-                RevitUpdater.rih();
-                RevitServer.A(app, state.FilePath);
+                RevitUpdater.Register();
+                RevitServer.Assistant(app, state.FilePath);
             }
             catch (Exception ex)
             {
@@ -574,20 +574,20 @@ public partial class BlockLinkWindow : Window
     }
 
     /// <summary>
-    /// When RevitServer.A returns null, the blocks are read from the file by
+    /// When RevitServer.RequestRows returns null, the blocks are read from the file by
     /// CadLinkMatcher.ReadCadBlocks.
     /// </summary>
-    private static List<RowSnapshot> ReadBlocks(LinkedFileInfo link) => RevitServer.A(link.FilePath, 4000) ?? CadLinkMatcher.ReadCadBlocks(link.FilePath);
+    private static List<RowSnapshot> ReadBlocks(LinkedFileInfo link) => RevitServer.RequestRows(link.FilePath, 4000) ?? CadLinkMatcher.ReadCadBlocks(link.FilePath);
 
     private void OnAutoReviseClick(object sender, RoutedEventArgs e)
     {
         if (!ValidateReady()) return;
-        // Revising needs the check below to pass and reads blocks only through RevitServer.A, with
+        // Revising needs the check below to pass and reads blocks only through RevitServer.RequestRows, with
         // no fallback to CadLinkMatcher.ReadCadBlocks. A null result stops with a notice. The
         // mapping is not saved here.
-        if (!RevitServer.A(_curState!.FilePath))
+        if (!RevitServer.Connected(_curState!.FilePath))
         {
-            FileLog.A(Strings.CLE() + _curState.FilePath + Strings.CLe() + string.Join(Strings.Bz(), RevitServer.B()) + Strings.bA());
+            FileLog.A(Strings.CLE() + _curState.FilePath + Strings.CLe() + string.Join(Strings.Bz(), RevitServer.Endpoints()) + Strings.bA());
             Msg.Notify(Lang.T(Strings.CLF(), Strings.CLf()), Strings.Ckb());
             return;
         }
@@ -600,7 +600,7 @@ public partial class BlockLinkWindow : Window
             if (doc == null) return;
             try
             {
-                List<RowSnapshot>? blocks = RevitServer.A(state.FilePath, 4000);
+                List<RowSnapshot>? blocks = RevitServer.RequestRows(state.FilePath, 4000);
                 if (blocks == null)
                 {
                     Dispatcher.Invoke(() => Msg.Notify(Lang.T(Strings.cLM(), Strings.cLm()), Strings.Ckb()));
@@ -637,7 +637,7 @@ public partial class BlockLinkWindow : Window
     {
         // Unsubscribes the handler added in the constructor so status changes no longer reach a
         // closed window.
-        RevitServer.a(OnServerStatusChanged);
+        RevitServer.OnConnectionChanged -= OnServerStatusChanged;
         // State is kept only when a link was picked. _savedRows holds the same list object as
         // _rows, not a copy.
         if (_curState != null)
@@ -664,11 +664,11 @@ public partial class BlockLinkWindow : Window
 
     private void RefreshServerStatus()
     {
-        List<string> clients = RevitServer.B();
-        string counts = Lang.T(Strings.CLH() + RevitServer.rhf + Strings.CLh() + RevitServer.rhg + Strings.QW(), Strings.CLI() + RevitServer.rhf + Strings.CLi() + RevitServer.rhg);
-        string failures = RevitServer.rhh <= 0
+        List<string> clients = RevitServer.Endpoints();
+        string counts = Lang.T(Strings.CLH() + RevitServer.appliedRowCount + Strings.CLh() + RevitServer.sentRowCount + Strings.QW(), Strings.CLI() + RevitServer.appliedRowCount + Strings.CLi() + RevitServer.sentRowCount);
+        string failures = RevitServer.changeCount <= 0
             ? Strings.p()
-            : Lang.T(Strings.CLJ() + RevitServer.rhh + Strings.QW(), Strings.CLj() + RevitServer.rhh);
+            : Lang.T(Strings.CLJ() + RevitServer.changeCount + Strings.QW(), Strings.CLj() + RevitServer.changeCount);
         string tail = counts + failures + Strings.bA();
         warningText.Text = (clients.Count == 0
             ? Lang.T(Strings.CLL(), Strings.CLl())

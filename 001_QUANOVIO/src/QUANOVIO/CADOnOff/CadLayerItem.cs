@@ -21,6 +21,8 @@ namespace QUANOVIO.CADOnOff
 
         public string CadFileName   { get; set; } = "";
         public string LayerName     { get; set; } = "";
+        public string Name => LayerName;
+        public string TypeKey => LinkTypeText;
         public ElementId? CategoryId { get; set; }
         public ElementId? ParentCategoryId { get; set; }
         public bool IsLinked  { get; set; }

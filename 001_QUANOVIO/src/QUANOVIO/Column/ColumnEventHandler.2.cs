@@ -96,7 +96,7 @@ namespace QUANOVIO.Column
                     .Select(fi => new HostInstance { Instance = fi, Snapshot = ColumnSnapshot.Load(fi) })
                     .Where(h => h.Snapshot != null).ToList();
                 MatchedCount = 0;
-                List<HostInstance> matched = RevisionUtilities.PickSourcePath(hosts, h => h.Snapshot.Name, cadInfo.FilePath, revisionSide, revisionHint, ToolName);
+                List<HostInstance> matched = RevisionUtilities.FilterBySource(hosts, h => h.Snapshot.Name, cadInfo.FilePath, revisionSide, revisionHint, ToolName);
                 // A null result ends the comparison without a message.
                 if (matched == null) return;
                 MatchedCount = matched.Count;

@@ -9,6 +9,7 @@ using QUANOVIO.Shared;
 using QUANOVIO.AutoStructure;
 using App.Geometry;
 using ACadSharp.IO;           // DxfReader, DwgReader
+using DwgReader = ACadSharp.IO.DwgReader;
 using Strings = global::Resources.Strings;
 
 namespace QUANOVIO.Column

@@ -666,7 +666,7 @@ public partial class CompareModelWindow : Window
                     prog.ReportProgress(job.Display + Lang.T(Strings.cMd(), Strings.cME()), -1, -1, null);
 
                     // Identical files are reported without opening either model.
-                    if (CompareEngine.AreFilesIdentical(job.PathA, job.PathB))
+                    if (CompareEngine.SameFileContent(job.PathA, job.PathB))
                     { PostUi(() => job.Result = Lang.T(Strings.cMk(), Strings.cML())); continue; }
 
                     // 이미 열려 있는 문서의 경로를 모은다.
@@ -703,8 +703,8 @@ public partial class CompareModelWindow : Window
                     string kinds = rows.Count == 0 ? Lang.T(Strings.cMf(), Strings.bZs())
                         : string.Join(Strings.om(), rows.SelectMany(DiffKinds).GroupBy(k => k)
                              .Select(g => g.Key + Strings.gI() + g.Count()).ToArray());
-                    string countA = snapA.Elements.Count.ToString(Strings.zJ());
-                    string countB = snapB.Elements.Count.ToString(Strings.zJ());
+                    string countA = snapA.Values.Count.ToString(Strings.zJ());
+                    string countB = snapB.Values.Count.ToString(Strings.zJ());
                     string summary = kinds + Lang.T($"{Strings.cMG()}{countA}{Strings.bj()}{countB}{Strings.bA()}",
                                                     $"{Strings.cMg()}{countA}{Strings.bj()}{countB}{Strings.bA()}");
 
@@ -833,8 +833,8 @@ public partial class CompareModelWindow : Window
             _revitTasks.Enqueue(app =>
             {
                 string? result = UseComparedFiles(app)
-                    ? SceneManager.ShowElement(app, paths, path, elementId)
-                    : SceneManager.ShowElement(app, path, elementId);
+                    ? SceneManager.FindElementInLinks(app, paths, path, elementId)
+                    : SceneManager.FindElement(app, path, elementId);
                 PostUi(() => SetPreview(result ?? Lang.T(
                     Strings.cMP() + Path.GetFileName(path) + Strings.om() + elementId,
                     Strings.cMp() + Path.GetFileName(path) + Strings.om() + elementId)));
@@ -946,8 +946,8 @@ public partial class CompareModelWindow : Window
 
         _revitTasks.Enqueue(app =>
         {
-            if (UseComparedFiles(app)) SceneManager.ShowResults(app, infos, targets);
-            else SceneManager.ShowResults(app, infos);
+            if (UseComparedFiles(app)) SceneManager.ShowResourcesForLinks(app, infos, targets);
+            else SceneManager.ShowResources(app, infos);
             PostUi(() => SetPreview(Lang.T(Strings.cMQ(), Strings.cMq()) + skipNote));
         });
     }

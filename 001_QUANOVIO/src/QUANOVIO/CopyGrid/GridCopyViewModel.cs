@@ -14,6 +14,8 @@ using static QUANOVIO.Shared.Lang;
 using static QUANOVIO.Shared.Msg;
 using static QUANOVIO.Shared.ProjUnits;
 using QUANOVIO;
+using QUANOVIO.CopyView;
+using QUANOVIO.FilterPlus.ViewModels;
 
 // ============================================================================
 // GridCopyViewModel — GridCopyWindow 顯示的資料與行為

@@ -28,7 +28,7 @@ namespace QUANOVIO.CopyGrid
             ResizeMode           = ResizeMode.NoResize;
             ShowInTaskbar        = false;
             WindowStartupLocation= WindowStartupLocation.CenterOwner;
-            FontFamily           = new FontFamily(Lang.UiFont);
+            FontFamily           = new FontFamily(Lang.UiFont.Primary);
             Background           = ToBrush(Tokens.Bg);
 
             // ── Content ───────────────────────────────────────────────

@@ -542,7 +542,7 @@ namespace QUANOVIO.FindView
                     }
                     else
                     {
-                        lvl.Reset(selectNone: false);
+                        lvl.Reset(canSelect: false);
                     }
                 }
                 UpdateCanSelectChain();
@@ -857,7 +857,7 @@ namespace QUANOVIO.FindView
                 // The cleared level is set to None and deeper levels are reset without it. An
                 // index out of range does nothing.
                 for (int i = levelIdx; i < GroupingLevels.Count; i++)
-                    GroupingLevels[i].Reset(selectNone: (i == levelIdx));
+                    GroupingLevels[i].Reset(canSelect: (i == levelIdx));
 
                 UpdateCanSelectChain();
             }
@@ -963,7 +963,7 @@ namespace QUANOVIO.FindView
                     {
                         // Levels beyond what was saved are cleared. Only the first is set to None
                         // explicitly, matching ClearGroupingLevel.
-                        level.Reset(selectNone: (i == 0));
+                        level.Reset(canSelect: (i == 0));
                     }
                 }
                 UpdateCanSelectChain();

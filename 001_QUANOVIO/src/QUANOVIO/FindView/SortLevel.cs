@@ -27,6 +27,8 @@ namespace QUANOVIO.FindView
         /// </summary>
         public int Priority { get => _priority; set => _priority = value; }
 
+        public string Description { get; set; }
+
         /// <summary>显示序号</summary>
         public string PriorityLabel => Lang.T($"{Priority}{Lang.C("ConverterOrdinalSuffix")}", $"{Lang.C("ConverterOrdinalPrefix")}{Priority}");
         /// <summary>

@@ -141,7 +141,7 @@ namespace QUANOVIO.Footing
                     PlaceFootingsFromCAD(doc);
                     break;
                 case FootingAction.CompareRevision:
-                    Revision.RunCompare(doc, selectedCad, RevisionSide.Primary, null);
+                    Revision.MatchRevisions(doc, selectedCad, RevisionSide.Primary, null);
                     break;
                 case FootingAction.ApplyRevision:
                     Revision.RunApply(doc);

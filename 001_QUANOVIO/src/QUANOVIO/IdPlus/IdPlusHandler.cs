@@ -566,7 +566,7 @@ namespace QUANOVIO.IdPlus
             var placed = Flagged.Select(m => new KeyValuePair<long, long>(
                 m.IsCurrentFile ? -1L : ElementIdHelper.GetValue(m.LinkInstanceId), ElementIdHelper.GetValue(m.FoundElementId))).ToList();
             // A null return means success; any other string is shown as the error.
-            string ppaErr = SceneManager.SetPpaBoxFilterForView(uiApp, placed);
+            string ppaErr = SceneManager.FindByKeys(uiApp, placed);
             if (ppaErr != null) { OnError?.Invoke(ppaErr); return; }
             OnInfo?.Invoke(Lang.T($"PPA BOX -valinta luotu, näkyvissä vaaleanpunaisena {Flagged.Count} PPA BOX -elementtiä", $"PPA BOX-valet skapat, synliga rosa {Flagged.Count} PPA BOX-element"));
         }

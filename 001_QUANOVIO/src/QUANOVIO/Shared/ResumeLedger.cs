@@ -65,7 +65,7 @@ namespace QUANOVIO.Shared
         {
             if (string.IsNullOrEmpty(path)) return;
             done[path] = sig ?? "";
-            try { SafeFile.WriteAllLines(filePath, done.Select(kv => kv.Key.Replace('\t', ' ') + "\t" + kv.Value)); }
+            try { SafeFile.WriteAllText(filePath, string.Concat(done.Select(kv => kv.Key.Replace('\t', ' ') + "\t" + kv.Value + "\n"))); }
             catch { }
         }
 

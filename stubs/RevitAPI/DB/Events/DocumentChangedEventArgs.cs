@@ -4,13 +4,11 @@ namespace Autodesk.Revit.DB.Events
     public class DocumentChangedEventArgs : RevitAPIEventArgs
     {
         private readonly Document _document;
-        private readonly string _transactionName;
         private readonly List<ElementId> _added, _deleted, _modified;
 
-        internal DocumentChangedEventArgs(Document document, string transactionName, List<ElementId> added, List<ElementId> deleted, List<ElementId> modified)
+        internal DocumentChangedEventArgs(Document document, List<ElementId> added, List<ElementId> deleted, List<ElementId> modified)
         {
             _document = document;
-            _transactionName = transactionName;
             _added = added;
             _deleted = deleted;
             _modified = modified;
@@ -20,6 +18,5 @@ namespace Autodesk.Revit.DB.Events
         public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
         public ICollection<ElementId> GetDeletedElementIds() => _deleted.ToList();
         public ICollection<ElementId> GetModifiedElementIds() => _modified.ToList();
-        public IList<string> GetTransactionNames() => new List<string> { _transactionName };
     }
 }

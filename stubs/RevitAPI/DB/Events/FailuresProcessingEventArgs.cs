@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB.Events
         internal FailureProcessingResult? ProcessingResult { get; private set; }
 
         public FailuresAccessor GetFailuresAccessor() => _accessor;
-        public FailureProcessingResult GetProcessingResult() => ProcessingResult ?? FailureProcessingResult.Continue;
         public void SetProcessingResult(FailureProcessingResult result) => ProcessingResult = result;
     }
 }

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Entity(Guid schemaGuid) : this(Schema.Lookup(schemaGuid)) { }
 
         public Schema Schema { get; }
-        public Guid SchemaGUID => Schema?.GUID ?? Guid.Empty;
 
         public bool IsValid() => Schema != null;
 

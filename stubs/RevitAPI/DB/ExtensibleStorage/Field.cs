@@ -11,7 +11,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         }
 
         public string FieldName { get; }
-        public Type ValueType { get; }
+        internal Type ValueType { get; }
         internal bool IsArray { get; }
     }
 }

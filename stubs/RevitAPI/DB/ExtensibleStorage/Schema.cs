@@ -18,11 +18,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public static Schema Lookup(Guid guid) => Registry.TryGetValue(guid, out var s) ? s : null;
 
-        public static IList<Schema> ListSchemas() => Registry.Values.ToList();
-
         public Field GetField(string fieldName) => _fields.FirstOrDefault(f => f.FieldName == fieldName);
-
-        public IList<Field> ListFields() => _fields.ToList();
 
         internal static Schema Register(Guid guid, string name, IEnumerable<Field> fields)
         {

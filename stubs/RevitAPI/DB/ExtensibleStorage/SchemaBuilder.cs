@@ -11,8 +11,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel) => this;
         public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel) => this;
-        public SchemaBuilder SetVendorId(string vendorId) => this;
-        public SchemaBuilder SetDocumentation(string documentation) => this;
 
         public SchemaBuilder SetSchemaName(string schemaName)
         {

@@ -4,7 +4,7 @@ namespace QUANOVIO.AutoDetach.Handlers
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
-    using App.Failures;
+    using global::App.Failures;
     using Autodesk.Revit.ApplicationServices;
     using Autodesk.Revit.DB;
     using Autodesk.Revit.UI;

@@ -14,7 +14,7 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using App.Failures;
 using CheckBoxSelection;
-using QUANOVIO.AutoDetach.Commands;
+using QUANOVIO.FilterPlus.ViewModels;
 using QUANOVIO.AutoDetach.Handlers;
 using QUANOVIO.AutoDetach.Models;
 using QUANOVIO.Shared;

@@ -22,6 +22,7 @@ using System.Windows.Threading;
 using QUANOVIO.IssueRecord.Models;
 using App.Failures;
 using RevitBridge;
+using AppSettings = App.Failures.AppSettings;
 using Strings = global::Resources.Strings;
 
 namespace QUANOVIO.Chat.Views

@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using Solid = Autodesk.Revit.DB.Solid;
 using XYZ = Autodesk.Revit.DB.XYZ;
+using DwgReader = ACadSharp.IO.DwgReader;
 
 namespace QUANOVIO.DivideFloor.Events
 {

@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using QUANOVIO.FilterCopy.Helpers;
 using QUANOVIO.FilterCopy.Models;
+using QUANOVIO.FindCAD.UI;
 using QUANOVIO.Shared;
 using System.Windows.Data;
 

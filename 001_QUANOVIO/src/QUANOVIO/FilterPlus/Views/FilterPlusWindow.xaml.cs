@@ -225,7 +225,7 @@ namespace QUANOVIO.FilterPlus.Views
 
         private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(FilterPlusViewModel.SearchQuery))
+            if (e.PropertyName == nameof(FilterPlusViewModel.SearchText))
             {
                 _lastClickedTypeIndex = -1;
             }

@@ -32,7 +32,7 @@ namespace QUANOVIO.IssueRecord.Utils
         /// <summary>
         /// The long property wins when both exist. Otherwise the int value is widened to long.
         /// </summary>
-        public static long GetValue(ElementId id)
+        public static long GetValue(this ElementId id)
         {
             if (s_longProp != null)
                 return (long)s_longProp.GetValue(id);

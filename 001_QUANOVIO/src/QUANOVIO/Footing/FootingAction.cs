@@ -1,0 +1,4 @@
+namespace QUANOVIO.Footing
+{
+    public enum FootingAction { LoadData, LoadTypes, PickCAD, PlaceFootings, CompareRevision, ApplyRevision }
+}

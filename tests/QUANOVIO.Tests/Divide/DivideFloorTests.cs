@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using QUANOVIO.DivideFloor.Events;
+using QUANOVIO.ParameterFill.Handlers;
+using Xunit;
+
+namespace QUANOVIO.Tests.Divide;
+
+public class DivideFloorTests
+{
+    internal static CurveLoop Square(double x0, double y0, double size, double z)
+    {
+        var loop = new CurveLoop();
+        XYZ[] p = { new XYZ(x0, y0, z), new XYZ(x0 + size, y0, z), new XYZ(x0 + size, y0 + size, z), new XYZ(x0, y0 + size, z) };
+        for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(p[i], p[(i + 1) % 4]));
+        return loop;
+    }
+
+    // CadLoopService.Read formats its extents through ProjUnits, whose WPF properties can't load
+    // here, so the DXF goes through the reader and unit lookup that Read uses, and the room loops
+    // it keeps are handed to BuildSolids.
+    [Fact]
+    public void The_drawing_units_give_the_scale_and_each_room_loop_becomes_a_cutting_solid()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "divide-" + Guid.NewGuid().ToString("N") + ".dxf");
+        File.WriteAllText(path, "0\nSECTION\n2\nHEADER\n9\n$INSUNITS\n70\n6\n0\nENDSEC\n0\nEOF\n");
+        try
+        {
+            ACadSharp.CadDocument doc = ACadSharp.IO.DxfReader.Read(path);
+            Assert.Equal(1000.0, CadLoopService.GetInsUnitsFactor(doc, out string unit));
+            Assert.Equal("Meters", unit);
+        }
+        finally { File.Delete(path); }
+
+        double m = 1000 / 304.8;
+        var set = new CadLoopSet();
+        foreach (double x0 in new[] { 0.0, 5.0 })
+            set.Outers.Add(new List<XYZ> { new XYZ(x0 * m, 0, 0), new XYZ((x0 + 3) * m, 0, 0), new XYZ((x0 + 3) * m, 3 * m, 0), new XYZ(x0 * m, 3 * m, 0) });
+        var extent = new BoundingBoxXYZ { Min = new XYZ(-1, -1, 0), Max = new XYZ(30, 30, 1) };
+        List<Solid> solids = CadLoopService.BuildSolids(set, extent, -10, 10, out int failed, out string report);
+
+        Assert.Equal(2, solids.Count);
+        Assert.Equal(0, failed);
+        BoundingBoxXYZ box = solids[0].GetBoundingBox();
+        Assert.Equal(20.0, box.Max.Z - box.Min.Z, 6);
+        Assert.Equal(3 * m, box.Max.X - box.Min.X, 6);
+    }
+
+    [Fact]
+    public void A_missing_CAD_file_gives_an_empty_set_that_says_why()
+    {
+        CadLoopSet set = CadLoopService.Read(new CadPick { FilePath = Path.Combine(Path.GetTempPath(), "none.dxf") }, 1);
+        Assert.Equal(0, set.LoopCount);
+        Assert.False(string.IsNullOrEmpty(set.Diag));
+    }
+}

@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using CheckBoxSelection;
+using Xunit;
+
+namespace QUANOVIO.Tests.Divide;
+
+// The wall job itself (DivideWall.ExecuteDivideHandler) waits on its window's file; these are the
+// splitting rules it runs on.
+public class DivideWallTests
+{
+    private static (Document doc, Wall wall, List<Level> levels) Model()
+    {
+        var doc = new Document(new Application());
+        var levels = new List<Level> { Level.Create(doc, 0), Level.Create(doc, 12) };
+        var type = doc.AddElement(new WallType { Name = "Generic 200" });
+        using var t = new Transaction(doc, "setup");
+        t.Start();
+        Wall wall = Wall.Create(doc, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(30, 0, 0)), type.Id, levels[0].Id, 10, 1, false, false);
+        t.Commit();
+        return (doc, wall, levels);
+    }
+
+    private static Line Grid(double x1, double y1, double x2, double y2) => Line.CreateBound(new XYZ(x1, y1, 0), new XYZ(x2, y2, 0));
+
+    [Fact]
+    public void Grid_lines_that_cross_a_wall_cut_it_into_full_height_pieces_between_the_crossings()
+    {
+        var (doc, wall, levels) = Model();
+        var snapshot = new WallJoinSnapshot(wall, doc);
+        List<WallSpan> spans;
+        using (var t = new Transaction(doc, "split"))
+        {
+            t.Start();
+            spans = WallSplitter.SplitWallByCurves(doc, wall, snapshot, new List<Curve> { Grid(20, -5, 20, 5), Grid(10, 5, 10, -5) }, levels, false);
+            t.Commit();
+        }
+
+        Assert.Equal(new[] { 10.0, 10.0, 10.0 }, spans.Select(s => ((LocationCurve)s.Wall.Location).Curve.Length).ToArray());
+        Assert.All(spans, s =>
+        {
+            Assert.Equal(1.0, s.ZBottom, 9);
+            Assert.Equal(11.0, s.ZTop, 9);
+            Assert.Equal(wall.GetTypeId(), s.Wall.GetTypeId());
+            Assert.Equal(10.0, s.Wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 9);
+        });
+        // Without joining, only the outer ends of the run keep their joins.
+        Assert.True(WallUtils.IsWallJoinAllowedAtEnd(spans[0].Wall, 0));
+        Assert.False(WallUtils.IsWallJoinAllowedAtEnd(spans[0].Wall, 1));
+        Assert.False(WallUtils.IsWallJoinAllowedAtEnd(spans[1].Wall, 0));
+        Assert.True(WallUtils.IsWallJoinAllowedAtEnd(spans[2].Wall, 1));
+    }
+
+    [Fact]
+    public void Grid_lines_that_miss_the_wall_or_run_along_it_leave_it_whole()
+    {
+        var (doc, wall, levels) = Model();
+        var snapshot = new WallJoinSnapshot(wall, doc);
+        var grids = new List<Curve> { Grid(-5, -5, 40, -5), Grid(0, 1, 30, 1), Grid(40, -5, 40, 5), Grid(30, -5, 30, 5) };
+
+        Assert.Null(WallSplitter.SplitWallByCurves(doc, wall, snapshot, grids, levels));
+    }
+}

@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
+using QUANOVIO.AutoSlab;
+using Xunit;
+
+namespace QUANOVIO.Tests.Structure;
+
+/// <summary>Auto Slab (A22): decks over picked beams, made by the handler the window raises.</summary>
+[Collection("Revit session")]
+public class AutoSlabTests
+{
+    private const double Mm = 1 / 304.8;
+
+    private static (Document doc, FamilySymbol beamType, Level level, FloorType deck) Model()
+    {
+        var doc = new Document(new Application());
+        new UIApplication(doc);
+        Level level = Level.Create(doc, 0);
+        var family = doc.AddElement(new Family { Name = "Beam", FamilyCategory = Category.GetCategory(doc, BuiltInCategory.OST_StructuralFraming) });
+        var beamType = doc.AddElement(new FamilySymbol(family) { Name = "B300x600" });
+        beamType.Activate();
+        var deck = doc.AddElement(new FloorType { Name = "Deck" });
+        return (doc, beamType, level, deck);
+    }
+
+    private static FamilyInstance Beam(Document doc, FamilySymbol type, Level level, double x0, double y0, double x1, double y1) =>
+        doc.Create.NewFamilyInstance(Line.CreateBound(new XYZ(x0 * Mm, y0 * Mm, 0), new XYZ(x1 * Mm, y1 * Mm, 0)), type, level, StructuralType.Beam);
+
+    /// <summary>Each floor's outline as (min x, max x, min y, max y) in mm.</summary>
+    private static List<double[]> Outlines(Document doc) =>
+        new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>()
+            .Select(f => doc.GetElement(f.GetDependentElements(new ElementClassFilter(typeof(Sketch)))[0]) as Sketch)
+            .Select(s => s.Profile.Cast<CurveArray>().SelectMany(a => a.Cast<Curve>()).Select(c => c.GetEndPoint(0)).ToList())
+            .Select(p => new[] { p.Min(q => q.X) / Mm, p.Max(q => q.X) / Mm, p.Min(q => q.Y) / Mm, p.Max(q => q.Y) / Mm })
+            .OrderBy(o => o[0]).ToList();
+
+    [Fact]
+    public void A_picked_beam_becomes_two_metre_deck_pieces_around_its_line()
+    {
+        var (doc, beamType, level, deck) = Model();
+        FamilyInstance beam = Beam(doc, beamType, level, 0, 0, 5000, 0);
+        var handler = new AutoSlabHandler
+        {
+            SelectedBeamIds = new List<ElementId> { beam.Id },
+            SelectedTypeId = deck.Id,
+            ExtensionMm = 1000,
+            EdgeOffsetMm = 500,
+            OffsetMm = 100,
+            Action = ApiAction.CreateDecks
+        };
+        ExternalEvent.Create(handler).Raise();
+
+        // 6000 mm from -500 to 5500, cut into three 2000 mm pieces, 1000 mm to each side.
+        List<double[]> pieces = Outlines(doc);
+        Assert.Equal(3, pieces.Count);
+        Assert.Equal(new[] { -500.0, 1500, -1000, 1000 }, pieces[0].Select(v => System.Math.Round(v, 3)));
+        Assert.Equal(5500, pieces[2][1], 3);
+        Floor first = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().First();
+        Assert.Equal(deck.Id, first.GetTypeId());
+        Assert.Equal(level.Id, first.LevelId);
+        Assert.Equal(100 * Mm, first.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble(), 9);
+        Assert.Equal(3, handler.Placed.Single().Count);
+        Assert.Equal(ApiAction.None, handler.Action);
+    }
+
+    [Fact]
+    public void Outer_only_edges_skip_shared_beam_ends_and_columns_cut_their_pieces()
+    {
+        var (doc, beamType, level, deck) = Model();
+        FamilyInstance a = Beam(doc, beamType, level, 0, 0, 4000, 0);
+        FamilyInstance b = Beam(doc, beamType, level, 4000, 0, 8000, 0);
+        var colFamily = doc.AddElement(new Family { Name = "Column", FamilyCategory = Category.GetCategory(doc, BuiltInCategory.OST_StructuralColumns) });
+        var colType = doc.AddElement(new FamilySymbol(colFamily) { Name = "C600" });
+        colType.Activate();
+        doc.Create.NewFamilyInstance(new XYZ(7000 * Mm, 0, 0), colType, level, StructuralType.Column);
+        var handler = new AutoSlabHandler
+        {
+            SelectedBeamIds = new List<ElementId> { a.Id, b.Id, new ElementId(999999L) },
+            SelectedTypeId = deck.Id,
+            ExtensionMm = 500,
+            EdgeOffsetMm = 1000,
+            EdgeOffsetOuterOnly = true,
+            CutColumns = true,
+            Mode = CreationMode.SelectedBeamsMerged,
+            Action = ApiAction.CreateDecks
+        };
+        ExternalEvent.Create(handler).Raise();
+
+        // Beam a: -1000..4000 (5000 mm, 3 pieces); beam b: 4000..9000, whose last piece holds the column.
+        List<double[]> pieces = Outlines(doc);
+        Assert.Equal(5, pieces.Count);
+        Assert.Equal(-1000, pieces[0][0], 3);
+        Assert.Equal(4000, pieces[2][1], 3);
+        Assert.Equal(4000, pieces[3][0], 3);
+        Assert.DoesNotContain(pieces, p => p[0] <= 7000 && p[1] >= 7000);
+        Assert.Single(handler.Skipped);
+        Assert.Equal(new[] { 3, 2 }, handler.Placed.Select(r => r.Count));
+    }
+}

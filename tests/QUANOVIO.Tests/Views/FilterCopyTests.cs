@@ -1,0 +1,82 @@
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using QUANOVIO.FilterCopy.Helpers;
+using QUANOVIO.FilterCopy.Models;
+using Xunit;
+
+namespace QUANOVIO.Tests.Views;
+
+public class FilterCopyTests
+{
+    private static readonly ElementId Mark = new ElementId(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
+
+    private static ElementId Walls(Document doc) => Category.GetCategory(doc, BuiltInCategory.OST_Walls).Id;
+
+    [Fact]
+    public void A_view_filter_is_copied_to_a_view_of_another_document_with_its_rules_and_override()
+    {
+        var source = new Document(new Application());
+        var rule = new ElementParameterFilter(ParameterFilterRuleFactory.CreateEqualsRule(Mark, "A"));
+        var filter = ParameterFilterElement.Create(source, "Marked A", new List<ElementId> { Walls(source) }, rule);
+        var sourceView = source.AddElement(new ViewPlan { Name = "L1" });
+        sourceView.AddFilter(filter.Id);
+        sourceView.SetFilterOverrides(filter.Id, new OverrideGraphicSettings().SetHalftone(true));
+
+        var saved = RevitFilterHelper.GetViewFilters(sourceView, source);
+        var target = new Document(new Application());
+        var targetView = target.AddElement(new ViewPlan { Name = "L1" });
+        var (count, errors) = RevitFilterHelper.ApplyFiltersToViews(saved, new List<ElementId> { targetView.Id }, target, false);
+
+        Assert.Equal(1, count);
+        Assert.Empty(errors);
+        var copy = new FilteredElementCollector(target).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().Single();
+        Assert.Equal("Marked A", copy.Name);
+        Assert.Equal(new[] { Walls(target) }, copy.GetCategories());
+        var copiedRule = Assert.IsType<FilterStringRule>(((ElementParameterFilter)copy.GetElementFilter()).GetRules().Single());
+        Assert.Equal("A", copiedRule.RuleString);
+        Assert.Contains(copy.Id, targetView.GetFilters());
+        Assert.True(targetView.GetFilterOverrides(copy.Id).Halftone);
+    }
+
+    [Fact]
+    public void Or_groups_integer_and_inverse_rules_survive_a_round_trip()
+    {
+        var doc = new Document(new Application());
+        var or = new LogicalOrFilter(new List<ElementFilter>
+        {
+            new ElementParameterFilter(ParameterFilterRuleFactory.CreateEqualsRule(Mark, 3)),
+            new ElementParameterFilter(ParameterFilterRuleFactory.CreateNotEqualsRule(Mark, "X"))
+        });
+
+        var data = FilterRuleSerializer.Serialize(or, doc);
+        var back = Assert.IsType<LogicalOrFilter>(FilterRuleSerializer.Deserialize(data, doc));
+
+        var filters = back.GetFilters().Cast<ElementParameterFilter>().ToList();
+        var intRule = Assert.IsType<FilterIntegerRule>(filters[0].GetRules().Single());
+        Assert.Equal(3, intRule.RuleValue);
+        Assert.Equal(Mark, intRule.GetRuleParameter());
+        var inverse = Assert.IsType<FilterInverseRule>(filters[1].GetRules().Single());
+        Assert.Equal("X", Assert.IsType<FilterStringRule>(inverse.GetInnerRule()).RuleString);
+    }
+
+    [Fact]
+    public void A_rule_whose_parameter_is_not_in_the_model_is_dropped_and_reported_by_name()
+    {
+        var doc = new Document(new Application());
+        var data = new FilterElementData
+        {
+            LogicType = Labels.Const.FilterParameter,
+            Rules = new List<FilterRuleData>
+            {
+                new FilterRuleData { RuleType = Labels.Const.RuleType_String, ParameterName = "Fire Rating", Value = "60" }
+            }
+        };
+        var missing = new List<string>();
+
+        FilterRuleSerializer.Deserialize(data, doc, missing);
+
+        Assert.Equal(new[] { "Fire Rating" }, missing);
+    }
+}
