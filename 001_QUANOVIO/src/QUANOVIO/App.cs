@@ -1061,7 +1061,7 @@ public class App : IExternalApplication
             () => _massSumExternalEvent?.Dispose(),
             () => _remoteWindow?.Close(),
             () => QUANOVIO.AiConnect.AiConnectCommand.Shutdown(),
-            () => CheckBoxSelection.RevitServer.a(),
+            () => CheckBoxSelection.RevitServer.Teardown(),
             () => QUANOVIO.DangerGuard.GuardService.Uninstall(),
             () => QUANOVIO.WhoDid.WhoDidTracker.Uninstall(),
             () => EventService?.Dispose(),
@@ -1131,7 +1131,7 @@ public class App : IExternalApplication
 
         if (_sheetEditWindow == null || !_sheetEditWindow.IsLoaded || DocBinding.ReleaseIfStale(_sheetEditWindow))
         {
-            _sheetEditWindow = new SheetEdit.Views.SheetEditWindow(_sheetEditEvent, _sheetEditRequestHandler, uiApp, isRetryMode: true);
+            _sheetEditWindow = new SheetEdit.Views.SheetEditWindow(_sheetEditEvent, _sheetEditRequestHandler, uiApp, selectionMode: true);
 
             var helper = new WindowInteropHelper(_sheetEditWindow);
             helper.EnsureHandle();
@@ -1153,7 +1153,7 @@ public class App : IExternalApplication
 
         if (_findViewWindow == null || !_findViewWindow.IsLoaded || DocBinding.ReleaseIfStale(_findViewWindow))
         {
-            _findViewWindow = new FindView.FindViewWindow(uiApp, isRetryMode: true)
+            _findViewWindow = new FindView.FindViewWindow(uiApp, selectionMode: true)
             {
                 KeepAliveOnConfirm = true,
             };

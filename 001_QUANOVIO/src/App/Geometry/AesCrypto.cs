@@ -16,13 +16,13 @@ namespace App.Geometry
         /// </summary>
         private static byte[] GetKeyBytes()
         {
-            // The key is the UTF-8 bytes of both parts joined in this order. Changing either part
-            // makes existing ciphertext unreadable.
+            // The key is the SHA-256 of the UTF-8 bytes of both parts joined in this order, since
+            // AES takes a 32-byte key. Changing either part makes existing ciphertext unreadable.
             string masterSecret = "CUBLK_AES_MASTER_2026_V4_SecretKey_K8m2Xp9L";
             string pepperPart = "CUBLK_FIXED_PEPPER_V4_Do_Not_Share_2026";
 
             string secret = masterSecret + pepperPart;
-            return System.Text.Encoding.UTF8.GetBytes(secret);
+            return SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(secret));
         }
 
         public static string EncryptText(string plainText)

@@ -398,7 +398,7 @@ namespace App.Geometry
                 stackPanel.Children.Add(toggle.Box);
                 footerPanel.Children.Add(stackPanel);
             }
-            AddBulkToggle(Resources.Strings.Cpd(), updater.Boxes, updater.SetRowsChecked);
+            AttachRangeSelection(Resources.Strings.Cpd(), updater.Boxes, updater.SetRowsChecked);
         }
 
         private static List<Color> GeneratePalette(int count)
@@ -519,12 +519,12 @@ namespace App.Geometry
             }
             foreach (EntryState item2 in entries)
             {
-                if (item2.Toggle != null && item2.ElementIndexes.Count > 0)
+                if (item2.Toggle != null && item2.Indexes.Count > 0)
                 {
-                    // ElementIndexes must be non-empty here, because All() is true on an empty set
+                    // Indexes must be non-empty here, because All() is true on an empty set
                     // and would mark the entry suppressed. Entries without elements keep their
                     // current state.
-                    item2.IsSuppressed = item2.ElementIndexes.All(sceneHost.IsHidden);
+                    item2.IsSuppressed = item2.Indexes.All(sceneHost.IsHidden);
                     item2.Toggle.IsChecked = !item2.IsSuppressed;
                 }
             }
@@ -593,9 +593,9 @@ namespace App.Geometry
 
         private void ReloadFromRevit()
         {
-            // The status text is set before the work is handed to SceneManager.RunWithApplication.
+            // The status text is set before the work is handed to SceneManager.Post.
             SetStatus(Lang.T(Resources.Strings.CpE(), Resources.Strings.Cpe()));
-            SceneManager.RunWithApplication(SyncWithRevit);
+            SceneManager.Post(SyncWithRevit);
         }
     }
 }

@@ -448,7 +448,7 @@ namespace App.Geometry
                     if (!flag3)
                     {
                         int value;
-                        int value2;
+                        int value2 = 0;
                         bool flag4 = !dictionary.TryGetValue(array[2] + Strings.gS() + array[3], out value) || !dictionary.TryGetValue(array[4] + Strings.gS() + array[5], out value2);
                         if (flag4)
                         {

@@ -20,7 +20,7 @@ namespace App.Geometry
             SaveFilters();
             if (extraPanel == null) return;
             extraPanel.Children.Clear();
-            // An empty list shows only a caption and returns before BindBulkSelection, so the bulk
+            // An empty list shows only a caption and returns before AttachRangeSelection, so the bulk
             // selection is not rebound.
             if (entries.Count == 0)
             {
@@ -117,7 +117,7 @@ namespace App.Geometry
                     VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis,
                     ToolTip = handlers.Item.Name
                 };
-                name.Inlines.Add(new Run(handlers.Item.Members.Count.ToString(Strings.zJ()))
+                name.Inlines.Add(new Run(handlers.Item.Indexes.Count.ToString(Strings.zJ()))
                 {
                     Foreground = ToBrush(detailForeground), FontSize = 11
                 });
@@ -158,7 +158,7 @@ namespace App.Geometry
 
             // This runs after every row exists, so the bulk selection receives every entry's
             // checkbox.
-            BindBulkSelection(Strings.Cpu(), entries.Select(e => e.Toggle).ToList(), RemoveFilters);
+            AttachRangeSelection(Strings.Cpu(), entries.Select(e => e.Toggle).ToList(), RemoveFilters);
         }
 
         /// <summary>
@@ -301,7 +301,7 @@ namespace App.Geometry
             collapsedNames.RemoveWhere(helper.IsNameAvailable);
             // Row colours are refreshed only once groupRows holds every new row.
             RefreshRowColors();
-            BindBulkSelection(Strings.x(), groupRows.Select(r => r.RowCheck).ToList(), helper.SetRowsChecked);
+            AttachRangeSelection(Strings.x(), groupRows.Select(r => r.RowCheck).ToList(), helper.SetRowsChecked);
         }
 
         /// <summary>
@@ -402,7 +402,7 @@ namespace App.Geometry
             return root;
         }
 
-        private void ApplyMatches(List<ResourceInfo> resources)
+        internal void ApplyMatches(List<ResourceInfo> resources)
         {
             MeshModel scene = sceneHost.Scene;
             // With no scene nothing changes, and idMap, the hint and the filter flag keep their

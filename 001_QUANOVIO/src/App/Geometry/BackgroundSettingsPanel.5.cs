@@ -231,7 +231,7 @@ namespace App.Geometry
                         LoadPages();
                         RefreshPageList();
                         RebuildGroups();
-                        RefreshView();
+                        RebuildCounts();
                         // ApplyColorBuffer reads idMap, so clearing it first keeps the previous
                         // scene's filter states off the new parts. Overrides are reloaded before
                         // the buffer is built because the buffer reads the override maps.
@@ -401,9 +401,9 @@ namespace App.Geometry
                         SetStatus(handler.Force ? Lang.T(Strings.CqQ(), Strings.Cqq()) : Lang.T(Strings.CqP(), Strings.Cqp()));
                         // The load runs through the host via RunInRevit. Its results reach the
                         // panel through the handler's Owner.
-                        SceneManager.RunInRevit(new Action<Autodesk.Revit.UI.UIApplication>(handler.Load));
+                        SceneManager.Post(new Action<Autodesk.Revit.UI.UIApplication>(handler.Load));
                 }
-                private void LoadScene(MeshModel scene)
+                internal void LoadScene(MeshModel scene)
                 {
                         resultText = scene.Name;
                         Initialize();
@@ -443,7 +443,7 @@ namespace App.Geometry
                         SetStatus(Lang.T(Strings.CqS(), Strings.Cqs()));
                         // Scene and indexes are set on the job before it is queued, so it does not
                         // read the panel's live selection when it runs.
-                        SceneManager.RunInRevit(new Action<Autodesk.Revit.UI.UIApplication>(job.Run));
+                        SceneManager.Post(new Action<Autodesk.Revit.UI.UIApplication>(job.Run));
                 }
                 private void ExportScene()
                 {
@@ -452,12 +452,12 @@ namespace App.Geometry
                         // The scene is captured when the export job is created.
                         job.Scene = sceneHost.Scene;
                         SetStatus(Lang.T(Strings.CqT(), Strings.Cqt()));
-                        SceneManager.RunInRevit(new Action<Autodesk.Revit.UI.UIApplication>(job.Run));
+                        SceneManager.Post(new Action<Autodesk.Revit.UI.UIApplication>(job.Run));
                 }
                 private void RefreshFromRevit()
                 {
                         SetStatus(Lang.T(Strings.CqU(), Strings.Cqu()));
-                        SceneManager.RunInRevit(new Action<Autodesk.Revit.UI.UIApplication>(ReadRevitState));
+                        SceneManager.Post(new Action<Autodesk.Revit.UI.UIApplication>(ReadRevitState));
                 }
                 public BackgroundSettingsPanel()
                 {
@@ -512,7 +512,7 @@ namespace App.Geometry
                         activeColor = ParseColor(Strings.CRf());
                         inactiveColor = ParseColor(Strings.Bq());
                 }
-                private void RestoreWindow()
+                internal void RestoreWindow()
                 {
                         // Activate does not restore a minimized window, so the state is set to
                         // Normal first.
@@ -524,7 +524,7 @@ namespace App.Geometry
                         // Polling starts again whenever the window is brought back.
                         StartPollTimer();
                 }
-                private void CloseWindow()
+                internal void CloseWindow()
                 {
                         // Errors from Close are swallowed, so callers never see an exception when
                         // the window is already closed or closing.
@@ -545,19 +545,19 @@ namespace App.Geometry
                 }
                 private void OnFilterChanged(object sender, TextChangedEventArgs e)
                 {
-                        ApplySearchFilter();
+                        RebuildList();
                 }
                 private void CheckAll()
                 {
-                        SetAllChecked(true);
+                        SetVisibleChecked(true);
                 }
                 private void UncheckAll()
                 {
-                        SetAllChecked(false);
+                        SetVisibleChecked(false);
                 }
                 private void OnRefreshClick(object sender, RoutedEventArgs e)
                 {
-                        RefreshView();
+                        RebuildCounts();
                 }
                 private void OnWindowClosing(object sender, System.ComponentModel.CancelEventArgs e)
                 {
@@ -641,7 +641,7 @@ namespace App.Geometry
                         // PostToUi.
                         RefreshCommand command = new RefreshCommand();
                         command.View = this;
-                        command.Options = SceneManager.ReadOptions(app);
+                        command.Options = SceneManager.GetFilterInfos(app);
                         PostToUi(new Action(command.ApplyOptions));
                 }
                 private EntryState FindEntry(ItemRecord record)
@@ -686,7 +686,7 @@ namespace App.Geometry
                         // UIApplication. Applying it to the panel is posted back to the UI thread.
                         RevitStateApplier applier = new RevitStateApplier();
                         applier.Owner = this;
-                        applier.State = SceneManager.ReadState(app);
+                        applier.State = SceneManager.Rebuild(app);
                         PostToUi(new Action(applier.Apply));
                 }
                 internal sealed class RowItem

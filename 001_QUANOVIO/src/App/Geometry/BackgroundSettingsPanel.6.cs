@@ -106,7 +106,7 @@ namespace App.Geometry
 
             internal long StatValue(GroupRecord record) => record.Id;
 
-            internal int RowCount(EntryState state) => state.Members.Count;
+            internal int RowCount(EntryState state) => state.Indexes.Count;
 
             internal long RowLongValue(EntryState state) => state.ElementId;
 
@@ -151,7 +151,7 @@ namespace App.Geometry
                     }
                 }
 
-                View.RebuildNameGroups();
+                View.RebuildList();
             }
         }
 
@@ -173,7 +173,7 @@ namespace App.Geometry
             /// Selects every value in the group unless all are already selected, in which case it
             /// clears them. For example, 3 of 5 selected selects all, and 5 of 5 clears.
             /// </summary>
-            internal void OnToggleGroup(object sender, RoutedEventArgs e) => Owner.View.SetGroupSelection(GroupName, SelectedCount != GroupEntry.Value.Count);
+            internal void OnToggleGroup(object sender, RoutedEventArgs e) => Owner.View.SetGroupChecked(GroupName, SelectedCount != GroupEntry.Value.Count);
 
             // Clicks on the per-row CheckBox are left to the CheckBox itself.
             internal void OnHeaderClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -185,7 +185,7 @@ namespace App.Geometry
                 // A failed Remove means the name was absent, so it is added. This flips membership
                 // in one pass.
                 if (!Owner.View.seenNames.Remove(GroupName)) Owner.View.seenNames.Add(GroupName);
-                Owner.View.RebuildNameGroups();
+                Owner.View.RebuildList();
             }
 
             internal void OnHeaderMouseEnter(object sender, MouseEventArgs e) => HeaderPanel.Background = ToBrush(badgeBackground);
@@ -236,7 +236,7 @@ namespace App.Geometry
                     view.indexByName[Group.LastIndexKey] = ItemIndex;
                 }
 
-                view.RebuildNameGroups();
+                view.RebuildList();
             }
         }
 
@@ -546,7 +546,7 @@ namespace App.Geometry
                 MeshModel scene = View.sceneHost.Scene;
                 // Range(0, Count) covers every bounds index, so every part is unhidden before the
                 // rows are rebuilt.
-                if (scene != null) View.sceneHost.SetHidden(System.Linq.Enumerable.Range(0, scene.Bounds.Count), false);
+                if (scene != null) View.sceneHost.SetItemsHidden(System.Linq.Enumerable.Range(0, scene.Bounds.Count), false);
                 View.RefreshRows(); View.SyncCheckStates(); View.ApplyColorBuffer();
             }
 
@@ -578,7 +578,7 @@ namespace App.Geometry
                 MeshModel scene = View.sceneHost.Scene;
                 // The filters reset clears the colour and slider maps and unhides every part
                 // before regrouping.
-                if (scene != null) View.sceneHost.SetHidden(System.Linq.Enumerable.Range(0, scene.Bounds.Count), false);
+                if (scene != null) View.sceneHost.SetItemsHidden(System.Linq.Enumerable.Range(0, scene.Bounds.Count), false);
                 View.RebuildGroups(); View.ApplyColorBuffer();
             }
 
@@ -622,7 +622,7 @@ namespace App.Geometry
                     Boxes[row].IsChecked = isChecked;
                     // Each row shows or hides its own part indices. SyncCheckStates runs once
                     // after the whole batch rather than once per row.
-                    View.sceneHost.SetHidden(RowGroups[row], !isChecked);
+                    View.sceneHost.SetItemsHidden(RowGroups[row], !isChecked);
                 }
                 View.SyncCheckStates();
             }
@@ -639,7 +639,7 @@ namespace App.Geometry
             internal void OnBoxToggled(object sender, System.Windows.RoutedEventArgs e)
             {
                 // An unchecked box hides its rows and a checked box shows them.
-                Owner.View.sceneHost.SetHidden(Rows, !Box.IsChecked.GetValueOrDefault());
+                Owner.View.sceneHost.SetItemsHidden(Rows, !Box.IsChecked.GetValueOrDefault());
                 Owner.View.SyncCheckStates();
             }
 

@@ -196,7 +196,7 @@ internal sealed partial class BackgroundSettingsPanel
         {
             SceneApplier aq = new SceneApplier();
             aq.Loader = this;
-            aq.Elements = SceneManager.A(ap, Scene, Ids, this.ExtraIds, out aq.UnmatchedCount);
+            aq.Elements = SceneManager.ApplyFilters(ap, Scene, Ids, this.ExtraIds, out aq.UnmatchedCount);
             Owner.PostToUi(aq.Apply);
         }
     }
@@ -279,7 +279,7 @@ internal sealed partial class BackgroundSettingsPanel
             ParameterApplier aq = new ParameterApplier
             {
                 Loader = this,
-                Elements = SceneManager.A(ap, Ids)
+                Elements = SceneManager.GetChangedMatches(ap, Ids)
             };
             Owner.PostToUi(aq.Apply);
         }
@@ -348,7 +348,7 @@ internal sealed partial class BackgroundSettingsPanel
             SheetApplier aq = new SheetApplier
             {
                 Loader = this,
-                Sheets = SceneManager.a(ap)
+                Sheets = SceneManager.GetFilterInfos(ap)
             };
             Owner.PostToUi(aq.Apply);
         }
@@ -498,7 +498,7 @@ internal sealed partial class BackgroundSettingsPanel
         public Func<int, string> LabelFunc = null!;
         internal string GetLabel(int ap)
         {
-            return Source.Bounds[ap].rmr ?? Resources.Strings.p();
+            return Source.Bounds[ap].Name ?? Resources.Strings.p();
         }
         internal bool IsNameAvailable(string ap)
         {
@@ -517,7 +517,7 @@ internal sealed partial class BackgroundSettingsPanel
             }
             // The scene call receives the opposite of the new check state for every member index
             // of the affected rows.
-            Owner.sceneHost.A(ar, !aq);
+            Owner.sceneHost.SetItemsHidden(ar, !aq);
             Owner.RefreshRows();
         }
     }
@@ -541,7 +541,7 @@ internal sealed partial class BackgroundSettingsPanel
             }
             // All related rows are set to the clicked row's state, and their members are sent to
             // the scene in one call.
-            Helper.Owner.sceneHost.A(@as, !ar);
+            Helper.Owner.sceneHost.SetItemsHidden(@as, !ar);
             Helper.Owner.RefreshRows();
         }
         internal void OnRowClick(object ap, MouseButtonEventArgs aq)
@@ -686,7 +686,7 @@ internal sealed partial class BackgroundSettingsPanel
             // idMap, and when that is missing the label is left unchanged.
             if (Owner.isAlternateMode)
             {
-                Owner.sceneHost.A(LetterGroup.Gamma);
+                Owner.sceneHost.ExecuteSelectionCommand(LetterGroup.Gamma);
                 Owner.isAlternateMode = false;
             }
             else
@@ -695,9 +695,9 @@ internal sealed partial class BackgroundSettingsPanel
                 {
                     return;
                 }
-                Owner.sceneHost.a(Owner.idMap.Keys, false);
-                Owner.sceneHost.A(LetterGroup.AlphaLower);
-                Owner.sceneHost.K();
+                Owner.sceneHost.SetSelection(Owner.idMap.Keys, false);
+                Owner.sceneHost.ExecuteSelectionCommand(LetterGroup.AlphaLower);
+                Owner.sceneHost.ClearSelection();
                 Owner.isAlternateMode = true;
             }
             ((TextBlock)Label.Child).Text = Owner.isAlternateMode ? QUANOVIO.Shared.Lang.T(Resources.Strings.CQA(), Resources.Strings.Cnt()) : QUANOVIO.Shared.Lang.T(Resources.Strings.CpZ(), Resources.Strings.Cpz());
@@ -724,7 +724,7 @@ internal sealed partial class BackgroundSettingsPanel
             ReloadApplier aq = new ReloadApplier
             {
                 Loader = this,
-                Result = SceneManager.A(ap, Force)
+                Result = SceneManager.RebuildWithMode(ap, Force)
             };
             Owner.PostToUi(aq.Apply);
         }

@@ -440,7 +440,7 @@ internal sealed partial class BackgroundSettingsPanel
 	{
 		LabelResolver resolver = new LabelResolver();
 		resolver.Source = scene;
-		entry.ElementIndices = indices;
+		entry.Indexes = indices;
 		entry.Tags = new HashSet<string>(indices.Select(resolver.GetLabel));
 	}
 
@@ -464,7 +464,7 @@ internal sealed partial class BackgroundSettingsPanel
 		// an earlier suppressed entry hid.
 		foreach (EntryState item in entries.OrderBy(DelegateCache.Instance.RowIndex))
 		{
-			foreach (int item2 in item.ElementIndices)
+			foreach (int item2 in item.Indexes)
 			{
 				// Indices beyond the current part count are ignored.
 				if (item2 < filter.Source.Bounds.Count)
@@ -516,7 +516,7 @@ internal sealed partial class BackgroundSettingsPanel
 		int num = ++pendingVersion;
 		loader.Version = num;
 		SetStatus(Lang.T(Strings.CpN(), Strings.Cpn()));
-		SceneManager.Enqueue(loader.Load);
+		SceneManager.Post(loader.Load);
 	}
 
 	private void RefreshFilters()
@@ -542,7 +542,7 @@ internal sealed partial class BackgroundSettingsPanel
 		foreach (EntryState item in entries)
 		{
 			// Tags that have no key in the current scene are dropped from the entry's indices.
-			item.ElementIndices = item.Tags.Where(loader.IndexByName.ContainsKey).Select(loader.GetIndex).ToList();
+			item.Indexes = item.Tags.Where(loader.IndexByName.ContainsKey).Select(loader.GetIndex).ToList();
 		}
 		// The view is updated synchronously before the parameter load is enqueued.
 		ApplyFilterVisibility();
@@ -553,7 +553,7 @@ internal sealed partial class BackgroundSettingsPanel
 		loader.Ids = entries.Select(DelegateCache.Instance.RowLongValue).ToList();
 		int num2 = ++pendingVersion;
 		loader.Version = num2;
-		SceneManager.Enqueue(loader.Load);
+		SceneManager.Post(loader.Load);
 	}
 
 	private void SaveFilters()
@@ -635,7 +635,7 @@ internal sealed partial class BackgroundSettingsPanel
 		}
 		else
 		{
-			SceneManager.Enqueue(loader.Load);
+			SceneManager.Post(loader.Load);
 		}
 	}
 }

@@ -44,7 +44,7 @@ namespace App.Geometry {
             var body = new Grid { Margin = new Thickness(10) }; Grid.SetRow(body, 1); root.Children.Add(body);
             // Page order must match the title order, because SelectTab pairs panelElements[i] with
             // headerBorders[i].
-            foreach (var page in new UIElement[] { BuildSummaryPage(), H(), BuildSidePanel(), BuildContent(), BuildOptionsPanel(), BuildSettingsPanel() }) { panelElements.Add(page); body.Children.Add(page); }
+            foreach (var page in new UIElement[] { BuildSummaryPage(), BuildGroupPage(), BuildSidePanel(), BuildContent(), BuildOptionsPanel(), BuildSettingsPanel() }) { panelElements.Add(page); body.Children.Add(page); }
             return root;
         }
         private void SelectTab(int index) {
@@ -104,7 +104,7 @@ namespace App.Geometry {
             contentPanel.Children.Clear();
             if (ids.Count == 0) contentPanel.Children.Add(CreateCaption(Lang.T(Resources.Strings.COe(), Resources.Strings.COF())));
             else if (ids.Count == 1) {                              // 单选 → 属性明细
-                var part = scene.rnf[ids[0]]; var info = scene.rne[part.PartIndex];
+                var part = scene.Bounds[ids[0]]; var info = scene.Sources[part.PartIndex];
                 string full = part.Description ?? Resources.Strings.p(), version = Resources.Strings.p();
                 int cut = full.IndexOf(Resources.Strings.cM(), StringComparison.Ordinal);
                 // Text before the separator becomes the full name. The version starts three
@@ -125,7 +125,7 @@ namespace App.Geometry {
                 contentPanel.Children.Add(new TextBlock { Text = Lang.T(ids.Count.ToString(Resources.Strings.zJ()) + Resources.Strings.yQ(), ids.Count.ToString(Resources.Strings.zJ()) + Resources.Strings.Eg()), Foreground = ToBrush(accentColor), FontSize = 13, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) });
                 // Groups by title plus version, using the same split as a single selection. With
                 // no separator the whole description counts as the version.
-                var groups = ids.GroupBy(id => { var item = scene.rnf[id]; string description = item.Description ?? Resources.Strings.p(); int separator = description.IndexOf(Resources.Strings.cM(), StringComparison.Ordinal); string itemVersion = separator >= 0 ? description.Substring(separator + 3) : description; return scene.rne[item.PartIndex].Title + Resources.Strings.zp() + itemVersion; }).OrderByDescending(grouping => grouping.Count()).ToList();
+                var groups = ids.GroupBy(id => { var item = scene.Bounds[id]; string description = item.Description ?? Resources.Strings.p(); int separator = description.IndexOf(Resources.Strings.cM(), StringComparison.Ordinal); string itemVersion = separator >= 0 ? description.Substring(separator + 3) : description; return scene.Sources[item.PartIndex].Title + Resources.Strings.zp() + itemVersion; }).OrderByDescending(grouping => grouping.Count()).ToList();
                 // With two or more ids there is at least one group. Sorting descending makes
                 // groups[0] the largest count.
                 int maxCount = groups.Count > 0 ? groups[0].Count() : 1;

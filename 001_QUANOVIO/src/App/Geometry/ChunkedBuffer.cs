@@ -43,6 +43,13 @@ namespace App.Geometry
             for (int i = 0; i < 4; i++) b[i] = chunks[(int)((offset + i) / ChunkSize)][(offset + i) % ChunkSize];
             return BitConverter.ToSingle(b);
         }
+
+        public uint ReadUInt32(long offset)
+        {
+            Span<byte> b = stackalloc byte[4];
+            for (int i = 0; i < 4; i++) b[i] = chunks[(int)((offset + i) / ChunkSize)][(offset + i) % ChunkSize];
+            return BitConverter.ToUInt32(b);
+        }
     }
 
     /// <summary>A growable uint array kept in fixed-size chunks (<see cref="rna"/>), holding <see cref="rnb"/> values.</summary>

@@ -28,6 +28,8 @@ namespace App.Geometry
         public string Name { get; set; }
         /// <summary>The scene was built with light (coarse) meshes.</summary>
         public bool IsValid { get; set; }
+        /// <summary>Free slot for a caller's lookup built over this scene.</summary>
+        public object Tag { get; set; }
 
         /// <summary>Merge the bands' meshes, each placed by its transform (12 values: basis X, Y, Z, origin; null for none), around
         /// the first mesh's offset.</summary>

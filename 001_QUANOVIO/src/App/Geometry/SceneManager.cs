@@ -37,6 +37,7 @@ internal static class SceneManager
     /// filled only while the window is open and tracked records exist.
     /// </summary>
     private static readonly HashSet<long> pendingChanges = new HashSet<long>();
+    internal static bool HasPendingChanges => pendingChanges.Count > 0;
     /// <summary>
     /// Keys of documents whose cached host mesh is known to match the model. BuildScene adds a key
     /// and a geometry-relevant change removes it. It is case-insensitive, like the comparisons
@@ -278,7 +279,7 @@ internal static class SceneManager
         {
         var w = activeWindow;
         if (w == null || !w.IsAlive) return false;
-        if (sceneKey != QUANOVIO.Shared.DocKey.For(expectedDoc)) { w.ReloadPages(); activeWindow = null; return false; }
+        if (sceneKey != QUANOVIO.Shared.DocKey.For(expectedDoc)) { w.CloseWindow(); activeWindow = null; return false; }
         bool fresh;
         lock (freshDocs) { fresh = freshDocs.Contains(QUANOVIO.Shared.DocKey.For(expectedDoc)); }
         if (!fresh && uiApplication != null)
@@ -288,11 +289,11 @@ internal static class SceneManager
                 // force is false here, so a host cache that is still fresh can be read instead of
                 // rebuilding.
                 var scene = BuildScene(uiApplication, expectedDoc, false, Light);
-                if (scene != null) w.SetSource(scene);
+                if (scene != null) w.LoadScene(scene);
             }
             catch { }
         }
-        w.Refresh();
+        w.RestoreWindow();
         BringToFront();
         return true;
     }
@@ -385,7 +386,7 @@ internal static class SceneManager
         var doc = uiapp.ActiveUIDocument?.Document;
         if (doc == null) return;
         if (!ShowForDocument(uiapp, doc)) return;
-        Window?.A(blockingPicks);
+        Window?.ApplyMatches(blockingPicks);
     }
     public static string FindElement(UIApplication uiapp,
         string expectedFile, long uniqueId)
@@ -452,7 +453,7 @@ internal static class SceneManager
                 + Resources.Strings.aiV());
         }
         BringToFront();
-        Window?.A(matches);
+        Window?.ShowItems(matches);
         return null;
     }
     /// <summary>
@@ -514,9 +515,9 @@ internal static class SceneManager
         var key = BuildLinkKey(linkFiles);
         if (activeWindow != null && activeWindow.IsAlive && sceneKey == key)
         {
-            activeWindow.Refresh(); BringToFront(); return true;
+            activeWindow.RestoreWindow(); BringToFront(); return true;
         }
-        if (activeWindow != null && activeWindow.IsAlive) { activeWindow.ReloadPages(); activeWindow = null; }
+        if (activeWindow != null && activeWindow.IsAlive) { activeWindow.CloseWindow(); activeWindow = null; }
         var scene = BuildLinkScene(uiapp, linkFiles);
         if (scene == null) return false;
         if (scene.Bounds.Count == 0)
@@ -715,7 +716,7 @@ internal static class SceneManager
         List<ResourceInfo> blockingPicks, List<string> linkFiles)
         {
         if (!ShowForLinks(uiapp, linkFiles)) return;
-        Window?.A(blockingPicks);
+        Window?.ApplyMatches(blockingPicks);
     }
     public static string FindElementInLinks(UIApplication uiapp,
         List<string> linkFiles, string expectedFile, long uniqueId)
@@ -769,7 +770,7 @@ internal static class SceneManager
             return QUANOVIO.Shared.Lang.T(
                 Resources.Strings.CMb(),
                 Resources.Strings.CMC());
-        Window?.A(matches);
+        Window?.ShowItems(matches);
         return null;
     }
     /// <summary>

@@ -67,7 +67,7 @@ namespace QUANOVIO.AutoAttach
                     {
                         var refs = uidoc.Selection.PickObjects(
                             ObjectType.Element, new WallSelectionFilter2(),
-                            Lang.T(Ko: "부착할 벽들을 선택하세요", En: "Select walls to attach marks"));
+                            Lang.T("부착할 벽들을 선택하세요", "Select walls to attach marks"));
                         // A null result becomes an empty list, so WallIds is never null here.
                         WallIds = refs?.Select(r => r.ElementId).ToList() ?? new List<ElementId>();
                     }
@@ -87,7 +87,7 @@ namespace QUANOVIO.AutoAttach
                     // An empty result comes with a note so the window can tell it apart from a
                     // real count.
                     OnSelected?.Invoke(WallIds.Count,
-                        WallIds.Count == 0 ? Lang.T(Ko: "선택 없음", En: "Cancelled") : null);
+                        WallIds.Count == 0 ? Lang.T("선택 없음", "Cancelled") : null);
                     return;
                 }
 
@@ -105,7 +105,7 @@ namespace QUANOVIO.AutoAttach
                 // instead.
                 if (walls.Count == 0)
                 {
-                    OnRun?.Invoke(new RunOutcome { Error = Lang.T(Ko: "선택된 벽이 없습니다.", En: "No walls selected.") });
+                    OnRun?.Invoke(new RunOutcome { Error = Lang.T("선택된 벽이 없습니다.", "No walls selected.") });
                     return;
                 }
 
@@ -114,7 +114,7 @@ namespace QUANOVIO.AutoAttach
             }
             catch (Exception ex)
             {
-                OnRun?.Invoke(new RunOutcome { Error = Lang.T(Ko: "자동부착 오류: ", En: "Auto attach error: ") + ex.Message });
+                OnRun?.Invoke(new RunOutcome { Error = Lang.T("자동부착 오류: ", "Auto attach error: ") + ex.Message });
             }
         }
 
@@ -184,6 +184,6 @@ namespace QUANOVIO.AutoAttach
             public bool AllowReference(Reference r, XYZ p) => false;
         }
 
-        public string GetName() => Lang.T(Ko: "자동부착 선택인식", En: "Auto Attach Selection");
+        public string GetName() => Lang.T("자동부착 선택인식", "Auto Attach Selection");
     }
 }

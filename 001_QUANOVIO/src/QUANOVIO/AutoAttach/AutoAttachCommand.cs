@@ -62,7 +62,7 @@ namespace QUANOVIO.AutoAttach
             }
             catch (Exception ex)
             {
-                message = Lang.T(Ko: "자동부착 실패: ", En: "Auto attach failed: ") + ex.Message;
+                message = Lang.T("자동부착 실패: ", "Auto attach failed: ") + ex.Message;
                 return Result.Failed;
             }
         }

@@ -11,5 +11,10 @@ public static partial class OpeningCutService
         Single = 1,
         Double = 2,
         Failed = 3,
+        // ComputeCut names the same four outcomes in order.
+        Primary = Inside,
+        Secondary = Single,
+        Tertiary = Double,
+        Quaternary = Failed,
     }
 }

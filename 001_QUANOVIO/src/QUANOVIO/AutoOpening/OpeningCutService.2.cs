@@ -674,7 +674,7 @@ public static partial class OpeningCutService
         outcome.BeamSolids = members.Count;
         if (opt != null && opt.IncludeLinks)
         {
-            AddUniqueMessage(outcome.Skips, "연결 모델의 베움 솔리드까지 포함합니다.");
+            Increment(outcome.Skips, "연결 모델의 베움 솔리드까지 포함합니다.");
         }
         if (members.Count == 0)
         {
@@ -704,7 +704,7 @@ public static partial class OpeningCutService
                         // 솔리드 컷이 허용되지 않는 벽/부재는 건너뛴다.
                         if (!SolidSolidCutUtils.IsAllowedForSolidCut(hostWall) || !SolidSolidCutUtils.IsAllowedForSolidCut(member))
                         {
-                            AddUniqueMessage(outcome.Skips, "벽/부재가 솔리드 컷 대상이 아니어서(차단 범주 등) 구멍을 건너뜀.");
+                            Increment(outcome.Skips, "벽/부재가 솔리드 컷 대상이 아니어서(차단 범주 등) 구멍을 건너뜀.");
                             continue;
                         }
                         try
@@ -718,7 +718,7 @@ public static partial class OpeningCutService
                             string text = ex.Message ?? "";
                             // Exception text is cut to its first 60 characters before it is
                             // reported.
-                            AddUniqueMessage(outcome.Skips, "솔리드 컷 실패: " + ((text.Length > 60) ? text.Substring(0, 60) : text));
+                            Increment(outcome.Skips, "솔리드 컷 실패: " + ((text.Length > 60) ? text.Substring(0, 60) : text));
                         }
                     }
                 }

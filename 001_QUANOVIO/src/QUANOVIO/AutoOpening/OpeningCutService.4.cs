@@ -19,7 +19,7 @@ public static partial class OpeningCutService
         var result = new ProfileConvertBatch();
         if (walls == null || walls.Count == 0)
         {
-            result.Error = QUANOVIO.Shared.Lang.T(ru: "Выберите стены с проёмами.", en: "Select walls with openings.");
+            result.Error = QUANOVIO.Shared.Lang.T("Выберите стены с проёмами.", "Select walls with openings.");
             return result;
         }
 
@@ -39,13 +39,13 @@ public static partial class OpeningCutService
             // direction.
             Line axis = (wall.Location as LocationCurve)?.Curve as Line;
             if (axis == null)
-            { row.Status = QUANOVIO.Shared.Lang.T(ru: "Пропуск: криволинейная стена.", en: "Skipped: curved wall."); result.Rows.Add(row); result.SkippedWalls++; continue; }
+            { row.Status = QUANOVIO.Shared.Lang.T("Пропуск: криволинейная стена.", "Skipped: curved wall."); result.Rows.Add(row); result.SkippedWalls++; continue; }
 
             var hosted = GetWallOpenings2(doc, wall);   // стандартные проёмы
             var fis = GetFamilyInstanceCuts(doc, wall); // семейства-проёмы
             row.OpeningCount = hosted.Count + fis.Count;
             if (row.OpeningCount == 0)
-            { row.Status = QUANOVIO.Shared.Lang.T(ru: "Без проёмов (пропуск).", en: "No openings (skipped)."); result.Rows.Add(row); result.SkippedWalls++; continue; }
+            { row.Status = QUANOVIO.Shared.Lang.T("Без проёмов (пропуск).", "No openings (skipped)."); result.Rows.Add(row); result.SkippedWalls++; continue; }
 
             // Профильный скетч стены (создаём при необходимости)
             Sketch sketch = null;
@@ -55,7 +55,7 @@ public static partial class OpeningCutService
             if (sketch == null)
             {
                 if (!wall.CanHaveProfileSketch())
-                { row.Status = QUANOVIO.Shared.Lang.T(ru: "Пропуск: нельзя проверить/profile не поддерживается.", en: "Skipped: can't support/profile not supported."); result.Rows.Add(row); result.SkippedWalls++; continue; }
+                { row.Status = QUANOVIO.Shared.Lang.T("Пропуск: нельзя проверить/profile не поддерживается.", "Skipped: can't support/profile not supported."); result.Rows.Add(row); result.SkippedWalls++; continue; }
                 try
                 {
                     using (Transaction tps = new Transaction(doc, "Создание профиля стены"))
@@ -70,10 +70,10 @@ public static partial class OpeningCutService
                     sketch = doc.GetElement(sketch.Id) as Sketch;
                 }
                 catch (Exception ex)
-                { row.Status = QUANOVIO.Shared.Lang.T(ru: "Не удалось создать профиль: ", en: "Failed to create profile: ") + ex.Message; result.Rows.Add(row); result.SkippedWalls++; continue; }
+                { row.Status = QUANOVIO.Shared.Lang.T("Не удалось создать профиль: ", "Failed to create profile: ") + ex.Message; result.Rows.Add(row); result.SkippedWalls++; continue; }
             }
             if (sketch == null)
-            { row.Status = QUANOVIO.Shared.Lang.T(ru: "Нет профиля стены.", en: "No wall profile."); result.Rows.Add(row); result.SkippedWalls++; continue; }
+            { row.Status = QUANOVIO.Shared.Lang.T("Нет профиля стены.", "No wall profile."); result.Rows.Add(row); result.SkippedWalls++; continue; }
 
             // Геометрия стены в системе оси: t (вдоль оси), z
             Plane wallPlane = sketch.SketchPlane.GetPlane();
@@ -171,7 +171,7 @@ public static partial class OpeningCutService
                 else
                 {
                     CutOpening spec = pick == CutResult.Double
-                        ? CreateDoubleCutSpec(false, sm0l, sm1l, szmn, szmx, 0d, 0d, 0d, szmn2, szmx2, sharedSym, sharedHost)
+                        ? CreateCornerCutSpec(false, sm0l, sm1l, szmn, szmx, 0d, 0d, 0d, szmn2, szmx2, sharedSym, sharedHost)
                         : CreateSideCutSpec(false, sm0l, sm1l, szmn, szmx, 0d, 0d, 0d, toSol, sm0, sm1);
                     if (spec == null)
                     {
@@ -233,7 +233,7 @@ public static partial class OpeningCutService
                 {
                     double r = fi.Rotation;
                     CutOpening spec = pick == CutResult.Double
-                        ? CreateDoubleCutSpec(true, tC - r, tC + r, zC - r, zC + r, tC, zC, r, fzmn, fzmx, fsym, fhost)
+                        ? CreateCornerCutSpec(true, tC - r, tC + r, zC - r, zC + r, tC, zC, r, fzmn, fzmx, fsym, fhost)
                         : CreateSideCutSpec(true, tC - r, tC + r, zC - r, zC + r, tC, zC, r, toSol, fsym0, fsym1);
                     if (spec == null)
                     {
@@ -251,7 +251,7 @@ public static partial class OpeningCutService
 
             // Overlapping inside cuts are merged into one loop. Circle-only, rectangle-only and
             // mixed groups each use a different builder.
-            foreach (List<CutSegment> G in GroupOverlappingCuts(exList))
+            foreach (List<CutSegment> G in ChainCurvesToPoints(exList))
             {
                 if (G.Count == 1)
                 {
@@ -286,8 +286,8 @@ public static partial class OpeningCutService
             if (cuts.Count == 0 && external.Count == 0)
             {
                 row.Status = overlapCnt > 0
-                    ? QUANOVIO.Shared.Lang.T(ru: "Пропуск: вырезы уже включены в профиль (Overlap).", en: "Skipped: openings already included in profile (Overlap).")
-                    : QUANOVIO.Shared.Lang.T(ru: "Пропуск: вырезов не получилось ни в один профиль.", en: "Skipped: no cuts could be resolved.");
+                    ? QUANOVIO.Shared.Lang.T("Пропуск: вырезы уже включены в профиль (Overlap).", "Skipped: openings already included in profile (Overlap).")
+                    : QUANOVIO.Shared.Lang.T("Пропуск: вырезов не получилось ни в один профиль.", "Skipped: no cuts could be resolved.");
                 result.Rows.Add(row);
                 result.SkippedWalls++;
                 continue;
@@ -311,7 +311,7 @@ public static partial class OpeningCutService
                 // before any cut is drawn.
                 sketch = doc.GetElement(sketch.Id) as Sketch;
                 if (sketch == null)
-                { row.Status = QUANOVIO.Shared.Lang.T(ru: "Проёмов для вырезов нет.", en: "No openings for cuts."); result.Rows.Add(row); result.SkippedWalls++; continue; }
+                { row.Status = QUANOVIO.Shared.Lang.T("Проёмов для вырезов нет.", "No openings for cuts."); result.Rows.Add(row); result.SkippedWalls++; continue; }
             }
 
             int converted = 0;
@@ -368,13 +368,13 @@ public static partial class OpeningCutService
             // processed.
             if (converted == 0)
             {
-                row.Status = QUANOVIO.Shared.Lang.T(ru: "Вырезы не применены:", en: "Cuts not applied:") + note2;
+                row.Status = QUANOVIO.Shared.Lang.T("Вырезы не применены:", "Cuts not applied:") + note2;
                 result.SkippedWalls++;
             }
             else
             {
-                row.Status = string.Format(QUANOVIO.Shared.Lang.T(ru: "OK: {0} конт.", en: "OK: {0} profiles"), converted);
-                if (overlapCnt > 0) row.Status += string.Format(QUANOVIO.Shared.Lang.T(ru: ", {0} в профиле", en: ", {0} in profile"), overlapCnt) + note2 + ".";
+                row.Status = string.Format(QUANOVIO.Shared.Lang.T("OK: {0} конт.", "OK: {0} profiles"), converted);
+                if (overlapCnt > 0) row.Status += string.Format(QUANOVIO.Shared.Lang.T(", {0} в профиле", ", {0} in profile"), overlapCnt) + note2 + ".";
                 result.ConvertedWalls++;
                 result.ConvertedOpenings += converted;
             }

@@ -31,7 +31,7 @@ namespace QUANOVIO.AutoOpening
             // 0.164 ft. Without options the clearance is 0.
             double c = (opt != null ? opt.ClearanceMm : 0) / 304.8;
             var cutWallIds = new HashSet<ElementId>();
-            bool replaceExisting = opt != null && opt.Existing == ExistingHandling.Replace;
+            bool replaceExisting = opt != null && opt.Existing == ExistingMode.Overwrite;
 
             // 'Replace existing openings' - delete the openings along the selected walls
             // first, then cut anew below. Otherwise remember what is already there.
@@ -405,7 +405,7 @@ namespace QUANOVIO.AutoOpening
 
             int placed = 0, rectCount = 0;
             var cutWallIds = new HashSet<ElementId>();
-            bool replaceExisting = opt != null && opt.Existing == ExistingHandling.Replace;
+            bool replaceExisting = opt != null && opt.Existing == ExistingMode.Overwrite;
 
             // 'Replace existing openings' - delete the openings along the selected walls
             // first, then cut anew below. Otherwise remember what is already there.

@@ -43,7 +43,7 @@ namespace QUANOVIO.AutoWall
                 MatchedCount = 0;
                 var moves = RevisionUtilities.FilterBySource(
                     walls.Where(w => !w.wall.IsStackedWallMember).ToList(),
-                    w => w.record.layerName,
+                    w => w.record.wallTypeName,
                     cadLinkSource.FilePath, applyMode, contextName, Resources.Strings.hD());
                 if (moves == null) return;
                 MatchedCount = moves.Count;

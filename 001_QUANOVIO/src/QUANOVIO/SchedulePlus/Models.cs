@@ -203,6 +203,10 @@ namespace QUANOVIO.SchedulePlus
         /// of a grouped user field's key.</summary>
         public const string UserTagPrefix = " (User:";
 
+        /// <summary>Tag heads: "s" + GUID for a shared parameter, "g" + group TypeId otherwise.</summary>
+        public const string SharedGroupTag = "s";
+        public const string GroupTag = "g";
+
         /// <summary>Key of a user field qualified with its group tag; without a tag, or for a
         /// non-user kind, the plain suffixed key.</summary>
         public static string Make(string name, ParamKind kind, string tag)

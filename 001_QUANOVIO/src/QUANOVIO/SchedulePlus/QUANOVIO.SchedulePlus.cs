@@ -392,7 +392,7 @@ namespace QUANOVIO.SchedulePlus
 							targetIds.Add(ToElementId(deletedElementId));
 						}
 					}
-					writer.Exclusions.A(document, targetIds);
+					writer.Exclusions.CheckOutElements(document, targetIds);
 				}
 				catch
 				{
@@ -566,7 +566,7 @@ namespace QUANOVIO.SchedulePlus
 				}
 				if (writer.Exclusions.Count > 0)
 				{
-					message = message + Resources.Strings.aC() + writer.Exclusions.A();
+					message = message + Resources.Strings.aC() + writer.Exclusions.BuildSummary();
 				}
 				if (writer.SkippedCount > 0)
 				{

@@ -15,10 +15,6 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr hWnd);
-        [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-        [DllImport("user32.dll")] private static extern bool IsIconic(IntPtr hWnd);
-
         private void ImportFiles(object s, RoutedEventArgs e)
         {
             // Multi-select - one or many *.ppsched.json files merge into the config list.

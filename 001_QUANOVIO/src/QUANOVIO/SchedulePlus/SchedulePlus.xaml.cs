@@ -15,12 +15,6 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
-        static extern bool SetForegroundWindow(IntPtr hWnd);
-        [DllImport("user32.dll", EntryPoint = "ShowWindow")]
-        static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-        [DllImport("user32.dll", EntryPoint = "IsIconic")]
-        extern static bool IsIconic(IntPtr hWnd);
 
         private void ImportExcelSheets(string filePath, List<string> sheetNames)
         {
@@ -441,20 +435,6 @@ namespace QUANOVIO.SchedulePlus
             }
 
             return false;
-        }
-
-        private static int CountDecimals(string ba)
-        {
-            if (string.IsNullOrEmpty(ba)) return 0;
-            int bb = ba.IndexOf('.');
-            if (bb < 0) return 0;
-
-            int bc = 0;
-            // Counts the digits right after the first '.' and stops at the first non-digit.
-            // "1.25mm" gives 2, while "1,5" has no '.' and gives 0.
-            for (int bd = bb + 1; bd < ba.Length && char.IsDigit(ba[bd]); bd++)
-                bc++;
-            return bc;
         }
     }
 }

@@ -14,15 +14,6 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow
     {
-        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
-        private static extern bool SetForegroundWindow(nint hWnd);
-
-        [DllImport("user32.dll", EntryPoint = "ShowWindow")]
-        private static extern bool ShowWindow(nint hWnd, int command);
-
-        [DllImport("user32.dll", EntryPoint = "IsIconic")]
-        private static extern bool IsIconic(nint hWnd);
-
         private List<string> GetExportParameterNames()
         {
             // Material parameters, when present, are returned as they are, without the default

@@ -23,15 +23,6 @@ namespace QUANOVIO.SchedulePlus
     /// </summary>
     public partial class SchedulePlusWindow : Window
     {
-        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
-        private static extern bool SetForegroundWindow(IntPtr hWnd);
-
-        [DllImport("user32.dll", EntryPoint = "ShowWindow")]
-        private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-
-        [DllImport("user32.dll", EntryPoint = "IsIconic")]
-        private static extern bool IsIconic(IntPtr hWnd);
-
         #region DataTable 编辑辅助
 
         /// <summary>

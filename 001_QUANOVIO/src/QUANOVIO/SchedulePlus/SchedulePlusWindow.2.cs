@@ -14,12 +14,6 @@ namespace QUANOVIO.SchedulePlus
         /// <summary>
         /// Win32 calls that act on a window by its native handle (nint HWND).
         /// </summary>
-        [DllImport("user32.dll")]
-        private static extern bool SetForegroundWindow(nint hWnd);
-
-        [DllImport("user32.dll")]
-        private static extern bool ShowWindow(nint hWnd, int nCmdShow);
-
         private void RefreshReserveUi()
         {
             // Named XAML elements stay null until InitializeComponent has run. An early call does
@@ -136,8 +130,8 @@ namespace QUANOVIO.SchedulePlus
             }
 
             this.OptionLabelText.Text = (this.reservationPlan.DoLoad ? (isScreen ? (this.reservationPlan.LoadIsMto
-                ? Lang.T($"Will load {this.mtoCategoryItems.Count((CategoryItem item) => item.IsChecked)} mTo categories.", $"Will load {this.mtoCategoryItems.Count((CategoryItem item) => item.IsChecked)} mTo categories.")
-                : Lang.T($"Will load 2 of {this.categoryItems.Count((CategoryItem item) => item.IsChecked)} Sch categories and 1 of {this.parameterItems.Count} types.", $"Will load 2 of {this.categoryItems.Count((CategoryItem item) => item.IsChecked)} Sch categories and 1 of {this.parameterItems.Count} types.")) : "") : Lang.T("No category/type selection needed for file or native schedule reservation.", "No category/type selection needed for file or native schedule reservation."));
+                ? Lang.T($"Will load {this.mtoCategoryItems.Count((CategoryItem item) => item.IsSelected)} mTo categories.", $"Will load {this.mtoCategoryItems.Count((CategoryItem item) => item.IsSelected)} mTo categories.")
+                : Lang.T($"Will load 2 of {this.categoryItems.Count((CategoryItem item) => item.IsSelected)} Sch categories and 1 of {this.parameterItems.Count} types.", $"Will load 2 of {this.categoryItems.Count((CategoryItem item) => item.IsSelected)} Sch categories and 1 of {this.parameterItems.Count} types.")) : "") : Lang.T("No category/type selection needed for file or native schedule reservation.", "No category/type selection needed for file or native schedule reservation."));
             this.ProgressText.Text = (!isSchedules ? (this.reservationPlan.DoNativeSchedule
                 ? ((!this.reservationPlan.ScheduleIsMaterialTakeoff)
                     ? Lang.T($"Native Schedule 1 of {this.reservationPlan.ScheduleJobs.Count}", $"Native Schedule 1 of {this.reservationPlan.ScheduleJobs.Count}")

@@ -77,10 +77,10 @@ namespace QUANOVIO.SchedulePlus
             // empty included.
             if (string.IsNullOrEmpty(basePath) || string.IsNullOrEmpty(profName))
                 return basePath;
-            string dir = Path.GetDirectoryName(basePath) ?? QUANOVIO.Resources.Strings.p();
+            string dir = Path.GetDirectoryName(basePath) ?? global::Resources.Strings.p();
             string baseName = Path.GetFileNameWithoutExtension(basePath);
             string ext = Path.GetExtension(basePath);
-            return Path.Combine(dir, baseName + QUANOVIO.Resources.Strings.dW() + SanitizeFileName(profName) + ext);
+            return Path.Combine(dir, baseName + global::Resources.Strings.dW() + SanitizeFileName(profName) + ext);
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace QUANOVIO.SchedulePlus
                 return s;
             // Keeps maxLength - 1 characters, at least one, trims trailing spaces, then appends
             // the suffix. For example, "Schedule" with maxLength 5 keeps "Sche".
-            return s.Substring(0, System.Math.Max(1, maxLength - 1)).TrimEnd() + QUANOVIO.Resources.Strings.le();
+            return s.Substring(0, System.Math.Max(1, maxLength - 1)).TrimEnd() + global::Resources.Strings.le();
         }
 
         private static string SanitizeFileName(string s)
@@ -242,7 +242,7 @@ namespace QUANOVIO.SchedulePlus
             int matched = 0;
             for (int i = 0; i < predicted.Length && i < dt.Columns.Count; i++)
             {
-                string p = (predicted[i] ?? QUANOVIO.Resources.Strings.p()).Trim();
+                string p = (predicted[i] ?? global::Resources.Strings.p()).Trim();
                 if (p.Length == 0) continue;
                 if (!string.Equals(p, dt.Columns[i].ColumnName, StringComparison.OrdinalIgnoreCase))
                     return false;
@@ -286,14 +286,14 @@ namespace QUANOVIO.SchedulePlus
                     // 1-based index.
                     string name = (c < rawHeaders.Count && !string.IsNullOrWhiteSpace(rawHeaders[c]))
                         ? rawHeaders[c]
-                        : QUANOVIO.Resources.Strings.Bgz() + (c + 1);
+                        : global::Resources.Strings.Bgz() + (c + 1);
                     string baseName = name;
                     int dup = 2;
                     // DataTable rejects duplicate column names, so repeats get a counter starting
                     // at 2 placed between the resource affixes. The set ignores case, so names
                     // that differ only in case are numbered too.
                     while (!seen.Add(name))
-                        name = baseName + QUANOVIO.Resources.Strings.HG() + (dup++) + QUANOVIO.Resources.Strings.bA();
+                        name = baseName + global::Resources.Strings.HG() + (dup++) + global::Resources.Strings.bA();
                     dt.Columns.Add(name, typeof(string));
                 }
                 bool headerChecked = false;
@@ -303,10 +303,10 @@ namespace QUANOVIO.SchedulePlus
                     bool anyNonEmpty = false;
                     for (int c = 0; c < totalCols; c++)
                     {
-                        string s = QUANOVIO.Resources.Strings.p();
+                        string s = global::Resources.Strings.p();
                         // A cell that throws keeps the default text, so one bad cell does not lose
                         // the row.
-                        try { s = vs.GetCellText(SectionType.Body, r, c) ?? QUANOVIO.Resources.Strings.p(); } catch { }
+                        try { s = vs.GetCellText(SectionType.Body, r, c) ?? global::Resources.Strings.p(); } catch { }
                         vals[c] = s;
                         if (s.Length > 0) anyNonEmpty = true;
                     }
@@ -383,10 +383,10 @@ namespace QUANOVIO.SchedulePlus
             string note = label;
             if (!string.IsNullOrWhiteSpace(note))
             {
-                string tagged = ExtractRelevantLines(note).Replace(QUANOVIO.Resources.Strings.gh(), QUANOVIO.Resources.Strings.aC());
+                string tagged = ExtractRelevantLines(note).Replace(global::Resources.Strings.gh(), global::Resources.Strings.aC());
                 if (!string.IsNullOrWhiteSpace(tagged))
                 {
-                    fieldNames.Add(QUANOVIO.Resources.Strings.BHa() + tagged.Replace(QUANOVIO.Resources.Strings.aC(), QUANOVIO.Resources.Strings.BHB()));
+                    fieldNames.Add(global::Resources.Strings.BHa() + tagged.Replace(global::Resources.Strings.aC(), global::Resources.Strings.BHB()));
                 }
             }
             pendingCount++;
@@ -438,26 +438,26 @@ namespace QUANOVIO.SchedulePlus
             if (createError != null)
             {
                 report.AppendLine();
-                report.AppendLine(QUANOVIO.Resources.Strings.aPG() + createError);
+                report.AppendLine(global::Resources.Strings.aPG() + createError);
                 report.AppendLine(Lang.T("Open Revit Journal for detailed log", "ดู Revit Journal เพื่อดูรายละเอียด"));
             }
             report.AppendLine();
-            report.AppendLine(Lang.T("Elapsed: " + elapsedSeconds.ToString(QUANOVIO.Resources.Strings.Uc()) + " seconds", "\u0E43\u0E0A\u0E49\u0E40\u0E27\u0E25\u0E32: " + elapsedSeconds.ToString(QUANOVIO.Resources.Strings.Uc()) + " \u0E27\u0E34\u0E19\u0E32\u0E17\u0E35"));
+            report.AppendLine(Lang.T("Elapsed: " + elapsedSeconds.ToString(global::Resources.Strings.Uc()) + " seconds", "\u0E43\u0E0A\u0E49\u0E40\u0E27\u0E25\u0E32: " + elapsedSeconds.ToString(global::Resources.Strings.Uc()) + " \u0E27\u0E34\u0E19\u0E32\u0E17\u0E35"));
             if (createError != null)
             {
-                statusText.Text = Lang.T(QUANOVIO.Resources.Strings.BHm(), QUANOVIO.Resources.Strings.BHN());
+                statusText.Text = Lang.T(global::Resources.Strings.BHm(), global::Resources.Strings.BHN());
             }
             else if (success)
             {
-                statusText.Text = Lang.T(QUANOVIO.Resources.Strings.BHl(), QUANOVIO.Resources.Strings.BHM());
+                statusText.Text = Lang.T(global::Resources.Strings.BHl(), global::Resources.Strings.BHM());
             }
             else if (schedulesCount > 0)
             {
-                statusText.Text = Lang.T("Cancelled — " + schedulesCount + " schedule(s) completed in " + elapsedSeconds.ToString(QUANOVIO.Resources.Strings.Uc()) + " seconds", "\u0E22\u0E01\u0E40\u0E25\u0E34\u0E01 — \u0E2A\u0E23\u0E49\u0E32\u0E07\u0E44\u0E14\u0E49 " + schedulesCount + " \u0E25\u0E34\u0E2A\u0E15\u0E4C \u0E43\u0E19 " + elapsedSeconds.ToString(QUANOVIO.Resources.Strings.Uc()) + " \u0E27\u0E34\u0E19\u0E32\u0E17\u0E35");
+                statusText.Text = Lang.T("Cancelled — " + schedulesCount + " schedule(s) completed in " + elapsedSeconds.ToString(global::Resources.Strings.Uc()) + " seconds", "\u0E22\u0E01\u0E40\u0E25\u0E34\u0E01 — \u0E2A\u0E23\u0E49\u0E32\u0E07\u0E44\u0E14\u0E49 " + schedulesCount + " \u0E25\u0E34\u0E2A\u0E15\u0E4C \u0E43\u0E19 " + elapsedSeconds.ToString(global::Resources.Strings.Uc()) + " \u0E27\u0E34\u0E19\u0E32\u0E17\u0E35");
             }
             else
             {
-                statusText.Text = Lang.T("Completed in " + elapsedSeconds.ToString(QUANOVIO.Resources.Strings.Uc()) + " seconds", "\u0E40\u0E2A\u0E23\u0E47\u0E08\u0E43\u0E19 " + elapsedSeconds.ToString(QUANOVIO.Resources.Strings.Uc()) + " \u0E27\u0E34\u0E19\u0E32\u0E17\u0E35");
+                statusText.Text = Lang.T("Completed in " + elapsedSeconds.ToString(global::Resources.Strings.Uc()) + " seconds", "\u0E40\u0E2A\u0E23\u0E47\u0E08\u0E43\u0E19 " + elapsedSeconds.ToString(global::Resources.Strings.Uc()) + " \u0E27\u0E34\u0E19\u0E32\u0E17\u0E35");
             }
             this.SetMessage(statusText.Text);
             if (exportedFiles.Count > 0)
@@ -489,9 +489,9 @@ namespace QUANOVIO.SchedulePlus
                 previewTables.Clear();
                 return;
             }
-            string exportDir = Path.GetDirectoryName(rawExportPath) ?? QUANOVIO.Resources.Strings.p();
+            string exportDir = Path.GetDirectoryName(rawExportPath) ?? global::Resources.Strings.p();
             string baseName = Path.GetFileNameWithoutExtension(rawExportPath);
-            string bannerPath = Path.Combine(exportDir, baseName + QUANOVIO.Resources.Strings.zu());
+            string bannerPath = Path.Combine(exportDir, baseName + global::Resources.Strings.zu());
             // A path that IsExcelPath accepts is split into one file per table, named base name +
             // separator + sanitized schedule name + extension. Any other path gets one combined
             // workbook at bannerPath.
@@ -503,7 +503,7 @@ namespace QUANOVIO.SchedulePlus
                     try
                     {
                         string safeSheetName = SchedulePlusWindow.SanitizeFileName(kv.Key);
-                        string filePath = Path.Combine(exportDir, baseName + QUANOVIO.Resources.Strings.dW() + safeSheetName + QUANOVIO.Resources.Strings.Xl());
+                        string filePath = Path.Combine(exportDir, baseName + global::Resources.Strings.dW() + safeSheetName + global::Resources.Strings.Xl());
                         ExcelHelper.Export(kv.Value, filePath);
                         exportedFiles.Add(filePath);
                         count++;
@@ -535,7 +535,7 @@ namespace QUANOVIO.SchedulePlus
                 {
                     try
                     {
-                        string filePath = Path.Combine(exportDir, baseName + QUANOVIO.Resources.Strings.dW() + SchedulePlusWindow.SanitizeFileName(kv.Key) + QUANOVIO.Resources.Strings.Xl());
+                        string filePath = Path.Combine(exportDir, baseName + global::Resources.Strings.dW() + SchedulePlusWindow.SanitizeFileName(kv.Key) + global::Resources.Strings.Xl());
                         ExcelHelper.Export(kv.Value, filePath);
                         exportedFiles.Add(filePath);
                         done++;
@@ -555,11 +555,11 @@ namespace QUANOVIO.SchedulePlus
             // Rows with a blank field name are dropped. A null row list gives an empty filter
             // list.
             return (from r in filterRows ?? new List<FilterRowModel>()
-                    where !string.IsNullOrWhiteSpace(r.FieldName)
+                    where !string.IsNullOrWhiteSpace(r.SelectedField)
                     select new CreateNativeScheduleHandler.FilterSpec
                     {
-                        FieldName = r.FieldName,
-                        Condition = r.Condition
+                        FieldName = r.SelectedField,
+                        Condition = r.SelectedCondition
                     }).ToList();
         }
 

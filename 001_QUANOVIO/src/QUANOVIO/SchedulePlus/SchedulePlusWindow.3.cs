@@ -13,13 +13,6 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
-        static extern bool SetForegroundWindow(nint p0);
-        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "ShowWindow")]
-        static extern bool ShowWindow(nint p0, int p1);
-        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "IsIconic")]
-        static extern bool IsIconic(nint p0);
-
         /// <summary>
         /// Відкриває файл профілю розкладів, дає обрати розклади й ставить
         /// їх завантаження у план.

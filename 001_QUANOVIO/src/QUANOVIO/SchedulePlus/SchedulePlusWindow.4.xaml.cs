@@ -24,9 +24,6 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        [DllImport("user32.dll")] private static extern bool SetForegroundWindow(System.IntPtr p0);
-        [DllImport("user32.dll", EntryPoint = "ShowWindow")] private static extern bool ShowWindow(System.IntPtr p0, int p1);
-
         private void OnCategoryChecked(object sender, RoutedEventArgs e)
         {
             if (sender is CheckBox checkBox && checkBox.DataContext is CategoryItem item)

@@ -14,15 +14,6 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
-        private static extern bool SetForegroundWindow(nint windowHandle);
-
-        [DllImport("user32.dll", EntryPoint = "ShowWindow")]
-        private static extern bool ShowWindow(nint windowHandle, int command);
-
-        [DllImport("user32.dll", EntryPoint = "IsIconic")]
-        private static extern bool IsIconic(nint windowHandle);
-
         private static bool IsColumnValueBlank(DataGridRow row, DataGridColumn column)
         {
             // Only a cell holding the new-row marker counts as blank. A missing column or a lookup
@@ -33,7 +24,7 @@ namespace QUANOVIO.SchedulePlus
             try
             {
                 return drv.Row.Table.Columns.Contains(warning)
-                    && drv[warning]?.ToString() == QUANOVIO.SchedulePlus.Resources.Strings.NewRowMarker;
+                    && drv[warning]?.ToString() == global::Resources.Strings.NewRowMarker;
             }
             catch { return false; }
         }
@@ -261,7 +252,7 @@ namespace QUANOVIO.SchedulePlus
                 {
                     string text = drv[cn]?.ToString() ?? string.Empty;
                     // The new-row marker is copied as an empty cell.
-                    sb.Append(text == QUANOVIO.SchedulePlus.Resources.Strings.NewRowMarker ? string.Empty : text);
+                    sb.Append(text == global::Resources.Strings.NewRowMarker ? string.Empty : text);
                 }
                 previousRow = rowIndex;
             }
@@ -329,7 +320,7 @@ namespace QUANOVIO.SchedulePlus
                     // Cells that are already empty or hold the new-row marker are skipped, so they
                     // neither count as cleared nor mark the table changed.
                     if (currentValue != null && currentValue != DBNull.Value && currentValue.ToString().Length > 0
-                        && currentValue.ToString() != QUANOVIO.SchedulePlus.Resources.Strings.NewRowMarker)
+                        && currentValue.ToString() != global::Resources.Strings.NewRowMarker)
                         writable.Add(new KeyValuePair<DataRow, string>(drv.Row, cn));
                 }
             }

@@ -18,15 +18,6 @@ namespace QUANOVIO.SchedulePlus {
 
     public partial class SchedulePlusWindow : Window {
 
-        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
-        static extern bool SetForegroundWindow(IntPtr hWnd);
-
-        [DllImport("user32.dll", EntryPoint = "ShowWindow")]
-        static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-
-        [DllImport("user32.dll", EntryPoint = "IsIconic")]
-        static extern bool IsIconic(IntPtr hWnd);
-
         void PasteIntoGrid(DataGrid grid, bool isSchedule) {
             if (grid.IsReadOnly) return;
             try {
@@ -415,7 +406,7 @@ namespace QUANOVIO.SchedulePlus {
             // otherwise. With SkipUnchanged, rows equal to them are not written.
             applyToLinkedHandler.OriginalData = tabControl.SelectedIndex == 0 ? snapshotTable : linkedOriginalData;
             applyToLinkedHandler.SkipUnchanged = true;
-            AddCellValues(null);
+            AddCellValues((List<KeyValuePair<DataRow, string>>)null);
             // The wait cursor is left on when this method returns, because the queued event runs
             // after it.
             Mouse.OverrideCursor = Cursors.Wait;

@@ -14,12 +14,6 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        [DllImport("user32.dll")]
-        private static extern bool SetForegroundWindow(nint hWnd);
-
-        [DllImport("user32.dll")]
-        private static extern bool ShowWindow(nint hWnd, int nCmdShow);
-
         private void OnApplyClick3(object sender, RoutedEventArgs e)
         {
             // Ignores the click while an earlier apply request is still pending, so the handler's
@@ -108,7 +102,7 @@ namespace QUANOVIO.SchedulePlus
             // main-tab apply.
             if (!isMainTab) applyToRevitHandler.IsMtoMode = true;
             else applyToRevitHandler.IsMtoMode = false;
-            AddCellValues(null);
+            AddCellValues((List<KeyValuePair<DataRow, string>>)null);
             // The busy flag is set only when Revit accepts the request. If it is rejected, Apply
             // stays usable.
             isDeliveryActive = SafeEvent.RaiseQueued(applyToRevitEvent) == Autodesk.Revit.UI.ExternalEventRequest.Accepted;

@@ -25,9 +25,6 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr hWnd);
-        [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-
         // Copies the given columns into the source rows from the target rows that share the same count/level key.
         // Returns the number of source rows without a match, -1 or -2 when a table or key column is missing.
         private static int SyncTableRows(DataTable sourceTable, DataTable targetTable, string[] transferColumns, bool matchLevel, out int stagedKeyMatchedCount)

@@ -27,15 +27,6 @@ public partial class SchedulePlusWindow : Window
 {
     #region WIN32 UTIL
 
-    [DllImport("user32.dll")]
-    private static extern bool SetForegroundWindow(IntPtr hWnd);
-
-    [DllImport("user32.dll")]
-    private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-
-    [DllImport("user32.dll")]
-    private static extern bool IsIconic(IntPtr hWnd);
-
     #endregion
 
     // A value such as "161.9 mm" or "203.49 m²" is a number + unit. To compare by value, pull the

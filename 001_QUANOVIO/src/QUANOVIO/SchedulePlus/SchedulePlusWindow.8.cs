@@ -25,10 +25,6 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : System.Windows.Window
     {
-        [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint h);
-        [DllImport("user32.dll")] private static extern bool ShowWindow(nint h, int n);
-        [DllImport("user32.dll")] private static extern bool IsIconic(nint h);
-
         // ════ INIT ═════════════════════════════════════════════════════════
 
         private void LoadSchedules(

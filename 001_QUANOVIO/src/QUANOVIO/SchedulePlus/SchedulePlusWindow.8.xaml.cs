@@ -13,12 +13,6 @@ namespace QUANOVIO.SchedulePlus
 {
 public partial class SchedulePlusWindow : Window
 {
-    [DllImport("user32.dll")]
-    private static extern bool SetForegroundWindow(IntPtr hWnd);
-
-    [DllImport("user32.dll")]
-    private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-
     private static bool ColumnNamesMatch(DataTable first, DataTable second)
     {
         // Returns false if either table is null, including when both are null.

@@ -16,10 +16,6 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        [DllImport("user32.dll")]    private static extern bool SetForegroundWindow(IntPtr h);
-        [DllImport("user32.dll")]    private static extern bool ShowWindow(IntPtr h,int n);
-        [DllImport("user32.dll")]    private static extern bool IsIconic(IntPtr h);
-
         private void SelectCategoriesFromSchedules(Document d, List<ViewSchedule> csl)
         {
             try

@@ -14,19 +14,13 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern bool SetForegroundWindow(IntPtr hWnd);
-
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-
         // ---------- Filters ----------
 
         private void OnToggleFiltersClick(object sender, RoutedEventArgs e)
         {
             filtersVisible = !filtersVisible;
             FilterPanel.Visibility = filtersVisible ? Visibility.Visible : Visibility.Collapsed;
-            SixthButton.Content = filtersVisible ? Lang.T(Resources.Strings.BqT(), Resources.Strings.Bqt()) : Lang.T(Resources.Strings.BqS(), Resources.Strings.Bqs());
+            SixthButton.Content = filtersVisible ? Lang.T(global::Resources.Strings.BqT(), global::Resources.Strings.Bqt()) : Lang.T(global::Resources.Strings.BqS(), global::Resources.Strings.Bqs());
             // Fields, values and phase options are reloaded only when the panel is opened, not
             // when it is hidden.
             if (filtersVisible)
@@ -48,7 +42,7 @@ namespace QUANOVIO.SchedulePlus
                     int idx = (int)tag;
                     if (idx < filterRows.Count)
                     {
-                        filterRows[idx].SelectedField = Resources.Strings.adZ();
+                        filterRows[idx].SelectedField = global::Resources.Strings.adZ();
                         filterRows[idx].SelectedCondition = FilterOperators.GetDefaultOperatorLabel();
                         filterRows[idx].Value = string.Empty;
                         // Resetting ItemsSource rebuilds the row controls so the cleared values
@@ -67,7 +61,7 @@ namespace QUANOVIO.SchedulePlus
             DataGrid grid = ActiveGrid;
             if (table == null)
             {
-                SetMessage(Lang.T(Resources.Strings.BqU(), Resources.Strings.Bqu()));
+                SetMessage(Lang.T(global::Resources.Strings.BqU(), global::Resources.Strings.Bqu()));
                 return;
             }
 
@@ -88,18 +82,18 @@ namespace QUANOVIO.SchedulePlus
                 // Hidden rows are derived from the count, e.g. 120 rows with 45 shown gives 75
                 // hidden.
                 int hidden  = totalBefore - showing;
-                string numberFormat = Resources.Strings.zJ();
+                string numberFormat = global::Resources.Strings.zJ();
                 if (string.IsNullOrEmpty(filter))
                 {
-                    ParameterTitleText.Text = Lang.T(Resources.Strings.BqV(), Resources.Strings.Bqv());
-                    DetailText2.Text = Lang.T(totalBefore.ToString(numberFormat) + Resources.Strings.zj(), totalBefore.ToString(numberFormat) + Resources.Strings.zK());
+                    ParameterTitleText.Text = Lang.T(global::Resources.Strings.BqV(), global::Resources.Strings.Bqv());
+                    DetailText2.Text = Lang.T(totalBefore.ToString(numberFormat) + global::Resources.Strings.zj(), totalBefore.ToString(numberFormat) + global::Resources.Strings.zK());
                 }
                 else
                 {
-                    ParameterTitleText.Text = Lang.T(Resources.Strings.BqW() + hidden.ToString(numberFormat) + Resources.Strings.Bqw(), hidden.ToString(numberFormat) + Resources.Strings.BqX());
+                    ParameterTitleText.Text = Lang.T(global::Resources.Strings.BqW() + hidden.ToString(numberFormat) + global::Resources.Strings.Bqw(), hidden.ToString(numberFormat) + global::Resources.Strings.BqX());
                     DetailText2.Text = Lang.T(
-                        showing.ToString(numberFormat) + Resources.Strings.eP() + totalBefore.ToString(numberFormat) + Resources.Strings.Bqx(),
-                        showing.ToString(numberFormat) + Resources.Strings.eP() + totalBefore.ToString(numberFormat) + Resources.Strings.BqY());
+                        showing.ToString(numberFormat) + global::Resources.Strings.eP() + totalBefore.ToString(numberFormat) + global::Resources.Strings.Bqx(),
+                        showing.ToString(numberFormat) + global::Resources.Strings.eP() + totalBefore.ToString(numberFormat) + global::Resources.Strings.BqY());
                 }
                 UpdateFilterCount();
                 UpdateSummaries();
@@ -109,17 +103,17 @@ namespace QUANOVIO.SchedulePlus
                 string currentCfg = SaveScheduleFilters();
                 string msg = !string.IsNullOrEmpty(filter)
                     ? Lang.T(
-                        Resources.Strings.Bqy() + showing.ToString(numberFormat) + Resources.Strings.aGN() + totalBefore.ToString(numberFormat) + Resources.Strings.BqZ(),
-                        Resources.Strings.Bqz() + showing.ToString(numberFormat) + Resources.Strings.aGN() + totalBefore.ToString(numberFormat) + Resources.Strings.zK())
-                    : Lang.T(Resources.Strings.BRA(), Resources.Strings.BRa());
+                        global::Resources.Strings.Bqy() + showing.ToString(numberFormat) + global::Resources.Strings.aGN() + totalBefore.ToString(numberFormat) + global::Resources.Strings.BqZ(),
+                        global::Resources.Strings.Bqz() + showing.ToString(numberFormat) + global::Resources.Strings.aGN() + totalBefore.ToString(numberFormat) + global::Resources.Strings.zK())
+                    : Lang.T(global::Resources.Strings.BRA(), global::Resources.Strings.BRa());
                 SetMessage(msg + currentCfg);
             }
             catch (Exception ex)
             {
                 // Errors are shown both in the status line and in the title so the failure stays
                 // visible after later messages.
-                SetMessage(Lang.T(Resources.Strings.BRB() + ex.Message, Resources.Strings.BRb() + ex.Message));
-                ParameterTitleText.Text = Lang.T(Resources.Strings.BRB() + ex.Message, Resources.Strings.BRb() + ex.Message);
+                SetMessage(Lang.T(global::Resources.Strings.BRB() + ex.Message, global::Resources.Strings.BRb() + ex.Message));
+                ParameterTitleText.Text = Lang.T(global::Resources.Strings.BRB() + ex.Message, global::Resources.Strings.BRb() + ex.Message);
             }
         }
 
@@ -130,7 +124,7 @@ namespace QUANOVIO.SchedulePlus
             filterSuspended = false;
             foreach (FilterRowModel row in filterRows)
             {
-                row.SelectedField = Resources.Strings.adZ();
+                row.SelectedField = global::Resources.Strings.adZ();
                 row.SelectedCondition = FilterOperators.GetDefaultOperatorLabel();
                 row.Value = string.Empty;
             }
@@ -146,15 +140,15 @@ namespace QUANOVIO.SchedulePlus
                 ActiveGrid.ItemsSource = null;
                 ActiveGrid.ItemsSource = table.DefaultView;
             }
-            ParameterTitleText.Text = Lang.T(Resources.Strings.BRC(), Resources.Strings.BRc());
+            ParameterTitleText.Text = Lang.T(global::Resources.Strings.BRC(), global::Resources.Strings.BRc());
             DetailText2.Text = table != null
                 ? Lang.T(
-                    table.Rows.Count.ToString(Resources.Strings.zJ()) + Resources.Strings.zj(),
-                    table.Rows.Count.ToString(Resources.Strings.zJ()) + Resources.Strings.zK())
+                    table.Rows.Count.ToString(global::Resources.Strings.zJ()) + global::Resources.Strings.zj(),
+                    table.Rows.Count.ToString(global::Resources.Strings.zJ()) + global::Resources.Strings.zK())
                 : string.Empty;
             UpdateFilterCount();
             UpdateSummaries();
-            SetMessage(Lang.T(Resources.Strings.BRC(), Resources.Strings.BRc()) + SaveScheduleFilters());
+            SetMessage(Lang.T(global::Resources.Strings.BRC(), global::Resources.Strings.BRc()) + SaveScheduleFilters());
         }
 
         private string SaveScheduleFilters()
@@ -174,7 +168,7 @@ namespace QUANOVIO.SchedulePlus
                 // does not show it.
                 SaveConfigs();
                 RefreshProfileList();
-                return Lang.T(Resources.Strings.BRD() + pass.ProfileName + Resources.Strings.BRd(), Resources.Strings.BRE() + pass.ProfileName + Resources.Strings.Bv());
+                return Lang.T(global::Resources.Strings.BRD() + pass.ProfileName + global::Resources.Strings.BRd(), global::Resources.Strings.BRE() + pass.ProfileName + global::Resources.Strings.Bv());
             }
             catch { return string.Empty; }
         }
@@ -183,7 +177,7 @@ namespace QUANOVIO.SchedulePlus
         {
             if (filterRows == null) return;
             int cnt = filterRows.Count(DelegateCache2.FilterRowFilter04 ?? (DelegateCache2.FilterRowFilter04 = new Func<FilterRowModel, bool>(DelegateCache2.Instance.HasFilterField2)));
-            FilterCountText2.Text = Lang.T($"{cnt}{Resources.Strings.BRe()}", $"{cnt}{Resources.Strings.BRF()}");
+            FilterCountText2.Text = Lang.T($"{cnt}{(global::Resources.Strings.BRe())}", $"{cnt}{(global::Resources.Strings.BRF())}");
         }
 
         // ---------- Внутренняя механика фильтра ----------
@@ -196,7 +190,7 @@ namespace QUANOVIO.SchedulePlus
             // The placeholder comes first so "no field" is always an option in every row.
             List<string> availableFields = new List<string>
             {
-                Resources.Strings.adZ()
+                global::Resources.Strings.adZ()
             };
             availableFields.AddRange(
                 table.Columns.Cast<DataColumn>()
@@ -212,7 +206,7 @@ namespace QUANOVIO.SchedulePlus
                 string selectedField = row.SelectedField;
                 row.AvailableFields = new List<string>(availableFields);
                 // A field that is no longer a column of this table falls back to the placeholder.
-                row.SelectedField = availableFields.Contains(selectedField) ? selectedField : Resources.Strings.adZ();
+                row.SelectedField = availableFields.Contains(selectedField) ? selectedField : global::Resources.Strings.adZ();
                 LoadFieldValues(row);
             }
 
@@ -271,7 +265,7 @@ namespace QUANOVIO.SchedulePlus
             // When the table has this flag column, matching is done in code per row and the
             // expression passed in is not used; only tables without the column get the expression
             // as their RowFilter.
-            if (!table.Columns.Contains(Resources.Strings.Biz()))
+            if (!table.Columns.Contains(global::Resources.Strings.Biz()))
             {
                 // legacy: обычный фильтр без проверки по колонке — содержит условие, заданное пользователем
                 try
@@ -292,20 +286,20 @@ namespace QUANOVIO.SchedulePlus
                 // нет условий — все строки участвуют в показе
                 foreach (object objRow in table.Rows)
                 {
-                    ((DataRow)objRow)[Resources.Strings.Biz()] = true;
+                    ((DataRow)objRow)[global::Resources.Strings.Biz()] = true;
                 }
             }
             else
             {
                 foreach (DataRow row in table.Rows)
                 {
-                    row[Resources.Strings.Biz()] = MatchesAllRules(row, conditions);
+                    row[global::Resources.Strings.Biz()] = MatchesAllRules(row, conditions);
                 }
             }
 
             // The view filter is a fixed expression over the flag column, so it only hides the
             // right rows while every row's flag is kept current by the loops above.
-            table.DefaultView.RowFilter = Resources.Strings.Bqr();
+            table.DefaultView.RowFilter = global::Resources.Strings.Bqr();
         }
 
         private List<FilterRule2> BuildFilterRules(DataTable table)
@@ -314,13 +308,13 @@ namespace QUANOVIO.SchedulePlus
             foreach (FilterRowModel filterRow in filterRows ?? new List<FilterRowModel>())
             {
                 // The placeholder field means the row has no field chosen and adds no condition.
-                if (filterRow == null || filterRow.SelectedField == Resources.Strings.adZ()) continue;
+                if (filterRow == null || filterRow.SelectedField == global::Resources.Strings.adZ()) continue;
                 if (string.IsNullOrWhiteSpace(filterRow.SelectedField) || table == null || !table.Columns.Contains(filterRow.SelectedField)) continue;
                 string condition = FilterOperators.NormalizeOperator(filterRow.SelectedCondition);
                 string value = filterRow.Value ?? string.Empty;
                 // A condition with an empty value is dropped, except for the empty and not-empty
                 // operators, which need no value.
-                if (condition != Resources.Strings.Bbz() && condition != Resources.Strings.Bby() && string.IsNullOrEmpty(value)) continue;
+                if (condition != global::Resources.Strings.Bbz() && condition != global::Resources.Strings.Bby() && string.IsNullOrEmpty(value)) continue;
 
                 double number;
                 // The number is parsed once here so MatchesRule does not parse the filter value
@@ -361,9 +355,9 @@ namespace QUANOVIO.SchedulePlus
             }
             // This sentinel cell text counts as empty, for the empty and not-empty checks and for
             // every comparison below.
-            if (cellValue == Resources.Strings.SH()) cellValue = string.Empty;
-            if (filter.Unit == Resources.Strings.Bbz()) return string.IsNullOrEmpty(cellValue);
-            if (filter.Unit == Resources.Strings.Bby()) return !string.IsNullOrEmpty(cellValue);
+            if (cellValue == global::Resources.Strings.SH()) cellValue = string.Empty;
+            if (filter.Unit == global::Resources.Strings.Bbz()) return string.IsNullOrEmpty(cellValue);
+            if (filter.Unit == global::Resources.Strings.Bby()) return !string.IsNullOrEmpty(cellValue);
 
             string text = filter.Unit;
             double rowNum;
@@ -375,27 +369,27 @@ namespace QUANOVIO.SchedulePlus
                 double filterValue = filter.Value.Value;
                 // A tolerance of 1E-06 absorbs rounding: with filter 5, a cell of 5.0000005 counts
                 // as equal, and "greater" needs more than 5.000001.
-                if (text == Resources.Strings.BbU()) return Math.Abs(tableNumValue - filterValue) <= 1E-06;
-                if (text == Resources.Strings.Bbu()) return Math.Abs(tableNumValue - filterValue) > 1E-06;
-                if (text == Resources.Strings.BbX()) return tableNumValue > filterValue + 1E-06;
-                if (text == Resources.Strings.BbZ()) return tableNumValue >= filterValue - 1E-06;
-                if (text == Resources.Strings.BbW()) return tableNumValue < filterValue - 1E-06;
-                if (text == Resources.Strings.Bbx()) return tableNumValue <= filterValue + 1E-06;
+                if (text == global::Resources.Strings.BbU()) return Math.Abs(tableNumValue - filterValue) <= 1E-06;
+                if (text == global::Resources.Strings.Bbu()) return Math.Abs(tableNumValue - filterValue) > 1E-06;
+                if (text == global::Resources.Strings.BbX()) return tableNumValue > filterValue + 1E-06;
+                if (text == global::Resources.Strings.BbZ()) return tableNumValue >= filterValue - 1E-06;
+                if (text == global::Resources.Strings.BbW()) return tableNumValue < filterValue - 1E-06;
+                if (text == global::Resources.Strings.Bbx()) return tableNumValue <= filterValue + 1E-06;
             }
 
             // String comparisons are ordinal, so they are case-sensitive and culture-independent,
             // and "10" sorts before "9".
             string rawValue = filter.Key ?? string.Empty;
-            if (text == Resources.Strings.BbU()) return string.Equals(cellValue, rawValue, StringComparison.Ordinal);
-            if (text == Resources.Strings.Bbu()) return !string.Equals(cellValue, rawValue, StringComparison.Ordinal);
-            if (text == Resources.Strings.BbV()) return cellValue.IndexOf(rawValue, StringComparison.Ordinal) >= 0;
-            if (text == Resources.Strings.Bbw()) return cellValue.IndexOf(rawValue, StringComparison.Ordinal) < 0;
-            if (text == Resources.Strings.BbY()) return cellValue.StartsWith(rawValue, StringComparison.Ordinal);
-            if (text == Resources.Strings.Bbv()) return cellValue.EndsWith(rawValue, StringComparison.Ordinal);
-            if (text == Resources.Strings.BbX()) return string.Compare(cellValue, rawValue, StringComparison.Ordinal) > 0;
-            if (text == Resources.Strings.BbZ()) return string.Compare(cellValue, rawValue, StringComparison.Ordinal) >= 0;
-            if (text == Resources.Strings.BbW()) return string.Compare(cellValue, rawValue, StringComparison.Ordinal) < 0;
-            if (text == Resources.Strings.Bbx()) return string.Compare(cellValue, rawValue, StringComparison.Ordinal) <= 0;
+            if (text == global::Resources.Strings.BbU()) return string.Equals(cellValue, rawValue, StringComparison.Ordinal);
+            if (text == global::Resources.Strings.Bbu()) return !string.Equals(cellValue, rawValue, StringComparison.Ordinal);
+            if (text == global::Resources.Strings.BbV()) return cellValue.IndexOf(rawValue, StringComparison.Ordinal) >= 0;
+            if (text == global::Resources.Strings.Bbw()) return cellValue.IndexOf(rawValue, StringComparison.Ordinal) < 0;
+            if (text == global::Resources.Strings.BbY()) return cellValue.StartsWith(rawValue, StringComparison.Ordinal);
+            if (text == global::Resources.Strings.Bbv()) return cellValue.EndsWith(rawValue, StringComparison.Ordinal);
+            if (text == global::Resources.Strings.BbX()) return string.Compare(cellValue, rawValue, StringComparison.Ordinal) > 0;
+            if (text == global::Resources.Strings.BbZ()) return string.Compare(cellValue, rawValue, StringComparison.Ordinal) >= 0;
+            if (text == global::Resources.Strings.BbW()) return string.Compare(cellValue, rawValue, StringComparison.Ordinal) < 0;
+            if (text == global::Resources.Strings.Bbx()) return string.Compare(cellValue, rawValue, StringComparison.Ordinal) <= 0;
             // An operator that matches none of the above lets the row through.
             return true;
         }
@@ -407,93 +401,93 @@ namespace QUANOVIO.SchedulePlus
             // skipped.
             foreach (FilterRowModel filterRow in filterRows)
             {
-                if (filterRow.SelectedField == Resources.Strings.adZ()) continue;
+                if (filterRow.SelectedField == global::Resources.Strings.adZ()) continue;
                 if (!table.Columns.Contains(filterRow.SelectedField)) continue;
 
                 // The column name is wrapped in delimiters and its closing delimiter escaped so
                 // names with spaces or symbols stay valid in the expression.
-                string column = Resources.Strings.r() + EscapeColumnName(filterRow.SelectedField) + Resources.Strings.S();
+                string column = global::Resources.Strings.r() + EscapeColumnName(filterRow.SelectedField) + global::Resources.Strings.S();
                 string value = filterRow.Value ?? string.Empty;
                 string condition = FilterOperators.NormalizeOperator(filterRow.SelectedCondition);
 
-                if (condition == Resources.Strings.Bbz())
+                if (condition == global::Resources.Strings.Bbz())
                 {
-                    conditions.Add(Resources.Strings.Cb() + column + Resources.Strings.BRf() + column + Resources.Strings.BRG());
+                    conditions.Add(global::Resources.Strings.Cb() + column + global::Resources.Strings.BRf() + column + global::Resources.Strings.BRG());
                 }
-                else if (condition == Resources.Strings.Bby())
+                else if (condition == global::Resources.Strings.Bby())
                 {
-                    conditions.Add(Resources.Strings.Cb() + column + Resources.Strings.BRg() + column + Resources.Strings.BRH());
+                    conditions.Add(global::Resources.Strings.Cb() + column + global::Resources.Strings.BRg() + column + global::Resources.Strings.BRH());
                 }
                 else if (!string.IsNullOrEmpty(value))
                 {
                     // Quote characters in the value are replaced before it is placed inside the
                     // expression's string literal.
-                    string val = value.Replace(Resources.Strings.Bv(), Resources.Strings.BRh());
+                    string val = value.Replace(global::Resources.Strings.Bv(), global::Resources.Strings.BRh());
                     double ignoreNum;
 
-                    if (condition == Resources.Strings.BbU())
+                    if (condition == global::Resources.Strings.BbU())
                     {
-                        conditions.Add(column + Resources.Strings.BRI() + val + Resources.Strings.Bv());
+                        conditions.Add(column + global::Resources.Strings.BRI() + val + global::Resources.Strings.Bv());
                     }
-                    else if (condition == Resources.Strings.Bbu())
+                    else if (condition == global::Resources.Strings.Bbu())
                     {
-                        conditions.Add(column + Resources.Strings.BRi() + val + Resources.Strings.Bv());
+                        conditions.Add(column + global::Resources.Strings.BRi() + val + global::Resources.Strings.Bv());
                     }
-                    else if (condition == Resources.Strings.BbV())
+                    else if (condition == global::Resources.Strings.BbV())
                     {
-                        conditions.Add(column + Resources.Strings.BRJ() + val + Resources.Strings.BRj());
+                        conditions.Add(column + global::Resources.Strings.BRJ() + val + global::Resources.Strings.BRj());
                     }
-                    else if (condition == Resources.Strings.Bbw())
+                    else if (condition == global::Resources.Strings.Bbw())
                     {
-                        conditions.Add(Resources.Strings.BRK() + column + Resources.Strings.BRJ() + val + Resources.Strings.BRk());
+                        conditions.Add(global::Resources.Strings.BRK() + column + global::Resources.Strings.BRJ() + val + global::Resources.Strings.BRk());
                     }
-                    else if (condition == Resources.Strings.BbY())
+                    else if (condition == global::Resources.Strings.BbY())
                     {
-                        conditions.Add(column + Resources.Strings.BRL() + val + Resources.Strings.BRj());
+                        conditions.Add(column + global::Resources.Strings.BRL() + val + global::Resources.Strings.BRj());
                     }
-                    else if (condition == Resources.Strings.Bbv())
+                    else if (condition == global::Resources.Strings.Bbv())
                     {
-                        conditions.Add(column + Resources.Strings.BRJ() + val + Resources.Strings.Bv());
+                        conditions.Add(column + global::Resources.Strings.BRJ() + val + global::Resources.Strings.Bv());
                     }
-                    else if (condition == Resources.Strings.BbX())
+                    else if (condition == global::Resources.Strings.BbX())
                     {
                         // The ordering operators add a condition only when the value parses as a
                         // number; otherwise the condition is dropped from the expression, while
                         // MatchesRule would still compare it as text.
                         if (double.TryParse(value, out ignoreNum))
                         {
-                            conditions.Add(Resources.Strings.BRl() + column + Resources.Strings.BRM() + val);
+                            conditions.Add(global::Resources.Strings.BRl() + column + global::Resources.Strings.BRM() + val);
                         }
                     }
-                    else if (condition == Resources.Strings.BbW())
+                    else if (condition == global::Resources.Strings.BbW())
                     {
                         if (double.TryParse(value, out ignoreNum))
                         {
-                            conditions.Add(Resources.Strings.BRl() + column + Resources.Strings.BRm() + val);
+                            conditions.Add(global::Resources.Strings.BRl() + column + global::Resources.Strings.BRm() + val);
                         }
                     }
-                    else if (condition == Resources.Strings.BbZ())
+                    else if (condition == global::Resources.Strings.BbZ())
                     {
                         if (double.TryParse(value, out ignoreNum))
                         {
-                            conditions.Add(Resources.Strings.BRl() + column + Resources.Strings.BRN() + val);
+                            conditions.Add(global::Resources.Strings.BRl() + column + global::Resources.Strings.BRN() + val);
                         }
                     }
-                    else if (condition == Resources.Strings.Bbx())
+                    else if (condition == global::Resources.Strings.Bbx())
                     {
                         if (double.TryParse(value, out ignoreNum))
                         {
-                            conditions.Add(Resources.Strings.BRl() + column + Resources.Strings.BRn() + val);
+                            conditions.Add(global::Resources.Strings.BRl() + column + global::Resources.Strings.BRn() + val);
                         }
                     }
                 }
             }
-            return conditions.Count > 0 ? string.Join(Resources.Strings.BRO(), conditions) : string.Empty;
+            return conditions.Count > 0 ? string.Join(global::Resources.Strings.BRO(), conditions) : string.Empty;
         }
 
         private static string EscapeColumnName(string name)
         {
-            return name.Replace(Resources.Strings.S(), Resources.Strings.BRo());
+            return name.Replace(global::Resources.Strings.S(), global::Resources.Strings.BRo());
         }
     }
 }

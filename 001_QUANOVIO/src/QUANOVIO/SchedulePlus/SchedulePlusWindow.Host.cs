@@ -20,15 +20,6 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
-        private static extern bool SetForegroundWindow(IntPtr hWnd);
-
-        [DllImport("user32.dll", EntryPoint = "ShowWindow")]
-        private static extern bool ShowWindow(IntPtr hWnd, int cmdShow);
-
-        [DllImport("user32.dll", EntryPoint = "IsIconic")]
-        private static extern bool IsIconic(IntPtr hWnd);
-
         private static string ResolveFieldName(Document doc, ScheduleField f)
         {
             // Any failure resolves to null, so callers must treat null as "no name".

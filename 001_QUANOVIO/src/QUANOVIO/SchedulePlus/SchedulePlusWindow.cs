@@ -303,7 +303,7 @@ namespace QUANOVIO.SchedulePlus
             return (format != null && !string.IsNullOrEmpty(format.Heading)) ? format.Heading : null;
         }
 
-        private void AddParameterNames(List<string> names)
+        private void SetMaterialParamNames(List<string> names)
         {
             var byName = new Dictionary<string, ParameterItem>(System.StringComparer.OrdinalIgnoreCase);
             foreach (var item in materialParams ?? new List<ParameterItem>())
@@ -449,7 +449,7 @@ namespace QUANOVIO.SchedulePlus
                 isInitialized = false;
                 reservationPlan.Clear();
             }
-            RefreshReserveUi(); RefreshView();
+            RefreshReserveChrome(); RefreshView();
             SetMessage(isInitialized ? Lang.T(global::Resources.Strings.Bee(), global::Resources.Strings.BeF()) : Lang.T(global::Resources.Strings.Bed(), global::Resources.Strings.BeE()));
         }
 
@@ -525,7 +525,7 @@ namespace QUANOVIO.SchedulePlus
             yield return LinkSettingsButton;
         }
 
-        private void RefreshReserveUi()
+        private void RefreshReserveChrome()
         {
             ReserveBorder.Visibility = isInitialized ? Visibility.Visible : Visibility.Collapsed;
             ReserveTitleText.Text = isInitialized ? Lang.T(global::Resources.Strings.Bek(), global::Resources.Strings.BeL()) : Lang.T(global::Resources.Strings.Bej(), global::Resources.Strings.BeK());

@@ -19,15 +19,6 @@ namespace QUANOVIO.SchedulePlus
     {
         #region 逻辑层辅助：预约运行
 
-        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
-        private static extern bool SetForegroundWindow(IntPtr hWnd);
-
-        [DllImport("user32.dll", EntryPoint = "ShowWindow")]
-        private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-
-        [DllImport("user32.dll", EntryPoint = "IsIconic")]
-        private static extern bool IsIconic(IntPtr hWnd);
-
         // 确定按钮点击处理
         private void OnRunClicked(object sender, RoutedEventArgs e)
         {
@@ -408,13 +399,13 @@ namespace QUANOVIO.SchedulePlus
             // 直接构建临时加载选项
             if (reservationPlan.LoadIsMto)
             {
-                var cats = mtoCategoryItems.Where(x => x.IsChecked).Select(x => x.Name).ToList();
+                var cats = mtoCategoryItems.Where(x => x.IsSelected).Select(x => x.Name).ToList();
                 if (cats.Count == 0) throw new InvalidOperationException(Lang.T("未选择任何MTO类别", "未選擇任何MTO類別"));
-                var parmaFilters = parameterItems2.Where(x => x.IsChecked).Select(x => x.Name).ToList();
+                var parmaFilters = parameterItems2.Where(x => x.IsSelected).Select(x => x.Name).ToList();
                 BuildSchedule2(cats, parmaFilters);
                 return;
             }
-            var cats2 = categoryItems.Where(x => x.IsChecked).Select(x => x.Name).ToList();
+            var cats2 = categoryItems.Where(x => x.IsSelected).Select(x => x.Name).ToList();
             // Every listed parameter is taken here, checked or not, while the MTO branch above
             // takes only checked ones.
             var parms = parameterItems.Select(x => x.Name).ToList();

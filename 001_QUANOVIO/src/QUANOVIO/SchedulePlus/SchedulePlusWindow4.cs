@@ -18,15 +18,6 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
-        private static extern bool SetForegroundWindow(IntPtr hWnd);
-
-        [DllImport("user32.dll", EntryPoint = "ShowWindow")]
-        private static extern bool ShowWindow(IntPtr hWnd, int command);
-
-        [DllImport("user32.dll", EntryPoint = "IsIconic")]
-        private static extern bool IsIconic(IntPtr hWnd);
-
         private void OnAutoGeneratingColumn2(object sender, DataGridAutoGeneratingColumnEventArgs e)
         {
             // Columns whose key starts with this prefix are cancelled before any header, width or

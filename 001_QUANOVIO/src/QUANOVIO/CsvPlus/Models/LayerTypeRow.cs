@@ -32,6 +32,10 @@ namespace QUANOVIO.CsvPlus.Models
         /// </summary>
         public string CoreBoundaryType => Material;
 
+        /// <summary>The boundary types a marker row holds: where the core starts and where it ends.</summary>
+        public static string CoreBoundary_FirstLayer => Resources.Strings.aEC();
+        public static string CoreBoundary_SecondLayer => Resources.Strings.aED();
+
         public static LayerTypeRow CoreBoundaryRow(string typeName, int layerIndex,
             string aboveOrBelow, string category, string familyName = "")
             => new LayerTypeRow

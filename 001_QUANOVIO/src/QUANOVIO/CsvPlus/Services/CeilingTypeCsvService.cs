@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 using QUANOVIO.CsvPlus.Models;
 using QUANOVIO.Shared;
+using System.IO;
 using System.Text;
 
 namespace QUANOVIO.CsvPlus.Services;

@@ -2,7 +2,7 @@ using Autodesk.Revit.UI;
 using QUANOVIO.IssueRecord.Models;
 using QUANOVIO.IssueRecord.Services.Handlers;
 using QUANOVIO.Shared;
-using QUANOVIO.Shared.Composites;
+using Mode = QUANOVIO.Shared.Composites.Mode;
 
 namespace QUANOVIO.IssueRecord.Services;
 

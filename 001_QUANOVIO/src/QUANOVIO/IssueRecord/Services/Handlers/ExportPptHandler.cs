@@ -290,13 +290,13 @@ namespace QUANOVIO.IssueRecord.Services.Handlers
         {
             bool hasWin = SceneManager.Window != null;
             MeshModel cur = hasWin ? SceneManager.CurrentScene : null;
-            if (cur == null) cur = SceneManager.Prepare(uiapp, doc, false, false);
+            if (cur == null) cur = SceneManager.BuildScene(uiapp, doc, false, false);
             if (cur == null || hasWin) return cur;
             // With no scene window open, a host row that matches no mesh part makes the scene be
             // prepared again with the first flag set. The first scene is kept if that returns
             // null. An open window's scene is never rebuilt.
             if (elements.Any(x => x.Host && PickRfa(cur, new List<ExportRow> { x }).Count == 0))
-                cur = SceneManager.Prepare(uiapp, doc, true, false) ?? cur;
+                cur = SceneManager.BuildScene(uiapp, doc, true, false) ?? cur;
             return cur;
         }
 

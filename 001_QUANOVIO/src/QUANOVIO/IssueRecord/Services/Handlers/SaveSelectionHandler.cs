@@ -128,7 +128,7 @@ public class SaveSelectionHandler : IExternalEventHandler
                         && e.ElementId == ElementIdHelper.GetValue(linkedId))) continue;
                     // Several picks can expand to the same linked element, so the check above
                     // keeps each (link instance, element) pair once.
-                    group.Elements.Add(AddElementsHandler.CreateIssueElementFromLinked(linkDoc, linkedElement, linkInstanceId));
+                    group.Elements.Add(AddElementsHandler.BuildLinkedIssueElement(linkDoc, linkedElement, linkInstanceId));
                 }
             }
 

@@ -10,7 +10,7 @@ using QUANOVIO.IssueRecord.Models;
 using QUANOVIO.IssueRecord.Services;
 using QUANOVIO.IssueRecord.Utils;
 using QUANOVIO.Shared;
-using QUANOVIO.Shared.Composites;
+using Mode = QUANOVIO.Shared.Composites.Mode;
 
 namespace QUANOVIO.IssueRecord.UI.ViewModels
 {
@@ -52,7 +52,7 @@ namespace QUANOVIO.IssueRecord.UI.ViewModels
 
         /// <summary>
         /// Forwarded to the event service as its composite mode
-        /// (0 = Native, 1 = Safe, 2 = Advanced); defaults to Native.
+        /// (0 = Both, 1 = ShellOnly, 2 = ChildrenOnly); defaults to Both.
         /// </summary>
         private int _compositeModeIndex;
         public int CompositeModeIndex
@@ -65,12 +65,12 @@ namespace QUANOVIO.IssueRecord.UI.ViewModels
                 if (_compositeModeIndex == value)
                     return;
                 _compositeModeIndex = value;
-                // Any index other than 1 or 2, including negatives, maps to Native.
+                // Any index other than 1 or 2, including negatives, maps to Both.
                 _events.CompositeMode = value switch
                 {
-                    1 => Mode.Safe,
-                    2 => Mode.Advanced,
-                    _ => Mode.Native,
+                    1 => Mode.ShellOnly,
+                    2 => Mode.ChildrenOnly,
+                    _ => Mode.Both,
                 };
                 OnPropertyChanged();
             }
