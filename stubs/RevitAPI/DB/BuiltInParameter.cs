@@ -54,5 +54,6 @@ namespace Autodesk.Revit.DB
         HOST_VOLUME_COMPUTED = -1190047,
         HOST_AREA_COMPUTED = -1190048,
         CURVE_ELEM_LENGTH = -1190049,
+        FLOOR_PARAM_IS_STRUCTURAL = -1190050,
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Revit's API: Autodesk.Revit.DB.Document, holding its elements in memory.
 // Reading or saving .rvt files, regeneration, printing/export and worksharing servers are Revit's own engine:
-// here Regenerate, Save, SaveAs, Close, Export* and Link/Import do nothing (or return empty/false).
+// here Regenerate, Save, SaveAs, Close, Export*, Link/Import and LoadFamily do nothing (or return empty/false).
 using Autodesk.Revit.ApplicationServices;
 
 namespace Autodesk.Revit.DB
@@ -182,6 +182,13 @@ namespace Autodesk.Revit.DB
         {
             elementId = ImportInstance.Place(this, file, options, pDBView, false).Id;
             return true;
+        }
+
+        /// <summary>Loads a family file: reading .rfa files is Revit's own engine, so nothing loads here.</summary>
+        public bool LoadFamily(string filename, out Family family)
+        {
+            family = null;
+            return false;
         }
 
         public bool Close() => Close(true);

@@ -78,6 +78,15 @@ namespace Autodesk.Revit.DB
             return null;
         }
 
+        /// <summary>The value as Revit shows it with the given format options; options left at their defaults use the document's.</summary>
+        public string AsValueString(FormatOptions formatOptions)
+        {
+            if (StorageType != StorageType.Double || _value == null || formatOptions == null || formatOptions.UseDefault) return AsValueString();
+            var units = new Units(UnitSystem.Metric);
+            units.SetFormatOptions(Definition.GetDataType(), formatOptions);
+            return UnitFormatUtils.Format(units, Definition.GetDataType(), (double)_value, false);
+        }
+
         public bool Set(string value) => Store(StorageType.String, value);
         public bool Set(double value) => Store(StorageType.Double, value);
         public bool Set(int value) => Store(StorageType.Integer, value);

@@ -1,13 +1,17 @@
 using System;
 using System.IO;
 using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using QUANOVIO.AutoContour;
+using QUANOVIO.Shared;
 using Xunit;
 using S = Resources.Strings;
 
 namespace QUANOVIO.Tests.Start;
 
 /// <summary>Auto Contour reads a site file (buildings and contour lines) through SiteReader, as its window does.</summary>
+[Collection("Revit session")]
 public class AutoContourTests
 {
     private static string WriteSite(string features)
@@ -56,5 +60,35 @@ public class AutoContourTests
         var first = Assert.Single(site.Buildings).Outline[0];
         Assert.Equal(200000, first.X, 3);
         Assert.Equal(600000, first.Y, 3);
+    }
+
+    [Fact]
+    public void Building_a_site_places_its_buildings_as_one_mass_and_the_terrain_from_its_contours()
+    {
+        string path = WriteSite(string.Join(",",
+            Feature("Polygon", "[[[200000,550000],[200030,550000],[200030,550020],[200000,550020],[200000,550000]]]", $"\"{S.TT()}\":3"),
+            Feature("LineString", "[[199980,549980],[200050,549980],[200050,550040],[199980,550040],[199980,549980]]", $"\"{S.tM()}\":25"),
+            Feature("LineString", "[[199990,549990],[200040,549990],[200040,550030],[199990,550030],[199990,549990]]", $"\"{S.tM()}\":26")));
+        var doc = new Document();
+        new UIApplication(doc);
+        var site = SiteReader.Read(path, KoreanTM.Belt.Central);
+        SiteBuildResult done = null;
+        string error = null;
+        // Set as the window sets them before raising the event the command made.
+        var handler = new AutoContourHandler
+        {
+            Dataset = site,
+            Options = new SiteOptions { Clip = SiteBounds.FromPoints(site.Contours.SelectMany(c => c.Points)) },
+            Action = AutoContourHandler.SiteAction.Build,
+            OnDone = r => done = r,
+            OnError = e => error = e,
+        };
+
+        SafeEvent.Create(handler).RaiseQueued();
+
+        Assert.Null(error);
+        Assert.Equal(1, done.Created);
+        Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(DirectShape)));
+        Assert.True(done.TerrainPoints > 0, string.Join("; ", done.Notes));
     }
 }

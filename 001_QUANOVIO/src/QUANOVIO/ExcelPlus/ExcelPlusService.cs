@@ -6,6 +6,7 @@ using System.Text;
 using Resources;
 using static Resources.Strings;
 using App.Failures;
+using Path = System.IO.Path;
 
 namespace QUANOVIO.ExcelPlus
 {

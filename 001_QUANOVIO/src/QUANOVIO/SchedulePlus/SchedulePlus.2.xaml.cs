@@ -73,7 +73,7 @@ namespace QUANOVIO.SchedulePlus
                     // compared with the existing list. Overwrite applies only when no name
                     // qualifies for the prompt.
                     var clashIncomingNames = picked.Select(c => c.Name)
-                        .Where(HasNonEmptyScheduleName)
+                        .Where(ScheduleNameExists)
                         .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                     CreateNativeScheduleHandler.NameClash strategy = CreateNativeScheduleHandler.NameClash.Overwrite;
                     if (clashIncomingNames.Count > 0)
@@ -90,7 +90,7 @@ namespace QUANOVIO.SchedulePlus
                         // one, Skip drops it, and Stay renames it.
                         bool clashExists = scheduleConfigs.Any(c => string.Equals(c.Name, src.Name, StringComparison.OrdinalIgnoreCase));
                         if (clashExists && strategy == CreateNativeScheduleHandler.NameClash.Skip) { skipped++; continue; }
-                        if (clashExists && strategy == CreateNativeScheduleHandler.NameClash.Stay)
+                        if (clashExists && strategy == CreateNativeScheduleHandler.NameClash.Rename)
                         {
                             src.Name = MakeUniqueName(src.Name);
                         }
@@ -128,7 +128,7 @@ namespace QUANOVIO.SchedulePlus
                 // Saving and refreshing happen only when at least one config was added.
                 SaveConfigs();
                 RefreshProfileList();
-                RefreshView();
+                RefreshReserveUi();
 
                 string info = Lang.T(
                     "Imported " + totalImported + " configuration(s)." + (skipped <= 0 ? string.Empty : " Skipped " + skipped + " existing."),
@@ -158,7 +158,7 @@ namespace QUANOVIO.SchedulePlus
                     .OfClass(typeof(ViewSchedule))
                     .Cast<ViewSchedule>()
                     .Where(IsExportableSchedule2)
-                    .OrderBy(v => GetViewName(v), NameComparer.Instance)
+                    .OrderBy(v => GetViewName(v), global::App.Failures.NaturalComparer.Default)
                     .ToList();
 
                 if (schedules.Count == 0)

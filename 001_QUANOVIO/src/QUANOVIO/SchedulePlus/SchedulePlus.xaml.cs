@@ -18,7 +18,7 @@ namespace QUANOVIO.SchedulePlus
 
         private void ImportExcelSheets(string filePath, List<string> sheetNames)
         {
-            var clashingSheets = sheetNames.Where(ContainsScheduleName).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var clashingSheets = sheetNames.Where(ScheduleNameExists).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
             var clash = CreateNativeScheduleHandler.NameClash.Overwrite;
             if (clashingSheets.Count > 0)

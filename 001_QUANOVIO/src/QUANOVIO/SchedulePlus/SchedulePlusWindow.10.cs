@@ -98,15 +98,15 @@ namespace QUANOVIO.SchedulePlus
             Button cancelButton = CreateDialogButton(dialog, Lang.T(Strings.BR(), Strings.Br()), false);
             overwriteButton.Width = 100; renameButton.Width = 100; cancelButton.Width = 80;
             overwriteButton.IsDefault = false; // Overwrite is destructive — never auto-trigger on Enter
-            overwriteButton.Click += (s, e) => { result = CreateNativeScheduleHandler.NameClash.OverwriteValues; dialog.OwnerWindow.Close(); };
-            renameButton.Click += (s, e) => { result = CreateNativeScheduleHandler.NameClash.RenameNewOnDesign; dialog.OwnerWindow.Close(); };
+            overwriteButton.Click += (s, e) => { result = CreateNativeScheduleHandler.NameClash.Overwrite; dialog.OwnerWindow.Close(); };
+            renameButton.Click += (s, e) => { result = CreateNativeScheduleHandler.NameClash.Rename; dialog.OwnerWindow.Close(); };
             cancelButton.Click += (s, e) => { result = null; dialog.OwnerWindow.Close(); };
 
             Button totalsButton = CreateDialogButton(dialog, Lang.T(Strings.BPp(), Strings.aeg()), true);
             totalsButton.Width = 110;
             // Pressing Enter picks overwrite-with-totals, which is why it sits first in the row.
             totalsButton.IsDefault = true;
-            totalsButton.Click += (s, e) => { result = CreateNativeScheduleHandler.NameClash.OverwriteWithTotals; dialog.OwnerWindow.Close(); };
+            totalsButton.Click += (s, e) => { result = CreateNativeScheduleHandler.NameClash.Skip; dialog.OwnerWindow.Close(); };
 
             buttonRow.Children.Add(totalsButton);
             buttonRow.Children.Add(overwriteButton);
@@ -284,11 +284,11 @@ namespace QUANOVIO.SchedulePlus
                     {
                         SourceScheduleName = profile.Header,
                         Name = baseName,
-                        CategoryName = profile.CategoryName,
+                        FieldNames = profile.ExcludedNames,
                         CategoryNames = profile.CategoryNames,
                         PerCategory = perCategoryOnly,
                         Filterable = filterable,
-                        Filters = new List<CreateNativeScheduleHandler.FilterRow>(),
+                        Filters = new List<CreateNativeScheduleHandler.FilterSpec>(),
                         RunAcf = linkedFilesCheck.IsChecked == true
                     };
                 }).ToList();
@@ -452,7 +452,7 @@ namespace QUANOVIO.SchedulePlus
                         CopyComboBox.Items.Add(new ComboBoxItem { Content = Strings.gk() });
                 }
             }
-            else if (copyLinkResult != null && !parameterItems.Any(a => a.Name == copyLinkResult.ProjectParamName))
+            else if (copyLinkResult != null && !parameterItems.Any(a => a.Name == copyLinkResult.Plans.FirstOrDefault()?.Name))
             {
                 copyLinkResult = null;
             }
@@ -559,7 +559,7 @@ namespace QUANOVIO.SchedulePlus
                 // always reset, even when the load throws.
                 try
                 {
-                    LoadExcelFile(config.SourceExcelPath, true);
+                    ImportExcel(config.SourceExcelPath, true);
                 }
                 finally
                 {

@@ -17,14 +17,14 @@ namespace QUANOVIO.SchedulePlus
                 return;
             }
             reservationPlan.LoadSource = ReservationPlan.LoadSourceKind.Screen;
-            this.RefreshView();
+            this.RefreshReserveUi();
         }
 
         private bool ScheduleNameExists(string name)
         {
-            NameFilter filter = new NameFilter();
+            ScheduleNameMatcher2 filter = new ScheduleNameMatcher2();
             filter.TargetName = name;
-            return !string.IsNullOrWhiteSpace(filter.TargetName) && scheduleConfigs.Any(new Func<ScheduleConfig, bool>(filter.MatchesTargetName));
+            return !string.IsNullOrWhiteSpace(filter.TargetName) && scheduleConfigs.Any(new Func<ScheduleConfig, bool>(filter.MatchesName));
         }
 
         private bool IsLoadedProfile(ScheduleConfig config)

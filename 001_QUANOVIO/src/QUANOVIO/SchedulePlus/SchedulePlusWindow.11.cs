@@ -313,6 +313,7 @@ namespace QUANOVIO.SchedulePlus
                         Element element = ResolveElement(document, issueElemRef, out long _, out bool _, out string _);
                         if (element == null) continue;
                         elemCount++;
+                        issueElemRef.IsCurve = element.Location is LocationCurve;
                         foreach (Parameter param in element.Parameters)
                         {
                             if (param?.Definition?.Name != null && !string.IsNullOrEmpty(param.Definition.Name))
@@ -463,7 +464,7 @@ namespace QUANOVIO.SchedulePlus
                 }
 
                 List<string> itemList = distinctValues.ToList();
-                itemList.Sort(NameComparer.Instance);
+                itemList.Sort(global::App.Failures.NaturalComparer.Default);
                 // A value already typed that is not in the column stays available at the top of
                 // the list.
                 if (!string.IsNullOrEmpty(filterRow.Value) && !distinctValues.Contains(filterRow.Value))

@@ -404,7 +404,7 @@ namespace QUANOVIO.SchedulePlus
                 // ask once for the whole batch.
                 var resolved = new List<KeyValuePair<ViewSchedule, string>>();
                 foreach (ViewSchedule sched in schedules) resolved.Add(new KeyValuePair<ViewSchedule, string>(sched, SchedulePlusWindow.GetViewName(sched)));
-                List<string> existing = resolved.Select(p => p.Value).Where(Owner.ContainsScheduleKey).ToList();
+                List<string> existing = resolved.Select(p => p.Value).Where(Owner.ScheduleNameExists).ToList();
                 // Overwrite stays in force only when no resolved name already exists, and in that
                 // case no prompt is shown.
                 CreateNativeScheduleHandler.NameClash clash = CreateNativeScheduleHandler.NameClash.Overwrite;

@@ -763,7 +763,7 @@ namespace QUANOVIO.SchedulePlus
                 UpdateResultReporter reporter = new UpdateResultReporter { Parent = this, Error = null };
                 try
                 {
-                    reporter.Error = global::App.Geometry.SceneManager.A(app, Pairs);
+                    reporter.Error = global::App.Geometry.SceneManager.FindByKeys(app, Pairs);
                 }
                 catch (Exception ex)
                 {

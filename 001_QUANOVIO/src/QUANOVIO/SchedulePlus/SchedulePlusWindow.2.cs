@@ -366,7 +366,7 @@ namespace QUANOVIO.SchedulePlus
 
         private void PickSchedules(object sender, RoutedEventArgs e)
         {
-            ScheduleFilter2 scheduleFilter = new ScheduleFilter2();
+            ScheduleCopier scheduleFilter = new ScheduleCopier();
             // The owner keeps the filter's dialog tied to this window.
             scheduleFilter.Owner = this;
             try
@@ -378,23 +378,23 @@ namespace QUANOVIO.SchedulePlus
                     return;
                 }
 
-                scheduleFilter.IsMtoMode = this.IsLiveTabActive();
+                scheduleFilter.IsNativeMode = this.IsLiveTabActive();
                 // The filter's IsMtoMode must be set before this query, since
                 // ShouldIncludeSchedule runs while the list is built.
                 List<ViewSchedule> allSchedules = new FilteredElementCollector(document).OfClass(typeof(ViewSchedule))
                     .Cast<ViewSchedule>()
-                    .Where(scheduleFilter.ShouldIncludeSchedule)
-                    .OrderBy(s => s.Name, NameComparer.Instance)
+                    .Where(scheduleFilter.ShouldCopy)
+                    .OrderBy(s => s.Name, global::App.Failures.NaturalComparer.Default)
                     .ToList();
                 if (allSchedules.Count == 0)
                 {
-                    Msg.Notify(this, scheduleFilter.IsMtoMode ? Lang.T("There are no material takeoff schedules in this document.", "There are no material takeoff schedules in this document.") : Lang.T("There are no schedules in this document.", "There are no schedules in this document."), Lang.T("Schedule List", "Schedule List"));
+                    Msg.Notify(this, scheduleFilter.IsNativeMode ? Lang.T("There are no material takeoff schedules in this document.", "There are no material takeoff schedules in this document.") : Lang.T("There are no schedules in this document.", "There are no schedules in this document."), Lang.T("Schedule List", "Schedule List"));
                     return;
                 }
 
                 // ApplyScheduleLoad is handed over as the callback that applies the user's
                 // selection.
-                this.ShowScheduleDialog(allSchedules, scheduleFilter.ApplyScheduleLoad);
+                this.ShowScheduleDialog(allSchedules, scheduleFilter.CopySchedules);
             }
             catch (Exception ex)
             {

@@ -191,7 +191,7 @@ namespace QUANOVIO.SchedulePlus
             }
             else
             {
-                fieldNames = this.MergeWithDefaultColumns(pinnedProfile.SelectedMtoParameters);
+                fieldNames = MergeWithDefaultColumns(pinnedProfile.SelectedMtoParameters);
             }
             item.FieldNames = fieldNames ?? new List<string>();
             activeScheduleJobs.Add(item);
@@ -558,8 +558,9 @@ namespace QUANOVIO.SchedulePlus
                     where !string.IsNullOrWhiteSpace(r.SelectedField)
                     select new CreateNativeScheduleHandler.FilterSpec
                     {
-                        FieldName = r.SelectedField,
-                        Condition = r.SelectedCondition
+                        Field = r.SelectedField,
+                        OpKey = r.SelectedCondition,
+                        Value = r.Value
                     }).ToList();
         }
 

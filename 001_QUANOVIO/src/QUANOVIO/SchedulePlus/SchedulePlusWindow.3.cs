@@ -64,7 +64,7 @@ namespace QUANOVIO.SchedulePlus
             {
                 // Missing schedule names are compared as empty. Duplicates are merged
                 // case-insensitively, so each clashing name is asked about once.
-                var uk = ug.Select(p => p.ScheduleName ?? "").Where(ScheduleNameExists)
+                var uk = ug.Select(p => p.Name ?? "").Where(ScheduleNameExists)
                            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 if (uk.Count > 0)
                 {
@@ -82,7 +82,7 @@ namespace QUANOVIO.SchedulePlus
             // The silent-sync choice from the picker is stored here, and it also adds "(no
             // changes)" to the message.
             reservationPlan.PreloadAfterSave = uj;
-            RefreshView();
+            RefreshReserveUi();
             string mapNote = uh
                 ? Lang.T(@"SCH_FILE.APPLY_SAVE", "Буде завантажено обрані та збережено у документі") + (uj ? Lang.T(@"SCH_FILE.SAVE_NO_CHANGE", " (без змін)") : "")
                 : Lang.T(@"SCH_FILE.IN_QUEUE", "У чергу: навести порожні назви з файла → завантаження обраних");
@@ -213,7 +213,7 @@ namespace QUANOVIO.SchedulePlus
         }
         private void OnLoadProfileClicked(object oa, RoutedEventArgs ob) {
             // Refresh the on-screen schedules first, so the picker lists the current ones.
-            RefreshActiveSchedule();
+            CommitGridEdits();
             // A null list counts as empty, and null entries are dropped before picking.
             var ud = (scheduleConfigs ?? new List<ScheduleConfig>()).Where(p => p != null).ToList();
             if (ud.Count == 0)
@@ -235,7 +235,7 @@ namespace QUANOVIO.SchedulePlus
             reservationPlan.LoadProfileFilePath = null;
             reservationPlan.LoadProfileFileEntry = null;
             reservationPlan.LoadProfileFileEntries = new List<string>();
-            RefreshView();
+            RefreshReserveUi();
             SetMessage(ue.Count == 1
                 ? Lang.T(@"SCH_PROFILE.QUEUED_ONE1", "У чергу: «") + ue[0].Name + Lang.T(@"SCH_PROFILE.QUEUED_ONE2", "» — на «Заповнити Розклади+» ") + Lang.T(@"SCH_PROFILE.QUEUED_ONE3", "(населення; друга колонка й формули — з Неймлістера, при тому ж порядку рядків).")
                 : Lang.T(@"SCH_PROFILE.QUEUED_N1", "У чергу: ") + ue.Count + Lang.T(@"SCH_PROFILE.QUEUED_N2", " розкл. з Неймлістера — на «Заповнити Розклади+»."));
@@ -255,7 +255,7 @@ namespace QUANOVIO.SchedulePlus
             reservationPlan.LoadProfileFileEntry = null;
             reservationPlan.LoadScheduleNames = new List<string>();
             reservationPlan.LoadScheduleIsMto = false;
-            RefreshView();
+            RefreshReserveUi();
             // Switching from another source reports the reset. Choosing the screen again only
             // restates the MTO mode.
             if (occ != ReservationPlan.LoadSourceKind.Screen)
@@ -294,7 +294,7 @@ namespace QUANOVIO.SchedulePlus
             reservationPlan.ScheduleIncludeLinks    = includeLinks;
             reservationPlan.ScheduleIsMaterialTakeoff = mto;
             reservationPlan.DoNativeSchedule        = true;
-            RefreshView();
+            RefreshReserveUi();
             SetMessage(mto
                 ? Lang.T(@"SHIT_LATER_MTO.TOP", "Завдання з розкладів («") + jobs.Count + Lang.T(@"SHIT_LATER_MTO.TOP_CORE", " зв.)»") + Lang.T(@"SHIT_LATER_MTO.CORE", "відкласти, завершить основний процес — будуть додані")
                 : Lang.T(@"SHIT_LATER_OTHER.TOP", "Завдання з розкладів («") + jobs.Count + Lang.T(@"SHIT_LATER_OTHER.TOP_CORE", " зв.)»") + Lang.T(@"SHIT_LATER_OTHER.CORE", "відкласти, завершить шит — будуть додані"));
@@ -311,7 +311,7 @@ namespace QUANOVIO.SchedulePlus
             reservationPlan.ExcelOneFileSheets   = o != null && o.IsFixed;
             reservationPlan.ExcelFromNativeSchedule       = o != null && o.isPinned;
             reservationPlan.DoExcelExport        = true;
-            RefreshView();
+            RefreshReserveUi();
             SetMessage(Lang.T(@"LOAD_EXP.CORE", "Resеrval Excel: ") + System.IO.Path.GetFileName(path));
         }
 
@@ -322,7 +322,7 @@ namespace QUANOVIO.SchedulePlus
             // change under it.
             if (isBusy) return;
             reservationPlan.Clear();
-            RefreshView();
+            RefreshReserveUi();
             SetMessage(Lang.T(@"PROFILES.CLEARED", "Завдання очищено (включно з нативними розкладами й Excel) — розклади не населяються."));
         }
 

@@ -97,7 +97,7 @@ namespace QUANOVIO.SchedulePlus
                             if (this.IncludeLinks)
                             {
                                 // Links are collected again for every category in the loop.
-                                var links = CollectLinkedDocs(doc, activeView);
+                                var links = LinkTree.Collect(doc, activeView);
                                 foreach (var link in links)
                                 {
                                     Document linkDoc = link.Document;
@@ -327,7 +327,7 @@ namespace QUANOVIO.SchedulePlus
 
             bool flag3 = false;
             if (table.Columns.Contains(Strings.awX())
-                && this.HasCheckedRows(table)
+                && HasCheckedRows(table)
                 && !columnNames.Contains(Strings.Bhq()))
             {
                 // The parent-id column is added only when some rows are checked, and sits after

@@ -579,7 +579,7 @@ namespace QUANOVIO.SchedulePlus
             }
             if (IncludeLinks)
             {
-                foreach (LinkedDocRef link in CollectLinkedDocs(doc, view))
+                foreach (LinkedDocRef link in LinkTree.Collect(doc, view))
                 {
                     Document linkDoc = link.Document;
                     if (linkDoc == null)

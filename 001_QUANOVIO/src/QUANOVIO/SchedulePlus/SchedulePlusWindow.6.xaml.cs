@@ -66,7 +66,7 @@ namespace QUANOVIO.SchedulePlus
             List<string> paramNames;
             if (isMainTab)
             {
-                paramNames = parameterItems.Where(x => x.Checked).Select(x => x.Name).ToList();
+                paramNames = parameterItems.Where(x => x.IsSelected).Select(x => x.Name).ToList();
             }
             else
             {
@@ -122,7 +122,7 @@ namespace QUANOVIO.SchedulePlus
         private void OnSaveClick(object sender, RoutedEventArgs e)
         {
             // Refreshes first, so the emptiness checks and the dialog see the current grid.
-            RefreshActiveSchedule();
+            CommitGridEdits();
             bool isMainTab = tabControl.SelectedIndex == 0;
             DataTable targetData = isMainTab ? scheduleTable : mtoTable;
 
@@ -361,7 +361,7 @@ namespace QUANOVIO.SchedulePlus
         {
             // Drops schedules without element ids from the caller's list itself, so the caller's
             // list is modified too.
-            foreach (ScheduleConfig empty in configs.Where(c => c.ElementIds == null || c.ElementIds.Count == 0).ToList())
+            foreach (ScheduleConfig empty in configs.Where(c => (c.IsMtoTab ? c.SelectedMtoCategories : c.SelectedCategories) is not { Count: > 0 }).ToList())
                 configs.Remove(empty);
 
             if (configs.Count == 0)

@@ -486,7 +486,7 @@ namespace QUANOVIO.SchedulePlus
         private void OnExportClick(object sender, RoutedEventArgs e)
         {
             // Refreshed first so the export reflects the current schedule.
-            RefreshActiveSchedule();
+            CommitGridEdits();
 
             if (scheduleConfigs == null || scheduleConfigs.Count == 0)
             {

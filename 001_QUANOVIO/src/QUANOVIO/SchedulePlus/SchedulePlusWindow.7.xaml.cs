@@ -60,7 +60,7 @@ public partial class SchedulePlusWindow : Window
             {
                 if (col.Key.StartsWith(@"__")) continue;
                 string actual = row[col.Key]?.ToString() ?? string.Empty;
-                if (numericEqual(actual, col.Value)) continue;
+                if (ValuesEqual(actual, col.Value)) continue;
                 count++;
             }
         }

@@ -487,7 +487,7 @@ namespace QUANOVIO.SchedulePlus
                 var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var v in new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>())
                     names.Add(GetViewName(v));
-                foreach (var name in jobs.SelectMany(j => j.NewNames))
+                foreach (var name in jobs.SelectMany(GetJobNames))
                     if (names.Contains(name) && !found.Contains(name)) found.Add(name);
             }
             catch { }

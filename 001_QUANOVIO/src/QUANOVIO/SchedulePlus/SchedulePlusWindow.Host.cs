@@ -433,9 +433,9 @@ namespace QUANOVIO.SchedulePlus
         private string BuildCopyPlanSignature()
         {
             if (copyLinkResult != null)
-                return string.Join("&&", copyLinkResult.Plans.Select(p => p.TargetParameterName).OrderBy(s => s, StringComparer.Ordinal))
+                return string.Join("&&", copyLinkResult.Plans.Select(p => p.Name).OrderBy(s => s, StringComparer.Ordinal))
                     + LangM.L("PARAM_LINK_SEPARATOR")
-                    + string.Join("&&", copyLinkResult.Targets.Select(x => x.Path).OrderBy(s => s, StringComparer.OrdinalIgnoreCase));
+                    + string.Join("&&", copyLinkResult.Targets.Select(x => x.FullPath).OrderBy(s => s, StringComparer.OrdinalIgnoreCase));
             return LangM.L("N_A_LOWER");
         }
 
@@ -447,7 +447,7 @@ namespace QUANOVIO.SchedulePlus
                 if (fs == null || fs.Count == 0) return LangM.L("N_A_LOWER");
                 // Filter names stay in their built order, so reordering filters changes the
                 // signature. A throw gives a label distinct from the one used for no filters.
-                return string.Join("&&", fs.Select(f => f.Name));
+                return string.Join("&&", fs.Select(f => f.Field + f.OpKey + f.Value));
             }
             catch { return LangM.L(CommonLabel.Off); }
         }

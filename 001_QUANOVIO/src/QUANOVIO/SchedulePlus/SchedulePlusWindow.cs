@@ -356,7 +356,7 @@ namespace QUANOVIO.SchedulePlus
         {
             // The file name falls back from the active profile name to the document key, then to a
             // fixed default.
-            string name = this.activeProfileName ?? GetDocumentKey2() ?? global::Resources.Strings.aBU();
+            string name = this.activeProfileName ?? GetDocumentKey(HostDocument) ?? global::Resources.Strings.aBU();
             string path = Path.Combine(ProfileDir, name + global::Resources.Strings.BEZ());
             // Migration runs every time the path is resolved, before any read or write uses it.
             this.MigrateProfileFile(path, global::Resources.Strings.BEZ());
@@ -449,7 +449,7 @@ namespace QUANOVIO.SchedulePlus
                 isInitialized = false;
                 reservationPlan.Clear();
             }
-            RefreshReserveChrome(); RefreshView();
+            RefreshReserveChrome(); RefreshReserveUi();
             SetMessage(isInitialized ? Lang.T(global::Resources.Strings.Bee(), global::Resources.Strings.BeF()) : Lang.T(global::Resources.Strings.Bed(), global::Resources.Strings.BeE()));
         }
 
@@ -558,7 +558,7 @@ namespace QUANOVIO.SchedulePlus
             OptionButton.IsEnabled = !busy;
             OptionButtonTwo.IsEnabled = !busy;
             OptionButtonThree.IsEnabled = !busy;
-            if (!busy) RefreshView();
+            if (!busy) RefreshReserveUi();
             // This loop runs after the individual assignments above and after RefreshView, so the
             // four reserve buttons always end up enabled exactly when the window is not busy.
             foreach (Button button in EnumerateReserveButtons()) button.IsEnabled = !busy;

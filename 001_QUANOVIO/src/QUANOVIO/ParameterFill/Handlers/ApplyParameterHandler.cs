@@ -1300,12 +1300,12 @@ namespace QUANOVIO.ParameterFill.Handlers
                     var e = document.GetElement(id);
                     if (e == null) { skipc++; continue; }
                     string label = null;
-                    try { label = analyzer.BuildBoundingSolid(e, null); }
+                    try { label = analyzer.Sample(e, null); }
                     catch { }
                     if (string.IsNullOrEmpty(label))
                     {
                         missc++;
-                        // LastWhy belongs to the last BuildBoundingSolid call, so it must be read
+                        // LastWhy belongs to the last Sample call, so it must be read
                         // right after that call.
                         CountMassSkip(analyzer.LastWhy);
                         continue;
@@ -1343,7 +1343,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                 cMs = ApplyToLinks(K, document, (c, m) =>
                 {
                     string label = null;
-                    try { label = analyzer.BuildBoundingSolid(c, m); }
+                    try { label = analyzer.Sample(c, m); }
                     catch { }
                     if (string.IsNullOrEmpty(label))
                         CountMassSkip(analyzer.LastWhy);

@@ -8,6 +8,7 @@ using ACadSharp.Entities;
 using ACadSharp.IO;
 using ACadSharp.Tables;
 using QUANOVIO.Shared;
+using DwgReader = ACadSharp.IO.DwgReader;
 
 namespace QUANOVIO.ParameterFill.Handlers
 {

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.ExternalService;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Microsoft.Win32;
@@ -33,7 +32,7 @@ namespace QUANOVIO.ParameterFill.Handlers
 
         public string ErrorMessage { get; private set; }
         public bool IncludeLinked { get; set; } = false;
-        public Shared.Composites.Mode CompositeMode { get; set; } = Shared.Composites.Mode.Ask;
+        public Shared.Composites.Mode CompositeMode { get; set; } = Shared.Composites.Mode.Both;
 
         public Action<List<Models.ParameterInfo>, int> OnComplete { get; set; }
         public Action OnRequestHide { get; set; }

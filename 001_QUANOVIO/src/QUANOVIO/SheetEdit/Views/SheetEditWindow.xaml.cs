@@ -505,7 +505,7 @@ namespace QUANOVIO.SheetEdit.Views
                 // The read-only names are passed on so the workbook can treat those columns apart
                 // from the editable ones.
                 ExcelHelper.ExportToExcel(_viewModel.SheetTable, dialog.FileName, _viewModel.ReadOnlyParameterNames);
-                _viewModel.SetStatus(Lang.T($"Exported to {Path.GetFileName(dialog.FileName)}", $"エクスポートしました: {Path.GetFileName(dialog.FileName)}"), isBusy: false);
+                _viewModel.SetStatus(Lang.T($"Exported to {Path.GetFileName(dialog.FileName)}", $"エクスポートしました: {Path.GetFileName(dialog.FileName)}"), isError: false);
 
                 var openResult = Msg.Show(
                     Lang.T("Do you want to open the file?", "ファイルを開きますか？"),
