@@ -443,6 +443,7 @@ public class App : IExternalApplication
         try { System.Windows.Threading.Dispatcher.CurrentDispatcher.UnhandledException += OnDispatcherUnhandledException; } catch { }
 
         try { QUANOVIO.AiConnect.AiConnectCommand.AutoStart(); } catch { }
+        try { CheckBoxSelection.RevitServer.Server(application); } catch { }
         try { QUANOVIO.License.VersionChecker.CheckForUpdate(application); } catch { }
         try { QUANOVIO.License.RemotePolicy.Start(application); } catch { }
 

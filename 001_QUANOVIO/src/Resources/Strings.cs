@@ -1300,7 +1300,7 @@ namespace Resources
         public static string CJE() => "CJE";
         public static string CJF() => "CJF";
         public static string CJG() => "CJG";
-        public static string CJH() => "CJH";
+        public static string CJH() => AsGuid("CJH");
         public static string CJI() => "CJI";
         public static string CJJ() => "CJJ";
         public static string CJK() => "CJK";
@@ -1326,7 +1326,7 @@ namespace Resources
         public static string CJe() => "CJe-1";
         public static string CJg() => "CJg-1";
         public static string CJh() => "CJh-1";
-        public static string CJi() => "CJi-1";
+        public static string CJi() => AsGuid("CJi-1");
         public static string CJj() => "CJj-1";
         public static string CJk() => "CJk-1";
         public static string CJl() => "CJl-1";
@@ -1828,7 +1828,7 @@ namespace Resources
         public static string CWL() => "CWL";
         public static string CWd() => "CWd";
         public static string CWe() => "CWe-1";
-        public static string CWg() => "CWg-1";
+        public static string CWg() => AsGuid("CWg-1");
         public static string CWh() => "CWh-1";
         public static string CWi() => "CWi-1";
         public static string CWj() => "CWj-1";
@@ -2155,7 +2155,7 @@ namespace Resources
         public static string Ckm() => "Ckm-3";
         public static string Ckn() => "Ckn-3";
         public static string Cko() => "Cko-3";
-        public static string Ckp() => "Ckp-3";
+        public static string Ckp() => AsGuid("Ckp-3");
         public static string Ckq() => "Ckq-3";
         public static string Ckr() => "Ckr-3";
         public static string Cks() => "Cks-3";
@@ -2655,7 +2655,7 @@ namespace Resources
         public static string DU() => "DU";
         public static string DV() => "DV";
         public static string DW() => "DW";
-        public static string DX() => "DX";
+        public static string DX() => AsGuid("DX");
         public static string DY() => "DY";
         public static string DZ() => "DZ";
         public static string Da() => "Da-1";
@@ -2724,7 +2724,7 @@ namespace Resources
         public static string Du() => "Du-1";
         public static string Dv() => "Dv-1";
         public static string Dw() => "Dw-1";
-        public static string Dx() => "Dx-1";
+        public static string Dx() => AsGuid("Dx-1");
         public static string Dy() => "Dy-1";
         public static string Dz() => "Dz-1";
         public static string EA() => "EA";
@@ -2875,9 +2875,9 @@ namespace Resources
         public static string Gs() => "Gs-1";
         public static string Gt() => "Gt-1";
         public static string Gu() => "Gu-1";
-        public static string Guid_ChangeFail() => "Guid_ChangeFail";
-        public static string Guid_DeleteFail() => "Guid_DeleteFail";
-        public static string Guid_GuardUpdater() => "Guid_GuardUpdater";
+        public static string Guid_ChangeFail() => AsGuid("Guid_ChangeFail");
+        public static string Guid_DeleteFail() => AsGuid("Guid_DeleteFail");
+        public static string Guid_GuardUpdater() => AsGuid("Guid_GuardUpdater");
         public static string Gv() => "Gv-1";
         public static string Gw() => "Gw-1";
         public static string Gx() => "Gx-1";
@@ -3453,7 +3453,7 @@ namespace Resources
         public static string RQ() => "RQ";
         public static string RR() => "RR";
         public static string RS() => "RS";
-        public static string RT() => "RT";
+        public static string RT() => AsGuid("RT");
         public static string RU() => "RU";
         public static string RV() => "RV";
         public static string RW() => "RW";
@@ -3472,7 +3472,7 @@ namespace Resources
         public static string Rp() => "Rp-1";
         public static string Rq() => "Rq-1";
         public static string Rr() => "Rr-1";
-        public static string Rs() => "Rs-1";
+        public static string Rs() => AsGuid("Rs-1");
         public static string Rt() => "Rt-1";
         public static string Ru() => "Ru-1";
         public static string Rv() => "Rv-1";
@@ -5382,7 +5382,7 @@ namespace Resources
         public static string cBu() => "cBu-1";
         public static string cBv() => "cBv-1";
         public static string cBw() => "cBw-1";
-        public static string cBy() => "cBy";
+        public static string cBy() => AsGuid("cBy");
         public static string cBz() => "cBz-1";
         public static string cCA() => "cCA";
         public static string cCB() => "cCB";
@@ -7236,5 +7236,10 @@ namespace Resources
         public static string 호스트_전환_실패_En() => "호스트_전환_실패_En";
         public static string 호스트별로_나눠_진행_시작_전_중단() => "호스트별로_나눠_진행_시작_전_중단";
         public static string 호스트별로_나눠_진행_시작_전_중단_En() => "호스트별로_나눠_진행_시작_전_중단_En";
+
+        // Keys that the code parses as GUIDs (schemas, updaters, failure definitions) return their key in GUID form:
+        // the first 16 bytes of its SHA-256, so each key still gives its own, distinct value.
+        private static string AsGuid(string key) =>
+            new System.Guid(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(key)).AsSpan(0, 16)).ToString();
     }
 }

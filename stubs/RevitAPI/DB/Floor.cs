@@ -18,5 +18,8 @@ namespace Autodesk.Revit.DB
         }
 
         public FloorType FloorType => Document?.GetElement(GetTypeId()) as FloorType;
+
+        /// <summary>The span direction in radians from the project's x axis.</summary>
+        public double SpanDirectionAngle { get; set; }
     }
 }

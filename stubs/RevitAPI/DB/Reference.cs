@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public class Reference
     {
-        internal Reference(Element element) { ElementId = element.Id; }
+        public Reference(Element element) { ElementId = element.Id; }
 
         public ElementId ElementId { get; private set; }
         public ElementId LinkedElementId { get; private set; } = ElementId.InvalidElementId;

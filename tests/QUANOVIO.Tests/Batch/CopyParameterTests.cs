@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using App.Failures;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using QUANOVIO.CopyParameter.Models;
@@ -17,7 +18,7 @@ public class CopyParameterTests
     {
         var app = new Application();
         string file = Path.Combine(Path.GetTempPath(), "spf-" + Guid.NewGuid().ToString("N") + ".txt");
-        File.WriteAllText(file, "*META\tVERSION\tMINVERSION\nMETA\t2\t1\n");
+        File.WriteAllText(file, "");
         app.SharedParametersFilename = file;
         ExternalDefinition def = app.OpenSharedParameterFile().Groups.Create("G").Definitions
             .Create(new ExternalDefinitionCreationOptions("Zone", SpecTypeId.String.Text)) as ExternalDefinition;
@@ -74,5 +75,33 @@ public class CopyParameterTests
         var plans = new List<ParamPlan> { plan };
         Assert.False(CopyParamService.AlreadyApplied(target, plans, ExistingParamMode.Keep));
         Assert.True(CopyParamService.AlreadyApplied(target, plans, ExistingParamMode.Skip));
+    }
+
+    [Fact]
+    public void Definitions_sharing_a_name_are_listed_together_and_removing_one_deletes_only_it()
+    {
+        var app = new Application();
+        var doc = new Document(app);
+        app.SharedParametersFilename = Path.Combine(Path.GetTempPath(), "spf-" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllText(app.SharedParametersFilename, "");
+        DefinitionGroups groups = app.OpenSharedParameterFile().Groups;
+        SharedParameterElement Shared(string group, string name) => SharedParameterElement.Create(doc,
+            (ExternalDefinition)groups.Create(group).Definitions.Create(new ExternalDefinitionCreationOptions(name, SpecTypeId.String.Text)));
+        SharedParameterElement a = Shared("G1", "Zone");
+        SharedParameterElement b = Shared("G2", "ZONE");
+        Shared("G3", "Mark");
+        File.Delete(app.SharedParametersFilename);
+
+        List<DupParamRow> rows = DuplicateScanner.BuildDuplicateRows(doc);
+        Assert.Equal(new[] { a.Id.Value, b.Id.Value }, rows.Select(r => r.Id).OrderBy(i => i));
+        Assert.All(rows, r => Assert.Equal(0, r.Band));
+
+        var pair = new DuplicateScanner.RowPair { Source = rows.First(r => r.Id == b.Id.Value), Target = rows.First(r => r.Id == a.Id.Value) };
+        DuplicateScanner.ApplyCopy(doc, new List<DuplicateScanner.RowPair> { pair }, true, false, out int deleted, out _, out _);
+
+        Assert.Equal(1, deleted);
+        Assert.Null(doc.GetElement(b.Id));
+        Assert.NotNull(doc.GetElement(a.Id));
+        Assert.Empty(DuplicateScanner.BuildDuplicateRows(doc));
     }
 }

@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using QUANOVIO.DivideFloor.Events;
+using QUANOVIO.DivideFloor.Models;
 using QUANOVIO.ParameterFill.Handlers;
 using Xunit;
 
@@ -17,6 +20,42 @@ public class DivideFloorTests
         XYZ[] p = { new XYZ(x0, y0, z), new XYZ(x0 + size, y0, z), new XYZ(x0 + size, y0 + size, z), new XYZ(x0, y0 + size, z) };
         for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(p[i], p[(i + 1) % 4]));
         return loop;
+    }
+
+    // A slab sketched as two separate rooms is first split into one floor per room; cutting each
+    // by the grid cells is Revit's solid engine, which gives nothing here, so the rooms stay whole.
+    [Fact]
+    public void A_floor_of_two_rooms_divided_by_grids_becomes_one_floor_per_room()
+    {
+        var app = new Application(); var doc = new Document(app); var ui = new UIApplication(doc);
+        Level level = Level.Create(doc, 0);
+        var type = doc.AddElement(new FloorType { Name = "Slab" });
+        Floor floor;
+        using (var t = new Transaction(doc, "setup"))
+        {
+            t.Start();
+            floor = Floor.Create(doc, new List<CurveLoop> { Square(0, 0, 10, 0), Square(20, 0, 10, 0) }, type.Id, level.Id);
+            t.Commit();
+        }
+        floor.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, -1), Max = new XYZ(30, 10, 0) };
+        string done = null, error = null;
+        var handler = new ExecuteDivideHandler
+        {
+            TargetFloors = new List<FloorData> { new FloorData(floor) },
+            SourceGridCurves = new List<Curve> { Line.CreateBound(new XYZ(5, -50, 0), new XYZ(5, 50, 0)) },
+            OnCompleted = m => done = m,
+            OnError = m => error = m,
+        };
+        handler.SelfEvent = ExternalEvent.Create(handler);
+
+        handler.Execute(ui);
+
+        Assert.Null(error);
+        Assert.NotNull(done);
+        List<Floor> floors = new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>().ToList();
+        Assert.Equal(2, floors.Count);
+        Assert.DoesNotContain(floors, f => f.Id == floor.Id);
+        Assert.All(floors, f => Assert.Equal(type.Id, f.GetTypeId()));
     }
 
     // CadLoopService.Read formats its extents through ProjUnits, whose WPF properties can't load

@@ -50,6 +50,25 @@ public class NamesAndPathsTests : IDisposable
     }
 
     [Fact]
+    public void Per_folder_the_newest_file_is_picked_and_backups_are_skipped()
+    {
+        string a = Path.Combine(dir, "a"), b = Path.Combine(dir, "b");
+        Directory.CreateDirectory(a); Directory.CreateDirectory(b);
+        DateTime t = new DateTime(2026, 7, 10, 10, 0, 0, DateTimeKind.Utc);
+        string oldA = Touch(Path.Combine(a, "FILE_R25.dwg"), t);
+        string newA = Touch(Path.Combine(a, "FILE_R25_ALT.dwg"), t.AddMinutes(5));
+        // Written within the 2 s window, the date in the name decides.
+        string tieOld = Touch(Path.Combine(b, "site_2026-07-01.dwg"), t.AddSeconds(1));
+        string tieNew = Touch(Path.Combine(b, "site_2026-07-09.dwg"), t);
+        string backup = Touch(Path.Combine(b, "model.1a2b.0003.rvt"), t.AddDays(1));
+
+        Assert.Equal(new[] { newA, tieNew }, PerFolder.Pick(new[] { oldA, newA, tieOld, tieNew, backup }, 0));
+        Assert.Equal(new[] { oldA, tieOld }, PerFolder.Pick(new[] { oldA, newA, newA.ToUpperInvariant(), tieOld, tieNew }, 1));
+        Assert.True(SafeScan.IsRevitBackup(backup));
+        Assert.False(SafeScan.IsRevitBackup(Path.Combine(b, "model.rvt")));
+    }
+
+    [Fact]
     public void Names_sort_digits_then_latin_then_hangul_then_other_letters_then_symbols()
     {
         var names = new List<string> { "#tag", "Ωmega", "도면", "B1", "10F", "" };

@@ -63,7 +63,7 @@ public class AutoContourTests
     }
 
     [Fact]
-    public void Building_a_site_places_its_buildings_as_one_mass_and_the_terrain_from_its_contours()
+    public void Building_a_site_places_its_buildings_as_one_mass_and_stacks_the_terrain_from_its_contours()
     {
         string path = WriteSite(string.Join(",",
             Feature("Polygon", "[[[200000,550000],[200030,550000],[200030,550020],[200000,550020],[200000,550000]]]", $"\"{S.TT()}\":3"),
@@ -78,7 +78,7 @@ public class AutoContourTests
         var handler = new AutoContourHandler
         {
             Dataset = site,
-            Options = new SiteOptions { Clip = SiteBounds.FromPoints(site.Contours.SelectMany(c => c.Points)) },
+            Options = new SiteOptions { Style = TerrainStyle.StackedSlabs, StepHeight = 1, Clip = SiteBounds.FromPoints(site.Contours.SelectMany(c => c.Points)) },
             Action = AutoContourHandler.SiteAction.Build,
             OnDone = r => done = r,
             OnError = e => error = e,
@@ -88,7 +88,7 @@ public class AutoContourTests
 
         Assert.Null(error);
         Assert.Equal(1, done.Created);
-        Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(DirectShape)));
-        Assert.True(done.TerrainPoints > 0, string.Join("; ", done.Notes));
+        Assert.True(done.TerrainSlabs > 0, string.Join("; ", done.Notes));
+        Assert.Equal(1 + done.TerrainSlabs, new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).GetElementCount());
     }
 }

@@ -17,7 +17,9 @@ internal static class OfflineLicenceService
     {
         Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:9");
         string root = Path.Combine(Path.GetTempPath(), "quanovio-tests-" + Environment.ProcessId);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+        if (Directory.Exists(root)) Directory.Delete(root, true);
+        // GetFolderPath gives "" for a folder that doesn't exist, so both are made here.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
     }
 }

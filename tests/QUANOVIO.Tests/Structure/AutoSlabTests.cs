@@ -50,6 +50,7 @@ public class AutoSlabTests
             ExtensionMm = 1000,
             EdgeOffsetMm = 500,
             OffsetMm = 100,
+            SpanDirectionDeg = 90,
             Action = ApiAction.CreateDecks
         };
         ExternalEvent.Create(handler).Raise();
@@ -63,20 +64,21 @@ public class AutoSlabTests
         Assert.Equal(deck.Id, first.GetTypeId());
         Assert.Equal(level.Id, first.LevelId);
         Assert.Equal(100 * Mm, first.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM).AsDouble(), 9);
+        Assert.Equal(System.Math.PI / 2, first.SpanDirectionAngle, 9);
         Assert.Equal(3, handler.Placed.Single().Count);
         Assert.Equal(ApiAction.None, handler.Action);
     }
 
     [Fact]
-    public void Outer_only_edges_skip_shared_beam_ends_and_columns_cut_their_pieces()
+    public void Merged_decks_skip_edges_at_shared_beam_ends_lose_pieces_on_columns_and_span_the_first_beam_s_way()
     {
         var (doc, beamType, level, deck) = Model();
         FamilyInstance a = Beam(doc, beamType, level, 0, 0, 4000, 0);
-        FamilyInstance b = Beam(doc, beamType, level, 4000, 0, 8000, 0);
+        FamilyInstance b = Beam(doc, beamType, level, 4000, 0, 4000, 5000);
         var colFamily = doc.AddElement(new Family { Name = "Column", FamilyCategory = Category.GetCategory(doc, BuiltInCategory.OST_StructuralColumns) });
         var colType = doc.AddElement(new FamilySymbol(colFamily) { Name = "C600" });
         colType.Activate();
-        doc.Create.NewFamilyInstance(new XYZ(7000 * Mm, 0, 0), colType, level, StructuralType.Column);
+        doc.Create.NewFamilyInstance(new XYZ(4000 * Mm, 3000 * Mm, 0), colType, level, StructuralType.Column);
         var handler = new AutoSlabHandler
         {
             SelectedBeamIds = new List<ElementId> { a.Id, b.Id, new ElementId(999999L) },
@@ -90,14 +92,16 @@ public class AutoSlabTests
         };
         ExternalEvent.Create(handler).Raise();
 
-        // Beam a: -1000..4000 (5000 mm, 3 pieces); beam b: 4000..9000, whose last piece holds the column.
+        // Beam a: -1000..4000 (3 pieces, no edge at the shared end); beam b: 0..6000 up from the shared end,
+        // whose middle piece holds the column.
         List<double[]> pieces = Outlines(doc);
         Assert.Equal(5, pieces.Count);
         Assert.Equal(-1000, pieces[0][0], 3);
         Assert.Equal(4000, pieces[2][1], 3);
-        Assert.Equal(4000, pieces[3][0], 3);
-        Assert.DoesNotContain(pieces, p => p[0] <= 7000 && p[1] >= 7000);
+        Assert.Equal(new[] { 0.0, 4000 }, pieces.Skip(3).Select(p => System.Math.Round(p[2], 3)).OrderBy(v => v));
+        Assert.DoesNotContain(pieces, p => p[2] <= 3000 && p[3] >= 3000 && p[0] <= 4000);
         Assert.Single(handler.Skipped);
         Assert.Equal(new[] { 3, 2 }, handler.Placed.Select(r => r.Count));
+        Assert.All(new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>(), f => Assert.Equal(0, f.SpanDirectionAngle, 9));
     }
 }

@@ -577,7 +577,7 @@ namespace App.Failures
             try
             {
                 // Both .rvt and .kmz files are collected.
-                files = SafeScan.FilesWithProgress(folder, new[] { ".rvt", ".kmz" });
+                files = SafeScan.FilesWithProgress(folder, "*.rvt").Concat(SafeScan.FilesWithProgress(folder, "*.kmz")).ToList();
             }
             catch (Exception ex)
             {
@@ -655,7 +655,7 @@ namespace App.Failures
                     .ThenByDescending(c => c.MatchInfo.SubsequenceLength)
                     .ThenBy(c => BaseName(c.FilePath).Length)
                     .ToList();
-                row.Options = FuzzyMatch.KeepBest(ordered, c => FuzzyMatch.IsAcceptable(c.MatchInfo.Kind), c => c.MatchInfo.Score, c => c.FilePath);
+                row.Options = FuzzyMatch.Order(ordered, c => FuzzyMatch.IsAcceptable(c.MatchInfo.Kind), c => c.MatchInfo.Score, c => c.FilePath);
             }
             // Files are handed out greedily. Rows whose best option ranks highest go first, and
             // rows with no options go last (int.MaxValue). Each file goes to at most one row, so a

@@ -18,8 +18,9 @@ namespace QUANOVIO.AutoSlab
     /// picked beam: ExtensionMm to each side of the beam line, EdgeOffsetMm past each end (only
     /// at ends that meet no other picked beam when EdgeOffsetOuterOnly), split along the beam into
     /// pieces of at most 2 m, raised by OffsetMm. With CutColumns, pieces holding a structural
-    /// column (grown by ColumnOffsetMm) are left out. Per-beam mode commits each beam's decks
-    /// before the next beam; merged mode commits all decks at once.
+    /// column (grown by ColumnOffsetMm) are left out. The span runs SpanDirectionDeg from the beam:
+    /// per-beam mode takes each beam's own direction and commits its decks before the next beam;
+    /// merged mode takes the first beam's direction for every deck and commits them all at once.
     /// </summary>
     public class AutoSlabHandler : IExternalEventHandler
     {
@@ -99,13 +100,16 @@ namespace QUANOVIO.AutoSlab
                 : new List<XYZ>();
 
             int total = 0;
+            double? mergedSpan = null;
             Transaction tx = null;
             try
             {
                 foreach (var beam in beams)
                 {
                     if (tx == null) { tx = new Transaction(doc, "AutoSlab"); tx.Start(); }
-                    int made = CreateBeamDecks(doc, beam, ends, columns, out int cut);
+                    double span = SpanOf(beam);
+                    if (Mode == CreationMode.SelectedBeamsMerged) span = (mergedSpan ??= span);
+                    int made = CreateBeamDecks(doc, beam, ends, columns, span, out int cut);
                     total += made;
                     Placed.Add(new ColumnResultRow { Text = beam.Name, TypeName = beam.Id.ToString(), Status = cut > 0 ? Lang.T("قطع الأعمدة", "Columns cut") + " " + cut : Lang.T("تم", "Done"), Count = made });
                     if (Mode == CreationMode.SelectedBeams) { tx.Commit(); tx = null; }
@@ -120,7 +124,7 @@ namespace QUANOVIO.AutoSlab
         }
 
         /// <summary>Makes the deck pieces of one beam; returns their count and, in cut, how many a column removed.</summary>
-        private int CreateBeamDecks(Document doc, FamilyInstance beam, List<XYZ> ends, List<XYZ> columns, out int cut)
+        private int CreateBeamDecks(Document doc, FamilyInstance beam, List<XYZ> ends, List<XYZ> columns, double span, out int cut)
         {
             cut = 0;
             var line = (Line)((LocationCurve)beam.Location).Curve;
@@ -149,9 +153,18 @@ namespace QUANOVIO.AutoSlab
                 loop.Append(Line.CreateBound(c3, c0));
                 Floor floor = Floor.Create(doc, new List<CurveLoop> { loop }, SelectedTypeId, levelId);
                 floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.Set(Ft(OffsetMm));
+                floor.SpanDirectionAngle = span;
                 made++;
             }
             return made;
+        }
+
+        /// <summary>The beam's plan direction turned by SpanDirectionDeg, in radians.</summary>
+        private double SpanOf(FamilyInstance beam)
+        {
+            var line = (Line)((LocationCurve)beam.Location).Curve;
+            XYZ d = line.GetEndPoint(1) - line.GetEndPoint(0);
+            return Math.Atan2(d.Y, d.X) + SpanDirectionDeg * Math.PI / 180;
         }
 
         private static bool IsShared(XYZ point, List<XYZ> ends) => ends.Count(e => Math.Abs(e.X - point.X) < 0.01 && Math.Abs(e.Y - point.Y) < 0.01) > 1;

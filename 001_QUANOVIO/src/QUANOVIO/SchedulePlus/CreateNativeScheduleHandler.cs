@@ -77,6 +77,10 @@ namespace QUANOVIO.SchedulePlus
             public List<string> CategoryNames { get; set; } = new List<string>();
             public List<string> FieldNames { get; set; } = new List<string>();
             public bool PerCategory { get; set; }  // split into one schedule per selected category
+            public string SourceScheduleName { get; set; }
+            public bool Filterable { get; set; }
+            public List<FilterSpec> Filters { get; set; } = new List<FilterSpec>();
+            public bool RunAcf { get; set; }
         }
 
         /// <summary>One element filter to apply: field name + operator key + value.</summary>

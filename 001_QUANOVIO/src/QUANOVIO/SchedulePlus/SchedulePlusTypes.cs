@@ -29,6 +29,7 @@ namespace QUANOVIO.SchedulePlus
     {
         public long Id { get; set; }
         public bool IsLinked { get; set; }
+        public bool IsCurve { get; set; }
         public long LinkInstId { get; set; }
     }
 
@@ -116,6 +117,8 @@ namespace QUANOVIO.SchedulePlus
 
         /// <summary>A field is chosen and a value is typed.</summary>
         public bool HasUsableValues => !string.IsNullOrWhiteSpace(SelectedField) && SelectedField != NoField && !string.IsNullOrWhiteSpace(Value);
+
+        public bool IsEmpty => !HasUsableValues;
 
         public event PropertyChangedEventHandler PropertyChanged;
         private void OnPropertyChanged([CallerMemberName] string name = null)

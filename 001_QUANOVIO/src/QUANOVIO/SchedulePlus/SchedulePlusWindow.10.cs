@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using QUANOVIO.CopyParameter.Models;
 using QUANOVIO.CopyParameter.Services;
 using QUANOVIO.Shared;
-using QUANOVIO.Shared.Services;
 using Strings = Resources.Strings;
 
 namespace QUANOVIO.SchedulePlus

@@ -12,7 +12,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using QUANOVIO.Shared;
 using QUANOVIO.SchedulePlus.Models;
-using QUANOVIO.SchedulePlus.Services;
 using QUANOVIO.IssueRecord.Services;
 using QUANOVIO.IssueRecord.Models;
 

@@ -14,7 +14,6 @@ using Autodesk.Revit.UI;
 using QUANOVIO.Shared;
 using QUANOVIO.IssueRecord.Models;
 using QUANOVIO.IssueRecord.Utils;   // ElementIdHelper 用
-using ViewModels = QUANOVIO.SchedulePlus.ViewModels;
 using RevitDbDocument = Autodesk.Revit.DB.Document;
 using RevitDbElement = Autodesk.Revit.DB.Element;
 using RevitDbView = Autodesk.Revit.DB.View;

@@ -70,7 +70,7 @@ namespace QUANOVIO.SchedulePlus
                 scheduleNames = new List<string>();
                 applyFieldAction = pendingAction;
                 materialCache.Clear();
-                AddCellValues(checkedUserKeys);
+                SetMaterialParamNames(checkedUserKeys);
 
                 List<string> skippedCategoryKeys = new List<string>();
                 int matchedElements = 0;

@@ -19,7 +19,6 @@ using Autodesk.Revit.UI;
 using QUANOVIO.IssueRecord.Utils;
 using QUANOVIO.Master;
 using QUANOVIO.Shared;
-using static QUANOVIO.IssueRecord.IssueRecordWindow;
 
 namespace QUANOVIO.SchedulePlus;
 

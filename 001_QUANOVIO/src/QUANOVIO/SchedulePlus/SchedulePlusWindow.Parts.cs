@@ -10,6 +10,7 @@ using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using QUANOVIO.SchedulePlus.Models;
+using QUANOVIO.Shared;
 using Grid = System.Windows.Controls.Grid;
 
 namespace QUANOVIO.SchedulePlus
@@ -223,7 +224,27 @@ namespace QUANOVIO.SchedulePlus
             applyToRevitEvent = applyEv;
             selectHandler = selHandler;
             pendingEvent = selectEv;
+            applyToRevitHandler.OnComplete = PostStatusText;
+            applyToRevitHandler.OnError = PostNotice;
+            applyToRevitHandler.OnFinally = ResetLoadingFlag;
+            // The window's other Revit jobs get their own handlers and events, as the command's two.
+            nativeScheduleHandler = new CreateNativeScheduleHandler();
+            nativeScheduleHandler.OnComplete = (log, error) => Dispatcher.BeginInvoke(new Action(new FileOpener { Text = log, FileName = error, Window = this }.OpenFile));
+            nativeScheduleEvent = SafeEvent.Create(nativeScheduleHandler);
+            schedulableFieldsHandler = new SchedulableFieldsHandler();
+            schedulableFieldsHandler.OnCollected = names => Dispatcher.BeginInvoke(new Action(new ItemLoader { Items = names, Window = this }.LoadItems));
+            schedulableFieldsEvent = SafeEvent.Create(schedulableFieldsHandler);
+            applyToLinkedHandler = new ApplyToLinkedRevitHandler();
+            applyToLinkedHandler.OnFinally = () => Dispatcher.BeginInvoke(new Action(new ExportFinisher { Window = this }.FinishExport));
+            applyEvent = SafeEvent.Create(applyToLinkedHandler);
+            deliveryHandler = new DeliveryPushHandler();
+            deliveryEvent = SafeEvent.Create(deliveryHandler);
+            copyParamHandler = new QUANOVIO.CopyParameter.Handlers.CopyParamHandler();
+            copyParamEvent = SafeEvent.Create(copyParamHandler);
+            revitQueue = new RevitQueue(nameof(SchedulePlus));
             InitializeComponent();
+            LoadConfigs();
+            RefreshProfileList();
             Document document = HostDocument;
             documentName = document?.Title;
             expectedDocumentKey = GetDocumentKey(document);

@@ -20,7 +20,6 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Analysis;
 using QUANOVIO.CopyParameter.Handlers;
 using QUANOVIO.CopyParameter.Models;
-using QUANOVIO.CopyParameter.Panels;
 using Newtonsoft.Json;
 using QUANOVIO.Shared;
 

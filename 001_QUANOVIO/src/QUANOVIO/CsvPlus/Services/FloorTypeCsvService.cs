@@ -323,8 +323,8 @@ namespace QUANOVIO.CsvPlus.Services
                                 // layer, and 1 + 1 < 5 leaves 3 core layers.
                                 if (structuralCount >= 0 && cuCount >= 0 && (structuralCount + cuCount) < newLayers.Count)
                                 {
-                                    compound.SetNumberOfShellLayers(ShellLayerType.Interior, structuralCount);
-                                    compound.SetNumberOfShellLayers(ShellLayerType.Exterior, cuCount);
+                                    compound.SetNumberOfShellLayers(ShellLayerType.Exterior, structuralCount);
+                                    compound.SetNumberOfShellLayers(ShellLayerType.Interior, cuCount);
                                 }
                             }
                         }

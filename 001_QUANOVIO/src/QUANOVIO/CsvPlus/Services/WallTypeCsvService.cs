@@ -361,8 +361,8 @@ namespace QUANOVIO.CsvPlus.Services
                                 // still saved.
                                 if (coreCount >= 0 && shellCount >= 0 && (coreCount + shellCount) < layers.Count)
                                 {
-                                    wcs.SetNumberOfShellLayers(ShellLayerType.Interior, coreCount);
-                                    wcs.SetNumberOfShellLayers(ShellLayerType.Exterior, shellCount);
+                                    wcs.SetNumberOfShellLayers(ShellLayerType.Exterior, coreCount);
+                                    wcs.SetNumberOfShellLayers(ShellLayerType.Interior, shellCount);
                                 }
                             }
                         }

@@ -70,7 +70,8 @@ namespace QUANOVIO.IssueRecord.Services.Handlers
                     + Override("/ppt/theme/theme1.xml", "theme+xml"));
                 var presRels = new StringBuilder(Rel(1, "slideMaster", "slideMasters/slideMaster1.xml"));
                 var ids = new StringBuilder();
-                int media = 0;
+                // Each image file goes into the package once, however many slides show it.
+                var media = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 for (int i = 0; i < pages.Count; i++)
                 {
                     int n = i + 1;
@@ -80,9 +81,13 @@ namespace QUANOVIO.IssueRecord.Services.Handlers
                     var rels = new StringBuilder(Rel(1, "slideLayout", "../slideLayouts/slideLayout1.xml"));
                     for (int k = 0; k < pages[i].Images.Count; k++)
                     {
-                        string ext = Path.GetExtension(pages[i].Images[k]).TrimStart('.').ToLowerInvariant();
-                        string name = "image" + (++media) + "." + ext;
-                        zip.CreateEntryFromFile(pages[i].Images[k], "ppt/media/" + name);
+                        string file = pages[i].Images[k], name;
+                        if (!media.TryGetValue(file, out name))
+                        {
+                            name = "image" + (media.Count + 1) + Path.GetExtension(file).ToLowerInvariant();
+                            zip.CreateEntryFromFile(file, "ppt/media/" + name);
+                            media[file] = name;
+                        }
                         rels.Append(Rel(k + 2, "image", "../media/" + name));
                     }
                     Entry(zip, "ppt/slides/slide" + n + ".xml", "<p:sld xmlns:a=\"" + NsA + "\" xmlns:r=\"" + NsR + "\" xmlns:p=\"" + NsP + "\"><p:cSld>"

@@ -1,0 +1,61 @@
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using QUANOVIO.ParameterFill.Handlers;
+using Xunit;
+
+namespace QUANOVIO.Tests.Modify;
+
+/// <summary>
+/// Parameter Fill (A16), grid-axis mode: the labels GridLocator gives each element, which the
+/// apply handler writes into the target parameter.
+/// </summary>
+public class ParameterFillTests
+{
+    // Grids A, B, C run north at x = 0, 20, 40; grids 1, 2 run east at y = 0, 20.
+    private static (Document doc, GridLocator locator) Grids()
+    {
+        var doc = new Document(new Application());
+        foreach (var (name, x) in new[] { ("A", 0.0), ("B", 20.0), ("C", 40.0) })
+            Grid.Create(doc, Line.CreateBound(new XYZ(x, -10, 0), new XYZ(x, 30, 0))).Name = name;
+        foreach (var (name, y) in new[] { ("1", 0.0), ("2", 20.0) })
+            Grid.Create(doc, Line.CreateBound(new XYZ(-10, y, 0), new XYZ(50, y, 0))).Name = name;
+        return (doc, GridLocator.Build(doc, null));
+    }
+
+    private static Element Box(Document doc, double x0, double y0, double x1, double y1)
+    {
+        var loop = new CurveLoop();
+        XYZ[] p = { new XYZ(x0, y0, 0), new XYZ(x1, y0, 0), new XYZ(x1, y1, 0), new XYZ(x0, y1, 0) };
+        for (int i = 0; i < 4; i++) loop.Append(Line.CreateBound(p[i], p[(i + 1) % 4]));
+        Level level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().FirstOrDefault() ?? Level.Create(doc, 0);
+        var type = doc.AddElement(new FloorType { Name = "F" });
+        Floor e = Floor.Create(doc, new[] { loop }, type.Id, level.Id);
+        e.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(x0, y0, 0), Max = new XYZ(x1, y1, 3) };
+        return e;
+    }
+
+    [Fact]
+    public void An_element_in_the_bay_A_B_1_2_is_labelled_by_both_axes_columns_first_unless_asked()
+    {
+        var (doc, locator) = Grids();
+        Element slab = Box(doc, 5, 5, 15, 15);
+
+        Assert.Equal(5, locator.UsedGridCount);
+        Assert.Equal("A~B-1~2", locator.GetLabel(slab, new GridFillOptions()));
+        Assert.Equal("1~2-A~B", locator.GetLabel(slab, new GridFillOptions { AxisOrder = GridAxisOrder.RowFirst }));
+    }
+
+    // An element crossing grid B spans A~C; Skip leaves it unlabelled, Center names the bay at its centre.
+    [Theory]
+    [InlineData(GridOversizeMode.Span, "A~C-1~2")]
+    [InlineData(GridOversizeMode.Skip, null)]
+    [InlineData(GridOversizeMode.Center, "B-1~2")]
+    public void An_element_crossing_a_grid_follows_the_oversize_choice(GridOversizeMode mode, string label)
+    {
+        var (doc, locator) = Grids();
+        Element slab = Box(doc, 15, 5, 25, 15);
+
+        Assert.Equal(label, locator.GetLabel(slab, new GridFillOptions { Oversize = mode }));
+    }
+}
