@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using QUANOVIO.IdPlus;
+using QUANOVIO.Shared;
+using Xunit;
+
+namespace QUANOVIO.Tests.Geometry;
+
+/// <summary>ID+ (A38): a search finds the id in the current file and in each loaded link, boxed in host coordinates.</summary>
+[Collection("Revit session")]
+public class IdPlusTests
+{
+    [Fact]
+    public void An_id_is_found_in_the_model_and_its_links_with_the_link_box_moved_into_the_host()
+    {
+        var doc = new Document { Title = "Tower" };
+        var site = new Document { Title = "Site" };
+        Level own = Level.Create(doc, 0);
+        Level linked = Level.Create(site, 0);
+        linked.BoundingBox = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(1, 1, 1) };
+        var type = doc.AddElement(new RevitLinkType(ModelPathUtils.ConvertUserVisiblePathToModelPath("site.rvt")) { LinkedDocument = site });
+        RevitLinkInstance.Create(doc, type.Id).Transform = Transform.CreateTranslation(new XYZ(10, 0, 0));
+        new UIApplication(doc);
+
+        List<IdMatch> found = null;
+        string error = null;
+        var handler = new IdPlusHandler { OnSearchDone = r => found = r, OnError = e => error = e };
+        handler.Action = IdPlusAction.Search;
+        handler.SearchIdText = $" {own.Id.Value} ";
+        SafeEvent.Create(handler).RaiseQueued();
+
+        Assert.Equal(own.Id.Value, linked.Id.Value);
+        Assert.Null(error);
+        Assert.Equal(new[] { ("Tower", true, false), ("Site", false, true) }, found.ConvertAll(m => (m.FileName, m.IsCurrentFile, m.HasBox)));
+        Assert.True(found[1].HostMin.IsAlmostEqualTo(new XYZ(10, 0, 0)));
+
+        handler.Action = IdPlusAction.Search;
+        handler.SearchIdText = "12a";
+        SafeEvent.Create(handler).RaiseQueued();
+        Assert.NotNull(error);
+    }
+}
