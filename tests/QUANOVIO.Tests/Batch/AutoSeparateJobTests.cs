@@ -10,6 +10,10 @@ using Xunit;
 
 namespace QUANOVIO.Tests.Batch;
 
+/// <summary>
+/// Auto Separate (A8): picking the parameter lists its values over the model and its links, trimmed, with host counts.
+/// The separation itself runs under a progress window and saves copies through Revit (SaveAs), so it is not run here.
+/// </summary>
 [Collection("Revit session")]
 public class AutoSeparateJobTests
 {
@@ -57,8 +61,9 @@ public class AutoSeparateJobTests
         // Values are trimmed and blanks are left out; a value found only in a link is marked link-only.
         Assert.Equal(new[] { "A", "B", "C" }, values.Select(v => v.Value));
         Assert.Equal(new[] { 3, 1, 1 }, values.Select(v => v.Count));
+        Assert.Equal(new[] { 2, 1, 0 }, values.Select(v => v.HostCount));
         Assert.Equal(new[] { false, false, true }, values.Select(v => v.LinkOnly));
-        Assert.Equal(1, handler.ScannedLinkDocs);
+        Assert.Equal((1, 1), (handler.ScannedLinkDocs, handler.LinkOnlyValues));
         Assert.Equal(HandlerRequest.None, handler.Request);
     }
 }

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace QUANOVIO.Tests.Divide;
 
-// The wall job itself (DivideWall.ExecuteDivideHandler) waits on its window's file; these are the
-// splitting rules it runs on.
+// The splitting rules the wall job (DivideWallJobTests) runs on: pieces keep the wall's bottom, height and
+// type, unjoined pieces keep joins only at the outer ends, and lines that miss the wall cut nothing.
 public class DivideWallTests
 {
     private static (Document doc, Wall wall, List<Level> levels) Model()

@@ -87,7 +87,7 @@ namespace QUANOVIO.SchedulePlus
                     {
                         // Matching is case-insensitive and also sees configs added earlier in this
                         // loop. With two picked configs both named "A", Overwrite keeps the later
-                        // one, Skip drops it, and Stay renames it.
+                        // one, Skip drops it, and Rename renames it.
                         bool clashExists = scheduleConfigs.Any(c => string.Equals(c.Name, src.Name, StringComparison.OrdinalIgnoreCase));
                         if (clashExists && strategy == CreateNativeScheduleHandler.NameClash.Skip) { skipped++; continue; }
                         if (clashExists && strategy == CreateNativeScheduleHandler.NameClash.Rename)

@@ -103,7 +103,7 @@ namespace QUANOVIO.SchedulePlus
 
             Button totalsButton = CreateDialogButton(dialog, Lang.T(Strings.BPp(), Strings.aeg()), true);
             totalsButton.Width = 110;
-            // Pressing Enter picks overwrite-with-totals, which is why it sits first in the row.
+            // Pressing Enter picks Skip, which is why it sits first in the row.
             totalsButton.IsDefault = true;
             totalsButton.Click += (s, e) => { result = CreateNativeScheduleHandler.NameClash.Skip; dialog.OwnerWindow.Close(); };
 

@@ -379,8 +379,8 @@ namespace QUANOVIO.SchedulePlus
                 }
 
                 scheduleFilter.IsNativeMode = this.IsLiveTabActive();
-                // The filter's IsMtoMode must be set before this query, since
-                // ShouldIncludeSchedule runs while the list is built.
+                // The filter's IsNativeMode must be set before this query, since
+                // ShouldCopy runs while the list is built.
                 List<ViewSchedule> allSchedules = new FilteredElementCollector(document).OfClass(typeof(ViewSchedule))
                     .Cast<ViewSchedule>()
                     .Where(scheduleFilter.ShouldCopy)
@@ -392,7 +392,7 @@ namespace QUANOVIO.SchedulePlus
                     return;
                 }
 
-                // ApplyScheduleLoad is handed over as the callback that applies the user's
+                // CopySchedules is handed over as the callback that applies the user's
                 // selection.
                 this.ShowScheduleDialog(allSchedules, scheduleFilter.CopySchedules);
             }

@@ -359,7 +359,7 @@ namespace QUANOVIO.SchedulePlus
 
         private void ExportSchedules(List<ScheduleConfig> configs, ExcelExportOptions options)
         {
-            // Drops schedules without element ids from the caller's list itself, so the caller's
+            // Drops schedules without categories from the caller's list itself, so the caller's
             // list is modified too.
             foreach (ScheduleConfig empty in configs.Where(c => (c.IsMtoTab ? c.SelectedMtoCategories : c.SelectedCategories) is not { Count: > 0 }).ToList())
                 configs.Remove(empty);
