@@ -69,7 +69,7 @@ namespace QUANOVIO.ExcelPlus
         /// Fields split on commas outside quotes; a doubled quote inside quotes is one quote, and a
         /// quoted field may hold line breaks.
         /// </summary>
-        private static List<string[]> ReadCsv(string path)
+        internal static List<string[]> ReadCsv(string path)
         {
             string text = File.ReadAllText(path, Encoding.UTF8);
             var rows = new List<string[]>();

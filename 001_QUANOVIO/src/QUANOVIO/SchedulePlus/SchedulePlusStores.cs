@@ -67,7 +67,7 @@ namespace QUANOVIO.SchedulePlus
         public static DataTable Import(string path)
         {
             if (IsXlsx(path)) return ImportXlsx(path, null);
-            return ToTable(ReadCsv(File.ReadAllText(path, Encoding.UTF8)));
+            return ToTable(QUANOVIO.ExcelPlus.CsvFiles.ReadCsv(path));
         }
 
         private static SpreadsheetFile.Sheet ToSheet(string name, DataTable table)
@@ -116,36 +116,6 @@ namespace QUANOVIO.SchedulePlus
                 table.Rows.Add(row);
             }
             return table;
-        }
-
-        /// <summary>Comma-separated text with quoted fields ("" inside quotes is one quote).</summary>
-        private static List<string[]> ReadCsv(string text)
-        {
-            var rows = new List<string[]>();
-            var fields = new List<string>();
-            var field = new StringBuilder();
-            bool quoted = false;
-            for (int i = 0; i < text.Length; i++)
-            {
-                char c = text[i];
-                if (quoted)
-                {
-                    if (c == '"' && i + 1 < text.Length && text[i + 1] == '"') { field.Append('"'); i++; }
-                    else if (c == '"') quoted = false;
-                    else field.Append(c);
-                }
-                else if (c == '"') quoted = true;
-                else if (c == ',') { fields.Add(field.ToString()); field.Clear(); }
-                else if (c == '\n' || c == '\r')
-                {
-                    if (c == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++;
-                    fields.Add(field.ToString()); field.Clear();
-                    rows.Add(fields.ToArray()); fields.Clear();
-                }
-                else field.Append(c);
-            }
-            if (field.Length > 0 || fields.Count > 0) { fields.Add(field.ToString()); rows.Add(fields.ToArray()); }
-            return rows;
         }
     }
 
