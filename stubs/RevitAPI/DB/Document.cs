@@ -58,6 +58,10 @@ namespace Autodesk.Revit.DB
                 if (e == null) continue;
                 RemoveElement(id);
                 deleted.Add(id);
+                // A deleted filter is taken off every view that used it.
+                if (e is FilterElement)
+                    foreach (var v in _elements.Values.OfType<View>())
+                        if (v.GetFilters().Contains(id)) v.RemoveFilter(id);
             }
             return deleted;
         }

@@ -37,9 +37,17 @@ namespace Autodesk.Revit.DB
 
         private static object Capture(object value)
         {
-            if (value is IDictionary d) return new Items { Owner = d, Values = d.Cast<DictionaryEntry>().Select(x => (object)x).ToArray() };
+            if (value is IDictionary d) return new Items { Owner = d, Values = Entries(d) };
             if (value is IList l && !(value is Array)) return new Items { Owner = l, Values = l.Cast<object>().ToArray() };
             return value;
+        }
+
+        /// <summary>The entries of a generic or non-generic dictionary, read through its IDictionaryEnumerator.</summary>
+        private static object[] Entries(IDictionary d)
+        {
+            var list = new List<object>();
+            for (var en = d.GetEnumerator(); en.MoveNext();) list.Add(en.Entry);
+            return list.ToArray();
         }
 
         private static object Put(object captured)
@@ -63,7 +71,7 @@ namespace Autodesk.Revit.DB
         {
             if (!(captured is Items items)) return ReferenceEquals(captured, now) || Equals(captured, now);
             if (!ReferenceEquals(items.Owner, now)) return false;
-            var values = now is IDictionary d ? d.Cast<DictionaryEntry>().Select(x => (object)x).ToArray() : ((IList)now).Cast<object>().ToArray();
+            var values = now is IDictionary d ? Entries(d) : ((IList)now).Cast<object>().ToArray();
             return values.Length == items.Values.Length && values.Zip(items.Values, (a, b) => Equals(a, b)).All(x => x);
         }
 

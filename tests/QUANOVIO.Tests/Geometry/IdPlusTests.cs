@@ -40,4 +40,40 @@ public class IdPlusTests
         SafeEvent.Create(handler).RaiseQueued();
         Assert.NotNull(error);
     }
+
+    [Fact]
+    public void The_filter_is_replaced_in_a_view_with_a_hidden_category_and_a_roll_back_restores_the_view()
+    {
+        var doc = new Document { Title = "Tower" };
+        Level own = Level.Create(doc, 0);
+        var plan = doc.AddElement(new ViewPlan { Name = "L1" });
+        var walls = new ElementId(BuiltInCategory.OST_Walls);
+        plan.SetCategoryHidden(walls, true);
+        doc.ActiveView = plan;
+        new UIApplication(doc);
+
+        string error = null;
+        var handler = new IdPlusHandler { OnError = e => error = e };
+        handler.SelectedItems = new List<IdMatch> { new IdMatch { IsCurrentFile = true, FoundElementId = own.Id } };
+        for (int i = 0; i < 2; i++)
+        {
+            handler.Action = IdPlusAction.CreateObjectFilter;
+            SafeEvent.Create(handler).RaiseQueued();
+        }
+
+        Assert.Null(error);
+        var filterId = Assert.Single(plan.GetFilters());
+        Assert.Equal(0xFF, plan.GetFilterOverrides(filterId).ProjectionLineColor.Blue);
+
+        using (var tx = new Transaction(doc, "detach"))
+        {
+            tx.Start();
+            plan.RemoveFilter(filterId);
+            plan.SetCategoryHidden(walls, false);
+            tx.RollBack();
+        }
+        Assert.Equal(new[] { filterId }, plan.GetFilters());
+        Assert.True(plan.GetFilterVisibility(filterId));
+        Assert.True(plan.GetCategoryHidden(walls));
+    }
 }
