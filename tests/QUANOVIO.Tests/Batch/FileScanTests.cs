@@ -33,4 +33,16 @@ public class FileScanTests
         Assert.True(File.Exists(pending));
         File.Delete(pending);
     }
+
+    [Fact]
+    public void The_header_gives_the_version_and_worksharing_state_in_the_newer_and_older_forms()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "Tower.rvt");
+        var central = RvtInfo.Parse("Worksharing: Central\nUsername: kim\nCentral Model Path: \\\\srv\\Tower.rvt\nFormat: 2026\nBuild: 20250115_1515(x64)", path);
+        Assert.Equal(("2026", RvtInfo.Kind.Central), (central.Version, central.Kind));
+        var single = RvtInfo.Parse("Worksharing: Not enabled\nBuild: 20240301_1100(x64)", path);
+        Assert.Equal(("2024", RvtInfo.Kind.Standalone), (single.Version, single.Kind));
+        var old = RvtInfo.Parse("Autodesk Revit 2018 (Build20170927_1515)\nDocument has been created", path);
+        Assert.Equal(("2018", RvtInfo.Kind.Local), (old.Version, old.Kind));
+    }
 }

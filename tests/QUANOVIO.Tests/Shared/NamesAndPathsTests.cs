@@ -76,6 +76,17 @@ public class NamesAndPathsTests : IDisposable
         Assert.Equal(new[] { "", "10F", "B1", "도면", "Ωmega", "#tag" }, names);
     }
 
+    [Fact]
+    public void A_folder_scan_for_models_drops_both_forms_of_Revit_backup()
+    {
+        string sub = Path.Combine(dir, "sub");
+        Directory.CreateDirectory(sub);
+        foreach (var name in new[] { "Tower_Central.rvt", "Tower_Central.0007.rvt", "Tower_Central.1a2b.0003.rvt", "notes.txt" })
+            File.WriteAllText(Path.Combine(sub, name), "");
+
+        Assert.Equal(new[] { Path.Combine(sub, "Tower_Central.rvt") }, SafeScan.Files(dir, "*.rvt"));
+    }
+
     private static string Touch(string path, DateTime utc)
     {
         File.WriteAllText(path, "");

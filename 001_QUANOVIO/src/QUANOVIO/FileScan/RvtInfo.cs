@@ -25,19 +25,23 @@ namespace QUANOVIO.FileScan
         /// Returns Kind Unknown with null Version and CentralPath when the stream is missing or
         /// unreadable. Each field is filled only when its pattern matches.
         /// </summary>
-        public static Info Read(string path)
+        public static Info Read(string path) => Parse(ExtractHistory(path, "BasicFileInfo"), path);
+
+        /// <summary>The fields of Read from the stream's decoded text; path is the file's own, for the central check.</summary>
+        internal static Info Parse(string text, string path)
         {
             var info = new Info { Kind = Kind.Unknown };
-            string text = ExtractHistory(path, "BasicFileInfo");
             if (string.IsNullOrEmpty(text)) return info;
 
-            // 버전: Autodesk Revit 2021 / Revit LT 2021, parenthesized "(Build20201115_1515)",
-            // or bare "Build20201115_1515" for newer variants
-            var m = Regex.Match(text, @"Autodesk Revit(?: LT)?\s+(20\d\d)");
+            // 버전: "Format: 2026" (Revit 2019 on), Autodesk Revit 2021 / Revit LT 2021, parenthesized
+            // "(Build20201115_1515)", bare "Build20201115_1515", or "Build: 20250101_1515"
+            var m = Regex.Match(text, @"Format:\s*(20\d\d)");
+            if (!m.Success) m = Regex.Match(text, @"Autodesk Revit(?: LT)?\s+(20\d\d)");
             if (!m.Success) m = Regex.Match(text, @"\(Build(20\d\d)\d{4}_");
             // The patterns are tried in order. "Build20201115_1515" yields "2020": the four digits
             // after "Build", followed by four more digits before the underscore.
             if (!m.Success) m = Regex.Match(text, @"Build(20\d\d)\d{4}_");
+            if (!m.Success) m = Regex.Match(text, @"Build:\s*(20\d\d)");
             if (m.Success) info.Version = m.Groups[1].Value;
 
             // 중앙 모델 경로는 모든 유형의 기록에 출현
@@ -57,6 +61,13 @@ namespace QUANOVIO.FileScan
                     info.Kind = (string.IsNullOrWhiteSpace(info.CentralPath) || SamePath(info.CentralPath, path)) ? Kind.Central : Kind.Local;
                 else if (s.Contains("been created"))
                     info.Kind = Kind.Local;                 // 로컬은 "has been created"
+            }
+            // Revit 2019 on: "Worksharing: Central|Local|Not enabled"
+            var ws = Regex.Match(text, @"Worksharing:\s*(Central|Local|Not enabled)", RegexOptions.IgnoreCase);
+            if (ws.Success)
+            {
+                string w = ws.Groups[1].Value.ToLowerInvariant();
+                info.Kind = w == "central" ? Kind.Central : w == "local" ? Kind.Local : Kind.Standalone;
             }
             return info;
         }

@@ -15,8 +15,8 @@ namespace QUANOVIO.Shared
         // the stack without bound.
         const int MaxFolders = 200000;
 
-        // Revit backup file naming.
-        static readonly Regex RevitBackup = new Regex(@"\.[\da-fA-F]{4}\.\d{4}\.rvt$", RegexOptions.IgnoreCase);
+        // Revit backup file naming: name.NNNN.rvt, or name.XXXX.NNNN.rvt.
+        static readonly Regex RevitBackup = new Regex(@"(\.[\da-fA-F]{4})?\.\d{4}\.rvt$", RegexOptions.IgnoreCase);
 
         public static List<string> Files(string root, string pattern, out int skipped)
             => Collect(root, pattern, out skipped);

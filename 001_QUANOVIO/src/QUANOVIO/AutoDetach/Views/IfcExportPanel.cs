@@ -79,8 +79,13 @@ public class IfcExportPanel : UserControl
         if (pending.Count == 0) { current = null; exportButton.IsEnabled = true; return; }
         current = pending.Dequeue();
         string split = splitCombo.Text?.Trim();
-        // An empty folder exports beside each model; a split parameter splits every export by its values.
-        handler.Settings = new IfcExportSettings { OutputFolder = folderBox.Text?.Trim(), SplitParam = split, AlwaysSplit = !string.IsNullOrEmpty(split) };
+        // The saved settings (IFC version, mode, linked files, exclusions), with this panel's folder and split parameter:
+        // an empty folder exports beside each model; a split parameter splits every export by its values.
+        var settings = IfcExportSettings.Load();
+        settings.OutputFolder = folderBox.Text?.Trim();
+        settings.SplitParam = split;
+        settings.AlwaysSplit = !string.IsNullOrEmpty(split);
+        handler.Settings = settings;
         handler.FilePath = current.Path;
         exportEvent.Raise();
     }

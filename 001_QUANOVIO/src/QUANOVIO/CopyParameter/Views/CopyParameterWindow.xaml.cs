@@ -884,7 +884,7 @@ namespace QUANOVIO.CopyParameter.Views
 		  int cancelled = 0;
 		  try
 		  {
-		    foreach (string text2 in SafeScan.FilesWithProgress(text, "*.dwg;*.dxf", out cancelled))
+		    foreach (string text2 in SafeScan.FilesWithProgress(text, "*.rvt", out cancelled))
 		    {
 		      if (!IsNumberedBackup(Path.GetFileNameWithoutExtension(text2)))
 		      {
