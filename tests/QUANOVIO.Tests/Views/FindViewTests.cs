@@ -49,4 +49,17 @@ public class FindViewTests
         Assert.False(Edit(plan.Id, EditField.SheetName, "X").Item1);
         Assert.Equal("L1", plan.Name);
     }
+
+    [Fact]
+    public void An_opened_view_becomes_the_active_view()
+    {
+        var doc = new Document(new Application());
+        var ui = new UIApplication(doc).ActiveUIDocument;
+        doc.ActiveView = doc.AddElement(new ViewPlan { Name = "L1" });
+        var sheet = ViewSheet.Create(doc, ElementId.InvalidElementId);
+
+        ExternalEvent.Create(new OpenViewEventHandler { TargetView = sheet }).Raise();
+
+        Assert.Same(sheet, ui.ActiveView);
+    }
 }

@@ -21,6 +21,8 @@ namespace QUANOVIO.FindView
         private readonly ExternalEvent openViewEvent;
         private readonly PlaceFamilyInstanceEventHandler placeFamilyHandler;
         private readonly ExternalEvent placeFamilyEvent;
+        private readonly EditFamilyEventHandler editFamilyHandler;
+        private readonly ExternalEvent editFamilyEvent;
         private readonly EditElementEventHandler editHandler;
         private readonly ExternalEvent editEvent;
         private readonly bool isSelectionMode;
@@ -59,18 +61,20 @@ namespace QUANOVIO.FindView
             DataContext = viewModel;
 
             // The Revit external events exist only outside selection mode. In selection mode
-            // openViewEvent, placeFamilyEvent and editEvent stay null, and the null checks in the
-            // handlers and in OnClosed rely on that.
+            // openViewEvent, placeFamilyEvent, editFamilyEvent and editEvent stay null, and the null
+            // checks in the handlers and in OnClosed rely on that.
             if (!isSelectionMode)
             {
                 openViewHandler = new OpenViewEventHandler(); openViewEvent = SafeEvent.Create(openViewHandler);
                 placeFamilyHandler = new PlaceFamilyInstanceEventHandler(); placeFamilyEvent = SafeEvent.Create(placeFamilyHandler);
+                editFamilyHandler = new EditFamilyEventHandler(); editFamilyEvent = SafeEvent.Create(editFamilyHandler);
                 editHandler = new EditElementEventHandler(); editEvent = SafeEvent.Create(editHandler);
             }
 
             if (isSelectionMode)
             {
                 ConfirmButton.Visibility = Visibility.Visible;
+                EditModeToggle.Visibility = Visibility.Collapsed;
                 if (isLinkSelect) { LinksGrid.SelectionMode = DataGridSelectionMode.Single; StatusText.Text = Lang.T("Only submit Revit Link instances. Do NOT submit family instances.", "仅确认 Revit 链接实例，请勿确认视图族文件实例。"); Title = Lang.T("AutoLink - Select Main Revit File", "AutoLink - 选择主 Revit 文件"); }
                 else { ViewsGrid.SelectionMode = DataGridSelectionMode.Single; SchedulesGrid.SelectionMode = DataGridSelectionMode.Single; StatusText.Text = Lang.T("Only submit Drafting view and View template. Do NOT submit sheet or family instances.", "仅确认图纸/视图，请勿确认视图族文件实例。"); Title = Lang.T("AutoLink - Select DWG Attaching View", "AutoLink - 选择导入 DWG 的视图"); }
             }
@@ -342,6 +346,15 @@ namespace QUANOVIO.FindView
 
             placeFamilyHandler.TargetSymbol = item.RevitSymbol;
             SafeEvent.RaiseQueued(placeFamilyEvent);
+        }
+
+        private void OnEditFamilyClick(object sender, RoutedEventArgs e)
+        {
+            var item = FamiliesGrid.SelectedItem as FamilySymbolItem;
+            if (item?.RevitSymbol == null || editFamilyEvent == null) return;
+
+            editFamilyHandler.TargetSymbol = item.RevitSymbol;
+            SafeEvent.RaiseQueued(editFamilyEvent);
         }
 
         private void OnFamiliesGridSorting(object sender, DataGridSortingEventArgs e)
@@ -649,6 +662,7 @@ namespace QUANOVIO.FindView
             // These events are null in selection mode, hence the null-conditional calls.
             openViewEvent?.Dispose();
             placeFamilyEvent?.Dispose();
+            editFamilyEvent?.Dispose();
             editEvent?.Dispose();
         }
     }
