@@ -6,12 +6,12 @@ using Xunit;
 
 namespace QUANOVIO.Tests.Start;
 
-/// <summary>DangerGuard (C4): its updater turns deleting or un-pinning a pinned level into an error that rolls the change back.</summary>
+/// <summary>DangerGuard (C4): its updater turns deleting or un-pinning a pinned level or grid into an error that rolls the change back.</summary>
 [Collection("Revit session")]
 public class DangerGuardTests
 {
     [Fact]
-    public void Deleting_or_unpinning_a_pinned_level_is_rolled_back()
+    public void Deleting_or_unpinning_a_pinned_level_is_rolled_back_and_an_unpinned_new_grid_can_be_deleted()
     {
         var app = new Application();
         var doc = new Document(app);
@@ -29,6 +29,19 @@ public class DangerGuardTests
 
             using (GuardService.Bypass())
                 Assert.Equal(TransactionStatus.Committed, Change(doc, () => level.Pinned = false));
+
+            // Grids added in this session get a recorded state too; only the pinned one is kept.
+            Grid loose = null, pinned = null;
+            Change(doc, () =>
+            {
+                loose = Grid.Create(doc, Line.CreateBound(XYZ.Zero, new XYZ(10, 0, 0)));
+                pinned = Grid.Create(doc, Line.CreateBound(new XYZ(0, 5, 0), new XYZ(10, 5, 0)));
+            });
+            Assert.Equal(TransactionStatus.Committed, Change(doc, () => pinned.Pinned = true));
+            Assert.Equal(TransactionStatus.Committed, Change(doc, () => doc.Delete(loose.Id)));
+            Assert.Null(doc.GetElement(loose.Id));
+            Assert.Equal(TransactionStatus.RolledBack, Change(doc, () => doc.Delete(pinned.Id)));
+            Assert.NotNull(doc.GetElement(pinned.Id));
         }
         finally
         {

@@ -169,11 +169,10 @@ namespace QUANOVIO.DangerGuard
                 if (deleted != null && deleted.Count > 0)
                 {
                     bool pinnedDelete = false;
-                    // Any deleted id with a recorded state counts, whatever that state was. The
-                    // deletion failure is then posted on its own, and the unpin check is skipped
-                    // for that transaction.
+                    // Only a deleted id recorded as pinned counts. The deletion failure is then
+                    // posted on its own, and the unpin check is skipped for that transaction.
                     foreach (var id in deleted)
-                        if (_pinState.ContainsKey(Key(doc, id))) { pinnedDelete = true; break; }
+                        if (_pinState.TryGetValue(Key(doc, id), out var wasPinned) && wasPinned) { pinnedDelete = true; break; }
                     if (pinnedDelete)
                     {
                         doc.PostFailure(new FailureMessage(_deleteFailureId));
