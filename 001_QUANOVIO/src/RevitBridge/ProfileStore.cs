@@ -46,10 +46,12 @@ namespace RevitBridge
             }
         }
 
-        /// <summary>True for an add-in's button, false for Revit's own commands.</summary>
+        /// <summary>True for this add-in's own buttons (ids that carry its tab name), false for Revit's own
+        /// commands and other add-ins' buttons.</summary>
         public static bool IsEnabled(ProfileEntry entry)
         {
-            return entry.Kind != null && entry.Kind.StartsWith("CustomCtrl_", StringComparison.OrdinalIgnoreCase);
+            return entry.Kind != null && entry.Kind.StartsWith("CustomCtrl_", StringComparison.OrdinalIgnoreCase)
+                && entry.Kind.Split('%').Contains(QUANOVIO.App.RibbonTabName, StringComparer.OrdinalIgnoreCase);
         }
 
         public static string GetDisplayName(ProfileEntry entry)
