@@ -14,8 +14,9 @@ namespace QUANOVIO.Tests.Tables;
 
 /// <summary>
 /// Issue Record (A1): the issues file its handlers keep, the deleted-element check, and the colour override.
-/// The pick, add, select, zoom and colour handlers report through Msg (WPF message boxes), so their Execute
-/// can't load here; they are followed through the code.
+/// The pick, add, select, zoom, colour and 3D view handlers report through Msg (WPF message boxes), so their
+/// Execute can't load here, and the Excel export opens a file dialog; they, and the window's buttons bound to the
+/// view model's commands, are followed through the code.
 /// </summary>
 [Collection("Revit session")]
 public class IssueRecordTests

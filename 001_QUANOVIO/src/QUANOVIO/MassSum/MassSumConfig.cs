@@ -10,7 +10,7 @@ namespace QUANOVIO.MassSum
         public const string NumFormat = "0.00";
         public const string Prefix = "Prefix";
         public const string DateFormat = "yyyyMMdd_HHmmss";
-        public const string Suffix = ".xlsx";
+        public const string Suffix = ".csv";
         public const string Empty = "";
         public const string Yes = "Yes";
         public const string No = "No";

@@ -284,7 +284,7 @@ namespace QUANOVIO.MassSum
                     NumericColumns = [3, 4, 5, 6],
                 };
 
-                SpreadsheetFile.Save([grids], dlg.FileName);
+                QUANOVIO.ExcelPlus.CsvFiles.SaveSheetFiles([grids], dlg.FileName);
                 SetStatus(Lang.T("已導出：", "Exported: ") + System.IO.Path.GetFileName(dlg.FileName), StatusKind.Success);
                 Msg.Notify(Lang.T("匯出成功：\n", "Export success:\n") + dlg.FileName, Config.SheetName);
             }

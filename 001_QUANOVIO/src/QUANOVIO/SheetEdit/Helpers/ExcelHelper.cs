@@ -183,8 +183,9 @@ namespace QUANOVIO.SheetEdit.Helpers
                 
                 string sheetNum = sheetNumIdx >= 0 && sheetNumIdx < row.Count ? row[sheetNumIdx] : "";
                 if (string.IsNullOrWhiteSpace(rid) && string.IsNullOrWhiteSpace(sheetNum)) continue;
-                // Skips marker rows, repeated headers, rows starting with "#", and notes rows.
-                if (sheetNum.StartsWith(ColNewSheet) || sheetNum.StartsWith(ColSheetId) || sheetNum.StartsWith("#") || rid == "* 시트 번호가 비어있는 행을 추가하면 시트 생성 (시트 이름·타이틀블록도 함께 입력)" || sheetNum == "* 시트 번호가 비어있는 행을 추가하면 시트 생성 (시트 이름·타이틀블록도 함께 입력)" || string.Join(",", row).Contains("수정 불가") || string.Join(",", row).Contains("Read only")) continue;
+                // Skips marker rows, repeated headers, rows starting with "#", and the notes and hint
+                // rows that the export writes, in either language.
+                if (sheetNum.StartsWith(ColNewSheet) || sheetNum.StartsWith(ColSheetId) || sheetNum.StartsWith("#") || rid == "* 시트 번호가 비어있는 행을 추가하면 시트 생성 (시트 이름·타이틀블록도 함께 입력)" || sheetNum == "* 시트 번호가 비어있는 행을 추가하면 시트 생성 (시트 이름·타이틀블록도 함께 입력)" || sheetNum == "* In ▼신규추가 rows: blank Sheet Number = create new sheet (name/titleblock too)" || sheetNum == "시트 번호 수정" || sheetNum == "Edit sheet number" || string.Join(",", row).Contains("수정 불가") || string.Join(",", row).Contains("Read only")) continue;
 
                 // A row with no ID and a sheet number becomes a new sheet.
                 if (string.IsNullOrEmpty(rid))

@@ -169,10 +169,10 @@ namespace QUANOVIO.SheetEdit.Views
         {
             SheetGrid.Columns.Clear();
             // The binding paths must match the sheet table's column names.
-            AddColumn("#", "Number", 100);
-            AddColumn("Sheet Name", "Name", 220);
+            AddColumn("#", SheetEditViewModel.COL_NUMBER, 100);
+            AddColumn("Sheet Name", SheetEditViewModel.COL_NAME, 220);
             AddColumn("Title Block", "TitleblockName", 200, true);
-            AddColumn("Status", "Status", 120, true);
+            AddColumn("Status", SheetEditViewModel.COL_SCALE, 120, true);
         }
 
         private void AddColumn(string header, string binding, double width, bool readOnly = false)
