@@ -2,12 +2,16 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using QUANOVIO.FilterCopy.Handlers;
 using QUANOVIO.FilterCopy.Helpers;
 using QUANOVIO.FilterCopy.Models;
+using QUANOVIO.Shared;
 using Xunit;
 
 namespace QUANOVIO.Tests.Views;
 
+[Collection("Revit session")]
 public class FilterCopyTests
 {
     private static readonly ElementId Mark = new ElementId(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
@@ -38,6 +42,55 @@ public class FilterCopyTests
         Assert.Equal("A", copiedRule.RuleString);
         Assert.Contains(copy.Id, targetView.GetFilters());
         Assert.True(targetView.GetFilterOverrides(copy.Id).Halftone);
+    }
+
+    // The window's three requests in turn, through the handler's event: read the active view's
+    // filters and the open documents, list the views of the chosen one, apply the filters there.
+    [Fact]
+    public void The_window_reads_the_active_view_lists_a_document_s_views_and_applies_the_filters_there()
+    {
+        var app = new Application();
+        var source = new Document(app) { Title = "Site" };
+        var filter = ParameterFilterElement.Create(source, "Marked A", new List<ElementId> { Walls(source) },
+            new ElementParameterFilter(ParameterFilterRuleFactory.CreateEqualsRule(Mark, "A")));
+        source.ActiveView = source.AddElement(new ViewPlan { Name = "L1" });
+        source.ActiveView.AddFilter(filter.Id);
+        var target = new Document(app) { Title = "Tower" };
+        var targetView = target.AddElement(new ViewPlan { Name = "L2" });
+        new Document(app) { Title = "Link", IsLinked = true };
+        new UIApplication(source);
+        List<SavedFilter> read = null; string viewName = null; List<string> documents = null;
+        List<(string, ElementId, ViewType)> views = null; int applied = -1; List<string> errors = null; string error = null;
+        var handler = new FilterCopyHandler
+        {
+            OnFiltersRead = (f, n) => (read, viewName) = (f, n), OnDocumentsListed = d => documents = d,
+            OnViewsLoaded = v => views = v, OnApplied = (n, e) => (applied, errors) = (n, e), OnError = m => error = m
+        };
+        var ev = SafeEvent.Create(handler);
+
+        handler.CurrentAction = FilterCopyHandler.ActionType.ReadCurrentView;
+        ev.RaiseQueued();
+        handler.TargetDocumentTitle = "Tower";
+        handler.CurrentAction = FilterCopyHandler.ActionType.LoadViews;
+        ev.RaiseQueued();
+        handler.Filters = read;
+        handler.ViewIds = views.Select(v => v.Item2).ToList();
+        handler.CurrentAction = FilterCopyHandler.ActionType.Apply;
+        ev.RaiseQueued();
+
+        Assert.Null(error);
+        Assert.Equal("L1", viewName);
+        Assert.Equal(new[] { "Marked A" }, read.Select(f => f.FilterName));
+        Assert.Equal(new[] { "Site", "Tower" }, documents);
+        Assert.Equal(new[] { targetView.Id }, views.Select(v => v.Item2));
+        Assert.Equal(1, applied);
+        Assert.Empty(errors);
+        var copy = new FilteredElementCollector(target).OfClass(typeof(ParameterFilterElement)).Single();
+        Assert.Contains(copy.Id, targetView.GetFilters());
+
+        handler.TargetDocumentTitle = "Link";
+        ev.RaiseQueued();
+        Assert.Contains("Link", error);
     }
 
     [Fact]
