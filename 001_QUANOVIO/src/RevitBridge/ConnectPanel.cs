@@ -80,9 +80,11 @@ internal sealed class ConnectPanel : Border
         ShowUsage();
     }
 
-    /// <summary>Forgets the conversation (the server was started or stopped, or the way changed).</summary>
+    /// <summary>Forgets the conversation (the server was started or stopped, or the way changed),
+    /// but never while a question is being answered.</summary>
     public void ResetConversation()
     {
+        if (_busy) return;
         _session.Reset();
         _log.Children.Clear();
         _status.Text = string.Empty;

@@ -22,10 +22,13 @@ internal sealed class QueueWindow : Window
     private Button? _aiBtn;
     private ConnectPanel? _studio;
     private double _prevWidth;
+    // The server's running state as last shown, so that only a start or a stop resets the chat.
+    private bool _wasRunning;
 
     public QueueWindow(RpcServer srv, RevitQueue queue)
     {
         _srv = srv;
+        _wasRunning = srv.Running;
         // A failure to write the bridge script is ignored so the window still opens.
         try { AppSettings.WriteBridgeScript(); } catch { }
         _ui = new MessageDialog(this, Strings.Iz(), Strings.pE(), Strings.Iz(), Lang.T(Strings.pe(), Strings.pF()), 700, 720);
@@ -371,7 +374,10 @@ internal sealed class QueueWindow : Window
     private void ApplyStatus()
     {
         RefreshUI();
-        // Every server state change, start or stop, also resets the chat panel's conversation.
+        // The server also calls here on every client's initialize and tool call, which the chat
+        // panel's own question makes; only a start or a stop resets the panel's conversation.
+        if (_srv.Running == _wasRunning) return;
+        _wasRunning = _srv.Running;
         _studio?.ResetConversation();
     }
 

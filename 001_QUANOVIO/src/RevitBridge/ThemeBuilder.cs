@@ -18,16 +18,19 @@ namespace RevitBridge
 
         readonly Color windowColor, inputColor, accentColor;
 
+        // The colours are ThemeManager's: its light palette, and its dark one as Palette takes it.
         ThemeBuilder(bool dark)
         {
-            windowColor = dark ? Color.FromRgb(30, 31, 34) : Color.FromRgb(243, 244, 246);
-            CardColor = dark ? Color.FromRgb(43, 45, 49) : Color.FromRgb(255, 255, 255);
-            BorderColor = dark ? Color.FromRgb(63, 66, 72) : Color.FromRgb(209, 213, 219);
-            PrimaryTextColor = dark ? Color.FromRgb(236, 237, 239) : Color.FromRgb(31, 41, 55);
-            MutedTextColor = dark ? Color.FromRgb(152, 157, 166) : Color.FromRgb(107, 114, 128);
-            inputColor = dark ? Color.FromRgb(35, 37, 41) : Color.FromRgb(255, 255, 255);
-            accentColor = dark ? Color.FromRgb(55, 148, 255) : Color.FromRgb(37, 99, 235);
+            windowColor = Hex(dark ? ThemeManager.DarkBg : ThemeManager.WinBg);
+            CardColor = Hex(dark ? ThemeManager.DarkBgSecondary : ThemeManager.PanelBg);
+            BorderColor = Hex(dark ? ThemeManager.DarkBorderPrimary : ThemeManager.Border);
+            PrimaryTextColor = Hex(dark ? ThemeManager.DarkTextPrimary : ThemeManager.Text);
+            MutedTextColor = Hex(dark ? ThemeManager.DarkTextSecondary : ThemeManager.TextMuted);
+            inputColor = Hex(dark ? ThemeManager.DarkBgTertiary : ThemeManager.InputBg);
+            accentColor = Hex(dark ? ThemeManager.DarkAccentPrimary : ThemeManager.PrimaryBg);
         }
+
+        static Color Hex(string hex) => (Color)ColorConverter.ConvertFromString(hex);
 
         public static ThemeBuilder CreateForWindow(string name)
         {

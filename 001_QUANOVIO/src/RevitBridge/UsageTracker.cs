@@ -48,9 +48,13 @@ namespace RevitBridge
             SetStamp(Resources.Strings.kP(), today);
             SetLong(Resources.Strings.kp(), day + d.Total);
             SetLong(Resources.Strings.kQ(), GetLong(Resources.Strings.kQ()) + d.Total);
+            // A CLI run's own reported cost (PendingCost) is recorded in place of the fixed-price
+            // estimate, once.
+            double cost = PendingCost > 0 ? PendingCost : ComputeCost(d);
+            PendingCost = 0;
             // Cost is stored as whole micro-dollars in a QWORD and rounded on each call: $0.0285
             // is stored as 28500.
-            SetLong(Resources.Strings.kq(), GetLong(Resources.Strings.kq()) + (long)Math.Round(ComputeCost(d) * 1000000.0));
+            SetLong(Resources.Strings.kq(), GetLong(Resources.Strings.kq()) + (long)Math.Round(cost * 1000000.0));
         }
 
         /// <summary>Dollar cost of one tally.</summary>

@@ -173,4 +173,14 @@ public class AiConnectTests
         Assert.Equal(0.0285, UsageTracker.ComputeCost(usage), 10);
         Assert.Equal(14000, usage.Total);
     }
+
+    [Fact]
+    public void A_cli_runs_own_reported_cost_is_recorded_once()
+    {
+        // ChatSession sets it from the CLI's report; the panel's RecordUsage takes it in place of the estimate.
+        // The ledger itself is in HKCU, which can't be read here.
+        UsageTracker.PendingCost = 0.42;
+        UsageTracker.RecordUsage(new TokenUsage { InputTokens = 1000 });
+        Assert.Equal(0, UsageTracker.PendingCost);
+    }
 }
