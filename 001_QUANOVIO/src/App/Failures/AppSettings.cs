@@ -9,6 +9,9 @@ namespace App.Failures
     /// 사용자별 레지스트리(HKCU)에 채팅방 목록·설정을 저장해 Revit을 껐다 켜도 보존.</summary>
     internal static class AppSettings
     {
+        /// <summary>이 세션에서 SetChatInstalled로 정한 값 — 레지스트리를 읽을 수 없을 때만 쓴다.</summary>
+        private static bool _installed;
+
         /// <summary>채팅 사용 플래그(HKCU DWORD). 값이 없으면 꺼짐.</summary>
         public static bool ChatInstalled
         {
@@ -17,7 +20,8 @@ namespace App.Failures
                 try
                 {
                     // The flag is read on every access and never cached, so toggling it affects
-                    // the next request.
+                    // the next request. Where the registry can't be read at all, the value set in
+                    // this session holds.
                     using (RegistryKey k = Registry.CurrentUser.OpenSubKey(K))
                     {
                         if (k == null) return false;
@@ -30,13 +34,14 @@ namespace App.Failures
                         return s != "0" && !s.Equals("false", StringComparison.OrdinalIgnoreCase);
                     }
                 }
-                catch { return false; }
+                catch { return _installed; }
             }
         }
 
         /// <summary>ChatInstalled 설정 — DWORD 1/0.</summary>
         public static void SetChatInstalled(bool installed)
         {
+            _installed = installed;
             try
             {
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(K))
@@ -78,6 +83,15 @@ namespace App.Failures
 
         /// <summary>저장된 사용자 키 값 이름.</summary>
         private const string UKEY = "ChatUserKey";
+
+        /// <summary>채팅 릴레이 주소 값 이름.</summary>
+        private const string RELAY = "ChatRelay";
+
+        /// <summary>채팅 릴레이 주소(예: "http://127.0.0.1:5080"). 미설정이면 null — ChatService 기본 주소.</summary>
+        public static string ChatRelay
+        {
+            get { return Get(RELAY); }
+        }
 
         /// <summary>저장된 사용자 키(없으면 null).</summary>
         public static string StoredUserKey

@@ -12,7 +12,7 @@ namespace QUANOVIO.Chat
     public class ChatMessage : INotifyPropertyChanged
     {
         private string _dayHeader;
-        private System.Windows.Media.ImageSource _picture;
+        private object _picture;
         private List<ViewRef> _views;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -46,9 +46,10 @@ namespace QUANOVIO.Chat
             set { _dayHeader = value; Changed(nameof(DayHeader)); }
         }
 
-        /// <summary>An image message's picture, set once it has been loaded.</summary>
+        /// <summary>An image message's picture (the window's ImageSource), set once it has been loaded.
+        /// Typed as object so the message stays plain data; the window's binding shows it the same.</summary>
         [JsonIgnore]
-        public System.Windows.Media.ImageSource Picture
+        public object Picture
         {
             get { return _picture; }
             set { _picture = value; Changed(nameof(Picture)); }

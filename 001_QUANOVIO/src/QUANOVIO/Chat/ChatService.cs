@@ -13,11 +13,26 @@ namespace QUANOVIO.Chat
     /// 사용자 키는 인증키/기기 식별 해시(안정 식별 — 비밀번호 아님); 방은 중앙파일 경로 해시(프로젝트 범위).</summary>
     public static class ChatService
     {
-        private const string BaseUrl = "https://chat-relay.example";
-        private const string AttUrl  = "https://chat-relay.example/att";
+        private const string DefaultRelay = "https://chat-relay.example";
         private const int Timeout    = 8000;
 
         private static string _userKey;
+        private static string _relay;
+
+        /// <summary>릴레이 주소 — 사용자 설정(HKCU ChatRelay)이 있으면 그것, 없으면 기본 주소. 세션당 한 번 읽는다.</summary>
+        private static string BaseUrl
+        {
+            get
+            {
+                if (_relay != null) return _relay;
+                string set = AppSettings.ChatRelay;
+                // A trailing '/' is dropped, since the request paths begin with one.
+                _relay = string.IsNullOrWhiteSpace(set) ? DefaultRelay : set.Trim().TrimEnd('/');
+                return _relay;
+            }
+        }
+
+        private static string AttUrl { get { return BaseUrl + "/att"; } }
 
         /// <summary>채팅 표시 이름 — 사용자가 직접 정함(HKCU). 미설정이면 Revit/OS 사용자명.</summary>
         public static string DisplayName
