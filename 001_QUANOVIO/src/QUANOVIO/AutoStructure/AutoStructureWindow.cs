@@ -25,13 +25,13 @@ namespace QUANOVIO.AutoStructure
             Height = 760;
 
             var typeHandler = new TypeMakerHandler();
-            var typeMaker = new TypeMakerWindow(SafeEvent.Create(typeHandler), typeHandler);
+            var typeMaker = new TypeMakerWindow(SafeEvent.Create(typeHandler), typeHandler) { ownerWindow = this };
             var columnHandler = new ColumnEventHandler();
             var columnEvent = SafeEvent.Create(columnHandler);
             var columns = new ColumnWindow(columnEvent, columnHandler) { ParentWindow = this };
             var wallHandler = new WallEventHandler();
             var wallEvent = SafeEvent.Create(wallHandler);
-            var walls = new WallWindow(wallEvent, wallHandler);
+            var walls = new WallWindow(wallEvent, wallHandler) { OwnerWindow = this };
 
             var tabs = new TabControl();
             foreach (Window tool in new Window[] { typeMaker, columns, walls })
