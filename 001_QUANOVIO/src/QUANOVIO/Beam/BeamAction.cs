@@ -2,5 +2,5 @@ namespace QUANOVIO.Beam
 {
     public enum BeamAction { LoadData, PickCAD, LoadTypes, PlaceBeams, CompareRevision, ApplyRevision, AnalyzeBeams }
 
-    public enum BeamMode { Rectangular, H, Yi }
+    public enum BeamMode { Rectangular, H, Yi = Rectangular }
 }
