@@ -104,4 +104,33 @@ public class AutoSlabTests
         Assert.Equal(new[] { 3, 2 }, handler.Placed.Select(r => r.Count));
         Assert.All(new FilteredElementCollector(doc).OfClass(typeof(Floor)).Cast<Floor>(), f => Assert.Equal(0, f.SpanDirectionAngle, 9));
     }
+
+    [Fact]
+    public void Open_ends_close_by_the_extension_and_joints_measure_from_the_meeting_beam_s_face()
+    {
+        var (doc, beamType, level, deck) = Model();
+        FamilyInstance a = Beam(doc, beamType, level, 0, 0, 4000, 0);
+        FamilyInstance b = Beam(doc, beamType, level, 4000, 0, 4000, 5000);
+        // Beam a is 200 wide, beam b 300 wide, as their boxes in plan show.
+        a.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, -100 * Mm, 0), Max = new XYZ(4000 * Mm, 100 * Mm, 600 * Mm) };
+        b.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(3850 * Mm, 0, 0), Max = new XYZ(4150 * Mm, 5000 * Mm, 600 * Mm) };
+        var handler = new AutoSlabHandler
+        {
+            SelectedBeamIds = new List<ElementId> { a.Id, b.Id },
+            SelectedTypeId = deck.Id,
+            ExtensionMm = 500,
+            EdgeOffsetMm = 100,
+            CloseOpenEnds = true,
+            EdgeFromBeamFace = true,
+            Action = ApiAction.CreateDecks
+        };
+        ExternalEvent.Create(handler).Raise();
+
+        // Beam a: from its open end 100 + 500 back, to 100 past b's face at 3850. Beam b: from 100 past a's
+        // face at 100 (so at 0), to 100 + 500 past its open end.
+        List<double[]> pieces = Outlines(doc);
+        List<double[]> alongA = pieces.Where(p => p[2] < -400).ToList(), alongB = pieces.Except(alongA).ToList();
+        Assert.Equal(new[] { -600.0, 3950 }, new[] { alongA.Min(p => p[0]), alongA.Max(p => p[1]) }.Select(v => System.Math.Round(v, 3)));
+        Assert.Equal(new[] { 0.0, 5600 }, new[] { alongB.Min(p => p[2]), alongB.Max(p => p[3]) }.Select(v => System.Math.Round(v, 3)));
+    }
 }

@@ -15,8 +15,8 @@ namespace QUANOVIO.AutoSlab
 
     /// <summary>
     /// Runs the Auto Slab window's requests in Revit's API context. A deck is a floor strip over a
-    /// picked beam: ExtensionMm to each side of the beam line, EdgeOffsetMm past each end (only
-    /// at ends that meet no other picked beam when EdgeOffsetOuterOnly), split along the beam into
+    /// picked beam: ExtensionMm to each side of the beam line, EdgeOffsetMm past each end (at ends
+    /// that meet another picked beam and at open ends as EndReach says), split along the beam into
     /// pieces of at most 2 m, raised by OffsetMm. With CutColumns, pieces holding a structural
     /// column (grown by ColumnOffsetMm) are left out. The span runs SpanDirectionDeg from the beam:
     /// per-beam mode takes each beam's own direction and commits its decks before the next beam;
@@ -93,7 +93,6 @@ namespace QUANOVIO.AutoSlab
                 .Where(b => (b.Location as LocationCurve)?.Curve is Line).ToList();
             foreach (var id in SelectedBeamIds.Where(id => !beams.Any(b => b.Id == id)))
                 Skipped.Add(new ColumnResultRow { Text = id.ToString(), Status = Lang.T("ليس جائزاً مستقيماً", "Not a straight beam"), Count = 1 });
-            var ends = beams.SelectMany(b => new[] { ((Line)((LocationCurve)b.Location).Curve).GetEndPoint(0), ((Line)((LocationCurve)b.Location).Curve).GetEndPoint(1) }).ToList();
             var columns = CutColumns
                 ? new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns).WhereElementIsNotElementType()
                     .Select(c => (c.Location as LocationPoint)?.Point).Where(p => p != null).ToList()
@@ -109,7 +108,7 @@ namespace QUANOVIO.AutoSlab
                     if (tx == null) { tx = new Transaction(doc, "AutoSlab"); tx.Start(); }
                     double span = SpanOf(beam);
                     if (Mode == CreationMode.SelectedBeamsMerged) span = (mergedSpan ??= span);
-                    int made = CreateBeamDecks(doc, beam, ends, columns, span, out int cut);
+                    int made = CreateBeamDecks(doc, beam, beams, columns, span, out int cut);
                     total += made;
                     Placed.Add(new ColumnResultRow { Text = beam.Name, TypeName = beam.Id.ToString(), Status = cut > 0 ? Lang.T("قطع الأعمدة", "Columns cut") + " " + cut : Lang.T("تم", "Done"), Count = made });
                     if (Mode == CreationMode.SelectedBeams) { tx.Commit(); tx = null; }
@@ -124,18 +123,16 @@ namespace QUANOVIO.AutoSlab
         }
 
         /// <summary>Makes the deck pieces of one beam; returns their count and, in cut, how many a column removed.</summary>
-        private int CreateBeamDecks(Document doc, FamilyInstance beam, List<XYZ> ends, List<XYZ> columns, double span, out int cut)
+        private int CreateBeamDecks(Document doc, FamilyInstance beam, List<FamilyInstance> beams, List<XYZ> columns, double span, out int cut)
         {
             cut = 0;
             var line = (Line)((LocationCurve)beam.Location).Curve;
             XYZ p0 = line.GetEndPoint(0), p1 = line.GetEndPoint(1);
             XYZ dir = new XYZ(p1.X - p0.X, p1.Y - p0.Y, 0).Normalize();
             XYZ side = new XYZ(-dir.Y, dir.X, 0);
-            double edge = Ft(EdgeOffsetMm);
-            // An end met by another picked beam is inner; with OuterOnly it gets no edge offset.
-            double start = -(EdgeOffsetOuterOnly && IsShared(p0, ends) ? 0 : edge);
-            double end = line.Length + (EdgeOffsetOuterOnly && IsShared(p1, ends) ? 0 : edge);
             double half = Ft(ExtensionMm);
+            double start = -EndReach(p0, beam, beams, half);
+            double end = line.Length + EndReach(p1, beam, beams, half);
             double columnGrow = Ft(ColumnOffsetMm);
             ElementId levelId = beam.get_Parameter(BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM)?.AsElementId() ?? beam.LevelId;
             int pieces = Math.Max(1, (int)Math.Ceiling((end - start) / Ft(PieceMm) - 1e-9));
@@ -167,7 +164,35 @@ namespace QUANOVIO.AutoSlab
             return Math.Atan2(d.Y, d.X) + SpanDirectionDeg * Math.PI / 180;
         }
 
-        private static bool IsShared(XYZ point, List<XYZ> ends) => ends.Count(e => Math.Abs(e.X - point.X) < 0.01 && Math.Abs(e.Y - point.Y) < 0.01) > 1;
+        /// <summary>
+        /// How far the deck runs past a beam end. At an end met by another picked beam, OuterOnly
+        /// gives no edge offset, and EdgeFromBeamFace measures it from that beam's face, half its
+        /// width back from the joint (the window allows one of the two). At an open end, met by no
+        /// other picked beam, CloseOpenEnds carries the deck on by the extension as well, so the
+        /// beam's free end lies inside the deck as its sides do.
+        /// </summary>
+        private double EndReach(XYZ point, FamilyInstance beam, List<FamilyInstance> beams, double half)
+        {
+            double edge = Ft(EdgeOffsetMm);
+            var other = beams.FirstOrDefault(b => b != beam && new[] { End(b, 0), End(b, 1) }.Any(e => Math.Abs(e.X - point.X) < 0.01 && Math.Abs(e.Y - point.Y) < 0.01));
+            if (other == null) return edge + (CloseOpenEnds ? half : 0);
+            if (EdgeOffsetOuterOnly) return 0;
+            return EdgeFromBeamFace ? edge - HalfWidth(other) : edge;
+        }
+
+        private static XYZ End(FamilyInstance beam, int i) => ((LocationCurve)beam.Location).Curve.GetEndPoint(i);
+
+        /// <summary>
+        /// Half a beam's width from its box in plan: a beam of plan length l along (c, s) and of
+        /// width w has a box l|c| + w|s| wide and l|s| + w|c| deep.
+        /// </summary>
+        private static double HalfWidth(FamilyInstance beam)
+        {
+            BoundingBoxXYZ box = beam.get_BoundingBox(null);
+            XYZ d = End(beam, 1) - End(beam, 0);
+            double l = Math.Sqrt(d.X * d.X + d.Y * d.Y), c = Math.Abs(d.X) / l, s = Math.Abs(d.Y) / l;
+            return box == null ? 0 : ((box.Max.X - box.Min.X) * s + (box.Max.Y - box.Min.Y) * c - 2 * l * c * s) / 2;
+        }
 
         private static bool Inside(XYZ point, XYZ origin, XYZ dir, XYZ side, double from, double to, double half)
         {
