@@ -7,21 +7,24 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using App.Geometry;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using CheckBoxSelection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using QUANOVIO.Column;
 using Xunit;
 using S = Resources.Strings;
 
 namespace QUANOVIO.Tests.Structure;
 
 /// <summary>
-/// Block Link (A31): the drawing's block inserts as the job reads them, and the loopback line server that the
-/// companion CAD tool talks to. Placing and revising go through the window and the model's extensible storage,
-/// whose schema id is a hidden string, so they are followed through the code only.
+/// Block Link (A31): the drawing's block inserts as the job reads them, placing and comparing them, and the loopback
+/// line server that the companion CAD tool talks to. The drawing's insert handles go through a hidden format string,
+/// which returns its key here, so placing takes its blocks as the companion tool sends them; the window's steps are
+/// followed through the code only.
 /// </summary>
 [Collection("Revit session")]
 public class BlockLinkTests
@@ -88,5 +91,49 @@ public class BlockLinkTests
             WaitFor(() => RevitServer.Endpoints().Count == 0);
         }
         finally { RevitServer.Teardown(); }
+    }
+
+    [Fact]
+    public void Compare_right_after_place_offers_nothing_while_a_copy_loses_its_tags()
+    {
+        string path = new Dxf().Block("D1").Rect(-400, -50, 400, 50, 7).EndBlock().Insert("D1", 1000, 2000, 90).Insert("D1", 3000, 0).Save();
+        var blocks = new List<RowSnapshot>
+        {
+            new RowSnapshot { Label = "1A", Code = "D1", OriginX = 1000, OriginY = 2000, Width = Math.PI / 2 },
+            new RowSnapshot { Label = "1B", Code = "D1", OriginX = 3000, OriginY = 0 },
+        };
+        var doc = new Document(new Application());
+        new UIApplication(doc);
+        Level level = Level.Create(doc, 0);
+        var family = doc.AddElement(new Family { Name = "Door", FamilyCategory = Category.GetCategory(doc, BuiltInCategory.OST_GenericModel) });
+        var symbol = doc.AddElement(new FamilySymbol(family) { Name = "D1" });
+        doc.Link(path, new DWGImportOptions(), null, out ElementId linkId);
+        var link = new LinkedFileInfo { FilePath = path, Transform = Transform.Identity, TypeId = doc.GetElement(linkId).GetTypeId() };
+        var group = new PlacementGroup { Title = level.UniqueId };
+        group.Placements.Add(new PlacedBlock { Name = "D1", LinkId = symbol.UniqueId });
+        RevitUpdater.SetAddInId(new AddInId(Guid.NewGuid()));
+        RevitUpdater.Register();
+        try
+        {
+            List<ColumnRevisionRow> rows = CadLinkMatcher.BuildRevisionRows(doc, link, group, blocks, out _);
+            Assert.Equal(2, rows.Count(r => r.typeInfo == MatchLevel.LowAlt && r.IsChecked));
+            CadLinkMatcher.ApplyRevisions(doc, link, group, level, rows);
+            List<FamilyInstance> placed = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().ToList();
+            Assert.Equal(2, placed.Count);
+            Assert.Empty(CadLinkMatcher.BuildRevisionRows(doc, link, group, blocks, out _));
+
+            using (var tx = new Transaction(doc, "Copy"))
+            {
+                tx.Start();
+                ElementId copy = ElementTransformUtils.CopyElement(doc, placed[0].Id, new XYZ(10, 0, 0)).Single();
+                tx.Commit();
+                Assert.False(TagStorage.HasTags(doc.GetElement(copy)));
+            }
+        }
+        finally
+        {
+            RevitUpdater.Unregister();
+            File.Delete(path);
+        }
     }
 }

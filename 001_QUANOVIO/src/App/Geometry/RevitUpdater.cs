@@ -102,12 +102,12 @@ namespace App.Geometry
                 Document document = data.GetDocument();
                 global::CheckBoxSelection.FileLog.Write(Resources.Strings.Ckr() + data.GetModifiedElementIds().Count + Resources.Strings.CjQ() + data.GetAddedElementIds().Count);
 
-                // An added element that already carries tags has them cleared. This runs whether
-                // or not drift is tracked.
+                // An added element that already carries tags (a copy) has them cleared, except
+                // during Block Link's own transactions, which track drift and tag what they place.
                 foreach (ElementId addedId in data.GetAddedElementIds())
                 {
                     Element e = document.GetElement(addedId);
-                    if (e is not null
+                    if (!trackDrift && e is not null
                             && global::CheckBoxSelection.TagStorage.HasTags(e))
                     {
                         global::CheckBoxSelection.TagStorage.ClearTags(e);
