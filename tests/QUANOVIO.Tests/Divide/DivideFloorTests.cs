@@ -88,6 +88,24 @@ public class DivideFloorTests
         Assert.Equal(3 * m, box.Max.X - box.Min.X, 6);
     }
 
+    // The rows a run saved (where AutoExportCsv writes them) are exported by a new window's handler
+    // as a workbook that exists.
+    [Fact]
+    public void The_saved_rows_export_as_a_workbook()
+    {
+        string saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Resources.Strings.cg(), "auto");
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.GetDirectoryName(saved));
+        File.WriteAllText(saved, "Index,Area\n1,12.5\n");
+        try
+        {
+            string book = new ExecuteDivideHandler().ExportCsvTo(dir);
+            Assert.EndsWith(".xlsx", book);
+            Assert.True(File.Exists(book));
+        }
+        finally { File.Delete(saved); Directory.Delete(dir, true); }
+    }
+
     [Fact]
     public void A_missing_CAD_file_gives_an_empty_set_that_says_why()
     {

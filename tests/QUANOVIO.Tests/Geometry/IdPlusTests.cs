@@ -11,8 +11,8 @@ namespace QUANOVIO.Tests.Geometry;
 [Collection("Revit session")]
 public class IdPlusTests
 {
-    [Fact]
-    public void An_id_is_found_in_the_model_and_its_links_with_the_link_box_moved_into_the_host()
+    // A level in the model and one with the same id in a link placed 10 ft east.
+    private static (Document doc, Level own, Level linked) Model()
     {
         var doc = new Document { Title = "Tower" };
         var site = new Document { Title = "Site" };
@@ -22,6 +22,13 @@ public class IdPlusTests
         var type = doc.AddElement(new RevitLinkType(ModelPathUtils.ConvertUserVisiblePathToModelPath("site.rvt")) { LinkedDocument = site });
         RevitLinkInstance.Create(doc, type.Id).Transform = Transform.CreateTranslation(new XYZ(10, 0, 0));
         new UIApplication(doc);
+        return (doc, own, linked);
+    }
+
+    [Fact]
+    public void An_id_is_found_in_the_model_and_its_links_with_the_link_box_moved_into_the_host()
+    {
+        var (doc, own, linked) = Model();
 
         List<IdMatch> found = null;
         string error = null;
@@ -39,6 +46,28 @@ public class IdPlusTests
         handler.SearchIdText = "12a";
         SafeEvent.Create(handler).RaiseQueued();
         Assert.NotNull(error);
+    }
+
+    [Fact]
+    public void PPA_box_shows_the_found_element_and_the_dummy_of_the_linked_one_pink_in_the_view()
+    {
+        var (doc, own, _) = Model();
+        doc.ActiveView = doc.AddElement(new ViewPlan { Name = "L1" });
+        string error = null;
+        var handler = new IdPlusHandler { OnError = e => error = e };
+        handler.OnSearchDone = r => handler.SelectedItems = r;
+        foreach (var action in new[] { IdPlusAction.Search, IdPlusAction.CreateDummies, IdPlusAction.PpaBox })
+        {
+            handler.Action = action;
+            handler.SearchIdText = own.Id.Value.ToString();
+            SafeEvent.Create(handler).RaiseQueued();
+        }
+
+        Assert.Null(error);
+        var filter = (SelectionFilterElement)doc.GetElement(Assert.Single(doc.ActiveView.GetFilters()));
+        Assert.Equal("PPA BOX", filter.Name);
+        Assert.Equal(new[] { own.Id, handler.SelectedItems[1].DummyId }, filter.GetElementIds());
+        Assert.Equal(0xFF, doc.ActiveView.GetFilterOverrides(filter.Id).ProjectionLineColor.Red);
     }
 
     [Fact]

@@ -89,19 +89,44 @@ public class AutoAttachTests
         Assert.Equal(10, P(wall, BuiltInParameter.WALL_USER_HEIGHT_PARAM), 6);
     }
 
+    private static List<Wall> Pieces(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>()
+        .OrderBy(w => ((LocationCurve)w.Location).Curve.GetEndPoint(0).X).ToList();
+
+    // The slab edge at 6.1 lies between the samples at 5.8 and 6.2 (25 samples over 10 ft): the cut is at the edge.
     [Fact]
     public void With_split_on_the_wall_is_cut_where_the_slab_ends_and_only_the_covered_piece_rises()
     {
         var (doc, ui, wall, slab, level) = Model();
-        Slab(doc, slab, level, 6, 11, 12, 12.5);
+        Slab(doc, slab, level, 6.1, 11, 12, 12.5);
 
         RunOutcome outcome = Run(ui, wall, split: true);
 
         Assert.Equal(2, outcome.Items[0].Split);
         Assert.True(outcome.Items[0].TopChanged);
-        var heights = new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>()
-            .OrderBy(w => ((LocationCurve)w.Location).Curve.GetEndPoint(0).X)
-            .Select(w => P(w, BuiltInParameter.WALL_USER_HEIGHT_PARAM)).ToList();
-        Assert.Equal(new[] { 10.0, 12.0 }, heights.Select(h => System.Math.Round(h, 6)));
+        List<Wall> pieces = Pieces(doc);
+        Assert.Equal(6.1, ((LocationCurve)pieces[0].Location).Curve.GetEndPoint(1).X, 4);
+        Assert.Equal(new[] { 10.0, 12.0 }, pieces.Select(w => System.Math.Round(P(w, BuiltInParameter.WALL_USER_HEIGHT_PARAM), 6)));
+    }
+
+    [Fact]
+    public void An_insert_hosted_by_a_split_wall_is_placed_again_on_its_piece()
+    {
+        var (doc, ui, wall, slab, level) = Model();
+        Slab(doc, slab, level, 6, 11, 12, 12.5);
+        var family = doc.AddElement(new Family { Name = "Hatch", FamilyCategory = Category.GetCategory(doc, BuiltInCategory.OST_GenericModel) });
+        var symbol = doc.AddElement(new FamilySymbol(family) { Name = "H600" });
+        symbol.Activate();
+        using (var t = new Transaction(doc, "insert"))
+        {
+            t.Start();
+            doc.Create.NewFamilyInstance(new XYZ(8, 0, 0), symbol, wall, level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+            t.Commit();
+        }
+
+        Run(ui, wall, split: true);
+
+        FamilyInstance placed = Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>());
+        Assert.Equal(Pieces(doc)[1].Id, placed.Host.Id);
+        Assert.True(((LocationPoint)placed.Location).Point.IsAlmostEqualTo(new XYZ(8, 0, 0)));
     }
 }

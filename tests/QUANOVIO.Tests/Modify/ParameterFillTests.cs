@@ -1,15 +1,19 @@
+using System.IO;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using QUANOVIO.ParameterFill.Handlers;
+using QUANOVIO.ParameterFill.Models;
 using Xunit;
 
 namespace QUANOVIO.Tests.Modify;
 
 /// <summary>
 /// Parameter Fill (A16), grid-axis mode: the labels GridLocator gives each element, which the
-/// apply handler writes into the target parameter.
+/// apply handler writes into the target parameter; CAD mode: the texts read from the picked drawing.
 /// </summary>
+[Collection("Revit session")]
 public class ParameterFillTests
 {
     // Grids A, B, C run north at x = 0, 20, 40; grids 1, 2 run east at y = 0, 20.
@@ -57,5 +61,33 @@ public class ParameterFillTests
         Element slab = Box(doc, 15, 5, 25, 15);
 
         Assert.Equal(label, locator.GetLabel(slab, new GridFillOptions { Oversize = mode }));
+    }
+
+    // The window's CAD source: the picked drawing's texts of the typed colour, handed to the apply handler in CAD mode.
+    [Fact]
+    public void A_CAD_text_of_the_chosen_colour_fills_the_parameter_of_the_element_it_lies_in()
+    {
+        var doc = new Document(new Application());
+        var ui = new UIApplication(doc);
+        Element room = Box(doc, 0, 0, 10, 10), other = Box(doc, 20, 0, 30, 10);
+        foreach (Element e in new[] { room, other }) e.AddParameter(new Parameter("Mark", StorageType.String));
+        string path = Path.Combine(Path.GetTempPath(), "fill-" + System.Guid.NewGuid().ToString("N") + ".dxf");
+        File.WriteAllText(path, "0\nSECTION\n2\nENTITIES\n0\nTEXT\n8\n0\n62\n3\n10\n5\n20\n5\n30\n0\n1\nR-101\n"
+            + "0\nTEXT\n8\n0\n62\n1\n10\n25\n20\n5\n30\n0\n1\nNOTE\n0\nENDSEC\n0\nEOF\n");
+        (int ok, int skipped, int missed, string error) result = default;
+        var handler = new ApplyParameterHandler
+        {
+            TargetParameter = new ParameterInfo { Name = "Mark", StorageType = StorageType.String, BuiltInParam = BuiltInParameter.INVALID, ElementsWithParam = { room.Id, other.Id } },
+            CadMode = true,
+            OnCadComplete = (ok, skipped, missed, error) => result = (ok, skipped, missed, error),
+        };
+        try { handler.CadTexts = CadTextService.ReadTexts(new CadPick { FilePath = path, MmPerUnit = 304.8 }, 3, out _); }
+        finally { File.Delete(path); }
+
+        handler.Execute(ui);
+
+        Assert.Equal((1, 0, 1, (string)null), result);
+        Assert.Equal("R-101", room.LookupParameter("Mark").AsString());
+        Assert.True(string.IsNullOrEmpty(other.LookupParameter("Mark").AsString()));
     }
 }

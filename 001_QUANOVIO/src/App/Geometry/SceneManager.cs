@@ -774,6 +774,43 @@ internal static class SceneManager
         return null;
     }
     /// <summary>
+    /// PPA BOX: puts the host elements of the pairs (link instance id -1) and the ID PLUS dummies of
+    /// the linked ones (marked file title|element id) into the "PPA BOX" selection filter, shown pink
+    /// in the active view as ID+'s object filter is. A null return means success.
+    /// </summary>
+    public static string SetPpaBoxFilterForView(UIApplication uiapp,
+        List<KeyValuePair<long, long>> keys)
+        {
+        var doc = uiapp.ActiveUIDocument?.Document;
+        if (doc == null)
+            return QUANOVIO.Shared.Lang.T(
+                Resources.Strings.abS(),
+                Resources.Strings.abs());
+        var dummies = new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Cast<DirectShape>()
+            .Where(d => d.ApplicationId == QUANOVIO.IdPlus.IdPlusHandler.AppId).ToList();
+        var ids = new List<ElementId>();
+        foreach (var pair in keys)
+        {
+            if (pair.Key == -1L)
+            {
+                var element = doc.GetElement(QUANOVIO.IssueRecord.Utils.ElementIdHelper.Create(pair.Value));
+                if (element != null) ids.Add(element.Id);
+            }
+            else
+            {
+                var link = doc.GetElement(QUANOVIO.IssueRecord.Utils.ElementIdHelper.Create(pair.Key)) as RevitLinkInstance;
+                string mark = link?.GetLinkDocument()?.Title + "|" + pair.Value;
+                ids.AddRange(dummies.Where(d => d.ApplicationDataId == mark).Select(d => d.Id));
+            }
+        }
+        if (ids.Count == 0)
+            return QUANOVIO.Shared.Lang.T(
+                Resources.Strings.CMb(),
+                Resources.Strings.CMC());
+        QUANOVIO.IdPlus.IdPlusHandler.SetPinkFilter(doc, doc.ActiveView, "PPA BOX", ids.Distinct().ToList());
+        return null;
+    }
+    /// <summary>
     /// Creates placeholder elements in the host for linked scene elements. Host bands and elements
     /// with empty bounds are skipped. A match already stored for this document, equal on search id,
     /// file name and link instance, is reused rather than added twice. Only placeholders that exist
@@ -903,6 +940,9 @@ internal static class SceneManager
     public static MeshModel BuildScene(UIApplication uiapp, Document doc,
         bool force, bool light)
         {
+        // The change tracker is hooked here too, so edits made before the viewer first opens
+        // drop the freshness mark set below.
+        Initialize(uiapp);
         string ver = uiapp.Application.VersionNumber;
         var bands = new List<KeyValuePair<PartInfo,
             KeyValuePair<MeshFile, double[]>>>();

@@ -71,7 +71,8 @@ namespace QUANOVIO.AutoAttach
             bool topVaries = opt.AdjustTop && high == null && highs.Any(v => v != null);
             if (opt.SplitWall && (bottomVaries || topVaries))
             {
-                List<Wall> pieces = Split(doc, wall, lc.Curve, bottomVaries ? lows : highs, opt);
+                Func<XYZ, double?> at = bottomVaries ? p => BottomAt(boxes, p, bottom, mid, opt) : p => TopAt(boxes, p, top, mid, opt);
+                List<Wall> pieces = Split(doc, wall, lc.Curve, bottomVaries ? lows : highs, at, opt);
                 if (pieces != null)
                 {
                     item.Split = pieces.Count;
@@ -198,18 +199,26 @@ namespace QUANOVIO.AutoAttach
         private static bool OnLevel(double z, List<double> elevs, AttachOptions opt) =>
             elevs == null || elevs.Count == 0 || elevs.Any(e => Math.Abs(e - z) * MmPerFt <= opt.LevelTolMm);
 
-        /// <summary>Splits where the sampled height changes by more than SplitToleranceMm; pieces shorter than MinSplitMm don't split.</summary>
-        private static List<Wall> Split(Document doc, Wall wall, Curve curve, List<double?> values, AttachOptions opt)
+        /// <summary>Splits at the edge where the sampled height changes by more than SplitToleranceMm (found between the two
+        /// samples as WallSplitter.FindStateChanges does); pieces shorter than MinSplitMm don't split. Inserts and openings are
+        /// placed again on the pieces.</summary>
+        private static List<Wall> Split(Document doc, Wall wall, Curve curve, List<double?> values, Func<XYZ, double?> heightAt, AttachOptions opt)
         {
             double tol = opt.SplitToleranceMm / MmPerFt, minLen = opt.MinSplitMm / MmPerFt;
+            bool Same(double? a, double? b) => a == null && b == null || a != null && b != null && Math.Abs(a.Value - b.Value) <= tol;
             int n = values.Count;
             var cuts = new List<Curve>();
             double last = 0;
             for (int i = 1; i < n; i++)
             {
-                double? a = values[i - 1], b = values[i];
-                if (a == null && b == null || a != null && b != null && Math.Abs(a.Value - b.Value) <= tol) continue;
-                double at = (double)i / n;
+                if (Same(values[i - 1], values[i])) continue;
+                double lo = (i - 0.5) / n, hi = (i + 0.5) / n;
+                for (int it = 0; it < 22; it++)
+                {
+                    double m = (lo + hi) * 0.5;
+                    if (Same(heightAt(curve.Evaluate(m, true)), values[i - 1])) lo = m; else hi = m;
+                }
+                double at = (lo + hi) * 0.5;
                 if ((at - last) * curve.Length < minLen || (1 - at) * curve.Length < minLen) continue;
                 XYZ p = curve.Evaluate(at, true), d = (curve.Evaluate(Math.Min(1, at + 1e-3), true) - curve.Evaluate(Math.Max(0, at - 1e-3), true)).Normalize();
                 var across = new XYZ(-d.Y, d.X, 0);
@@ -218,8 +227,10 @@ namespace QUANOVIO.AutoAttach
             }
             if (cuts.Count == 0) return null;
             List<Level> levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToList();
+            var openings = new WallOpeningBuilder(doc, wall);
             List<WallSpan> spans = WallSplitter.SplitWallByCurves(doc, wall, new WallJoinSnapshot(wall, doc), cuts, levels);
             if (spans == null) return null;
+            openings.Replay(spans);
             doc.Delete(wall.Id);
             return spans.Select(s => s.Wall).ToList();
         }

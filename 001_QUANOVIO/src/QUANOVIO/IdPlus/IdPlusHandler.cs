@@ -566,7 +566,7 @@ namespace QUANOVIO.IdPlus
             var placed = Flagged.Select(m => new KeyValuePair<long, long>(
                 m.IsCurrentFile ? -1L : ElementIdHelper.GetValue(m.LinkInstanceId), ElementIdHelper.GetValue(m.FoundElementId))).ToList();
             // A null return means success; any other string is shown as the error.
-            string ppaErr = SceneManager.FindByKeys(uiApp, placed);
+            string ppaErr = SceneManager.SetPpaBoxFilterForView(uiApp, placed);
             if (ppaErr != null) { OnError?.Invoke(ppaErr); return; }
             OnInfo?.Invoke(Lang.T($"PPA BOX -valinta luotu, näkyvissä vaaleanpunaisena {Flagged.Count} PPA BOX -elementtiä", $"PPA BOX-valet skapat, synliga rosa {Flagged.Count} PPA BOX-element"));
         }
@@ -819,6 +819,18 @@ namespace QUANOVIO.IdPlus
                 return;
             }
 
+            SetPinkFilter(doc, view, ObjFilterName, filterIds);
+
+            string msg = Lang.T($"Nyt näkyvissä {filterIds.Count} ID PLUS valintaelementtiä. Istuvat elementit ja dummet ovat alkuperäisellä paikallansa omissa dokumenteissaan ja koordinaateissaan.", $"Nu {filterIds.Count} ID PLUS-urvalselement synliga. Elementen och dummearna sitter på sina ursprungliga platser i sina egna dokument och koordinater.");
+            if (notFoundCount > 0)
+                msg += Lang.T($" IFC-osaelementtiä ei näytetä, koska {notFoundCount} kpl ei löytynyt. Luo ensin dummyt + LUO DUMMYT.", $" IFC-delelement visas inte, för att {notFoundCount} st inte hittades. Skapa först dummyt + SKAPA DUMMY.");
+            OnInfo?.Invoke(msg);
+        }
+
+        /// <summary>Replaces the selection filters named <paramref name="name"/> with one holding these ids, shown pink
+        /// in the view (if the view allows overrides). ID+'s object filter and the viewer's PPA BOX use it.</summary>
+        internal static void SetPinkFilter(Document doc, View view, string name, List<ElementId> ids)
+        {
             using (Transaction tx = new Transaction(doc, "ID PLUS valintasuodatin"))
             {
                 tx.Start();
@@ -829,13 +841,13 @@ namespace QUANOVIO.IdPlus
                 // Filter names must be unique in a document, so every old ID PLUS filter of either
                 // kind is deleted before Create reuses the name. Deleting a filter also takes it
                 // off every view that used it, so only the new filter stays applied.
-                oldFilters.AddRange(new FilteredElementCollector(doc).OfClass(typeof(SelectionFilterElement)).Cast<FilterElement>().Where(e => e.Name == ObjFilterName).Select(e => e.Id));
-                oldFilters.AddRange(new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<FilterElement>().Where(e => e.Name == ObjFilterName).Select(e => e.Id));
+                oldFilters.AddRange(new FilteredElementCollector(doc).OfClass(typeof(SelectionFilterElement)).Cast<FilterElement>().Where(e => e.Name == name).Select(e => e.Id));
+                oldFilters.AddRange(new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<FilterElement>().Where(e => e.Name == name).Select(e => e.Id));
                 if (oldFilters.Count > 0)
                     doc.Delete(oldFilters);
 
-                SelectionFilterElement filter = SelectionFilterElement.Create(doc, ObjFilterName);
-                filter.SetElementIds(filterIds);
+                SelectionFilterElement filter = SelectionFilterElement.Create(doc, name);
+                filter.SetElementIds(ids);
 
                 // In views that do not allow overrides, the filter is still created and filled but
                 // not applied.
@@ -867,11 +879,6 @@ namespace QUANOVIO.IdPlus
 
                 TxCheck.CommitOrThrow(tx);
             }
-
-            string msg = Lang.T($"Nyt näkyvissä {filterIds.Count} ID PLUS valintaelementtiä. Istuvat elementit ja dummet ovat alkuperäisellä paikallansa omissa dokumenteissaan ja koordinaateissaan.", $"Nu {filterIds.Count} ID PLUS-urvalselement synliga. Elementen och dummearna sitter på sina ursprungliga platser i sina egna dokument och koordinater.");
-            if (notFoundCount > 0)
-                msg += Lang.T($" IFC-osaelementtiä ei näytetä, koska {notFoundCount} kpl ei löytynyt. Luo ensin dummyt + LUO DUMMYT.", $" IFC-delelement visas inte, för att {notFoundCount} st inte hittades. Skapa först dummyt + SKAPA DUMMY.");
-            OnInfo?.Invoke(msg);
         }
     }
 }

@@ -127,7 +127,7 @@ namespace QUANOVIO.DivideFloor.Events
             if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir))
                 dir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             Directory.CreateDirectory(dir);
-            string fileName = $"divide_quanovio_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx";
+            string fileName = $"divide_quanovio_{DateTime.Now:yyyyMMdd_HHmmss}.csv";
             string dst = Path.Combine(dir, fileName);
             // The name is stamped to the second and overwrite is on, so two exports in the same
             // second replace each other.

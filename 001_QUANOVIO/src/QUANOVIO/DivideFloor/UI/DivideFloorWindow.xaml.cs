@@ -291,10 +291,12 @@ namespace QUANOVIO.DivideFloor.UI
             if (!ConfirmDestructiveAction()) return;
 
             // The list is copied so that a later floor reselection cannot change the list the
-            // handler is working on. This mode does not reset ProvidedSolids, SourceGridCurves or
-            // SourceCadLoops.
+            // handler is working on. The other modes' sources are cleared, as the CAD button does.
             executeDivideHandler.TargetFloors = new List<QUANOVIO.DivideFloor.Models.FloorData>(selectFloorsHandler.SelectedFloors);
             executeDivideHandler.TargetLink = selectedLink;
+            executeDivideHandler.ProvidedSolids = null;
+            executeDivideHandler.SourceGridCurves = null;
+            executeDivideHandler.SourceCadLoops = null;
             executeDivideHandler.ResetCsvData();
             SetStatus(Lang.T("正在執行拆解...", "Executing divide..."), StatusKind.Busy);
             ExecuteLinkButton.IsEnabled = false;
@@ -372,6 +374,7 @@ namespace QUANOVIO.DivideFloor.UI
             executeDivideHandler.TargetFloors = new List<QUANOVIO.DivideFloor.Models.FloorData>(selectFloorsHandler.SelectedFloors);
             executeDivideHandler.TargetLink = null;  // grid mode doesn't use linked models
             executeDivideHandler.ProvidedSolids = null;
+            executeDivideHandler.SourceCadLoops = null;
             // Grids without a curve are dropped, so this list can end up shorter than
             // gridCollection, or empty.
             executeDivideHandler.SourceGridCurves = gridCollection.Select(g => g.Curve).Where(c => c != null).ToList();
