@@ -1,11 +1,13 @@
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using QUANOVIO.SchedulePlus;
 using QUANOVIO.Shared;
 using Xunit;
+using Job = QUANOVIO.SchedulePlus.CreateNativeScheduleHandler.ScheduleJob;
 using ParameterColumn = global::App.Failures.ParameterColumn;
 using ParameterWriter = global::App.Failures.ParameterWriter;
 using RowMatcher = global::App.Failures.RowMatcher;
@@ -13,11 +15,9 @@ using RowMatcher = global::App.Failures.RowMatcher;
 namespace QUANOVIO.Tests.SchedulePlus;
 
 /// <summary>
-/// Schedule Plus (A34). Its window (SchedulePlusWindow, FieldFormatWindow) is WPF and can't load here, nor can
-/// CreateNativeScheduleHandler and ApplyToRevitHandler run: their field and column lookups call the window's static
-/// IsLinkName, and compiling them loads PresentationFramework. What runs is the field-list and select handlers the
-/// window raises, and the rules the create and write-back handlers rest on (cell writing, change detection, column
-/// formats, schedule filters).
+/// Schedule Plus (A34). Its window (SchedulePlusWindow, FieldFormatWindow) is WPF and can't load here. What runs is
+/// the handlers the window raises (field list, select, create, write to the host, to links and on posting rows) and
+/// the rules they rest on (cell writing, change detection, column formats, schedule filters).
 /// </summary>
 [Collection("Revit session")]
 public class SchedulePlusTests
@@ -68,6 +68,84 @@ public class SchedulePlusTests
 
         Assert.Equal((2, 1), result);
         Assert.Equal(new[] { a.Id, b.Id }, ui.ActiveUIDocument.Selection.GetElementIds());
+    }
+
+    [Fact]
+    public void A_job_of_the_create_dialog_brings_its_name_linked_files_and_filters_and_adds_hidden_the_field_a_filter_needs()
+    {
+        Wall("North wing", 5);
+        string log = null, error = "not run";
+        var job = new Job
+        {
+            SourceScheduleName = "Walls by note", CategoryNames = { Category.GetCategory(doc, BuiltInCategory.OST_Walls).Name }, FieldNames = { "Length" },
+            RunAcf = true, Filterable = true, Filters = { new CreateNativeScheduleHandler.FilterSpec { Field = "Comments", OpKey = Lang.SPFilterOpContains, Value = "North" } }
+        };
+        var handler = new CreateNativeScheduleHandler { Jobs = { job }, OnComplete = (l, e) => (log, error) = (l, e) };
+
+        SafeEvent.Create(handler).RaiseQueued();
+
+        Assert.Null(error);
+        ViewSchedule schedule = doc.AllElements.OfType<ViewSchedule>().Single();
+        ScheduleDefinition def = schedule.Definition;
+        ScheduleField comments = Enumerable.Range(0, def.GetFieldCount()).Select(def.GetField).Single(f => f.GetName() == "Comments");
+        Assert.Equal(("Walls by note", true, true), (schedule.Name, def.IncludeLinkedFiles, comments.IsHidden));
+        ScheduleFilter filter = Assert.Single(def.GetFilters());
+        Assert.Equal((comments.FieldId, ScheduleFilterType.Contains), (filter.FieldId, filter.FilterType));
+    }
+
+    [Fact]
+    public void Linked_material_cells_are_written_to_the_material_in_the_link_and_rows_only_reordered_are_left_alone()
+    {
+        string path = Path.GetTempFileName();
+        var link = new Document(doc.Application) { PathName = path };
+        Material brick = (Material)link.GetElement(Material.Create(link, "Brick")), stone = (Material)link.GetElement(Material.Create(link, "Stone"));
+        Parameter finish = brick.AddParameter(new Parameter("Finish", StorageType.String));
+        finish.Set("Rough");
+        stone.AddParameter(new Parameter("Finish", StorageType.String)).Set("Honed");
+        long wall = Autodesk.Revit.DB.Wall.Create(link, Line.CreateBound(XYZ.Zero, new XYZ(10, 0, 0)), ElementId.InvalidElementId, Level.Create(link, 0).Id, 10, 0, false, false).Id.Value;
+        string column = Resources.Strings.BEY() + "Finish", matId = Resources.Strings.axP();
+        DataTable Table(params (Material material, string finish)[] rows)
+        {
+            var table = new DataTable();
+            foreach (string key in new[] { Resources.Strings.awW(), matId, Resources.Strings.awX() }) table.Columns.Add(key, typeof(long));
+            table.Columns.Add(Resources.Strings.aww(), typeof(bool));
+            table.Columns.Add(Resources.Strings.aXC());
+            table.Columns.Add(column);
+            foreach (var (material, text) in rows) table.Rows.Add(wall, material.Id.Value, 7, true, path, text);
+            return table;
+        }
+        var handler = new ApplyToLinkedRevitHandler
+        {
+            IsMtoMode = true, MtoMatIdColumn = matId, CloseHost = HostCloseMode.Ignore, ParameterNames = new List<string> { column },
+            ScheduleData = Table((brick, "Smooth"), (stone, "Honed")), OriginalData = Table((stone, "Honed"), (brick, "Rough"))
+        };
+
+        try { SafeEvent.Create(handler).RaiseQueued(); }
+        finally { File.Delete(path); }
+
+        Assert.Equal("Smooth", finish.AsString());
+        Assert.Equal((0, 0, 1), (handler.LastFailed, handler.LastUnsaved, handler.LastSkipped));
+    }
+
+    [Fact]
+    public void Rows_posted_to_Revit_have_their_committed_edits_written_before_they_are_selected()
+    {
+        Wall wall = Wall("Old");
+        DataTable Table(string comments)
+        {
+            var table = new DataTable();
+            table.Columns.Add(Resources.Strings.awW(), typeof(long));
+            table.Columns.Add("Comments");
+            table.Rows.Add(wall.Id.Value, comments);
+            return table;
+        }
+        var writer = new ApplyToRevitHandler { ScheduleData = Table("New"), OriginalData = Table("Old"), ParameterNames = new List<string> { "Comments" } };
+        int selected = 0;
+
+        new RevitQueue("posting").Post(app => SpRowScheduleRows.AppendFromRows(app, new List<KeyValuePair<long, long>> { new(-1, wall.Id.Value) }, n => selected = n, writer));
+
+        Assert.Equal("New", wall.LookupParameter("Comments").AsString());
+        Assert.Equal((1, wall.Id), (selected, ui.ActiveUIDocument.Selection.GetElementIds().Single()));
     }
 
     [Fact]

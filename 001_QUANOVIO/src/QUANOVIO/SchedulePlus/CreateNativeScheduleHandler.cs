@@ -77,10 +77,10 @@ namespace QUANOVIO.SchedulePlus
             public List<string> CategoryNames { get; set; } = new List<string>();
             public List<string> FieldNames { get; set; } = new List<string>();
             public bool PerCategory { get; set; }  // split into one schedule per selected category
-            public string SourceScheduleName { get; set; }
-            public bool Filterable { get; set; }
-            public List<FilterSpec> Filters { get; set; } = new List<FilterSpec>();
-            public bool RunAcf { get; set; }
+            public string SourceScheduleName { get; set; }  // the name used when the job has none
+            public bool Filterable { get; set; }  // a field only a filter names is added hidden, so the filter applies
+            public List<FilterSpec> Filters { get; set; } = new List<FilterSpec>();  // this job's own, after the handler's
+            public bool RunAcf { get; set; }  // include linked files in this job's schedules
         }
 
         /// <summary>One element filter to apply: field name + operator key + value.</summary>
@@ -139,10 +139,10 @@ namespace QUANOVIO.SchedulePlus
                         if (id != null && id != ElementId.InvalidElementId) cats.Add(new KeyValuePair<string, ElementId>(n, id));
                     }
 
-                    // A blank name falls back to the localized default, and other names are
-                    // trimmed. PreemptOverwriteClashes derives names by the same rule, so the two
-                    // must stay in sync.
-                    var jobName = string.IsNullOrWhiteSpace(job.Name) ? Lang.T(Lang.SPCreateNewSchedule) : job.Name.Trim();
+                    // A blank name falls back to the source schedule's name, then to the localized
+                    // default, and other names are trimmed. PreemptOverwriteClashes derives names
+                    // by the same rule, so the two must stay in sync.
+                    var jobName = JobName(job);
 
                     // One schedule per category when asked; otherwise one multi-category schedule.
                     if (cats.Count == 0 || (cats.Count > 1 && !job.PerCategory))
@@ -150,7 +150,7 @@ namespace QUANOVIO.SchedulePlus
                         // This branch also handles the case where no category name resolved. It
                         // then builds a multi-category schedule, which CreateOne skips for
                         // material takeoffs.
-                        var sch = CreateOne(doc, ElementId.InvalidElementId, null, jobName, addCategoryField: true, fields, sbLog);
+                        var sch = CreateOne(doc, ElementId.InvalidElementId, null, jobName, addCategoryField: true, fields, sbLog, job);
                         if (sch != null) { lastOk = sch; okCount++; CreatedViews.Add(sch.Id); }
                     }
                     else
@@ -161,7 +161,7 @@ namespace QUANOVIO.SchedulePlus
                             // and category name are appended; PreemptOverwriteClashes builds the
                             // same form.
                             var sName = (cats.Count == 1) ? jobName : (jobName + Lang.T(Lang.SPCreateNameSuffix) + cat.Key);
-                            var sch = CreateOne(doc, cat.Value, cat.Key, sName, addCategoryField: false, fields, sbLog);
+                            var sch = CreateOne(doc, cat.Value, cat.Key, sName, addCategoryField: false, fields, sbLog, job);
                             if (sch != null) { lastOk = sch; okCount++; CreatedViews.Add(sch.Id); }
                         }
                     }
@@ -218,7 +218,7 @@ namespace QUANOVIO.SchedulePlus
                 var targetNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var job in jobs)
                 {
-                    var baseName = string.IsNullOrWhiteSpace(job.Name) ? Lang.T(Lang.SPCreateNewSchedule) : job.Name.Trim();
+                    var baseName = JobName(job);
                     var catNames = job.CategoryNames ?? new List<string>();
                     // This mirrors the naming in Execute: the suffixed names are used only with
                     // more than one category and PerCategory. A single category keeps the base
@@ -282,6 +282,12 @@ namespace QUANOVIO.SchedulePlus
             catch { /* failures fall through to the create's own error reporting */ }
         }
 
+        private static string JobName(ScheduleJob job)
+        {
+            string name = string.IsNullOrWhiteSpace(job.Name) ? job.SourceScheduleName : job.Name;
+            return string.IsNullOrWhiteSpace(name) ? Lang.T(Lang.SPCreateNewSchedule) : name.Trim();
+        }
+
         private static string NameOrEmpty(Element d)
         {
             // This never throws: a null element, a null name or a failing Name getter all return
@@ -289,7 +295,7 @@ namespace QUANOVIO.SchedulePlus
             try { return (d == null) ? Lang.T(Lang.EmptyString) : (d.Name ?? Lang.T(Lang.EmptyString)); } catch { return Lang.T(Lang.EmptyString); }
         }
 
-        private ViewSchedule CreateOne(Document doc, ElementId catId, string catLabel, string schName, bool addCategoryField, List<string> fieldNames, StringBuilder sbLog)
+        private ViewSchedule CreateOne(Document doc, ElementId catId, string catLabel, string schName, bool addCategoryField, List<string> fieldNames, StringBuilder sbLog, ScheduleJob job)
         {
             // A material takeoff needs exactly one category. The multi-category case
             // (InvalidElementId) is logged and skipped.
@@ -492,7 +498,8 @@ namespace QUANOVIO.SchedulePlus
                 sbLog.AppendLine(Lang.T(Lang.SPCreateGroupedNote));
 
             bool linkedEnabled = false;
-            if (IncludeLinkedFiles)
+            // A job can ask for linked files on its own.
+            if (IncludeLinkedFiles || job.RunAcf)
             {
                 // If linked files are already included, nothing is changed.
                 linkedEnabled = IsLinkedFilesEnabled(def);
@@ -502,19 +509,20 @@ namespace QUANOVIO.SchedulePlus
                     (linkedUnsupported ? Lang.T(Lang.SPCreateLinkedViaRule) : Lang.T(Lang.SPCreateLinkedNote)));
             }
 
-            // Row filters.
+            // Row filters: the handler's, then the job's own.
+            var filters = (Filters ?? new List<FilterSpec>()).Concat(job.Filters ?? new List<FilterSpec>()).ToList();
             int filtersApplied = 0;
             var filterIssues = new List<string>();
             var filtersSkippedLinked = new List<string>();
             // When filters exist but the definition cannot filter, all of them are skipped with
             // one note. CanFilter returns true if the call throws.
-            if (Filters != null && Filters.Count > 0 && !CanFilter(def))
+            if (filters.Count > 0 && !CanFilter(def))
             {
                 sbLog.AppendLine(Lang.T(Lang.SPCreateFiltersUnsupported));
             }
             else
             {
-                foreach (var spec in Filters ?? new List<FilterSpec>())
+                foreach (var spec in filters)
                 {
                     if (spec == null || string.IsNullOrWhiteSpace(spec.Field)) continue;
                     // The column is looked up in three steps: by its title in the definition, then
@@ -522,6 +530,10 @@ namespace QUANOVIO.SchedulePlus
                     var field = FindScheduleFieldByName(def, spec.Field) ?? FindSchedAF(addedSchedFields, spec.Field);
                     if (field == null)
                         field = FindSchedFieldForFilter(def, spec.Field);
+                    // A filterable job adds a field it filters on but does not list, hidden, so
+                    // the filter can still apply.
+                    if (field == null && job.Filterable)
+                        field = AddHiddenField(def, spec.Field, namedAll, byParamId, materialFields);
                     if (field == null)
                     {
                         filterIssues.Add(spec.Field + Lang.T(Lang.SPCreateFilterFieldMissingSuffix));
@@ -647,7 +659,7 @@ namespace QUANOVIO.SchedulePlus
                 return false;
             }
 
-            if (!SchedulePlusWindow.IsLinkName(csv))
+            if (!LinkName.Is(csv))
             {
                 if (namedAll.TryGetValue(csv, out result)) return true;
                 if (TryTagFallback(csv, namedAll, out result)) return true;
@@ -658,7 +670,7 @@ namespace QUANOVIO.SchedulePlus
             // The kind tag is stripped, then the link prefix. An exact, case-insensitive match
             // against the material fields wins first. Otherwise the first field whose name ends
             // with the text wins, in GetSchedulableFields order.
-            var render = SchedulePlusWindow.StripLinkPrefix(ParamKey.Bare(csv));
+            var render = LinkName.Strip(ParamKey.Bare(csv));
             if (materialFields != null)
             {
                 foreach (var kv in materialFields)
@@ -668,6 +680,18 @@ namespace QUANOVIO.SchedulePlus
             }
             result = null;
             return false;
+        }
+
+        private ScheduleField AddHiddenField(ScheduleDefinition def, string name, Dictionary<string, SchedulableField> namedAll, Dictionary<long, SchedulableField> byParamId, List<KeyValuePair<string, SchedulableField>> materialFields)
+        {
+            if (!ResolveSchedulableField(name, namedAll, byParamId, materialFields, out var sf)) return null;
+            try
+            {
+                var field = def.AddField(sf);
+                field.IsHidden = true;
+                return field;
+            }
+            catch { return null; }
         }
 
         private static void ReportUnresolved(StringBuilder sbLog, List<string> unresolved, bool allCategories, string catLabel)

@@ -7,11 +7,16 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using App.Failures;
 using QUANOVIO.CopyParameter.Models;
+using QUANOVIO.CopyParameter.Services;
 using QUANOVIO.Shared;
 
 namespace QUANOVIO.SchedulePlus
 {
-    /// <summary>Writes the schedule's linked rows back into their link files (opened, written, saved and closed).</summary>
+    /// <summary>
+    /// Writes the schedule's linked rows back into their link files (opened, written, saved and closed),
+    /// by the host writer's rules: its columns (material columns in MTO mode), its baseline match and its
+    /// material path. Files the copy link targets get the copied parameters first.
+    /// </summary>
     public class ApplyToLinkedRevitHandler : IExternalEventHandler
     {
         public bool IsMtoMode { get; set; }
@@ -38,29 +43,49 @@ namespace QUANOVIO.SchedulePlus
                 Document host = app.ActiveUIDocument?.Document;
                 if (host == null || ScheduleData == null || ParameterNames == null) return;
                 string linkColumn = Resources.Strings.aww();
-                string pathColumn = "_LinkDocPath";
+                string pathColumn = Resources.Strings.aXC();
                 if (!ScheduleData.Columns.Contains(linkColumn) || !ScheduleData.Columns.Contains(pathColumn)) return;
-                var groups = ScheduleData.Rows.Cast<DataRow>()
-                    .Where(r => (r[linkColumn] as bool?) == true && r[pathColumn] is string p && p.Length > 0)
-                    .GroupBy(r => (string)r[pathColumn], StringComparer.OrdinalIgnoreCase);
+                List<ParameterColumn> columns = ParameterColumn.BuildParameterColumns(ScheduleData, ParameterNames, null, IsMtoMode);
+                // As in the host writer, no usable baseline makes every cell count as changed.
+                RowMatcher baseline = SkipUnchanged ? RowMatcher.Build(OriginalData, IsMtoMode, MtoMatIdColumn) : null;
+                var files = new Dictionary<string, List<DataRow>>(StringComparer.OrdinalIgnoreCase);
+                foreach (DataRow row in ScheduleData.Rows)
+                {
+                    if ((row[linkColumn] as bool?) != true || !(row[pathColumn] is string path) || path.Length == 0) continue;
+                    if (!files.TryGetValue(path, out var rows)) files[path] = rows = new List<DataRow>();
+                    if (baseline != null && columns.All(c => baseline.MatchesParameter(row, c))) LastSkipped++;
+                    else rows.Add(row);
+                }
+                // The copy link's target files are handled even without edited rows.
+                if (CopyLink != null)
+                    foreach (var target in CopyLink.Targets)
+                        if (!string.IsNullOrWhiteSpace(target.FullPath) && !files.ContainsKey(target.FullPath)) files[target.FullPath] = new List<DataRow>();
                 HostSwap swap = HostSwap.Begin(app, host, CloseHost, out string swapError);
                 if (swapError != null) throw new InvalidOperationException(swapError);
                 try
                 {
-                    foreach (var group in groups)
+                    foreach (var file in files)
                     {
-                        List<DataRow> rows = group.Where(r => !SkipUnchanged || LinkedWrite.Changed(r, OriginalData, ParameterNames)).ToList();
-                        LastSkipped += group.Count() - rows.Count;
-                        if (rows.Count == 0) continue;
-                        Document target = File.Exists(group.Key) ? app.Application.OpenDocumentFile(group.Key) : null;
-                        if (target == null) { LastUnsaved++; foreach (DataRow r in rows) FailedCells.Add(new KeyValuePair<DataRow, string>(r, pathColumn)); continue; }
-                        LastFailed += LinkedWrite.WriteRows(target, rows, ParameterNames, true, FailedCells);
+                        bool copyTarget = CopyLink != null && CopyLink.Plans.Count > 0 && CopyLink.IsTarget(file.Key);
+                        if (file.Value.Count == 0 && !copyTarget) continue;
+                        Document target = File.Exists(file.Key) ? app.Application.OpenDocumentFile(file.Key) : null;
+                        if (target == null) { LastUnsaved++; foreach (DataRow r in file.Value) FailedCells.Add(new KeyValuePair<DataRow, string>(r, pathColumn)); continue; }
+                        if (copyTarget) AddCopiedParameters(app, host, target);
+                        LastFailed += LinkedWrite.WriteRows(target, file.Value, columns, IsMtoMode ? MtoMatIdColumn : null, baseline, false, FailedCells);
                         if (!LinkedWrite.SaveAndClose(target, SyncMode)) LastUnsaved++;
                     }
                 }
                 finally { if (swap != null) HostSwap.End(app, ref swap); }
             }
             finally { OnFinally?.Invoke(); }
+        }
+
+        /// <summary>Binds the copy link's parameters, defined from the host, in the target file.</summary>
+        private void AddCopiedParameters(UIApplication app, Document host, Document target)
+        {
+            CopyParamService.CaptureGroups(host, CopyLink.Plans);
+            using (var scope = new CopyParamService.SharedFileScope(app.Application, host, CopyLink.Plans))
+                if (scope.File != null) CopyParamService.ApplyTo(target, scope.File, CopyLink.Plans, CopyLink.Mode);
         }
 
         public string GetName() => nameof(ApplyToLinkedRevitHandler);
@@ -120,7 +145,7 @@ namespace QUANOVIO.SchedulePlus
                         target = app.Application.OpenDocumentFile(pair.LocalPath);
                     }
                     if (target == null) { unsaved++; continue; }
-                    failed += LinkedWrite.WriteRows(target, pair.Rows, ParameterNames ?? new List<string>(), SkipBlank, failures);
+                    failed += LinkedWrite.WriteRows(target, pair.Rows, ParameterColumn.BuildParameterColumns(Data, ParameterNames, null, false), null, null, SkipBlank, failures);
                     files++;
                     if (SaveAndClose && !pair.IsHost && !LinkedWrite.SaveAndClose(target, SyncCentral)) unsaved++;
                 }
@@ -160,15 +185,25 @@ namespace QUANOVIO.SchedulePlus
         public string GetName() => nameof(DeliveryPushHandler);
     }
 
-    /// <summary>The row writes both handlers share.</summary>
+    /// <summary>The row writes both handlers share, by the host writer's rules (ApplyToRevitHandler).</summary>
     internal static class LinkedWrite
     {
-        /// <summary>Writes each row's named cells onto the element its id column names; returns the failed cells' count.</summary>
-        public static int WriteRows(Document target, List<DataRow> rows, List<string> names, bool skipBlank, List<KeyValuePair<DataRow, string>> failures)
+        /// <summary>
+        /// Writes each row's cells onto the element its id column names, or, for a material column,
+        /// onto the material matIdColumn names. Cells the baseline holds unchanged are left alone.
+        /// Returns the failed cells' count.
+        /// </summary>
+        public static int WriteRows(Document target, List<DataRow> rows, List<ParameterColumn> columns, string matIdColumn, RowMatcher baseline, bool skipBlank, List<KeyValuePair<DataRow, string>> failures)
         {
             string idColumn = Resources.Strings.awW();
             var writer = new ParameterWriter { TargetDocument = target, TargetUnits = target.GetUnits() };
+            var inst = new ParameterCache();
+            var type = new ParameterCache();
+            foreach (ParameterColumn column in columns)
+                if (column.IsLinked) type.Add(column.ParameterName); else inst.Add(column.ParameterName);
+            var materials = new Dictionary<long, Material>();
             int failed = 0;
+            void Fail(DataRow row, ParameterColumn column) { failed++; failures.Add(new KeyValuePair<DataRow, string>(row, column.ColumnName)); }
             using (var tx = new Transaction(target, nameof(LinkedWrite)))
             {
                 tx.Start();
@@ -176,12 +211,33 @@ namespace QUANOVIO.SchedulePlus
                 {
                     if (!row.Table.Columns.Contains(idColumn) || row[idColumn] == DBNull.Value) continue;
                     Element element = target.GetElement(new ElementId(Convert.ToInt64(row[idColumn])));
-                    foreach (string name in names.Where(row.Table.Columns.Contains))
+                    Material material = null;
+                    if (matIdColumn != null)
                     {
-                        string value = row[name] == DBNull.Value ? string.Empty : Convert.ToString(row[name]);
+                        // In MTO mode a row without a material id is skipped, as the host writer does.
+                        if (!row.Table.Columns.Contains(matIdColumn) || row[matIdColumn] == DBNull.Value) continue;
+                        long matId = Convert.ToInt64(row[matIdColumn]);
+                        if (!materials.TryGetValue(matId, out material)) materials[matId] = material = target.GetElement(new ElementId(matId)) as Material;
+                    }
+                    Dictionary<string, Parameter> instParameters = element != null ? inst.MatchParameters(element) : null;
+                    Dictionary<string, Parameter> typeParameters = material != null ? type.MatchParameters(material) : null;
+                    foreach (ParameterColumn column in columns)
+                    {
+                        if (baseline != null && baseline.MatchesParameter(row, column)) continue;
+                        object cell = row[column.ColumnIndex];
+                        string value = cell == null || cell == DBNull.Value ? string.Empty : Convert.ToString(cell);
                         if (skipBlank && string.IsNullOrWhiteSpace(value)) continue;
-                        Parameter parameter = element == null ? null : writer.FindParameter(element, name);
-                        if (parameter == null || !writer.TrySetValue(parameter, value)) { failed++; failures.Add(new KeyValuePair<DataRow, string>(row, name)); }
+                        // A row whose element and material are both gone fails every edited cell.
+                        if (element == null && material == null) { Fail(row, column); continue; }
+                        // Material columns write to the material and all others to the element.
+                        Element owner = column.IsLinked ? material : element;
+                        if (owner == null) continue;
+                        Parameter parameter = null;
+                        (column.IsLinked ? typeParameters : instParameters)?.TryGetValue(column.ParameterName, out parameter);
+                        if (parameter == null && matIdColumn == null && ParamKey.KindOfKey(column.ParameterName) != ParamKind.User)
+                            parameter = SchedulableFieldService.GetParameter(owner, ParamKey.Bare(column.ParameterName));
+                        if (parameter == null || parameter.IsReadOnly) { Fail(row, column); continue; }
+                        if (!writer.TrySetValue(parameter, value) && value != Resources.Strings.SH()) Fail(row, column);
                     }
                 }
                 tx.Commit();
@@ -200,16 +256,6 @@ namespace QUANOVIO.SchedulePlus
                 return true;
             }
             catch { try { doc.Close(false); } catch { } return false; }
-        }
-
-        /// <summary>True when any named cell differs from the same row of the original table.</summary>
-        public static bool Changed(DataRow row, DataTable original, List<string> names)
-        {
-            int index = row.Table.Rows.IndexOf(row);
-            if (original == null || index < 0 || index >= original.Rows.Count) return true;
-            DataRow before = original.Rows[index];
-            return names.Any(n => row.Table.Columns.Contains(n) && original.Columns.Contains(n)
-                && !string.Equals(Convert.ToString(row[n]), Convert.ToString(before[n]), StringComparison.Ordinal));
         }
     }
 }

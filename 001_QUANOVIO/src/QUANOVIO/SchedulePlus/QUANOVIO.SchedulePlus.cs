@@ -657,12 +657,12 @@ namespace App.Failures
 				{
 					// Only in MTO mode is the prefix stripped for the parameter name. ColumnName
 					// keeps the full name so it still matches the original table.
-					bool isLinked = mtoMode && QUANOVIO.SchedulePlus.SchedulePlusWindow.IsLinkName(name);
+					bool isLinked = mtoMode && QUANOVIO.SchedulePlus.LinkName.Is(name);
 					ParameterColumn column = new ParameterColumn
 					{
 						ColumnIndex = index,
 						ColumnName = name,
-						ParameterName = (isLinked ? QUANOVIO.SchedulePlus.SchedulePlusWindow.StripLinkPrefix(name) : name),
+						ParameterName = (isLinked ? QUANOVIO.SchedulePlus.LinkName.Strip(name) : name),
 						IsLinked = isLinked
 					};
 					list.Add(column);

@@ -42,21 +42,7 @@ namespace QUANOVIO.SchedulePlus
         public static void ExportSheets(IList<KeyValuePair<string, DataTable>> sheets, string path)
         {
             var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var list = new List<SpreadsheetFile.Sheet>();
-            foreach (var pair in sheets)
-            {
-                // Excel limits sheet names to 31 characters and wants them unique.
-                string baseName = string.IsNullOrWhiteSpace(pair.Key) ? "Sheet" + (list.Count + 1) : pair.Key.Trim();
-                if (baseName.Length > 31) baseName = baseName.Substring(0, 31);
-                string name = baseName;
-                for (int i = 2; !used.Add(name); i++)
-                {
-                    string suffix = " (" + i + ")";
-                    name = (baseName.Length + suffix.Length > 31 ? baseName.Substring(0, 31 - suffix.Length) : baseName) + suffix;
-                }
-                list.Add(ToSheet(name, pair.Value));
-            }
-            SpreadsheetFile.Save(list, path);
+            SpreadsheetFile.Save(sheets.Select(pair => ToSheet(QUANOVIO.ExcelPlus.ExcelPlusService.UniqueSheetName(pair.Key, used), pair.Value)).ToList(), path);
         }
 
         public static DataTable ImportXlsx(string path, string sheetName)
@@ -119,17 +105,19 @@ namespace QUANOVIO.SchedulePlus
         }
     }
 
-    /// <summary>Selects the host elements of posted schedule rows in Revit.</summary>
+    /// <summary>Posts schedule rows to Revit: their committed edits are written, then their elements selected.</summary>
     internal static class SpRowScheduleRows
     {
         /// <summary>
-        /// Each pair is (link instance id, element id); -1 marks a host element. Linked rows are
+        /// Each pair is (link instance id, element id); -1 marks a host element. The writer, set up by
+        /// the window as Apply sets it, writes the edits first; null writes nothing. Linked rows are
         /// selected through their link instance. onDone gets the number of elements selected.
         /// </summary>
-        public static void AppendFromRows(UIApplication app, List<KeyValuePair<long, long>> rows, Action<int> onDone)
+        public static void AppendFromRows(UIApplication app, List<KeyValuePair<long, long>> rows, Action<int> onDone, ApplyToRevitHandler writer = null)
         {
             UIDocument uidoc = app?.ActiveUIDocument;
             if (uidoc == null) { onDone?.Invoke(0); return; }
+            writer?.Execute(app);
             Document doc = uidoc.Document;
             var ids = new List<ElementId>();
             foreach (var pair in rows)

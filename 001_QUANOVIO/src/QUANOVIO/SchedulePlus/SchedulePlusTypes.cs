@@ -24,6 +24,26 @@ namespace QUANOVIO.SchedulePlus
         }
     }
 
+    /// <summary>
+    /// The prefix that marks a material (link) column name. It stands outside the window class so the
+    /// create and write handlers can use it without loading the window.
+    /// </summary>
+    internal static class LinkName
+    {
+        internal static bool Is(string name)
+        {
+            // Ordinal comparison, so the prefix must match exactly, case and culture aside.
+            return name != null && name.StartsWith(global::Resources.Strings.BEY(), StringComparison.Ordinal);
+        }
+
+        internal static string Strip(string name)
+        {
+            // Names without the prefix, including null, are returned unchanged.
+            if (!Is(name)) return name;
+            return name.Substring(global::Resources.Strings.BEY().Length);
+        }
+    }
+
     /// <summary>An element of an issue group, in the host or in a linked model.</summary>
     public class IssueElemRef
     {

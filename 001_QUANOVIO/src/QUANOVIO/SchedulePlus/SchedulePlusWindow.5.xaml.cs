@@ -214,7 +214,8 @@ namespace QUANOVIO.SchedulePlus
             }
 
             SetMessage(Lang.T($"Đã đưa {elemIds.Count} hàng vào hàng đợi…", $"{elemIds.Count} row(s) queued…"));
-            revitQueue.Post(uiapp => SpRowScheduleRows.AppendFromRows(uiapp, elemIds, null));
+            ApplyToRevitHandler writer = PrepareRowWriter(table);
+            revitQueue.Post(uiapp => SpRowScheduleRows.AppendFromRows(uiapp, elemIds, null, writer));
         }
 
         private void OnCopyClicked(object sender, RoutedEventArgs e) => CopyCellsToClipboard(ActiveGrid);

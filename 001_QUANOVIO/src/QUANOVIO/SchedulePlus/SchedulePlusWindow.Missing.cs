@@ -27,21 +27,6 @@ namespace QUANOVIO.SchedulePlus
     {
         private static string ConfigPath => Path.Combine(ProfileDir, "profiles.ppsched.json");
 
-        /// <summary>Moves a plan file left in the profile folder under the same name to the path now in use.</summary>
-        private void MigrateProfileFile(string path, string extension)
-        {
-            try
-            {
-                string old = Path.Combine(ProfileDir, Path.GetFileNameWithoutExtension(path) + extension);
-                if (!File.Exists(path) && File.Exists(old) && !string.Equals(old, path, StringComparison.OrdinalIgnoreCase))
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    File.Move(old, path);
-                }
-            }
-            catch { }
-        }
-
         private void LoadConfigs()
         {
             try
@@ -208,20 +193,10 @@ namespace QUANOVIO.SchedulePlus
             return view == null || view.IsTemplate || view is ViewSchedule || view is ViewSheet ? null : view;
         }
 
-        /// <summary>The view's crop box in host coordinates, mapped into the link's coordinates.</summary>
+        /// <summary>The view's extents (crop or section box, view range) mapped into the link's coordinates; null when nothing bounds the view.</summary>
         private static Outline ComputeViewOutline(View view, Transform linkTransform)
         {
-            BoundingBoxXYZ box = view.CropBox;
-            if (box == null || box.Min == null || box.Max == null) return null;
-            Transform toLink = (linkTransform ?? Transform.Identity).Inverse;
-            Transform boxTransform = box.Transform ?? Transform.Identity;
-            var points = new List<XYZ>();
-            foreach (double x in new[] { box.Min.X, box.Max.X })
-                foreach (double y in new[] { box.Min.Y, box.Max.Y })
-                    foreach (double z in new[] { box.Min.Z, box.Max.Z })
-                        points.Add(toLink.OfPoint(boxTransform.OfPoint(new XYZ(x, y, z))));
-            return new Outline(new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
-                               new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)));
+            return new ViewVisibilityFilter(view.Document, view).CreateVisibilityFilter(linkTransform, null).Outline;
         }
 
         private string DescribeViewScope(Document doc, View view)
@@ -520,6 +495,27 @@ namespace QUANOVIO.SchedulePlus
             window.Closed += ClearLoadedProfile;
             copyParamWindow = window;
             window.Show();
+        }
+
+        /// <summary>
+        /// The host writer set up, as Apply sets it, for the active tab's committed edits (the rows
+        /// posted to Revit are written with them); null while an apply is still pending.
+        /// </summary>
+        private ApplyToRevitHandler PrepareRowWriter(DataTable table)
+        {
+            if (isDeliveryActive) return null;
+            bool isMainTab = tabControl.SelectedIndex == 0;
+            PropagateGroupValues(isMainTab);
+            applyToRevitHandler.ScheduleData = table;
+            applyToRevitHandler.ParameterNames = isMainTab ? parameterItems.Where(p => p.IsSelected).Select(p => p.Name).ToList() : GetWritableColumnNames(table);
+            applyToRevitHandler.DeletedElementIds = new List<long>();
+            applyToRevitHandler.DeleteRemovedElements = false;
+            applyToRevitHandler.OriginalData = isMainTab ? snapshotTable : linkedOriginalData;
+            applyToRevitHandler.SkipUnchanged = true;
+            applyToRevitHandler.IsMtoMode = !isMainTab;
+            if (!isMainTab) applyToRevitHandler.MtoMatIdColumn = Strings.axP();
+            isDeliveryActive = true;
+            return applyToRevitHandler;
         }
 
         private Tuple<DataTable, List<string>, List<SyncWindow.LinkRow>> BuildExportData()

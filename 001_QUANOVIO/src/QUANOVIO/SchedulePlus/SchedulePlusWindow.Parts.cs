@@ -247,7 +247,7 @@ namespace QUANOVIO.SchedulePlus
             RefreshProfileList();
             Document document = HostDocument;
             documentName = document?.Title;
-            expectedDocumentKey = GetDocumentKey(document);
+            expectedDocumentKey = GetDocumentKey();
             LoadReservationPlan();
             InitializeFilterRows();
             HookDocumentEvents();

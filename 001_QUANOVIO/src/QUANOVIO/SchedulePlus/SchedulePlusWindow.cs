@@ -202,18 +202,9 @@ namespace QUANOVIO.SchedulePlus
             }
         }
 
-        internal static bool IsLinkName(string name)
-        {
-            // Ordinal comparison, so the prefix must match exactly, case and culture aside.
-            return name != null && name.StartsWith(global::Resources.Strings.BEY(), StringComparison.Ordinal);
-        }
+        internal static bool IsLinkName(string name) => LinkName.Is(name);
 
-        internal static string StripLinkPrefix(string name)
-        {
-            // Names without the prefix, including null, are returned unchanged.
-            if (!IsLinkName(name)) return name;
-            return name.Substring(global::Resources.Strings.BEY().Length);
-        }
+        internal static string StripLinkPrefix(string name) => LinkName.Strip(name);
 
         private static string AddLinkPrefix(string name)
         {
@@ -355,11 +346,8 @@ namespace QUANOVIO.SchedulePlus
         {
             // The file name falls back from the active profile name to the document key, then to a
             // fixed default.
-            string name = this.activeProfileName ?? GetDocumentKey(HostDocument) ?? global::Resources.Strings.aBU();
-            string path = Path.Combine(ProfileDir, name + global::Resources.Strings.BEZ());
-            // Migration runs every time the path is resolved, before any read or write uses it.
-            this.MigrateProfileFile(path, global::Resources.Strings.BEZ());
-            return path;
+            string name = this.activeProfileName ?? GetDocumentKey() ?? global::Resources.Strings.aBU();
+            return Path.Combine(ProfileDir, name + global::Resources.Strings.BEZ());
         }
 
         private void SaveReservationPlan()

@@ -52,7 +52,7 @@ namespace QUANOVIO.SchedulePlus
             {
                 // The document key is stored at scheduling time so the countdown can be checked
                 // against the document that is active when it fires.
-                expectedDocumentKey = GetDocumentKey(HostDocument);
+                expectedDocumentKey = GetDocumentKey();
                 countdownEnd = DateTime.Now.AddMinutes(deferMinutes);
                 SetBusy(true);
                 // Math.Max keeps the progress maximum at least 1 even when the plan has zero
