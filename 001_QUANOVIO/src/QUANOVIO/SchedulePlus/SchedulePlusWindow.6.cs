@@ -398,6 +398,8 @@ namespace QUANOVIO.SchedulePlus {
             // All handler inputs are set before the event is raised, since the handler reads them
             // when it runs.
             applyToLinkedHandler.ScheduleData = table;
+            // Set on both paths, so a take-off run cannot leave the flag on for a later schedule-tab apply.
+            applyToLinkedHandler.IsMtoMode = !isSchedule;
             applyToLinkedHandler.ParameterNames = parameterNames;
             applyToLinkedHandler.SyncMode = syncMode;
             applyToLinkedHandler.CloseHost = closeMode;
