@@ -18,34 +18,9 @@ public class FilterCopyTests
 
     private static ElementId Walls(Document doc) => Category.GetCategory(doc, BuiltInCategory.OST_Walls).Id;
 
-    [Fact]
-    public void A_view_filter_is_copied_to_a_view_of_another_document_with_its_rules_and_override()
-    {
-        var source = new Document(new Application());
-        var rule = new ElementParameterFilter(ParameterFilterRuleFactory.CreateEqualsRule(Mark, "A"));
-        var filter = ParameterFilterElement.Create(source, "Marked A", new List<ElementId> { Walls(source) }, rule);
-        var sourceView = source.AddElement(new ViewPlan { Name = "L1" });
-        sourceView.AddFilter(filter.Id);
-        sourceView.SetFilterOverrides(filter.Id, new OverrideGraphicSettings().SetHalftone(true));
-
-        var saved = RevitFilterHelper.GetViewFilters(sourceView, source);
-        var target = new Document(new Application());
-        var targetView = target.AddElement(new ViewPlan { Name = "L1" });
-        var (count, errors) = RevitFilterHelper.ApplyFiltersToViews(saved, new List<ElementId> { targetView.Id }, target, false);
-
-        Assert.Equal(1, count);
-        Assert.Empty(errors);
-        var copy = new FilteredElementCollector(target).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().Single();
-        Assert.Equal("Marked A", copy.Name);
-        Assert.Equal(new[] { Walls(target) }, copy.GetCategories());
-        var copiedRule = Assert.IsType<FilterStringRule>(((ElementParameterFilter)copy.GetElementFilter()).GetRules().Single());
-        Assert.Equal("A", copiedRule.RuleString);
-        Assert.Contains(copy.Id, targetView.GetFilters());
-        Assert.True(targetView.GetFilterOverrides(copy.Id).Halftone);
-    }
-
     // The window's three requests in turn, through the handler's event: read the active view's
-    // filters and the open documents, list the views of the chosen one, apply the filters there.
+    // filters and the open documents, list the views of the chosen one, apply the filters there
+    // with their rules and overrides.
     [Fact]
     public void The_window_reads_the_active_view_lists_a_document_s_views_and_applies_the_filters_there()
     {
@@ -55,6 +30,7 @@ public class FilterCopyTests
             new ElementParameterFilter(ParameterFilterRuleFactory.CreateEqualsRule(Mark, "A")));
         source.ActiveView = source.AddElement(new ViewPlan { Name = "L1" });
         source.ActiveView.AddFilter(filter.Id);
+        source.ActiveView.SetFilterOverrides(filter.Id, new OverrideGraphicSettings().SetHalftone(true));
         var target = new Document(app) { Title = "Tower" };
         var targetView = target.AddElement(new ViewPlan { Name = "L2" });
         new Document(app) { Title = "Link", IsLinked = true };
@@ -85,8 +61,12 @@ public class FilterCopyTests
         Assert.Equal(new[] { targetView.Id }, views.Select(v => v.Item2));
         Assert.Equal(1, applied);
         Assert.Empty(errors);
-        var copy = new FilteredElementCollector(target).OfClass(typeof(ParameterFilterElement)).Single();
+        var copy = new FilteredElementCollector(target).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().Single();
+        Assert.Equal(new[] { Walls(target) }, copy.GetCategories());
+        var copiedRule = Assert.IsType<FilterStringRule>(((ElementParameterFilter)copy.GetElementFilter()).GetRules().Single());
+        Assert.Equal("A", copiedRule.RuleString);
         Assert.Contains(copy.Id, targetView.GetFilters());
+        Assert.True(targetView.GetFilterOverrides(copy.Id).Halftone);
 
         handler.TargetDocumentTitle = "Link";
         ev.RaiseQueued();

@@ -167,9 +167,10 @@ namespace QUANOVIO.AutoSlab
         /// <summary>
         /// How far the deck runs past a beam end. At an end met by another picked beam, OuterOnly
         /// gives no edge offset, and EdgeFromBeamFace measures it from that beam's face, half its
-        /// width back from the joint (the window allows one of the two). At an open end, met by no
-        /// other picked beam, CloseOpenEnds carries the deck on by the extension as well, so the
-        /// beam's free end lies inside the deck as its sides do.
+        /// width back from the joint along this beam (the window allows one of the two); a beam
+        /// that carries straight on has no face there. At an open end, met by no other picked beam,
+        /// CloseOpenEnds carries the deck on by the extension as well, so the beam's free end lies
+        /// inside the deck as its sides do.
         /// </summary>
         private double EndReach(XYZ point, FamilyInstance beam, List<FamilyInstance> beams, double half)
         {
@@ -177,7 +178,10 @@ namespace QUANOVIO.AutoSlab
             var other = beams.FirstOrDefault(b => b != beam && new[] { End(b, 0), End(b, 1) }.Any(e => Math.Abs(e.X - point.X) < 0.01 && Math.Abs(e.Y - point.Y) < 0.01));
             if (other == null) return edge + (CloseOpenEnds ? half : 0);
             if (EdgeOffsetOuterOnly) return 0;
-            return EdgeFromBeamFace ? edge - HalfWidth(other) : edge;
+            XYZ a = End(beam, 1) - End(beam, 0), b = End(other, 1) - End(other, 0);
+            // The sine of the angle between the two beams in plan.
+            double sin = Math.Abs(a.X * b.Y - a.Y * b.X) / (Math.Sqrt(a.X * a.X + a.Y * a.Y) * Math.Sqrt(b.X * b.X + b.Y * b.Y));
+            return EdgeFromBeamFace && sin > 1e-6 ? edge - HalfWidth(other) / sin : edge;
         }
 
         private static XYZ End(FamilyInstance beam, int i) => ((LocationCurve)beam.Location).Curve.GetEndPoint(i);
