@@ -1,5 +1,5 @@
 // Replacement for Team Chat's relay server, started by hand: "ChatRelay <port> [signing key]" listens on
-// http://127.0.0.1:<port>/ until Enter is pressed (or, without a console, until it is stopped). The signing
+// http://localhost:<port>/ until Enter is pressed (or, without a console, until it is stopped). The signing
 // key defaults to the one ChatService signs with.
 using System;
 

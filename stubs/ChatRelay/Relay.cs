@@ -34,7 +34,7 @@ public sealed class Relay : IDisposable
     public int Port { get; }
 
     /// <summary>The address to give the add-in (its ChatRelay setting).</summary>
-    public string Address => "http://127.0.0.1:" + Port;
+    public string Address => "http://localhost:" + Port;
 
     public void Start()
     {
