@@ -11,7 +11,8 @@ namespace QUANOVIO.Tests.Modify;
 
 /// <summary>
 /// Parameter Fill (A16), grid-axis mode: the labels GridLocator gives each element, which the
-/// apply handler writes into the target parameter; CAD mode: the texts read from the picked drawing.
+/// apply handler writes into the target parameter; CAD mode: the texts read from the picked drawing;
+/// sub-column mode: the numbers the grids give.
 /// </summary>
 [Collection("Revit session")]
 public class ParameterFillTests
@@ -89,5 +90,27 @@ public class ParameterFillTests
         Assert.Equal((1, 0, 1, (string)null), result);
         Assert.Equal("R-101", room.LookupParameter("Mark").AsString());
         Assert.True(string.IsNullOrEmpty(other.LookupParameter("Mark").AsString()));
+    }
+
+    // The window's sub-column source: every grid of the model (the window names none), through the grid callback.
+    [Fact]
+    public void The_sub_column_source_numbers_the_element_by_the_grids_it_stands_in()
+    {
+        var (doc, _) = Grids();
+        var ui = new UIApplication(doc);
+        Element slab = Box(doc, 5, 5, 15, 15);
+        slab.AddParameter(new Parameter("Mark", StorageType.String));
+        (int ok, int skipped, int missed, string error) result = default;
+        var handler = new ApplyParameterHandler
+        {
+            TargetParameter = new ParameterInfo { Name = "Mark", StorageType = StorageType.String, BuiltInParam = BuiltInParameter.INVALID, ElementsWithParam = { slab.Id } },
+            SubColumnMode = true,
+            OnGridComplete = (ok, skipped, missed, error) => result = (ok, skipped, missed, error),
+        };
+
+        handler.Execute(ui);
+
+        Assert.Equal((1, 0, 0, (string)null), result);
+        Assert.Equal("A.1.1.A", slab.LookupParameter("Mark").AsString());
     }
 }

@@ -60,32 +60,37 @@ namespace QUANOVIO.SchedulePlus
                 if (CopyLink != null)
                     foreach (var target in CopyLink.Targets)
                         if (!string.IsNullOrWhiteSpace(target.FullPath) && !files.ContainsKey(target.FullPath)) files[target.FullPath] = new List<DataRow>();
-                HostSwap swap = HostSwap.Begin(app, host, CloseHost, out string swapError);
-                if (swapError != null) throw new InvalidOperationException(swapError);
+                // The copy link's parameters are defined from the host, so their shared-parameter
+                // scope is built before the host may be closed.
+                CopyParamService.SharedFileScope scope = null;
+                if (CopyLink != null && CopyLink.Plans.Count > 0)
+                {
+                    CopyParamService.CaptureGroups(host, CopyLink.Plans);
+                    scope = new CopyParamService.SharedFileScope(app.Application, host, CopyLink.Plans);
+                }
+                HostSwap swap = null;
                 try
                 {
+                    swap = HostSwap.Begin(app, host, CloseHost, out string swapError);
+                    if (swapError != null) throw new InvalidOperationException(swapError);
                     foreach (var file in files)
                     {
                         bool copyTarget = CopyLink != null && CopyLink.Plans.Count > 0 && CopyLink.IsTarget(file.Key);
                         if (file.Value.Count == 0 && !copyTarget) continue;
                         Document target = File.Exists(file.Key) ? app.Application.OpenDocumentFile(file.Key) : null;
                         if (target == null) { LastUnsaved++; foreach (DataRow r in file.Value) FailedCells.Add(new KeyValuePair<DataRow, string>(r, pathColumn)); continue; }
-                        if (copyTarget) AddCopiedParameters(app, host, target);
+                        if (copyTarget && scope?.File != null) CopyParamService.ApplyTo(target, scope.File, CopyLink.Plans, CopyLink.Mode);
                         LastFailed += LinkedWrite.WriteRows(target, file.Value, columns, IsMtoMode ? MtoMatIdColumn : null, baseline, false, FailedCells);
                         if (!LinkedWrite.SaveAndClose(target, SyncMode)) LastUnsaved++;
                     }
                 }
-                finally { if (swap != null) HostSwap.End(app, ref swap); }
+                finally
+                {
+                    if (swap != null) HostSwap.End(app, ref swap);
+                    scope?.Dispose();
+                }
             }
             finally { OnFinally?.Invoke(); }
-        }
-
-        /// <summary>Binds the copy link's parameters, defined from the host, in the target file.</summary>
-        private void AddCopiedParameters(UIApplication app, Document host, Document target)
-        {
-            CopyParamService.CaptureGroups(host, CopyLink.Plans);
-            using (var scope = new CopyParamService.SharedFileScope(app.Application, host, CopyLink.Plans))
-                if (scope.File != null) CopyParamService.ApplyTo(target, scope.File, CopyLink.Plans, CopyLink.Mode);
         }
 
         public string GetName() => nameof(ApplyToLinkedRevitHandler);

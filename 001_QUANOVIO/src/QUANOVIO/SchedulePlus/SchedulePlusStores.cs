@@ -115,9 +115,10 @@ namespace QUANOVIO.SchedulePlus
         /// </summary>
         public static void AppendFromRows(UIApplication app, List<KeyValuePair<long, long>> rows, Action<int> onDone, ApplyToRevitHandler writer = null)
         {
+            // The writer runs first: it checks the document itself and ends the pending apply either way.
+            writer?.Execute(app);
             UIDocument uidoc = app?.ActiveUIDocument;
             if (uidoc == null) { onDone?.Invoke(0); return; }
-            writer?.Execute(app);
             Document doc = uidoc.Document;
             var ids = new List<ElementId>();
             foreach (var pair in rows)

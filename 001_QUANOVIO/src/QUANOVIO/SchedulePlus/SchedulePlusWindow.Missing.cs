@@ -499,15 +499,18 @@ namespace QUANOVIO.SchedulePlus
 
         /// <summary>
         /// The host writer set up, as Apply sets it, for the active tab's committed edits (the rows
-        /// posted to Revit are written with them); null while an apply is still pending.
+        /// posted to Revit are written with them); null while an apply is still pending, or when the
+        /// tab has no changes or no columns to write, as Apply checks.
         /// </summary>
         private ApplyToRevitHandler PrepareRowWriter(DataTable table)
         {
             if (isDeliveryActive) return null;
             bool isMainTab = tabControl.SelectedIndex == 0;
             PropagateGroupValues(isMainTab);
+            List<string> names = isMainTab ? parameterItems.Where(p => p.IsSelected).Select(p => p.Name).ToList() : GetWritableColumnNames(table);
+            if (!(isMainTab ? IsDirty : hasExistingMtoData) || names.Count == 0) return null;
             applyToRevitHandler.ScheduleData = table;
-            applyToRevitHandler.ParameterNames = isMainTab ? parameterItems.Where(p => p.IsSelected).Select(p => p.Name).ToList() : GetWritableColumnNames(table);
+            applyToRevitHandler.ParameterNames = names;
             applyToRevitHandler.DeletedElementIds = new List<long>();
             applyToRevitHandler.DeleteRemovedElements = false;
             applyToRevitHandler.OriginalData = isMainTab ? snapshotTable : linkedOriginalData;

@@ -492,14 +492,14 @@ namespace QUANOVIO.SchedulePlus
             panel.Children.Add(UiRow(new TextBlock { Text = Lang.T("지연(분)", "Delay (minutes)"), Margin = new Thickness(2, 6, 4, 2) }, Part(114, new TextBox { Width = 50, Text = "0", Margin = new Thickness(2) })));
             panel.Children.Add(UiRow(Part(115, UiButton(Lang.T("计划任务", "Plan Task"))), Part(116, UiButton(Lang.T("중지", "Stop"))), Part(117, UiButton(Lang.T("지우기", "Clear")))));
             // Load source cards: the chosen card's options show beneath its radio.
-            panel.Children.Add(UiCard(118, Part(119, UiSourceRadio(Lang.T("화면", "Screen"))),
+            panel.Children.Add(UiCard(118, Part(119, UiSourceRadio(Lang.T(@"RLDERG.INITVALUE1", "З екрана"))),
                 UiOptions(126, Part(127, new CheckBox { Content = Lang.T("Auto Parameter", "Auto Parameter"), Margin = new Thickness(2) }),
                     Part(128, new CheckBox { Content = Lang.T("불러오지 않음", "Do not load"), Margin = new Thickness(2) }), Part(129, new TextBlock { TextWrapping = TextWrapping.Wrap }))));
-            panel.Children.Add(UiCard(120, Part(121, UiSourceRadio(Lang.T("프로필", "Profile"))),
+            panel.Children.Add(UiCard(120, Part(121, UiSourceRadio(Lang.T(@"RLDERG.INITVALUE2", "Сімейка"))),
                 UiOptions(130, Part(131, UiButton(Lang.T("프로필 선택", "Choose profiles"))), Part(132, new TextBlock { TextWrapping = TextWrapping.Wrap }))));
-            panel.Children.Add(UiCard(122, Part(123, UiSourceRadio(Lang.T("프로필 파일", "Profile file"))),
+            panel.Children.Add(UiCard(122, Part(123, UiSourceRadio(Lang.T(@"RLDERG.INITVALUE3", "Файл"))),
                 UiOptions(133, Part(134, UiButton(Lang.T(@"COM.CSV.OPEN_TITLE", "Відкрити файл"))), Part(135, new TextBlock { TextWrapping = TextWrapping.Wrap }))));
-            panel.Children.Add(UiCard(124, Part(125, UiSourceRadio(Lang.T("일람표", "Schedules"))),
+            panel.Children.Add(UiCard(124, Part(125, UiSourceRadio(Lang.T(@"LOAD.JOB_SCHEDULES", "にіделі"))),
                 UiOptions(136, Part(137, UiButton(Lang.T("Schedule List", "Schedule List"))), Part(138, new TextBlock { TextWrapping = TextWrapping.Wrap }))));
             // Stages after the load.
             panel.Children.Add(UiCard(139, Part(140, new CheckBox { Content = Lang.T("Revit 일람표 만들기", "Create Revit schedules"), Margin = new Thickness(2) }), Part(141, new TextBlock { TextWrapping = TextWrapping.Wrap })));
