@@ -381,13 +381,8 @@ namespace QUANOVIO.SchedulePlus
             var page = new StackPanel { Margin = new Thickness(4) };
             var search = Part(26, new Border { Margin = new Thickness(0, 2, 0, 2) });
             var searchGrid = Part(29, new Grid());
-            var heading = new DockPanel();
-            var count = Part(28, new TextBlock { Margin = new Thickness(6, 6, 2, 2) });
-            DockPanel.SetDock(count, Dock.Right);
-            heading.Children.Add(count);
-            heading.Children.Add(Part(27, UiCaption(Lang.T("카테고리", "Categories"))));
             var headed = new StackPanel();
-            headed.Children.Add(heading);
+            headed.Children.Add(UiHeading(Part(27, UiCaption(Lang.T("카테고리", "Categories"))), 28));
             headed.Children.Add(UiSearch(30, 31, 32, Lang.T("카테고리 검색", "Search categories")));
             searchGrid.Children.Add(headed);
             search.Child = searchGrid;
@@ -428,21 +423,11 @@ namespace QUANOVIO.SchedulePlus
         private UIElement BuildTakeoffPage()
         {
             var page = new StackPanel { Margin = new Thickness(4) };
-            var heading = new DockPanel();
-            var count = Part(74, new TextBlock { Margin = new Thickness(6, 6, 2, 2) });
-            DockPanel.SetDock(count, Dock.Right);
-            heading.Children.Add(count);
-            heading.Children.Add(UiCaption(Lang.T("카테고리", "Categories")));
-            page.Children.Add(heading);
+            page.Children.Add(UiHeading(UiCaption(Lang.T("카테고리", "Categories")), 74));
             page.Children.Add(UiSearch(75, 76, 77, Lang.T("카테고리 검색", "Search categories")));
             page.Children.Add(UiRow(Part(78, UiButton(Lang.T("모두 선택", "Select all"))), Part(79, UiButton(Lang.T("모두 해제", "Clear all")))));
             page.Children.Add(Part(80, new ListBox { Height = 160, ItemTemplate = UiCheckTemplate(81, nameof(CategoryItem.Name)) }));
-            var fieldsHeading = new DockPanel();
-            var fieldCount = Part(82, new TextBlock { Margin = new Thickness(6, 6, 2, 2) });
-            DockPanel.SetDock(fieldCount, Dock.Right);
-            fieldsHeading.Children.Add(fieldCount);
-            fieldsHeading.Children.Add(UiCaption(Lang.T("필드", "Fields")));
-            page.Children.Add(fieldsHeading);
+            page.Children.Add(UiHeading(UiCaption(Lang.T("필드", "Fields")), 82));
             page.Children.Add(Part(83, UiButton(Lang.T("재료 서식", "Material formats"))));
             var search = Part(84, new Border { Margin = new Thickness(0, 2, 0, 2) });
             var searchGrid = Part(85, new Grid());
@@ -591,6 +576,17 @@ namespace QUANOVIO.SchedulePlus
         private static Button UiButton(string text, object content = null)
         {
             return new Button { Content = content ?? text, Margin = new Thickness(2), Padding = new Thickness(8, 2, 8, 2) };
+        }
+
+        /// <summary>A caption with its count, the part countId, on the right.</summary>
+        private DockPanel UiHeading(UIElement caption, int countId)
+        {
+            var heading = new DockPanel();
+            var count = Part(countId, new TextBlock { Margin = new Thickness(6, 6, 2, 2) });
+            DockPanel.SetDock(count, Dock.Right);
+            heading.Children.Add(count);
+            heading.Children.Add(caption);
+            return heading;
         }
 
         private static TextBlock UiCaption(string text)
