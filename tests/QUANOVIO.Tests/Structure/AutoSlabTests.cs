@@ -133,4 +133,28 @@ public class AutoSlabTests
         Assert.Equal(new[] { -600.0, 3950 }, new[] { alongA.Min(p => p[0]), alongA.Max(p => p[1]) }.Select(v => System.Math.Round(v, 3)));
         Assert.Equal(new[] { 0.0, 5600 }, new[] { alongB.Min(p => p[2]), alongB.Max(p => p[3]) }.Select(v => System.Math.Round(v, 3)));
     }
+
+    [Fact]
+    public void A_beam_ending_on_the_span_of_another_stops_at_that_beam_s_face()
+    {
+        var (doc, beamType, level, deck) = Model();
+        FamilyInstance secondary = Beam(doc, beamType, level, 0, 0, 4000, 0);
+        FamilyInstance girder = Beam(doc, beamType, level, 4000, -3000, 4000, 3000);
+        girder.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(3850 * Mm, -3000 * Mm, 0), Max = new XYZ(4150 * Mm, 3000 * Mm, 600 * Mm) };
+        var handler = new AutoSlabHandler
+        {
+            SelectedBeamIds = new List<ElementId> { secondary.Id, girder.Id },
+            SelectedTypeId = deck.Id,
+            ExtensionMm = 1000,
+            EdgeOffsetMm = 100,
+            CloseOpenEnds = true,
+            EdgeFromBeamFace = true,
+            Action = ApiAction.CreateDecks
+        };
+        ExternalEvent.Create(handler).Raise();
+
+        // The secondary beam's deck: from its open end 100 + 1000 back, to 100 past the girder's face at 3850.
+        List<double[]> alongSecondary = Outlines(doc).Where(p => System.Math.Round(p[2], 3) == -1000).ToList();
+        Assert.Equal(new[] { -1100.0, 3950 }, new[] { alongSecondary.Min(p => p[0]), alongSecondary.Max(p => p[1]) }.Select(v => System.Math.Round(v, 3)));
+    }
 }

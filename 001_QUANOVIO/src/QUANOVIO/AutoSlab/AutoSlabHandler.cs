@@ -175,13 +175,21 @@ namespace QUANOVIO.AutoSlab
         private double EndReach(XYZ point, FamilyInstance beam, List<FamilyInstance> beams, double half)
         {
             double edge = Ft(EdgeOffsetMm);
-            var other = beams.FirstOrDefault(b => b != beam && new[] { End(b, 0), End(b, 1) }.Any(e => Math.Abs(e.X - point.X) < 0.01 && Math.Abs(e.Y - point.Y) < 0.01));
+            var other = beams.FirstOrDefault(b => b != beam && Meets(b, point));
             if (other == null) return edge + (CloseOpenEnds ? half : 0);
             if (EdgeOffsetOuterOnly) return 0;
             XYZ a = End(beam, 1) - End(beam, 0), b = End(other, 1) - End(other, 0);
             // The sine of the angle between the two beams in plan.
             double sin = Math.Abs(a.X * b.Y - a.Y * b.X) / (Math.Sqrt(a.X * a.X + a.Y * a.Y) * Math.Sqrt(b.X * b.X + b.Y * b.Y));
             return EdgeFromBeamFace && sin > 1e-6 ? edge - HalfWidth(other) / sin : edge;
+        }
+
+        /// <summary>Whether a beam's line passes through the point in plan (at an end or along its span).</summary>
+        private static bool Meets(FamilyInstance beam, XYZ point)
+        {
+            XYZ a = End(beam, 0), d = End(beam, 1) - a;
+            double t = Math.Max(0, Math.Min(1, ((point.X - a.X) * d.X + (point.Y - a.Y) * d.Y) / (d.X * d.X + d.Y * d.Y)));
+            return Math.Abs(a.X + d.X * t - point.X) < 0.01 && Math.Abs(a.Y + d.Y * t - point.Y) < 0.01;
         }
 
         private static XYZ End(FamilyInstance beam, int i) => ((LocationCurve)beam.Location).Curve.GetEndPoint(i);

@@ -284,6 +284,7 @@ namespace QUANOVIO.SchedulePlus
                         // The handler is called with null sender and arguments, and only after the
                         // user has confirmed a selection.
                         Button_Click_삭제(null, null);
+                        new MtoTabFilter { Owner = this, IsMaterialTakeoff = isMtoMode }.Apply(selected);
                         ExportLoadedSchedulesToExcel(selected);
                     });
             }

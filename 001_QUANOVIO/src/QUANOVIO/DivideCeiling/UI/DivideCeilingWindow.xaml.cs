@@ -443,6 +443,10 @@ namespace QUANOVIO.DivideCeiling.UI
             {
                 ceilExHandler.TargetCeilings = new List<CeilingData>(selectedCeilings);
                 ceilExHandler.TargetLink = link;
+                // Grids or solids left over from an earlier run that stopped early are cleared, so
+                // this run divides by the link.
+                ceilExHandler.ProvidedSolids = null;
+                ceilExHandler.SourceGridCurves = null;
                 // Discards CSV rows from an earlier run on this handler so an export reflects only
                 // this divide.
                 ceilExHandler.ResetCsvData();
@@ -452,6 +456,9 @@ namespace QUANOVIO.DivideCeiling.UI
 
             floorExHandler.TargetFloors = new List<FloorData>(computedFloors);
             floorExHandler.TargetLink = link;
+            floorExHandler.ProvidedSolids = null;
+            floorExHandler.SourceGridCurves = null;
+            floorExHandler.SourceCadLoops = null;
             floorExHandler.ResetCsvData();
             SafeEvent.RaiseQueued(floorExEvent);
         }
@@ -508,6 +515,7 @@ namespace QUANOVIO.DivideCeiling.UI
             floorExHandler.TargetFloors = new List<FloorData>(computedFloors);
             floorExHandler.TargetLink = null;
             floorExHandler.ProvidedSolids = null;
+            floorExHandler.SourceCadLoops = null;
             floorExHandler.SourceGridCurves = selectedGridCurves;
 
             floorExHandler.ResetCsvData();
