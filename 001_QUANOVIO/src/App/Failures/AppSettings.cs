@@ -282,11 +282,13 @@ namespace App.Failures
             if (cur.TryGetValue(roomId, out have) && have >= lastId) return;   // 되감지 않음
             cur[roomId] = lastId;
             StringBuilder sb = new StringBuilder();
-            int n = 0;
+            sb.Append(roomId).Append(SEP).Append(lastId);
+            int n = 1;
             foreach (KeyValuePair<string, long> kv in cur)
             {
-                // Only the first 60 entries in dictionary enumeration order are written. The
-                // others are not stored.
+                // This room is written first, then other entries in dictionary enumeration order
+                // up to 60 in total. The others are not stored.
+                if (string.Equals(kv.Key, roomId, StringComparison.OrdinalIgnoreCase)) continue;
                 if (++n > 60) break;    // 상한 60건
                 if (sb.Length > 0) sb.Append(DELIM);
                 sb.Append(kv.Key).Append(SEP).Append(kv.Value);
