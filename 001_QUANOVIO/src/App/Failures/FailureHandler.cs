@@ -4,12 +4,12 @@ namespace App.Failures
     using Autodesk.Revit.DB;
 
     /// <summary>
-    /// 경고는 삭제하고 그 밖의 실패는 해결 처리하는 실패 전처리기.
+    /// 경고는 삭제하고 해결 방법이 있는 그 밖의 실패는 해결 처리하는 실패 전처리기.
     /// </summary>
     internal sealed class FailureHandler : IFailuresPreprocessor
     {
         /// <summary>
-        /// Every message is handled: warnings are deleted and all others resolved. Continue is
+        /// Warnings are deleted and all others that offer a resolution are resolved. Continue is
         /// returned so the transaction goes on without stopping for input.
         /// </summary>
         public FailureProcessingResult PreprocessFailures(FailuresAccessor accessor)
@@ -20,7 +20,7 @@ namespace App.Failures
                 {
                     accessor.DeleteWarning(message);
                 }
-                else
+                else if (message.HasResolutions())
                 {
                     accessor.ResolveFailure(message);
                 }
