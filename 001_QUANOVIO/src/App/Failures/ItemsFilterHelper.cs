@@ -175,13 +175,39 @@ namespace App.Failures
             // When ItemsSource is replaced, the new source's view has no filter, so a non-empty
             // search is applied again.
             DependencyPropertyDescriptor dependencyPropertyDescriptor = DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(ItemsControl));
-            dependencyPropertyDescriptor?.AddValueChanged(aa, delegate
+            EventHandler itemsSourceChanged = delegate
             {
                 if (textBox.Text.Length > 0)
                 {
                     ApplyFilter();
                 }
-            });
+            };
+            bool attached = false;
+            void Attach()
+            {
+                if (!attached && dependencyPropertyDescriptor != null)
+                {
+                    dependencyPropertyDescriptor.AddValueChanged(aa, itemsSourceChanged);
+                    attached = true;
+                }
+            }
+            Attach();
+            grid.Loaded += delegate
+            {
+                if (!attached)
+                {
+                    Attach();
+                    itemsSourceChanged(aa, EventArgs.Empty);
+                }
+            };
+            grid.Unloaded += delegate
+            {
+                if (attached)
+                {
+                    dependencyPropertyDescriptor.RemoveValueChanged(aa, itemsSourceChanged);
+                    attached = false;
+                }
+            };
             return grid;
         }
 
