@@ -43,8 +43,8 @@ namespace App.Failures
             try
             {
                 this.SetConvertedValue(parameter, value);
-                // Counted whenever SetConvertedValue returns without throwing. This includes the
-                // Integer and ElementId cases where no Set happens.
+                // Counted whenever SetConvertedValue returns without throwing. Cases where no Set
+                // happens throw and are counted as failures.
                 SuccessCount++;
                 return true;
             }
@@ -72,7 +72,7 @@ namespace App.Failures
                         parameter.Set(num);
                         return;
                     }
-                    break;
+                    throw new System.FormatException();
                 case DB.StorageType.Double:
                     // Order: first parse in target units for elements from another document, then
                     // the element's own formatting through SetValueString, then a plain invariant
@@ -92,16 +92,21 @@ namespace App.Failures
                             {
                                 parameter.Set(result);
                             }
+                            else
+                            {
+                                throw new System.FormatException();
+                            }
                         }
                     }
                     break;
                 case DB.StorageType.ElementId:
                     {
                         DB.ElementId elementId = this.ResolveElementId(parameter, value);
-                        if (elementId != null)
+                        if (elementId == null)
                         {
-                            parameter.Set(elementId);
+                            throw new System.FormatException();
                         }
+                        parameter.Set(elementId);
                         break;
                     }
             }
