@@ -168,7 +168,8 @@ namespace App.Failures
                     // NumericColumns holds zero-based indexes. A numeric cell ignores the row
                     // style. Empty or unparsable values fall back to text.
                     if (sheet.NumericColumns != null && sheet.NumericColumns.Contains(column) && !string.IsNullOrEmpty(row[column]) &&
-                        double.TryParse(row[column], NumberStyles.Float, CultureInfo.InvariantCulture, out number))
+                        double.TryParse(row[column], NumberStyles.Float, CultureInfo.InvariantCulture, out number) &&
+                        !double.IsNaN(number) && !double.IsInfinity(number))
                         writer.Write(Strings.BcB() + ColumnLetters(column + 1) + rowNumber.ToString() + Strings.Bcb() + number.ToString(Strings.bZ(), (System.IFormatProvider)CultureInfo.InvariantCulture) + Strings.BcC());
                     else if (style > 0)
                         WriteStyledCell(writer, column + 1, rowNumber, row[column], style);
@@ -531,12 +532,25 @@ namespace App.Failures
             if (string.IsNullOrEmpty(format))
                 return false;
             bool inQuotes = false;
+            bool inBrackets = false;
+            bool bracketStart = false;
             foreach (char ch in format)
             {
+                if (inBrackets)
+                {
+                    // Elapsed time parts such as [h] or [ss] mark a time format. Colour, condition
+                    // and locale parts in brackets do not.
+                    if (bracketStart && (ch == 'h' || ch == 'H' || ch == 's' || ch == 'S'))
+                        return true;
+                    bracketStart = false;
+                    if (ch == ']') inBrackets = false;
+                    continue;
+                }
                 if (ch == '"') { inQuotes = !inQuotes; continue; }
                 if (inQuotes) continue;
-                // Any y, d, h or s outside double quotes marks a date or time format. A lone m is
-                // not checked.
+                if (ch == '[') { inBrackets = true; bracketStart = true; continue; }
+                // Any y, d, h or s outside double quotes and brackets marks a date or time format.
+                // A lone m is not checked.
                 if (ch == 'y' || ch == 'Y' || ch == 'd' || ch == 'D' ||
                     ch == 'h' || ch == 'H' || ch == 's' || ch == 'S')
                     return true;
