@@ -451,7 +451,7 @@ namespace App.Geometry
             {
                 // Checking a group links every description, including those hidden by the current
                 // search.
-                linkedNames[ap] = [.. ar.Keys];
+                linkedNames[ap] = new HashSet<string>(ar.Keys, StringComparer.CurrentCultureIgnoreCase);
             }
             else
             {
@@ -478,7 +478,7 @@ namespace App.Geometry
                     {
                         // An empty set may be created even when unchecking. GetSelectedIndices
                         // then finds the group but selects nothing from it.
-                        linkedNames[@as.Key] = ax = [];
+                        linkedNames[@as.Key] = ax = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
                     }
                     if (ap)
                     {
