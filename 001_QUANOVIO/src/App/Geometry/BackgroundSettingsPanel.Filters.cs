@@ -626,6 +626,7 @@ internal sealed partial class BackgroundSettingsPanel
 		}
 		catch
 		{
+			return;
 		}
 		// When nothing is loaded, the list is marked dirty. Later loads then return early, and the
 		// next save writes the file.
