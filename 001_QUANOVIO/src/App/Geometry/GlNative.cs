@@ -45,8 +45,6 @@ internal static class GlNative
 
         public byte AccumBits;
 
-        public byte AccumShift;
-
         public byte AccumRedBits;
 
         public byte AccumGreenBits;
@@ -140,7 +138,7 @@ internal static class GlNative
 
     public const uint Triangles = 4u;
 
-    public const uint Points = 1u;
+    public const uint Points = 0u;
 
     public const uint DepthTest = 2929u;
 
@@ -166,7 +164,7 @@ internal static class GlNative
 
     public const uint ElementArrayBuffer = 34963u;
 
-    public const uint DynamicCopy = 35882u;
+    public const uint DynamicCopy = 35050u;
 
     public const uint StaticDraw = 35044u;
 
