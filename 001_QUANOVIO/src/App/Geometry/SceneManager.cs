@@ -44,6 +44,8 @@ internal static class SceneManager
     /// against snapshotDocKey.
     /// </summary>
     private static readonly HashSet<string> freshDocs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    // Light setting that each freshDocs key was last marked with; guarded by the freshDocs lock.
+    private static readonly Dictionary<string, bool> freshModes = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
     private static string snapshotDocKey;
     /// <summary>
     /// Parallel to the scene's bands: entry n is the document behind band n, so a band's PartIndex
@@ -959,6 +961,12 @@ internal static class SceneManager
             // The host counts as step 1, so links report as steps 2 to total.
             int total = 1 + links.Count;
             MeshFile hostMesh = null;
+            bool markedLight;
+            lock (freshDocs)
+            {
+                if (freshModes.TryGetValue(QUANOVIO.Shared.DocKey.For(doc), out markedLight) && markedLight != light)
+                    freshDocs.Remove(QUANOVIO.Shared.DocKey.For(doc));
+            }
             if (!force && hostCache != null && File.Exists(hostCache)
                 && IsCacheFresh(doc, hostPath, hostCache))
             {
@@ -978,7 +986,9 @@ internal static class SceneManager
                 builtCount++;
                 if (hostCache != null)
                 {
-                    try { hostMesh.A(hostCache); }
+                    // Geometry built from unsaved changes is not written, and an older file is
+                    // removed so it cannot be read as fresh in this session.
+                    try { if (doc.IsModified) File.Delete(hostCache); else hostMesh.A(hostCache); }
                     catch { }
                 }
             }
@@ -986,6 +996,7 @@ internal static class SceneManager
             lock (freshDocs)
             {
                 freshDocs.Add(QUANOVIO.Shared.DocKey.For(doc));
+                freshModes[QUANOVIO.Shared.DocKey.For(doc)] = light;
             }
             // The snapshot is retaken when anything was built or when the stored one belongs to
             // another document. A pure cache hit for the same document keeps the old snapshot.
