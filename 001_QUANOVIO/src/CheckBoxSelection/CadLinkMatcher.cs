@@ -19,8 +19,8 @@ namespace CheckBoxSelection
     {
         /// <summary>
         /// This one scale is shared by every conversion in the class. The build, apply and persist
-        /// methods reload it from their link before converting. CollectDrift replaces it with
-        /// another link's scale, and later conversions use that scale until the next LoadCadUnits.
+        /// methods reload it from their link before converting. CollectDrift switches it to
+        /// another link's scale while it works and restores it before returning.
         /// </summary>
         private static double mmPerUnit = 1d;
 
@@ -1526,6 +1526,9 @@ namespace CheckBoxSelection
             {
                 return;
             }
+            double savedMmPerUnit = mmPerUnit;
+            try
+            {
             foreach (TagRecord tag in TagStorage.GetTags(instance))
             {
                 // The caller's own link is skipped; its tag is written separately.
@@ -1545,8 +1548,8 @@ namespace CheckBoxSelection
                 LinkedFileInfo otherLink = FindLinkCandidate(doc, tag.Name);
                 if (otherLink != null)
                 {
-                    // From here on, MM and MmToCadUnits use the other link's units for every
-                    // caller in this class until LoadCadUnits is called again.
+                    // From here on, MM and MmToCadUnits use the other link's units until this
+                    // method restores the caller's scale.
                     LoadCadUnits(doc, otherLink.TypeId);
                 }
                 // A tag whose link is not loaded in this document is logged and left as it is.
@@ -1586,6 +1589,11 @@ namespace CheckBoxSelection
                 updatedTag.LeaderY = location.Point.Z;
                 updatedTag.Scale = GetInstanceAngle(instance);
                 TagStorage.AddTag(instance, updatedTag);
+            }
+            }
+            finally
+            {
+                mmPerUnit = savedMmPerUnit;
             }
         }
 
