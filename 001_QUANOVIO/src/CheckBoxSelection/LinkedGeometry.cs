@@ -17,6 +17,7 @@ internal static class LinkedGeometry
         Document linkDoc = link.GetLinkDocument();
         Transform transform = link.GetTotalTransform();
         List<List<Solid>> solids = new();
+        if (linkDoc == null) return solids;
 
         foreach (Element element in new FilteredElementCollector(linkDoc)
             .OfCategory(BuiltInCategory.OST_Mass)
