@@ -575,6 +575,7 @@ internal static class SelectionBehaviors
 		// SetCurrentValue changes the value without replacing the IsChecked binding. A null
 		// (indeterminate) state counts as false, so it becomes checked.
 		checkBox.SetCurrentValue(ToggleButton.IsCheckedProperty, !checkBox.IsChecked.GetValueOrDefault());
+		pendingSelection = null;
 		checkBox.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent, checkBox));
 	}
 
