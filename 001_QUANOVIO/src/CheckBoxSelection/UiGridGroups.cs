@@ -16,8 +16,20 @@ namespace CheckBoxSelection
             ApplyGrouping(target);
             // Grouping lives on the source collection's default view, so it is applied again
             // whenever ItemsSource is replaced.
-            DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(ListBox))
-                ?.AddValueChanged(target, (s, e) => ApplyGrouping(target));
+            // The handler is detached while the list box is unloaded and attached again when it loads.
+            DependencyPropertyDescriptor descriptor =
+                DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(ListBox));
+            if (descriptor == null)
+                return;
+            System.EventHandler handler = (s, e) => ApplyGrouping(target);
+            descriptor.AddValueChanged(target, handler);
+            target.Unloaded += (s, e) => descriptor.RemoveValueChanged(target, handler);
+            target.Loaded += (s, e) =>
+            {
+                descriptor.RemoveValueChanged(target, handler);
+                descriptor.AddValueChanged(target, handler);
+                ApplyGrouping(target);
+            };
         }
 
         private static void ApplyGrouping(ListBox listBox)
