@@ -371,14 +371,17 @@ namespace CheckBoxSelection
 				// and 4..8.
 				var kept = SubtractIntervals(span.ZBottom, span.ZTop, removed);
 				var pieces = new List<WallSpan>();
+				bool attempted = false;
 				foreach (var (z0, z1) in kept)
 				{
 					// Bands thinner than 0.05 get no wall.
 					if (z1 - z0 < 0.05) continue;
+					attempted = true;
 					Wall created = CreateGapOutline(source, span, levels, z0, z1);
 					if (created != null)
 						pieces.Add(new WallSpan(created, span.XStart, span.XEnd, z0, z1));
 				}
+				if (attempted && pieces.Count == 0) continue;
 
 				// The old wall is deleted only after its pieces exist. A failed delete is logged,
 				// and the span is still replaced in the list.
