@@ -59,9 +59,9 @@ namespace QUANOVIO.AutoContour
                         // at a time.
                         var feature = JObject.Load(jr);
 
-                        // The coordinate system is decided by the first object feature and applied
-                        // to every later one, so a mixed file is read with one rule.
-                        if (isLatLon == null)
+                        // The coordinate system is decided by the first object feature that holds a
+                        // numeric pair and applied to every later one, so a mixed file is read with one rule.
+                        if (isLatLon == null && HasNumberPair(feature))
                         {
                             // 기하 타입마다 좌표 배열의 깊이가 다르므로, 피처를 Descendants로
                             // 훑어 처음 나오는 숫자 쌍으로 경위도 여부를 판정한다.
@@ -73,7 +73,7 @@ namespace QUANOVIO.AutoContour
                                 sourceBounds = bounds.ToSource(isLatLon.Value, belt);
                         }
 
-                        AddFeature(feature, isLatLon.Value, belt, sourceBounds, data);
+                        AddFeature(feature, isLatLon ?? false, belt, sourceBounds, data);
                     }
                     // Only the first features array is read; the rest of the file is ignored.
                     break;
@@ -169,6 +169,12 @@ namespace QUANOVIO.AutoContour
             }
             // With no numeric pair the file is treated as projected.
             return false;
+        }
+
+        private static bool HasNumberPair(JObject feature)
+        {
+            return feature.Descendants().OfType<JArray>()
+                .Any(pair => pair.Count >= 2 && IsNumber(pair[0]) && IsNumber(pair[1]));
         }
 
         private static bool IsNumber(JToken token)
