@@ -26,7 +26,7 @@ namespace QUANOVIO.AutoContour
             {
                 // Lang.T picks one of two texts; the result must keep alternating
                 // description|pattern pairs for the file dialog.
-                return QUANOVIO.Shared.Lang.T("GeoJSON 현황자료 (*.geojson), (*.json), ", "GeoJSON (*.geojson), (*.json), ") + "|*.geojson;*.json;"
+                return QUANOVIO.Shared.Lang.T("GeoJSON 현황자료 (*.geojson), (*.json), ", "GeoJSON (*.geojson), (*.json), ") + "|*.geojson;*.json|"
                        + QUANOVIO.Shared.Lang.T(";(", ";(*.") + "광역(*.shp))|*.shp";
             }
         }
