@@ -171,6 +171,7 @@ namespace QUANOVIO.AutoDetach.Handlers
                 QUANOVIO.Shared.Lang.T("Purge 처리 중...", "Purge 처리 중..."));
             Log("[" + fn + "] Purge 처리 시작...");
 
+            Document doc = null;
             try
             {
                 ModelPath modelPath = ModelPathUtils.ConvertUserVisiblePathToModelPath(src);
@@ -190,7 +191,7 @@ namespace QUANOVIO.AutoDetach.Handlers
                 }
 
                 Log(QUANOVIO.Shared.Lang.T("Revit에서 파일 여는 중…", "Revit에서 파일 여는 중…"));
-                Document doc = QUANOVIO.Shared.OpenQuiet.Open(app, modelPath, openOpts);
+                doc = QUANOVIO.Shared.OpenQuiet.Open(app, modelPath, openOpts);
                 // A null document counts as a failure and feeds the repeated-failure tracking like
                 // an exception.
                 if (doc == null)
@@ -235,6 +236,7 @@ namespace QUANOVIO.AutoDetach.Handlers
                 // Closed without saving; a close error is ignored because the output has already
                 // been written.
                 try { doc.Close(false); } catch { }
+                doc = null;
 
                 FileDone(src, FileStatus.Done, QUANOVIO.Shared.Lang.T(
                     $"{purged}개 항목 정리 완료",
@@ -250,6 +252,7 @@ namespace QUANOVIO.AutoDetach.Handlers
             }
             catch (Exception ex)
             {
+                try { doc?.Close(false); } catch { }
                 // 일부 예외는 Message가 비어 있어 형식 이름으로 대신 표시
                 string msg = string.IsNullOrWhiteSpace(ex.Message) ? ex.GetType().Name : ex.Message;
                 FileDone(src, FileStatus.Error, msg);
