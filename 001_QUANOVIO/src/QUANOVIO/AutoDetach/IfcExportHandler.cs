@@ -608,7 +608,7 @@ namespace QUANOVIO.AutoDetach
                         error = QUANOVIO.Shared.Lang.T(ResourceStrings.aOJ() + ex.Message, ResourceStrings.aOj() + ex.Message);
                     }
                 }
-                return true;
+                return error == null;
             }
             catch (Exception ex)
             {
