@@ -781,6 +781,7 @@ namespace QUANOVIO.AutoDetach.ViewModels
                 }
 
                 activeSplitPlan = null;
+                SplitRun.EndActive();
                 IsBusy = false;
                 CloseProgressPopup();
                 CurrentOperation = Lang.T(Resources.Strings.aqd(), Resources.Strings.aqE());
