@@ -574,9 +574,10 @@ namespace QUANOVIO
                 Msg.Notify(this, Lang.T(Strings.EN(), Strings.En()), Lang.T(Strings.Cd(), Strings.CE()));
                 return;
             }
+            string singleName = SafeText(FilterTree.Items.OfType<TreeViewItem>().FirstOrDefault(item => ids[0].Equals(item.Tag))?.Header?.ToString());
             string message = ids.Count != 1
                 ? Lang.T($"{Strings.CR()}{ids.Count}{Strings.EO()}", $"{Strings.CS()}{ids.Count}{Strings.Eo()}")
-                : Lang.T(Strings.Bv() + GetSelectedFilterName() + Strings.EP(), Strings.Ep() + GetSelectedFilterName() + Strings.EQ());
+                : Lang.T(Strings.Bv() + singleName + Strings.EP(), Strings.Ep() + singleName + Strings.EQ());
             if (Msg.Show(this, message, Lang.T(Strings.CT(), Strings.Ct()), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
                 _handler.FilterIdsToDelete = ids;
