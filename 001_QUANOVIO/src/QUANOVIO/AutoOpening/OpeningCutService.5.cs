@@ -685,7 +685,14 @@ namespace QUANOVIO.AutoOpening
 
                 if (success)
                 {
-                    cutCount += ordered.Count;
+                    // A corner rebuild applies only the first spec of its group.
+                    int applied = ordered[0].IsVisible ? 1 : ordered.Count;
+                    cutCount += applied;
+                    if (applied < ordered.Count)
+                    {
+                        failedCount += ordered.Count - applied;
+                        AddUniqueMessage(messages, Resources.Strings.CfM());
+                    }
                 }
                 else
                 {
