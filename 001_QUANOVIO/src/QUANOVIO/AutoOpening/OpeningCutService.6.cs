@@ -69,7 +69,11 @@ namespace QUANOVIO.AutoOpening
                     var dy = other.CenterY - current.CenterY;
                     // Containment test d + r ≤ R + tol. Example: r = 1, R = 3 with centres 1.5
                     // apart gives 2.5 ≤ 3, so the small circle adds no boundary.
-                    if (Math.Sqrt(dx * dx + dy * dy) + current.Radius <= other.Radius + tolerance)
+                    // When both circles contain each other (equal within tolerance), only the
+                    // later one is skipped so the earlier keeps the boundary.
+                    var centreDistance = Math.Sqrt(dx * dx + dy * dy);
+                    if (centreDistance + current.Radius <= other.Radius + tolerance
+                        && (j < i0 || centreDistance + other.Radius > current.Radius + tolerance))
                         contained = true;
                 }
                 if (contained)
