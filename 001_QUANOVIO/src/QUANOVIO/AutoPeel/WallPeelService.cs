@@ -490,6 +490,16 @@ public static class WallPeelService
                     Log($"  mevcut tip uyarlandı → \"{layer.TargetTypeName}\"");
                     continue;
                 }
+                WallType suffixedMatch = existing.FirstOrDefault(t =>
+                    t.Name.StartsWith(layer.TargetTypeName + "-", StringComparison.OrdinalIgnoreCase)
+                    && TypeMatches(doc, t, layer));
+                if (suffixedMatch != null)
+                {
+                    layer.TypeAlreadyExists = true;
+                    layer.ResolvedTypeId    = suffixedMatch.Id;
+                    Log($"  mevcut tip kullanılıyor: \"{suffixedMatch.Name}\"");
+                    continue;
+                }
                 string sourceName = UniqueTypeName(existing, layer.TargetTypeName);
                 // The type is duplicated from the multi-layer source type, so its other type
                 // properties carry over. Only the compound structure is replaced.
@@ -1024,7 +1034,9 @@ public static class WallPeelService
         }
         try
         {
-            loc.Curve = Line.CreateBound(fixedEnd, newEnd);
+            loc.Curve = fixedEnd.IsAlmostEqualTo(loc.Curve.GetEndPoint(1))
+                ? Line.CreateBound(newEnd, fixedEnd)
+                : Line.CreateBound(fixedEnd, newEnd);
             return true;
         }
         catch (Exception ex) { Log("set eksenini set etme", ex); return false; }
