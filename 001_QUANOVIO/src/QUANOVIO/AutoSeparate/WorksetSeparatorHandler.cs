@@ -868,7 +868,7 @@ namespace QUANOVIO.AutoSeparate
         // 연결 사본은 분리(detach)해서 열기를 먼저 시도하고, 안 되면 그대로 연다
         private Document OpenLinkDocument(Autodesk.Revit.ApplicationServices.Application app, ModelPath mp)
         {
-            // The link copy is first opened detached with worksets closed. If that throws for any
+            // The link copy is first opened detached with all worksets open. If that throws for any
             // reason it is opened plainly, and a second failure propagates.
             try { return OpenWork(app, mp, true); }
             catch { }
@@ -967,7 +967,7 @@ namespace QUANOVIO.AutoSeparate
             {
                 opts.DetachFromCentralOption = DetachFromCentralOption.DetachAndPreserveWorksets;
                 opts.AllowOpeningLocalByWrongUser = true;
-                opts.SetOpenWorksetsConfiguration(new WorksetConfiguration(WorksetConfigurationOption.CloseAllWorksets));
+                opts.SetOpenWorksetsConfiguration(new WorksetConfiguration(WorksetConfigurationOption.OpenAllWorksets));
             }
             Document doc = OpenQuiet.Open(app, mp, opts);
             if (doc == null)
@@ -985,6 +985,12 @@ namespace QUANOVIO.AutoSeparate
             for (int pass = 0; pass < 3; pass++)
             {
                 var purgeable = new HashSet<ElementId>();
+                var usedTypes = new HashSet<ElementId>();
+                foreach (Element u in new FilteredElementCollector(doc).WhereElementIsNotElementType())
+                {
+                    ElementId t = u.GetTypeId();
+                    if (t != null && t != ElementId.InvalidElementId) usedTypes.Add(t);
+                }
                 try
                 {
                     foreach (FailureMessage fm in adviser.ExecuteRules(doc, rules))
@@ -994,9 +1000,10 @@ namespace QUANOVIO.AutoSeparate
                             foreach (ElementId id in fm.GetFailingElements())
                             {
                                 Element el = doc.GetElement(id);
-                                // Only types and families are purged; other elements the rules
-                                // flag are never deleted.
-                                if (el is ElementType || el is Family) purgeable.Add(id);
+                                // Only types and families with no placed instance are purged; other
+                                // elements the rules flag are never deleted.
+                                if (el is ElementType && !usedTypes.Contains(id)) purgeable.Add(id);
+                                else if (el is Family && !((Family)el).GetFamilySymbolIds().Any(usedTypes.Contains)) purgeable.Add(id);
                             }
                         }
                         catch { }
@@ -1073,6 +1080,7 @@ namespace QUANOVIO.AutoSeparate
             // An existing target is overwritten. The name was reserved earlier only by checking it
             // does not exist.
             var opts = new SaveAsOptions { OverwriteExistingFile = true, MaximumBackups = 1 };
+            if (doc.IsWorkshared) opts.SetWorksharingOptions(new WorksharingSaveAsOptions { SaveAsCentral = true });
             ModelPath mp = ModelPathUtils.ConvertUserVisiblePathToModelPath(path);
             doc.SaveAs(mp, opts);
         }
