@@ -248,7 +248,7 @@ namespace QUANOVIO.AutoStructure
             }
             if (t.Round)
             {
-                string rErr = SetDimensionParam(symbol, WidthParam, Regex.IsMatch(WidthParam, "直?[Dd][Ii][Aa][Mm][Ee][Tt][Ee][Rr]") ? t.Width / 2.0 : t.Width);
+                string rErr = SetDimensionParam(symbol, WidthParam, Regex.IsMatch(WidthParam, "直?[Dd][Ii][Aa][Mm][Ee][Tt][Ee][Rr]") ? t.Width : t.Width / 2.0);
                 // A round section without SectionHeight stops after the width write and succeeds
                 // if that write did.
                 if (rErr != null || t.SectionHeight <= 0) return rErr;
