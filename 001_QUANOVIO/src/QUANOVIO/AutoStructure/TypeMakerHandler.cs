@@ -114,8 +114,8 @@ namespace QUANOVIO.AutoStructure
             // SRC branches come first because an SRC section also has tw > 0; after the H-section
             // test, one with tf > 0 would lose its "-SA-" steel part. Steel sizes follow in the
             // order sh, sb, tw, tf.
-            if (round && sh > 0 && tw > 0) dims = "⌀" + FormatLength(w) + "-SA-" + FormatLength(sh) + x + FormatLength(sb) + x + FormatLength(tw) + x + FormatLength(tf) + "）";
-            else if (!round && sh > 0 && tw > 0) dims = FormatLength(w) + x + FormatLength(h) + "-SA-" + FormatLength(sh) + x + FormatLength(sb) + x + FormatLength(tw) + x + FormatLength(tf) + "）";
+            if (round && sh > 0 && tw > 0) dims = "⌀" + FormatLength(w) + "-SA-" + FormatLength(sh) + x + FormatLength(sb) + x + FormatLength(tw) + x + FormatLength(tf);
+            else if (!round && sh > 0 && tw > 0) dims = FormatLength(w) + x + FormatLength(h) + "-SA-" + FormatLength(sh) + x + FormatLength(sb) + x + FormatLength(tw) + x + FormatLength(tf);
             else if (!round && tw > 0 && tf > 0)
             {
                 // H形鋼は高さを先、次に幅。
