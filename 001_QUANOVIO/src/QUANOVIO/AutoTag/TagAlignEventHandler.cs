@@ -285,6 +285,7 @@ namespace QUANOVIO.AutoTag
                     ObjectType.Element, filter,
                     Shared.Lang.T(Resources.Strings.AtPickPrompt, Resources.Strings.AtPickPromptEn));
                 TagIds = refs?.Select(r => r.ElementId).ToList() ?? new List<ElementId>();
+                Kind = kind;
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
@@ -295,10 +296,9 @@ namespace QUANOVIO.AutoTag
             {
                 OnRequestShow?.Invoke();
             }
-            Kind = kind;
             if (cancelled)
             {
-                OnSelected?.Invoke(TagIds.Count, null, kind);
+                OnSelected?.Invoke(TagIds.Count, null, Kind);
                 return;
             }
             // Any other failure leaves TagIds as they were. The count is then reported, with a
@@ -307,7 +307,7 @@ namespace QUANOVIO.AutoTag
                 TagIds.Count == 0
                     ? Shared.Lang.T(Resources.Strings.AtPickNone, Resources.Strings.AtPickNoneEn)
                     : null,
-                kind);
+                Kind);
         }
 
         /// <summary>
