@@ -553,7 +553,8 @@ public partial class CompareModelWindow : Window
         if (_isBusy) return;
 
         // Files mode is skipped here because its boxes hold lists of files, not a single path.
-        if (_mode != 1 && SameFile(pathABox.Text?.Trim().Trim('"')!, pathBBox.Text?.Trim().Trim('"')!))
+        if (_mode != 1 && !(_mode == 2 && (perFolderCheck.IsChecked ?? false))
+            && SameFile(pathABox.Text?.Trim().Trim('"')!, pathBBox.Text?.Trim().Trim('"')!))
         { Msg.Show(this, Lang.T(Strings.Crj(), Strings.CrK()), Strings.Crk(), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
 
         // The checked comparable pairs are copied into a list here, so rows added or removed later
