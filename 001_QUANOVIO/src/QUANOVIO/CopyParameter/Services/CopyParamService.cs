@@ -490,7 +490,7 @@ namespace QUANOVIO.CopyParameter.Services
                 try { _originalPath = app.SharedParametersFilename; } catch { _originalPath = null; }
                 try
                 {
-                    _tempPath = Path.Combine(Path.GetTempPath(), "CopyParam_" + Guid.NewGuid().ToString("N") + ".exe");
+                    _tempPath = Path.Combine(Path.GetTempPath(), "CopyParam_" + Guid.NewGuid().ToString("N") + ".txt");
                     // 写入共享参数文件模板（UTF-8 无 BOM）。
                     System.IO.File.WriteAllText(_tempPath, BuildTemplate(), new UTF8Encoding(false));
                     app.SharedParametersFilename = _tempPath;
