@@ -391,6 +391,7 @@ namespace QUANOVIO.CopyView
                     // Only the first entry is used, in collector order. For example, "A-101.dwg"
                     // gives the view name "A-101".
                     string stem = System.IO.Path.GetFileNameWithoutExtension(cadPaths[0].Name);
+                    string originalName = v.Name;
                     try
                     {
                         // Views with an element assigned in this parameter are first given a
@@ -405,7 +406,11 @@ namespace QUANOVIO.CopyView
                         doc.Regenerate();
                         renamed++;
                     }
-                    catch (Exception ex) { errors.Add(v.Name + ": " + ex.Message); }
+                    catch (Exception ex)
+                    {
+                        if (v.Name != originalName) { try { v.Name = originalName; } catch { } }
+                        errors.Add(originalName + ": " + ex.Message);
+                    }
                 }
                 TxCheck.CommitOrThrow(t);
             }
