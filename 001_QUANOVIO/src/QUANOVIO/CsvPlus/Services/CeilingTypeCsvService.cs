@@ -138,7 +138,7 @@ public static class CeilingTypeCsvService
         var created = new List<string>(); var overwritten = new List<string>(); var errors = new List<string>();
         int count = 0;
         var existing = new FilteredElementCollector(doc).OfClass(typeof(CeilingType)).Cast<CeilingType>()
-            .ToDictionary(t => t.Name, t => t);
+            .GroupBy(t => t.Name).ToDictionary(g => g.Key, g => g.First());
         // A template with a compound structure is preferred, so new types are duplicated from a
         // layered type.
         var template = existing.Values.FirstOrDefault(t => { try { return t.GetCompoundStructure() != null; } catch { return false; } }) ?? existing.Values.FirstOrDefault();
@@ -178,8 +178,8 @@ public static class CeilingTypeCsvService
                         errors.Add(Lang.T("[" + name + " L" + row.LayerIndex + "] 재료 '" + row.Material + "' 없음 - (By Category) 사용", "[" + name + " L" + row.LayerIndex + "] material '" + row.Material + "' not found - using <By Category>"));
                     double t2 = UnitUtils.ConvertToInternalUnits(row.Thickness, FootUnits(doc));
                     // A zero or negative thickness becomes 0.8 in the document's length unit,
-                    // because a layer needs a positive width.
-                    if (t2 <= 0.0) t2 = UnitUtils.ConvertToInternalUnits(0.8, FootUnits(doc));
+                    // because a non-membrane layer needs a positive width; a membrane layer gets zero.
+                    if (t2 <= 0.0) t2 = fn == MaterialFunctionAssignment.Membrane ? 0.0 : UnitUtils.ConvertToInternalUnits(0.8, FootUnits(doc));
                     layers.Add(new CompoundStructureLayer(t2, fn, matId));
                 }
                 if (!layers.Any()) { errors.Add(Lang.T("[" + name + "] 레이어가 없어 건너뜀", "[" + name + "] no layers, skipped")); continue; }
