@@ -80,6 +80,9 @@ namespace QUANOVIO.Divide.UI
         private bool _hasCeilings;
         private bool _hasWalls;
         private FloorRunState _floorRun = FloorRunState.Idle;
+        private DivideSelection _runSelection = new DivideSelection();
+        private bool _runGridMode;
+        private bool _running;
 
 
         /// <summary>
@@ -392,6 +395,8 @@ namespace QUANOVIO.Divide.UI
             _results = new StringBuilder();
             _hasCeilings = _selection.CeilingCount > 0;
             _hasWalls = _selection.WallCount > 0;
+            _runSelection = _selection;
+            _runGridMode = GridMode;
 
             // Re-runs produce fresh CSVs.
             _floorHandler.ResetCsvData();
@@ -399,6 +404,7 @@ namespace QUANOVIO.Divide.UI
             _wallHandler.ResetCsvData();
             // Run stays disabled until Finished, so a second divide cannot start while the chain
             // is still in progress.
+            _running = true;
             RunButton.IsEnabled = false;
             ShowStatus(Lang.T(global::Resources.Strings.bCB(), global::Resources.Strings.bCb()), StatusTone.Working);
             StageFloors();
@@ -475,7 +481,7 @@ namespace QUANOVIO.Divide.UI
         /// </summary>
         private void ApplySource(ExecuteDivideHandler h)
         {
-            if (GridMode)
+            if (_runGridMode)
             {
                 h.TargetLink = null;
                 h.ProvidedSolids = null;
@@ -540,8 +546,8 @@ namespace QUANOVIO.Divide.UI
 
             if (SupportsCeilings)
             {
-                _ceilingHandler.TargetCeilings = new List<CeilingData>(_selection.Ceilings);
-                if (GridMode)
+                _ceilingHandler.TargetCeilings = new List<CeilingData>(_runSelection.Ceilings);
+                if (_runGridMode)
                 {
                     _ceilingHandler.TargetLink = null;
                     _ceilingHandler.ProvidedSolids = null;
@@ -559,7 +565,7 @@ namespace QUANOVIO.Divide.UI
             }
 
             // Without the ceiling create API, convert to floors first, then run the floor divide.
-            _convertHandler.TargetCeilings = new List<CeilingData>(_selection.Ceilings);
+            _convertHandler.TargetCeilings = new List<CeilingData>(_runSelection.Ceilings);
             ShowStatus(Lang.T(global::Resources.Strings.bfw(), global::Resources.Strings.bfX()), StatusTone.Working);
             SafeEvent.RaiseQueued(_convertEvent);
         }
@@ -605,8 +611,8 @@ namespace QUANOVIO.Divide.UI
                 return;
             }
 
-            _wallHandler.SourceWallIds = new List<ElementId>(_selection.WallIds);
-            if (GridMode)
+            _wallHandler.SourceWallIds = new List<ElementId>(_runSelection.WallIds);
+            if (_runGridMode)
             {
                 _wallHandler.LinkInstance = null;
                 _wallHandler.SourceGridCurves = _gridCurves;
@@ -642,6 +648,7 @@ namespace QUANOVIO.Divide.UI
         /// </summary>
         private void Finished()
         {
+            _running = false;
             RunButton.IsEnabled = true;
             ExportButton.IsEnabled = AnyCsvData;
             EnableDivide();
@@ -664,7 +671,7 @@ namespace QUANOVIO.Divide.UI
         private void EnableDivide()
         {
             bool ok = GridMode ? _grids.Count > 0 : _selectedLink != null;
-            RunButton.IsEnabled = _selection.Total > 0 && ok;
+            RunButton.IsEnabled = !_running && _selection.Total > 0 && ok;
         }
 
         /// <summary>
