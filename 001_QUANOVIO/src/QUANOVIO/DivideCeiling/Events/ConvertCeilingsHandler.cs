@@ -739,8 +739,8 @@ namespace QUANOVIO.DivideCeiling.Events
 
         /// <summary>
         /// Groups loops into Floors: each group starts with an outer loop and holds
-        /// the loops whose center lies inside it. When every loop fits inside the
-        /// largest one's bounds, all loops form a single group.
+        /// the loops whose center lies inside it. When every other loop is a hole
+        /// directly inside the largest one, all loops form a single group.
         /// </summary>
         private static List<List<CurveLoop>> GroupLoopsByContainment(List<CurveLoop> loops)
         {
@@ -749,19 +749,22 @@ namespace QUANOVIO.DivideCeiling.Events
 
             var sortedLoops = loops.OrderByDescending(l => GetLoopArea(l)).ToList();
             var referenceBounds = GetLoopBoundingBox(sortedLoops[0]);
-            // All loops are compared by bounds only, with 0.1 ft of slack. If every smaller loop
-            // fits inside the largest one's box, they all become one Floor and the smaller loops
-            // become its openings.
+            // Each smaller loop must fit inside the largest one's box, with 0.1 ft of slack, and
+            // have its center inside the largest loop and inside no other loop. Then they all
+            // become one Floor and the smaller loops become its openings.
             bool allInsideLargest = sortedLoops.Skip(1).All(l =>
             {
                 var b = GetLoopBoundingBox(l);
+                var c = GetLoopCenter(l);
                 return b.minX >= referenceBounds.minX - 0.1 && b.maxX <= referenceBounds.maxX + 0.1 &&
-                       b.minY >= referenceBounds.minY - 0.1 && b.maxY <= referenceBounds.maxY + 0.1;
+                       b.minY >= referenceBounds.minY - 0.1 && b.maxY <= referenceBounds.maxY + 0.1 &&
+                       c != null && IsPointInLoop(c, sortedLoops[0]) &&
+                       !sortedLoops.Skip(1).Any(o => !ReferenceEquals(o, l) && IsPointInLoop(c, o));
             });
             if (allInsideLargest)
                 return new List<List<CurveLoop>> { new List<CurveLoop>(sortedLoops) };
 
-            // Outer loops are those not contained in any larger loop
+            // Outer loops are those contained in an even number of larger loops
             var outerLoops = new List<CurveLoop>();
             foreach (var loop in sortedLoops)
             {
@@ -774,8 +777,7 @@ namespace QUANOVIO.DivideCeiling.Events
                     var center = GetLoopCenter(loop);
                     if (center != null && IsPointInLoopBBox(center, other) && IsPointInLoop(center, other))
                     {
-                        isInside = true;
-                        break;
+                        isInside = !isInside;
                     }
                 }
                 if (!isInside)
@@ -799,7 +801,7 @@ namespace QUANOVIO.DivideCeiling.Events
                 for (int k = 0; k < outerLoops.Count; k++)
                 {
                     double area = GetLoopArea(outerLoops[k]);
-                    if (area < bestArea && IsPointInLoopBBox(center, outerLoops[k]) && IsPointInLoop(center, outerLoops[k]))
+                    if (area < bestArea && area > GetLoopArea(loop) && IsPointInLoopBBox(center, outerLoops[k]) && IsPointInLoop(center, outerLoops[k]))
                     {
                         bestArea = area;
                         bestIndex = k;
@@ -926,12 +928,9 @@ namespace QUANOVIO.DivideCeiling.Events
                     foreach (Curve curve in loop)
                     {
                         var start = curve.GetEndPoint(0);
-                        var end = curve.GetEndPoint(1);
 
                         // Create new curve at (X, Y, newElevation)
-                        var newStart = new XYZ(start.X, start.Y, newElevation);
-                        var newEnd = new XYZ(end.X, end.Y, newElevation);
-                        var newCurve = Line.CreateBound(newStart, newEnd);
+                        var newCurve = curve.CreateTransformed(Transform.CreateTranslation(new XYZ(0, 0, newElevation - start.Z)));
                         newLoop.Append(newCurve);
                     }
                     updatedLoops.Add(newLoop);
