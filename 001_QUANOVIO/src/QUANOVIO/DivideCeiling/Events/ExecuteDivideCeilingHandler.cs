@@ -451,7 +451,7 @@ namespace QUANOVIO.DivideCeiling.Events
             // This local function uses ceilingType, level, heightOffset, top, thickness and holes
             // from the enclosing method. They are assigned in the try block below before any piece
             // is built.
-            ElementId CreateCeilingFromLoops(string suffix, List<CurveLoop> loops)
+            ElementId CreateCeilingFromLoops(string suffix, List<CurveLoop> loops, bool allowOpeningFallback = true)
             {
                 if (loops == null || loops.Count == 0) return null;
 
@@ -501,6 +501,10 @@ namespace QUANOVIO.DivideCeiling.Events
                         }
                     }
                 }
+
+                // A caller that needs every loop in one ceiling gets null here instead.
+                if (!allowOpeningFallback && remainingLoops.Count > 0)
+                    return null;
 
                 // From here the piece is made from its largest loop alone, and every other loop is
                 // cut out as an opening afterwards.
@@ -735,7 +739,7 @@ namespace QUANOVIO.DivideCeiling.Events
                         combined.AddRange(InvertLoopsForCreateIfNeeded(group));
 
                     Log($"{Strings.r()}{id}{Strings.cfW()}{suffix}{Strings.cGe()}{combined.Count}{Strings.cGF()}");
-                    ElementId combinedId = CreateCeilingFromLoops(suffix + Strings.cGf(), combined);
+                    ElementId combinedId = CreateCeilingFromLoops(suffix + Strings.cGf(), combined, false);
                     if (combinedId != null && combinedId != ElementId.InvalidElementId)
                     {
                         Log($"{Strings.r()}{id}{Strings.cfW()}{suffix}{Strings.chW()}{combinedId}");
