@@ -258,7 +258,7 @@ namespace QUANOVIO.DivideCeiling.UI
                 W.Activate();
 
                 ceilingListBox.Items.Clear();
-                foreach (var d in ceilings)
+                foreach (var d in ceilings ?? new List<CeilingData>())
                     ceilingListBox.Items.Add(d);
 
                 // A null list counts as zero ceilings and is stored as an empty list.
@@ -421,6 +421,11 @@ namespace QUANOVIO.DivideCeiling.UI
                 convertSecondaryStatus.Text = Lang.T(LangEntry.BindingDivideCeilingErrPrefix + msg, LangEntry.BindingDivideCeilingErrPrefixZh + msg);
                 convertSecondaryStatus.Foreground = new SolidColorBrush(Color.FromRgb(255, 107, 107));
                 ShowStatus(Lang.T(LangEntry.BindingDivideCeilingStatusErrPrefix + msg, LangEntry.BindingDivideCeilingStatusErrPrefixZh + msg), StatusKind.Error);
+                if (pendingAnalysisAutoRun)
+                {
+                    pendingAnalysisAutoRun = false;
+                    UpdateButtonStates();
+                }
             });
         }
 
