@@ -52,9 +52,11 @@ namespace QUANOVIO.DivideFloor.Events
             double d = i.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.AsDouble() ?? 0.0;
             if (lvl == null) return null;
             var outIds = new List<ElementId>();
+            int attempted = 0;
             foreach (var grp in j)
             {
                 if (grp.Count == 0) continue;
+                attempted++;
                 try
                 {
                     var nid = CreateFloor(h, new List<CurveLoop>(grp), ft, lvl, d, i);
@@ -63,12 +65,18 @@ namespace QUANOVIO.DivideFloor.Events
                 }
                 catch (Exception ex) { WriteLog(Resources.Strings.r() + k + Resources.Strings.bdY() + ex.Message); }
             }
-            // The original floor is deleted only after at least one replacement was created. If
-            // every group fails, the original stays.
-            if (outIds.Count > 0)
+            // The original floor is deleted only after every group produced a replacement. If
+            // any group fails, the created replacements are removed and the original stays.
+            if (outIds.Count > 0 && outIds.Count == attempted)
             {
                 try { h.Delete(i.Id); }
                 catch (Exception ex) { WriteLog(Resources.Strings.r() + k + Resources.Strings.bdy() + ex.Message); }
+            }
+            else if (outIds.Count > 0)
+            {
+                try { h.Delete(outIds); }
+                catch (Exception ex) { WriteLog(Resources.Strings.r() + k + Resources.Strings.bdy() + ex.Message); }
+                outIds.Clear();
             }
             return outIds;
         }
