@@ -146,7 +146,7 @@ namespace QUANOVIO.DivideFloor.Events
             string finalName = name;
             string filePath = Path.Combine(targetFolder, finalName);
             
-            using (StreamWriter writer = new StreamWriter(filePath, false, Encoding.UTF8))
+            using (StreamWriter writer = new StreamWriter(filePath, false, new UTF8Encoding(false)))
             {
                 writer.Write('\uFEFF');
                 writer.WriteLine(Resources.Strings.bEZ());
