@@ -188,8 +188,13 @@ namespace QUANOVIO.DivideFloor.Events
                             separatedBlocks.Add(cuttingSeparatedBlock);
 
                             Solid remainingAfterCut = TryBooleanOperation(remaining, cuttingSolid, BooleanOperationsType.Difference);
+                            if (remainingAfterCut == null)
+                            {
+                                WriteLog($"{floorIdString}采集体 #{cuttingCount} 布尔求差失败");
+                                return -1;
+                            }
 
-                            // A failed or empty difference sets the remainder to null, which stops
+                            // An empty difference sets the remainder to null, which stops
                             // the loop on the next pass. The block just added is still kept.
                             remaining = remainingAfterCut != null && remainingAfterCut.Volume > 1e-9 ? remainingAfterCut : null;
 
