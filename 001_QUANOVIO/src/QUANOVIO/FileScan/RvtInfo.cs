@@ -45,7 +45,7 @@ namespace QUANOVIO.FileScan
             if (m.Success) info.Version = m.Groups[1].Value;
 
             // 중앙 모델 경로는 모든 유형의 기록에 출현
-            var cm = Regex.Match(text, @"Central Model Path:\s*(.+?)\.rvt");
+            var cm = Regex.Match(text, @"Central Model Path:\s*(.+?\.rvt)");
             if (cm.Success) info.CentralPath = cm.Groups[1].Value.Trim();
 
             // 상태: 이벤트 기록을 앞에서부터 찾는다
@@ -53,11 +53,7 @@ namespace QUANOVIO.FileScan
             if (ev.Success)
             {
                 string s = ev.Groups[1].Value.Trim().ToLowerInvariant();
-                // This test must stay before the broader "synchro" check, which would otherwise
-                // catch the same text.
-                if (s.StartsWith("been synchronized with central"))
-                    info.Kind = Kind.Standalone;
-                else if (s.Contains("synchro"))
+                if (s.Contains("synchro"))
                     info.Kind = (string.IsNullOrWhiteSpace(info.CentralPath) || SamePath(info.CentralPath, path)) ? Kind.Central : Kind.Local;
                 else if (s.Contains("been created"))
                     info.Kind = Kind.Local;                 // 로컬은 "has been created"
