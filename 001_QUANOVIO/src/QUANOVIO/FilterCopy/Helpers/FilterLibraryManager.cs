@@ -19,6 +19,7 @@ namespace QUANOVIO.FilterCopy.Helpers
         private static readonly string libraryFilePath = Path.Combine(libraryDirectory, Resources.Strings.BTL());
 
         private FilterLibrary library;
+        private bool loadFailed;
         public FilterLibrary Library { get { return library; } }
 
         public FilterLibraryManager()
@@ -28,6 +29,7 @@ namespace QUANOVIO.FilterCopy.Helpers
 
         public void Load()
         {
+            loadFailed = false;
             try
             {
                 // Any read or parse failure, and a file holding JSON null, leaves an empty
@@ -42,6 +44,7 @@ namespace QUANOVIO.FilterCopy.Helpers
             }
             catch
             {
+                loadFailed = true;
                 library = new FilterLibrary();
             }
         }
@@ -50,6 +53,8 @@ namespace QUANOVIO.FilterCopy.Helpers
         {
             try
             {
+                // A library file that could not be read is kept as it is until Load succeeds.
+                if (loadFailed) throw new IOException("The filter library file could not be read, so it was not overwritten.");
                 // Creates the folder on first save; it does nothing if the folder already exists.
                 Directory.CreateDirectory(libraryDirectory);
                 var json = JsonConvert.SerializeObject(library, Formatting.Indented);
