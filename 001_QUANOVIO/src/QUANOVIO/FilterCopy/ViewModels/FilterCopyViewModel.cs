@@ -450,11 +450,13 @@ namespace QUANOVIO.FilterCopy.ViewModels
             {
                 foreach (var v in AvailableViews)
                     v.IsSelected = true;
+                _viewItemsView?.Refresh();
             });
             DeselectAllViewsCommand = new RelayCommand(_ =>
             {
                 foreach (var v in AvailableViews)
                     v.IsSelected = false;
+                _viewItemsView?.Refresh();
             });
 
             SelectAllFiltersCommand = new RelayCommand(_ =>
