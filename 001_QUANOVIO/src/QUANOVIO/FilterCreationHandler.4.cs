@@ -437,13 +437,13 @@ namespace QUANOVIO
 
         private List<ElementId> HasMatchingElement(Document doc, List<ElementId> cats, ElementId filterParameterId, string sharedGuidName)
         {
-            // Categories are dropped from the end of the list until the remaining set shares the
+            // Categories that lack the parameter are dropped until the remaining set shares the
             // parameter. Example: with [A, B, C] where only C lacks it, [A, B] is returned and one
             // note names C.
             var list = new List<ElementId>(cats);
-            // A single remaining category is returned without being checked, so the result is
-            // empty only when the input was.
-            while (list.Count > 1)
+            // Every remaining category is checked, so the result is empty when none of them has
+            // the parameter.
+            while (list.Count > 0)
             {
                 ICollection<ElementId> common;
                 try { common = ParameterFilterUtilities.GetFilterableParametersInCommon(doc, list); }
@@ -452,8 +452,14 @@ namespace QUANOVIO
                 if (common != null && common.Contains(filterParameterId))
                     return list;
 
-                ElementId removed = list[list.Count - 1];
-                list.RemoveAt(list.Count - 1);
+                int idx = list.FindIndex(c =>
+                {
+                    try { return !ParameterFilterUtilities.GetFilterableParametersInCommon(doc, new List<ElementId> { c }).Contains(filterParameterId); }
+                    catch { return true; }
+                });
+                if (idx < 0) idx = list.Count - 1;
+                ElementId removed = list[idx];
+                list.RemoveAt(idx);
                 string catName = null;
                 try { catName = Category.GetCategory(doc, removed)?.Name; } catch { }
                 AddNote(Lang.T((catName ?? removed.ToString()) + " is not activatable for parameter " + sharedGuidName + "已跳过", (catName ?? removed.ToString()) + " is not activatable for parameter " + sharedGuidName + ", skipped"));
