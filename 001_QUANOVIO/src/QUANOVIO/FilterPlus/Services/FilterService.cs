@@ -51,7 +51,6 @@ public static class FilterService
     {
         using var tx = new Transaction(doc, LocalizationManager.GetString("filter_text_49"));
         tx.Start();
-        DeleteFilterIfExists(doc, filterName);
         var f = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement))
             .Cast<ParameterFilterElement>().FirstOrDefault(x => x.Name == filterName);
         if (f != null && view.GetFilters().Contains(f.Id)) view.RemoveFilter(f.Id);
