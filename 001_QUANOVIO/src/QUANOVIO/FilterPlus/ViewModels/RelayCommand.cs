@@ -78,8 +78,10 @@ namespace QUANOVIO.FilterPlus.ViewModels
             {
                 // A boundary string such as "3" becomes 3 for RelayCommand<int>. When conversion
                 // fails, nothing runs and no error surfaces.
-                try { executeAction((T)Convert.ChangeType(p, typeof(T))); }
-                catch { /* swallow conversion errors from the boundary */ }
+                T converted;
+                try { converted = (T)Convert.ChangeType(p, typeof(T)); }
+                catch { return; /* swallow conversion errors from the boundary */ }
+                executeAction(converted);
             }
         }
     }
