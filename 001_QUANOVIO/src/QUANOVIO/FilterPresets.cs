@@ -53,10 +53,14 @@ namespace QUANOVIO
         private static string OldJsonPath =>
             System.IO.Path.Combine(GetSettingsFolder(), "filter_presets.json");
 
+        // Set by LoadPresets when a store could not be read, so it is not overwritten.
+        private static bool _loadFailed;
+
         public static Dictionary<string, FilterPreset> LoadPresets()
         {
             // Ordinal comparison makes preset names case-sensitive.
             var presets = new Dictionary<string, FilterPreset>(StringComparer.Ordinal);
+            _loadFailed = false;
             try
             {
                 // Preferred: human-readable text store.
@@ -77,10 +81,10 @@ namespace QUANOVIO
                         // again on every load.
                         if (presets.Count > 0) _writeText(presets); // migrate to text
                     }
-                    catch { }
+                    catch { _loadFailed = true; }
                 }
             }
-            catch { }
+            catch { _loadFailed = true; }
             return presets;
         }
 
@@ -89,6 +93,7 @@ namespace QUANOVIO
             // Each change reloads the whole file and rewrites it, so concurrent writers overwrite
             // each other.
             var presets = LoadPresets();
+            if (_loadFailed) throw new IOException("Filter presets could not be read.");
             presets[name] = preset;
             _writeText(presets);
         }
@@ -102,6 +107,7 @@ namespace QUANOVIO
         public static void DeletePreset(string name)
         {
             var presets = LoadPresets();
+            if (_loadFailed) throw new IOException("Filter presets could not be read.");
             if (presets.Remove(name))
             {
                 _writeText(presets);
