@@ -241,7 +241,8 @@ namespace QUANOVIO.FindCAD.Events
             ViewType.EngineeringPlan or
             ViewType.AreaPlan or
             ViewType.Section or
-            ViewType.Detail;
+            ViewType.Detail &&
+            view!.ViewDirection.CrossProduct(XYZ.BasisZ).IsZeroLength();
 
         /// <summary>
         /// Açık görünümü orijin noktasına yakınlaştırıp ortalar.
