@@ -315,9 +315,10 @@ namespace QUANOVIO.FindInterfer.Views
             progressWindow = null;
             if (r == null) return;
 
-            // An error takes priority over cancellation. Only a cancel without an error is
+            // An error takes priority over cancellation. Only a cancel without an error or hits is
             // reported as a plain cancel.
-            bool cancelled = r.Cancelled && string.IsNullOrEmpty(r.Error);
+            bool cancelled = r.Cancelled && string.IsNullOrEmpty(r.Error)
+                && (r.Hits == null || r.Hits.Count == 0);
             if (cancelled)
             {
                 ScanProgressBar.Value = 0;
