@@ -804,8 +804,8 @@ namespace QUANOVIO.FindView
                     case 1:    return "Architectural";
                     case 2:    return "Structural";
                     case 4:    return "Mechanical";
-                    case 8:    return "Plumbing";
-                    case 0x10: return "Electrical";
+                    case 8:    return "Electrical";
+                    case 0x10: return "Plumbing";
                     case 0xFFF: return "Coordination";
                     default:   return param.AsValueString() ?? NONE_STR;
                 }
