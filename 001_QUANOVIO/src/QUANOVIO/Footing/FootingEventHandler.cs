@@ -762,9 +762,9 @@ namespace QUANOVIO.Footing
                 QUANOVIO.Shared.Lang.T("Penempatan Footing dibatalkan", "Footing placement is cancelled"));
 
             var result = dialog.Show();
-            if (result == TaskDialogResult.CommandLink1) return ExistingFootingChoice.SkipExisting;
-            if (result == TaskDialogResult.CommandLink2) return ExistingFootingChoice.ReplaceExisting;
-            if (result == TaskDialogResult.CommandLink3) return ExistingFootingChoice.KeepExisting;
+            if (result == TaskDialogResult.CommandLink1) return ExistingFootingChoice.ReplaceExisting;
+            if (result == TaskDialogResult.CommandLink2) return ExistingFootingChoice.SkipExisting;
+            if (result == TaskDialogResult.CommandLink3) return ExistingFootingChoice.Cancel;
             return ExistingFootingChoice.Cancel;
         }
 
