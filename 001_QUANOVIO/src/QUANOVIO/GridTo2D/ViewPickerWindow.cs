@@ -68,11 +68,11 @@ namespace QUANOVIO.GridTo2D
             else
             {
                 SetBrush("cpBg", "#FFF5F8FA");
-                SetBrush("cpSurface", "#FF162538");
+                SetBrush("cpSurface", "#FFFFFFFF");
                 SetBrush("cpBorder", "#FFBCD2D8");
                 SetBrush("cpText", "#FF20323E");
                 SetBrush("cpSubText", "#FF3D5B6E");
-                SetBrush("cpListBg", "#FF0E4F69");
+                SetBrush("cpListBg", "#FFFFFFFF");
                 SetBrush("cpAccent", "#FF0E4F69");
                 SetBrush("cpAccentText", "#FFFFFFFF");
             }
