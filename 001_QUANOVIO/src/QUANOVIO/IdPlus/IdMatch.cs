@@ -53,8 +53,9 @@ namespace QUANOVIO.IdPlus
 
         public void RaiseDummyChanged()
         {
-            RaisePropertyChanged(Lang.T("Заглушка", "Dummy"));
-            RaisePropertyChanged(Lang.T("Заглушка есть", "Dummy present"));
+            RaisePropertyChanged(nameof(DummyId));
+            RaisePropertyChanged(nameof(HasDummy));
+            RaisePropertyChanged(nameof(DummyState));
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;
