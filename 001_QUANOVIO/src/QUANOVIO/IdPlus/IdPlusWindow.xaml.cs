@@ -461,8 +461,8 @@ namespace QUANOVIO.IdPlus
                 QUANOVIO.Shared.Lang.T("Eliminare il filtro \"ID+\"?", "Delete the \"ID+\" filter?"),
                 new[] { QUANOVIO.Shared.Lang.T("Tutte le viste", "All views"), QUANOVIO.Shared.Lang.T("Solo la vista corrente", "Current view only") }))
             {
-                case 1: return true;    // tutte le viste
-                case 0: return false;   // solo la vista corrente
+                case 0: return true;    // tutte le viste
+                case 1: return false;   // solo la vista corrente
                 // Any result other than 0 or 1 yields null, which the caller treats as cancelled.
                 default: return null;
             }
