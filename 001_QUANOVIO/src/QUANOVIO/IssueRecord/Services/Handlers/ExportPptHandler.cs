@@ -1028,7 +1028,7 @@ namespace QUANOVIO.IssueRecord.Services.Handlers
                     if (level == null && levelId == PlanViewRange.Current)
                         level = plan.GenLevel;
                     if (level == null) return false;
-                    elevation = level.Elevation + range.GetOffset(plane);
+                    elevation = level.ProjectElevation + range.GetOffset(plane);
                     return true;
                 }
                 catch
