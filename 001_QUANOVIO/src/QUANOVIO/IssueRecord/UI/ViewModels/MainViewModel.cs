@@ -304,6 +304,11 @@ namespace QUANOVIO.IssueRecord.UI.ViewModels
 
         private bool CanOperateGroup() => IsSingle;
 
+        private IssueGroupViewModel OperatingGroup
+        {
+            get { var set = MultiSelection; return set.Count == 1 ? set[0] : null; }
+        }
+
         private bool CanOperateMulti() => HasAny;
 
         private void RefreshCommandStates()
@@ -371,8 +376,9 @@ namespace QUANOVIO.IssueRecord.UI.ViewModels
 
         private void ExecuteZoomToGroup()
         {
-            if (_selectedGroup == null) return;
-            _events.RaiseZoomTo(_selectedGroup.Model);
+            var group = OperatingGroup;
+            if (group == null) return;
+            _events.RaiseZoomTo(group.Model);
         }
 
         /// <summary>
@@ -415,9 +421,10 @@ namespace QUANOVIO.IssueRecord.UI.ViewModels
 
         private void ExecuteSelectInRevit()
         {
-            if (_selectedGroup == null) return;
-            _events.RaiseSelectInRevit(_selectedGroup.Model);
-            StatusMessage = Lang.T("Msg_directed_group_32b1b0bf") + _selectedGroup.Name;
+            var group = OperatingGroup;
+            if (group == null) return;
+            _events.RaiseSelectInRevit(group.Model);
+            StatusMessage = Lang.T("Msg_directed_group_32b1b0bf") + group.Name;
         }
 
         /// <summary>
@@ -458,24 +465,26 @@ namespace QUANOVIO.IssueRecord.UI.ViewModels
 
         private void ExecuteRenameGroup()
         {
-            if (_selectedGroup == null || string.IsNullOrWhiteSpace(_renameGroupName)) return;
+            var group = OperatingGroup;
+            if (group == null || string.IsNullOrWhiteSpace(_renameGroupName)) return;
             var uidoc = App.UIApp;
             if (uidoc?.ActiveUIDocument == null) return;
             var docKey = DataPersistenceService.GetDocumentKey(uidoc.ActiveUIDocument.Document);
             // Captured before UpdateName so the message can show both the old and the new name.
-            var oldName = _selectedGroup.Name;
-            _selectedGroup.UpdateName(_renameGroupName);
+            var oldName = group.Name;
+            group.UpdateName(_renameGroupName);
             // The note is saved as typed, so an empty box clears the stored note.
-            _selectedGroup.UpdateNote(RenameGroupNote);
-            DataPersistenceService.Instance.SaveGroup(docKey, _selectedGroup.Model);
+            group.UpdateNote(RenameGroupNote);
+            DataPersistenceService.Instance.SaveGroup(docKey, group.Model);
             StatusMessage = string.Format(Lang.T("Msg_GroupRenamedDetail"), oldName, _renameGroupName);
         }
 
         private void Execute3DView()
         {
-            if (_selectedGroup == null) return;
-            _events.RaiseCreate3DView(_selectedGroup.Model);
-            StatusMessage = Lang.T("Msg_directed_group_c1572f54") + _selectedGroup.Name;
+            var group = OperatingGroup;
+            if (group == null) return;
+            _events.RaiseCreate3DView(group.Model);
+            StatusMessage = Lang.T("Msg_directed_group_c1572f54") + group.Name;
         }
 
         private void ExecuteExport()
@@ -540,14 +549,15 @@ namespace QUANOVIO.IssueRecord.UI.ViewModels
 
         private void ExecuteAddByPick()
         {
-            if (_selectedGroup == null) return;
+            var group = OperatingGroup;
+            if (group == null) return;
             var t = _selectedLinkTarget;
             // A null target counts as the host.
             bool isLinked = t != null && !t.IsHost;
             if (isLinked)
-                _events.RaiseAddLinkedPick(_selectedGroup.Id);
+                _events.RaiseAddLinkedPick(group.Id);
             else
-                _events.RaiseAddHostPick(_selectedGroup.Id);
+                _events.RaiseAddHostPick(group.Id);
             StatusMessage = isLinked
                 ? Lang.T("Msg_PickLinkedToAdd")
                 : Lang.T("Msg_PickHostToAdd");
@@ -555,7 +565,8 @@ namespace QUANOVIO.IssueRecord.UI.ViewModels
 
         private void ExecuteAddById()
         {
-            if (_selectedGroup == null || string.IsNullOrWhiteSpace(_addByIdInput)) return;
+            var group = OperatingGroup;
+            if (group == null || string.IsNullOrWhiteSpace(_addByIdInput)) return;
             var ids = ParseIds(_addByIdInput);
             if (ids.Count == 0)
             {
@@ -566,7 +577,7 @@ namespace QUANOVIO.IssueRecord.UI.ViewModels
             long linkInstanceId = _selectedLinkTarget != null && !_selectedLinkTarget.IsHost
                 ? _selectedLinkTarget.LinkInstanceId
                 : 0;
-            _events.RaiseAddById(_selectedGroup.Id, linkInstanceId, ids);
+            _events.RaiseAddById(group.Id, linkInstanceId, ids);
             // The backing field is set directly, so the notification and the command state are
             // raised by hand just below.
             _addByIdInput = string.Empty;
