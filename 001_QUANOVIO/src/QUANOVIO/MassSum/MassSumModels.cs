@@ -7,8 +7,8 @@ namespace QUANOVIO.MassSum
     public class UnitInfo
     {
         public string Length { get; set; } = "m";
-        public string Area   { get; set; } = "m";
-        public string Volume { get; set; } = "m";
+        public string Area   { get; set; } = "m²";
+        public string Volume { get; set; } = "m³";
     }
 
     /// <summary>
