@@ -2092,10 +2092,14 @@ namespace QUANOVIO.ParameterFill.Handlers
                                 var openDoc = global::App.Failures.DocumentLocator.FindOpenDocument(K, t.path);
                                 if (openDoc != null)
                                 {
+                                    int failedBefore = linkFilesFailed;
                                     ApplyToOpenDocument(openDoc, t, ref q, ref r);
-                                    p?.Invoke(t);
-                                    plan?.MarkDone(t.path);
-                                    done.Add(t.path);
+                                    if (linkFilesFailed == failedBefore)
+                                    {
+                                        p?.Invoke(t);
+                                        plan?.MarkDone(t.path);
+                                        done.Add(t.path);
+                                    }
                                 }
                                 else
                                 {
