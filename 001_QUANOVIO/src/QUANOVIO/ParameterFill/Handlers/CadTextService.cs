@@ -315,7 +315,8 @@ namespace QUANOVIO.ParameterFill.Handlers
             double dx = te.HorizontalAlignment switch
             {
                 TextHorizontalAlignment.Right => -width / 2,
-                TextHorizontalAlignment.Center or TextHorizontalAlignment.Aligned or TextHorizontalAlignment.Middle or TextHorizontalAlignment.Fit => 0.0,
+                TextHorizontalAlignment.Aligned or TextHorizontalAlignment.Fit => -Math.Sqrt((te.AlignmentPoint.X - te.InsertPoint.X) * (te.AlignmentPoint.X - te.InsertPoint.X) + (te.AlignmentPoint.Y - te.InsertPoint.Y) * (te.AlignmentPoint.Y - te.InsertPoint.Y)) / 2,
+                TextHorizontalAlignment.Center or TextHorizontalAlignment.Middle => 0.0,
                 _ => width / 2                                  // Left
             };
             double dy = te.VerticalAlignment switch
@@ -403,9 +404,9 @@ namespace QUANOVIO.ParameterFill.Handlers
             try
             {
                 t = Regex.Replace(t, @"\\[Ff][^;]*;", "");   // \fArial|b0|i0|c0|p34;
-                // \~ becomes a space, while \P and \p markers are removed without leaving a
-                // separator.
-                t = t.Replace(@"\~", " ").Replace(@"\P", "").Replace(@"\p", "");
+                // \~ becomes a space, while \P and \p markers (with any \p arguments) are removed
+                // without leaving a separator.
+                t = Regex.Replace(t.Replace(@"\~", " ").Replace(@"\P", ""), @"\\p[A-Za-z0-9.,\-*]*;", "").Replace(@"\p", "");
                 return t.Trim();
             }
             catch { return t; }
