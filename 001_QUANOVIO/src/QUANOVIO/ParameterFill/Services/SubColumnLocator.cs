@@ -148,8 +148,9 @@ namespace QUANOVIO.ParameterFill.Services
                         cw.Lines.RemoveAt(i);
                 }
 
-                if (cw.IsRowAxis) loc.vRowAxis = cw;   // horizontal -> rows
-                else loc.vColAxis = cw;                // other -> columns
+                if (cw.IsRowAxis && loc.vRowAxis == null) loc.vRowAxis = cw;   // horizontal -> rows
+                else if (loc.vColAxis == null) loc.vColAxis = cw;              // other -> columns
+                else loc.vRowAxis = cw;                                        // column axis taken -> rows
             }
             return loc;
         }
