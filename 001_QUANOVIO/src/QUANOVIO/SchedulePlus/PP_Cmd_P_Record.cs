@@ -279,7 +279,7 @@ namespace QUANOVIO.SchedulePlus
 			if (!m.Success) return result;
 			// Items keep document order, and duplicates are kept.
 			foreach (Match item in Regex.Matches(m.Groups[1].Value, Resources.Strings.BSb()))
-				result.Add(item.Groups[1].Value);
+				result.Add(Unesc(item.Groups[1].Value));
 			return result;
 		}
 
@@ -306,7 +306,12 @@ namespace QUANOVIO.SchedulePlus
 			// Regex.Match returns the first occurrence in the whole text, so key order in the
 			// written output decides which match is found.
 			Match m = Regex.Match(json, Resources.Strings.aF() + key + Resources.Strings.BSd());
-			return m.Success ? m.Groups[1].Value : Resources.Strings.p();
+			return m.Success ? Unesc(m.Groups[1].Value) : Resources.Strings.p();
 		}
+
+		// Reverses Esc in a single left-to-right pass.
+		private static string Unesc(string text) =>
+			Regex.Replace(text, Regex.Escape(Resources.Strings.aa()) + "|" + Regex.Escape(Resources.Strings.BrM()),
+				match => match.Value == Resources.Strings.aa() ? Resources.Strings.aA() : Resources.Strings.aF());
 	}
 }
