@@ -69,7 +69,7 @@ public class PhaseGate
         foreach (var s in new[]
         {
             ElementOnPhaseStatus.New, ElementOnPhaseStatus.Existing,
-            ElementOnPhaseStatus.Demolished, ElementOnPhaseStatus.Future
+            ElementOnPhaseStatus.Demolished, ElementOnPhaseStatus.Temporary
         })
         {
             // A filter row set to DontShow hides this status; no filter shows all.
