@@ -317,9 +317,10 @@ namespace QUANOVIO.SchedulePlus
             if (p.LoadSource != LoadSourceKind.Profile) p.LoadProfileName = null;
             if (p.LoadSource != LoadSourceKind.ProfileFile) { p.LoadProfileFilePath = null; p.LoadProfileFileEntry = null; }
             if (p.LoadSource == LoadSourceKind.Schedules && p.LoadScheduleNames.Count == 0) p.LoadSource = LoadSourceKind.None;
-            // Only the single LoadProfileName keeps a Profile source here; LoadProfileNames is not
-            // consulted.
-            if (p.LoadSource == LoadSourceKind.Profile && string.IsNullOrEmpty(p.LoadProfileName)) p.LoadSource = LoadSourceKind.None;
+            // A Profile source is kept when either the single LoadProfileName or the LoadProfileNames
+            // list is filled.
+            if (p.LoadSource == LoadSourceKind.Profile && string.IsNullOrEmpty(p.LoadProfileName)
+                && (p.LoadProfileNames == null || p.LoadProfileNames.Count == 0)) p.LoadSource = LoadSourceKind.None;
             // Reading touches the disk. A ProfileFile plan whose file is missing at read time
             // comes back with no load stage at all, rather than being reported by Validate.
             if (p.LoadSource == LoadSourceKind.ProfileFile && (string.IsNullOrEmpty(p.LoadProfileFilePath) || !File.Exists(p.LoadProfileFilePath))) p.LoadSource = LoadSourceKind.None;
@@ -353,8 +354,9 @@ namespace QUANOVIO.SchedulePlus
         {
             // Checks run in order, and only the first failure is returned; null means ready.
             if (!AnyStep) return QUANOVIO.Shared.Lang.T("Nothing chained — check at least one stage in the MENU.", "\u306a\u306b\u3082\u9023\u9396\u3057\u3066\u3044\u307e\u305b\u3093\u2014\u30e1\u30cb\u30e5\u30fc\u3067\u6bb5\u968e\u3092 1 \u3064\u4ee5\u4e0a\u30c1\u30a7\u30c3\u30af");
-            // For a Profile source only the single LoadProfileName is checked.
-            if (LoadSource == LoadSourceKind.Profile && string.IsNullOrWhiteSpace(LoadProfileName))
+            // For a Profile source either the single LoadProfileName or the LoadProfileNames list must be filled.
+            if (LoadSource == LoadSourceKind.Profile && string.IsNullOrWhiteSpace(LoadProfileName)
+                && (LoadProfileNames == null || LoadProfileNames.Count == 0))
                 return QUANOVIO.Shared.Lang.T("Load profile is missing — choose a saved profile/system standard.", "\u30ed\u30fc\u30c9user_profile_\u3001system_standard_\u304c\u3042\u308a\u307e\u305b\u3093\u2014\u4fdd\u5b58\u6e08\u307f profile/\u30b7\u30b9\u30c6\u30e0\u6a19\u6e96 \u3092\u9078\u3093\u3067\u304f\u3060\u3055\u3044");
             if (LoadSource == LoadSourceKind.Schedules
                 && (LoadScheduleNames == null || LoadScheduleNames.Count == 0))
