@@ -195,7 +195,11 @@ namespace QUANOVIO.SchedulePlus
                 int addedRows = 0;
                 // Returning here leaves the tables untouched. The finally block still resets the
                 // cursor and the busy flag.
-                if (!ValidateLayout(table, isScheduleTab, quiet)) return;
+                if (!ValidateLayout(table, isScheduleTab, quiet))
+                {
+                    if (quiet) throw new InvalidDataException(HasMtoHeaders(table) ? Lang.T(Strings.BMv(), Strings.BMW()) : Lang.T(Strings.BMu(), Strings.BMV()));
+                    return;
+                }
 
                 int removedDetail;
                 int removedRows = RemoveStaleRows(table, out removedDetail);
@@ -218,6 +222,7 @@ namespace QUANOVIO.SchedulePlus
                     if (syncResult == -2) ShowWarningCountMessage(NormalizeRowKeys(table));
                     else
                     {
+                        if (syncResult < 0 && quiet) throw new InvalidDataException(Lang.T(Strings.BMc(), Strings.BMD()));
                         if (syncResult < 0) { ShowNoDataMessage(); SetMessage(Lang.T(Strings.BMc(), Strings.BMD())); return; }
                         if (skippedRows > 0) ShowSkippedRowsMessage(skippedRows);
                         if (syncResult > 0) ShowRowErrorsMessage(syncResult);
@@ -244,6 +249,7 @@ namespace QUANOVIO.SchedulePlus
                     if (syncResult == -2) ShowWarningCountMessage(NormalizeRowKeys(table));
                     else
                     {
+                        if (syncResult < 0 && quiet) throw new InvalidDataException(Lang.T(Strings.BMc(), Strings.BMD()));
                         if (syncResult < 0) { ShowNoDataMessage(); SetMessage(Lang.T(Strings.BMc(), Strings.BMD())); return; }
                         if (skippedRows > 0) ShowSkippedRowsMessage(skippedRows);
                         if (syncResult > 0) ShowRowErrorsMessage(syncResult);
