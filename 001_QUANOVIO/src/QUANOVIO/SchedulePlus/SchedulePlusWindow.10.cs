@@ -152,6 +152,7 @@ namespace QUANOVIO.SchedulePlus
 
             if (preselected != null && preselected.Count > 0)
             {
+                profileList.UnselectAll();
                 for (int i = 0; i < profiles.Count; i++)
                 {
                     // Preselection matches on Header, while the list shows Label.
