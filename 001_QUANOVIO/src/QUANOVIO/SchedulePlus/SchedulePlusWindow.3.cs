@@ -167,6 +167,7 @@ namespace QUANOVIO.SchedulePlus
             ut.Children.Add(ux);
             Action vb = () =>
             {
+                uz.IsEnabled = uy.IsChecked == true;
                 if (uy.IsChecked == true)
                     va.Text = Lang.T(@"SYNC.HINT_ON1", "Після завантаження план збереже всі обрані розклади ") + subject + Lang.T(@"SYNC.HINT_ON2", " — населення і Parameter1 — Revit — ") + Lang.T(@"SYNC.HINT_ON3", "джерело, новий по-довічному з’явиться, видалений у Неймлістері зникне.") + ((uz.IsChecked == true) ? Lang.T(@"SYNC.CLEAR_ON", " Мовчки синхронізувати — без питань про сміття.") : Lang.T(@"SYNC.CLEAR_OFF", " Запитати про сміття → очистити чи стерти без очищення."));
                 else
