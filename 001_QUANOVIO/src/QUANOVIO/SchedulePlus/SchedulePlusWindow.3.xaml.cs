@@ -439,6 +439,7 @@ namespace QUANOVIO.SchedulePlus
             if (SourceListBox == null)
                 return;
             string filter = FooterTextBox?.Text?.Trim() ?? string.Empty;
+            SourceListBox.ItemsSource = null;
             SourceListBox.ItemsSource = string.IsNullOrEmpty(filter)
                 ? (IEnumerable<ParameterItem>)selectedParameters
                 : selectedParameters.Where(p =>
