@@ -40,6 +40,15 @@ public partial class SchedulePlusWindow : Window
                                     value[i] == ',' || value[i] == '-' || value[i] == '+')) i++;
         if (i == 0) return false;
         string token = value.Substring(0, i).Replace(@" ", string.Empty);
+        // The last separator, when it occurs once, is the decimal one; every other separator is digit
+        // grouping, in groups of three. Other shapes, such as "1.2.3", stay as they are and fail below.
+        if (Regex.IsMatch(token, @"^[+-]?(\d*|\d{1,3}([.,]\d{3})+)([.,]\d*)?$"))
+        {
+            int lastDot = token.LastIndexOf('.'), lastComma = token.LastIndexOf(',');
+            if (lastComma > lastDot && token.IndexOf(',') == lastComma) token = token.Replace(".", string.Empty).Replace(',', '.');
+            else if (lastDot > lastComma && token.IndexOf('.') == lastDot) token = token.Replace(",", string.Empty);
+            else token = token.Replace(",", string.Empty).Replace(".", string.Empty);
+        }
         System.Globalization.NumberStyles fl = System.Globalization.NumberStyles.Float;
         return double.TryParse(token, fl, System.Globalization.CultureInfo.InvariantCulture, out num);
     }
