@@ -267,7 +267,26 @@ public partial class SchedulePlusWindow : Window
         {
             var document = args.Document;
             // Save As changes PathName, so the key must move to the new path first. Otherwise the
-            // key check in SavePreload would skip the save.
+            // key check in SavePreload would skip the save. The key moves only when the cache was
+            // built for this document.
+            var originalPath = args.OriginalPath;
+            if (!string.IsNullOrWhiteSpace(originalPath))
+            {
+                if (!string.Equals(originalPath.ToLowerInvariant(), DocumentCache.DocKey, StringComparison.OrdinalIgnoreCase))
+                {
+                    return;
+                }
+            }
+            else
+            {
+                foreach (Document open in document.Application.Documents)
+                {
+                    if (!open.Equals(document) && string.Equals(SchedulePlusWindow.GetDocumentKey(open), DocumentCache.DocKey, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return;
+                    }
+                }
+            }
             DocumentCache.SetDocKey(SchedulePlusWindow.GetDocumentKey(document));
             SchedulePlusWindow.SavePreload(document);
         }
