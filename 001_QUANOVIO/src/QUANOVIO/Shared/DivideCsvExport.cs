@@ -112,6 +112,7 @@ namespace QUANOVIO.Shared
                 sb.AppendLine(string.Join(",",
                     r.OriginalId.ToString(),
                     r.ResultId.ToString(),
+                    "",
                     Esc(r.Category),
                     Esc(r.TypeName),
                     Esc(r.Level),
