@@ -143,7 +143,7 @@ namespace QUANOVIO.Shared
             name = NameDateISO.Replace(name, " ");
 
             foreach (Match m in NameDateShort.Matches(name))
-                add(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value));
+                add(2000 + int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value));
             // Blanking short dates keeps their digits away from the compact and pair patterns.
             name = NameDateShort.Replace(name, " ");
 
