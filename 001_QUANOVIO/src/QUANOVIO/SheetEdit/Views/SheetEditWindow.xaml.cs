@@ -195,9 +195,10 @@ namespace QUANOVIO.SheetEdit.Views
 
         private void AddParameterColumn(string paramName)
         {
-            // OnDataRefreshed calls this on every load, so a column that already has this header
-            // is left as it is.
-            if (SheetGrid.Columns.Any(c => c.Header?.ToString() == paramName))
+            // OnDataRefreshed calls this on every load, so a column that already has this header,
+            // with or without the lock mark, is left as it is.
+            if (SheetGrid.Columns.Any(c => c.Header?.ToString() == paramName
+                || c.Header?.ToString() == paramName + " \uD83D\uDD12"))
             {
                 return;
             }
@@ -418,7 +419,8 @@ namespace QUANOVIO.SheetEdit.Views
                 _viewModel.RemoveParameterColumn(param);
                 _parameterColumns.Remove(param);
 
-                var col = SheetGrid.Columns.FirstOrDefault(c => c.Header?.ToString() == param);
+                var col = SheetGrid.Columns.FirstOrDefault(c => c.Header?.ToString() == param
+                    || c.Header?.ToString() == param + " \uD83D\uDD12");
                 if (col != null) SheetGrid.Columns.Remove(col);
             }
         }
