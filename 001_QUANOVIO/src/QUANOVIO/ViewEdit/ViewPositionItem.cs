@@ -29,7 +29,7 @@ public class ViewPositionItem : INotifyPropertyChanged
                 case Autodesk.Revit.DB.ViewportRotation.Clockwise:
                     return ProjUnits.AngDeg(90, true) + "°";
                 case Autodesk.Revit.DB.ViewportRotation.Counterclockwise:
-                    return ProjUnits.AngDeg(90, true) + "°";
+                    return ProjUnits.AngDeg(-90, true) + "°";
                 default:
                     return Lang.T("None", "ไม่มี");
             }
