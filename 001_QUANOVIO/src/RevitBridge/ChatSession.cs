@@ -120,6 +120,14 @@ namespace RevitBridge
                 // send an empty result message.
                 if (stopReason != Strings.Lb() || collectedToolUses.Count == 0)
                 {
+                    if (collectedToolUses.Count > 0)
+                    {
+                        // Tool calls that will not run must not stay in history without results.
+                        JArray kept = (JArray)history[history.Count - 1][Strings.kx()];
+                        for (int i = kept.Count - 1; i >= 0; i--)
+                            if ((string)kept[i][Strings.La()] == Strings.Lb()) kept.RemoveAt(i);
+                        if (kept.Count == 0) history.RemoveAt(history.Count - 1);
+                    }
                     return txt.ToString();
                 }
 
