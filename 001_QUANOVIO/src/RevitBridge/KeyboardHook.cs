@@ -25,6 +25,7 @@ namespace RevitBridge
         private const int HcAction = 0;
         private const int PmRemove = 1;
         private const int WmKeyDown = 256;
+        private const int WmSysKeyDown = 260;
         private const int PmNoRemove = 0;
         private const int VkShift = 16;
         private const int VkControl = 17;
@@ -231,7 +232,7 @@ namespace RevitBridge
                 // The current message is rewritten into the first held key, so held keys reach the
                 // application in their typed order. The rest are posted after it.
                 message.Hwnd = first.Hwnd;
-                message.Message = (uint)WmKeyDown;
+                message.Message = first.Message;
                 message.WParam = first.WParam;
                 message.LParam = first.LParam;
                 Marshal.StructureToPtr<NativeMessage>(message, ptr_fi, false);
@@ -241,7 +242,7 @@ namespace RevitBridge
                     // Each reposted key is queued so the hook skips it once when it comes back.
                     // Otherwise it would be processed as a new keystroke.
                     KeyboardHook.resentKeys.Enqueue(item.WParam.ToInt32());
-                    KeyboardHook.PostMessage(item.Hwnd, WmKeyDown, item.WParam, item.LParam);
+                    KeyboardHook.PostMessage(item.Hwnd, (int)item.Message, item.WParam, item.LParam);
                 }
             }
         }
@@ -574,7 +575,8 @@ namespace RevitBridge
                 // Only PM_REMOVE calls are handled, so a message that is first peeked and later
                 // removed is counted once. The message field is read at the same offset HoldKey
                 // writes.
-                bool flag = nCode == HcAction && wParam.ToInt32() == PmRemove && Marshal.ReadInt32(ptr_fi, IntPtr.Size) == WmKeyDown;
+                int msgId = nCode == HcAction ? Marshal.ReadInt32(ptr_fi, IntPtr.Size) : 0;
+                bool flag = nCode == HcAction && wParam.ToInt32() == PmRemove && (msgId == WmKeyDown || msgId == WmSysKeyDown);
                 if (flag)
                 {
                     KeyboardHook.NativeMessage message = (KeyboardHook.NativeMessage)Marshal.PtrToStructure(ptr_fi, typeof(KeyboardHook.NativeMessage));
