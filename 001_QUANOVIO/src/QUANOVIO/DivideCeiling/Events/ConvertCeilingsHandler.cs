@@ -1052,8 +1052,8 @@ namespace QUANOVIO.DivideCeiling.Events
         }
 
         /// <summary>
-        /// Dismisses warnings and resolves Error-severity failures so the
-        /// transaction can commit.
+        /// Dismisses warnings and resolves Error-severity failures that offer a
+        /// resolution so the transaction can commit.
         /// </summary>
         private class FailureResolver : IFailuresPreprocessor
         {
@@ -1065,7 +1065,7 @@ namespace QUANOVIO.DivideCeiling.Events
                     {
                         a.DeleteWarning(f);
                     }
-                    else if (f.GetSeverity() == FailureSeverity.Error)
+                    else if (f.GetSeverity() == FailureSeverity.Error && f.HasResolutions())
                     {
                         a.ResolveFailure(f);
                     }
