@@ -145,7 +145,7 @@ namespace App.Geometry
                     if (View.nestedCounts.TryGetValue(Names[index], out System.Collections.Generic.SortedDictionary<string, int> counts))
                     {
                         if (selectAll)
-                            View.linkedNames[Names[index]] = new System.Collections.Generic.HashSet<string>(counts.Keys);
+                            View.linkedNames[Names[index]] = new System.Collections.Generic.HashSet<string>(counts.Keys, System.StringComparer.CurrentCultureIgnoreCase);
                         else
                             View.linkedNames.Remove(Names[index]);
                     }
@@ -209,7 +209,7 @@ namespace App.Geometry
                 {
                     // The first click in a group creates its selection set, so the code below can
                     // change it directly.
-                    view.linkedNames[Group.GroupName] = selected = new System.Collections.Generic.HashSet<string>();
+                    view.linkedNames[Group.GroupName] = selected = new System.Collections.Generic.HashSet<string>(System.StringComparer.CurrentCultureIgnoreCase);
                 }
 
                 // An anchor at or beyond Pairs.Count is ignored and treated as an ordinary click.
