@@ -277,8 +277,8 @@ namespace App.Geometry
                 descriptor.Flags = 37u;
                 descriptor.PixelType = 0;
                 descriptor.ColorBits = 32;
-                descriptor.AccumAlphaBits = 24;
-                descriptor.DepthBits = 8;
+                descriptor.DepthBits = 24;
+                descriptor.StencilBits = 8;
                 int format = GlNative.ChoosePixelFormat(this.deviceContext, ref descriptor);
                 GlNative.SetPixelFormat(this.deviceContext, format, ref descriptor);
                 this.glContext = GlNative.CreateContext(this.deviceContext);
