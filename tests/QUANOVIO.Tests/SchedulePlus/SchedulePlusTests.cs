@@ -192,6 +192,8 @@ public class SchedulePlusTests
 
         Assert.Equal("keep", comments.AsString());
         Assert.False(count.HasValue);
+        // Text that is not a number writes nothing and counts as a failure.
+        Assert.Equal((0, 1), (writer.SuccessCount, writer.FailureCount));
     }
 
     [Fact]
