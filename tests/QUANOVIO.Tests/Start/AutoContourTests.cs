@@ -63,6 +63,16 @@ public class AutoContourTests
     }
 
     [Fact]
+    public void A_first_feature_without_geometry_does_not_decide_the_coordinate_system()
+    {
+        string path = WriteSite("{\"type\":\"Feature\",\"properties\":{},\"geometry\":null}," +
+            Feature("Polygon", "[[[127.0,38.0],[127.001,38.0],[127.001,38.001],[127.0,38.0]]]", ""));
+
+        var first = Assert.Single(SiteReader.Read(path, KoreanTM.Belt.Central).Buildings).Outline[0];
+        Assert.Equal(200000, first.X, 3);
+    }
+
+    [Fact]
     public void Building_a_site_places_its_buildings_as_one_mass_and_stacks_the_terrain_from_its_contours()
     {
         string path = WriteSite(string.Join(",",
