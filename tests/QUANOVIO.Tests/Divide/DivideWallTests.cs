@@ -62,4 +62,33 @@ public class DivideWallTests
 
         Assert.Null(WallSplitter.SplitWallByCurves(doc, wall, snapshot, grids, levels));
     }
+
+    [Fact]
+    public void A_sketch_cut_across_a_piece_keeps_the_wall_when_none_of_its_bands_can_be_built()
+    {
+        var (doc, wall, _) = Model();
+        using (var t = new Transaction(doc, "cut"))
+        {
+            t.Start();
+            Sketch sketch = wall.CreateProfileSketch();
+            using var scope = new SketchEditScope(doc, "cut");
+            scope.Start(sketch.Id);
+            var corners = new[] { new XYZ(5, 0, 4), new XYZ(25, 0, 4), new XYZ(25, 0, 6), new XYZ(5, 0, 6) };
+            for (int i = 0; i < 4; i++) doc.Create.NewModelCurve(Line.CreateBound(corners[i], corners[(i + 1) % 4]), sketch.SketchPlane);
+            scope.Commit(null);
+            t.Commit();
+        }
+        var spans = new List<WallSpan> { new WallSpan(wall, 10, 20, 1, 11) };
+
+        // With no level to host them, the bands above and below the cut cannot be created.
+        using (var t = new Transaction(doc, "split"))
+        {
+            t.Start();
+            new WallOpeningBuilder(doc, wall).SplitWallSegments(spans, new WallJoinSnapshot(wall, doc), new List<Level>());
+            t.Commit();
+        }
+
+        Assert.NotNull(doc.GetElement(wall.Id));
+        Assert.Same(wall, Assert.Single(spans).Wall);
+    }
 }
