@@ -56,4 +56,22 @@ public class TypeMakerTests
         }
         finally { File.Delete(path); }
     }
+
+    // A round candidate's width is its diameter, so a diameter parameter gets it whole.
+    [Fact]
+    public void A_round_type_gets_the_full_diameter_in_its_diameter_parameter()
+    {
+        var doc = new Document(new Application());
+        new UIApplication(doc);
+        var family = doc.AddElement(new Family { Name = "RC Round Column", FamilyCategory = Category.GetCategory(doc, BuiltInCategory.OST_StructuralColumns) });
+        var template = doc.AddElement(new FamilySymbol(family) { Name = "Template" });
+        template.AddParameter(new Parameter("Diameter", StorageType.Double, SpecTypeId.Length)).Set(300 * Mm);
+        var handler = new TypeMakerHandler { Kind = TypeMemberKind.Column, FamilyId = family.Id, TemplateId = template.Id, WidthParam = "Diameter", Action = TypeMakerAction.Create };
+        handler.ToCreate = new List<TypeCandidate> { new TypeCandidate { Label = "RC1", NewName = "RC1", Width = 600, Round = true } };
+
+        ExternalEvent.Create(handler).Raise();
+
+        FamilySymbol made = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Single(s => s.Name == "RC1");
+        Assert.Equal(600, System.Math.Round(made.LookupParameter("Diameter").AsDouble() / Mm, 6));
+    }
 }
