@@ -74,6 +74,26 @@ public class AutoPeelTests
         Assert.NotNull(doc.GetElement(wall.Id));
     }
 
+    // The trim pass pulls the near ends of two same-type walls to their crossing; a wall whose
+    // start is pulled keeps running the same way.
+    [Fact]
+    public void Trimming_a_wall_at_its_start_keeps_its_direction()
+    {
+        var (doc, wall) = Model(200);
+        Wall other;
+        using (var t = new Transaction(doc, "trim"))
+        {
+            t.Start();
+            other = Wall.Create(doc, Line.CreateBound(new XYZ(11, 1, 0), new XYZ(11, 10, 0)), wall.WallType.Id, wall.LevelId, 10, 0, false, false);
+            WallPeelService.TrimSameMaterialLayers(doc, new Dictionary<long, List<ElementId>> { [1] = new List<ElementId> { wall.Id, other.Id } });
+            t.Commit();
+        }
+
+        Curve moved = ((LocationCurve)other.Location).Curve;
+        Assert.True(moved.GetEndPoint(0).IsAlmostEqualTo(new XYZ(11, 0, 0)));
+        Assert.True(moved.GetEndPoint(1).IsAlmostEqualTo(new XYZ(11, 10, 0)));
+    }
+
     // A second peel meets the layer types of the first, one of them since edited: "load from file"
     // (the dialog's UseFile) rewrites that type, "keep project's type" leaves it and makes a copy.
     [Theory]
