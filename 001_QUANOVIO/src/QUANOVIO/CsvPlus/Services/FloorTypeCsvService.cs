@@ -261,8 +261,8 @@ namespace QUANOVIO.CsvPlus.Services
                             skipped.Add(Lang.T($"{typeName} → 레이어[{lr.LayerIndex}] 재료를 찾지 못함: '{lr.Material}' (<By Category> 처리)", $"{typeName} → Layer[{lr.LayerIndex}] material not found: '{lr.Material}' (<By Category> applied)"));
                         var widthInternal = UnitUtils.ConvertToInternalUnits(lr.Thickness, GetLengthUnit(doc));
                         // A zero or negative thickness becomes 0.8 in the document's length unit,
-                        // for example 0.8 mm in a millimetre project.
-                        if (widthInternal <= 0) widthInternal = UnitUtils.ConvertToInternalUnits(0.8, GetLengthUnit(doc));
+                        // for example 0.8 mm in a millimetre project; a membrane layer gets zero.
+                        if (widthInternal <= 0) widthInternal = func == MaterialFunctionAssignment.Membrane ? 0 : UnitUtils.ConvertToInternalUnits(0.8, GetLengthUnit(doc));
                         newLayers.Add(new CompoundStructureLayer(widthInternal, func, matId));
                     }
 
