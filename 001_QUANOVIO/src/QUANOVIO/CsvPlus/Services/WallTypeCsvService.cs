@@ -201,7 +201,7 @@ namespace QUANOVIO.CsvPlus.Services
             var existingTypes = new FilteredElementCollector(doc)
                 .OfClass(typeof(WallType))
                 .Cast<WallType>()
-                .ToDictionary(w => w.Name, w => w);
+                .GroupBy(w => w.Name).ToDictionary(g => g.Key, g => g.FirstOrDefault(w => w.Kind == WallKind.Basic) ?? g.First());
 
             // New types are duplicated from the first basic wall type found. Without one, nothing
             // is created and no transaction is opened.
