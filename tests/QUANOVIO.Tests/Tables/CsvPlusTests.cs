@@ -5,6 +5,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using QUANOVIO.CsvPlus.Handlers;
+using QUANOVIO.CsvPlus.Models;
 using QUANOVIO.CsvPlus.Services;
 using Xunit;
 
@@ -93,5 +94,19 @@ public class CsvPlusTests
         CompoundStructure back = old.GetCompoundStructure();
         Assert.Equal((1, "Slab"), (replaced.Item1, replaced.Item3.Single()));
         Assert.Equal((4, 1, 1), (back.LayerCount, back.GetFirstCoreLayerIndex(), back.GetLastCoreLayerIndex()));
+    }
+
+    [Fact]
+    public void Ceiling_types_of_one_name_in_two_families_do_not_stop_an_import()
+    {
+        var doc = new Document();
+        doc.AddElement(new CeilingType { Name = "Generic", FamilyName = "Compound Ceiling" })
+            .SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 0.05, ElementId.InvalidElementId));
+        doc.AddElement(new CeilingType { Name = "Generic", FamilyName = "Basic Ceiling" });
+        var rows = new List<LayerTypeRow> { new LayerTypeRow { TypeName = "Board", LayerIndex = 0, Function = "Finish 1", Thickness = 15 } };
+
+        var result = CeilingTypeCsvService.ImportToDocument(doc, rows, false);
+
+        Assert.Equal((1, "Board"), (result.Item1, result.Item2.Single()));
     }
 }
