@@ -214,8 +214,9 @@ namespace QUANOVIO.DivideFloor.Events
         }
         /// <summary>
         /// All parts and the deletion run in one transaction. The original floor is deleted only if
-        /// at least one part was created, including when only some parts succeed. Returns null if
-        /// the level is missing, any step throws, commit fails, or no part is created.
+        /// every part was created; when only some parts succeed, the transaction is rolled back.
+        /// Returns null if the level is missing, any step throws, commit fails, or a part is not
+        /// created.
         /// </summary>
         private List<ElementId> CreateDividedFloors(Document doc, Floor floor, List<List<CurveLoop>> groups, string floorId)
         {
@@ -296,12 +297,14 @@ namespace QUANOVIO.DivideFloor.Events
                             var partialLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(14, 3);
                             partialLog.AppendLiteral("[");
                             partialLog.AppendFormatted(floorId);
-                            partialLog.AppendLiteral("] partial apply kept ");
+                            partialLog.AppendLiteral("] partial apply rolled back ");
                             partialLog.AppendFormatted(created.Count);
                             partialLog.AppendLiteral("/");
                             partialLog.AppendFormatted(attempts);
                             partialLog.AppendLiteral("");
                             WriteLog(partialLog.ToStringAndClear());
+                            TxCheck.RollBackIfOpen(tx);
+                            return null;
                         }
 
                         // Deletion comes after every part is created, so the original is still
