@@ -209,14 +209,19 @@ namespace QUANOVIO.DivideFloor.Events
                 double remainingVolumeTotal = remaining?.Volume ?? 0;
 
                 // This branch is true only when the solid with openings was used. The remainder is
-                // then rebuilt from the hole-free solid minus every block, and if any difference
-                // fails, no remainder is created.
+                // then rebuilt from the hole-free solid minus every block; a failed difference
+                // gives up on this floor, and an empty one leaves no remainder.
                 if (fallbackSolid != null && separatedBlocks.Count > 0 && floorCutSolid != fallbackSolid)
                 {
                     Solid accumulatedSeparated = fallbackSolid;
                     foreach (var block in separatedBlocks)
                     {
                         var result = TryBooleanOperation(accumulatedSeparated, block, BooleanOperationsType.Difference);
+                        if (result == null)
+                        {
+                            WriteLog($"{floorIdString}楼板轮廓线剪切布尔求差失败");
+                            return -1;
+                        }
                         accumulatedSeparated = result != null && result.Volume > 1e-9 ? result : null;
                         if (accumulatedSeparated == null)
                             break;
