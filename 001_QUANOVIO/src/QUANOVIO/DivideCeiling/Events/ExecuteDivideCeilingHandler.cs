@@ -922,10 +922,12 @@ namespace QUANOVIO.DivideCeiling.Events
                     // The part outside this solid becomes the remaining volume for the next solid.
                     // Each bit of ceiling therefore goes to the first solid that reaches it, and
                     // overlapping masses never yield two pieces of the same volume.
-                    Solid remainder = ExecuteBoolean(remaining, rawGS, BooleanOperationsType.Difference);
+                    Solid remainder;
+                    try { remainder = BooleanOperationsUtils.ExecuteBooleanOperation(remaining, rawGS, BooleanOperationsType.Difference); }
+                    catch (Exception ex) { Log($"[{id}] difference failed: {ex.Message}"); return -1; }
 
-                    // A difference that fails or leaves almost no volume ends the loop at the
-                    // check above.
+                    // A difference that leaves almost no volume ends the loop at the check above;
+                    // a failed one gives up on this ceiling, which stays whole.
                     remaining = (remainder != null && remainder.Volume > 1e-9) ? remainder : null;
                     Log($"{Strings.r()}{id}{Strings.beG()}{sIdx}{Strings.bej()}{remaining?.Volume.ToString(Strings.beF()) ?? Strings.lG()}");
                 }
