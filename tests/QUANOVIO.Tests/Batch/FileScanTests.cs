@@ -44,5 +44,7 @@ public class FileScanTests
         Assert.Equal(("2024", RvtInfo.Kind.Standalone), (single.Version, single.Kind));
         var old = RvtInfo.Parse("Autodesk Revit 2018 (Build20170927_1515)\nDocument has been created", path);
         Assert.Equal(("2018", RvtInfo.Kind.Local), (old.Version, old.Kind));
+        var synced = RvtInfo.Parse("Central Model Path: " + path + "\nDocument has been synchronized with central", path);
+        Assert.Equal(RvtInfo.Kind.Central, synced.Kind);
     }
 }
