@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
@@ -71,6 +73,22 @@ public class FilterCopyTests
         handler.TargetDocumentTitle = "Link";
         ev.RaiseQueued();
         Assert.Contains("Link", error);
+    }
+
+    [Fact]
+    public void A_library_file_that_cannot_be_read_is_not_overwritten_by_the_next_save()
+    {
+        string path = new FilterLibraryManager().LibraryFilePath_;
+        string before = File.Exists(path) ? File.ReadAllText(path) : null;
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, "{ broken");
+        try
+        {
+            var manager = new FilterLibraryManager();
+            Assert.Throws<InvalidOperationException>(() => manager.AddFilterSet("Set", new List<SavedFilter>(), "doc"));
+            Assert.Equal("{ broken", File.ReadAllText(path));
+        }
+        finally { if (before == null) File.Delete(path); else File.WriteAllText(path, before); }
     }
 
     [Fact]
