@@ -1007,7 +1007,7 @@ namespace App.Failures
             {
                 return fallback;
             }
-            return level.Elevation + range.GetOffset(plane);
+            return level.ProjectElevation + range.GetOffset(plane);
         }
 
         private static bool TryMeasure(Element element, Transform transform, Options options, XYZ right, XYZ up,
