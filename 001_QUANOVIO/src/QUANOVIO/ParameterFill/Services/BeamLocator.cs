@@ -82,7 +82,7 @@ namespace QUANOVIO.ParameterFill.Services
                 if (!string.IsNullOrEmpty(R.AltLabel)) endLabel = R.AltLabel;
             }
 
-            bool isRow = R.Axis.IsRowAxis;
+            bool isRow = R.Axis == rowView;
             string colPos = isRow ? endLabel : axisPos;  // 通芯列
             string rowPos = isRow ? axisPos : endLabel;  // 通芯行
             return colPos + Resources.Strings.aGN() + rowPos;
