@@ -92,6 +92,16 @@ public class ParameterFillTests
         Assert.True(string.IsNullOrEmpty(other.LookupParameter("Mark").AsString()));
     }
 
+    // An MTEXT paragraph code with arguments (\pxqc;) is stripped whole, not left in front of the value.
+    [Fact]
+    public void An_MTEXT_paragraph_code_is_removed_with_its_arguments()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "fill-" + System.Guid.NewGuid().ToString("N") + ".dxf");
+        File.WriteAllText(path, "0\nSECTION\n2\nENTITIES\n0\nMTEXT\n8\n0\n62\n3\n10\n5\n20\n5\n30\n0\n40\n2.5\n1\n\\pxqc;R-101\n0\nENDSEC\n0\nEOF\n");
+        try { Assert.Equal("R-101", Assert.Single(CadTextService.ReadTexts(new CadPick { FilePath = path, MmPerUnit = 304.8 }, 3, out _)).Text); }
+        finally { File.Delete(path); }
+    }
+
     // The window's sub-column source: every grid of the model (the window names none), through the grid callback.
     [Fact]
     public void The_sub_column_source_numbers_the_element_by_the_grids_it_stands_in()
