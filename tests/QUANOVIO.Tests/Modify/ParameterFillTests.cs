@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using QUANOVIO.ParameterFill.Handlers;
 using QUANOVIO.ParameterFill.Models;
+using QUANOVIO.ParameterFill.Services;
 using Xunit;
 
 namespace QUANOVIO.Tests.Modify;
@@ -122,5 +123,16 @@ public class ParameterFillTests
 
         Assert.Equal((1, 0, 0, (string)null), result);
         Assert.Equal("A.1.1.A", slab.LookupParameter("Mark").AsString());
+    }
+
+    // Two grid families that both lean horizontal (about ±17°) still give one column and one row axis.
+    [Fact]
+    public void Sub_column_grids_that_both_lean_horizontal_give_a_column_and_a_row_axis()
+    {
+        var doc = new Document(new Application());
+        foreach (var (name, y, slope) in new[] { ("A", 0.0, 0.3), ("B", 20.0, 0.3), ("1", 0.0, -0.3), ("2", 20.0, -0.3) })
+            Grid.Create(doc, Line.CreateBound(new XYZ(-50, y - 50 * slope, 0), new XYZ(50, y + 50 * slope, 0))).Name = name;
+
+        Assert.True(SubColumnLocator.Build(doc, null).IsValid);
     }
 }
