@@ -272,6 +272,19 @@ public class SchedulePlusTests
     }
 
     [Fact]
+    public void A_phase_gate_hides_elements_of_a_later_phase_and_shows_temporary_ones()
+    {
+        Phase first = doc.AddElement(new Phase { Name = "Existing" }), second = doc.AddElement(new Phase { Name = "New" });
+        Wall later = Wall("later"), temporary = Wall("temporary");
+        later.CreatedPhaseId = second.Id;
+        temporary.CreatedPhaseId = temporary.DemolishedPhaseId = first.Id;
+
+        PhaseGate gate = PhaseGate.Build(doc, first.Id, ElementId.InvalidElementId);
+
+        Assert.Equal((false, true), (gate.Pass(later), gate.Pass(temporary)));
+    }
+
+    [Fact]
     public void Element_rules_compare_the_referenced_name_and_rules_that_cannot_be_read_are_listed()
     {
         Wall a = Wall("A"), b = Wall("");
