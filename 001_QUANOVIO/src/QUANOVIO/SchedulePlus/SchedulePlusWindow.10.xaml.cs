@@ -27,11 +27,6 @@ namespace QUANOVIO.SchedulePlus
             return !string.IsNullOrWhiteSpace(filter.TargetName) && scheduleConfigs.Any(new Func<ScheduleConfig, bool>(filter.MatchesName));
         }
 
-        private bool IsLoadedProfile(ScheduleConfig config)
-        {
-            return config != null && string.Equals(config.Name, reservationPlan.LoadProfileName, StringComparison.OrdinalIgnoreCase);
-        }
-
         private void ClearLoadedProfile(object sender, EventArgs e)
         {
             copyParamWindow = null;

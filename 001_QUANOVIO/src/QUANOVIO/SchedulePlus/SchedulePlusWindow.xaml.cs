@@ -424,12 +424,14 @@ namespace QUANOVIO.SchedulePlus
         // 按名称查找内置方案
         private ScheduleConfig FindProfile()
         {
-            // The profile lookup needs a name. A missing name or a profile no longer in
-            // scheduleConfigs both throw, and ReportFailure logs them.
-            if (string.IsNullOrEmpty(reservationPlan.LoadProfileName))
+            // The profile lookup needs a name: this pass's profile in a multi-profile run, else
+            // the plan's first profile. A missing name or a profile no longer in scheduleConfigs
+            // both throw, and ReportFailure logs them.
+            string name = CurrentReserveProfile ?? reservationPlan.EffectiveProfileEntries.FirstOrDefault();
+            if (string.IsNullOrEmpty(name))
                 throw new InvalidOperationException(Lang.T("未指定预约方案名称", "未指定預約方案名稱"));
-            var cfg = scheduleConfigs.FirstOrDefault(IsLoadedProfile);
-            if (cfg == null) throw new InvalidOperationException(Lang.T($"内置方案「{reservationPlan.LoadProfileName}」不存在，可能已被删除", $"內置方案「{reservationPlan.LoadProfileName}」不存在，可能已被刪除"));
+            var cfg = scheduleConfigs.FirstOrDefault(c => c != null && string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (cfg == null) throw new InvalidOperationException(Lang.T($"内置方案「{name}」不存在，可能已被删除", $"內置方案「{name}」不存在，可能已被刪除"));
             return cfg;
         }
 
