@@ -89,6 +89,15 @@ public class SchedulePlusStoreTests
     }
 
     [Fact]
+    public void A_plan_that_names_its_profiles_only_in_the_list_keeps_its_load_stage()
+    {
+        ReservationPlan plan = ReservationPlan.Deserialize(new ReservationPlan { LoadSource = Source.Profile, LoadProfileNames = { "Std", "Std 2" } }.Serialize());
+
+        Assert.Equal(Source.Profile, plan.LoadSource);
+        Assert.Null(plan.Validate());
+    }
+
+    [Fact]
     public void A_profile_file_keeps_the_first_of_a_repeated_profile_and_counts_lines_that_are_not_profiles()
     {
         var config = new ScheduleConfig { Name = "Doors" };
