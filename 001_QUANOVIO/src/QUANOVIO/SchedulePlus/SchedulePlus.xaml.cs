@@ -429,8 +429,8 @@ namespace QUANOVIO.SchedulePlus
                 // because Math.Round rejects more digits. "2.50" and "2.5" both round to 2.5 at
                 // one place and match. "3" and "3.4" both round to 3 at zero places and also
                 // match. "2" and "2.5" round AwayFromZero to 2 and 3, so they fall through to the
-                // next check.
-                int be = System.Math.Min(CountDecimals(ba), CountDecimals(bb));
+                // next check. A decimal comma counts as a dot, so "2,5" and "2,6" keep one place.
+                int be = System.Math.Min(CountDecimals(ba.Replace(',', '.')), CountDecimals(bb.Replace(',', '.')));
                 double bf = Math.Round(bc, Math.Min(be, 15), MidpointRounding.AwayFromZero);
                 double bg = Math.Round(bd, Math.Min(be, 15), MidpointRounding.AwayFromZero);
                 if (bf == bg) return true;
