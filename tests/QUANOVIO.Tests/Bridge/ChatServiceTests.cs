@@ -11,7 +11,7 @@ using ChatSettings = global::App.Failures.AppSettings;
 namespace QUANOVIO.Tests.Bridge;
 
 /// <summary>
-/// Team chat (B1): rooms are keyed by the central model; nothing is sent before chat is set up; messages go through
+/// Team chat: rooms are keyed by the central model; nothing is sent before chat is set up; messages go through
 /// the relay (here the ChatRelay stand-in on loopback).
 /// </summary>
 [Collection("Revit session")]

@@ -5,7 +5,7 @@ using S = Resources.Strings;
 
 namespace QUANOVIO.Tests.Bridge;
 
-/// <summary>The legal viewer (B13) shows LegalText's reading of the text file beside the add-in.</summary>
+/// <summary>The legal viewer shows LegalText's reading of the text file beside the add-in.</summary>
 public class LegalTextTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QUANOVIO.Tests.Bridge;
 
-/// <summary>Keyboard shortcuts (C9) and their editor (B12) key every chord through ShortcutRegistry.NormalizeKey.</summary>
+/// <summary>Keyboard shortcuts and their editor key every chord through ShortcutRegistry.NormalizeKey.</summary>
 [Collection("Revit session")]
 public class ShortcutTests
 {

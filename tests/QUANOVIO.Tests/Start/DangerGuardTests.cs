@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QUANOVIO.Tests.Start;
 
-/// <summary>DangerGuard (C4): its updater turns deleting or un-pinning a pinned level or grid into an error that rolls the change back.</summary>
+/// <summary>DangerGuard: its updater turns deleting or un-pinning a pinned level or grid into an error that rolls the change back.</summary>
 [Collection("Revit session")]
 public class DangerGuardTests
 {

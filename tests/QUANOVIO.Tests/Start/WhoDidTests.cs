@@ -8,7 +8,7 @@ using Xunit;
 
 namespace QUANOVIO.Tests.Start;
 
-/// <summary>WhoDid (C6): the first idle binds its two parameters; its updater then stamps creator and last modifier.</summary>
+/// <summary>WhoDid: the first idle binds its two parameters; its updater then stamps creator and last modifier.</summary>
 [Collection("Revit session")]
 public class WhoDidTests
 {

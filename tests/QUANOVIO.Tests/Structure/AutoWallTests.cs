@@ -12,7 +12,7 @@ using S = Resources.Strings;
 namespace QUANOVIO.Tests.Structure;
 
 /// <summary>
-/// Auto Wall (B5): walls from pairs of CAD lines and their labels. The drawing's block is the one the program names
+/// Auto Wall: walls from pairs of CAD lines and their labels. The drawing's block is the one the program names
 /// through its hidden strings (cKV). Revision compare reads the records kept on the walls, whose storage schema id is a
 /// hidden string, so it is followed through the code (its path rule is in RevisionTests).
 /// </summary>

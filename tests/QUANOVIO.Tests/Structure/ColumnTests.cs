@@ -11,7 +11,7 @@ using Xunit;
 
 namespace QUANOVIO.Tests.Structure;
 
-/// <summary>Column placement (B6): outlines and labels read from the drawing, matched to column types by name and size.</summary>
+/// <summary>Column placement: outlines and labels read from the drawing, matched to column types by name and size.</summary>
 [Collection("Revit session")]
 public class ColumnTests
 {

@@ -7,7 +7,7 @@ using Xunit;
 namespace QUANOVIO.Tests.Tables;
 
 /// <summary>
-/// Excel Plus (B4): merging and splitting the tables its window picks. The files here are CSV: the workbook writer
+/// Excel Plus: merging and splitting the tables its window picks. The files here are CSV: the workbook writer
 /// (SpreadsheetFile) builds its XML from hidden strings, so the .xlsx it writes can't be read back on this build.
 /// </summary>
 public class ExcelPlusTests
