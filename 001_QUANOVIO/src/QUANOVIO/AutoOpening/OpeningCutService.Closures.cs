@@ -5,7 +5,7 @@ namespace QUANOVIO.AutoOpening;
 
 public static partial class OpeningCutService
 {
-    /// <summary>The predicates and key selectors that OpeningCutService.2.cs keeps in static fields.</summary>
+    /// <summary>The predicates and key selectors that OpeningCutService.FamilyAndSolidCut.cs keeps in static fields.</summary>
     private sealed class DelegateCache
     {
         public static readonly DelegateCache Instance = new DelegateCache();
