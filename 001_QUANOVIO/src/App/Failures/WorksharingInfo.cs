@@ -30,11 +30,11 @@ namespace App.Failures
 
             public string LastWhy { get; private set; }
 
-            private static string GetDocumentKey(Document aa)
+            private static string GetDocumentKey(Document doc)
             {
                 try
                 {
-                    return aa.PathName ?? Resources.Strings.p();
+                    return doc.PathName ?? Resources.Strings.p();
                 }
                 catch
                 {
@@ -48,25 +48,25 @@ namespace App.Failures
             /// input, non-workshared, linked or read-only documents, or while the document is
             /// modifiable. All failures are swallowed.
             /// </summary>
-            public void CheckOutElements(Document aa, IEnumerable<ElementId> ab)
+            public void CheckOutElements(Document doc, IEnumerable<ElementId> ids)
             {
                 try
                 {
-                    if (aa == null || ab == null || !aa.IsWorkshared || aa.IsLinked || aa.IsModifiable || aa.IsReadOnly)
+                    if (doc == null || ids == null || !doc.IsWorkshared || doc.IsLinked || doc.IsModifiable || doc.IsReadOnly)
                     {
                         return;
                     }
-                    HashSet<ElementId> hashSet = new HashSet<ElementId>();
-                    foreach (ElementId item in ab)
+                    HashSet<ElementId> toCheckOut = new HashSet<ElementId>();
+                    foreach (ElementId id in ids)
                     {
-                        if (item == null || item == ElementId.InvalidElementId)
+                        if (id == null || id == ElementId.InvalidElementId)
                         {
                             continue;
                         }
                         Element element = null;
                         try
                         {
-                            element = aa.GetElement(item);
+                            element = doc.GetElement(id);
                         }
                         catch
                         {
@@ -75,65 +75,65 @@ namespace App.Failures
                         {
                             continue;
                         }
-                        if (!IsOwnedByCurrentUser(aa, item))
+                        if (!IsOwnedByCurrentUser(doc, id))
                         {
-                            hashSet.Add(item);
+                            toCheckOut.Add(id);
                         }
                         try
                         {
                             // The element's type is requested as well, but only when not already
                             // owned.
                             ElementId typeId = element.GetTypeId();
-                            if (typeId != null && typeId != ElementId.InvalidElementId && !IsOwnedByCurrentUser(aa, typeId))
+                            if (typeId != null && typeId != ElementId.InvalidElementId && !IsOwnedByCurrentUser(doc, typeId))
                             {
-                                hashSet.Add(typeId);
+                                toCheckOut.Add(typeId);
                             }
                         }
                         catch
                         {
                         }
                     }
-                    if (hashSet.Count == 0)
+                    if (toCheckOut.Count == 0)
                     {
                         return;
                     }
-                    Dictionary<ElementId, string> dictionary = new Dictionary<ElementId, string>();
+                    Dictionary<ElementId, string> reasons = new Dictionary<ElementId, string>();
                     try
                     {
                         // CheckoutElements returns the ids it checked out. Any requested id
                         // missing from that result gets its status text, or a generic reason when
                         // there is none.
-                        HashSet<ElementId> hashSet2 = new HashSet<ElementId>(WorksharingUtils.CheckoutElements(aa, hashSet));
-                        foreach (ElementId item2 in hashSet)
+                        HashSet<ElementId> checkedOut = new HashSet<ElementId>(WorksharingUtils.CheckoutElements(doc, toCheckOut));
+                        foreach (ElementId id in toCheckOut)
                         {
-                            if (!hashSet2.Contains(item2))
+                            if (!checkedOut.Contains(id))
                             {
-                                dictionary[item2] = GetWorksharingStatus(aa.GetElement(item2)) ?? Lang.T(Resources.Strings.cHf(), Resources.Strings.cHG());
+                                reasons[id] = GetWorksharingStatus(doc.GetElement(id)) ?? Lang.T(Resources.Strings.cHf(), Resources.Strings.cHG());
                             }
                         }
                     }
                     catch (CentralModelContentionException)
                     {
                         BusyText = Lang.T(Resources.Strings.cHg(), Resources.Strings.cHH());
-                        foreach (ElementId item3 in hashSet)
+                        foreach (ElementId id in toCheckOut)
                         {
-                            dictionary[item3] = Lang.T(Resources.Strings.cHh(), Resources.Strings.cHI());
+                            reasons[id] = Lang.T(Resources.Strings.cHh(), Resources.Strings.cHI());
                         }
                     }
                     catch (CentralModelAccessDeniedException)
                     {
                         BusyText = Lang.T(Resources.Strings.cHi(), Resources.Strings.cHJ());
-                        foreach (ElementId item4 in hashSet)
+                        foreach (ElementId id in toCheckOut)
                         {
-                            dictionary[item4] = Lang.T(Resources.Strings.cHj(), Resources.Strings.cHK());
+                            reasons[id] = Lang.T(Resources.Strings.cHj(), Resources.Strings.cHK());
                         }
                     }
                     catch (CentralModelException)
                     {
                         BusyText = Lang.T(Resources.Strings.cHk(), Resources.Strings.cHL());
-                        foreach (ElementId item5 in hashSet)
+                        foreach (ElementId id in toCheckOut)
                         {
-                            dictionary[item5] = Lang.T(Resources.Strings.cHl(), Resources.Strings.cHM());
+                            reasons[id] = Lang.T(Resources.Strings.cHl(), Resources.Strings.cHM());
                         }
                     }
                     catch
@@ -141,16 +141,16 @@ namespace App.Failures
                         // Any other failure records nothing for this call.
                         return;
                     }
-                    string key = GetDocumentKey(aa);
+                    string key = GetDocumentKey(doc);
                     // Reasons merge across calls, and a later reason replaces an earlier one for
                     // the same id.
-                    if (!failuresByDocument.TryGetValue(key, out var value))
+                    if (!failuresByDocument.TryGetValue(key, out var docReasons))
                     {
-                        value = (failuresByDocument[key] = new Dictionary<ElementId, string>());
+                        docReasons = (failuresByDocument[key] = new Dictionary<ElementId, string>());
                     }
-                    foreach (KeyValuePair<ElementId, string> item6 in dictionary)
+                    foreach (KeyValuePair<ElementId, string> reason in reasons)
                     {
-                        value[item6.Key] = item6.Value;
+                        docReasons[reason.Key] = reason.Value;
                     }
                 }
                 catch
@@ -158,11 +158,11 @@ namespace App.Failures
                 }
             }
 
-            private static bool IsOwnedByCurrentUser(Document aa, ElementId ab)
+            private static bool IsOwnedByCurrentUser(Document doc, ElementId id)
             {
                 try
                 {
-                    return WorksharingUtils.GetCheckoutStatus(aa, ab) == CheckoutStatus.OwnedByCurrentUser;
+                    return WorksharingUtils.GetCheckoutStatus(doc, id) == CheckoutStatus.OwnedByCurrentUser;
                 }
                 catch
                 {
@@ -174,42 +174,42 @@ namespace App.Failures
             /// Uses the reason recorded at checkout, otherwise the live status. LastWhy is always
             /// overwritten, even with null. Returns false when there is no reason.
             /// </summary>
-            public bool TryTrackElement(Element aa)
+            public bool TryTrackElement(Element element)
             {
-                string text = null;
+                string reason = null;
                 try
                 {
-                    if (aa != null && failuresByDocument.Count > 0 && failuresByDocument.TryGetValue(GetDocumentKey(aa.Document), out var value))
+                    if (element != null && failuresByDocument.Count > 0 && failuresByDocument.TryGetValue(GetDocumentKey(element.Document), out var docReasons))
                     {
-                        value.TryGetValue(aa.Id, out text);
+                        docReasons.TryGetValue(element.Id, out reason);
                     }
                 }
                 catch
                 {
                 }
-                if (text == null)
+                if (reason == null)
                 {
-                    text = GetWorksharingStatus(aa);
+                    reason = GetWorksharingStatus(element);
                 }
-                LastWhy = text;
-                if (text == null)
+                LastWhy = reason;
+                if (reason == null)
                 {
                     return false;
                 }
-                string item;
+                string trackedKey;
                 try
                 {
-                    item = aa.Document?.PathName + Resources.Strings.gS() + aa.Id;
+                    trackedKey = element.Document?.PathName + Resources.Strings.gS() + element.Id;
                 }
                 catch
                 {
                     // A random key keeps the element counted, but it can never be deduplicated.
-                    item = Guid.NewGuid().ToString();
+                    trackedKey = Guid.NewGuid().ToString();
                 }
                 // A reason is counted only the first time a key is seen.
-                if (trackedKeys.Add(item))
+                if (trackedKeys.Add(trackedKey))
                 {
-                    reasonCounts[text] = (reasonCounts.TryGetValue(text, out var value2) ? (value2 + 1) : 1);
+                    reasonCounts[reason] = (reasonCounts.TryGetValue(reason, out var count) ? (count + 1) : 1);
                 }
                 return true;
             }
@@ -221,16 +221,12 @@ namespace App.Failures
                 {
                     return Resources.Strings.p();
                 }
-                List<string> list = new List<string>();
-                foreach (KeyValuePair<string, int> item in reasonCounts)
+                List<string> lines = new List<string>();
+                foreach (KeyValuePair<string, int> reasonCount in reasonCounts)
                 {
-                    List<string> list2 = list;
-                    string key = item.Key;
-                    string text = Resources.Strings.gI();
-                    int value = item.Value;
-                    list2.Add(key + text + value);
+                    lines.Add(reasonCount.Key + Resources.Strings.gI() + reasonCount.Value);
                 }
-                return Lang.T(Resources.Strings.cHm() + trackedKeys.Count + Resources.Strings.cHN(), trackedKeys.Count + Resources.Strings.cHn()) + string.Join(Resources.Strings.om(), list);
+                return Lang.T(Resources.Strings.cHm() + trackedKeys.Count + Resources.Strings.cHN(), trackedKeys.Count + Resources.Strings.cHn()) + string.Join(Resources.Strings.om(), lines);
             }
         }
 
@@ -239,25 +235,25 @@ namespace App.Failures
         /// or updated or deleted in central. Null also covers non-workshared documents and any API
         /// failure.
         /// </summary>
-        public static string GetWorksharingStatus(Element aa)
+        public static string GetWorksharingStatus(Element element)
         {
             try
             {
-                if (aa == null)
+                if (element == null)
                 {
                     return null;
                 }
-                Document document = aa.Document;
+                Document document = element.Document;
                 if (document == null || !document.IsWorkshared)
                 {
                     return null;
                 }
-                if (WorksharingUtils.GetCheckoutStatus(document, aa.Id, out var owner) == CheckoutStatus.OwnedByOtherUser)
+                if (WorksharingUtils.GetCheckoutStatus(document, element.Id, out var owner) == CheckoutStatus.OwnedByOtherUser)
                 {
                     // The message names the owner only when Revit reports one.
                     return string.IsNullOrEmpty(owner) ? Lang.T(Resources.Strings.bMe(), Resources.Strings.ayi()) : Lang.T(owner + Resources.Strings.bMd(), Resources.Strings.bME() + owner);
                 }
-                ModelUpdatesStatus modelUpdatesStatus = WorksharingUtils.GetModelUpdatesStatus(document, aa.Id);
+                ModelUpdatesStatus modelUpdatesStatus = WorksharingUtils.GetModelUpdatesStatus(document, element.Id);
                 if (modelUpdatesStatus == ModelUpdatesStatus.DeletedInCentral || modelUpdatesStatus == ModelUpdatesStatus.UpdatedInCentral)
                 {
                     return Lang.T(Resources.Strings.bMF(), Resources.Strings.bMf());
@@ -270,17 +266,17 @@ namespace App.Failures
         }
 
         /// <summary>
-        /// aa may be null. Without BusyText, the generic second line is used.
+        /// tracker may be null. Without BusyText, the generic second line is used.
         /// </summary>
-        public static string BuildBusyMessage(BusyTracker aa)
+        public static string BuildBusyMessage(BusyTracker tracker)
         {
-            string str = Lang.T(Resources.Strings.bMG(), Resources.Strings.bMg());
-            string busyText = aa?.BusyText;
+            string header = Lang.T(Resources.Strings.bMG(), Resources.Strings.bMg());
+            string busyText = tracker?.BusyText;
             if (!string.IsNullOrEmpty(busyText))
             {
-                return str + Resources.Strings.aC() + busyText;
+                return header + Resources.Strings.aC() + busyText;
             }
-            return str + Resources.Strings.aC() + Lang.T(Resources.Strings.bMH(), Resources.Strings.bMh());
+            return header + Resources.Strings.aC() + Lang.T(Resources.Strings.bMH(), Resources.Strings.bMh());
         }
     }
 }
