@@ -27,44 +27,44 @@ namespace RevitBridge
 
         private List<WarningGroup> groups = new List<WarningGroup>();
 
-        public ElementBrowserWindow(QUANOVIO.Shared.RevitQueue aa)
+        public ElementBrowserWindow(QUANOVIO.Shared.RevitQueue revitQueue)
         {
-            queue = aa;
+            queue = revitQueue;
             dialog = new global::CheckBoxSelection.MessageDialog(this, Strings.Rt(), Strings.RU(), Strings.Rt(), QUANOVIO.Shared.Lang.T(Strings.Ru(), Strings.RV()), 980.0, 640.0);
-            Grid grid = new Grid
+            Grid topRow = new Grid
             {
                 Margin = new Thickness(0.0, 0.0, 0.0, 8.0)
             };
-            grid.ColumnDefinitions.Add(new ColumnDefinition
+            topRow.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = GridLength.Auto
             });
-            grid.ColumnDefinitions.Add(new ColumnDefinition
+            topRow.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = new GridLength(1.0, GridUnitType.Star)
             });
-            grid.ColumnDefinitions.Add(new ColumnDefinition
+            topRow.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = new GridLength(280.0)
             });
-            Button button = dialog.CreatePrimaryButton(Strings.Rv() + QUANOVIO.Shared.Lang.T(Strings.RW(), Strings.Rw()), OnRefreshClick, 150.0);
-            grid.Children.Add(button);
+            Button refreshButton = dialog.CreatePrimaryButton(Strings.Rv() + QUANOVIO.Shared.Lang.T(Strings.RW(), Strings.Rw()), OnRefreshClick, 150.0);
+            topRow.Children.Add(refreshButton);
             searchBox = dialog.CreateTextBox();
             searchBox.TextChanged += OnSearchTextChanged;
-            Grid grid2 = dialog.WrapWithPlaceholder(searchBox, QUANOVIO.Shared.Lang.T(Strings.RX(), Strings.Rx()));
-            Grid.SetColumn(grid2, 2);
-            grid.Children.Add(grid2);
-            dialog.AddRow(grid);
-            Grid grid3 = new Grid();
-            grid3.ColumnDefinitions.Add(new ColumnDefinition
+            Grid searchField = dialog.WrapWithPlaceholder(searchBox, QUANOVIO.Shared.Lang.T(Strings.RX(), Strings.Rx()));
+            Grid.SetColumn(searchField, 2);
+            topRow.Children.Add(searchField);
+            dialog.AddRow(topRow);
+            Grid listRow = new Grid();
+            listRow.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = new GridLength(2.0, GridUnitType.Star)
             });
-            grid3.ColumnDefinitions.Add(new ColumnDefinition
+            listRow.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = new GridLength(8.0)
             });
-            grid3.ColumnDefinitions.Add(new ColumnDefinition
+            listRow.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = new GridLength(3.0, GridUnitType.Star)
             });
@@ -73,45 +73,45 @@ namespace RevitBridge
             // Extended selection lets the user act on several occurrences at once.
             occurrenceList = dialog.CreateListBox(SelectionMode.Extended);
             occurrenceList.MouseDoubleClick += OnOccurrenceDoubleClick;
-            Grid grid4 = CreateListCard(QUANOVIO.Shared.Lang.T(Strings.RY(), Strings.Ry()), groupList);
-            Grid grid5 = CreateListCard(QUANOVIO.Shared.Lang.T(Strings.RZ(), Strings.Rz()), occurrenceList);
-            Grid.SetColumn(grid4, 0);
-            Grid.SetColumn(grid5, 2);
-            grid3.Children.Add(grid4);
-            grid3.Children.Add(grid5);
-            dialog.AddRow(grid3, fillHeight: true);
-            Grid grid6 = new Grid
+            Grid groupCard = CreateListCard(QUANOVIO.Shared.Lang.T(Strings.RY(), Strings.Ry()), groupList);
+            Grid occurrenceCard = CreateListCard(QUANOVIO.Shared.Lang.T(Strings.RZ(), Strings.Rz()), occurrenceList);
+            Grid.SetColumn(groupCard, 0);
+            Grid.SetColumn(occurrenceCard, 2);
+            listRow.Children.Add(groupCard);
+            listRow.Children.Add(occurrenceCard);
+            dialog.AddRow(listRow, fillHeight: true);
+            Grid actionRow = new Grid
             {
                 Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
             };
-            grid6.ColumnDefinitions.Add(new ColumnDefinition
+            actionRow.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = new GridLength(1.0, GridUnitType.Star)
             });
-            grid6.ColumnDefinitions.Add(new ColumnDefinition
+            actionRow.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = GridLength.Auto
             });
-            grid6.Children.Add(dialog.CreateBodyText(QUANOVIO.Shared.Lang.T(Strings.rA(), Strings.ra()), 11.5));
-            StackPanel stackPanel = new StackPanel
+            actionRow.Children.Add(dialog.CreateBodyText(QUANOVIO.Shared.Lang.T(Strings.rA(), Strings.ra()), 11.5));
+            StackPanel actionPanel = new StackPanel
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal
             };
-            Button[] array = new Button[4]
+            Button[] actionButtons = new Button[4]
             {
                 dialog.CreateSecondaryButton(QUANOVIO.Shared.Lang.T(Strings.rB(), Strings.rb()), OnSelectClick, 70.0),
                 dialog.CreateSecondaryButton(QUANOVIO.Shared.Lang.T(Strings.rC(), Strings.rc()), OnShowClick, 70.0),
                 dialog.CreateSecondaryButton(QUANOVIO.Shared.Lang.T(Strings.rD(), Strings.rd()), OnIsolateClick, 70.0),
                 dialog.CreateSecondaryButton(QUANOVIO.Shared.Lang.T(Strings.rE(), Strings.re()), OnResetIsolateClick, 70.0)
             };
-            foreach (Button button2 in array)
+            foreach (Button actionButton in actionButtons)
             {
-                button2.Margin = new Thickness(6.0, 0.0, 0.0, 0.0);
-                stackPanel.Children.Add(button2);
+                actionButton.Margin = new Thickness(6.0, 0.0, 0.0, 0.0);
+                actionPanel.Children.Add(actionButton);
             }
-            Grid.SetColumn(stackPanel, 1);
-            grid6.Children.Add(stackPanel);
-            dialog.AddRow(grid6);
+            Grid.SetColumn(actionPanel, 1);
+            actionRow.Children.Add(actionPanel);
+            dialog.AddRow(actionRow);
             dialog.AddButtonBar(new Button[2]
             {
                 dialog.CreateSecondaryButton(QUANOVIO.Shared.Lang.T(Strings.rF(), Strings.rf()), OnExportClick, 90.0),
@@ -124,7 +124,7 @@ namespace RevitBridge
         }
 
         /// <summary>Builds one of the list cards (title + fill-height content) used in the middle row.</summary>
-        private Grid CreateListCard(string aa, UIElement ab)
+        private Grid CreateListCard(string title, UIElement content)
         {
             Grid grid = new Grid();
             grid.RowDefinitions.Add(new RowDefinition
@@ -135,10 +135,10 @@ namespace RevitBridge
             {
                 Height = new GridLength(1.0, GridUnitType.Star)
             });
-            TextBlock textBlock = dialog.CreateBodyText(aa, 11.5);
+            TextBlock textBlock = dialog.CreateBodyText(title, 11.5);
             textBlock.Margin = new Thickness(2.0, 0.0, 0.0, 4.0);
             grid.Children.Add(textBlock);
-            Border border = dialog.WrapInCard(ab);
+            Border border = dialog.WrapInCard(content);
             Grid.SetRow(border, 1);
             grid.Children.Add(border);
             return grid;
@@ -153,21 +153,21 @@ namespace RevitBridge
         }
 
         /// <summary>A group matches if its description or ANY of its element labels contains the keyword (case-insensitive).</summary>
-        private static bool MatchesFilter(WarningGroup aa, string ab)
+        private static bool MatchesFilter(WarningGroup group, string keyword)
         {
             // An empty keyword matches every group. The text is trimmed first, so a keyword of
             // only spaces also shows all groups.
-            if (ab.Length == 0)
+            if (keyword.Length == 0)
             {
                 return true;
             }
-            if (aa.Description.IndexOf(ab, StringComparison.OrdinalIgnoreCase) >= 0)
+            if (group.Description.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return true;
             }
             // Besides the description, a group also matches if any element label in any of its
             // occurrences contains the keyword.
-            return aa.Occurrences.Any((WarningOccurrence ac) => ac.Elements.Any((WarningElement ad) => ad.Label.IndexOf(ab, StringComparison.OrdinalIgnoreCase) >= 0));
+            return group.Occurrences.Any((WarningOccurrence occurrence) => occurrence.Elements.Any((WarningElement element) => element.Label.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0));
         }
 
         private void RefreshGroupList()
@@ -175,11 +175,11 @@ namespace RevitBridge
             // The old selection is kept by object reference. It is restored only if the same group
             // object is still in groups and still passes the filter.
             WarningGroup selected = (groupList.SelectedItem as ListBoxItem)?.Tag as WarningGroup;
-            string text = searchBox.Text.Trim();
+            string keyword = searchBox.Text.Trim();
             // Clearing and re-adding items can raise SelectionChanged, which already rebuilds the
             // occurrence list along the way.
             groupList.Items.Clear();
-            foreach (WarningGroup item2 in groups.Where((WarningGroup aa) => MatchesFilter(aa, text)))
+            foreach (WarningGroup group in groups.Where((WarningGroup candidate) => MatchesFilter(candidate, keyword)))
             {
                 Grid grid = new Grid
                 {
@@ -193,7 +193,7 @@ namespace RevitBridge
                 {
                     Width = GridLength.Auto
                 });
-                TextBlock content = dialog.CreateLabel(item2.Description, 12.0);
+                TextBlock content = dialog.CreateLabel(group.Description, 12.0);
                 Border border = new Border
                 {
                     CornerRadius = new CornerRadius(9.0),
@@ -202,27 +202,27 @@ namespace RevitBridge
                     VerticalAlignment = VerticalAlignment.Top,
                     Child = new TextBlock
                     {
-                        Text = item2.Occurrences.Count.ToString(),
+                        Text = group.Occurrences.Count.ToString(),
                         FontSize = 11.5,
                         FontWeight = FontWeights.SemiBold
                     }
                 };
                 // Resource references are resolved dynamically, so the count badge follows theme
                 // resource changes.
-                border.SetResourceReference(Border.BackgroundProperty, (object)Strings.rH());
-                ((TextBlock)border.Child).SetResourceReference(TextBlock.ForegroundProperty, (object)Strings.rh());
+                border.SetResourceReference(Border.BackgroundProperty, Strings.rH());
+                ((TextBlock)border.Child).SetResourceReference(TextBlock.ForegroundProperty, Strings.rh());
                 Grid.SetColumn(border, 1);
                 grid.Children.Add(content);
                 grid.Children.Add(border);
-                ListBoxItem item3 = new ListBoxItem
+                ListBoxItem listItem = new ListBoxItem
                 {
                     Content = grid,
-                    Tag = item2
+                    Tag = group
                 };
-                groupList.Items.Add(item3);
-                if (item2 == selected)
+                groupList.Items.Add(listItem);
+                if (group == selected)
                 {
-                    item3.IsSelected = true;
+                    listItem.IsSelected = true;
                 }
             }
             // If the previous group was filtered out or there was none, the first visible group is
@@ -243,26 +243,26 @@ namespace RevitBridge
             {
                 return;
             }
-            foreach (WarningOccurrence ab in group.Occurrences)
+            foreach (WarningOccurrence occurrence in group.Occurrences)
             {
-                StackPanel element = new StackPanel
+                StackPanel panel = new StackPanel
                 {
                     Margin = new Thickness(2.0, 3.0, 2.0, 3.0)
                 };
-                element.Children.Add(dialog.CreateBodyText(QUANOVIO.Shared.Lang.T(Strings.rI() + ab.Occurrence, Strings.ri() + ab.Occurrence), 11.0));
-                foreach (WarningElement fam in ab.Elements)
+                panel.Children.Add(dialog.CreateBodyText(QUANOVIO.Shared.Lang.T(Strings.rI() + occurrence.Occurrence, Strings.ri() + occurrence.Occurrence), 11.0));
+                foreach (WarningElement element in occurrence.Elements)
                 {
-                    TextBlock textBlock = dialog.CreateLabel(fam.Label, 12.0);
+                    TextBlock textBlock = dialog.CreateLabel(element.Label, 12.0);
                     // No wrapping plus an ellipsis keeps each element label on one line in the
                     // occurrence row.
                     textBlock.TextWrapping = TextWrapping.NoWrap;
                     textBlock.TextTrimming = TextTrimming.CharacterEllipsis;
-                    element.Children.Add(textBlock);
+                    panel.Children.Add(textBlock);
                 }
                 occurrenceList.Items.Add(new ListBoxItem
                 {
-                    Content = element,
-                    Tag = ab
+                    Content = panel,
+                    Tag = occurrence
                 });
             }
         }
@@ -271,7 +271,7 @@ namespace RevitBridge
         {
             // With no occurrence picked, the action falls back to every occurrence of the selected
             // group. With no group selected either, the list is empty.
-            List<WarningOccurrence> list = occurrenceList.SelectedItems.Cast<ListBoxItem>().Select((ListBoxItem aa) => (WarningOccurrence)aa.Tag).ToList();
+            List<WarningOccurrence> list = occurrenceList.SelectedItems.Cast<ListBoxItem>().Select((ListBoxItem item) => (WarningOccurrence)item.Tag).ToList();
             if (list.Count == 0)
             {
                 if (!(groupList.SelectedItem is ListBoxItem listBoxItem) || !(listBoxItem.Tag is WarningGroup group))
@@ -282,15 +282,15 @@ namespace RevitBridge
             }
             // One element can appear in several occurrences, so ids are de-duplicated. For
             // example, occurrences {10, 11} and {11, 12} give 10, 11, 12.
-            return list.SelectMany((WarningOccurrence ac) => ac.Elements.Select((WarningElement ad) => ad.ElementId)).Distinct().ToList();
+            return list.SelectMany((WarningOccurrence occurrence) => occurrence.Elements.Select((WarningElement element) => element.ElementId)).Distinct().ToList();
         }
 
-        private void RunAction(Func<UIApplication, IEnumerable<long>, int> aa)
+        private void RunAction(Func<UIApplication, IEnumerable<long>, int> action)
         {
             // The ids are taken now, when the user clicks. Selection changes made before the queue
             // runs do not affect this action.
-            var l = GetSelectedElementIds();
-            if (l.Count <= 0)
+            var ids = GetSelectedElementIds();
+            if (ids.Count <= 0)
             {
                 dialog.SetDetail(QUANOVIO.Shared.Lang.T(Strings.rJ(), Strings.rj()));
             }
@@ -299,12 +299,12 @@ namespace RevitBridge
                 // The action runs later on the queue, so Revit calls happen there and not on the
                 // WPF thread. If it throws, result stays 0 and the user sees the same "nothing
                 // affected" message as for an empty result.
-                queue.Post(delegate (UIApplication ab)
+                queue.Post(delegate (UIApplication app)
                 {
                     var result = 0;
                     try
                     {
-                        result = aa(ab, l);
+                        result = action(app, ids);
                     }
                     catch
                     {
@@ -347,13 +347,13 @@ namespace RevitBridge
             }
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.AppendLine(QUANOVIO.Shared.Lang.T(Strings.rM(), Strings.rm()));
-            foreach (WarningGroup item in groups)
+            foreach (WarningGroup group in groups)
             {
-                foreach (WarningOccurrence item2 in item.Occurrences)
+                foreach (WarningOccurrence occurrence in group.Occurrences)
                 {
                     // An occurrence with no elements still gets one row, using a placeholder
                     // element with ElementId 0.
-                    foreach (WarningElement item3 in item2.Elements.DefaultIfEmpty(new WarningElement
+                    foreach (WarningElement element in occurrence.Elements.DefaultIfEmpty(new WarningElement
                     {
                         CategoryName = Strings.p(),
                         ElementName = Strings.p()
@@ -361,7 +361,7 @@ namespace RevitBridge
                     {
                         // ElementId 0 comes only from that placeholder. It is written as the
                         // placeholder text instead of "0".
-                        stringBuilder.AppendLine(string.Join(Strings.T(), EscapeCsv(item.Description), item2.Occurrence.ToString(), item3.ElementId == 0 ? Strings.p() : item3.ElementId.ToString(), EscapeCsv(item3.CategoryName), EscapeCsv(item3.ElementName)));
+                        stringBuilder.AppendLine(string.Join(Strings.T(), EscapeCsv(group.Description), occurrence.Occurrence.ToString(), element.ElementId == 0 ? Strings.p() : element.ElementId.ToString(), EscapeCsv(element.CategoryName), EscapeCsv(element.ElementName)));
                     }
                 }
             }
@@ -378,13 +378,13 @@ namespace RevitBridge
             }
         }
 
-        private static string EscapeCsv(string aa)
+        private static string EscapeCsv(string field)
         {
             // A null field becomes the placeholder text, so the checks below never see null.
-            aa = aa ?? Strings.p();
+            field = field ?? Strings.p();
             // Only fields that contain a comma, a quote or a line break are wrapped. All other
             // fields pass through unchanged.
-            if (aa.IndexOfAny(new char[4]
+            if (field.IndexOfAny(new char[4]
             {
                 ',',
                 '"',
@@ -392,22 +392,22 @@ namespace RevitBridge
                 '\r'
             }) < 0)
             {
-                return aa;
+                return field;
             }
-            return Strings.aF() + aa.Replace(Strings.aF(), Strings.rO()) + Strings.aF();
+            return Strings.aF() + field.Replace(Strings.aF(), Strings.rO()) + Strings.aF();
         }
 
-        private void OnRefreshClick(object aa, RoutedEventArgs ab)
+        private void OnRefreshClick(object sender, RoutedEventArgs e)
         {
             RequestRefresh();
         }
 
-        private void OnSearchTextChanged(object aa, TextChangedEventArgs ab)
+        private void OnSearchTextChanged(object sender, TextChangedEventArgs e)
         {
             RefreshGroupList();
         }
 
-        private void OnGroupSelectionChanged(object aa, SelectionChangedEventArgs ab)
+        private void OnGroupSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             RefreshOccurrenceList();
         }
@@ -416,68 +416,68 @@ namespace RevitBridge
         /// This acts on the whole current selection, not only the clicked row. With nothing
         /// selected, it falls back to the entire group.
         /// </summary>
-        private void OnOccurrenceDoubleClick(object aa, MouseButtonEventArgs ab)
+        private void OnOccurrenceDoubleClick(object sender, MouseButtonEventArgs e)
         {
             RunAction(QUANOVIO.Shared.ElementActions.Show);
         }
 
-        private void OnSelectClick(object aa, RoutedEventArgs ab)
+        private void OnSelectClick(object sender, RoutedEventArgs e)
         {
             RunAction(QUANOVIO.Shared.ElementActions.Select);
         }
 
-        private void OnShowClick(object aa, RoutedEventArgs ab)
+        private void OnShowClick(object sender, RoutedEventArgs e)
         {
             RunAction(QUANOVIO.Shared.ElementActions.Show);
         }
 
-        private void OnIsolateClick(object aa, RoutedEventArgs ab)
+        private void OnIsolateClick(object sender, RoutedEventArgs e)
         {
             RunAction(QUANOVIO.Shared.ElementActions.Isolate);
         }
 
-        private void OnResetIsolateClick(object aa, RoutedEventArgs ab)
+        private void OnResetIsolateClick(object sender, RoutedEventArgs e)
         {
             // Resetting isolation needs no selected elements, so it is posted directly and shows
             // no result message.
             queue.Post(QUANOVIO.Shared.ElementActions.ResetIsolate);
         }
 
-        private void OnExportClick(object aa, RoutedEventArgs ab)
+        private void OnExportClick(object sender, RoutedEventArgs e)
         {
             ExportCsv();
         }
 
-        private void OnCloseClick(object aa, RoutedEventArgs ab)
+        private void OnCloseClick(object sender, RoutedEventArgs e)
         {
             Close();
         }
 
-        private void OnLoaded(object aa, RoutedEventArgs ab)
+        private void OnLoaded(object sender, RoutedEventArgs e)
         {
             RequestRefresh();
         }
 
-        private void OnClosed(object s, EventArgs aa)
+        private void OnClosed(object sender, EventArgs e)
         {
             // The window disposes the queue it was given, so that queue cannot be reused after
             // close.
             queue.Dispose();
         }
 
-        private void LoadWarnings(UIApplication aa)
+        private void LoadWarnings(UIApplication app)
         {
             // With no active document, list stays null and the title stays the placeholder. The UI
             // then shows an empty list and the no-document message.
-            Autodesk.Revit.DB.Document document = aa.ActiveUIDocument?.Document;
+            Autodesk.Revit.DB.Document document = app.ActiveUIDocument?.Document;
             List<WarningGroup> list = null;
-            string text = Strings.p();
+            string title = Strings.p();
             try
             {
                 if ((object)document != null)
                 {
                     list = WarningCollector.Collect(document);
-                    text = document.Title;
+                    title = document.Title;
                 }
             }
             catch
@@ -488,14 +488,14 @@ namespace RevitBridge
             Dispatcher.BeginInvoke((Action)delegate
             {
                 groups = list ?? new List<WarningGroup>();
-                dialog.TitleText.Text = Strings.ady() + ((text.Length > 0) ? (Strings.Bzb() + text) : Strings.p());
+                dialog.TitleText.Text = Strings.ady() + ((title.Length > 0) ? (Strings.Bzb() + title) : Strings.p());
                 RefreshGroupList();
                 // Total occurrences across all groups. For example, groups with 2, 5 and 1
                 // occurrences give 8.
-                var num = groups.Sum((WarningGroup aaa) => aaa.Occurrences.Count);
+                var occurrenceCount = groups.Sum((WarningGroup group) => group.Occurrences.Count);
                 // There are three outcomes: no document, a document without warnings, or a summary
                 // of the occurrence and group counts.
-                dialog.SetDetail(((object)document != null) ? ((num != 0) ? QUANOVIO.Shared.Lang.T(Strings.rI() + num + Strings.cba() + groups.Count + Strings.cbB(), num + Strings.cbb() + groups.Count + Strings.cbC()) : QUANOVIO.Shared.Lang.T(Strings.cbc(), Strings.cbD())) : QUANOVIO.Shared.Lang.T(Strings.anV(), Strings.cbd()));
+                dialog.SetDetail(((object)document != null) ? ((occurrenceCount != 0) ? QUANOVIO.Shared.Lang.T(Strings.rI() + occurrenceCount + Strings.cba() + groups.Count + Strings.cbB(), occurrenceCount + Strings.cbb() + groups.Count + Strings.cbC()) : QUANOVIO.Shared.Lang.T(Strings.cbc(), Strings.cbD())) : QUANOVIO.Shared.Lang.T(Strings.anV(), Strings.cbd()));
             });
         }
     }
