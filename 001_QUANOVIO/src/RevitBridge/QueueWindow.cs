@@ -345,7 +345,7 @@ internal sealed class QueueWindow : Window
 
         // Entries are ordered by value, largest first, and formatted with the same pattern as the
         // last request time.
-        var recent = _srv.documentActivity.OrderByDescending(kv => kv.Value).ToList();
+        var recent = _srv.clientActivity.OrderByDescending(kv => kv.Value).ToList();
         _detail.Text = recent.Count == 0
             ? (running ? Lang.T(Strings.qA(), Strings.qa()) : Strings.p())
             : Lang.T(Strings.QZ(), Strings.Qz()) + string.Join(Strings.Bz(),
@@ -416,7 +416,7 @@ internal sealed class QueueWindow : Window
     {
         try
         {
-            if (_srv.Running) _srv.Stop2();
+            if (_srv.Running) _srv.Stop();
             else _srv.Start();
             // A successful toggle clears any earlier error detail.
             _ui.SetDetail(Strings.p());

@@ -76,10 +76,10 @@ namespace RevitBridge
         public string lastMethod = Resources.Strings.p();
         // Per-client activity: client tag -> time of its latest request.
         // Concurrent because several clients can hit the server at once.
-        public readonly ConcurrentDictionary<string, DateTime> documentActivity = new ConcurrentDictionary<string, DateTime>();
+        public readonly ConcurrentDictionary<string, DateTime> clientActivity = new ConcurrentDictionary<string, DateTime>();
 
-        private RpcServer(QUANOVIO.Shared.RevitQueue aa) {
-            queue = aa;
+        private RpcServer(QUANOVIO.Shared.RevitQueue revitQueue) {
+            queue = revitQueue;
         }
 
         public bool Running => running;
@@ -101,7 +101,7 @@ namespace RevitBridge
             if (running) return;
 
             // Port is re-read from settings on each start, so a changed setting applies after
-            // Stop2 and Start.
+            // Stop and Start.
             Port = AppSettings.Port;
             listener = new TcpListener(IPAddress.Loopback, Port);
             listener.Start();
@@ -118,7 +118,7 @@ namespace RevitBridge
         /// <summary>
         /// Stop the listener and notify subscribers.
         /// </summary>
-        public void Stop2()
+        public void Stop()
         {
             // Cleared first so that when the stopped listener makes AcceptTcpClient throw,
             // AcceptLoop exits instead of retrying.
@@ -164,12 +164,12 @@ namespace RevitBridge
 
         // ----- HTTP + JSON-RPC handling -----
 
-        private void HandleClient(TcpClient aa) {
-            using (aa) {
+        private void HandleClient(TcpClient client) {
+            using (client) {
                 try {
                     // Bounds a connection that opens but never completes its request.
-                    aa.ReceiveTimeout = 30000;
-                    NetworkStream stream = aa.GetStream();
+                    client.ReceiveTimeout = 30000;
+                    NetworkStream stream = client.GetStream();
                     if (!TryReadRequest(stream, out string method, out string path, out Dictionary<string, string> headers, out byte[] body)) {
                         return;
                     }
@@ -254,17 +254,17 @@ namespace RevitBridge
             }
         }
 
-        private static bool TryReadRequest(Stream aa, out string ab, out string ac, out Dictionary<string, string> ad, out byte[] ae) {
-            ab = ac = null;
-            ae = new byte[0];
-            ad = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private static bool TryReadRequest(Stream stream, out string method, out string path, out Dictionary<string, string> headers, out byte[] body) {
+            method = path = null;
+            body = new byte[0];
+            headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
             MemoryStream headerBytes = new MemoryStream();
             int terminator = 0; // sequence match state for \r\n\r\n
             int current;
             // Reads one byte at a time so nothing past the blank line is consumed; the body is
             // then read from the same stream by its declared length.
-            while ((current = aa.ReadByte()) >= 0) {
+            while ((current = stream.ReadByte()) >= 0) {
                 headerBytes.WriteByte((byte)current);
                 // Tracks how much of CR LF CR LF has matched (0 to 4): CR advances from 0 or 2, LF
                 // from 1 or 3, and any other byte resets to 0. For example, bytes 13,10,13,10 step
@@ -298,22 +298,22 @@ namespace RevitBridge
                 return false;
             }
 
-            ab = requestLine[0].ToUpperInvariant();
-            ac = requestLine[1];
+            method = requestLine[0].ToUpperInvariant();
+            path = requestLine[1];
             // Starts after the request line. Trailing empty lines from the terminator and lines
             // with no name before the colon are skipped. A repeated header keeps its last value,
             // and names match case-insensitively.
             for (int i = 1; i < lines.Length; i++) {
                 int colon = lines[i].IndexOf(':');
                 if (colon > 0) {
-                    ad[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
+                    headers[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
                 }
             }
 
             string raw;
-            // A missing, non-numeric, zero or negative length means an empty body (ae stays
+            // A missing, non-numeric, zero or negative length means an empty body (body stays
             // zero-length), and the request is still accepted.
-            if (!ad.TryGetValue(Resources.Strings.lj(), out raw) || !int.TryParse(raw, out int length) || length <= 0) {
+            if (!headers.TryGetValue(Resources.Strings.lj(), out raw) || !int.TryParse(raw, out int length) || length <= 0) {
                 return true;
             }
 
@@ -322,12 +322,12 @@ namespace RevitBridge
                 return false;
             }
 
-            ae = new byte[length];
+            body = new byte[length];
             int total = 0;
             // Read may return fewer bytes than asked, so this loops until the body is full; 0
             // means the peer closed early.
             while (total < length) {
-                int read = aa.Read(ae, total, length - total);
+                int read = stream.Read(body, total, length - total);
                 if (read <= 0) {
                     return false;
                 }
@@ -338,9 +338,9 @@ namespace RevitBridge
             return true;
         }
 
-        private static void WriteResponse(Stream aa, int ab, string ac, string ad = "") {
+        private static void WriteResponse(Stream stream, int status, string content, string extraHeaders = "") {
             string reason;
-            switch (ab) {
+            switch (status) {
                 case 200:
                     reason = Resources.Strings.lM();
                     break;
@@ -362,35 +362,35 @@ namespace RevitBridge
             }
 
             // The length header counts UTF-8 bytes, not characters; "é" counts as 2.
-            byte[] body = ac == null ? new byte[0] : Encoding.UTF8.GetBytes(ac);
+            byte[] body = content == null ? new byte[0] : Encoding.UTF8.GetBytes(content);
             StringBuilder sb = new StringBuilder();
-            sb.Append(Resources.Strings.lm()).Append(ab).Append(' ').Append(reason).Append(Resources.Strings.gh());
-            if (ac != null) {
+            sb.Append(Resources.Strings.lm()).Append(status).Append(' ').Append(reason).Append(Resources.Strings.gh());
+            if (content != null) {
                 sb.Append(Resources.Strings.lN());
             }
 
             sb.Append(Resources.Strings.ln()).Append(body.Length).Append(Resources.Strings.gh());
-            sb.Append(ad);
+            sb.Append(extraHeaders);
             sb.Append(Resources.Strings.lO());
             byte[] data = Encoding.ASCII.GetBytes(sb.ToString());
-            aa.Write(data, 0, data.Length);
+            stream.Write(data, 0, data.Length);
             if (body.Length != 0) {
-                aa.Write(body, 0, body.Length);
+                stream.Write(body, 0, body.Length);
             }
 
-            aa.Flush();
+            stream.Flush();
         }
 
-        private JObject Dispatch(JObject aa) {
-            if (aa == null) {
+        private JObject Dispatch(JObject request) {
+            if (request == null) {
                 return MakeError(null, -32600, Resources.Strings.lo());
             }
 
-            JToken id = aa[Resources.Strings.LH()];
-            string method = (string)aa[Resources.Strings.lP()];
+            JToken id = request[Resources.Strings.LH()];
+            string method = (string)request[Resources.Strings.lP()];
             // Missing or non-object params become an empty object, so later lookups yield null
             // instead of throwing.
-            JObject par = aa[Resources.Strings.y()] as JObject ?? new JObject();
+            JObject par = request[Resources.Strings.y()] as JObject ?? new JObject();
 
             // An absent or JSON-null id marks a notification. Only error replies are suppressed
             // for it; a handled method still returns a result.
@@ -408,10 +408,10 @@ namespace RevitBridge
                 if (method == Resources.Strings.lQ()) {
                     // Protocol negotiation: echo the client's requested version
                     // if it is supported, otherwise offer our default.
-                    string cid = NormalizeClientTag((string)par[Resources.Strings.lS()]?[Resources.Strings.Lc()]);
+                    string clientTag = NormalizeClientTag((string)par[Resources.Strings.lS()]?[Resources.Strings.Lc()]);
                     // Activity is recorded only when the normalized tag is non-empty.
-                    if (cid.Length > 0) {
-                        documentActivity[cid] = DateTime.Now;
+                    if (clientTag.Length > 0) {
+                        clientActivity[clientTag] = DateTime.Now;
                         // Subscriber exceptions are swallowed so a failing handler cannot turn the
                         // call into an error.
                         try { stateChanged?.Invoke(); } catch { }
@@ -494,13 +494,13 @@ namespace RevitBridge
 
         // Client label from clientInfo.name. Order matters: the more specific
         // names are checked before the generic ones.
-        private static string NormalizeClientTag(string ab) {
-            if (string.IsNullOrWhiteSpace(ab)) {
+        private static string NormalizeClientTag(string clientName) {
+            if (string.IsNullOrWhiteSpace(clientName)) {
                 return Resources.Strings.p();
             }
 
             // Lower-casing makes the containment checks case-insensitive.
-            string clientNameLower = ab.ToLowerInvariant();
+            string clientNameLower = clientName.ToLowerInvariant();
             if (clientNameLower.Contains(Resources.Strings.lx())) {
                 return Resources.Strings.lY();
             }
@@ -525,27 +525,27 @@ namespace RevitBridge
             }
 
             // A name that matches nothing is returned trimmed, with its original case.
-            return ab.Trim();
+            return clientName.Trim();
         }
 
         /// <summary>
         /// The id is echoed unchanged and may be null.
         /// </summary>
-        private static JObject MakeResult(JToken aa, JObject ab) {
+        private static JObject MakeResult(JToken id, JObject result) {
             return new JObject {
                 [Resources.Strings.ME()] = Resources.Strings.Me(),
-                [Resources.Strings.LH()] = aa,
-                [Resources.Strings.MF()] = ab,
+                [Resources.Strings.LH()] = id,
+                [Resources.Strings.MF()] = result,
             };
         }
 
-        private static JObject MakeError(JToken aa, int ab, string ac) {
+        private static JObject MakeError(JToken id, int code, string message) {
             return new JObject {
                 [Resources.Strings.ME()] = Resources.Strings.Me(),
-                [Resources.Strings.LH()] = aa,
+                [Resources.Strings.LH()] = id,
                 [Resources.Strings.Lf()] = new JObject {
-                    [Resources.Strings.Mf()] = ab,
-                    [Resources.Strings.Ls()] = ac,
+                    [Resources.Strings.Mf()] = code,
+                    [Resources.Strings.Ls()] = message,
                 },
             };
         }

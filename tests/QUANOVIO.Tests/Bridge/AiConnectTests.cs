@@ -54,7 +54,7 @@ public class AiConnectTests
         }
         finally
         {
-            server.Stop2();
+            server.Stop();
         }
 
         Assert.False(server.Running);
@@ -73,7 +73,7 @@ public class AiConnectTests
         JObject reply = Rpc(new JObject { [S.LH()] = 1, [S.lP()] = S.lQ(), [S.y()] = new JObject { [S.ls()] = S.MH(), [S.lS()] = new JObject { [S.Lc()] = " Zed " } } });
         Assert.Equal(1, (int)reply[S.LH()]);
         Assert.Equal(S.MH(), (string)reply[S.MF()][S.ls()]);
-        Assert.True(RpcServer.GetInstance().documentActivity.ContainsKey("Zed"));
+        Assert.True(RpcServer.GetInstance().clientActivity.ContainsKey("Zed"));
 
         reply = Rpc(new JObject { [S.LH()] = 2, [S.lP()] = S.lQ(), [S.y()] = new JObject { [S.ls()] = "1999-01-01" } });
         Assert.Equal(S.Mg(), (string)reply[S.MF()][S.ls()]);

@@ -60,8 +60,8 @@ namespace QUANOVIO.AiConnect
 
         public static void Shutdown()
         {
-            // Each step has its own try, so a failing Stop2 never skips disposing the queue.
-            try { RpcServer.Instance?.Stop2(); } catch { }
+            // Each step has its own try, so a failing Stop never skips disposing the queue.
+            try { RpcServer.Instance?.Stop(); } catch { }
             try { revitQueue?.Dispose(); } catch { }
             revitQueue = null;
         }
