@@ -41,8 +41,8 @@ namespace QUANOVIO.AutoContour
 
             // 沒有等高線（例如只匯了建物）——退回整個資料集的範圍
             double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
-            bool anyField = false;
-            // Shared min/max accumulator for outlines and contours; anyField stays false only if
+            bool anyPoint = false;
+            // Shared min/max accumulator for outlines and contours; anyPoint stays false only if
             // neither list has a single point.
             Action<IEnumerable<SitePoint>> acc = pts =>
             {
@@ -50,13 +50,13 @@ namespace QUANOVIO.AutoContour
                 {
                     if (p.X < minX) minX = p.X; if (p.Y < minY) minY = p.Y;
                     if (p.X > maxX) maxX = p.X; if (p.Y > maxY) maxY = p.Y;
-                    anyField = true;
+                    anyPoint = true;
                 }
             };
             foreach (var b in set.Buildings) acc(b.Outline);
             foreach (var c in set.Contours) acc(c.Points);
             // With no points at all, the anchor is (0, 0) and coordinates pass through unshifted.
-            if (!anyField) { ax = 0; ay = 0; return; }
+            if (!anyPoint) { ax = 0; ay = 0; return; }
             ax = (minX + maxX) / 2.0; ay = (minY + maxY) / 2.0;
         }
 
@@ -171,11 +171,11 @@ namespace QUANOVIO.AutoContour
         }
 
         /// <summary>單棟建物 → Solid；把 X/Y 換算成 Revit ft。</summary>
-        private static Solid BuildingSolid(SiteBuilding b, SiteOptions opt, double ax, double ay, TerrainZ terrain, double stepHeightMeters)
+        private static Solid BuildingSolid(SiteBuilding b, SiteOptions opt, double ax, double ay, TerrainZ terrain, double stepHeight)
         {
             // Source units are scaled to metres first, then to feet; a non-positive scale means
             // the data is already in metres.
-            double unitScale = opt.UnitScale > 0 ? opt.UnitScale : 1.0;   // m → ft
+            double unitScale = opt.UnitScale > 0 ? opt.UnitScale : 1.0;   // source units → m
             double baseZ = 0;
             if (terrain != null && !terrain.IsEmpty)
             {
@@ -184,12 +184,12 @@ namespace QUANOVIO.AutoContour
                 foreach (var p in b.Outline) { cx += p.X; cy += p.Y; }
                 cx /= b.Outline.Count; cy /= b.Outline.Count;
                 // ZAt gives the nearest contour's elevation, not an interpolated one.
-                double zM = terrain.ZAt(cx, cy);
+                double groundZ = terrain.ZAt(cx, cy);
                 // Snap down to a step multiple, e.g. 12.7 with step 2.0 gives 12.0 and −0.3 gives
                 // −2.0.
-                if (stepHeightMeters > 0)
-                    zM = Math.Floor(zM / stepHeightMeters) * stepHeightMeters;
-                baseZ = (zM - 0.5) * unitScale * FeetPerMeter;
+                if (stepHeight > 0)
+                    groundZ = Math.Floor(groundZ / stepHeight) * stepHeight;
+                baseZ = (groundZ - 0.5) * unitScale * FeetPerMeter;
             }
 
             var loops = new List<CurveLoop>();
@@ -202,19 +202,19 @@ namespace QUANOVIO.AutoContour
             if (b.Holes != null)
                 foreach (var hole in b.Holes)
                 {
-                    var hl = LoopOf(hole, ax, ay, unitScale, baseZ);
-                    if (hl != null) loops.Add(hl);
+                    var holeLoop = LoopOf(hole, ax, ay, unitScale, baseZ);
+                    if (holeLoop != null) loops.Add(holeLoop);
                 }
 
-            double heightM = HeightOf(b, opt) + 0.5;
-            double heightFt = heightM * unitScale * FeetPerMeter;
+            double height = HeightOf(b, opt) + 0.5;
+            double heightFt = height * unitScale * FeetPerMeter;
             if (heightFt <= 1e-6) return null;   // 高度太小，不交給 Extrusion API
 
             return GeometryCreationUtilities.CreateExtrusionGeometry(loops, XYZ.BasisZ, heightFt);
         }
 
         /// <summary>輪廓多邊形 → Revit CurveLoop；過近的點合併，退化的輪廓回 null。</summary>
-        private static CurveLoop LoopOf(List<SitePoint> ring, double ax, double ay, double unitScale, double heightFt)
+        private static CurveLoop LoopOf(List<SitePoint> ring, double ax, double ay, double unitScale, double z)
         {
             var pts = new List<XYZ>();
             foreach (var p in ring)
@@ -222,7 +222,7 @@ namespace QUANOVIO.AutoContour
                 // 以定位原點為中心換算，避免遠離原點的大座標
                 double wx = (p.X - ax) * unitScale * FeetPerMeter;
                 double wy = (p.Y - ay) * unitScale * FeetPerMeter;
-                var v = new XYZ(wx, wy, heightFt);
+                var v = new XYZ(wx, wy, z);
                 // The 0.005 threshold is in feet, measured after scaling, and only against the
                 // previously kept point.
                 if (pts.Count > 0 && pts[pts.Count - 1].DistanceTo(v) < 0.005) continue;
