@@ -22,7 +22,7 @@ namespace QUANOVIO.SchedulePlus
             /// <summary>
             /// Runs the checks in a fixed order and stops at the first one that fails, so nothing
             /// is queued and no message is set. Jobs are queued only after the field check, the
-            /// name-clash choice and AddCellValues have all passed.
+            /// name-clash choice and ConfirmLoad have all passed.
             /// </summary>
             internal void Apply(List<CreateNativeScheduleHandler.ScheduleJob> jobs)
             {
@@ -58,7 +58,7 @@ namespace QUANOVIO.SchedulePlus
                     clash = choice.Value;
                 }
 
-                if (!Owner.AddCellValues(jobs))
+                if (!Owner.ConfirmLoad(jobs))
                     return;
 
                 // Once initialized, the owner's own queue takes the jobs. The handler setup below

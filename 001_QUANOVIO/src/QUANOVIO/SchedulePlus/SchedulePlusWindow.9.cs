@@ -16,20 +16,20 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        private void SelectCategoriesFromSchedules(Document d, List<ViewSchedule> csl)
+        private void SelectCategoriesFromSchedules(Document doc, List<ViewSchedule> schedules)
         {
             try
             {
                 var cats = new List<string>();
-                foreach (var csd in csl ?? new List<ViewSchedule>())
+                foreach (var schedule in schedules ?? new List<ViewSchedule>())
                 {
-                    ElementId ci = csd?.Definition != null ? csd.Definition.CategoryId : null;
-                    if (ci == null || ci == ElementId.InvalidElementId) continue;
-                    string cn = null;
+                    ElementId catId = schedule?.Definition != null ? schedule.Definition.CategoryId : null;
+                    if (catId == null || catId == ElementId.InvalidElementId) continue;
+                    string catName = null;
                     // A lookup that throws is treated like a missing category, and that schedule
                     // is skipped.
-                    try { var cr = Category.GetCategory(d, ci); cn = cr != null ? cr.Name : null; } catch { }
-                    if (!string.IsNullOrEmpty(cn) && !cats.Contains(cn)) cats.Add(cn);
+                    try { var category = Category.GetCategory(doc, catId); catName = category != null ? category.Name : null; } catch { }
+                    if (!string.IsNullOrEmpty(catName) && !cats.Contains(catName)) cats.Add(catName);
                 }
                 // With no resolvable category the current selection is left untouched.
                 if (cats.Count == 0) return;
@@ -48,10 +48,10 @@ namespace QUANOVIO.SchedulePlus
             if (names == null) return;
             try
             {
-                var pick = uiApplication?.ActiveUIDocument?.Document;
+                var doc = uiApplication?.ActiveUIDocument?.Document;
                 // Annotation categories are gathered before the names are merged. A failure there
                 // is ignored so the names are still added.
-                if (pick != null) CollectAnnotationCategories(pick);
+                if (doc != null) CollectAnnotationCategories(doc);
             }
             catch { }
             bool added = false;
@@ -68,9 +68,9 @@ namespace QUANOVIO.SchedulePlus
         }
         private int GetAlignment(string column)
         {
-            FieldFormat t;
+            FieldFormat format;
             // Returns -1 for a null column, no format map, no entry or a null entry.
-            return column != null && fieldFormats != null && fieldFormats.TryGetValue(column, out t) && t != null ? t.Alignment : -1;
+            return column != null && fieldFormats != null && fieldFormats.TryGetValue(column, out format) && format != null ? format.Alignment : -1;
         }
         /// <summary>
         /// Collects the elements of a schedule; falls back to all elements of its category when the schedule yields none.
@@ -78,7 +78,7 @@ namespace QUANOVIO.SchedulePlus
         private static List<Element> CollectScheduleElements(Document doc, ViewSchedule vs, out bool usedCategoryFallback)
         {
             usedCategoryFallback = false;
-            var out_ = new List<Element>();
+            var elements = new List<Element>();
             var cid = vs.Definition != null ? vs.Definition.CategoryId : null;
             bool hasCat = cid != null && cid != ElementId.InvalidElementId;
             try
@@ -86,15 +86,15 @@ namespace QUANOVIO.SchedulePlus
                 // Scoping the collector to the schedule view limits it to elements the schedule
                 // shows. A failure here leaves the list empty, which sends control to the category
                 // fallback.
-                var col = new FilteredElementCollector(doc, vs.Id).WhereElementIsNotElementType();
-                if (hasCat) col = col.OfCategoryId(cid);
-                out_ = col.ToElements().ToList();
+                var collector = new FilteredElementCollector(doc, vs.Id).WhereElementIsNotElementType();
+                if (hasCat) collector = collector.OfCategoryId(cid);
+                elements = collector.ToElements().ToList();
             }
             catch { }
             // A schedule with no category collects every element in the view, including link
             // instances; those are dropped so only the elements themselves remain.
-            if (!hasCat && out_.Count > 0) out_ = out_.Where(e2 => !(e2 is RevitLinkInstance)).ToList();
-            if (out_.Count > 0) return out_;
+            if (!hasCat && elements.Count > 0) elements = elements.Where(e => !(e is RevitLinkInstance)).ToList();
+            if (elements.Count > 0) return elements;
             // The flag is set whenever the view-scoped collection is empty or threw. For a
             // schedule without a category the fallback finds nothing, so the result stays empty
             // with the flag still true.
@@ -102,16 +102,16 @@ namespace QUANOVIO.SchedulePlus
             try
             {
                 if (hasCat)
-                    out_ = new FilteredElementCollector(doc).OfCategoryId(cid).WhereElementIsNotElementType().ToElements().ToList();
+                    elements = new FilteredElementCollector(doc).OfCategoryId(cid).WhereElementIsNotElementType().ToElements().ToList();
             }
             catch { }
-            return out_;
+            return elements;
         }
         private static int GetRowCount(ViewSchedule vs)
         {
             // Only body rows are counted. Zero is returned both for an empty body and for a
             // failure.
-            try { var sd = vs.GetTableData().GetSectionData(SectionType.Body); return sd != null ? sd.NumberOfRows : 0; }
+            try { var body = vs.GetTableData().GetSectionData(SectionType.Body); return body != null ? body.NumberOfRows : 0; }
             catch { return 0; }
         }
         private static bool IncludesLinkedFiles(ViewSchedule vs)
@@ -124,7 +124,7 @@ namespace QUANOVIO.SchedulePlus
         /// Collect rows from linked documents for the schedule's category, keeping the host link instance.
         /// </summary>
         private int AddScheduleElements(Document doc, ViewSchedule vs, List<string> catNames,
-                                        HashSet<string> addedKeys, ScheduleFilterEvaluator ev)
+                                        HashSet<string> addedKeys, ScheduleFilterEvaluator evaluator)
         {
             int added = 0;
             try
@@ -132,20 +132,20 @@ namespace QUANOVIO.SchedulePlus
                 var cid = vs.Definition != null ? vs.Definition.CategoryId : null;
                 if (cid == null || cid == ElementId.InvalidElementId) return 0;
 
-                foreach (var lr in QUANOVIO.Shared.LinkTree.Collect(doc, null))
+                foreach (var link in QUANOVIO.Shared.LinkTree.Collect(doc, null))
                 {
-                    var ld = lr.Document;
-                    if (ld == null) continue;
-                    var gate = GetRemappedGate(ld);
-                    RecordClosedWorksets(ld, lr.Name);
-                    long hostId = ToLong(lr.HostInstanceId);
-                    string linkName = lr.Name;
-                    var lels = FilterByPhase(gate, new FilteredElementCollector(ld)
+                    var linkDoc = link.Document;
+                    if (linkDoc == null) continue;
+                    var gate = GetRemappedGate(linkDoc);
+                    RecordClosedWorksets(linkDoc, link.Name);
+                    long hostId = ToLong(link.HostInstanceId);
+                    string linkName = link.Name;
+                    var linkElements = FilterByPhase(gate, new FilteredElementCollector(linkDoc)
                         .OfCategoryId(cid).WhereElementIsNotElementType().ToElements(), linkName);
-                    foreach (var elem in lels)
+                    foreach (var elem in linkElements)
                     {
                         if (elem == null || !elem.IsValidObject) continue;
-                        if (ev != null && !ev.Pass(elem)) continue;
+                        if (evaluator != null && !evaluator.Pass(elem)) continue;
                         // The key joins the host link instance id with the element id, for example
                         // "12345|678". The same element reached through two link instances gives
                         // two rows, while a repeat through one instance is skipped. addedKeys
@@ -163,10 +163,10 @@ namespace QUANOVIO.SchedulePlus
             // already added stay.
             return added;
         }
-        private static void ApplyButtonBrush(System.Windows.Controls.Button b, bool on)
+        private static void ApplyButtonBrush(System.Windows.Controls.Button button, bool on)
         {
-            if (b == null) return;
-            b.Background = on ? activeBrush2 : inactiveBrush2;
+            if (button == null) return;
+            button.Background = on ? activeBrush2 : inactiveBrush2;
         }
 
         private List<ScheduleConfig> LoadProfileConfigs()
@@ -186,11 +186,11 @@ namespace QUANOVIO.SchedulePlus
                 // No entry names means the whole file is used.
                 if (names == null || names.Count == 0) return all;
                 var want = new HashSet<string>(names, StringComparer.OrdinalIgnoreCase);
-                var sel = all.Where(s => !string.IsNullOrEmpty(s.Name) && want.Contains(s.Name)).ToList();
+                var picked = all.Where(s => !string.IsNullOrEmpty(s.Name) && want.Contains(s.Name)).ToList();
                 // If none of the requested entries match, the whole file is returned rather than
                 // nothing. For example, entries {"A"} against a file holding "B" and "C" returns
                 // both.
-                return sel.Count > 0 ? sel : all;
+                return picked.Count > 0 ? picked : all;
             }
             catch { return null; }
         }
@@ -231,16 +231,16 @@ namespace QUANOVIO.SchedulePlus
                 // Profile-driven mode needs initialization, a profile or profile-file source, and
                 // at least one effective entry. MTO mode then comes from the plan; otherwise it
                 // follows the active tab.
-                bool mto = isInitialized
+                bool profileMode = isInitialized
                            && (reservationPlan.LoadSource == ReservationPlan.LoadSourceKind.Profile
                                || reservationPlan.LoadSource == ReservationPlan.LoadSourceKind.ProfileFile)
                            && reservationPlan.EffectiveProfileEntries.Count > 0;
-                bool isMtoMode = mto
+                bool isMtoMode = profileMode
                     ? reservationPlan.LoadIsMto
                     : IsLiveTabActive();
                 // Outside profile mode one job is always added, so an empty job list is only
                 // possible in profile mode with no matching names.
-                if (!mto)
+                if (!profileMode)
                     jobs.Add(new GroupBucket
                     {
                         Header = isMtoMode ? QUANOVIO.Shared.Lang.T("📘 MTO 다중 스케줄 파일", "📘 MTO multi schedule file") : QUANOVIO.Shared.Lang.T("📗 프로필 다중 스케줄 파일", "📗 Profile multi schedule file"),
@@ -248,21 +248,21 @@ namespace QUANOVIO.SchedulePlus
                         IncludedNames = GetCategoryNames(isMtoMode),
                         ExcludedNames = GetParameterNames(isMtoMode)
                     });
-                var ycs = LoadProfileConfigs();
+                var fileConfigs = LoadProfileConfigs();
                 // Configs read from the profile file take precedence over scheduleConfigs, and
                 // each header records which of the two was used.
-                var src = ycs ?? scheduleConfigs;
-                if (mto && src != null)
+                var configs = fileConfigs ?? scheduleConfigs;
+                if (profileMode && configs != null)
                 {
-                    var ex = new HashSet<string>(reservationPlan.EffectiveProfileEntries, StringComparer.OrdinalIgnoreCase);
-                    src = src.Where(sc => !string.IsNullOrEmpty(sc.Name) && ex.Contains(sc.Name)).ToList();
+                    var wanted = new HashSet<string>(reservationPlan.EffectiveProfileEntries, StringComparer.OrdinalIgnoreCase);
+                    configs = configs.Where(sc => !string.IsNullOrEmpty(sc.Name) && wanted.Contains(sc.Name)).ToList();
                 }
-                if (src != null)
+                if (configs != null)
                 {
-                    foreach (var sc in src.Where(q => !string.IsNullOrEmpty(q.Name)))
+                    foreach (var sc in configs.Where(config => !string.IsNullOrEmpty(config.Name)))
                         jobs.Add(new GroupBucket
                         {
-                            Header = sc.Name + "#" + (ycs != null ? QUANOVIO.Shared.Lang.T("프로필", "Profile") : QUANOVIO.Shared.Lang.T("구버전", "Legacy")) + "변경사항",
+                            Header = sc.Name + "#" + (fileConfigs != null ? QUANOVIO.Shared.Lang.T("프로필", "Profile") : QUANOVIO.Shared.Lang.T("구버전", "Legacy")) + "변경사항",
                             Label = sc.Name,
                             IncludedNames = (isMtoMode ? sc.SelectedMtoCategories : sc.SelectedCategories) ?? new List<string>(),
                             ExcludedNames = isMtoMode ? MergeWithDefaultColumns(sc.SelectedMtoParameters) : (sc.SelectedParameters ?? new List<string>())
@@ -278,7 +278,7 @@ namespace QUANOVIO.SchedulePlus
                     ? reservationPlan.EffectiveProfileEntries
                     : new List<string>();
 
-                ShowSourceSelectionDialog(jobs, allNames, mto,
+                ShowSourceSelectionDialog(jobs, allNames, profileMode,
                     selected =>
                     {
                         // The handler is called with null sender and arguments, and only after the
@@ -298,14 +298,14 @@ namespace QUANOVIO.SchedulePlus
             try { if (scheduleTable != null && scheduleTable.Columns.Contains("Selected")) foreach (DataRow r in scheduleTable.Rows) if (r["Selected"] is bool b && b) n++; } catch { }
             return n;
         }
-        private bool AddCellValues(List<CreateNativeScheduleHandler.ScheduleJob> jobs)
+        private bool ConfirmLoad(List<CreateNativeScheduleHandler.ScheduleJob> jobs)
         {
             try
             {
                 // With no issue elements the load proceeds without asking.
                 if (issueElements == null || issueElements.Count == 0) return true;
                 int duplicateCount = scheduleTable != null ? scheduleTable.Rows.Count : 0;
-                int needCount = AddParameterNames(jobs);
+                int needCount = EstimateElementCount(jobs);
                 string msgBase;
                 // A zero estimate also arises when no document or no categories are found, so the
                 // shorter message is shown then.
@@ -313,8 +313,8 @@ namespace QUANOVIO.SchedulePlus
                     msgBase = QUANOVIO.Shared.Lang.T($"Checked schedules: {duplicateCount}.", $"Checked {duplicateCount} duplicate item(s).");
                 else
                     msgBase = QUANOVIO.Shared.Lang.T($"Checked duplicate items: {duplicateCount}, load targets: {needCount}.", $"Checked {duplicateCount} duplicate item(s), {needCount} schedule instance(s) to load.");
-                var r = Msg.Show(this, QUANOVIO.Shared.Lang.T(msgBase + "\nContinue?", msgBase + "\nDo you want to load Native Schedules now?"), QUANOVIO.Shared.Lang.T("복제 진행", "Load Native Schedules"), MessageBoxButton.OKCancel, MessageBoxImage.Warning);
-                return r == MessageBoxResult.OK;
+                var answer = Msg.Show(this, QUANOVIO.Shared.Lang.T(msgBase + "\nContinue?", msgBase + "\nDo you want to load Native Schedules now?"), QUANOVIO.Shared.Lang.T("복제 진행", "Load Native Schedules"), MessageBoxButton.OKCancel, MessageBoxImage.Warning);
+                return answer == MessageBoxResult.OK;
             }
             catch { }
             // Any exception defaults to proceeding.
@@ -324,7 +324,7 @@ namespace QUANOVIO.SchedulePlus
         /// Estimate how many elements the pending jobs will cover
         /// (sum of element counts per target category).
         /// </summary>
-        private int AddParameterNames(List<CreateNativeScheduleHandler.ScheduleJob> jobs)
+        private int EstimateElementCount(List<CreateNativeScheduleHandler.ScheduleJob> jobs)
         {
             try
             {
@@ -384,7 +384,7 @@ namespace QUANOVIO.SchedulePlus
         {
             if (string.IsNullOrWhiteSpace(log)) return string.Empty;
             int instances = 0;
-            var newSchFallback = new List<string>();
+            var newScheduleNames = new List<string>();
             bool noSchedules = false;
             // Splitting on '\n' leaves any '\r', which Trim removes.
             foreach (string raw in log.Split('\n'))
@@ -411,9 +411,9 @@ namespace QUANOVIO.SchedulePlus
                 }
                 if (i >= 0)
                 {
-                    string frag = t.Substring(i);
-                    int col = frag.IndexOf(':');
-                    if (col >= 0) newSchFallback.Add(frag.Substring(col + 1).Trim());
+                    string marker = t.Substring(i);
+                    int colon = marker.IndexOf(':');
+                    if (colon >= 0) newScheduleNames.Add(marker.Substring(colon + 1).Trim());
                     continue;
                 }
                 if (t.Contains("스케줄 생성 결과가 없습니다")) noSchedules = true;
@@ -421,8 +421,8 @@ namespace QUANOVIO.SchedulePlus
             // Priority is fixed: the no-result marker wins over new schedule names, and names win
             // over the instance total, even when all three appear.
             if (noSchedules) return QUANOVIO.Shared.Lang.T("로드 결과 없음", "No schedule loaded");
-            if (newSchFallback.Count > 0)
-                return QUANOVIO.Shared.Lang.T("새 스케줄: " + string.Join(", ", newSchFallback.Distinct()), "New schedules: " + string.Join(", ", newSchFallback.Distinct()));
+            if (newScheduleNames.Count > 0)
+                return QUANOVIO.Shared.Lang.T("새 스케줄: " + string.Join(", ", newScheduleNames.Distinct()), "New schedules: " + string.Join(", ", newScheduleNames.Distinct()));
             if (instances > 0)
                 return QUANOVIO.Shared.Lang.T($"로드된 인스턴스 {instances}개", $"Loaded {instances} instance(s)");
             return QUANOVIO.Shared.Lang.T("결과 요약 없음", "No result summary");
@@ -435,46 +435,46 @@ namespace QUANOVIO.SchedulePlus
             // Empty or whitespace input, including null, is returned as is.
             if (string.IsNullOrWhiteSpace(log)) return log;
             var filtered = new List<string>();
-            bool skipParamLines = false;
+            bool inParamBlock = false;
             foreach (string raw in log.Split('\n'))
             {
                 string line = raw.TrimEnd();
-                string tL = line.TrimStart();
+                string trimmed = line.TrimStart();
                 // The header opens a block. Every following line is kept as is until the first
                 // blank line, and a blank line is inserted before the header to separate it.
-                if (tL.StartsWith("파라미터 결과"))
+                if (trimmed.StartsWith("파라미터 결과"))
                 {
-                    skipParamLines = true;
+                    inParamBlock = true;
                     filtered.Add(string.Empty);
                     filtered.Add(line);
                     continue;
                 }
-                if (skipParamLines)
+                if (inParamBlock)
                 {
                     // The blank line that ends the block is itself dropped.
-                    if (tL.Length == 0) { skipParamLines = false; continue; }
+                    if (trimmed.Length == 0) { inParamBlock = false; continue; }
                     filtered.Add(line);
                     continue;
                 }
-                if (tL.StartsWith("[오류"))
+                if (trimmed.StartsWith("[오류"))
                 {
                     filtered.Add(line);
                     continue;
                 }
                 // This test precedes the category test, so a line carrying both markers is
                 // bulleted only once.
-                if (tL.Contains("파라미터 이름:"))
+                if (trimmed.Contains("파라미터 이름:"))
                 {
-                    filtered.Add("   • " + tL);
+                    filtered.Add("   • " + trimmed);
                     continue;
                 }
-                if (tL.Contains("카테고리:") || tL.Contains("ParameterGroup="))
+                if (trimmed.Contains("카테고리:") || trimmed.Contains("ParameterGroup="))
                 {
-                    filtered.Add("   • " + tL);
+                    filtered.Add("   • " + trimmed);
                 }
             }
-            string j = string.Join(Environment.NewLine, filtered).Trim();
-            if (!string.IsNullOrEmpty(j)) return j;
+            string joined = string.Join(Environment.NewLine, filtered).Trim();
+            if (!string.IsNullOrEmpty(joined)) return joined;
             // When no line matches any rule, the full log is returned unchanged.
             return log;
         }
