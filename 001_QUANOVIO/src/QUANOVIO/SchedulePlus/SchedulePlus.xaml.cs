@@ -292,7 +292,7 @@ namespace QUANOVIO.SchedulePlus
                 filterSuspended = !merged;
                 ApplyFilter(table);
 
-                int activeFilters = filterRows == null ? 0 : filterRows.Count(fra => !fra.IsEmpty);
+                int activeFilters = filterRows == null ? 0 : filterRows.Count(filter => !filter.IsEmpty);
 
                 var grid = isScheduleTab ? MainGrid : SecondaryGrid;
                 // Clearing ItemsSource first makes the grid rebind. After a merge the view is the
@@ -336,7 +336,7 @@ namespace QUANOVIO.SchedulePlus
             }
             finally
             {
-                System.Windows.Input.Mouse.OverrideCursor = null;
+                Mouse.OverrideCursor = null;
                 // Set to false rather than restored. ImportExcelSheets restores its own saved
                 // value afterwards.
                 isBusy2 = false;
@@ -417,27 +417,27 @@ namespace QUANOVIO.SchedulePlus
             return snapshot;
         }
 
-        private static bool ValuesEqual(string ba, string bb)
+        private static bool ValuesEqual(string left, string right)
         {
-            ba = (ba ?? string.Empty).Trim();
-            bb = (bb ?? string.Empty).Trim();
-            if (string.Equals(ba, bb, StringComparison.Ordinal)) return true;
+            left = (left ?? string.Empty).Trim();
+            right = (right ?? string.Empty).Trim();
+            if (string.Equals(left, right, StringComparison.Ordinal)) return true;
 
-            if (TryParseLeadingNumber(ba, out var bc) && TryParseLeadingNumber(bb, out var bd))
+            if (TryParseLeadingNumber(left, out var leftValue) && TryParseLeadingNumber(right, out var rightValue))
             {
                 // Both values are rounded to the shorter of the two decimal counts, capped at 15
                 // because Math.Round rejects more digits. "2.50" and "2.5" both round to 2.5 at
                 // one place and match. "3" and "3.4" both round to 3 at zero places and also
                 // match. "2" and "2.5" round AwayFromZero to 2 and 3, so they fall through to the
                 // next check. A decimal comma counts as a dot, so "2,5" and "2,6" keep one place.
-                int be = System.Math.Min(CountDecimals(ba.Replace(',', '.')), CountDecimals(bb.Replace(',', '.')));
-                double bf = Math.Round(bc, Math.Min(be, 15), MidpointRounding.AwayFromZero);
-                double bg = Math.Round(bd, Math.Min(be, 15), MidpointRounding.AwayFromZero);
-                if (bf == bg) return true;
+                int places = Math.Min(CountDecimals(left.Replace(',', '.')), CountDecimals(right.Replace(',', '.')));
+                double leftRounded = Math.Round(leftValue, Math.Min(places, 15), MidpointRounding.AwayFromZero);
+                double rightRounded = Math.Round(rightValue, Math.Min(places, 15), MidpointRounding.AwayFromZero);
+                if (leftRounded == rightRounded) return true;
                 // The relative tolerance is 1e-9 with a floor of 1, so values near zero get an
                 // absolute 1e-9. Around 5,000,000 the allowed difference is 0.005.
-                double tolerance = Math.Max(1.0, Math.Max(Math.Abs(bc), Math.Abs(bd)));
-                return Math.Abs(bc - bd) <= tolerance * 1e-9;
+                double tolerance = Math.Max(1.0, Math.Max(Math.Abs(leftValue), Math.Abs(rightValue)));
+                return Math.Abs(leftValue - rightValue) <= tolerance * 1e-9;
             }
 
             return false;
