@@ -35,15 +35,15 @@ namespace QUANOVIO.ParameterFill.Handlers
                     var isDxf = pick.FilePath.EndsWith(".dxf", StringComparison.OrdinalIgnoreCase);
                     // Only a .dxf extension selects the DXF reader; every other file is parsed as
                     // DWG.
-                    var doc = isDxf ? DxfReader.Read(fs, null) : (ACadSharp.CadDocument)DwgReader.Read(fs, null);
+                    var doc = isDxf ? DxfReader.Read(fs, null) : DwgReader.Read(fs, null);
                     foreach (var e in doc.Entities)
                     {
                         total++;
                         if (e is Insert) inserts++;
-                        short ci0 = ECol(e);
+                        short entityColor = ECol(e);
                         // The colour histogram covers top-level entities only, not the contents of
                         // blocks.
-                        colorCount[ci0] = colorCount.TryGetValue(ci0, out var prev0) ? prev0 + 1 : 1;
+                        colorCount[entityColor] = colorCount.TryGetValue(entityColor, out var count) ? count + 1 : 1;
                         Walk(e, textColor, raw, ref collected, null, null);
                     }
                 }
@@ -74,16 +74,16 @@ namespace QUANOVIO.ParameterFill.Handlers
         }
 
         // --- AUTO-DETEKCE ŠKÁLY + ORIENTACE --- (2 varianty transformace × 7 měřítek; při 90 % textů uvnitř beze změny)
-        static string AutoFit(CadPick p, List<XYZ> raws)
+        static string AutoFit(CadPick p, List<XYZ> points)
         {
             try
             {
-                var bb = p?.Bounds; if (bb == null || raws == null || raws.Count == 0 || p.Transform == null) return "";
+                var bb = p?.Bounds; if (bb == null || points == null || points.Count == 0 || p.Transform == null) return "";
                 // Example: bounds of 100 × 60 give a pad of 6 on every side.
                 double pad = Math.Max(bb.Max.X - bb.Min.X, bb.Max.Y - bb.Min.Y) * 0.05 + 1;
                 double minX = bb.Min.X - pad, maxX = bb.Max.X + pad, minY = bb.Min.Y - pad, maxY = bb.Max.Y + pad;
                 // max 400 textů (výkon u velkých souborů s tisíci textů).
-                var sample = raws.Count > 400 ? raws.Where((_, i) => i % (raws.Count / 400 + 1) == 0).ToList() : raws;
+                var sample = points.Count > 400 ? points.Where((_, i) => i % (points.Count / 400 + 1) == 0).ToList() : points;
                 Func<Transform, double, double> score = (tr, k) => {
                     int hit = 0;
                     foreach (var r in sample)
@@ -110,23 +110,23 @@ namespace QUANOVIO.ParameterFill.Handlers
                 rt.BasisX = t0.BasisX.GetLength() > 1e-9 ? t0.BasisX.Normalize() : XYZ.BasisX;
                 rt.BasisY = t0.BasisY.GetLength() > 1e-9 ? t0.BasisY.Normalize() : XYZ.BasisY;
                 rt.BasisZ = t0.BasisZ.GetLength() > 1e-9 ? t0.BasisZ.Normalize() : XYZ.BasisZ;
-                Transform bestT = t0; double bestK = u, bs = cur;
+                Transform bestT = t0; double bestK = u, bestScore = cur;
                 foreach (var cand in new[] { t0, rt })
                     foreach (var s in new[] { u, 1.0, 10.0, 100.0, 1000.0, 25.4, 304.8 })
                     {
-                        double sc = score(cand, s);
+                        double candScore = score(cand, s);
                         // Strictly better scores only, so on a tie the earlier choice is kept: t0
                         // before rt, and u before the fixed scales.
-                        if (sc > bs + 1e-9) { bs = sc; bestT = cand; bestK = s; }
+                        if (candScore > bestScore + 1e-9) { bestScore = candScore; bestT = cand; bestK = s; }
                     }
 
                 // A candidate is adopted only if it gains more than 20 percentage points. Example:
                 // at 50 % the best must exceed 70 %.
-                if (bs <= cur + 0.2) return ""; // rozdíl zanedbatelný – nech jak je
+                if (bestScore <= cur + 0.2) return ""; // rozdíl zanedbatelný – nech jak je
                 // Writes the fitted values back into pick, so later conversions from the same
                 // pick, ReadBoundaries included, use them.
                 p.Transform = bestT; p.MmPerUnit = bestK;
-                return bestT == rt ? Lang.T($"Referenční orientace DWG ↔ Revit: skóre {cur:0%}→{bs:0%}, měřítko {bestK:0.######}, natočení +90/180/270.", $"DWG-to-Revit reference orientation: score {cur:0%}→{bs:0%}, scale {bestK:0.######}, rotation +90/180/270.") : Lang.T($"Referenční orientace DWG ↔ Revit: skóre {cur:0%}→{bs:0%}, měřítko {bestK:0.######}.", $"DWG-to-Revit reference orientation: score {cur:0%}→{bs:0%}, scale {bestK:0.######}.");
+                return bestT == rt ? Lang.T($"Referenční orientace DWG ↔ Revit: skóre {cur:0%}→{bestScore:0%}, měřítko {bestK:0.######}, natočení +90/180/270.", $"DWG-to-Revit reference orientation: score {cur:0%}→{bestScore:0%}, scale {bestK:0.######}, rotation +90/180/270.") : Lang.T($"Referenční orientace DWG ↔ Revit: skóre {cur:0%}→{bestScore:0%}, měřítko {bestK:0.######}.", $"DWG-to-Revit reference orientation: score {cur:0%}→{bestScore:0%}, scale {bestK:0.######}.");
             }
             catch { return ""; }
         }
@@ -145,7 +145,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                 using (var fs = new FileStream(pick.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     var isDxf = pick.FilePath.EndsWith(".dxf", StringComparison.OrdinalIgnoreCase);
-                    var doc = isDxf ? DxfReader.Read(fs, null) : (ACadSharp.CadDocument)DwgReader.Read(fs, null);
+                    var doc = isDxf ? DxfReader.Read(fs, null) : DwgReader.Read(fs, null);
                     foreach (var e in doc.Entities) WalkHatch(e, color, raw, ref closedSeen, null, null);
                 }
             }
@@ -175,24 +175,24 @@ namespace QUANOVIO.ParameterFill.Handlers
             if (e == null || CadLayers.Hidden(e, parentColor != null)) return;
             if (e is Insert ins)
             {
-                short nextP = parentColor ?? ECol(ins);
+                short nextParent = parentColor ?? ECol(ins);
                 Func<XYZ, XYZ> fn = MapFn(ins, mapIn);
-                try { var br = ins.Block; if (br != null) foreach (var sub in br.Entities) WalkHatch(sub, color, closed, ref closedSeen, nextP, fn); } catch { }
+                try { var block = ins.Block; if (block != null) foreach (var sub in block.Entities) WalkHatch(sub, color, closed, ref closedSeen, nextParent, fn); } catch { }
                 return;
             }
             if ((parentColor ?? ECol(e)) != color) return; // jiná barva
             List<XYZ> pts = null;
-            bool closed2 = false;
+            bool isClosed = false;
             try
             {
                 if (e is LwPolyline lp)
                 {
                     var verts = lp.Vertices.ToList();
-                    closed2 = lp.IsClosed;
+                    isClosed = lp.IsClosed;
                     pts = new List<XYZ>();
                     // A closed polyline also has a segment from the last vertex back to vertex 0,
                     // so its last bulge is used. An open one has no segment after its last vertex.
-                    int segLimit = closed2 ? verts.Count : verts.Count - 1; // u otevřené polyčáry nemá poslední vrchol navazující segment
+                    int segLimit = isClosed ? verts.Count : verts.Count - 1; // u otevřené polyčáry nemá poslední vrchol navazující segment
                     for (int vi = 0; vi < verts.Count; vi++)
                     {
                         var pt = verts[vi].Location;
@@ -231,25 +231,25 @@ namespace QUANOVIO.ParameterFill.Handlers
                 else if (e is Polyline2D pl)
                 {
                     pts = pl.Vertices.Select(v => new XYZ(v.Location.X, v.Location.Y, 0)).ToList();
-                    closed2 = pl.IsClosed;
+                    isClosed = pl.IsClosed;
                 }
             }
             catch { return; }
             if (pts == null) return;
             // otevřená polyčára, jejíž konec leží téměř v prvním bodě, se bere jako uzavřená.
-            if (!closed2 && pts.Count >= 3)
+            if (!isClosed && pts.Count >= 3)
             {
                 double minX = pts.Min(p => p.X), maxX = pts.Max(p => p.X), minY = pts.Min(p => p.Y), maxY = pts.Max(p => p.Y);
                 double diag = Math.Sqrt((maxX - minX) * (maxX - minX) + (maxY - minY) * (maxY - minY));
                 // Example: a 10 × 10 outline has a diagonal of about 14.14, so an end gap up to
                 // about 0.28 still counts as closed. The test runs in block-local units, before
                 // mapIn is applied.
-                if (diag > 0 && pts[0].DistanceTo(pts[pts.Count - 1]) <= diag * 0.02) closed2 = true; // uzávěr < 2 % diagonály
+                if (diag > 0 && pts[0].DistanceTo(pts[pts.Count - 1]) <= diag * 0.02) isClosed = true; // uzávěr < 2 % diagonály
             }
             // Drops a repeated closing vertex so the polygon has no zero-length edge. Such a shape
             // counts as closed even if the flag was off.
-            if (pts.Count >= 2 && pts[0].DistanceTo(pts[pts.Count - 1]) < 1e-6) { pts.RemoveAt(pts.Count - 1); closed2 = true; }
-            if (!closed2) return; // otevřené tvary ignorujeme
+            if (pts.Count >= 2 && pts[0].DistanceTo(pts[pts.Count - 1]) < 1e-6) { pts.RemoveAt(pts.Count - 1); isClosed = true; }
+            if (!isClosed) return; // otevřené tvary ignorujeme
             // Counts every closed shape, including ones rejected just below for having fewer than
             // 3 vertices.
             closedSeen++;
@@ -270,9 +270,9 @@ namespace QUANOVIO.ParameterFill.Handlers
                 Func<XYZ, XYZ> fn = MapFn(ins, mapIn);
                 try
                 {
-                    var br = ins.Block;
-                    if (br != null)
-                        foreach (var sub in br.Entities) Walk(sub, color, res, ref collected, nextParent, fn);
+                    var block = ins.Block;
+                    if (block != null)
+                        foreach (var sub in block.Entities) Walk(sub, color, res, ref collected, nextParent, fn);
                 }
                 catch { }
                 return;
@@ -287,9 +287,9 @@ namespace QUANOVIO.ParameterFill.Handlers
             Func<XYZ, XYZ> place = q => mapIn != null ? mapIn(q) : q;
 
             if (e is TextEntity te)
-                res.Add(new CadText { Text = te.Value, Point = place(Raw(te)) });
+                res.Add(new CadText { Text = te.Value, Point = place(TextCenter(te)) });
             else if (e is MText mt)
-                res.Add(new CadText { Text = Text(mt.Value), Point = place(Raw(mt)) });
+                res.Add(new CadText { Text = StripFormatting(mt.Value), Point = place(TextCenter(mt)) });
         }
 
         /// <summary>
@@ -299,7 +299,7 @@ namespace QUANOVIO.ParameterFill.Handlers
 
         // --- Bod textu: kotva posunutá podle zarovnání do středu textu ---
 
-        static XYZ Raw(TextEntity te)
+        static XYZ TextCenter(TextEntity te)
         {
             // AlignmentPoint platí jen pro zarovnané texty (jinak může být v 0); InsertPoint je bod vložení.
             bool aligned = te.HorizontalAlignment != TextHorizontalAlignment.Left || te.VerticalAlignment != TextVerticalAlignmentType.Baseline;
@@ -331,30 +331,30 @@ namespace QUANOVIO.ParameterFill.Handlers
             return RotOff(anchor.X, anchor.Y, anchor.Z, dx, dy, rot);
         }
 
-        static XYZ Raw(MText mt)
+        static XYZ TextCenter(MText mt)
         {
             // posun od bodu vložení do středu textu podle bodu připojení.
             var ins = mt.InsertPoint;
             if (ins.X == 0 && ins.Y == 0) { var alt = mt.AlignmentPoint; if (alt.X != 0 || alt.Y != 0) ins = alt; }
             double h = Hgt(mt.Height);
-            double wHorz = 0, vVer = 0;
-            try { wHorz = mt.HorizontalWidth; } catch { }
-            try { vVer = mt.VerticalHeight; } catch { }
+            double width = 0, height = 0;
+            try { width = mt.HorizontalWidth; } catch { }
+            try { height = mt.VerticalHeight; } catch { }
             // Width falls back in this order: measured width, then reference rectangle, then a
             // character-count estimate.
-            if (wHorz <= 0) { try { wHorz = mt.RectangleWidth; } catch { } }
-            if (wHorz <= 0) wHorz = Measure(Text(mt.Value), h);
-            if (vVer <= 0) vVer = h;
+            if (width <= 0) { try { width = mt.RectangleWidth; } catch { } }
+            if (width <= 0) width = Measure(StripFormatting(mt.Value), h);
+            if (height <= 0) height = h;
             double dx = mt.AttachmentPoint switch
             {
-                AttachmentPointType.BottomRight or AttachmentPointType.MiddleRight or AttachmentPointType.TopRight => -wHorz / 2,
+                AttachmentPointType.BottomRight or AttachmentPointType.MiddleRight or AttachmentPointType.TopRight => -width / 2,
                 AttachmentPointType.BottomCenter or AttachmentPointType.MiddleCenter or AttachmentPointType.TopCenter => 0.0,
-                _ => wHorz / 2                           // BottomLeft, MiddleLeft, TopLeft
+                _ => width / 2                           // BottomLeft, MiddleLeft, TopLeft
             };
             double dy = mt.AttachmentPoint switch
             {
-                AttachmentPointType.TopLeft or AttachmentPointType.TopCenter or AttachmentPointType.TopRight => -vVer / 2,
-                AttachmentPointType.BottomLeft or AttachmentPointType.BottomCenter or AttachmentPointType.BottomRight => vVer / 2,
+                AttachmentPointType.TopLeft or AttachmentPointType.TopCenter or AttachmentPointType.TopRight => -height / 2,
+                AttachmentPointType.BottomLeft or AttachmentPointType.BottomCenter or AttachmentPointType.BottomRight => height / 2,
                 _ => 0.0                                 // Middle*
             };
             double rot = 0; try { rot = mt.Rotation; } catch { }
@@ -398,7 +398,7 @@ namespace QUANOVIO.ParameterFill.Handlers
             || (c >= 0xFF00 && c <= 0xFF60);  // Fullwidth forms
 
         /// <summary>Odstraní formátovací kódy MTEXT.</summary>
-        static string Text(string t)
+        static string StripFormatting(string t)
         {
             if (string.IsNullOrEmpty(t)) return t;
             try
