@@ -62,12 +62,12 @@ public static class ElementDataService
     /// Skips null, invalid and type elements, and elements with no category. Links and imports take
     /// their own paths.
     /// </summary>
-    private static void AddElement(Document d, ElementId eid,
+    private static void AddElement(Document doc, ElementId eid,
         Dictionary<int, CatAccum> catDict,
         Dictionary<int, Tuple<string, string>> typeCache,
         bool splitByLevel = false)
     {
-        var elem = d.GetElement(eid);
+        var elem = doc.GetElement(eid);
         if (elem == null || !elem.IsValidObject) return;
         if (elem is ElementType) return;
 
@@ -75,9 +75,9 @@ public static class ElementDataService
         {
             // Nested links are left out, so only top-level instances are listed. If the link type
             // can't be read, the instance is still added.
-            try { if (d.GetElement(link.GetTypeId()) is RevitLinkType lt && lt.IsNestedLink) return; }
+            try { if (doc.GetElement(link.GetTypeId()) is RevitLinkType linkType && linkType.IsNestedLink) return; }
             catch { }
-            AddLinkedElement(d, eid, link, catDict, typeCache);
+            AddLinkedElement(doc, eid, link, catDict, typeCache);
             return;
         }
 
@@ -102,8 +102,8 @@ public static class ElementDataService
             return;
         }
 
-        string famName, expType;
-        int    expTypeId;
+        string famName, typeName;
+        int    typeKey;
         var  eTypeId     = elem.GetTypeId();
         int  eTypeIdInt  = eTypeId != null ? ToKey(eTypeId) : -1;
         // Real type ids map to positive keys, while hashed keys are ≤ 0, so the two never clash.
@@ -113,28 +113,28 @@ public static class ElementDataService
             Tuple<string, string> cached;
             if (!typeCache.TryGetValue(eTypeIdInt, out cached))
             {
-                cached = ResolveTypeNames(d, eTypeId, elem);
+                cached = ResolveTypeNames(doc, eTypeId, elem);
                 typeCache[eTypeIdInt] = cached;
             }
             famName   = cached.Item1;
-            expType   = cached.Item2;
-            expTypeId = eTypeIdInt;
+            typeName  = cached.Item2;
+            typeKey   = eTypeIdInt;
         }
         else
         {
             famName   = catName;
-            expType   = NonBlank(elem.Name, LocalizationManager.GetString("filter_text_37"));
+            typeName  = NonBlank(elem.Name, LocalizationManager.GetString("filter_text_37"));
             // Untyped elements group by category and element name, for example the hash of
             // "Walls::Name". string.GetHashCode differs between processes, so this key only holds
             // within one run.
-            expTypeId = ToKey(catName + "::" + expType);
+            typeKey   = ToKey(catName + "::" + typeName);
         }
 
         string levelName = null;
         double levelElev = 0;
         if (splitByLevel)
         {
-            var lvl = LevelLookup.Of(d, elem);
+            var lvl = LevelLookup.Of(doc, elem);
             if (lvl != null)
             {
                 try { levelName = lvl.Name; } catch { }
@@ -148,11 +148,11 @@ public static class ElementDataService
                 levelElev = double.MaxValue;
             }
             // Same type on two levels gives two nodes, e.g. "412@@Level 1" and "412@@Level 2".
-            // From here expTypeId is a hashed key (≤ 0), not the type's element id.
-            expTypeId = ToKey(expTypeId.ToString() + "@@" + levelName);
+            // From here typeKey is a hashed key (≤ 0), not the type's element id.
+            typeKey = ToKey(typeKey.ToString() + "@@" + levelName);
         }
 
-        Accumulate(catDict, catId, catName, famName, expType, expTypeId, eid, levelName, levelElev);
+        Accumulate(catDict, catId, catName, famName, typeName, typeKey, eid, levelName, levelElev);
     }
 
     /// <summary>
@@ -160,18 +160,18 @@ public static class ElementDataService
     /// type tells linked from non-linked.
     /// </summary>
     private static void AddImportedInstance(ElementId id, ImportInstance imp,
-        Dictionary<int, CatAccum> d)
+        Dictionary<int, CatAccum> catDict)
     {
         string catName = LocalizationManager.GetString("filter_text_39");
-        try { if (((Element)imp).Category != null) catName = NonBlank(((Element)imp).Category.Name, LocalizationManager.GetString("filter_text_39")); }
+        try { if (imp.Category != null) catName = NonBlank(imp.Category.Name, LocalizationManager.GetString("filter_text_39")); }
         catch { }
 
         string famName  = catName;
         string instName = imp.IsLinked ? LocalizationManager.GetString("filter_text_93") : LocalizationManager.GetString("filter_text_94");
-        string expType  = catName + " : " + instName + "...";
-        int    expId    = ToKey(famName + "::" + expType);
+        string typeName = catName + " : " + instName + "...";
+        int    typeKey  = ToKey(famName + "::" + typeName);
 
-        Accumulate(d, ImportCategoryId, LocalizationManager.GetString("filter_text_40"), famName, expType, expId, id);
+        Accumulate(catDict, ImportCategoryId, LocalizationManager.GetString("filter_text_40"), famName, typeName, typeKey, id);
     }
 
     /// <summary>
@@ -183,47 +183,47 @@ public static class ElementDataService
         Dictionary<int, Tuple<string, string>> typeCache)
     {
         string catName = LocalizationManager.GetString("filter_text_41");
-        ElementId tid = ((Element)link).GetTypeId();
-        int typeIdInt = tid != null ? ToKey(tid) : -1;
+        ElementId typeId = link.GetTypeId();
+        int typeIdInt = typeId != null ? ToKey(typeId) : -1;
 
-        string famName, expType;
-        int    expTypeId;
+        string famName, typeName;
+        int    typeKey;
         if (typeIdInt > 0)
         {
             Tuple<string, string> cached;
             if (!typeCache.TryGetValue(typeIdInt, out cached))
             {
-                cached = ResolveLinkTypeNames(doc, tid, link);
+                cached = ResolveLinkTypeNames(doc, typeId, link);
                 typeCache[typeIdInt] = cached;
             }
             famName   = cached.Item1;
-            expType   = cached.Item2;
-            expTypeId = typeIdInt;
+            typeName  = cached.Item2;
+            typeKey   = typeIdInt;
         }
         else
         {
             famName   = catName;
-            expType   = NonBlank(((Element)link).Name, LocalizationManager.GetString("filter_text_42"));
-            expTypeId = ToKey(famName + "::" + expType);
+            typeName  = NonBlank(link.Name, LocalizationManager.GetString("filter_text_42"));
+            typeKey   = ToKey(famName + "::" + typeName);
         }
 
-        Accumulate(catDict, LinkCategoryId, catName, famName, expType, expTypeId, linkId);
+        Accumulate(catDict, LinkCategoryId, catName, famName, typeName, typeKey, linkId);
     }
 
     /// <summary>
     /// The family is the linked document's title when the link is loaded, else the type name. Any
     /// failure falls back to the instance name.
     /// </summary>
-    private static Tuple<string, string> ResolveLinkTypeNames(Document doc, ElementId tid, RevitLinkInstance link)
+    private static Tuple<string, string> ResolveLinkTypeNames(Document doc, ElementId typeId, RevitLinkInstance link)
     {
         string famName  = LocalizationManager.GetString("filter_text_43");
         string typeName = LocalizationManager.GetString("filter_text_42");
 
         try
         {
-            if (doc.GetElement(tid) is RevitLinkType rlt && rlt.IsValidObject)
+            if (doc.GetElement(typeId) is RevitLinkType rlt && rlt.IsValidObject)
             {
-                typeName = NonBlank(((Element)rlt).Name, LocalizationManager.GetString("filter_text_42"));
+                typeName = NonBlank(rlt.Name, LocalizationManager.GetString("filter_text_42"));
                 var linkDoc = link.GetLinkDocument();
                 // Results are cached per type, so the title comes from the first instance met.
                 famName = linkDoc != null && linkDoc.IsValidObject
@@ -232,10 +232,10 @@ public static class ElementDataService
             }
             else
             {
-                typeName = NonBlank(((Element)link).Name, LocalizationManager.GetString("filter_text_42"));
+                typeName = NonBlank(link.Name, LocalizationManager.GetString("filter_text_42"));
             }
         }
-        catch { typeName = NonBlank(((Element)link).Name, LocalizationManager.GetString("filter_text_42")); }
+        catch { typeName = NonBlank(link.Name, LocalizationManager.GetString("filter_text_42")); }
 
         return Tuple.Create(famName, typeName);
     }
@@ -246,31 +246,31 @@ public static class ElementDataService
     /// </summary>
     private static void Accumulate(
         Dictionary<int, CatAccum> dict,
-        int catId, string catName, string famName, string expType, int expTypeId,
+        int catId, string catName, string famName, string typeName, int typeKey,
         ElementId id, string levelName = null, double levelElev = 0)
     {
-        CatAccum ca;
-        if (!dict.TryGetValue(catId, out ca)) { ca = new CatAccum(catName); dict[catId] = ca; }
-        Dictionary<int, TypeAccum> fam;
+        CatAccum catAccum;
+        if (!dict.TryGetValue(catId, out catAccum)) { catAccum = new CatAccum(catName); dict[catId] = catAccum; }
+        Dictionary<int, TypeAccum> types;
         // Families are keyed by name, so same-named families in one category merge.
-        if (!ca.Families.TryGetValue(famName, out fam)) { fam = new Dictionary<int, TypeAccum>(); ca.Families[famName] = fam; }
-        TypeAccum ta;
-        if (!fam.TryGetValue(expTypeId, out ta)) { ta = new TypeAccum(expType) { LevelName = levelName, LevelElevation = levelElev }; fam[expTypeId] = ta; }
-        ta.ElementIds.Add(id);
+        if (!catAccum.Families.TryGetValue(famName, out types)) { types = new Dictionary<int, TypeAccum>(); catAccum.Families[famName] = types; }
+        TypeAccum typeAccum;
+        if (!types.TryGetValue(typeKey, out typeAccum)) { typeAccum = new TypeAccum(typeName) { LevelName = levelName, LevelElevation = levelElev }; types[typeKey] = typeAccum; }
+        typeAccum.ElementIds.Add(id);
     }
 
     /// <summary>
     /// Tries, in order: FamilySymbol family, SYMBOL_FAMILY_NAME_PARAM, ElementType.FamilyName, then
     /// placeholder names.
     /// </summary>
-    private static Tuple<string, string> ResolveTypeNames(Document d, ElementId eTypeId, Element elem)
+    private static Tuple<string, string> ResolveTypeNames(Document doc, ElementId eTypeId, Element elem)
     {
         string famName  = LocalizationManager.GetString("filter_text_44");
         string typeName = LocalizationManager.GetString("filter_text_45");
 
         try
         {
-            var typeElem = d.GetElement(eTypeId);
+            var typeElem = doc.GetElement(eTypeId);
             if (typeElem == null || !typeElem.IsValidObject)
                 return Tuple.Create(famName, typeName);
 
@@ -317,19 +317,19 @@ public static class ElementDataService
         // The throwaway node has id 0, so IsAnnotation here can depend only on the name.
         foreach (var cp in catDict.OrderBy(x => new CategoryNode(0, x.Value.CategoryName).IsAnnotation).ThenBy(x => x.Value.CategoryName))
         {
-            var cn = new CategoryNode(cp.Key, cp.Value.CategoryName);
+            var catNode = new CategoryNode(cp.Key, cp.Value.CategoryName);
             foreach (var fp in cp.Value.Families.OrderBy(x => x.Key))
             {
-                var fn = new FamilyNode(fp.Key, cn);
+                var famNode = new FamilyNode(fp.Key, catNode);
                 foreach (var tp in fp.Value.OrderBy(x => x.Value.TypeName).ThenBy(x => x.Value.LevelElevation))
                 {
-                    var ta = new TypeNode(tp.Key, tp.Value.TypeName, fn) { Count = tp.Value.ElementIds.Count, LevelName = tp.Value.LevelName };
-                    ta.ElementIds.AddRange(tp.Value.ElementIds);
-                    fn.Types.Add(ta);
+                    var typeNode = new TypeNode(tp.Key, tp.Value.TypeName, famNode) { Count = tp.Value.ElementIds.Count, LevelName = tp.Value.LevelName };
+                    typeNode.ElementIds.AddRange(tp.Value.ElementIds);
+                    famNode.Types.Add(typeNode);
                 }
-                cn.Families.Add(fn);
+                catNode.Families.Add(famNode);
             }
-            nodes.Add(cn);
+            nodes.Add(catNode);
         }
         return nodes;
     }
@@ -428,7 +428,7 @@ public static class ElementDataService
         /// Family name → (type key → accumulator).
         /// </summary>
         private readonly Dictionary<string, Dictionary<int, TypeAccum>> _families = new Dictionary<string, Dictionary<int, TypeAccum>>();
-        public CatAccum(string n) => _name = n;
+        public CatAccum(string name) => _name = name;
         public string CategoryName => _name;
         public Dictionary<string, Dictionary<int, TypeAccum>> Families => _families;
     }
@@ -437,7 +437,7 @@ public static class ElementDataService
     {
         private readonly string _name;
         private readonly List<ElementId> _ids = new List<ElementId>();
-        public TypeAccum(string n) => _name = n;
+        public TypeAccum(string name) => _name = name;
         public string TypeName => _name;
         public string LevelName { get; set; }
         public double LevelElevation { get; set; }
