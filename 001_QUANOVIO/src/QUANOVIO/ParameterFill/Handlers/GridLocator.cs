@@ -47,8 +47,8 @@ namespace QUANOVIO.ParameterFill.Handlers
 
         public static GridLocator Build(Document doc, ICollection<ElementId> gridIds)
         {
-            var L = new GridLocator();
-            if (doc == null) return L;
+            var locator = new GridLocator();
+            if (doc == null) return locator;
 
             List<Grid> grids;
             // An explicit pick wins, and any id that is not a grid is dropped. With no ids, every
@@ -67,18 +67,18 @@ namespace QUANOVIO.ParameterFill.Handlers
                 Line ln = null;
                 // Arcs and other non-line grids fail the cast and are counted as skipped.
                 try { ln = g.Curve as Line; } catch { }
-                if (ln == null) { L.SkippedCurved++; continue; }
+                if (ln == null) { locator.SkippedCurved++; continue; }
 
                 XYZ d, p0;
                 try
                 {
                     d = new XYZ(ln.Direction.X, ln.Direction.Y, 0.0);
                     // A vertical line has no plan direction.
-                    if (d.GetLength() < 1e-9) { L.SkippedCurved++; continue; }
+                    if (d.GetLength() < 1e-9) { locator.SkippedCurved++; continue; }
                     d = d.Normalize();
                     p0 = ln.GetEndPoint(0);
                 }
-                catch { L.SkippedCurved++; continue; }
+                catch { locator.SkippedCurved++; continue; }
 
                 double ang = Math.Atan2(d.Y, d.X);
                 // Fold the direction into [0, π) so a grid drawn either way gets the same angle.
@@ -101,7 +101,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                     groups.Add(grp);
                 }
                 grp.Item2.Add(Tuple.Create(d, 0.0, gname));
-                L._raw.Add(Tuple.Create(grp, p0, gname));
+                locator._raw.Add(Tuple.Create(grp, p0, gname));
             }
 
             // Only the two most populated families become axes, and any further family is ignored.
@@ -115,7 +115,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                 // distances along it.
                 var ax = new GridAxis { Direction = axDir, Origin = new XYZ(-axDir.Y, axDir.X, 0.0) };
                 // Tuple has no == overload, so this matches the group by reference.
-                foreach (var raw in L._raw.Where(e => e.Item1 == grp))
+                foreach (var raw in locator._raw.Where(e => e.Item1 == grp))
                 {
                     // Signed offset of the grid start along the normal. Example: normal (0,1) and
                     // start (3,12) give 12.
@@ -134,14 +134,14 @@ namespace QUANOVIO.ParameterFill.Handlers
 
                 if (ax.positions.Count >= 1)
                 {
-                    L._axes.Add(ax);
+                    locator._axes.Add(ax);
                 }
             }
 
-            L._raw.Clear();
+            locator._raw.Clear();
             // Counts positions after merging, so coincident grids count once.
-            L.UsedGridCount = L._axes.Sum(a => a.positions.Count);
-            return L;
+            locator.UsedGridCount = locator._axes.Sum(a => a.positions.Count);
+            return locator;
         }
 
         public string GetLabel(Element elem, GridFillOptions opt)
@@ -260,21 +260,21 @@ namespace QUANOVIO.ParameterFill.Handlers
         }
 
         private string TryGetLabelFromCenterLine(
-            GridAxis ax, PlanCenterLine e, Element elem, Transform tr)
+            GridAxis ax, PlanCenterLine line, Element elem, Transform tr)
         {
-            if (e == null || e.Dir == null || e.P0 == null || ax.positions.Count == 0)
+            if (line == null || line.Dir == null || line.P0 == null || ax.positions.Count == 0)
                 return null;
             // For unit vectors this cross product is the sine of the angle between them. The
             // member must run parallel to this family's lines, in either sense.
-            if (Math.Abs(e.Dir.X * ax.Direction.Y - e.Dir.Y * ax.Direction.X) >
+            if (Math.Abs(line.Dir.X * ax.Direction.Y - line.Dir.Y * ax.Direction.X) >
                 Math.Sin(ANGLE_TOL)) return null;
 
             // A non-positive setting falls back to 150 mm, about 0.49 ft.
             double tol = CenterToleranceFt > 0 ? CenterToleranceFt : 150.0 / 304.8;
-            double t = MemberCenter.Project(e.P0, ax.Origin);
+            double t = MemberCenter.Project(line.P0, ax.Origin);
             // Prefer the member's actual insert position when it lands on this grid
             // or when the center itself does not.
-            if (!e.FromCurve)
+            if (!line.FromCurve)
             {
                 double ins;
                 if (MemberCenter.InsertPos(elem, tr, ax.Origin, out ins))
@@ -288,10 +288,10 @@ namespace QUANOVIO.ParameterFill.Handlers
 
             // Returns the lowest-position grid within tol, which need not be the nearest when tol
             // exceeds half the spacing.
-            foreach (var sep in ax.positions)
+            foreach (var pos in ax.positions)
             {
-                if (Math.Abs(t - sep.Key) <= tol)
-                    return sep.Value;
+                if (Math.Abs(t - pos.Key) <= tol)
+                    return pos.Value;
             }
             return null;
         }
