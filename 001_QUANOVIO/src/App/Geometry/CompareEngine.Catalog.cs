@@ -7,50 +7,50 @@ namespace App.Geometry;
 static internal partial class CompareEngine
 {
     /// <summary>Catalog entry of one element: category, type, computed volume / area / length, location (curve ends, point,
-    /// or else the bounding box) and, when <paramref name="ac"/> is set, the values of the parameters bound in <paramref name="ad"/>.</summary>
-    private static ElementEntry CatalogElement(Document aa, Element ab, bool ac, HashSet<string>? ad)
+    /// or else the bounding box) and, when <paramref name="withParams"/> is set, the values of the parameters bound in <paramref name="bindings"/>.</summary>
+    private static ElementEntry CatalogElement(Document doc, Element element, bool withParams, HashSet<string>? bindings)
     {
-        ElementEntry ae = new()
+        ElementEntry entry = new()
         {
-            Id = ElementIdHelper.GetValue(ab.Id),
-            CategoryId = ElementIdHelper.GetValue(ab.Category.Id),
-            Category = ab.Category.Name,
-            TypeId = ElementIdHelper.GetValue(ab.GetTypeId()),
-            TypeName = aa.GetElement(ab.GetTypeId())?.Name ?? ab.Name,
-            Volume = DoubleParam(ab, BuiltInParameter.HOST_VOLUME_COMPUTED),
-            Surface = DoubleParam(ab, BuiltInParameter.HOST_AREA_COMPUTED),
-            Length = DoubleParam(ab, BuiltInParameter.CURVE_ELEM_LENGTH),
+            Id = ElementIdHelper.GetValue(element.Id),
+            CategoryId = ElementIdHelper.GetValue(element.Category.Id),
+            Category = element.Category.Name,
+            TypeId = ElementIdHelper.GetValue(element.GetTypeId()),
+            TypeName = doc.GetElement(element.GetTypeId())?.Name ?? element.Name,
+            Volume = DoubleParam(element, BuiltInParameter.HOST_VOLUME_COMPUTED),
+            Surface = DoubleParam(element, BuiltInParameter.HOST_AREA_COMPUTED),
+            Length = DoubleParam(element, BuiltInParameter.CURVE_ELEM_LENGTH),
         };
 
-        if (ab.Location is LocationCurve { Curve: { } af })
+        if (element.Location is LocationCurve { Curve: { } curve })
         {
-            XYZ ag = af.GetEndPoint(0), ah = af.GetEndPoint(1);
-            ae.Pts = [ag.X, ag.Y, ag.Z, ah.X, ah.Y, ah.Z];
+            XYZ start = curve.GetEndPoint(0), end = curve.GetEndPoint(1);
+            entry.Pts = [start.X, start.Y, start.Z, end.X, end.Y, end.Z];
         }
-        else if (ab.Location is LocationPoint { Point: { } ai })
+        else if (element.Location is LocationPoint { Point: { } point })
         {
-            ae.Pts = [ai.X, ai.Y, ai.Z];
+            entry.Pts = [point.X, point.Y, point.Z];
         }
-        else if (ab.get_BoundingBox(null) is { } aj)
+        else if (element.get_BoundingBox(null) is { } box)
         {
-            ae.Pt = [aj.Min.X, aj.Min.Y, aj.Min.Z, aj.Max.X, aj.Max.Y, aj.Max.Z];
+            entry.Pt = [box.Min.X, box.Min.Y, box.Min.Z, box.Max.X, box.Max.Y, box.Max.Z];
         }
 
-        if (ac)
+        if (withParams)
         {
-            ae.Parameters = [];
+            entry.Parameters = [];
 
-            foreach (Parameter ak in ab.Parameters)
+            foreach (Parameter parameter in element.Parameters)
             {
-                string? al = ak.Definition?.Name;
+                string? name = parameter.Definition?.Name;
 
-                if (al != null && ad != null && ad.Contains(al))
+                if (name != null && bindings != null && bindings.Contains(name))
                 {
-                    ae.Parameters[al] = ak.StorageType == StorageType.String ? ak.AsString() : ak.AsValueString();
+                    entry.Parameters[name] = parameter.StorageType == StorageType.String ? parameter.AsString() : parameter.AsValueString();
                 }
             }
         }
 
-        return ae;
+        return entry;
     }
 }
