@@ -12,242 +12,241 @@ namespace QUANOVIO.AutoStructure
         public System.Func<List<TypePlanRow>, bool> ConfirmPlan { get => planConfirmer; set => planConfirmer = value; }
 
         // Pairs parallel drawn lines near each label into a width; masonry falls back to the wall lines.
-        List<TypeMakerHandler.LabelSource> PlanTypeRows(global::App.Geometry.ExportData z, bool aa, List<double[][]> ab, List<TypeMakerHandler.BoundsRecord> ac)
+        List<TypeMakerHandler.LabelSource> PlanTypeRows(global::App.Geometry.ExportData data, bool isWall, List<double[][]> leaders, List<TypeMakerHandler.BoundsRecord> wallLines)
         {
-            List<TypeMakerHandler.BoundsRecord> ad = CollectSegments(z.Polylines);
-            double ae = 1.0;
-            double af = (aa ? 50.0 : 100.0) / ae;
-            double ag = (aa ? 1500.0 : 2000.0) / ae;
-            double ah = 600.0 / ae;
-            var ai = z.Elements.Select(TypeMakerHandler.DelegateCache.Instance.CreateTextEntry).Where(TypeMakerHandler.DelegateCache.Instance.HasLabel).ToList();
-            var aj = new List<TypeMakerHandler.LabelSource>();
-            foreach (var ak in ai)
+            List<TypeMakerHandler.BoundsRecord> segments = CollectSegments(data.Polylines);
+            double minWidth = isWall ? 50.0 : 100.0;
+            double maxWidth = isWall ? 1500.0 : 2000.0;
+            double leaderReach = 600.0;
+            var labels = data.Elements.Select(TypeMakerHandler.DelegateCache.Instance.CreateTextEntry).Where(TypeMakerHandler.DelegateCache.Instance.HasLabel).ToList();
+            var rows = new List<TypeMakerHandler.LabelSource>();
+            foreach (var label in labels)
             {
-                var al = new TypeMakerHandler.EntryPlacement();
-                al.Exclude = ak;
-                al.OriginX = al.Exclude.Value.CenterPoint.X;
-                al.OriginY = al.Exclude.Value.CenterPoint.Y;
-                bool am = false; // whether the origin moved to a leader end
-                if (ab != null) {
-                    var au = ah;
-                    double[] av = null;
-                    foreach (var aw in ab)
-                    foreach (bool ax in new[] { true, false }) {
-                        var s = new TypeMakerHandler.EndpointCandidate();
-                        s.Parent = al;
+                var placement = new TypeMakerHandler.EntryPlacement();
+                placement.Exclude = label;
+                placement.OriginX = placement.Exclude.Value.CenterPoint.X;
+                placement.OriginY = placement.Exclude.Value.CenterPoint.Y;
+                bool movedToLeader = false; // whether the origin moved to a leader end
+                if (leaders != null) {
+                    var limit = leaderReach;
+                    double[] farEnd = null;
+                    foreach (var leader in leaders)
+                    foreach (bool testStart in new[] { true, false }) {
+                        var candidate = new TypeMakerHandler.EndpointCandidate();
+                        candidate.Parent = placement;
                         // Tests the near end against the label but keeps the opposite end, so the
                         // origin jumps to the far end of the leader.
-                        s.Point = aw[ax ? 0 : 1];
-                        var ay = aw[ax ? 1 : 0];
-                        s.Range = Distance(s.Point[0], s.Point[1], s.Parent.OriginX, s.Parent.OriginY);
-                        if (s.Range > au) continue;
-                        if (ai.Any(s.IsNearbyExcluding)) continue;
+                        candidate.Point = leader[testStart ? 0 : 1];
+                        var opposite = leader[testStart ? 1 : 0];
+                        candidate.Range = Distance(candidate.Point[0], candidate.Point[1], candidate.Parent.OriginX, candidate.Parent.OriginY);
+                        if (candidate.Range > limit) continue;
+                        if (labels.Any(candidate.IsNearbyExcluding)) continue;
                         // Shrinking the limit makes the closest qualifying leader end win across
                         // all leaders.
-                        au = s.Range;
-                        av = ay;
+                        limit = candidate.Range;
+                        farEnd = opposite;
                     }
-                    if (av != null) { al.OriginX = av[0]; al.OriginY = av[1]; am = true; }
+                    if (farEnd != null) { placement.OriginX = farEnd[0]; placement.OriginY = farEnd[1]; movedToLeader = true; }
                 }
                 // A leader end lies next to the member, so the search stays tight. Otherwise, with
                 // the non-masonry limits, the radius is 8000 instead of 2300.
-                al.Radius = am ? ag + 300.0 / ae : ag * 4.0;
+                placement.Radius = movedToLeader ? maxWidth + 300.0 : maxWidth * 4.0;
                 // Caps the search at the 16 nearest segments, which is at most 120 pairs.
-                var an = ad.Select(al.Measure).Where(al.IsWithinRadius).OrderBy(TypeMakerHandler.DelegateCache.Instance.GetEntryDistance).Take(16).Select(TypeMakerHandler.DelegateCache.Instance.GetEntryItem).ToList();
-                double ao = double.MaxValue;
-                double ap = 0.0;
-                for (int az = 0; az < an.Count; az++)
-                for (int ba = az + 1; ba < an.Count; ba++)
+                var nearby = segments.Select(placement.Measure).Where(placement.IsWithinRadius).OrderBy(TypeMakerHandler.DelegateCache.Instance.GetEntryDistance).Take(16).Select(TypeMakerHandler.DelegateCache.Instance.GetEntryItem).ToList();
+                double bestScore = double.MaxValue;
+                double width = 0.0;
+                for (int i = 0; i < nearby.Count; i++)
+                for (int j = i + 1; j < nearby.Count; j++)
                 {
-                    var bb = an[az];
-                    var bc = an[ba];
+                    var lineA = nearby[i];
+                    var lineB = nearby[j];
                     // CenterX and CenterY are used as a unit direction, so this cross product is
                     // the sine of the angle between the lines; 0.0175 allows roughly one degree
                     // off parallel.
-                    if (Math.Abs(bb.CenterX * bc.CenterY - bb.CenterY * bc.CenterX) > 0.0175) continue; // not parallel
-                    // Perpendicular distance from bc's start to bb's line; this is the candidate
+                    if (Math.Abs(lineA.CenterX * lineB.CenterY - lineA.CenterY * lineB.CenterX) > 0.0175) continue; // not parallel
+                    // Perpendicular distance from lineB's start to lineA's line; this is the candidate
                     // width.
-                    double bd = Math.Abs(-(bc.MinX - bb.MinX) * bb.CenterY + (bc.MinY - bb.MinY) * bb.CenterX);
-                    if (bd < af || bd > ag) continue;
-                    // Projects both ends of bc onto bb's direction; the overlap is measured from
-                    // these, with bb running from 0 to its Radius.
-                    double be = (bc.MinX - bb.MinX) * bb.CenterX + (bc.MinY - bb.MinY) * bb.CenterY, bf = (bc.MaxX - bb.MinX) * bb.CenterX + (bc.MaxY - bb.MinY) * bb.CenterY;
-                    double bg = Math.Max(0, Math.Min(be, bf));
+                    double gap = Math.Abs(-(lineB.MinX - lineA.MinX) * lineA.CenterY + (lineB.MinY - lineA.MinY) * lineA.CenterX);
+                    if (gap < minWidth || gap > maxWidth) continue;
+                    // Projects both ends of lineB onto lineA's direction; the overlap is measured from
+                    // these, with lineA running from 0 to its Radius.
+                    double projStart = (lineB.MinX - lineA.MinX) * lineA.CenterX + (lineB.MinY - lineA.MinY) * lineA.CenterY, projEnd = (lineB.MaxX - lineA.MinX) * lineA.CenterX + (lineB.MaxY - lineA.MinY) * lineA.CenterY;
+                    double overlapStart = Math.Max(0, Math.Min(projStart, projEnd));
                     // The pair must overlap by at least 30% of the shorter line. For lengths 1000
                     // and 400, that is at least 120.
-                    if (Math.Min(bb.Radius, Math.Max(be, bf)) - bg < Math.Min(bb.Radius, bc.Radius) * 0.3) continue;
+                    if (Math.Min(lineA.Radius, Math.Max(projStart, projEnd)) - overlapStart < Math.Min(lineA.Radius, lineB.Radius) * 0.3) continue;
                     // Score is the mean distance from the origin to both lines. The 1% width term
                     // breaks near ties toward the narrower pair.
-                    double bh = (DistanceToSegment(al.OriginX, al.OriginY, bb) + DistanceToSegment(al.OriginX, al.OriginY, bc)) / 2 + bd * 0.01;
-                    if (bh < ao) { ao = bh; ap = bd; }
+                    double score = (DistanceToSegment(placement.OriginX, placement.OriginY, lineA) + DistanceToSegment(placement.OriginX, placement.OriginY, lineB)) / 2 + gap * 0.01;
+                    if (score < bestScore) { bestScore = score; width = gap; }
                 }
                 // Masonry fallback: the nearest drawn line is paired with a wall line. Any overlap
                 // counts, and the smallest gap wins.
-                if (ap <= 0.0 && aa && ac != null && an.Count > 0) {
-                    var bi = an[0];
-                    double bj = double.MaxValue;
-                    foreach (var bl in ac) {
-                        if (Math.Abs(bi.CenterX * bl.CenterY - bi.CenterY * bl.CenterX) > 0.0175) continue;
-                        double bm = Math.Abs(-(bl.MinX - bi.MinX) * bi.CenterY + (bl.MinY - bi.MinY) * bi.CenterX);
-                        if (bm < af || bm > ag) continue;
-                        double bn = (bl.MinX - bi.MinX) * bi.CenterX + (bl.MinY - bi.MinY) * bi.CenterY, bo = (bl.MaxX - bi.MinX) * bi.CenterX + (bl.MaxY - bi.MinY) * bi.CenterY;
-                        double bp = Math.Max(0, Math.Min(bn, bo));
-                        if (Math.Min(bi.Radius, Math.Max(bn, bo)) - bp <= 0.0) continue;
-                        if (bm < bj) bj = bm;
+                if (width <= 0.0 && isWall && wallLines != null && nearby.Count > 0) {
+                    var nearest = nearby[0];
+                    double bestGap = double.MaxValue;
+                    foreach (var wallLine in wallLines) {
+                        if (Math.Abs(nearest.CenterX * wallLine.CenterY - nearest.CenterY * wallLine.CenterX) > 0.0175) continue;
+                        double gap = Math.Abs(-(wallLine.MinX - nearest.MinX) * nearest.CenterY + (wallLine.MinY - nearest.MinY) * nearest.CenterX);
+                        if (gap < minWidth || gap > maxWidth) continue;
+                        double projStart = (wallLine.MinX - nearest.MinX) * nearest.CenterX + (wallLine.MinY - nearest.MinY) * nearest.CenterY, projEnd = (wallLine.MaxX - nearest.MinX) * nearest.CenterX + (wallLine.MaxY - nearest.MinY) * nearest.CenterY;
+                        double overlapStart = Math.Max(0, Math.Min(projStart, projEnd));
+                        if (Math.Min(nearest.Radius, Math.Max(projStart, projEnd)) - overlapStart <= 0.0) continue;
+                        if (gap < bestGap) bestGap = gap;
                     }
-                    if (bj < double.MaxValue) ap = bj;
+                    if (bestGap < double.MaxValue) width = bestGap;
                 }
                 // Labels with no width are dropped and produce no row.
-                if (ap <= 0.0) continue;
-                var aq = RoundToGrid2(ap * ae);
+                if (width <= 0.0) continue;
+                var roundedWidth = RoundToGrid2(width);
                 // Masonry rows never carry a thickness.
-                double ar = aa || ak.Depth == null ? 0.0 : RoundToGrid2(ak.Depth.Value * activeMmPerUnit);
-                aj.Add(new TypeMakerHandler.LabelSource { Key = ak.Label, Width = aq, Thickness = ar });
+                double thickness = isWall || label.Depth == null ? 0.0 : RoundToGrid2(label.Depth.Value * activeMmPerUnit);
+                rows.Add(new TypeMakerHandler.LabelSource { Key = label.Label, Width = roundedWidth, Thickness = thickness });
             }
-            return aj;
+            return rows;
         }
 
-        static string CleanLabel(string z) { System.Nullable<double> A; return ExtractLabelDepth(z, out A); }
-        static System.Nullable<double> ParseDepth(string z) { System.Nullable<double> A; ExtractLabelDepth(z, out A); return A; }
+        static string CleanLabel(string text) { System.Nullable<double> depth; return ExtractLabelDepth(text, out depth); }
+        static System.Nullable<double> ParseDepth(string text) { System.Nullable<double> depth; ExtractLabelDepth(text, out depth); return depth; }
         // Reads the start and end points of every line and polyline drawn in the given colour.
-        static List<double[][]> ReadSegmentsByColor(string z, short aa, double ab=1.0)
+        static List<double[][]> ReadSegmentsByColor(string path, short color, double mmPerUnit=1.0)
         {
-            var ac = new List<double[][]>();
+            var segments = new List<double[][]>();
             try {
-                using (var W = new System.IO.FileStream(z, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
-                foreach (var X in (z.EndsWith(QUANOVIO.Shared.DwgReader.Suffix, System.StringComparison.OrdinalIgnoreCase)
-                    ? ACadSharp.IO.DwgReader.Read(W).Entities : ACadSharp.IO.DxfReader.Read(W).Entities)) {
-                    if (QUANOVIO.Shared.CadLayers.Hidden(X, false)) continue;
-                    short Y = -1;
+                using (var stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+                foreach (var entity in (path.EndsWith(QUANOVIO.Shared.DwgReader.Suffix, System.StringComparison.OrdinalIgnoreCase)
+                    ? ACadSharp.IO.DwgReader.Read(stream).Entities : ACadSharp.IO.DxfReader.Read(stream).Entities)) {
+                    if (QUANOVIO.Shared.CadLayers.Hidden(entity, false)) continue;
+                    short colorIndex = -1;
                     // ByLayer colours resolve to the layer's colour. If reading the colour throws,
                     // the index stays -1.
-                    try { Y = X.Color.Index; if (X.Color.IsByLayer && X.Layer != null) Y = X.Layer.Color.Index; } catch { }
-                    if (Y != aa) continue;
-                    List<double[]> Z = null;
-                    if (X is ACadSharp.Entities.Line Line) Z = new List<double[]> { new double[]{ Line.StartPoint.X, Line.StartPoint.Y }, new double[]{ Line.EndPoint.X, Line.EndPoint.Y } };
-                    else if (X is ACadSharp.Entities.LwPolyline Poly) Z = Poly.Vertices.Select(TypeMakerHandler.DelegateCache.Instance.LwVertexToPoint).ToList();
-                    else if (X is ACadSharp.Entities.Polyline2D Poly2) Z = Poly2.Vertices.Select(TypeMakerHandler.DelegateCache.Instance.Vertex2DToPoint).ToList();
+                    try { colorIndex = entity.Color.Index; if (entity.Color.IsByLayer && entity.Layer != null) colorIndex = entity.Layer.Color.Index; } catch { }
+                    if (colorIndex != color) continue;
+                    List<double[]> points = null;
+                    if (entity is ACadSharp.Entities.Line line) points = new List<double[]> { new double[]{ line.StartPoint.X, line.StartPoint.Y }, new double[]{ line.EndPoint.X, line.EndPoint.Y } };
+                    else if (entity is ACadSharp.Entities.LwPolyline poly) points = poly.Vertices.Select(TypeMakerHandler.DelegateCache.Instance.LwVertexToPoint).ToList();
+                    else if (entity is ACadSharp.Entities.Polyline2D poly2) points = poly2.Vertices.Select(TypeMakerHandler.DelegateCache.Instance.Vertex2DToPoint).ToList();
                     // Only the first and last vertex are kept, so a polyline becomes its chord.
-                    if (Z != null && Z.Count >= 2) ac.Add(new double[][]{ new double[]{ Z[0][0] * ab, Z[0][1] * ab }, new double[]{ Z[Z.Count - 1][0] * ab, Z[Z.Count - 1][1] * ab } });
+                    if (points != null && points.Count >= 2) segments.Add(new double[][]{ new double[]{ points[0][0] * mmPerUnit, points[0][1] * mmPerUnit }, new double[]{ points[points.Count - 1][0] * mmPerUnit, points[points.Count - 1][1] * mmPerUnit } });
                 }
             } catch { }
-            return ac;
+            return segments;
         }
         // Joins segments whose ends touch and keeps the farthest pair of points of each group.
-        static List<double[][]> ConvexHull(List<double[][]> z)
+        static List<double[][]> JoinTouchingSegments(List<double[][]> segments)
         {
-            var aa = new List<double[][]>();
-            if (z.Count == 0) return aa;
-            double ac = 2.0;
-            var ad = Enumerable.ToArray(Enumerable.Range(0, z.Count));
-            System.Func<int, int> ae = null;
+            var chains = new List<double[][]>();
+            if (segments.Count == 0) return chains;
+            double touchTol = 2.0;
+            var parent = Enumerable.ToArray(Enumerable.Range(0, segments.Count));
+            System.Func<int, int> find = null;
             // Union-find lookup with path compression.
-            ae = new System.Func<int, int>(x => ad[x] == x ? x : (ad[x] = ae(ad[x])));
-            for (int af = 0; af < z.Count; af++) for (int ag = af + 1; ag < z.Count; ag++)
+            find = new System.Func<int, int>(x => parent[x] == x ? x : (parent[x] = find(parent[x])));
+            for (int i = 0; i < segments.Count; i++) for (int j = i + 1; j < segments.Count; j++)
             {
-                bool ah = false;
-                foreach (var ai in z[af]) foreach (var aj in z[ag])
-                    if (Distance(ai[0], ai[1], aj[0], aj[1]) <= ac) ah = true;
-                if (ah) ad[ae(af)] = ae(ag);
+                bool touching = false;
+                foreach (var p in segments[i]) foreach (var q in segments[j])
+                    if (Distance(p[0], p[1], q[0], q[1]) <= touchTol) touching = true;
+                if (touching) parent[find(i)] = find(j);
             }
-            foreach (var ak in Enumerable.Range(0, z.Count).GroupBy(ae))
+            foreach (var group in Enumerable.Range(0, segments.Count).GroupBy(find))
             {
-                var al = ak.SelectMany(af => z[af]).ToList();
-                double am = -1;
-                double[] an = null, ao = null;
-                for (int af = 0; af < al.Count; af++) for (int ah = af + 1; ah < al.Count; ah++)
+                var points = group.SelectMany(k => segments[k]).ToList();
+                double span = -1;
+                double[] endA = null, endB = null;
+                for (int i = 0; i < points.Count; i++) for (int j = i + 1; j < points.Count; j++)
                 {
-                    var ar = Distance(al[af][0], al[af][1], al[ah][0], al[ah][1]);
-                    if (ar > am) { am = ar; an = al[af]; ao = al[ah]; }
+                    var d = Distance(points[i][0], points[i][1], points[j][0], points[j][1]);
+                    if (d > span) { span = d; endA = points[i]; endB = points[j]; }
                 }
                 // A group whose points all coincide has zero span and is dropped.
-                if (an != null && am > 0) aa.Add(new double[][]{ an, ao });
+                if (endA != null && span > 0) chains.Add(new double[][]{ endA, endB });
             }
-            return aa;
+            return chains;
         }
-        static double DistanceToSegment(double z, double aa, TypeMakerHandler.BoundsRecord ab) {
-            double ac = (z - ab.MinX) * ab.CenterX + (aa - ab.MinY) * ab.CenterY;
-            ac = Math.Max(0, Math.Min(ab.Radius, ac));
-            return Distance(z, aa, ab.MinX + ab.CenterX * ac, ab.MinY + ab.CenterY * ac);
+        static double DistanceToSegment(double x, double y, TypeMakerHandler.BoundsRecord segment) {
+            double t = (x - segment.MinX) * segment.CenterX + (y - segment.MinY) * segment.CenterY;
+            t = Math.Max(0, Math.Min(segment.Radius, t));
+            return Distance(x, y, segment.MinX + segment.CenterX * t, segment.MinY + segment.CenterY * t);
         }
-        static double Distance(double z, double aa, double ab, double ac) {
-            return Math.Sqrt((z - ab) * (z - ab) + (aa - ac) * (aa - ac));
+        static double Distance(double x1, double y1, double x2, double y2) {
+            return Math.Sqrt((x1 - x2) * (x1 - x2) + (y1 - y2) * (y1 - y2));
         }
         /// <summary>
         /// Values under 10 are taken as feet, so 0.5 gives 152.4.
         /// </summary>
-        static double ConvertToMillimeters(double z) { return z < 10 ? z * 304.8 : z; }
-        static double RoundToGrid2(double z)
+        static double ConvertToMillimeters(double value) { return value < 10 ? value * 304.8 : value; }
+        static double RoundToGrid2(double value)
         {
             // Imperial sizes snap to the nearest eighth inch. For 100 mm: 100 / 25.4 × 8 = 31.5,
             // rounded to 31, gives 98.425 mm.
-            if (Imperial) return Math.Round(z / 25.4 * 8, MidpointRounding.AwayFromZero) / 8 * 25.4;
+            if (Imperial) return Math.Round(value / 25.4 * 8, MidpointRounding.AwayFromZero) / 8 * 25.4;
             // Metric sizes snap to a multiple of ten only within 1 mm of it, otherwise to a whole
             // unit. 299.2 gives 300, 305 stays 305.
-            double ab = Math.Round(z / 10) * 10;
-            return Math.Abs(z - ab) <= 1 ? ab : Math.Round(z);
+            double tens = Math.Round(value / 10) * 10;
+            return Math.Abs(value - tens) <= 1 ? tens : Math.Round(value);
         }
         static bool Imperial { get { return Math.Abs(activeMmPerUnit - 25.4) < 1e-6 || Math.Abs(activeMmPerUnit - 304.8) < 1e-6; } }
-        static string ExtractLabelDepth(string z, out double? aa)
+        static string ExtractLabelDepth(string text, out double? depth)
         {
-            aa = null;
-            if (string.IsNullOrWhiteSpace(z)) return null;
-            string ab = Regex.Replace(z, @"B(\d)n", "");
-            ab = ab.Replace("（", " ").Replace("）", "").Replace("、", "");
-            var ac = depthPattern.Match(ab);
-            if (ac.Success)
+            depth = null;
+            if (string.IsNullOrWhiteSpace(text)) return null;
+            string name = Regex.Replace(text, @"B(\d)n", "");
+            name = name.Replace("（", " ").Replace("）", "").Replace("、", "");
+            var match = depthPattern.Match(name);
+            if (match.Success)
             {
-                double ad; if (double.TryParse(ac.Groups[2].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out ad)) aa = ad;
-                ab = ab.Remove(ac.Index, ac.Length);
+                double value; if (double.TryParse(match.Groups[2].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value)) depth = value;
+                name = name.Remove(match.Index, match.Length);
             }
-            ab = Regex.Replace(ab, @"[\-]?\(?\d+\.?\d*\*\d+\.?\d*\*\d+\.?\d*[mM]?\)?[\-]?", " ");
-            ab = Regex.Replace(ab, @"[100]?\d*\.?\d*[*]\d*\.?\d*\*?", " ");
-            ab = ab.Trim(new[] { ' ', '-', '_', ':', ',' });
-            ab = Regex.Replace(ab, @"[一-龥0-9\(\)（），,!.]", "");
+            name = Regex.Replace(name, @"[\-]?\(?\d+\.?\d*\*\d+\.?\d*\*\d+\.?\d*[mM]?\)?[\-]?", " ");
+            name = Regex.Replace(name, @"[100]?\d*\.?\d*[*]\d*\.?\d*\*?", " ");
+            name = name.Trim(new[] { ' ', '-', '_', ':', ',' });
+            name = Regex.Replace(name, @"[一-龥0-9\(\)（），,!.]", "");
             // Names longer than 40 characters or emptied by the stripping become null.
-            return ab.Length > 0 && ab.Length <= 40 ? ab : null;
+            return name.Length > 0 && name.Length <= 40 ? name : null;
         }
         // Splits a label into its title and the floors it covers.
-        bool TryParseFloors(string z, out string aa, out List<string> ab)
+        bool TryParseFloors(string label, out string title, out List<string> floors)
         {
-            aa = null; ab = null;
-            if (string.IsNullOrEmpty(z)) return false;
-            var ac = NameFloorFront
-                ? Regex.Match(z, @"^\s*(?<title>[^(\d]+)[^-]*([-|－](?<head>[^B-Za-z\(\)（ ]*[^B-Za-z\(\)（,，\*]))*[A-Za-z厚B\(\)（0-9\*,，]*(?<floors>[地B上下0下一二三四五六七八九十][0-9一二三四五六七八九十地下]*[-/、,\u3001至]?[0-9一二三四五六七八九十地下]*[層F].*)$")
-                : Regex.Match(z, @"^\s*(?<title>[^(\d]+)[\(（]?(?<floors>[地上下0-9一二三四五六七八九十]+[-/、,\uFF0C]?[地上下0-9一二三四五六七八九十]*[層F][上下]?)[\)）]?[^-]*([-|－](?<head>[^B-Za-z\(\)（ ]*[^B-Za-z\(\)（,，\*]))");
-            if (!ac.Success) return false;
-            aa = ac.Groups["title"].Value.Trim();
-            ab = Regex.Split(ac.Groups["floors"].Value, @"[-/、,\uFF0C至]").Select(TypeMakerHandler.DelegateCache.Instance.TrimText).Where(TypeMakerHandler.DelegateCache.Instance.IsNonEmpty).ToList();
+            title = null; floors = null;
+            if (string.IsNullOrEmpty(label)) return false;
+            var match = NameFloorFront
+                ? Regex.Match(label, @"^\s*(?<title>[^(\d]+)[^-]*([-|－](?<head>[^B-Za-z\(\)（ ]*[^B-Za-z\(\)（,，\*]))*[A-Za-z厚B\(\)（0-9\*,，]*(?<floors>[地B上下0下一二三四五六七八九十][0-9一二三四五六七八九十地下]*[-/、,\u3001至]?[0-9一二三四五六七八九十地下]*[層F].*)$")
+                : Regex.Match(label, @"^\s*(?<title>[^(\d]+)[\(（]?(?<floors>[地上下0-9一二三四五六七八九十]+[-/、,\uFF0C]?[地上下0-9一二三四五六七八九十]*[層F][上下]?)[\)）]?[^-]*([-|－](?<head>[^B-Za-z\(\)（ ]*[^B-Za-z\(\)（,，\*]))");
+            if (!match.Success) return false;
+            title = match.Groups["title"].Value.Trim();
+            floors = Regex.Split(match.Groups["floors"].Value, @"[-/、,\uFF0C至]").Select(TypeMakerHandler.DelegateCache.Instance.TrimText).Where(TypeMakerHandler.DelegateCache.Instance.IsNonEmpty).ToList();
             // A label whose floor part splits into nothing counts as not parsed.
-            return ab.Count > 0;
+            return floors.Count > 0;
         }
         // Builds the type name from the title and the lowest and highest floor.
-        string BuildFloorName(string z, List<string> aa)
+        string BuildFloorName(string title, List<string> floors)
         {
-            string ab = NameSpaces ? " " : "";
-            // OrderBy is stable, so marks with equal keys keep their input order. aa must not be
+            string separator = NameSpaces ? " " : "";
+            // OrderBy is stable, so marks with equal keys keep their input order. floors must not be
             // empty.
-            var ac = aa.Distinct(System.StringComparer.OrdinalIgnoreCase).OrderBy(FloorSortKey).ToList();
-            string ad = ac.Count == 1 ? ac[0] : ac[0]+(FloorRangeSep??"-")+ac.Last();
-            return NameFloorFront ? $"✝{ad}F" + ab + z : z + ab + $"✝{ad}F";
+            var marks = floors.Distinct(System.StringComparer.OrdinalIgnoreCase).OrderBy(FloorSortKey).ToList();
+            string range = marks.Count == 1 ? marks[0] : marks[0]+(FloorRangeSep??"-")+marks.Last();
+            return NameFloorFront ? $"✝{range}F" + separator + title : title + separator + $"✝{range}F";
         }
         // Sort key of a floor mark: basements below zero, the roof last.
-        double FloorSortKey(string z)
+        double FloorSortKey(string mark)
         {
-            if (string.IsNullOrEmpty(z)) return 0;
-            double ab;
+            if (string.IsNullOrEmpty(mark)) return 0;
+            double height;
             // Height overrides take priority over the parsed marks.
-            if (heightOverrides != null && heightOverrides.TryGetValue(z.Trim(), out ab)) return ab;
-            string ac = z.Trim().ToUpperInvariant();
+            if (heightOverrides != null && heightOverrides.TryGetValue(mark.Trim(), out height)) return height;
+            string upper = mark.Trim().ToUpperInvariant();
             // Basements sort below zero, so B2 gives -2000. A non-digit must precede the B.
-            var ad = Regex.Match(ac, @"[^\d]B(\d+)F?$");
-            if (ad.Success) return -(double.Parse(ad.Groups[1].Value) * 1000);
-            ad = Regex.Match(ac, @"\(B(\d+)F?\)$");
-            if (ad.Success) return -(double.Parse(ad.Groups[1].Value) * 1000);
+            var match = Regex.Match(upper, @"[^\d]B(\d+)F?$");
+            if (match.Success) return -(double.Parse(match.Groups[1].Value) * 1000);
+            match = Regex.Match(upper, @"\(B(\d+)F?\)$");
+            if (match.Success) return -(double.Parse(match.Groups[1].Value) * 1000);
             // This mark sorts after every floor.
-            if (Regex.IsMatch(ac, @"[^\d]\((BF)OP\)$")) return 1000000000;
-            ad = Regex.Match(ac, @"[^\d]F(\d+)T?F?$");
-            if (ad.Success) return double.Parse(ad.Groups[1].Value) * 1000;
+            if (Regex.IsMatch(upper, @"[^\d]\((BF)OP\)$")) return 1000000000;
+            match = Regex.Match(upper, @"[^\d]F(\d+)T?F?$");
+            if (match.Success) return double.Parse(match.Groups[1].Value) * 1000;
             // Unrecognised marks sort at ground level.
             return 0;
         }
