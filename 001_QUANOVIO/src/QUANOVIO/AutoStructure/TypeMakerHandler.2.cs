@@ -13,13 +13,13 @@ namespace QUANOVIO.AutoStructure
 {
     public partial class TypeMakerHandler : IExternalEventHandler
     {
-        private void ClassifyTemplate(Document dd)
+        private void ClassifyTemplate(Document doc)
         {
             LengthParams = new List<string>();
             ParamGroup = new Dictionary<string, string>();
             DimensionGroupLabel = Resources.Strings.p();
-            int sectionLike = 0;
-            var tpl = TemplateId != null ? dd.GetElement(TemplateId) as FamilySymbol : null;
+            int geometryCount = 0;
+            var tpl = TemplateId != null ? doc.GetElement(TemplateId) as FamilySymbol : null;
             if (tpl != null)
             {
                 foreach (Parameter p in tpl.Parameters)
@@ -34,44 +34,43 @@ namespace QUANOVIO.AutoStructure
                     ParamGroup[pn] = grpName;
                     // DimensionGroupLabel ends as the label of the last geometry-group parameter
                     // seen.
-                    if (IsGeometryGroup(p.Definition)) { sectionLike++; DimensionGroupLabel = grpName; }
+                    if (IsGeometryGroup(p.Definition)) { geometryCount++; DimensionGroupLabel = grpName; }
                 }
                 // Natural order, as in Windows Explorer: "b2" sorts before "b10".
                 LengthParams.Sort(QUANOVIO.Beam.NaturalStringComparer.Instance); // เรียงแบบ Explorer
             }
             // Four or more geometry-group length parameters mark an H section for columns and
             // beams. Six or more mark a steel-reinforced one.
-            IsHSection = (Kind == TypeMemberKind.Column || Kind == TypeMemberKind.Beam) && sectionLike >= 4;
-            bool structHs = Kind == TypeMemberKind.Column || Kind == TypeMemberKind.Beam;
-            IsSrc = structHs && sectionLike >= 6;
+            IsHSection = (Kind == TypeMemberKind.Column || Kind == TypeMemberKind.Beam) && geometryCount >= 4;
+            bool isColumnOrBeam = Kind == TypeMemberKind.Column || Kind == TypeMemberKind.Beam;
+            IsSrc = isColumnOrBeam && geometryCount >= 6;
             // Below that count, H is still inferred when at least one name from each of the two
             // name lists is present. Steel-reinforced additionally needs both extra name pairs.
-            if (structHs && !IsHSection)
+            if (isColumnOrBeam && !IsHSection)
             {
-                Func<string[], bool> pt = ContainsLengthParam;
-                bool hsTf = pt(new[] { Resources.Strings.CSs(), Resources.Strings.CST(), Resources.Strings.CSt(), Resources.Strings.CSU(), Resources.Strings.CSu(), Resources.Strings.CSV(), Resources.Strings.CSv() });
-                bool hsB = pt(new[] { Resources.Strings.CSW(), Resources.Strings.CSw(), Resources.Strings.CSX(), Resources.Strings.CSx(), Resources.Strings.CSY(), Resources.Strings.CSy(), Resources.Strings.CSZ() });
+                bool hsTf = ContainsLengthParam(new[] { Resources.Strings.CSs(), Resources.Strings.CST(), Resources.Strings.CSt(), Resources.Strings.CSU(), Resources.Strings.CSu(), Resources.Strings.CSV(), Resources.Strings.CSv() });
+                bool hsB = ContainsLengthParam(new[] { Resources.Strings.CSW(), Resources.Strings.CSw(), Resources.Strings.CSX(), Resources.Strings.CSx(), Resources.Strings.CSY(), Resources.Strings.CSy(), Resources.Strings.CSZ() });
                 if (hsTf && hsB)
                 {
                     IsHSection = true;
-                    bool deco = pt(new[] { Resources.Strings.BcV() }) && pt(new[] { Resources.Strings.CKr() })
-                             || pt(new[] { Resources.Strings.BEM() }) && pt(new[] { Resources.Strings.BEN() });
-                    bool deco2 = pt(new[] { Resources.Strings.abX() }) && pt(new[] { Resources.Strings.buN() })
-                              || pt(new[] { Resources.Strings.CSz(), Resources.Strings.CsA(), Resources.Strings.Csa() }) && pt(new[] { Resources.Strings.CsB(), Resources.Strings.Csb(), Resources.Strings.CsC() });
-                    IsSrc = structHs && deco && deco2;
+                    bool extraPairA = ContainsLengthParam(new[] { Resources.Strings.BcV() }) && ContainsLengthParam(new[] { Resources.Strings.CKr() })
+                             || ContainsLengthParam(new[] { Resources.Strings.BEM() }) && ContainsLengthParam(new[] { Resources.Strings.BEN() });
+                    bool extraPairB = ContainsLengthParam(new[] { Resources.Strings.abX() }) && ContainsLengthParam(new[] { Resources.Strings.buN() })
+                              || ContainsLengthParam(new[] { Resources.Strings.CSz(), Resources.Strings.CsA(), Resources.Strings.Csa() }) && ContainsLengthParam(new[] { Resources.Strings.CsB(), Resources.Strings.Csb(), Resources.Strings.CsC() });
+                    IsSrc = isColumnOrBeam && extraPairA && extraPairB;
                 }
             }
             // A column that is not H counts as round when its type name yields a size or it has
             // exactly one geometry length parameter.
             IsRound = Kind == TypeMemberKind.Column && !IsHSection && tpl != null
-                      && (QUANOVIO.Column.ColumnEventHandler.TryGetSizeFromName(tpl, out _) || sectionLike == 1);
+                      && (QUANOVIO.Column.ColumnEventHandler.TryGetSizeFromName(tpl, out _) || geometryCount == 1);
             // An H column carrying either of these parameters is forced to round and
             // steel-reinforced.
             if (Kind == TypeMemberKind.Column && IsHSection && tpl != null
                 && (tpl.LookupParameter(Resources.Strings.Cfq()) != null || tpl.LookupParameter(Resources.Strings.Csc()) != null)) { IsRound = true; IsSrc = true; }
             // A user-chosen shape overrides everything detected above. IsRound can only be set for
             // columns.
-            if (structHs && ShapeOverride != null)
+            if (isColumnOrBeam && ShapeOverride != null)
             {
                 IsHSection = ShapeOverride == Resources.Strings.abX() || ShapeOverride == Resources.Strings.CsD() || ShapeOverride == Resources.Strings.CSQ();
                 IsSrc = ShapeOverride == Resources.Strings.CsD() || ShapeOverride == Resources.Strings.CSQ();
@@ -116,7 +115,7 @@ namespace QUANOVIO.AutoStructure
         }
 
         /// <summary>ระดับชั้นของ CAD: View-specific → ระดับของ plan view นั้น / import แบบ host → ระดับที่ host อยู่</summary>
-        private static string GetImportLevelName(Document dd, ImportInstance inst)
+        private static string GetImportLevelName(Document doc, ImportInstance inst)
         {
             try
             {
@@ -124,12 +123,12 @@ namespace QUANOVIO.AutoStructure
                 // the instance level, then the base-level parameter. If none applies, or anything
                 // throws, the fallback string is returned.
                 if (inst.ViewSpecific && inst.OwnerViewId != ElementId.InvalidElementId
-                    && dd.GetElement(inst.OwnerViewId) is View v && v.GenLevel != null) return v.GenLevel.Name;
+                    && doc.GetElement(inst.OwnerViewId) is View v && v.GenLevel != null) return v.GenLevel.Name;
                 if (inst.LevelId != ElementId.InvalidElementId)
-                    return (dd.GetElement(inst.LevelId) as Level)?.Name ?? Resources.Strings.p();
-                Parameter lp = inst.get_Parameter(BuiltInParameter.IMPORT_BASE_LEVEL);
-                if (lp != null && lp.StorageType == StorageType.ElementId)
-                    return (dd.GetElement(lp.AsElementId()) as Level)?.Name ?? Resources.Strings.p();
+                    return (doc.GetElement(inst.LevelId) as Level)?.Name ?? Resources.Strings.p();
+                Parameter levelParam = inst.get_Parameter(BuiltInParameter.IMPORT_BASE_LEVEL);
+                if (levelParam != null && levelParam.StorageType == StorageType.ElementId)
+                    return (doc.GetElement(levelParam.AsElementId()) as Level)?.Name ?? Resources.Strings.p();
             }
             catch { }
             return Resources.Strings.p();
@@ -141,14 +140,14 @@ namespace QUANOVIO.AutoStructure
             private set => cadLevelLabel = value;
         }
 
-        private void PickCadFile(UIDocument uid)
+        private void PickCadFile(UIDocument uidoc)
         {
             try
             {
-                Reference r = uid.Selection.PickObject(ObjectType.Element,
+                Reference r = uidoc.Selection.PickObject(ObjectType.Element,
                     new CadSelectionFilter(), QUANOVIO.Shared.Lang.T(Resources.Strings.Cgr(), Resources.Strings.CgS()));
-                var inst = r != null ? uid.Document.GetElement(r) as ImportInstance : null;
-                var link = inst != null ? uid.Document.GetElement(inst.GetTypeId()) as CADLinkType : null;
+                var inst = r != null ? uidoc.Document.GetElement(r) as ImportInstance : null;
+                var link = inst != null ? uidoc.Document.GetElement(inst.GetTypeId()) as CADLinkType : null;
                 // Only a CAD link that references an external file is accepted, because its path
                 // is needed for reading. Imported (embedded) CAD is rejected with a message.
                 if (link == null || !link.IsExternalFileReference())
@@ -160,7 +159,7 @@ namespace QUANOVIO.AutoStructure
                     cadFilePath = ModelPathUtils.ConvertModelPathToUserVisiblePath(link.GetExternalFileReference().GetAbsolutePath());
                     CadFileName = Path.GetFileName(cadFilePath);
                     cadMmPerUnit = CadUnits.MmPerUnit(link);
-                    CadLevelName = GetImportLevelName(uid.Document, inst);
+                    CadLevelName = GetImportLevelName(uidoc.Document, inst);
                 }
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException) { }
@@ -169,7 +168,7 @@ namespace QUANOVIO.AutoStructure
             cadPickedHandlers?.Invoke();
         }
 
-        private void ImportCandidates(Document dd)
+        private void ImportCandidates(Document doc)
         {
             // Beams always take the schedule path, whatever FromSchedule says.
             if (FromSchedule || Kind == TypeMemberKind.Beam)
@@ -191,7 +190,7 @@ namespace QUANOVIO.AutoStructure
                     diag.Append(Resources.Strings.r() + Path.GetFileName(fp) + Resources.Strings.Cea() + dg);
                 }
                 Diag = diag.ToString();
-                BuildCandidates(dd, all);
+                BuildCandidates(doc, all);
                 return;
             }
             if (cadFilePath == null) { errorHandlers?.Invoke(QUANOVIO.Shared.Lang.T(Resources.Strings.CIX(), Resources.Strings.CIx())); return; }
@@ -208,18 +207,18 @@ namespace QUANOVIO.AutoStructure
             }
             else
             {
-                bool cs = Kind == TypeMemberKind.Wall;
+                bool isWall = Kind == TypeMemberKind.Wall;
                 // Leader segments are read only for walls and only when a leader colour is chosen
                 // (>= 0).
-                List<double[][]> pairs = cs && LeaderColor >= 0
+                List<double[][]> leaders = isWall && LeaderColor >= 0
                     ? ReadSegmentsByColor(cadFilePath, LeaderColor, cadMmPerUnit) : null;
                 // Structure outlines are read a second time with StructColor only for walls in
                 // single-line mode.
-                List<BoundsRecord> groups = cs && SingleLine
+                List<BoundsRecord> wallLines = isWall && SingleLine
                     ? CollectSegments(reader.ReadCadFile(cadFilePath, TextColor, StructColor).Polylines) : null;
-                rows = PlanTypeRows(rd, cs, pairs, groups);
-                if (pairs != null) Diag += QUANOVIO.Shared.Lang.T(Resources.Strings.Csg() + LeaderColor + Resources.Strings.bIi() + pairs.Count + Resources.Strings.Tb(), Resources.Strings.CsH() + LeaderColor + Resources.Strings.aGn() + pairs.Count);
-                if (groups != null) Diag += QUANOVIO.Shared.Lang.T(Resources.Strings.Csh() + StructColor + Resources.Strings.CsI() + groups.Count + Resources.Strings.Tb(), Resources.Strings.Csi() + StructColor + Resources.Strings.CsJ() + groups.Count);
+                rows = PlanTypeRows(rd, isWall, leaders, wallLines);
+                if (leaders != null) Diag += QUANOVIO.Shared.Lang.T(Resources.Strings.Csg() + LeaderColor + Resources.Strings.bIi() + leaders.Count + Resources.Strings.Tb(), Resources.Strings.CsH() + LeaderColor + Resources.Strings.aGn() + leaders.Count);
+                if (wallLines != null) Diag += QUANOVIO.Shared.Lang.T(Resources.Strings.Csh() + StructColor + Resources.Strings.CsI() + wallLines.Count + Resources.Strings.Tb(), Resources.Strings.Csi() + StructColor + Resources.Strings.CsJ() + wallLines.Count);
             }
             Diag += QUANOVIO.Shared.Lang.T(Resources.Strings.Csj() + cadMmPerUnit.ToString(Resources.Strings.ace()) + Resources.Strings.amS(), Resources.Strings.CsK() + cadMmPerUnit.ToString(Resources.Strings.ace()) + Resources.Strings.amS());
             // When nothing was read and the link scale is not 1 mm per unit, the whole read is
@@ -238,31 +237,31 @@ namespace QUANOVIO.AutoStructure
                 }
                 else
                 {
-                    bool cs = Kind == TypeMemberKind.Wall;
-                    List<double[][]> pr = cs && LeaderColor >= 0 ? ReadSegmentsByColor(cadFilePath, LeaderColor, 1.0) : null;
-                    List<BoundsRecord> gr = cs && SingleLine ? CollectSegments(readerU.ReadCadFile(cadFilePath, TextColor, StructColor).Polylines) : null;
-                    rowsU = PlanTypeRows(rdU, cs, pr, gr);
+                    bool isWall = Kind == TypeMemberKind.Wall;
+                    List<double[][]> leadersU = isWall && LeaderColor >= 0 ? ReadSegmentsByColor(cadFilePath, LeaderColor, 1.0) : null;
+                    List<BoundsRecord> wallLinesU = isWall && SingleLine ? CollectSegments(readerU.ReadCadFile(cadFilePath, TextColor, StructColor).Polylines) : null;
+                    rowsU = PlanTypeRows(rdU, isWall, leadersU, wallLinesU);
                 }
                 if (rowsU.Count > 0) { rows = rowsU; Diag += QUANOVIO.Shared.Lang.T(Resources.Strings.Csk(), Resources.Strings.CsL()); }
                 else { cadMmPerUnit = orig; activeMmPerUnit = orig; }
             }
-            BuildCandidates(dd, rows);
+            BuildCandidates(doc, rows);
         }
 
         /// <summary>รวมแถวที่อ่านได้เป็นรายการ type ที่จะสร้าง (นับซ้ำ, ตั้งชื่อ, ตรวจชื่อที่มีอยู่แล้ว)</summary>
-        private void BuildCandidates(Document dd, List<LabelSource> rows)
+        private void BuildCandidates(Document doc, List<LabelSource> rows)
         {
             double depth = 0;
             if (Kind == TypeMemberKind.Beam && !string.IsNullOrEmpty(DepthParam))
             {
-                var tplE = TemplateId != null ? dd.GetElement(TemplateId) as FamilySymbol : null;
+                var tplE = TemplateId != null ? doc.GetElement(TemplateId) as FamilySymbol : null;
                 if (tplE?.LookupParameter(DepthParam) is Parameter dep && dep.StorageType == StorageType.Double)
                     depth = RoundToGrid2(dep.AsDouble() * 304.8);   // feet → mm
             }
             // Existing names are matched case-insensitively, unlike the ordinal candidate keys.
-            var existing = new HashSet<string>(GetExistingTypeNames(dd), StringComparer.OrdinalIgnoreCase);
+            var existing = new HashSet<string>(GetExistingTypeNames(doc), StringComparer.OrdinalIgnoreCase);
             LastExisting = existing;
-            var dist = new Dictionary<string, TypeCandidate>(StringComparer.Ordinal);
+            var byKey = new Dictionary<string, TypeCandidate>(StringComparer.Ordinal);
             foreach (LabelSource r in rows)
             {
                 double w = r.Width, h0 = r.Thickness;
@@ -280,7 +279,7 @@ namespace QUANOVIO.AutoStructure
                         : w + Resources.Strings.PU() + h0);
                 // Repeated keys only raise Count. Name, size text and status come from the first
                 // row with that key.
-                if (dist.TryGetValue(key, out TypeCandidate c)) c.Count++;
+                if (byKey.TryGetValue(key, out TypeCandidate c)) c.Count++;
                 else
                 {
                     string size = Kind == TypeMemberKind.Wall ? FormatLength(w) ?? Resources.Strings.p()
@@ -309,42 +308,42 @@ namespace QUANOVIO.AutoStructure
                         Blocked = blocked,
                         Status = blocked ?? (exists ? QUANOVIO.Shared.Lang.T(Resources.Strings.Csp(), Resources.Strings.aq()) : QUANOVIO.Shared.Lang.T(Resources.Strings.CsP(), Resources.Strings.bYJ())),
                     };
-                    dist[key] = c;
+                    byKey[key] = c;
                 }
             }
             // Labels are sorted naturally, so "C2" comes before "C10". Width and then height break
             // ties.
-            Candidates = dist.Values.OrderBy(c => c.Label, QUANOVIO.Beam.NaturalStringComparer.Instance).ThenBy(c => c.Width).ThenBy(c => c.Height).ToList();
+            Candidates = byKey.Values.OrderBy(c => c.Label, QUANOVIO.Beam.NaturalStringComparer.Instance).ThenBy(c => c.Width).ThenBy(c => c.Height).ToList();
             analyzedHandlers?.Invoke();
         }
 
         /// <summary>ชื่อ type ที่มีอยู่แล้ว — Wall = WallType ทั้งเอกสาร
         /// (System Family), อื่นๆ = ทุก type ของ Family ที่เลือก</summary>
-        private IEnumerable<string> GetExistingTypeNames(Document dd)
+        private IEnumerable<string> GetExistingTypeNames(Document doc)
         {
             if (Kind == TypeMemberKind.Wall)
-                return new FilteredElementCollector(dd).OfClass(typeof(WallType)).Cast<WallType>()
+                return new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>()
                     .Select(t => t.Name);
-            var fam = FamilyId != null ? dd.GetElement(FamilyId) as Family : null;
+            var fam = FamilyId != null ? doc.GetElement(FamilyId) as Family : null;
             // No family means no existing names. Empty type names are dropped.
-            return fam == null ? [] : fam.GetFamilySymbolIds().Select(id => dd.GetElement(id).Name)
+            return fam == null ? [] : fam.GetFamilySymbolIds().Select(id => doc.GetElement(id).Name)
                 .Where(n => !string.IsNullOrEmpty(n));
         }
 
-        private static bool TryGetSectionSize(IEnumerable<PolylineData> run, out double w, out double h,
-            out double th, out double fi) => TryGetSectionSizeDetailed(run, out w, out h, out th, out fi, out _, out _);
+        private static bool TryGetSectionSize(IEnumerable<PolylineData> run, out double width, out double depth,
+            out double webThickness, out double flangeThickness) => TryGetSectionSizeDetailed(run, out width, out depth, out webThickness, out flangeThickness, out _, out _);
 
-        internal static bool TryGetSectionSizeDetailed(IEnumerable<PolylineData> run, out double w, out double h,
-            out double th, out double fi, out double lx, out double ly)
+        internal static bool TryGetSectionSizeDetailed(IEnumerable<PolylineData> run, out double width, out double depth,
+            out double webThickness, out double flangeThickness, out double dirX, out double dirY)
         {
-            // Outputs default to zero, with lx = 1 and ly = 0, so a false return still leaves
+            // Outputs default to zero, with dirX = 1 and dirY = 0, so a false return still leaves
             // defined values.
-            w = h = th = fi = 0; lx = 1; ly = 0;
-            var ee = run.Where(e => e.Circle == null).SelectMany(e => e.Points)
+            width = depth = webThickness = flangeThickness = 0; dirX = 1; dirY = 0;
+            var points = run.Where(e => e.Circle == null).SelectMany(e => e.Points)
                 .Select(v => new[] { v.X, v.Y }).ToList();
             // Fewer than 8 non-circle vertices are not measured and return false.
-            if (ee.Count < 8) return false;
-            return TryMeasureSectionDetailed(ee, out w, out h, out th, out fi, out lx, out ly);
+            if (points.Count < 8) return false;
+            return TryMeasureSectionDetailed(points, out width, out depth, out webThickness, out flangeThickness, out dirX, out dirY);
         }
     }
 }
