@@ -35,29 +35,29 @@ namespace CheckBoxSelection
         /// Acts only while a mouse button is down, so keyboard navigation still scrolls
         /// horizontally.
         /// </summary>
-        private static void OnRequestBringIntoView(object aa, RequestBringIntoViewEventArgs ab)
+        private static void OnRequestBringIntoView(object sender, RequestBringIntoViewEventArgs e)
         {
             try
             {
                 if (Mouse.LeftButton != MouseButtonState.Pressed && Mouse.RightButton != MouseButtonState.Pressed) return;
-                DependencyObject bb = aa as DependencyObject;
-                if (bb == null || !SelectionBehaviors.IsOwnedByThisAssembly(bb)) return;
-                System.Windows.Controls.ScrollViewer cc = null;
+                DependencyObject element = sender as DependencyObject;
+                if (element == null || !SelectionBehaviors.IsOwnedByThisAssembly(element)) return;
+                System.Windows.Controls.ScrollViewer scrollViewer = null;
                 // The nearest ScrollViewer ancestor is the one whose offset is kept.
-                for (DependencyObject dd = VisualTreeHelper.GetParent(bb); dd != null; dd = VisualTreeHelper.GetParent(dd))
+                for (DependencyObject parent = VisualTreeHelper.GetParent(element); parent != null; parent = VisualTreeHelper.GetParent(parent))
                 {
-                    if (dd is System.Windows.Controls.ScrollViewer ee) { cc = ee; break; }
+                    if (parent is System.Windows.Controls.ScrollViewer viewer) { scrollViewer = viewer; break; }
                 }
-                if (cc == null) return;
+                if (scrollViewer == null) return;
                 // Read before the bring-into-view scroll takes effect, then restored at Loaded
                 // priority once it has. The 0.5 tolerance skips subpixel differences. Vertical
                 // scrolling is left untouched.
-                double ff = cc.HorizontalOffset;
-                cc.Dispatcher.BeginInvoke((Action)delegate
+                double offset = scrollViewer.HorizontalOffset;
+                scrollViewer.Dispatcher.BeginInvoke((Action)delegate
                 {
                     try
                     {
-                        if (Math.Abs(cc.HorizontalOffset - ff) > 0.5) cc.ScrollToHorizontalOffset(ff);
+                        if (Math.Abs(scrollViewer.HorizontalOffset - offset) > 0.5) scrollViewer.ScrollToHorizontalOffset(offset);
                     }
                     catch { }
                 }, System.Windows.Threading.DispatcherPriority.Loaded);
