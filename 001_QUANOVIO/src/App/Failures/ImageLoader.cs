@@ -19,22 +19,22 @@ namespace App.Failures
 
         public static string IconPath => Path.Combine(Dir, Resources.Strings.bMk());
 
-        public static ImageSource LoadImageSource(string aa)
+        public static ImageSource LoadImageSource(string path)
         {
             try
             {
                 // A missing file, bad path or decode failure gives null rather than an exception.
-                if (!File.Exists(aa))
+                if (!File.Exists(path))
                     return null;
-                BitmapImage ac = new BitmapImage();
-                ac.BeginInit();
+                BitmapImage bitmap = new BitmapImage();
+                bitmap.BeginInit();
                 // OnLoad reads the whole file at EndInit, so the file is not held open afterwards.
-                ac.CacheOption = BitmapCacheOption.OnLoad;
-                ac.UriSource = new Uri(aa);
-                ac.EndInit();
-                // Freezing makes the image read-only and usable from any thread.
-                ac.Freeze();
-                return ac;
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.UriSource = new Uri(path);
+                bitmap.EndInit();
+                // Freezing makes the bitmap read-only and usable from any thread.
+                bitmap.Freeze();
+                return bitmap;
             }
             catch
             {
@@ -43,22 +43,22 @@ namespace App.Failures
         }
 
         /// <summary>
-        /// Returns a square Image with side ab, or null when the file cannot be loaded.
+        /// Returns a square Image with sides of length side, or null when the file cannot be loaded.
         /// </summary>
-        public static Image LoadSizedImage(string aa, double ab)
+        public static Image LoadSizedImage(string path, double side)
         {
-            ImageSource ac = LoadImageSource(aa);
-            if (ac == null)
+            ImageSource image = LoadImageSource(path);
+            if (image == null)
                 return null;
-            Image ad = new Image
+            Image sized = new Image
             {
-                Source = ac,
-                Width = ab,
-                Height = ab,
+                Source = image,
+                Width = side,
+                Height = side,
                 Stretch = Stretch.Uniform
             };
-            RenderOptions.SetBitmapScalingMode(ad, BitmapScalingMode.HighQuality);
-            return ad;
+            RenderOptions.SetBitmapScalingMode(sized, BitmapScalingMode.HighQuality);
+            return sized;
         }
     }
 }
