@@ -19,11 +19,11 @@ namespace CheckBoxSelection
     {
         private static bool initialized;
 
-        internal static bool IsTracked(ItemsControl aa) { object ab; return aa != null && Tracked.TryGetValue(aa, out ab); }
+        internal static bool IsTracked(ItemsControl control) { object marker; return control != null && Tracked.TryGetValue(control, out marker); }
         /// <summary>
         /// Add throws on an existing key, hence the lookup first.
         /// </summary>
-        private static void MarkTracked(ItemsControl aa) { object ab; if (!Tracked.TryGetValue(aa, out ab)) Tracked.Add(aa, null); }
+        private static void MarkTracked(ItemsControl control) { object marker; if (!Tracked.TryGetValue(control, out marker)) Tracked.Add(control, null); }
 
         public static void Initialize()
         {
@@ -39,228 +39,227 @@ namespace CheckBoxSelection
             EventManager.RegisterClassHandler(typeof(DataGrid), FrameworkElement.SizeChangedEvent, new SizeChangedEventHandler(OnSizeChanged), true);
         }
 
-        private static void OnSizeChanged(object aa, SizeChangedEventArgs ab)
+        private static void OnSizeChanged(object sender, SizeChangedEventArgs e)
         {
             // A control first laid out after Loaded, growing from 0×0, takes the same path. The
             // Injected check stops a second insertion.
-            if (ab.PreviousSize.Width == 0 && ab.PreviousSize.Height == 0)
-                OnLoaded(aa, ab);
+            if (e.PreviousSize.Width == 0 && e.PreviousSize.Height == 0)
+                OnLoaded(sender, e);
         }
 
-        private static void OnLoaded(object aa, RoutedEventArgs ab)
+        private static void OnLoaded(object sender, RoutedEventArgs e)
         {
-            FrameworkElement bb = aa as FrameworkElement;
-            if (bb == null) return;
-            object cc; if (Injected.TryGetValue(bb, out cc)) return;
-            if (!SelectionBehaviors.IsOwnedByThisAssembly(bb)) return;
+            FrameworkElement element = sender as FrameworkElement;
+            if (element == null) return;
+            object marker; if (Injected.TryGetValue(element, out marker)) return;
+            if (!SelectionBehaviors.IsOwnedByThisAssembly(element)) return;
             // A Tag equal to a marker string, or a window whose type name ends with a given
             // suffix, opts out.
-            if (bb.Tag as string == Resources.Strings.boC()) return;
-            var ee = Window.GetWindow(bb);
-            if (ee != null && ee.GetType().Name.EndsWith(Resources.Strings.boc(), StringComparison.Ordinal)) return;
+            if (element.Tag as string == Resources.Strings.boC()) return;
+            var window = Window.GetWindow(element);
+            if (window != null && window.GetType().Name.EndsWith(Resources.Strings.boc(), StringComparison.Ordinal)) return;
             // Deferring to Loaded priority lets item containers be generated before they are
             // inspected.
-            bb.Dispatcher.BeginInvoke((Action)delegate { TryInject(bb); }, DispatcherPriority.Loaded);
+            element.Dispatcher.BeginInvoke((Action)delegate { TryInject(element); }, DispatcherPriority.Loaded);
         }
 
-        private static void TryInject(FrameworkElement aa)
+        private static void TryInject(FrameworkElement element)
         {
-            object ab; if (Injected.TryGetValue(aa, out ab)) return;
+            object marker; if (Injected.TryGetValue(element, out marker)) return;
             try
             {
-                var dg = aa as DataGrid;
+                var dg = element as DataGrid;
                 // Injected is set only on a true result. ScheduleRetry returns false, so a control
                 // awaiting items stays eligible.
-                if (dg != null) { if (InjectDataGrid(dg)) Injected.Add(aa, null); return; }
-                var lb = aa as ListBox;
+                if (dg != null) { if (InjectDataGrid(dg)) Injected.Add(element, null); return; }
+                var lb = element as ListBox;
                 if (lb != null)
                 {
-                    var lv = aa as ListView;
-                    if (lv != null && lv.View is GridView gv) { if (InjectGridView(lv, gv)) Injected.Add(aa, null); return; }
-                    if (InjectListBox(lb)) Injected.Add(aa, null);
+                    var lv = element as ListView;
+                    if (lv != null && lv.View is GridView gv) { if (InjectGridView(lv, gv)) Injected.Add(element, null); return; }
+                    if (InjectListBox(lb)) Injected.Add(element, null);
                 }
             }
             catch { }
         }
 
-        private static bool IsMultiSelect(ListBox aa) => aa.SelectionMode != SelectionMode.Single;
+        private static bool IsMultiSelect(ListBox listBox) => listBox.SelectionMode != SelectionMode.Single;
 
         /// <summary>
         /// Samples at most the first 5 items. Returns null when there are no items or no containers
         /// yet, true when a CheckBox or RadioButton already exists, and false otherwise.
         /// </summary>
-        private static bool? HasToggleControl(ItemsControl aa)
+        private static bool? HasToggleControl(ItemsControl control)
         {
-            if (aa.Items.Count == 0) return null;
-            int cc = Math.Min(aa.Items.Count, 5);
-            bool dd = false;
-            for (int ee = 0; ee < cc; ee++)
+            if (control.Items.Count == 0) return null;
+            int sampleCount = Math.Min(control.Items.Count, 5);
+            bool anyContainer = false;
+            for (int index = 0; index < sampleCount; index++)
             {
-                DependencyObject ff = aa.ItemContainerGenerator.ContainerFromIndex(ee);
-                if (ff != null)
+                DependencyObject container = control.ItemContainerGenerator.ContainerFromIndex(index);
+                if (container != null)
                 {
-                    dd = true;
-                    if (FindDescendant<CheckBox>(ff) != null || FindDescendant<RadioButton>(ff) != null) return true;
+                    anyContainer = true;
+                    if (FindDescendant<CheckBox>(container) != null || FindDescendant<RadioButton>(container) != null) return true;
                 }
             }
-            return dd ? (bool?)false : null;
+            return anyContainer ? false : null;
         }
 
-        private static T FindDescendant<T>(DependencyObject aa) where T : DependencyObject
+        private static T FindDescendant<T>(DependencyObject parent) where T : DependencyObject
         {
-            int ab = VisualTreeHelper.GetChildrenCount(aa);
-            for (int cc = 0; cc < ab; cc++)
+            int childCount = VisualTreeHelper.GetChildrenCount(parent);
+            for (int index = 0; index < childCount; index++)
             {
-                DependencyObject dd = VisualTreeHelper.GetChild(aa, cc);
-                if (dd is T ee) return ee;
-                T ff = FindDescendant<T>(dd);
-                if (ff != null) return ff;
+                DependencyObject child = VisualTreeHelper.GetChild(parent, index);
+                if (child is T match) return match;
+                T descendant = FindDescendant<T>(child);
+                if (descendant != null) return descendant;
             }
             return null;
         }
 
-        private static bool ScheduleRetry(ItemsControl aa)
+        private static bool ScheduleRetry(ItemsControl control)
         {
             // At most one retry timer runs per control.
-            if (Pending.TryGetValue(aa, out _)) return false;
-            Pending.Add(aa, null);
+            if (Pending.TryGetValue(control, out _)) return false;
+            Pending.Add(control, null);
             // Polls every 50 ms for up to 10 minutes. It stops once the control is injected, time
             // runs out, or the control is unloaded and detached.
-            var dd = new DispatcherTimer(DispatcherPriority.Loaded, aa.Dispatcher) { Interval = TimeSpan.FromMilliseconds(50) };
+            var timer = new DispatcherTimer(DispatcherPriority.Loaded, control.Dispatcher) { Interval = TimeSpan.FromMilliseconds(50) };
             DateTime expiration = DateTime.Now.AddMinutes(10);
-            dd.Tick += (s, t) =>
+            timer.Tick += (s, t) =>
             {
-                if (Injected.TryGetValue(aa, out _) || DateTime.Now > expiration || (!aa.IsLoaded && PresentationSource.FromVisual(aa) == null))
+                if (Injected.TryGetValue(control, out _) || DateTime.Now > expiration || (!control.IsLoaded && PresentationSource.FromVisual(control) == null))
                 {
-                    dd.Stop(); Pending.Remove(aa); return;
+                    timer.Stop(); Pending.Remove(control); return;
                 }
-                if (aa.Items.Count == 0) return;
+                if (control.Items.Count == 0) return;
                 // Pending is removed before TryInject, so a still-undecided control can start a
                 // fresh timer.
-                Pending.Remove(aa); dd.Stop(); TryInject(aa);
+                Pending.Remove(control); timer.Stop(); TryInject(control);
             };
-            dd.Start();
+            timer.Start();
             return false;
         }
 
-        private static bool InjectDataGrid(DataGrid aa)
+        private static bool InjectDataGrid(DataGrid grid)
         {
             // Single-select grids, cell-unit grids and grids with a checkbox column are left
             // unchanged. Returning true marks them done so they are not rechecked.
-            if (aa.SelectionMode == DataGridSelectionMode.Single || aa.SelectionUnit == DataGridSelectionUnit.Cell) return true;
-            if (aa.Columns.Any(column => column is DataGridCheckBoxColumn)) return true;
-            bool? cc = HasToggleControl(aa);
-            if (!cc.HasValue) return ScheduleRetry(aa);
-            if (cc.GetValueOrDefault()) return true;
-            aa.Columns.Insert(0, new DataGridTemplateColumn { Width = 34, CanUserResize = false, CanUserSort = false, IsReadOnly = true, CellTemplate = CreateCellTemplate(typeof(DataGridRow)) });
-            MarkTracked(aa);
+            if (grid.SelectionMode == DataGridSelectionMode.Single || grid.SelectionUnit == DataGridSelectionUnit.Cell) return true;
+            if (grid.Columns.Any(column => column is DataGridCheckBoxColumn)) return true;
+            bool? hasToggle = HasToggleControl(grid);
+            if (!hasToggle.HasValue) return ScheduleRetry(grid);
+            if (hasToggle.GetValueOrDefault()) return true;
+            grid.Columns.Insert(0, new DataGridTemplateColumn { Width = 34, CanUserResize = false, CanUserSort = false, IsReadOnly = true, CellTemplate = CreateCellTemplate(typeof(DataGridRow)) });
+            MarkTracked(grid);
             return true;
         }
 
-        private static bool InjectGridView(ListView aa, GridView ab)
+        private static bool InjectGridView(ListView listView, GridView gridView)
         {
-            if (!IsMultiSelect(aa)) return true;
-            bool? cc = HasToggleControl(aa);
-            if (!cc.HasValue) return ScheduleRetry(aa);
-            if (cc.GetValueOrDefault()) return true;
-            ab.Columns.Insert(0, new GridViewColumn { Width = 34, CellTemplate = CreateCellTemplate(typeof(ListViewItem)) });
-            MarkTracked(aa);
+            if (!IsMultiSelect(listView)) return true;
+            bool? hasToggle = HasToggleControl(listView);
+            if (!hasToggle.HasValue) return ScheduleRetry(listView);
+            if (hasToggle.GetValueOrDefault()) return true;
+            gridView.Columns.Insert(0, new GridViewColumn { Width = 34, CellTemplate = CreateCellTemplate(typeof(ListViewItem)) });
+            MarkTracked(listView);
             return true;
         }
 
-        private static bool InjectListBox(ListBox aa)
+        private static bool InjectListBox(ListBox listBox)
         {
-            if (!IsMultiSelect(aa)) return true;
-            bool? cc = HasToggleControl(aa);
-            if (!cc.HasValue) return ScheduleRetry(aa);
-            if (cc.GetValueOrDefault()) return true;
-            var ee = new FrameworkElementFactory(typeof(ContentPresenter));
-            ee.SetBinding(ContentPresenter.ContentProperty, new Binding());
-            ee.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            if (!IsMultiSelect(listBox)) return true;
+            bool? hasToggle = HasToggleControl(listBox);
+            if (!hasToggle.HasValue) return ScheduleRetry(listBox);
+            if (hasToggle.GetValueOrDefault()) return true;
+            var content = new FrameworkElementFactory(typeof(ContentPresenter));
+            content.SetBinding(ContentPresenter.ContentProperty, new Binding());
+            content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
             // The item keeps its existing look, preferring ItemTemplate, then
             // ItemTemplateSelector, then DisplayMemberPath. With none of these, the presenter
             // shows the item directly.
-            if (aa.ItemTemplate != null) ee.SetValue(ContentPresenter.ContentTemplateProperty, aa.ItemTemplate);
-            else if (aa.ItemTemplateSelector != null) ee.SetValue(ContentPresenter.ContentTemplateSelectorProperty, aa.ItemTemplateSelector);
-            else if (!string.IsNullOrEmpty(aa.DisplayMemberPath))
+            if (listBox.ItemTemplate != null) content.SetValue(ContentPresenter.ContentTemplateProperty, listBox.ItemTemplate);
+            else if (listBox.ItemTemplateSelector != null) content.SetValue(ContentPresenter.ContentTemplateSelectorProperty, listBox.ItemTemplateSelector);
+            else if (!string.IsNullOrEmpty(listBox.DisplayMemberPath))
             {
-                ee = new FrameworkElementFactory(typeof(TextBlock));
-                ee.SetBinding(TextBlock.TextProperty, new Binding(aa.DisplayMemberPath));
-                ee.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+                content = new FrameworkElementFactory(typeof(TextBlock));
+                content.SetBinding(TextBlock.TextProperty, new Binding(listBox.DisplayMemberPath));
+                content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
             }
-            var ff = new FrameworkElementFactory(typeof(DockPanel));
+            var panel = new FrameworkElementFactory(typeof(DockPanel));
             // The checkbox is docked first, at the left with a 6 px gap; the content, as the last
             // child, fills the rest.
-            ff.AppendChild(CreateCheckBoxFactory(typeof(ListBoxItem), new Thickness(0, 0, 6, 0)));
-            ff.AppendChild(ee);
-            var gg = new DataTemplate { VisualTree = ff };
+            panel.AppendChild(CreateCheckBoxFactory(typeof(ListBoxItem), new Thickness(0, 0, 6, 0)));
+            panel.AppendChild(content);
+            var template = new DataTemplate { VisualTree = panel };
             // WPF throws if DisplayMemberPath and ItemTemplate are both set, so both the path and
             // the selector are cleared first.
-            aa.ItemTemplateSelector = null; aa.DisplayMemberPath = null; aa.ItemTemplate = gg;
-            MarkTracked(aa);
+            listBox.ItemTemplateSelector = null; listBox.DisplayMemberPath = null; listBox.ItemTemplate = template;
+            MarkTracked(listBox);
             return true;
         }
 
-        private static DataTemplate CreateCellTemplate(Type aa)
+        private static DataTemplate CreateCellTemplate(Type containerType)
         {
-            var cc = new DataTemplate { VisualTree = CreateCheckBoxFactory(aa, new Thickness(0)) };
-            return cc;
+            return new DataTemplate { VisualTree = CreateCheckBoxFactory(containerType, new Thickness(0)) };
         }
 
-        private static FrameworkElementFactory CreateCheckBoxFactory(Type aa, Thickness ab)
+        private static FrameworkElementFactory CreateCheckBoxFactory(Type containerType, Thickness margin)
         {
-            var cc = new FrameworkElementFactory(typeof(CheckBox));
+            var checkBox = new FrameworkElementFactory(typeof(CheckBox));
             // One-way binding to the nearest ancestor container of the given type. The checkbox
             // never writes back; clicks go through OnCheckBoxMouseDown.
-            cc.SetBinding(ToggleButton.IsCheckedProperty, new Binding(Resources.Strings.apY()) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, aa, 1), Mode = BindingMode.OneWay });
-            cc.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            cc.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-            cc.SetValue(FrameworkElement.MarginProperty, ab);
+            checkBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding(Resources.Strings.apY()) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, containerType, 1), Mode = BindingMode.OneWay });
+            checkBox.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            checkBox.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            checkBox.SetValue(FrameworkElement.MarginProperty, margin);
             // Not focusable, so a click does not move keyboard focus onto the checkbox.
-            cc.SetValue(UIElement.FocusableProperty, false);
-            cc.SetValue(FrameworkElement.CursorProperty, Cursors.Hand);
-            cc.SetValue(FrameworkElement.TagProperty, TagMarker);
-            cc.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(OnCheckBoxMouseDown));
-            return cc;
+            checkBox.SetValue(UIElement.FocusableProperty, false);
+            checkBox.SetValue(FrameworkElement.CursorProperty, Cursors.Hand);
+            checkBox.SetValue(FrameworkElement.TagProperty, TagMarker);
+            checkBox.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(OnCheckBoxMouseDown));
+            return checkBox;
         }
 
-        private static void OnCheckBoxMouseDown(object aa, MouseButtonEventArgs ab)
+        private static void OnCheckBoxMouseDown(object sender, MouseButtonEventArgs e)
         {
             // Marked handled first, so the container's own click selection never runs, even if the
             // code below fails.
-            ab.Handled = true;
+            e.Handled = true;
             try
             {
-                DependencyObject cc = (DependencyObject)aa;
-                while (cc != null && !(cc is ListBoxItem) && !(cc is DataGridRow)) cc = VisualTreeHelper.GetParent(cc);
-                if (cc == null) return;
-                ItemsControl dd = ItemsControl.ItemsControlFromItemContainer(cc);
-                if (dd == null) return;
-                object ee = dd.ItemContainerGenerator.ItemFromContainer(cc);
+                DependencyObject container = (DependencyObject)sender;
+                while (container != null && !(container is ListBoxItem) && !(container is DataGridRow)) container = VisualTreeHelper.GetParent(container);
+                if (container == null) return;
+                ItemsControl owner = ItemsControl.ItemsControlFromItemContainer(container);
+                if (owner == null) return;
+                object item = owner.ItemContainerGenerator.ItemFromContainer(container);
                 // The new state is the inverse of the container's current selection.
-                bool ff = !(cc is DataGridRow cs ? cs.IsSelected : ((ListBoxItem)cc).IsSelected);
+                bool select = !(container is DataGridRow cs ? cs.IsSelected : ((ListBoxItem)container).IsSelected);
                 // Shift+click applies that state to every item between the anchor and the clicked
                 // item, inclusive, and leaves the anchor unchanged. With the anchor at 2 and a
                 // click at 5, items 2 to 5 are set. If either item is not found, nothing changes.
                 // A plain click toggles one item and makes it the new anchor.
-                if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) && AnchorItems.TryGetValue(dd, out object[] gg) && gg[0] != null)
+                if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) && AnchorItems.TryGetValue(owner, out object[] anchor) && anchor[0] != null)
                 {
                     // IndexOf finds the first equal item, so duplicate items resolve to their
                     // first occurrence.
-                    List<object> hh = dd.Items.Cast<object>().ToList();
-                    int ii = hh.IndexOf(gg[0]), jj = hh.IndexOf(ee);
-                    if (ii >= 0 && jj >= 0) for (int kk = Math.Min(ii, jj); kk <= Math.Max(ii, jj); kk++) SetItemSelected(dd, hh[kk], ff);
+                    List<object> items = owner.Items.Cast<object>().ToList();
+                    int anchorIndex = items.IndexOf(anchor[0]), itemIndex = items.IndexOf(item);
+                    if (anchorIndex >= 0 && itemIndex >= 0) for (int index = Math.Min(anchorIndex, itemIndex); index <= Math.Max(anchorIndex, itemIndex); index++) SetItemSelected(owner, items[index], select);
                 }
-                else { SetItemSelected(dd, ee, ff); AnchorItems.Remove(dd); AnchorItems.Add(dd, new object[] { ee }); }
+                else { SetItemSelected(owner, item, select); AnchorItems.Remove(owner); AnchorItems.Add(owner, new object[] { item }); }
             }
             catch { }
         }
 
-        internal static void SetItemSelected(ItemsControl aa, object ab, bool cc)
+        internal static void SetItemSelected(ItemsControl owner, object item, bool selected)
         {
             // Contains guards against adding an item that is already selected.
-            if (aa is DataGrid dd) { if (cc) { if (!dd.SelectedItems.Contains(ab)) dd.SelectedItems.Add(ab); } else dd.SelectedItems.Remove(ab); }
-            else if (aa is ListBox ee) { if (cc) { if (!ee.SelectedItems.Contains(ab)) ee.SelectedItems.Add(ab); } else ee.SelectedItems.Remove(ab); }
+            if (owner is DataGrid grid) { if (selected) { if (!grid.SelectedItems.Contains(item)) grid.SelectedItems.Add(item); } else grid.SelectedItems.Remove(item); }
+            else if (owner is ListBox listBox) { if (selected) { if (!listBox.SelectedItems.Contains(item)) listBox.SelectedItems.Add(item); } else listBox.SelectedItems.Remove(item); }
         }
 
         private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<FrameworkElement, object> Injected = new System.Runtime.CompilerServices.ConditionalWeakTable<FrameworkElement, object>();
