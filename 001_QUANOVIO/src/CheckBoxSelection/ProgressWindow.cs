@@ -95,39 +95,39 @@ namespace CheckBoxSelection{
         public void RemovePaused(Action handler){Paused-=handler;}
         public void AddCancelled(Action handler){Cancelled+=handler;}
         public void RemoveCancelled(Action handler){Cancelled-=handler;}
-        public static ProgressWindow Create(string t,bool cancelable=false,ParameterHelper undo=null,bool shutdown=false){
+        public static ProgressWindow Create(string title,bool cancelable=false,ParameterHelper undo=null,bool shutdown=false){
             // A cancelable run starts with the shutdown flag disarmed; only ticking the checkbox
             // arms it again.
             if(cancelable)QUANOVIO.Shared.ShutdownAfter.Armed=false;
-            var o=new ProgressWindow{cancelable=cancelable,shutdown=shutdown};
-            if(undo!=null) o.Undo=undo;
+            var progress=new ProgressWindow{cancelable=cancelable,shutdown=shutdown};
+            if(undo!=null) progress.Undo=undo;
             // A failed Open still returns an object; all of its update calls then do nothing.
-            try{o.Open(t);}catch{}
+            try{progress.Open(title);}catch{}
             // The busy marker exists only for cancelable runs and is deleted in Dispose.
-            if(cancelable)o.busyMarker=QUANOVIO.Shared.ShutdownAfter.CreateBusyMarker();
-            Current=o;return o;
+            if(cancelable)progress.busyMarker=QUANOVIO.Shared.ShutdownAfter.CreateBusyMarker();
+            Current=progress;return progress;
         }
         static IntPtr ForegroundTopLevel(){
-            IntPtr r=IntPtr.Zero;
-            try{var u=QUANOVIO.App.UIApp;if(u!=null)r=u.MainWindowHandle;}catch{}
-            if(r==IntPtr.Zero)try{r=System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;}catch{}
+            IntPtr handle=IntPtr.Zero;
+            try{var uiApp=QUANOVIO.App.UIApp;if(uiApp!=null)handle=uiApp.MainWindowHandle;}catch{}
+            if(handle==IntPtr.Zero)try{handle=System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;}catch{}
             // GA_ROOT (3) climbs to the top-level window that holds the handle.
-            if(r!=IntPtr.Zero)try{const uint GA_ROOT=3;var root=GetAncestor(r,GA_ROOT);if(root!=IntPtr.Zero)r=root;}catch{}
-            return r;
+            if(handle!=IntPtr.Zero)try{const uint GA_ROOT=3;var root=GetAncestor(handle,GA_ROOT);if(root!=IntPtr.Zero)handle=root;}catch{}
+            return handle;
         }
-        void Open(string t){
+        void Open(string title){
             var darkNow=QUANOVIO.Shared.ThemeManager.IsDark;
             var owner=ForegroundTopLevel();
             ownerHandle=owner;
             startTime=DateTime.Now;
-            etaObjective=t;LoadEta();
+            etaObjective=title;LoadEta();
             var ready=new ManualResetEventSlim(false);
             // The panel gets its own STA thread and dispatcher, so it keeps painting and taking
             // clicks while the calling thread is busy with the batch. Every public update below
             // reaches it through BeginInvoke.
-            var th=new Thread(()=>{try{
-                    var c=BuildUI(t,darkNow);
-                    window=new Window{Title=t,SizeToContent=SizeToContent.WidthAndHeight,ResizeMode=ResizeMode.NoResize,WindowStyle=WindowStyle.None,AllowsTransparency=true,Background=Brushes.Transparent,ShowInTaskbar=false,ShowActivated=false,Topmost=true,WindowStartupLocation=WindowStartupLocation.Manual,FontFamily=new FontFamily(C.BJ()),Content=QUANOVIO.Shared.Msg.WithShadow(c,14,darkNow)};
+            var thread=new Thread(()=>{try{
+                    var content=BuildUI(title,darkNow);
+                    window=new Window{Title=title,SizeToContent=SizeToContent.WidthAndHeight,ResizeMode=ResizeMode.NoResize,WindowStyle=WindowStyle.None,AllowsTransparency=true,Background=Brushes.Transparent,ShowInTaskbar=false,ShowActivated=false,Topmost=true,WindowStartupLocation=WindowStartupLocation.Manual,FontFamily=new FontFamily(C.BJ()),Content=QUANOVIO.Shared.Msg.WithShadow(content,14,darkNow)};
                     window.Opacity=opacitySlider.Value;
                     // The opacity is saved on every slider change.
                     opacitySlider.ValueChanged+=(s,a)=>{window.Opacity=a.NewValue;SaveOpacity(a.NewValue);};
@@ -135,26 +135,26 @@ namespace CheckBoxSelection{
                     // Dragging starts only when the press is not inside a control. The walk up
                     // uses the logical tree for elements that are not visuals, such as runs inside
                     // a TextBlock. The new bottom-left corner is saved after the drag.
-                    c.MouseLeftButtonDown+=(s,a)=>{var h=a.OriginalSource as DependencyObject;while(h!=null){if(ReferenceEquals(h,pauseButton)||ReferenceEquals(h,cancelButton)||ReferenceEquals(h,opacitySlider)||ReferenceEquals(h,shutdownCheck)||ReferenceEquals(h,filesHeader)||ReferenceEquals(h,filesBox)||ReferenceEquals(h,miniToggle))return;h=(h is Visual||h is System.Windows.Media.Media3D.Visual3D)?VisualTreeHelper.GetParent(h):LogicalTreeHelper.GetParent(h);}try{window.DragMove();}catch{}SaveBL(window.Left,window.Top+window.ActualHeight);};
-                    c.Cursor=Cursors.SizeAll;c.ToolTip=L.T(C.cHp(),C.cHQ());
-                    var tm=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};
-                    tm.Tick += (s,a)=>{RefreshElapsed();RefreshWarning();};tm.Start();
+                    content.MouseLeftButtonDown+=(s,a)=>{var h=a.OriginalSource as DependencyObject;while(h!=null){if(ReferenceEquals(h,pauseButton)||ReferenceEquals(h,cancelButton)||ReferenceEquals(h,opacitySlider)||ReferenceEquals(h,shutdownCheck)||ReferenceEquals(h,filesHeader)||ReferenceEquals(h,filesBox)||ReferenceEquals(h,miniToggle))return;h=(h is Visual||h is System.Windows.Media.Media3D.Visual3D)?VisualTreeHelper.GetParent(h):LogicalTreeHelper.GetParent(h);}try{window.DragMove();}catch{}SaveBL(window.Left,window.Top+window.ActualHeight);};
+                    content.Cursor=Cursors.SizeAll;content.ToolTip=L.T(C.cHp(),C.cHQ());
+                    var elapsedTimer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};
+                    elapsedTimer.Tick += (s,a)=>{RefreshElapsed();RefreshWarning();};elapsedTimer.Start();
                     RefreshElapsed();
-                    var top=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};
+                    var topmostTimer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};
                     // Every second the window is put back at HWND_TOPMOST (-1) without moving,
                     // resizing or activating it, so other topmost windows do not stay above it.
-                    top.Tick+=(s,a)=>{try{SetWindowPos(new WindowInteropHelper(window).Handle,new IntPtr(-1),0,0,0,0,SWP_NOSIZE|SWP_NOMOVE|SWP_NOACTIVATE);}catch{}};top.Start();
+                    topmostTimer.Tick+=(s,a)=>{try{SetWindowPos(new WindowInteropHelper(window).Handle,new IntPtr(-1),0,0,0,0,SWP_NOSIZE|SWP_NOMOVE|SWP_NOACTIVATE);}catch{}};topmostTimer.Start();
                     // Set only after the whole UI exists, because the public methods take a
                     // non-null dispatcher to mean the controls are ready.
                     uiDispatcher=Dispatcher.CurrentDispatcher;
                     window.Show();
                 }catch{}finally{ready.Set();}try{Dispatcher.Run();}catch{}});
-            th.SetApartmentState(ApartmentState.STA);th.IsBackground=true;th.Start();
+            thread.SetApartmentState(ApartmentState.STA);thread.IsBackground=true;thread.Start();
             // Waits at most 3 seconds. If building the UI failed or is slow, uiDispatcher stays
             // null and every update method returns without effect.
             ready.Wait(3000);
         }
-        Border BuildUI(string t,bool dark){
+        Border BuildUI(string title,bool dark){
             Func<string,Brush> B=h=>new SolidColorBrush((Color)ColorConverter.ConvertFromString(h));
             var titleB=B(dark?C.dd():C.Bp());
             var mutedB=B(dark?C.ek():C.uc());
@@ -163,9 +163,9 @@ namespace CheckBoxSelection{
             miniToggle=new TextBlock{Text=C.Zy(),FontSize=14,FontWeight=FontWeights.Bold,Foreground=mutedB,Cursor=Cursors.Hand,Padding=new Thickness(8,0,2,0),VerticalAlignment=VerticalAlignment.Center,ToolTip=L.T(C.bod(),C.boE())};
             miniToggle.MouseLeftButtonUp+=(s,e)=>{e.Handled=true;ToggleMini(!mini);};
             DockPanel.SetDock(miniToggle,Dock.Right);top.Children.Add(miniToggle);
-            var symI=global::App.Failures.ImageLoader.LoadSizedImage(global::App.Failures.ImageLoader.SymbolPath,18);
-            if(symI!=null){symI.Margin=new Thickness(0,0,8,0);symI.VerticalAlignment=VerticalAlignment.Center;DockPanel.SetDock(symI,Dock.Left);top.Children.Add(symI);}
-            titleText=new TextBlock{Text=t,FontSize=14,FontWeight=FontWeights.Bold,Foreground=titleB,VerticalAlignment=VerticalAlignment.Center,TextTrimming=TextTrimming.CharacterEllipsis,ToolTip=t};
+            var symbol=global::App.Failures.ImageLoader.LoadSizedImage(global::App.Failures.ImageLoader.SymbolPath,18);
+            if(symbol!=null){symbol.Margin=new Thickness(0,0,8,0);symbol.VerticalAlignment=VerticalAlignment.Center;DockPanel.SetDock(symbol,Dock.Left);top.Children.Add(symbol);}
+            titleText=new TextBlock{Text=title,FontSize=14,FontWeight=FontWeights.Bold,Foreground=titleB,VerticalAlignment=VerticalAlignment.Center,TextTrimming=TextTrimming.CharacterEllipsis,ToolTip=title};
             top.Children.Add(titleText);
             sp.Children.Add(top);fullPanel=sp;
             messageText=new TextBlock{FontSize=12.5,Foreground=titleB,Margin=new Thickness(0,10,0,0),TextWrapping=TextWrapping.Wrap};
@@ -205,12 +205,12 @@ namespace CheckBoxSelection{
                 cancelButton.MouseLeftButtonUp+=(s,e)=>DoCancel();
                 btnRow.Children.Add(pauseButton);btnRow.Children.Add(cancelButton);sp.Children.Add(btnRow);
             }
-            var al=new Border{Background=B(dark?C.aRB():C.BH()),BorderBrush=B(dark?C.aRc():C.aRC()),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(10),Child=sp};
-            frame=al;frameBrush=al.BorderBrush;return al;
+            var frameBorder=new Border{Background=B(dark?C.aRB():C.BH()),BorderBrush=B(dark?C.aRc():C.aRC()),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(10),Child=sp};
+            frame=frameBorder;frameBrush=frameBorder.BorderBrush;return frameBorder;
         }
-        string MiniActivityText(string cd){
+        string MiniActivityText(string countdown){
             string counter=counterText?.Text??C.p();
-            string tail=(cd??C.p()).Trim();
+            string tail=(countdown??C.p()).Trim();
             if(tail.StartsWith(C.aNv()))tail=tail.Substring(1).Trim();
             if(counter.Length==0){
                 return tail.Length!=0?tail:(messageText?.Text??C.p());
@@ -243,32 +243,31 @@ namespace CheckBoxSelection{
                 miniToggle.Text=C.Zy();miniToggle.ToolTip=L.T(C.bod(),C.boE());
             }
         }
-        public static Window CreateWindow(string t,string m,string counter,bool shutdownChecked){return CreateWindowDetailed(t,m,counter,shutdownChecked,false);}
+        public static Window CreateWindow(string title,string message,string counter,bool shutdownChecked){return CreateWindowDetailed(title,message,counter,shutdownChecked,false);}
         /// <summary>
         /// Builds an unshown sample panel with fixed demo rows and no thread of its own. cancelable
         /// and shutdown are forced on so shutdownCheck exists. A null title fills in the sample
         /// texts.
         /// </summary>
-        public static Window CreateWindowDetailed(string t,string m,string counter,bool shutdownChecked,bool compact){
-            var o=new ProgressWindow{cancelable=true,shutdown=true};
-            if(t==null){t=L.T(C.awU(),C.awu());m=L.T(C.boI(),C.boi());counter=L.T(C.boJ(),C.boj());}
+        public static Window CreateWindowDetailed(string title,string message,string counter,bool shutdownChecked,bool compact){
+            var progress=new ProgressWindow{cancelable=true,shutdown=true};
+            if(title==null){title=L.T(C.awU(),C.awu());message=L.T(C.boI(),C.boi());counter=L.T(C.boJ(),C.boj());}
             bool dark=QUANOVIO.Shared.ThemeManager.IsDark;
-            var bg=o.BuildUI(t,dark);
-            o.messageText.Text=m;o.counterText.Text=counter;o.elapsedText.Text=C.boK();
-            o.progressBar.IsIndeterminate=false;o.progressBar.Maximum=10;o.progressBar.Value=3;o.shutdownCheck.IsChecked=shutdownChecked;
+            var content=progress.BuildUI(title,dark);
+            progress.messageText.Text=message;progress.counterText.Text=counter;progress.elapsedText.Text=C.boK();
+            progress.progressBar.IsIndeterminate=false;progress.progressBar.Maximum=10;progress.progressBar.Value=3;progress.shutdownCheck.IsChecked=shutdownChecked;
             try{
                 var defFiles=new[]{C.bok(),C.boL(),C.bol(),C.boM(),C.bom()};
-                o.BuildFileRows(defFiles.Select(f=>new KeyValuePair<string,string>(f,f)).ToList(),new HashSet<string>(StringComparer.OrdinalIgnoreCase){defFiles[0],defFiles[1]});
-                o.ApplyFileState(defFiles[2],1,null);o.ApplyFileState(defFiles[3],3,L.T(C.boN(),C.bon()));o.filesExpanded=true;
-                o.filesBox.Visibility=Visibility.Visible;o.RefreshFilesHeader();
-                o.elapsedText.Text=L.T(C.boO(),C.boo());
+                progress.BuildFileRows(defFiles.Select(f=>new KeyValuePair<string,string>(f,f)).ToList(),new HashSet<string>(StringComparer.OrdinalIgnoreCase){defFiles[0],defFiles[1]});
+                progress.ApplyFileState(defFiles[2],1,null);progress.ApplyFileState(defFiles[3],3,L.T(C.boN(),C.bon()));progress.filesExpanded=true;
+                progress.filesBox.Visibility=Visibility.Visible;progress.RefreshFilesHeader();
+                progress.elapsedText.Text=L.T(C.boO(),C.boo());
                 if(compact){
-                    o.ToggleMini(true);
-                    o.miniText.Text=L.T(C.boP(),C.bop());
+                    progress.ToggleMini(true);
+                    progress.miniText.Text=L.T(C.boP(),C.bop());
                 }
             }catch{}
-            var w=new Window{SizeToContent=SizeToContent.WidthAndHeight,WindowStyle=WindowStyle.None,AllowsTransparency=true,Background=Brushes.Transparent,FontFamily=new FontFamily(C.BJ()),Content=QUANOVIO.Shared.Msg.WithShadow(bg,14,dark)};
-            return w;
+            return new Window{SizeToContent=SizeToContent.WidthAndHeight,WindowStyle=WindowStyle.None,AllowsTransparency=true,Background=Brushes.Transparent,FontFamily=new FontFamily(C.BJ()),Content=QUANOVIO.Shared.Msg.WithShadow(content,14,dark)};
         }
         static double LoadOpacity(){
             try{
@@ -326,8 +325,8 @@ namespace CheckBoxSelection{
             try{Cancelled?.Invoke();}catch{}
         }
         public void RequestResumeDisplay(){
-            var dh=uiDispatcher;if(dh==null)return;
-            try{dh.BeginInvoke((Action)ShowResumable);}catch{}
+            var dispatcher=uiDispatcher;if(dispatcher==null)return;
+            try{dispatcher.BeginInvoke((Action)ShowResumable);}catch{}
         }
         void ShowResumable(){
             if(cancelled||!paused||pauseButton==null)return;
@@ -348,7 +347,7 @@ namespace CheckBoxSelection{
             // Polls every 200 ms in case paused or cancelled changes without a Set. PeekMessage
             // with flag 0 leaves every message in the queue; it only lets the thread be seen
             // checking its queue.
-            try{while(paused&&!cancelled){gate.Wait(200);try{NativeMessage q;PeekMessage(out q,IntPtr.Zero,0,0,0);}catch{}}}
+            try{while(paused&&!cancelled){gate.Wait(200);try{NativeMessage message;PeekMessage(out message,IntPtr.Zero,0,0,0);}catch{}}}
             finally{foreach(var h in disabled)try{EnableWindow(h,true);}catch{}}
             return !cancelled;
         }
@@ -365,21 +364,21 @@ namespace CheckBoxSelection{
         }
         static string PosFile=>System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),C.cg(),C.boT());
         static double? savedLeft,savedBottom;
-        static void SaveBL(double l,double b){
-            savedLeft=l;savedBottom=b;
+        static void SaveBL(double left,double bottom){
+            savedLeft=left;savedBottom=bottom;
             try{System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(PosFile));
-                System.IO.File.WriteAllText(PosFile,l.ToString(System.Globalization.CultureInfo.InvariantCulture)+C.cc()+b.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                System.IO.File.WriteAllText(PosFile,left.ToString(System.Globalization.CultureInfo.InvariantCulture)+C.cc()+bottom.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }catch{}
         }
-        static bool LoadBL(out double l,out double b){
-            l=b=0;
+        static bool LoadBL(out double left,out double bottom){
+            left=bottom=0;
             // The static cache wins over the file, so all panels in this process share one
             // position.
-            if(savedLeft.HasValue){l=savedLeft.Value;b=savedBottom.Value;return true;}
+            if(savedLeft.HasValue){left=savedLeft.Value;bottom=savedBottom.Value;return true;}
             try{if(!System.IO.File.Exists(PosFile))return false;
-                var p=System.IO.File.ReadAllText(PosFile).Split(';');
-                var ci=System.Globalization.CultureInfo.InvariantCulture;
-                if(p.Length==2&&double.TryParse(p[0],System.Globalization.NumberStyles.Float,ci,out l)&&double.TryParse(p[1],System.Globalization.NumberStyles.Float,ci,out b)){savedLeft=l;savedBottom=b;return true;}
+                var parts=System.IO.File.ReadAllText(PosFile).Split(';');
+                var culture=System.Globalization.CultureInfo.InvariantCulture;
+                if(parts.Length==2&&double.TryParse(parts[0],System.Globalization.NumberStyles.Float,culture,out left)&&double.TryParse(parts[1],System.Globalization.NumberStyles.Float,culture,out bottom)){savedLeft=left;savedBottom=bottom;return true;}
             }catch{}
             return false;
         }
@@ -387,108 +386,107 @@ namespace CheckBoxSelection{
             // After the file list is toggled, the top edge is kept so the panel grows or shrinks
             // downward. The new bottom is cached in memory but not written to the file.
             if(pendingTop.HasValue){double top=pendingTop.Value;pendingTop=null;window.Top=top;savedLeft=window.Left;savedBottom=top+window.ActualHeight;return;}
-            double l,b;
+            double left,bottom;
             // The saved anchor is the bottom-left corner, so a height change grows upward from it.
             // It is used only if it lies at least 40 units inside the virtual screen; otherwise
             // the panel is centred again.
-            if(LoadBL(out l,out b)&&l+40>SystemParameters.VirtualScreenLeft&&l<SystemParameters.VirtualScreenLeft+SystemParameters.VirtualScreenWidth-40
-               &&b-40>SystemParameters.VirtualScreenTop&&b-40<SystemParameters.VirtualScreenTop+SystemParameters.VirtualScreenHeight){
-                window.Left=l;window.Top=b-window.ActualHeight;return;
+            if(LoadBL(out left,out bottom)&&left+40>SystemParameters.VirtualScreenLeft&&left<SystemParameters.VirtualScreenLeft+SystemParameters.VirtualScreenWidth-40
+               &&bottom-40>SystemParameters.VirtualScreenTop&&bottom-40<SystemParameters.VirtualScreenTop+SystemParameters.VirtualScreenHeight){
+                window.Left=left;window.Top=bottom-window.ActualHeight;return;
             }
             CenterOnOwner(owner);
         }
         void CenterOnOwner(IntPtr owner){
             try{
-                var m=PresentationSource.FromVisual(window)?.CompositionTarget?.TransformFromDevice??Matrix.Identity;
-                double L1,T,R1,Bt;
-                NativeRect rc;
+                var fromDevice=PresentationSource.FromVisual(window)?.CompositionTarget?.TransformFromDevice??Matrix.Identity;
+                double left,top,right,bottom;
+                NativeRect rect;
                 // Owners 200 px wide or less fall back to the work area. Device pixels are
                 // converted to WPF units before use.
-                if(owner!=IntPtr.Zero&&GetWindowRect(owner,out rc)&&(rc.Right-rc.Left)>200){
-                    var p1=m.Transform(new Point(rc.Left,rc.Top));var p2=m.Transform(new Point(rc.Right,rc.Bottom));
-                    L1=p1.X;T=p1.Y;R1=p2.X;Bt=p2.Y;
+                if(owner!=IntPtr.Zero&&GetWindowRect(owner,out rect)&&(rect.Right-rect.Left)>200){
+                    var topLeft=fromDevice.Transform(new Point(rect.Left,rect.Top));var bottomRight=fromDevice.Transform(new Point(rect.Right,rect.Bottom));
+                    left=topLeft.X;top=topLeft.Y;right=bottomRight.X;bottom=bottomRight.Y;
                 }else{
-                    var wa=SystemParameters.WorkArea;
-                    L1=wa.Left;T=wa.Top;R1=wa.Right;Bt=wa.Bottom;
+                    var workArea=SystemParameters.WorkArea;
+                    left=workArea.Left;top=workArea.Top;right=workArea.Right;bottom=workArea.Bottom;
                 }
-                window.Left=L1+(R1-L1-window.ActualWidth)/2;
+                window.Left=left+(right-left-window.ActualWidth)/2;
                 // Sits 70 units above the owner's bottom edge, but never above its top.
-                window.Top=Math.Max(T,Bt-window.ActualHeight-70);
+                window.Top=Math.Max(top,bottom-window.ActualHeight-70);
             }catch{}
         }
-        void TrackProgress(int d,int th){
-            if(th<=0||d<0)return;
+        void TrackProgress(int done,int total){
+            if(total<=0||done<0)return;
             // The rate clock restarts when the total changes or the done count goes backwards, so
             // a new phase is not timed from the start of the previous one.
-            if(th!=rateTotal||d<rateDone||rateStart==DateTime.MinValue){rateStart=DateTime.Now;rateTotal=th;}
-            rateDone=d;
+            if(total!=rateTotal||done<rateDone||rateStart==DateTime.MinValue){rateStart=DateTime.Now;rateTotal=total;}
+            rateDone=done;
         }
         string EtaFile=>System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),C.cg(),C.bot(),QUANOVIO.Shared.DocKey.SafeName(string.IsNullOrWhiteSpace(etaObjective)?C.boU():etaObjective)+C.RQ());
         void LoadEta(){
             try{
                 if(!System.IO.File.Exists(EtaFile))return;
-                var p=System.IO.File.ReadAllText(EtaFile).Split(new[]{' ','\n','\r'},StringSplitOptions.RemoveEmptyEntries);
-                double o,r;
-                if(p.Length>=2&&double.TryParse(p[0],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out o)&&double.TryParse(p[1],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out r)&&o>=0&&r>=0){
-                    prevOverhead=o;prevPerMb=r;
+                var parts=System.IO.File.ReadAllText(EtaFile).Split(new[]{' ','\n','\r'},StringSplitOptions.RemoveEmptyEntries);
+                double overhead,perMb;
+                if(parts.Length>=2&&double.TryParse(parts[0],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out overhead)&&double.TryParse(parts[1],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out perMb)&&overhead>=0&&perMb>=0){
+                    prevOverhead=overhead;prevPerMb=perMb;
                 }
             }catch{}
         }
         void SaveEta(){
             try{
-                double o,s;if(samples.Count==0||!TryEstimate(out o,out s,false))return;
+                double overhead,perMb;if(samples.Count==0||!TryEstimate(out overhead,out perMb,false))return;
                 // New estimates are averaged with the stored ones, so one unusual run moves the
                 // history only halfway. Example: stored 20/3 and this run 10/1 give 15/2.
-                if(prevOverhead>=0){o=(o+prevOverhead)/2.0;s=(s+prevPerMb)/2.0;}
+                if(prevOverhead>=0){overhead=(overhead+prevOverhead)/2.0;perMb=(perMb+prevPerMb)/2.0;}
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(EtaFile));
-                System.IO.File.WriteAllText(EtaFile,o.ToString(C.bZ(),System.Globalization.CultureInfo.InvariantCulture)+C.gI()+s.ToString(C.bZ(),System.Globalization.CultureInfo.InvariantCulture));
+                System.IO.File.WriteAllText(EtaFile,overhead.ToString(C.bZ(),System.Globalization.CultureInfo.InvariantCulture)+C.gI()+perMb.ToString(C.bZ(),System.Globalization.CultureInfo.InvariantCulture));
             }catch{}
         }
         /// <summary>
         /// Fits seconds = overhead + perMb × megabytes over the finished files. Example: samples
-        /// (10 MB, 25 s) and (30 MB, 65 s) give aX=20, aY=45, sxx=200 and sxy=400, so perMb=2 and
+        /// (10 MB, 25 s) and (30 MB, 65 s) give meanX=20, meanY=45, sxx=200 and sxy=400, so perMb=2 and
         /// overhead=5.
         /// </summary>
-        bool TryEstimate(out double oh,out double per,bool mayFallback=true){
-            oh=0;per=0;
-            var S=samples;
-            if(S.Count>=2){
-                double aX=S.Average(s=>s[0]),aY=S.Average(s=>s[1]);
-                double sxx=S.Sum(s=>(s[0]-aX)*(s[0]-aX));
-                double sxy=S.Sum(s=>(s[0]-aX)*(s[1]-aY));
+        bool TryEstimate(out double overhead,out double perMb,bool mayFallback=true){
+            overhead=0;perMb=0;
+            if(samples.Count>=2){
+                double meanX=samples.Average(s=>s[0]),meanY=samples.Average(s=>s[1]);
+                double sxx=samples.Sum(s=>(s[0]-meanX)*(s[0]-meanX));
+                double sxy=samples.Sum(s=>(s[0]-meanX)*(s[1]-meanY));
                 if(sxx>1e-6&&sxy>0){
-                    per=sxy/sxx;oh=aY-per*aX;
+                    perMb=sxy/sxx;overhead=meanY-perMb*meanX;
                     // A negative intercept is replaced by a line through the origin: total seconds
                     // divided by total megabytes.
-                    if(oh<0){oh=0;per=S.Sum(s=>s[1])/Math.Max(1e-6,S.Sum(s=>s[0]));}
+                    if(overhead<0){overhead=0;perMb=samples.Sum(s=>s[1])/Math.Max(1e-6,samples.Sum(s=>s[0]));}
                 }else{
                     // If the sizes are nearly equal, or time does not rise with size, it falls
                     // back to a flat average time per file.
-                    oh=aY;per=0;
+                    overhead=meanY;perMb=0;
                 }
                 return true;
             }
-            if(S.Count==1){
+            if(samples.Count==1){
                 // With one sample, the stored overhead is kept but capped at 80% of that sample's
                 // time. Example: stored 20 s and sample (10 MB, 50 s) give overhead 20 and perMb
                 // (50−20)/10=3.
-                double pr=prevOverhead>=0? Math.Min(prevOverhead,S[0][1]*0.8):0;
-                oh=pr;per=S[0][0]>0.01? (S[0][1]-pr)/S[0][0]:0;
-                if(per<=0){oh=S[0][1];per=0;}
+                double keptOverhead=prevOverhead>=0? Math.Min(prevOverhead,samples[0][1]*0.8):0;
+                overhead=keptOverhead;perMb=samples[0][0]>0.01? (samples[0][1]-keptOverhead)/samples[0][0]:0;
+                if(perMb<=0){overhead=samples[0][1];perMb=0;}
                 return true;
             }
             // With no samples from this run, stored history is used only when mayFallback is set.
             // SaveEta passes false, so it never writes the history back unchanged.
-            if(mayFallback&&prevOverhead>=0){oh=prevOverhead;per=prevPerMb;return true;}
+            if(mayFallback&&prevOverhead>=0){overhead=prevOverhead;perMb=prevPerMb;return true;}
             return false;
         }
         string MinuteCountdown(){
             if(paused)return C.p();
             double remaining=-1;bool fromHistory=false;
-            double oh,per;
+            double overhead,perMb;
             // The size-based ETA is used only when at least 80% of the listed files have a known
             // size, e.g. 8 of 10 rows. Otherwise the count-based rate below applies.
-            if(fileRows.Count>0&&fileSizes.Count>=fileRows.Count*0.8&&TryEstimate(out oh,out per)){
+            if(fileRows.Count>0&&fileSizes.Count>=fileRows.Count*0.8&&TryEstimate(out overhead,out perMb)){
                 // fromHistory marks an estimate that rests only on values stored by earlier runs.
                 fromHistory=samples.Count==0;
                 double avgLen=fileSizes.Count>0?fileSizes.Values.Average():0;
@@ -496,13 +494,13 @@ namespace CheckBoxSelection{
                 // Only state 0 (not started) and state 1 (running) still cost time; states 2 and 3
                 // count as finished.
                 foreach(var kv in fileStates){if(kv.Value==0||kv.Value==1){
-                    double s;if(!fileSizes.TryGetValue(kv.Key,out s))s=avgLen;
-                    double exp=oh+per*s;
+                    double size;if(!fileSizes.TryGetValue(kv.Key,out size))size=avgLen;
+                    double expected=overhead+perMb*size;
                     // The running file's share shrinks by its elapsed time but stays at least 10%
                     // of its estimate, so the ETA does not reach zero while it is still working.
                     // Example: 100 s expected and 95 s elapsed give 10 s.
-                    DateTime st;if(kv.Value==1&&fileStarted.TryGetValue(kv.Key,out st))exp=Math.Max(exp*0.1,exp-(DateTime.Now-st).TotalSeconds);
-                    remaining+=exp;
+                    DateTime started;if(kv.Value==1&&fileStarted.TryGetValue(kv.Key,out started))expected=Math.Max(expected*0.1,expected-(DateTime.Now-started).TotalSeconds);
+                    remaining+=expected;
                 }}
                 if(remaining<=0)return C.p();
             }
@@ -518,27 +516,27 @@ namespace CheckBoxSelection{
             return L.T(C.bow(),C.boX())+span+L.T(C.p(),C.box())+(fromHistory?L.T(C.boY(),C.boy()):C.p());
         }
         void RefreshElapsed(){
-            var el=DateTime.Now-startTime;
-            var cd=MinuteCountdown();
-            elapsedText.Text=L.T(C.boZ(),C.boz())+(el.TotalHours>=1?el.ToString(C.bPa()):el.ToString(C.bPA()))+cd;
-            if(miniText!=null&&mini)miniText.Text=MiniActivityText(cd);
+            var elapsed=DateTime.Now-startTime;
+            var countdown=MinuteCountdown();
+            elapsedText.Text=L.T(C.boZ(),C.boz())+(elapsed.TotalHours>=1?elapsed.ToString(C.bPa()):elapsed.ToString(C.bPA()))+countdown;
+            if(miniText!=null&&mini)miniText.Text=MiniActivityText(countdown);
         }
-        public void SetPendingMessage(string op){pendingSince=DateTime.Now;stallTicks=0;pendingMessage=op;}
+        public void SetPendingMessage(string message){pendingSince=DateTime.Now;stallTicks=0;pendingMessage=message;}
         void RefreshWarning(){
             try{
                 // A non-negative value means a dialog countdown is running, and it takes priority
                 // over the stall checks below. A value of 0 or less selects the time-is-up
                 // wording.
-                int rem=QUANOVIO.Shared.OpenQuiet.DialogSecondsLeft;
-                if(rem>=0&&!paused&&!cancelled){
-                    var fc=FindForeignDialog();
-                    string w=string.IsNullOrEmpty(fc)?L.T(C.bPc(),C.bPD()):L.T(C.bPB()+fc+C.bPb(),C.bPC()+fc+C.NI());
-                    if(QUANOVIO.Shared.OpenQuiet.Force) SetWarning(w+(rem<=0?L.T(C.bPd(),C.bPE()):L.T($"{C.gI()}{rem}{C.bPe()}",$"{C.bPF()}{rem}{C.bPf()}")));
-                    else SetWarning(w+(rem<=0?L.T(C.bPG(),C.bPg()):L.T($"{C.gI()}{rem}{C.bPH()}",$"{C.bPh()}{rem}{C.bPI()}")));
+                int secondsLeft=QUANOVIO.Shared.OpenQuiet.DialogSecondsLeft;
+                if(secondsLeft>=0&&!paused&&!cancelled){
+                    var dialog=FindForeignDialog();
+                    string warning=string.IsNullOrEmpty(dialog)?L.T(C.bPc(),C.bPD()):L.T(C.bPB()+dialog+C.bPb(),C.bPC()+dialog+C.NI());
+                    if(QUANOVIO.Shared.OpenQuiet.Force) SetWarning(warning+(secondsLeft<=0?L.T(C.bPd(),C.bPE()):L.T($"{C.gI()}{secondsLeft}{C.bPe()}",$"{C.bPF()}{secondsLeft}{C.bPf()}")));
+                    else SetWarning(warning+(secondsLeft<=0?L.T(C.bPG(),C.bPg()):L.T($"{C.gI()}{secondsLeft}{C.bPH()}",$"{C.bPh()}{secondsLeft}{C.bPI()}")));
                     return;
                 }
-                var cur=pendingMessage;
-                if(cur==null||paused||cancelled){SetWarning(null);return;}
+                var pending=pendingMessage;
+                if(pending==null||paused||cancelled){SetWarning(null);return;}
                 var liveFind=FindForeignDialog();
                 // A dialog has to be seen on three consecutive one-second ticks before it is
                 // reported. Any tick without one restarts the count.
@@ -547,7 +545,7 @@ namespace CheckBoxSelection{
                 var mins=(DateTime.Now-pendingSince).TotalMinutes;
                 // The stall warning appears once StallMinutes (10) have passed since the last
                 // SetPendingMessage. Each new pending message restarts that clock.
-                SetWarning(mins>=StallMinutes?L.T($"{cur}{C.bPj()}{StallMinutes}{C.bPK()}",$"{C.bIG()}{cur}{C.bPk()}{StallMinutes}{C.bPL()}"):null);
+                SetWarning(mins>=StallMinutes?L.T($"{pending}{C.bPj()}{StallMinutes}{C.bPK()}",$"{C.bIG()}{pending}{C.bPk()}{StallMinutes}{C.bPL()}"):null);
             }catch{}
         }
         void SetWarning(string s){
@@ -582,12 +580,12 @@ namespace CheckBoxSelection{
             return found;
         }
         public void ReportProgress(string label,int done=-1,int total=-1,string caption=null){
-            var dh=uiDispatcher;if(dh==null)return;
-            var fg=QUANOVIO.Shared.SplitRun.OverallText;
+            var dispatcher=uiDispatcher;if(dispatcher==null)return;
+            var overall=QUANOVIO.Shared.SplitRun.OverallText;
             // Built on the calling thread. The overall-run suffix is added only when the counts
             // are known.
-            if(fg!=null&&total>0&&done>=0)caption=(caption??(done.ToString(C.zJ())+C.eP()+total.ToString(C.zJ())))+fg;
-            var a=new Action(()=>{
+            if(overall!=null&&total>0&&done>=0)caption=(caption??(done.ToString(C.zJ())+C.eP()+total.ToString(C.zJ())))+overall;
+            var update=new Action(()=>{
                 // While paused or cancelled, a new label goes to savedMessage. The pause or cancel
                 // text stays on screen, and the label returns on resume.
                 if(label!=null){if(paused||cancelled)savedMessage=label;else messageText.Text=label;}
@@ -596,45 +594,45 @@ namespace CheckBoxSelection{
                 if(total>0&&done>=0){progressBar.IsIndeterminate=false;progressBar.Maximum=total;progressBar.Value=Math.Min(done,total);counterText.Text=caption??(done.ToString(C.zJ())+C.eP()+total.ToString(C.zJ()));}
                 else{progressBar.IsIndeterminate=true;counterText.Text=C.p();}
             });
-            try{dh.BeginInvoke(a);}catch{}
+            try{dispatcher.BeginInvoke(update);}catch{}
         }
         public void ReportDetail(string s){
-            var a=new Action(()=>{detailText.Text=s??C.p();SetFullVisible(detailText,string.IsNullOrEmpty(s)?Visibility.Collapsed:Visibility.Visible);});
-            var dh=uiDispatcher;if(dh==null)return;
-            try{dh.BeginInvoke(a);}catch{}
+            var update=new Action(()=>{detailText.Text=s??C.p();SetFullVisible(detailText,string.IsNullOrEmpty(s)?Visibility.Collapsed:Visibility.Visible);});
+            var dispatcher=uiDispatcher;if(dispatcher==null)return;
+            try{dispatcher.BeginInvoke(update);}catch{}
         }
         public void ShowFiles(IList<KeyValuePair<string,string>> files,ICollection<string> alreadyDone){
-            var dh=uiDispatcher;if(dh==null||files==null)return;
+            var dispatcher=uiDispatcher;if(dispatcher==null||files==null)return;
             var list=files.ToList();
-            var fsz=new Dictionary<string,double>(StringComparer.OrdinalIgnoreCase);
+            var sizes=new Dictionary<string,double>(StringComparer.OrdinalIgnoreCase);
             // Sizes are read in megabytes on the calling thread, which keeps file I/O off the UI
             // thread. Missing files get no size and use the average instead.
-            foreach(var kv in list){try{if(kv.Key!=null&&System.IO.File.Exists(kv.Key)){fsz[kv.Key]=new System.IO.FileInfo(kv.Key).Length/1048576.0;}}catch{}}
+            foreach(var kv in list){try{if(kv.Key!=null&&System.IO.File.Exists(kv.Key)){sizes[kv.Key]=new System.IO.FileInfo(kv.Key).Length/1048576.0;}}catch{}}
             var done=alreadyDone!=null?new HashSet<string>(alreadyDone,StringComparer.OrdinalIgnoreCase):new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            try{dh.BeginInvoke((Action)(()=>{BuildFileRows(list,done);fileSizes.Clear();foreach(var kp in fsz)fileSizes[kp.Key]=kp.Value;RefreshFilesHeader();}));}catch{}
+            try{dispatcher.BeginInvoke((Action)(()=>{BuildFileRows(list,done);fileSizes.Clear();foreach(var entry in sizes)fileSizes[entry.Key]=entry.Value;RefreshFilesHeader();}));}catch{}
         }
         void BuildFileRows(List<KeyValuePair<string,string>> files,HashSet<string> alreadyDone){
             filesPanel.Children.Clear();fileRows.Clear();fileStates.Clear();
             // Null and duplicate paths are skipped; paths are compared without regard to case.
             foreach(var kv in files){if(kv.Key==null||fileRows.ContainsKey(kv.Key))continue;
-                var rowG=new Grid{Margin=new Thickness(0,2,0,2)};rowG.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(18)});rowG.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});rowG.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+                var rowGrid=new Grid{Margin=new Thickness(0,2,0,2)};rowGrid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(18)});rowGrid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});rowGrid.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
                 var icon=new TextBlock{FontSize=11.5,FontWeight=FontWeights.Bold};
-                var nm=new TextBlock{Text=kv.Value??System.IO.Path.GetFileName(kv.Key),FontSize=11.5,TextTrimming=TextTrimming.CharacterEllipsis,ToolTip=kv.Key};
-                var st=new TextBlock{FontSize=11,Margin=new Thickness(8,0,0,0)};
-                var er=new TextBlock{FontSize=10.5,TextWrapping=TextWrapping.Wrap,Foreground=new SolidColorBrush(Color.FromRgb(220,38,38)),Visibility=Visibility.Collapsed,Margin=new Thickness(0,1,0,2)};
-                rowG.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});rowG.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
-                Grid.SetColumn(nm,1);Grid.SetColumn(st,2);Grid.SetRow(er,1);Grid.SetColumn(er,1);Grid.SetColumnSpan(er,2);
-                rowG.Children.Add(icon);rowG.Children.Add(nm);rowG.Children.Add(st);rowG.Children.Add(er);
-                filesPanel.Children.Add(rowG);fileRows[kv.Key]=new[]{icon,nm,st,er};
+                var nameText=new TextBlock{Text=kv.Value??System.IO.Path.GetFileName(kv.Key),FontSize=11.5,TextTrimming=TextTrimming.CharacterEllipsis,ToolTip=kv.Key};
+                var stateText=new TextBlock{FontSize=11,Margin=new Thickness(8,0,0,0)};
+                var errorText=new TextBlock{FontSize=10.5,TextWrapping=TextWrapping.Wrap,Foreground=new SolidColorBrush(Color.FromRgb(220,38,38)),Visibility=Visibility.Collapsed,Margin=new Thickness(0,1,0,2)};
+                rowGrid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});rowGrid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
+                Grid.SetColumn(nameText,1);Grid.SetColumn(stateText,2);Grid.SetRow(errorText,1);Grid.SetColumn(errorText,1);Grid.SetColumnSpan(errorText,2);
+                rowGrid.Children.Add(icon);rowGrid.Children.Add(nameText);rowGrid.Children.Add(stateText);rowGrid.Children.Add(errorText);
+                filesPanel.Children.Add(rowGrid);fileRows[kv.Key]=new[]{icon,nameText,stateText,errorText};
                 // Rows listed as already done start in state 2; all others start in state 0.
                 ApplyFileState(kv.Key,alreadyDone.Contains(kv.Key)?2:0,null);
             }
             SetFullVisible(filesHeader,fileRows.Count>0?Visibility.Visible:Visibility.Collapsed);
         }
         public void SetFileState(string path,int state,string err=null){
-            var a=new Action(()=>{ApplyFileState(path,state,err);RefreshFilesHeader();});
-            var dh=uiDispatcher;if(dh==null||path==null)return;
-            try{dh.BeginInvoke(a);}catch{}
+            var update=new Action(()=>{ApplyFileState(path,state,err);RefreshFilesHeader();});
+            var dispatcher=uiDispatcher;if(dispatcher==null||path==null)return;
+            try{dispatcher.BeginInvoke(update);}catch{}
         }
         void ApplyFileState(string path,int state,string err=null){
             TextBlock[] row;if(!fileRows.TryGetValue(path,out row))return;
@@ -643,8 +641,8 @@ namespace CheckBoxSelection{
             // Only a running→done transition with a known start time and size becomes a sample.
             // Rows created as already done, and failed files, never feed the estimate.
             if(state==1 && prev!=1){fileStarted[path]=DateTime.Now;}
-            else if(state==2 && prev==1 && fileStarted.TryGetValue(path,out var st0) && fileSizes.TryGetValue(path,out var p0))
-                samples.Add(new double[]{p0,(DateTime.Now-st0).TotalSeconds});
+            else if(state==2 && prev==1 && fileStarted.TryGetValue(path,out var started) && fileSizes.TryGetValue(path,out var megabytes))
+                samples.Add(new double[]{megabytes,(DateTime.Now-started).TotalSeconds});
             if(row.Length>3){bool show=state==3&&!string.IsNullOrWhiteSpace(err);row[3].Text=show?err.Trim():C.p();row[3].Visibility=show?Visibility.Visible:Visibility.Collapsed;}
             Func<string,Brush>B=h=>new SolidColorBrush((Color)ColorConverter.ConvertFromString(h));
             switch(state){
@@ -679,11 +677,11 @@ namespace CheckBoxSelection{
             if(key!=null&&fileRows.TryGetValue(key,out row)){try{row[1].BringIntoView();}catch{}}
         }
         public void SetProgressText(string s){
-            var dh=uiDispatcher;if(dh==null)return;
-            var fg=QUANOVIO.Shared.SplitRun.OverallText;
-            if(fg!=null&&!string.IsNullOrEmpty(s))s=s+fg;
-            var a=new Action(()=>{counterText.Text=s??C.p();});
-            try{dh.BeginInvoke(a);}catch{}
+            var dispatcher=uiDispatcher;if(dispatcher==null)return;
+            var overall=QUANOVIO.Shared.SplitRun.OverallText;
+            if(overall!=null&&!string.IsNullOrEmpty(s))s=s+overall;
+            var update=new Action(()=>{counterText.Text=s??C.p();});
+            try{dispatcher.BeginInvoke(update);}catch{}
         }
         /// <summary>
         /// Order: clear Current, drop the marker, store the ETA history, release any paused worker,
@@ -694,10 +692,10 @@ namespace CheckBoxSelection{
             if(ReferenceEquals(Current,this))Current=null;
             QUANOVIO.Shared.ShutdownAfter.DeleteBusyMarker(busyMarker);busyMarker=null;
             SaveEta();gate.Set();Undo.Reset();
-            var w=uiDispatcher;uiDispatcher=null;
-            if(w==null)return;
+            var dispatcher=uiDispatcher;uiDispatcher=null;
+            if(dispatcher==null)return;
             // InvokeShutdown ends Dispatcher.Run, which lets the background thread finish.
-            try{w.BeginInvoke((Action)(()=>{try{window?.Close();}catch{}w.InvokeShutdown();}));}catch{}
+            try{dispatcher.BeginInvoke((Action)(()=>{try{window?.Close();}catch{}dispatcher.InvokeShutdown();}));}catch{}
         }
     }
 }
