@@ -10,25 +10,24 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using s = QUANOVIO.Shared.ProjUnits;
 namespace App.Geometry
 {
     internal sealed partial class BackgroundSettingsPanel
     {
         private UIElement BuildGroupPage()
         {
-            var bd = new Grid();
-            bd.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var page = new Grid();
+            page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             // The minimum height keeps some of the list visible when the settings card below takes
             // most of the space.
-            bd.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star), MinHeight = 120 });
-            bd.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            page.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star), MinHeight = 120 });
+            page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            var ap = new StackPanel { Margin = new Thickness(0, 0, 0, 6) };
-            var aq = new Grid();
-            aq.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            aq.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            aq.Children.Add(CreateHeading(Lang.T(Strings.COi(), Strings.aZg())));
+            var headerPanel = new StackPanel { Margin = new Thickness(0, 0, 0, 6) };
+            var titleRow = new Grid();
+            titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            titleRow.Children.Add(CreateHeading(Lang.T(Strings.COi(), Strings.aZg())));
             detailBlock = new TextBlock
             {
                 Foreground = ToBrush(accentColor),
@@ -38,39 +37,39 @@ namespace App.Geometry
                 Margin = new Thickness(0, 2, 0, 0),
             };
             Grid.SetColumn(detailBlock, 1);
-            aq.Children.Add(detailBlock);
-            ap.Children.Add(aq);
-            var ar = new Grid();
-            ar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            ar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            ar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            titleRow.Children.Add(detailBlock);
+            headerPanel.Children.Add(titleRow);
+            var searchRow = new Grid();
+            searchRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            searchRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            searchRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             searchBox = CreateTextBox(Strings.p(), double.NaN);
             searchBox.Margin = new Thickness(0, 0, 6, 0);
             searchBox.ToolTip = Lang.T(Strings.COJ(), Strings.COj());
             searchBox.TextChanged += OnFilterChanged;
-            ar.Children.Add(searchBox);
-            var @as = CreateButton(
+            searchRow.Children.Add(searchBox);
+            var checkAllButton = CreateButton(
                 Lang.T(Strings.COK(), Strings.BVs()),
                 delegate { CheckAll(); },
                 false,
                 null
             );
-            Grid.SetColumn(@as, 1);
-            ar.Children.Add(@as);
-            var at = CreateButton(
+            Grid.SetColumn(checkAllButton, 1);
+            searchRow.Children.Add(checkAllButton);
+            var uncheckAllButton = CreateButton(
                 Lang.T(Strings.COk(), Strings.Ef()),
                 delegate { UncheckAll(); },
                 false,
                 null
             );
-            at.Margin = new Thickness(0);
-            Grid.SetColumn(at, 2);
-            ar.Children.Add(at);
-            ap.Children.Add(ar);
-            bd.Children.Add(ap);
+            uncheckAllButton.Margin = new Thickness(0);
+            Grid.SetColumn(uncheckAllButton, 2);
+            searchRow.Children.Add(uncheckAllButton);
+            headerPanel.Children.Add(searchRow);
+            page.Children.Add(headerPanel);
 
             optionsPanel = new StackPanel();
-            var bx = new Border
+            var listBorder = new Border
             {
                 Background = ToBrush(cardBackground),
                 CornerRadius = new CornerRadius(8),
@@ -78,19 +77,18 @@ namespace App.Geometry
             };
             // Horizontal scrolling is off so long names trim with an ellipsis instead of widening
             // the list.
-            bx.Child = new ScrollViewer
+            listBorder.Child = new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
                 Padding = scrollPadding,
                 Content = optionsPanel,
             };
-            var au = bx;
-            Grid.SetRow(au, 1);
-            bd.Children.Add(au);
+            Grid.SetRow(listBorder, 1);
+            page.Children.Add(listBorder);
 
-            var av = new StackPanel();
-            av.Children.Add(
+            var settingsPanel = new StackPanel();
+            settingsPanel.Children.Add(
                 new TextBlock
                 {
                     Text = Lang.T(Strings.COL(), Strings.COl()),
@@ -101,8 +99,8 @@ namespace App.Geometry
                 }
             );
             hiddenCheck = CreateCheckBox(Lang.T(Strings.COM(), Strings.COm()), true);
-            av.Children.Add(hiddenCheck);
-            var aw = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
+            settingsPanel.Children.Add(hiddenCheck);
+            var rangeRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
             autoSaveCheck = new CheckBox
             {
                 Content = Lang.T(Strings.CON(), Strings.COn()),
@@ -111,14 +109,14 @@ namespace App.Geometry
                 FontSize = 12,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            aw.Children.Add(autoSaveCheck);
+            rangeRow.Children.Add(autoSaveCheck);
             pathBox = CreateTextBox(Strings.aTX(), 46);
             pathBox.Margin = new Thickness(8, 0, 0, 0);
             pathBox.HorizontalContentAlignment = HorizontalAlignment.Center;
             valueBox = CreateTextBox(Strings.COO(), 46);
             valueBox.HorizontalContentAlignment = HorizontalAlignment.Center;
-            aw.Children.Add(pathBox);
-            aw.Children.Add(
+            rangeRow.Children.Add(pathBox);
+            rangeRow.Children.Add(
                 new TextBlock
                 {
                     Text = Strings.COo(),
@@ -126,8 +124,8 @@ namespace App.Geometry
                     VerticalAlignment = VerticalAlignment.Center,
                 }
             );
-            aw.Children.Add(valueBox);
-            aw.Children.Add(
+            rangeRow.Children.Add(valueBox);
+            rangeRow.Children.Add(
                 new TextBlock
                 {
                     Text = Strings.COP(),
@@ -135,13 +133,13 @@ namespace App.Geometry
                     VerticalAlignment = VerticalAlignment.Center,
                 }
             );
-            av.Children.Add(aw);
-            var ax = CreateCaption(Lang.T(Strings.COp(), Strings.COQ()));
-            ax.Margin = new Thickness(22, 3, 0, 0);
-            av.Children.Add(ax);
+            settingsPanel.Children.Add(rangeRow);
+            var rangeCaption = CreateCaption(Lang.T(Strings.COp(), Strings.COQ()));
+            rangeCaption.Margin = new Thickness(22, 3, 0, 0);
+            settingsPanel.Children.Add(rangeCaption);
             compactCheck = CreateCheckBox(Lang.T(Strings.COq(), Strings.COR()), false);
             compactCheck.Margin = new Thickness(0, 8, 0, 0);
-            av.Children.Add(compactCheck);
+            settingsPanel.Children.Add(compactCheck);
             logCheck = CreateCheckBox(Lang.T(Strings.COr(), Strings.COS()), true);
             logCheck.Margin = new Thickness(0, 8, 0, 0);
             // Counts and selection both depend on this checkbox, so toggling it has to refresh the
@@ -150,14 +148,14 @@ namespace App.Geometry
             // The checkbox is always created and read but only shown with Revit. Elsewhere it
             // keeps its initial true, so every part is counted.
             if (SceneManager.HasRevit)
-                av.Children.Add(logCheck);
-            var ay = new StackPanel
+                settingsPanel.Children.Add(logCheck);
+            var thresholdRow = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0, 8, 0, 0),
                 ToolTip = Lang.T(Strings.COs(), Strings.COT()),
             };
-            ay.Children.Add(
+            thresholdRow.Children.Add(
                 new TextBlock
                 {
                     Text = Lang.T(Strings.COt(), Strings.COU()),
@@ -166,30 +164,30 @@ namespace App.Geometry
                     VerticalAlignment = VerticalAlignment.Center,
                 }
             );
-            filterBox = CreateTextBox(s.LenMm(5, false), 60);
-            ay.Children.Add(filterBox);
-            ay.Children.Add(
+            filterBox = CreateTextBox(ProjUnits.LenMm(5, false), 60);
+            thresholdRow.Children.Add(filterBox);
+            thresholdRow.Children.Add(
                 new TextBlock
                 {
-                    Text = Strings.gT() + s.LenSymbol,
+                    Text = Strings.gT() + ProjUnits.LenSymbol,
                     Foreground = ToBrush(detailForeground),
                     FontSize = 12,
                     VerticalAlignment = VerticalAlignment.Center,
                 }
             );
-            av.Children.Add(ay);
-            var az = CreateCaption(Lang.T(Strings.COu(), Strings.COV()));
-            az.Margin = new Thickness(0, 10, 0, 0);
-            av.Children.Add(az);
-            var ba = new Grid { Margin = new Thickness(0, 12, 0, 0) };
-            ba.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            ba.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            ba.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            settingsPanel.Children.Add(thresholdRow);
+            var footnote = CreateCaption(Lang.T(Strings.COu(), Strings.COV()));
+            footnote.Margin = new Thickness(0, 10, 0, 0);
+            settingsPanel.Children.Add(footnote);
+            var buttonRow = new Grid { Margin = new Thickness(0, 12, 0, 0) };
+            buttonRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            buttonRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            buttonRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             detailBorder = CreateButton(Lang.T(Strings.COv(), Strings.COW()), StartProcessing, true, null);
-            ba.Children.Add(detailBorder);
-            var bb = CreateButton(Lang.T(Strings.COw(), Strings.aBr()), ShowWindow, false, Lang.T(Strings.COX(), Strings.COx()));
-            Grid.SetColumn(bb, 1);
-            ba.Children.Add(bb);
+            buttonRow.Children.Add(detailBorder);
+            var windowButton = CreateButton(Lang.T(Strings.COw(), Strings.aBr()), ShowWindow, false, Lang.T(Strings.COX(), Strings.COx()));
+            Grid.SetColumn(windowButton, 1);
+            buttonRow.Children.Add(windowButton);
             captionBlock = new TextBlock
             {
                 Foreground = ToBrush(detailForeground),
@@ -198,26 +196,26 @@ namespace App.Geometry
                 TextWrapping = TextWrapping.Wrap,
             };
             Grid.SetColumn(captionBlock, 2);
-            ba.Children.Add(captionBlock);
-            av.Children.Add(ba);
-            var bc = CreateCard(av);
-            bc.Margin = new Thickness(0, 8, 0, 0);
-            Grid.SetRow(bc, 2);
-            bd.Children.Add(bc);
-            return bd;
+            buttonRow.Children.Add(captionBlock);
+            settingsPanel.Children.Add(buttonRow);
+            var card = CreateCard(settingsPanel);
+            card.Margin = new Thickness(0, 8, 0, 0);
+            Grid.SetRow(card, 2);
+            page.Children.Add(card);
+            return page;
         }
 
         /// <summary>
         /// The label is wrapped in a TextBlock so long text wraps instead of being cut off.
         /// </summary>
-        private CheckBox CreateCheckBox(string ap, bool aq)
+        private CheckBox CreateCheckBox(string text, bool isChecked)
         {
             return new CheckBox
             {
-                IsChecked = aq,
+                IsChecked = isChecked,
                 Foreground = ToBrush(textColor),
                 FontSize = 12,
-                Content = new TextBlock { Text = ap, TextWrapping = TextWrapping.Wrap, Foreground = ToBrush(textColor) },
+                Content = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Foreground = ToBrush(textColor) },
             };
         }
 
@@ -228,32 +226,32 @@ namespace App.Geometry
         /// </summary>
         private void RebuildCounts()
         {
-            var ap = sceneHost.Scene;
+            var scene = sceneHost.Scene;
             // The map is replaced even when there is no scene, leaving an empty list.
             nestedCounts = new SortedDictionary<string, SortedDictionary<string, int>>(StringComparer.CurrentCultureIgnoreCase);
-            if (ap != null)
+            if (scene != null)
             {
-                bool aq = logCheck.IsChecked.GetValueOrDefault();
-                foreach (PartBounds at in ap.Bounds)
+                bool countAll = logCheck.IsChecked.GetValueOrDefault();
+                foreach (PartBounds part in scene.Bounds)
                 {
                     // Without the checkbox only parts whose source is hidden are counted.
                     // GetSelectedIndices applies the same test, so the two must change together or
                     // the counts shown will not match what gets processed.
-                    if (aq || ap.Sources[at.PartIndex].IsHidden)
+                    if (countAll || scene.Sources[part.PartIndex].IsHidden)
                     {
                         // A missing name or description falls back to Strings.p(), matching the
                         // lookup in GetSelectedIndices.
-                        string au = at.Name ?? Strings.p();
-                        string av = at.Description ?? Strings.p();
-                        if (!nestedCounts.TryGetValue(au, out SortedDictionary<string, int> aw))
+                        string name = part.Name ?? Strings.p();
+                        string description = part.Description ?? Strings.p();
+                        if (!nestedCounts.TryGetValue(name, out SortedDictionary<string, int> descriptions))
                         {
                             // The inner map uses the same comparer so descriptions merge the same
                             // way names do.
-                            nestedCounts[au] = aw = new SortedDictionary<string, int>(StringComparer.CurrentCultureIgnoreCase);
+                            nestedCounts[name] = descriptions = new SortedDictionary<string, int>(StringComparer.CurrentCultureIgnoreCase);
                         }
-                        // A missing key leaves ax at 0, so the first occurrence stores 1.
-                        aw.TryGetValue(av, out int ax);
-                        aw[av] = ax + 1;
+                        // A missing key leaves count at 0, so the first occurrence stores 1.
+                        descriptions.TryGetValue(description, out int count);
+                        descriptions[description] = count + 1;
                     }
                 }
             }
@@ -262,112 +260,110 @@ namespace App.Geometry
 
         private void RebuildList()
         {
-            var ap = new BulkSelector();
-            ap.View = this;
+            var selector = new BulkSelector();
+            selector.View = this;
             optionsPanel.Children.Clear();
-            ap.SearchText = (searchBox.Text ?? Strings.p()).Trim();
-            var aq = new List<CheckBox>();
-            ap.Names = new List<string>();
-            foreach (KeyValuePair<string, SortedDictionary<string, int>> @as in nestedCounts)
+            selector.SearchText = (searchBox.Text ?? Strings.p()).Trim();
+            var groupCheckBoxes = new List<CheckBox>();
+            selector.Names = new List<string>();
+            foreach (KeyValuePair<string, SortedDictionary<string, int>> group in nestedCounts)
             {
-                var at = new GroupHeaderHandler();
-                at.Owner = ap;
-                at.GroupEntry = @as;
-                at.GroupName = at.GroupEntry.Key;
+                var groupHandler = new GroupHeaderHandler();
+                groupHandler.Owner = selector;
+                groupHandler.GroupEntry = group;
+                groupHandler.GroupName = groupHandler.GroupEntry.Key;
                 // True when the search is empty or the group name contains it. MatchesSearch uses
                 // this when filtering the group's items.
-                at.ShowAll = at.Owner.SearchText.Length == 0 || at.GroupName.IndexOf(at.Owner.SearchText, StringComparison.CurrentCultureIgnoreCase) >= 0;
-                at.Pairs = at.GroupEntry.Value.Where(at.MatchesSearch).ToList();
+                groupHandler.ShowAll = groupHandler.Owner.SearchText.Length == 0 || groupHandler.GroupName.IndexOf(groupHandler.Owner.SearchText, StringComparison.CurrentCultureIgnoreCase) >= 0;
+                groupHandler.Pairs = groupHandler.GroupEntry.Value.Where(groupHandler.MatchesSearch).ToList();
                 // A group with no items left after filtering gets no header. It is also left out
                 // of Names and the range checkbox list.
-                if (at.Pairs.Count == 0)
+                if (groupHandler.Pairs.Count == 0)
                 {
                     continue;
                 }
-                linkedNames.TryGetValue(at.GroupName, out HashSet<string> ax);
+                linkedNames.TryGetValue(groupHandler.GroupName, out HashSet<string> linked);
                 // Selection is counted over all descriptions in the group, not only those passing
                 // the search. The tri-state box below reflects the whole group, e.g. 2 of 3 linked
                 // gives null (indeterminate).
-                at.SelectedCount = ax == null ? 0 : at.GroupEntry.Value.Keys.Count(ax.Contains);
+                groupHandler.SelectedCount = linked == null ? 0 : groupHandler.GroupEntry.Value.Keys.Count(linked.Contains);
                 // A group opens when the user opened it, or when a search is active and the group
                 // name doesn't match. The matching items are then visible without a click.
-                bool az = seenNames.Contains(at.GroupName) || (at.Owner.SearchText.Length > 0 && !at.ShowAll);
-                at.HeaderPanel = new Grid
+                bool expanded = seenNames.Contains(groupHandler.GroupName) || (groupHandler.Owner.SearchText.Length > 0 && !groupHandler.ShowAll);
+                groupHandler.HeaderPanel = new Grid
                 {
                     Background = Brushes.Transparent,
                     Cursor = Cursors.Hand,
                     Margin = new Thickness(0, 1, 0, 1),
                 };
-                var ba = at.HeaderPanel;
-                ba.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(18) });
-                ba.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                ba.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                ba.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                ba.Children.Add(
+                var headerPanel = groupHandler.HeaderPanel;
+                headerPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(18) });
+                headerPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                headerPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                headerPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                headerPanel.Children.Add(
                     new TextBlock
                     {
-                        Text = az ? Strings.ajZ() : Strings.Qr(),
+                        Text = expanded ? Strings.ajZ() : Strings.Qr(),
                         Foreground = ToBrush(detailForeground),
                         FontSize = 11,
                         VerticalAlignment = VerticalAlignment.Center,
                         HorizontalAlignment = HorizontalAlignment.Center,
                     }
                 );
-                var bb = new CheckBox
+                var groupCheckBox = new CheckBox
                 {
-                    IsChecked = ((at.SelectedCount == 0) ? false : ((at.SelectedCount == at.GroupEntry.Value.Count) ? true : null)),
+                    IsChecked = ((groupHandler.SelectedCount == 0) ? false : ((groupHandler.SelectedCount == groupHandler.GroupEntry.Value.Count) ? true : null)),
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(0, 4, 6, 4),
                 };
-                CheckBox bc = bb;
-                bc.Click += at.OnToggleGroup;
-                Grid.SetColumn(bc, 1);
-                ba.Children.Add(bc);
+                groupCheckBox.Click += groupHandler.OnToggleGroup;
+                Grid.SetColumn(groupCheckBox, 1);
+                headerPanel.Children.Add(groupCheckBox);
                 // Group checkboxes are collected in display order, the same order as Names. Range
                 // handlers are bound by position in this list.
-                aq.Add(bc);
-                at.Owner.Names.Add(at.GroupName);
-                var bd = new TextBlock
+                groupCheckBoxes.Add(groupCheckBox);
+                groupHandler.Owner.Names.Add(groupHandler.GroupName);
+                var nameText = new TextBlock
                 {
-                    Text = at.GroupName,
+                    Text = groupHandler.GroupName,
                     Foreground = ToBrush(accentColor),
                     FontWeight = FontWeights.SemiBold,
                     FontSize = 12.5,
                     VerticalAlignment = VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis,
                 };
-                Grid.SetColumn(bd, 2);
-                ba.Children.Add(bd);
-                var be = new TextBlock
+                Grid.SetColumn(nameText, 2);
+                headerPanel.Children.Add(nameText);
+                var totalText = new TextBlock
                 {
-                    Text = at.GroupEntry.Value.Values.Sum().ToString(Strings.zJ()),
+                    Text = groupHandler.GroupEntry.Value.Values.Sum().ToString(Strings.zJ()),
                     Foreground = ToBrush(detailForeground),
                     FontSize = 11,
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(6, 0, 6, 0),
                 };
-                TextBlock bf = be;
-                Grid.SetColumn(bf, 3);
-                ba.Children.Add(bf);
-                ba.MouseLeftButtonUp += at.OnHeaderClick;
-                ba.MouseEnter += at.OnHeaderMouseEnter;
-                ba.MouseLeave += at.OnHeaderMouseLeave;
-                optionsPanel.Children.Add(ba);
-                if (az)
+                Grid.SetColumn(totalText, 3);
+                headerPanel.Children.Add(totalText);
+                headerPanel.MouseLeftButtonUp += groupHandler.OnHeaderClick;
+                headerPanel.MouseEnter += groupHandler.OnHeaderMouseEnter;
+                headerPanel.MouseLeave += groupHandler.OnHeaderMouseLeave;
+                optionsPanel.Children.Add(headerPanel);
+                if (expanded)
                 {
                     // The key is per group, so a range anchor in one group doesn't carry into
                     // another.
-                    at.LastIndexKey = Strings.COY() + at.GroupName;
-                    for (int index = 0; index < at.Pairs.Count; index++)
+                    groupHandler.LastIndexKey = Strings.COY() + groupHandler.GroupName;
+                    for (int index = 0; index < groupHandler.Pairs.Count; index++)
                     {
                         var handler = new ShiftClickHandler();
-                        handler.Group = at;
+                        handler.Group = groupHandler;
                         KeyValuePair<string, int> item = handler.Group.Pairs[index];
                         handler.ItemIndex = index;
                         handler.ItemName = item.Key;
                         string categoryName = handler.ItemName;
                         int dCount = item.Value;
-                        bool isSelected = ax != null && ax.Contains(categoryName);
+                        bool isSelected = linked != null && linked.Contains(categoryName);
                         var grid2 = new Grid
                         {
                             Margin = new Thickness(18, 0, 0, 0),
@@ -413,7 +409,7 @@ namespace App.Geometry
                 }
             }
             // Attached only after the loop so every group checkbox has its final index.
-            AttachRangeSelection(Strings.COZ(), aq, ap.ApplySelection);
+            AttachRangeSelection(Strings.COZ(), groupCheckBoxes, selector.ApplySelection);
             int count = GetSelectedIndices().Count;
             // This counts parts, not groups or descriptions.
             detailBlock.Text = Lang.T(count.ToString(Strings.zJ()) + Strings.Tb(), count.ToString(Strings.zJ()) + Strings.aji());
@@ -423,70 +419,70 @@ namespace App.Geometry
         /// Each checkbox gets a handler holding its position. PreviewMouseLeftButtonDown runs
         /// before the checkbox's own Click, so the range logic sees the press first.
         /// </summary>
-        private void AttachRangeSelection(string ap, IList<CheckBox> aq, Action<List<int>, bool> ar)
+        private void AttachRangeSelection(string key, IList<CheckBox> checkboxes, Action<List<int>, bool> setter)
         {
-            var @as = new RangeSelectionContext();
-            @as.View = this;
-            @as.Key = ap;
-            @as.Checkboxes = aq;
-            @as.SelectionSetter = ar;
-            for (int at = 0; at < @as.Checkboxes.Count; at++)
+            var context = new RangeSelectionContext();
+            context.View = this;
+            context.Key = key;
+            context.Checkboxes = checkboxes;
+            context.SelectionSetter = setter;
+            for (int index = 0; index < context.Checkboxes.Count; index++)
             {
-                var au = new RangeClickHandler();
-                au.Context = @as;
-                au.Index = at;
-                au.CheckBox = au.Context.Checkboxes[at];
-                au.CheckBox.PreviewMouseLeftButtonDown += au.OnRangeClick;
+                var handler = new RangeClickHandler();
+                handler.Context = context;
+                handler.Index = index;
+                handler.CheckBox = handler.Context.Checkboxes[index];
+                handler.CheckBox.PreviewMouseLeftButtonDown += handler.OnRangeClick;
             }
         }
 
-        private void SetGroupChecked(string ap, bool aq)
+        private void SetGroupChecked(string name, bool isChecked)
         {
             // Names not in the current counts are ignored and the list is not rebuilt.
-            if (!nestedCounts.TryGetValue(ap, out SortedDictionary<string, int> ar))
+            if (!nestedCounts.TryGetValue(name, out SortedDictionary<string, int> descriptions))
             {
                 return;
             }
-            if (aq)
+            if (isChecked)
             {
                 // Checking a group links every description, including those hidden by the current
                 // search.
-                linkedNames[ap] = new HashSet<string>(ar.Keys, StringComparer.CurrentCultureIgnoreCase);
+                linkedNames[name] = new HashSet<string>(descriptions.Keys, StringComparer.CurrentCultureIgnoreCase);
             }
             else
             {
                 // Unchecking drops the group's entry entirely rather than leaving an empty set.
-                linkedNames.Remove(ap);
+                linkedNames.Remove(name);
             }
             this.RebuildList();
         }
 
-        private void SetVisibleChecked(bool ap)
+        private void SetVisibleChecked(bool isChecked)
         {
-            var aq = new SearchTextHolder();
-            aq.Text = (searchBox.Text ?? Strings.p()).Trim();
-            foreach (KeyValuePair<string, SortedDictionary<string, int>> @as in nestedCounts)
+            var holder = new SearchTextHolder();
+            holder.Text = (searchBox.Text ?? Strings.p()).Trim();
+            foreach (KeyValuePair<string, SortedDictionary<string, int>> group in nestedCounts)
             {
-                var at = new SearchPredicate();
-                at.Holder = aq;
-                at.MatchAll = at.Holder.Text.Length == 0 || @as.Key.IndexOf(at.Holder.Text, StringComparison.CurrentCultureIgnoreCase) >= 0;
+                var predicate = new SearchPredicate();
+                predicate.Holder = holder;
+                predicate.MatchAll = predicate.Holder.Text.Length == 0 || group.Key.IndexOf(predicate.Holder.Text, StringComparison.CurrentCultureIgnoreCase) >= 0;
                 // Only descriptions matching the current search change. Checked items hidden by
                 // the search keep their state.
-                foreach (string item in @as.Value.Keys.Where(at.Predicate ??= new Func<string, bool>(at.Matches)))
+                foreach (string item in group.Value.Keys.Where(predicate.Predicate ??= new Func<string, bool>(predicate.Matches)))
                 {
-                    if (!linkedNames.TryGetValue(@as.Key, out HashSet<string> ax))
+                    if (!linkedNames.TryGetValue(group.Key, out HashSet<string> linked))
                     {
                         // An empty set may be created even when unchecking. GetSelectedIndices
                         // then finds the group but selects nothing from it.
-                        linkedNames[@as.Key] = ax = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+                        linkedNames[group.Key] = linked = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
                     }
-                    if (ap)
+                    if (isChecked)
                     {
-                        ax.Add(item);
+                        linked.Add(item);
                     }
                     else
                     {
-                        ax.Remove(item);
+                        linked.Remove(item);
                     }
                 }
             }
@@ -495,50 +491,50 @@ namespace App.Geometry
 
         private List<int> GetSelectedIndices()
         {
-            MeshModel ap = sceneHost.Scene;
-            var aq = new List<int>();
-            if (ap == null)
+            MeshModel scene = sceneHost.Scene;
+            var indices = new List<int>();
+            if (scene == null)
             {
-                return aq;
+                return indices;
             }
-            bool ar = logCheck.IsChecked.GetValueOrDefault();
+            bool countAll = logCheck.IsChecked.GetValueOrDefault();
             // Returned values are positions in Bounds, not PartIndex. Callers index Bounds with
             // them.
-            for (int at = 0; at < ap.Bounds.Count; at++)
+            for (int index = 0; index < scene.Bounds.Count; index++)
             {
-                PartBounds au = ap.Bounds[at];
-                if (!ar && !ap.Sources[au.PartIndex].IsHidden)
+                PartBounds part = scene.Bounds[index];
+                if (!countAll && !scene.Sources[part.PartIndex].IsHidden)
                 {
                     continue;
                 }
-                if (!linkedNames.TryGetValue(au.Name ?? Strings.p(), out HashSet<string> av))
+                if (!linkedNames.TryGetValue(part.Name ?? Strings.p(), out HashSet<string> linked))
                 {
                     continue;
                 }
                 // A part needs its name group linked, its description in that group's set, and
                 // sceneHost.IsItemInBox for its index. The count shown above the list can
                 // therefore be lower than the header sums.
-                if (av.Contains(au.Description ?? Strings.p()) && sceneHost.IsItemInBox(at))
+                if (linked.Contains(part.Description ?? Strings.p()) && sceneHost.IsItemInBox(index))
                 {
-                    aq.Add(at);
+                    indices.Add(index);
                 }
             }
-            return aq;
+            return indices;
         }
 
         /// <summary>
-        /// Walks up from ap and returns ap itself if it is already T, or null when no ancestor
+        /// Walks up from node and returns node itself if it is already T, or null when no ancestor
         /// matches. Non-Visual nodes such as text elements use the logical parent because
         /// VisualTreeHelper.GetParent rejects them.
         /// </summary>
-        private static T FindAncestor<T>(DependencyObject ap) where T : DependencyObject
+        private static T FindAncestor<T>(DependencyObject node) where T : DependencyObject
         {
-            DependencyObject aq;
-            for (; ap != null && !(ap is T); ap = aq)
+            DependencyObject parent;
+            for (; node != null && !(node is T); node = parent)
             {
-                aq = ((ap is not Visual) ? LogicalTreeHelper.GetParent(ap) : VisualTreeHelper.GetParent(ap));
+                parent = ((node is not Visual) ? LogicalTreeHelper.GetParent(node) : VisualTreeHelper.GetParent(node));
             }
-            return ap as T;
+            return node as T;
         }
 
         private void StartProcessing()
@@ -559,7 +555,7 @@ namespace App.Geometry
             }
             // The tolerance is read in project length units. Zero is accepted, negatives and
             // unparsable text stop here.
-            if (!s.TryParseLen(filterBox.Text, out loader.Threshold) || loader.Threshold < 0.0)
+            if (!ProjUnits.TryParseLen(filterBox.Text, out loader.Threshold) || loader.Threshold < 0.0)
             {
                 captionBlock.Text = Lang.T(Strings.COz(), Strings.aKO());
                 return;
