@@ -14,20 +14,20 @@ internal sealed partial class BackgroundSettingsPanel
     {
         internal void Confirm()
         {
-            List<ItemRecord> ap = CheckedPairs.Where(DelegateCache.CheckedOptionTest ?? (DelegateCache.CheckedOptionTest = DelegateCache.Instance.IsOptionChecked)).Select(DelegateCache.CheckedOptionValue ?? (DelegateCache.CheckedOptionValue = DelegateCache.Instance.OptionValue)).ToList();
+            List<ItemRecord> checkedItems = CheckedPairs.Where(DelegateCache.CheckedOptionTest ?? (DelegateCache.CheckedOptionTest = DelegateCache.Instance.IsOptionChecked)).Select(DelegateCache.CheckedOptionValue ?? (DelegateCache.CheckedOptionValue = DelegateCache.Instance.OptionValue)).ToList();
             // These are checked items that already exist among the entries, matched by id or by
             // name ignoring case.
-            List<ItemRecord> aq = ap.Where(Predicate ?? (Predicate = this.IsInSelection)).ToList();
-            bool ar = false;
+            List<ItemRecord> duplicates = checkedItems.Where(Predicate ?? (Predicate = this.IsInSelection)).ToList();
+            bool replace = false;
             // The confirmation appears only when there is at least one duplicate. Otherwise the
             // flag stays false.
-            if (aq.Count > 0)
+            if (duplicates.Count > 0)
             {
                 // At most five names are listed. With 8 duplicates, five names are shown followed
                 // by a note counting the 3 others.
-                string bk = string.Join(Resources.Strings.Bz(), aq.Take(5).Select(DelegateCache.OptionTextSelector ?? (DelegateCache.OptionTextSelector = DelegateCache.Instance.OptionText)));
-                string at = bk + (aq.Count <= 5 ? Resources.Strings.p() : QUANOVIO.Shared.Lang.T($"{Resources.Strings.aGf()}{aq.Count - 5}{Resources.Strings.Tb()}", $"{Resources.Strings.aIG()}{aq.Count - 5}{Resources.Strings.dy()}"));
-                int au = Dialog.ShowButtonDialog(OwnerWindow, QUANOVIO.Shared.Lang.T(Resources.Strings.CPv(), Resources.Strings.CPW()), QUANOVIO.Shared.Lang.T($"{Resources.Strings.clD()}{aq.Count}{Resources.Strings.cld()}{at}{Resources.Strings.clE()}", $"{Resources.Strings.cle()}{aq.Count}{Resources.Strings.clF()}{at}{Resources.Strings.clf()}"), new string[]
+                string names = string.Join(Resources.Strings.Bz(), duplicates.Take(5).Select(DelegateCache.OptionTextSelector ?? (DelegateCache.OptionTextSelector = DelegateCache.Instance.OptionText)));
+                string nameList = names + (duplicates.Count <= 5 ? Resources.Strings.p() : QUANOVIO.Shared.Lang.T($"{Resources.Strings.aGf()}{duplicates.Count - 5}{Resources.Strings.Tb()}", $"{Resources.Strings.aIG()}{duplicates.Count - 5}{Resources.Strings.dy()}"));
+                int choice = Dialog.ShowButtonDialog(OwnerWindow, QUANOVIO.Shared.Lang.T(Resources.Strings.CPv(), Resources.Strings.CPW()), QUANOVIO.Shared.Lang.T($"{Resources.Strings.clD()}{duplicates.Count}{Resources.Strings.cld()}{nameList}{Resources.Strings.clE()}", $"{Resources.Strings.cle()}{duplicates.Count}{Resources.Strings.clF()}{nameList}{Resources.Strings.clf()}"), new string[]
                 {
                     QUANOVIO.Shared.Lang.T(Resources.Strings.aiH(), Resources.Strings.aih()),
                     QUANOVIO.Shared.Lang.T(Resources.Strings.aiK(), Resources.Strings.aik()),
@@ -35,28 +35,28 @@ internal sealed partial class BackgroundSettingsPanel
                 });
                 // A negative result (dialog dismissed) or the third button cancels. The picker
                 // then stays open and nothing is removed.
-                if (au < 0 || au == 2)
+                if (choice < 0 || choice == 2)
                 {
                     return;
                 }
                 // Only the first button passes true to RemoveFilters. The second passes false.
-                ar = au == 0;
+                replace = choice == 0;
             }
             OwnerWindow.Close();
-            Dialog.RemoveFilters(ap, ar);
+            Dialog.RemoveFilters(checkedItems, replace);
         }
-        internal bool IsInSelection(ItemRecord ap)
+        internal bool IsInSelection(ItemRecord item)
         {
             return Dialog.entries.Any(new Func<EntryState, bool>(new IdOrNameMatcher
             {
-                Target = ap
+                Target = item
             }.MatchesTarget));
         }
-        internal void OnKeyDown(object ap, KeyEventArgs aq)
+        internal void OnKeyDown(object sender, KeyEventArgs e)
         {
-            if (aq.Key == Key.Escape)
+            if (e.Key == Key.Escape)
             {
-                aq.Handled = true;
+                e.Handled = true;
                 OwnerWindow.Close();
             }
         }
@@ -66,7 +66,7 @@ internal sealed partial class BackgroundSettingsPanel
         public int RowIndex;
         public CheckBox CheckBox = null!;
         public CheckListFilter Context = null!;
-        internal void OnRowClick(object ap, MouseButtonEventArgs aq)
+        internal void OnRowClick(object sender, MouseButtonEventArgs e)
         {
             // Without Shift, or before any anchor exists (negative index), the click only records
             // the anchor and the check box toggles normally.
@@ -77,15 +77,15 @@ internal sealed partial class BackgroundSettingsPanel
             }
             // The event is marked handled so the clicked check box does not toggle itself on top
             // of the range update.
-            aq.Handled = true;
+            e.Handled = true;
             // Every row in the range takes the opposite of the clicked row's current state. Rows
             // hidden by the filter are skipped, and the anchor stays put for further Shift clicks.
-            bool ar = !CheckBox.IsChecked.GetValueOrDefault();
-            for (int at = Math.Min(Context.Indices[0], RowIndex); at <= Math.Max(Context.Indices[0], RowIndex); at++)
+            bool check = !CheckBox.IsChecked.GetValueOrDefault();
+            for (int index = Math.Min(Context.Indices[0], RowIndex); index <= Math.Max(Context.Indices[0], RowIndex); index++)
             {
-                if (Context.CheckedPairs[at].Key.Visibility == Visibility.Visible)
+                if (Context.CheckedPairs[index].Key.Visibility == Visibility.Visible)
                 {
-                    Context.CheckedPairs[at].Key.IsChecked = ar;
+                    Context.CheckedPairs[index].Key.IsChecked = check;
                 }
             }
         }
@@ -93,34 +93,34 @@ internal sealed partial class BackgroundSettingsPanel
     sealed class IdOrNameMatcher
     {
         public ItemRecord Target = null!;
-        internal bool MatchesTarget(EntryState ap)
+        internal bool MatchesTarget(EntryState entry)
         {
             // An entry matches on the same element id or on a name equal under current-culture
             // case-insensitive comparison.
-            return ap.ElementId == Target.Id || string.Equals(ap.Name, Target.Name, StringComparison.CurrentCultureIgnoreCase);
+            return entry.ElementId == Target.Id || string.Equals(entry.Name, Target.Name, StringComparison.CurrentCultureIgnoreCase);
         }
     }
     sealed class ItemMatcher
     {
         public ItemRecord Target = null!;
-        internal bool MatchesId(EntryState ap)
+        internal bool MatchesId(EntryState entry)
         {
-            return ap.ElementId == Target.Id;
+            return entry.ElementId == Target.Id;
         }
-        internal bool MatchesName(EntryState ap)
+        internal bool MatchesName(EntryState entry)
         {
-            return string.Equals(ap.Name, Target.Name, StringComparison.CurrentCultureIgnoreCase);
+            return string.Equals(entry.Name, Target.Name, StringComparison.CurrentCultureIgnoreCase);
         }
     }
     sealed class EnterKeyCloser
     {
         public int Result;
         public Window Dialog = null!;
-        internal void OnKeyDown(object ap, KeyEventArgs aq)
+        internal void OnKeyDown(object sender, KeyEventArgs e)
         {
-            if (aq.Key == Key.Escape)
+            if (e.Key == Key.Escape)
             {
-                aq.Handled = true;
+                e.Handled = true;
                 Dialog.Close();
             }
         }
@@ -142,12 +142,12 @@ internal sealed partial class BackgroundSettingsPanel
         public ContextMenu Menu = null!;
         public BackgroundSettingsPanel Owner = null!;
         public List<int> Rows = null!;
-        internal void OnSelectNoneClick(object ap, RoutedEventArgs aq)
+        internal void OnSelectNoneClick(object sender, RoutedEventArgs e)
         {
             // A null colour is passed so the selected rows lose their colour override.
             Owner.ApplyColor(Rows, null);
         }
-        internal void OnResetClick(object ap, RoutedEventArgs aq)
+        internal void OnResetClick(object sender, RoutedEventArgs e)
         {
             // Both override maps are cleared before reapplying, so no colour survives from either
             // keying.
@@ -160,7 +160,7 @@ internal sealed partial class BackgroundSettingsPanel
     {
         public Color Color;
         public ContextMenuHandlers Handlers = null!;
-        internal void OnColorPick(object ap, MouseButtonEventArgs aq)
+        internal void OnColorPick(object sender, MouseButtonEventArgs e)
         {
             Handlers.Menu.IsOpen = false;
             Handlers.Owner.ApplyColor(Handlers.Rows, Color);
@@ -169,20 +169,20 @@ internal sealed partial class BackgroundSettingsPanel
     sealed class LabelResolver
     {
         public MeshModel Source = null!;
-        internal string GetLabel(int ap)
+        internal string GetLabel(int index)
         {
-            return GetElementKey(Source, ap);
+            return GetElementKey(Source, index);
         }
     }
     sealed class UnassignedFilter
     {
         public HashSet<int> ExcludedIndices = null!;
         public MeshModel Source = null!;
-        internal bool IsAvailable(int ap)
+        internal bool IsAvailable(int index)
         {
             // An index counts only if it is not excluded and lies within Bounds, so indices beyond
             // the current model are filtered out.
-            return !ExcludedIndices.Contains(ap) && ap < Source.Bounds.Count;
+            return !ExcludedIndices.Contains(index) && index < Source.Bounds.Count;
         }
     }
     sealed class SceneLoader2
@@ -192,12 +192,12 @@ internal sealed partial class BackgroundSettingsPanel
         public List<long> ExtraIds = null!;
         public BackgroundSettingsPanel Owner = null!;
         public int Version;
-        internal void Load(Autodesk.Revit.UI.UIApplication ap)
+        internal void Load(Autodesk.Revit.UI.UIApplication uiApp)
         {
-            SceneApplier aq = new SceneApplier();
-            aq.Loader = this;
-            aq.Elements = SceneManager.ApplyFilters(ap, Scene, Ids, this.ExtraIds, out aq.UnmatchedCount);
-            Owner.PostToUi(aq.Apply);
+            SceneApplier applier = new SceneApplier();
+            applier.Loader = this;
+            applier.Elements = SceneManager.ApplyFilters(uiApp, Scene, Ids, this.ExtraIds, out applier.UnmatchedCount);
+            Owner.PostToUi(applier.Apply);
         }
     }
     sealed class SceneApplier
@@ -207,7 +207,7 @@ internal sealed partial class BackgroundSettingsPanel
         public SceneLoader2 Loader = null!;
         internal void Apply()
         {
-            UnmatchedFilter ap = new UnmatchedFilter
+            UnmatchedFilter unmatched = new UnmatchedFilter
             {
                 Applier = this
             };
@@ -224,18 +224,18 @@ internal sealed partial class BackgroundSettingsPanel
                 return;
             }
             // ToDictionary throws if two returned records yield the same key.
-            ap.ElementMap = Elements.ToDictionary(DelegateCache.StatValueSelector ?? (DelegateCache.StatValueSelector = DelegateCache.Instance.StatValue));
+            unmatched.ElementMap = Elements.ToDictionary(DelegateCache.StatValueSelector ?? (DelegateCache.StatValueSelector = DelegateCache.Instance.StatValue));
             // Only entries whose id was part of this request but came back unmatched are removed,
             // without asking. Entries outside Ids are kept.
-            List<EntryState> aq = Loader.Owner.entries.Where(ap.IsUnmatched).ToList();
-            Loader.Owner.RemoveFilters(aq, false);
-            foreach (EntryState ar in Loader.Owner.entries)
+            List<EntryState> removed = Loader.Owner.entries.Where(unmatched.IsUnmatched).ToList();
+            Loader.Owner.RemoveFilters(removed, false);
+            foreach (EntryState entry in Loader.Owner.entries)
             {
-                GroupRecord at;
-                if (ap.ElementMap.TryGetValue(ar.ElementId, out at))
+                GroupRecord record;
+                if (unmatched.ElementMap.TryGetValue(entry.ElementId, out record))
                 {
-                    ar.Name = at.Label;
-                    Loader.Owner.SetFilterElements(ar, at.Indices, Loader.Scene);
+                    entry.Name = record.Label;
+                    Loader.Owner.SetFilterElements(entry, record.Indices, Loader.Scene);
                 }
             }
             Loader.Owner.ApplyFilterVisibility();
@@ -245,20 +245,20 @@ internal sealed partial class BackgroundSettingsPanel
             Loader.Owner.ApplyColorBuffer();
             // This is the total row count across all entries, shown in the status line alongside
             // the entry count.
-            int au = Loader.Owner.entries.Sum(DelegateCache.RowIndexSelector ?? (DelegateCache.RowIndexSelector = DelegateCache.Instance.RowCount));
-            string av = QUANOVIO.Shared.Lang.T($"{Resources.Strings.ag()}{Loader.Owner.entries.Count}{Resources.Strings.clH()}{au.ToString(Resources.Strings.zJ())}{Resources.Strings.Tb()}", $"{Loader.Owner.entries.Count}{Resources.Strings.clh()}{au.ToString(Resources.Strings.zJ())}{Resources.Strings.clI()}");
-            string aw = aq.Count <= 0 ? Resources.Strings.p() : QUANOVIO.Shared.Lang.T($"{Resources.Strings.cli()}{aq.Count}{Resources.Strings.clJ()}", $"{Resources.Strings.clj()}{aq.Count}{Resources.Strings.clK()}");
-            string ax = UnmatchedCount <= 0 ? Resources.Strings.p() : QUANOVIO.Shared.Lang.T($"{Resources.Strings.clk()}{UnmatchedCount}{Resources.Strings.QW()}", $"{Resources.Strings.om()}{UnmatchedCount}{Resources.Strings.clL()}");
-            Loader.Owner.SetStatus(av + aw + ax);
+            int rowCount = Loader.Owner.entries.Sum(DelegateCache.RowIndexSelector ?? (DelegateCache.RowIndexSelector = DelegateCache.Instance.RowCount));
+            string summary = QUANOVIO.Shared.Lang.T($"{Resources.Strings.ag()}{Loader.Owner.entries.Count}{Resources.Strings.clH()}{rowCount.ToString(Resources.Strings.zJ())}{Resources.Strings.Tb()}", $"{Loader.Owner.entries.Count}{Resources.Strings.clh()}{rowCount.ToString(Resources.Strings.zJ())}{Resources.Strings.clI()}");
+            string removedNote = removed.Count <= 0 ? Resources.Strings.p() : QUANOVIO.Shared.Lang.T($"{Resources.Strings.cli()}{removed.Count}{Resources.Strings.clJ()}", $"{Resources.Strings.clj()}{removed.Count}{Resources.Strings.clK()}");
+            string unmatchedNote = UnmatchedCount <= 0 ? Resources.Strings.p() : QUANOVIO.Shared.Lang.T($"{Resources.Strings.clk()}{UnmatchedCount}{Resources.Strings.QW()}", $"{Resources.Strings.om()}{UnmatchedCount}{Resources.Strings.clL()}");
+            Loader.Owner.SetStatus(summary + removedNote + unmatchedNote);
         }
     }
     sealed class UnmatchedFilter
     {
         public Dictionary<long, GroupRecord> ElementMap = null!;
         public SceneApplier Applier = null!;
-        internal bool IsUnmatched(EntryState ap)
+        internal bool IsUnmatched(EntryState entry)
         {
-            return Applier.Loader.Ids.Contains(ap.ElementId) && !ElementMap.ContainsKey(ap.ElementId);
+            return Applier.Loader.Ids.Contains(entry.ElementId) && !ElementMap.ContainsKey(entry.ElementId);
         }
     }
     sealed class ParameterLoader
@@ -270,22 +270,22 @@ internal sealed partial class BackgroundSettingsPanel
         public int Version;
         public Func<string, int> IndexLookup = null!;
         public Func<string, int> IndexSelector = null!;
-        internal int GetIndex(string ap)
+        internal int GetIndex(string name)
         {
-            return IndexByName[ap];
+            return IndexByName[name];
         }
-        internal void Load(Autodesk.Revit.UI.UIApplication ap)
+        internal void Load(Autodesk.Revit.UI.UIApplication uiApp)
         {
-            ParameterApplier aq = new ParameterApplier
+            ParameterApplier applier = new ParameterApplier
             {
                 Loader = this,
-                Elements = SceneManager.GetChangedMatches(ap, Ids)
+                Elements = SceneManager.GetChangedMatches(uiApp, Ids)
             };
-            Owner.PostToUi(aq.Apply);
+            Owner.PostToUi(applier.Apply);
         }
-        internal int LookupIndex(string ap)
+        internal int LookupIndex(string name)
         {
-            return IndexByName[ap];
+            return IndexByName[name];
         }
     }
     sealed class ParameterApplier
@@ -299,29 +299,29 @@ internal sealed partial class BackgroundSettingsPanel
             {
                 return;
             }
-            foreach (ContactRecord ap in Elements)
+            foreach (ContactRecord contact in Elements)
             {
-                EntryState ar = Loader.Owner.entries.FirstOrDefault(new ItemIdMatcher
+                EntryState entry = Loader.Owner.entries.FirstOrDefault(new ItemIdMatcher
                 {
-                    Element = ap
+                    Element = contact
                 }.MatchesId);
-                if (ar != null)
+                if (entry != null)
                 {
                     // The tags are copied so the entry's own Tags set is not changed here.
                     // Removals run before additions, so a key listed both forward and backward
                     // ends up present.
-                    HashSet<string> @as = new HashSet<string>(ar.Tags);
-                    foreach (long au in ap.ForwardKeys)
+                    HashSet<string> tags = new HashSet<string>(entry.Tags);
+                    foreach (long forwardKey in contact.ForwardKeys)
                     {
-                        @as.Remove(Resources.Strings.CMN() + au);
+                        tags.Remove(Resources.Strings.CMN() + forwardKey);
                     }
-                    foreach (long av in ap.BackwardKeys)
+                    foreach (long backwardKey in contact.BackwardKeys)
                     {
-                        @as.Add(Resources.Strings.CMN() + av);
+                        tags.Add(Resources.Strings.CMN() + backwardKey);
                     }
                     // Tags without an entry in IndexByName are dropped. Passing them on would make
                     // LookupIndex throw KeyNotFoundException.
-                    Loader.Owner.SetFilterElements(ar, @as.Where(Loader.IndexByName.ContainsKey).Select(Loader.IndexSelector ?? (Loader.IndexSelector = new Func<string, int>(Loader.LookupIndex))).ToList(), Loader.Scene);
+                    Loader.Owner.SetFilterElements(entry, tags.Where(Loader.IndexByName.ContainsKey).Select(Loader.IndexSelector ?? (Loader.IndexSelector = new Func<string, int>(Loader.LookupIndex))).ToList(), Loader.Scene);
                 }
             }
             Loader.Owner.ApplyFilterVisibility();
@@ -334,23 +334,23 @@ internal sealed partial class BackgroundSettingsPanel
     sealed class ItemIdMatcher
     {
         public ContactRecord Element = null!;
-        internal bool MatchesId(EntryState ap)
+        internal bool MatchesId(EntryState entry)
         {
-            return ap.ElementId == Element.Id;
+            return entry.ElementId == Element.Id;
         }
     }
     sealed class SheetLoader
     {
         public BackgroundSettingsPanel Owner = null!;
         public List<EntryState> Items = null!;
-        internal void Load(Autodesk.Revit.UI.UIApplication ap)
+        internal void Load(Autodesk.Revit.UI.UIApplication uiApp)
         {
-            SheetApplier aq = new SheetApplier
+            SheetApplier applier = new SheetApplier
             {
                 Loader = this,
-                Sheets = SceneManager.GetFilterInfos(ap)
+                Sheets = SceneManager.GetFilterInfos(uiApp)
             };
-            Owner.PostToUi(aq.Apply);
+            Owner.PostToUi(applier.Apply);
         }
     }
     sealed class SheetApplier
@@ -366,26 +366,26 @@ internal sealed partial class BackgroundSettingsPanel
             {
                 return;
             }
-            foreach (EntryState ap in Loader.Items)
+            foreach (EntryState item in Loader.Items)
             {
-                NameMatcher aq = new NameMatcher
+                NameMatcher matcher = new NameMatcher
                 {
-                    Item = ap
+                    Item = item
                 };
                 // A match by id takes precedence, and the name match is the fallback.
-                MatchHolder ar = new MatchHolder
+                MatchHolder holder = new MatchHolder
                 {
-                    Match = Sheets.FirstOrDefault(aq.MatchesId) ?? Sheets.FirstOrDefault(aq.MatchesName)
+                    Match = Sheets.FirstOrDefault(matcher.MatchesId) ?? Sheets.FirstOrDefault(matcher.MatchesName)
                 };
                 // This skips a sheet that an earlier item already claimed, so two entries never
                 // share one element id.
-                if (ar.Match != null && !Loader.Owner.entries.Any(ar.MatchesItem))
+                if (holder.Match != null && !Loader.Owner.entries.Any(holder.MatchesItem))
                 {
                     // The stored id and name are overwritten with the matched sheet's, so later id
                     // lookups use the live values.
-                    aq.Item.ElementId = ar.Match.Id;
-                    aq.Item.Name = ar.Match.Name;
-                    Loader.Owner.entries.Add(aq.Item);
+                    matcher.Item.ElementId = holder.Match.Id;
+                    matcher.Item.Name = holder.Match.Name;
+                    Loader.Owner.entries.Add(matcher.Item);
                 }
             }
             // When nothing matched, the empty list is saved and the rows are rebuilt rather than
@@ -402,21 +402,21 @@ internal sealed partial class BackgroundSettingsPanel
     sealed class NameMatcher
     {
         public EntryState Item = null!;
-        internal bool MatchesId(ItemRecord ap)
+        internal bool MatchesId(ItemRecord record)
         {
-            return ap.Id == Item.ElementId;
+            return record.Id == Item.ElementId;
         }
-        internal bool MatchesName(ItemRecord ap)
+        internal bool MatchesName(ItemRecord record)
         {
-            return string.Equals(ap.Name, Item.Name, StringComparison.CurrentCultureIgnoreCase);
+            return string.Equals(record.Name, Item.Name, StringComparison.CurrentCultureIgnoreCase);
         }
     }
     sealed class MatchHolder
     {
         public ItemRecord Match = null!;
-        internal bool MatchesItem(EntryState ap)
+        internal bool MatchesItem(EntryState entry)
         {
-            return ap.ElementId == Match.Id;
+            return entry.ElementId == Match.Id;
         }
     }
     sealed class ItemHandlers
@@ -425,7 +425,7 @@ internal sealed partial class BackgroundSettingsPanel
         public CheckBox CheckBox = null!;
         public Slider Slider = null!;
         public BackgroundSettingsPanel Owner = null!;
-        internal void OnCheckChanged(object ap, RoutedEventArgs aq)
+        internal void OnCheckChanged(object sender, RoutedEventArgs e)
         {
             Item.IsSuppressed = !CheckBox.IsChecked.GetValueOrDefault();
             // Each toggle takes the next value of a panel-wide counter. An entry changed later
@@ -435,12 +435,12 @@ internal sealed partial class BackgroundSettingsPanel
             Owner.SyncCheckStates();
             Owner.RefreshRows();
         }
-        internal void OnItemClick(object ap, MouseButtonEventArgs aq)
+        internal void OnItemClick(object sender, MouseButtonEventArgs e)
         {
-            aq.Handled = true;
+            e.Handled = true;
             Owner.ShowSlotMenu(Item);
         }
-        internal void OnSliderChanged(object ap, RoutedPropertyChangedEventArgs<double> aq)
+        internal void OnSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // The weight is stored inverted. A slider at 25 gives OverrideWeight 75, while the
             // tooltip shows the raw slider value.
@@ -448,9 +448,9 @@ internal sealed partial class BackgroundSettingsPanel
             Slider.ToolTip = QUANOVIO.Shared.Lang.T(Resources.Strings.CpT(), Resources.Strings.Cpt()) + (int)Slider.Value + Resources.Strings.Sd();
             Owner.ApplyColorBuffer();
         }
-        internal void OnSingleItemClick(object ap, MouseButtonEventArgs aq)
+        internal void OnSingleItemClick(object sender, MouseButtonEventArgs e)
         {
-            aq.Handled = true;
+            e.Handled = true;
             Owner.RemoveFilters(new List<EntryState>
             {
                 Item
@@ -461,9 +461,9 @@ internal sealed partial class BackgroundSettingsPanel
     {
         public int Index;
         public ItemHandlers Handlers = null!;
-        internal void OnMenuClick(object ap, MouseButtonEventArgs aq)
+        internal void OnMenuClick(object sender, MouseButtonEventArgs e)
         {
-            aq.Handled = true;
+            e.Handled = true;
             Handlers.Owner.MoveSection(Handlers.Item, Index);
         }
     }
@@ -472,7 +472,7 @@ internal sealed partial class BackgroundSettingsPanel
         public EntryState Item = null!;
         public ContextMenu Menu = null!;
         public BackgroundSettingsPanel Owner = null!;
-        internal void OnClearColor(object ap, RoutedEventArgs aq)
+        internal void OnClearColor(object sender, RoutedEventArgs e)
         {
             Item.OverrideColor = null;
             Item.Frame.Background = Brushes.Transparent;
@@ -483,7 +483,7 @@ internal sealed partial class BackgroundSettingsPanel
     {
         public Color Color;
         public ClearColorHandler Handlers = null!;
-        internal void OnApplyColor(object ap, MouseButtonEventArgs aq)
+        internal void OnApplyColor(object sender, MouseButtonEventArgs e)
         {
             Handlers.Item.OverrideColor = Color;
             Handlers.Item.Frame.Background = ToBrush(Color);
@@ -496,28 +496,28 @@ internal sealed partial class BackgroundSettingsPanel
         public MeshModel Source = null!;
         public BackgroundSettingsPanel Owner = null!;
         public Func<int, string> LabelFunc = null!;
-        internal string GetLabel(int ap)
+        internal string GetLabel(int index)
         {
-            return Source.Bounds[ap].Name ?? Resources.Strings.p();
+            return Source.Bounds[index].Name ?? Resources.Strings.p();
         }
-        internal bool IsNameAvailable(string ap)
+        internal bool IsNameAvailable(string key)
         {
             return !Owner.groupRows.Any(new IdMatcher
             {
-                Id = ap
+                Id = key
             }.MatchesId);
         }
-        internal void SetRowsChecked(List<int> ap, bool aq)
+        internal void SetRowsChecked(List<int> rowIndices, bool isChecked)
         {
-            List<int> ar = new List<int>();
-            foreach (int at in ap)
+            List<int> members = new List<int>();
+            foreach (int rowIndex in rowIndices)
             {
-                Owner.groupRows[at].RowCheck.IsChecked = aq;
-                ar.AddRange(Owner.groupRows[at].MemberIndexes);
+                Owner.groupRows[rowIndex].RowCheck.IsChecked = isChecked;
+                members.AddRange(Owner.groupRows[rowIndex].MemberIndexes);
             }
             // The scene call receives the opposite of the new check state for every member index
             // of the affected rows.
-            Owner.sceneHost.SetItemsHidden(ar, !aq);
+            Owner.sceneHost.SetItemsHidden(members, !isChecked);
             Owner.RefreshRows();
         }
     }
@@ -530,26 +530,26 @@ internal sealed partial class BackgroundSettingsPanel
         public Grid Grid = null!;
         public string Name = null!;
         public GroupHelper Helper = null!;
-        internal void OnGroupCheck(object ap, RoutedEventArgs aq)
+        internal void OnGroupCheck(object sender, RoutedEventArgs e)
         {
-            bool ar = CheckBox.IsChecked.GetValueOrDefault();
-            List<int> @as = new List<int>();
-            foreach (GroupRow av in Helper.Owner.GetRelatedRows(Row))
+            bool isChecked = CheckBox.IsChecked.GetValueOrDefault();
+            List<int> members = new List<int>();
+            foreach (GroupRow row in Helper.Owner.GetRelatedRows(Row))
             {
-                av.RowCheck.IsChecked = ar;
-                @as.AddRange(av.MemberIndexes);
+                row.RowCheck.IsChecked = isChecked;
+                members.AddRange(row.MemberIndexes);
             }
             // All related rows are set to the clicked row's state, and their members are sent to
             // the scene in one call.
-            Helper.Owner.sceneHost.SetItemsHidden(@as, !ar);
+            Helper.Owner.sceneHost.SetItemsHidden(members, !isChecked);
             Helper.Owner.RefreshRows();
         }
-        internal void OnRowClick(object ap, MouseButtonEventArgs aq)
+        internal void OnRowClick(object sender, MouseButtonEventArgs e)
         {
-            aq.Handled = true;
+            e.Handled = true;
             Helper.Owner.ShowGroupMenu(Row);
         }
-        internal void OnRowSliderChanged(object ap, RoutedPropertyChangedEventArgs<double> aq)
+        internal void OnRowSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // isExpanded doubles as a re-entry guard. Setting RowSlider.Value on the related rows
             // raises their own ValueChanged handlers, which return here at once instead of looping
@@ -559,26 +559,26 @@ internal sealed partial class BackgroundSettingsPanel
                 return;
             }
             Helper.Owner.isExpanded = true;
-            int ar = (int)Slider.Value;
-            foreach (GroupRow at in Helper.Owner.GetRelatedRows(Row))
+            int value = (int)Slider.Value;
+            foreach (GroupRow row in Helper.Owner.GetRelatedRows(Row))
             {
                 // The stored value is the inverse of the slider position. For example, a slider at
                 // 30 stores 70, matching the OverrideWeight convention.
-                Helper.Owner.sliderValueByName[at.Key] = 100 - ar;
+                Helper.Owner.sliderValueByName[row.Key] = 100 - value;
                 // The moved slider already holds the value. Only the other related sliders are
                 // set.
-                if (at.RowSlider != Slider)
+                if (row.RowSlider != Slider)
                 {
-                    at.RowSlider.Value = ar;
+                    row.RowSlider.Value = value;
                 }
-                at.RowSlider.ToolTip = QUANOVIO.Shared.Lang.T(Resources.Strings.CpT(), Resources.Strings.Cpt()) + ar + Resources.Strings.Sd();
+                row.RowSlider.ToolTip = QUANOVIO.Shared.Lang.T(Resources.Strings.CpT(), Resources.Strings.Cpt()) + value + Resources.Strings.Sd();
             }
             Helper.Owner.isExpanded = false;
             Helper.Owner.ApplyColorBuffer();
         }
-        internal void OnRowSelect(object ap, MouseButtonEventArgs aq)
+        internal void OnRowSelect(object sender, MouseButtonEventArgs e)
         {
-            DependencyObject dependencyObject = aq.OriginalSource as DependencyObject;
+            DependencyObject dependencyObject = e.OriginalSource as DependencyObject;
             // This walks up from the clicked element to the row grid. Clicks that land inside a
             // check box, a slider or the colour border are left to those controls and do not
             // change the selection.
@@ -592,42 +592,42 @@ internal sealed partial class BackgroundSettingsPanel
                 // such as text runs are climbed through the logical tree instead.
                 dependencyObject = dependencyObject is System.Windows.Media.Visual || dependencyObject is System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(dependencyObject) : LogicalTreeHelper.GetParent(dependencyObject);
             }
-            int ar = Helper.Owner.groupRows.IndexOf(Row);
-            ModifierKeys @as = Keyboard.Modifiers;
+            int rowIndex = Helper.Owner.groupRows.IndexOf(Row);
+            ModifierKeys modifiers = Keyboard.Modifiers;
             // Shift selects the inclusive range between the anchor (focusIndex) and this row, in
             // either direction, and leaves the anchor where it was. Without Ctrl the range
             // replaces the selection; with Ctrl it is added to it.
-            if ((@as & ModifierKeys.Shift) != 0 && Helper.Owner.focusIndex >= 0)
+            if ((modifiers & ModifierKeys.Shift) != 0 && Helper.Owner.focusIndex >= 0)
             {
-                if ((@as & ModifierKeys.Control) == 0)
+                if ((modifiers & ModifierKeys.Control) == 0)
                 {
                     Helper.Owner.collapsedNames.Clear();
                 }
-                for (int au = Math.Min(Helper.Owner.focusIndex, ar); au <= Math.Max(Helper.Owner.focusIndex, ar); au++)
+                for (int index = Math.Min(Helper.Owner.focusIndex, rowIndex); index <= Math.Max(Helper.Owner.focusIndex, rowIndex); index++)
                 {
-                    Helper.Owner.collapsedNames.Add(Helper.Owner.groupRows[au].Key);
+                    Helper.Owner.collapsedNames.Add(Helper.Owner.groupRows[index].Key);
                 }
             }
-            else if ((@as & ModifierKeys.Control) != 0)
+            else if ((modifiers & ModifierKeys.Control) != 0)
             {
                 // Ctrl toggles this row in or out of the selection and makes it the new anchor.
                 if (!Helper.Owner.collapsedNames.Remove(Name))
                 {
                     Helper.Owner.collapsedNames.Add(Name);
                 }
-                Helper.Owner.focusIndex = ar;
+                Helper.Owner.focusIndex = rowIndex;
             }
             else
             {
                 // A plain click on the only selected row clears the selection. Any other plain
                 // click selects just this row.
-                bool aw = Helper.Owner.collapsedNames.Count == 1 && Helper.Owner.collapsedNames.Contains(Name);
+                bool wasOnlySelected = Helper.Owner.collapsedNames.Count == 1 && Helper.Owner.collapsedNames.Contains(Name);
                 Helper.Owner.collapsedNames.Clear();
-                if (!aw)
+                if (!wasOnlySelected)
                 {
                     Helper.Owner.collapsedNames.Add(Name);
                 }
-                Helper.Owner.focusIndex = ar;
+                Helper.Owner.focusIndex = rowIndex;
             }
             Helper.Owner.RefreshRowColors();
         }
@@ -635,9 +635,9 @@ internal sealed partial class BackgroundSettingsPanel
     sealed class IdMatcher
     {
         public string Id = null!;
-        internal bool MatchesId(GroupRow ap)
+        internal bool MatchesId(GroupRow row)
         {
-            return ap.Key == Id;
+            return row.Key == Id;
         }
     }
     sealed class ColorClearHandler
@@ -645,13 +645,13 @@ internal sealed partial class BackgroundSettingsPanel
         public List<GroupRow> Rows = null!;
         public BackgroundSettingsPanel Owner = null!;
         public ContextMenu Menu = null!;
-        internal void OnClearColor(object ap, RoutedEventArgs aq)
+        internal void OnClearColor(object sender, RoutedEventArgs e)
         {
-            foreach (GroupRow @as in Rows)
+            foreach (GroupRow row in Rows)
             {
-                Owner.colorByName.Remove(@as.Key);
+                Owner.colorByName.Remove(row.Key);
                 // The colour is removed by row key, so every row sharing a key loses it together.
-                @as.RowBorder.Background = Brushes.Transparent;
+                row.RowBorder.Background = Brushes.Transparent;
             }
             Owner.ApplyColorBuffer();
         }
@@ -660,12 +660,12 @@ internal sealed partial class BackgroundSettingsPanel
     {
         public Color Color;
         public ColorClearHandler Handler = null!;
-        internal void OnApplyColor(object ap, MouseButtonEventArgs aq)
+        internal void OnApplyColor(object sender, MouseButtonEventArgs e)
         {
-            foreach (GroupRow @as in Handler.Rows)
+            foreach (GroupRow row in Handler.Rows)
             {
-                Handler.Owner.colorByName[@as.Key] = Color;
-                @as.RowBorder.Background = ToBrush(Color);
+                Handler.Owner.colorByName[row.Key] = Color;
+                row.RowBorder.Background = ToBrush(Color);
             }
             Handler.Menu.IsOpen = false;
             Handler.Owner.ApplyColorBuffer();
@@ -675,7 +675,7 @@ internal sealed partial class BackgroundSettingsPanel
     {
         public BackgroundSettingsPanel Owner = null!;
         public Border Label = null!;
-        internal void OnCheckToggle(object ap, RoutedEventArgs aq)
+        internal void OnCheckToggle(object sender, RoutedEventArgs e)
         {
             Owner.forceMinAlpha = Owner.pinCheck.IsChecked.GetValueOrDefault();
             Owner.ApplyColorBuffer();
@@ -719,14 +719,14 @@ internal sealed partial class BackgroundSettingsPanel
     {
         public bool Force;
         public BackgroundSettingsPanel Owner = null!;
-        internal void Load(Autodesk.Revit.UI.UIApplication ap)
+        internal void Load(Autodesk.Revit.UI.UIApplication uiApp)
         {
-            ReloadApplier aq = new ReloadApplier
+            ReloadApplier applier = new ReloadApplier
             {
                 Loader = this,
-                Result = SceneManager.RebuildWithMode(ap, Force)
+                Result = SceneManager.RebuildWithMode(uiApp, Force)
             };
-            Owner.PostToUi(aq.Apply);
+            Owner.PostToUi(applier.Apply);
         }
     }
 }
