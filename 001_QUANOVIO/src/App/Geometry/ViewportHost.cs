@@ -65,7 +65,7 @@ namespace App.Geometry
         private int indexCount;
         private bool glReady;
         private string? glError;
-        private readonly bool option;
+        private readonly bool hasRevit;
         private bool fitOnResize;
         private static WndProcFn? windowProc;
         /// <summary>La classe di finestra si registra una volta per programma</summary>
@@ -111,41 +111,41 @@ namespace App.Geometry
         private double orbitPitchTo;
         private double orbitDistance;
         private DateTime orbitStart;
-        private const string pPiattoVs = "#version 330\nlayout(location=0) in vec3 aPos;\nlayout(location=1) in vec2 aUv;\nuniform mat4 uMVP;\nout vec2 vUv;\nvoid main(){ vUv = aUv; gl_Position = uMVP * vec4(aPos, 1.0); }";
-        private const string pPiattoFs = "#version 330\nin vec2 vUv; uniform sampler2D uTex; out vec4 o;\nvoid main(){ o = texture(uTex, vUv); }";
+        private const string FlatVertexShader = "#version 330\nlayout(location=0) in vec3 aPos;\nlayout(location=1) in vec2 aUv;\nuniform mat4 uMVP;\nout vec2 vUv;\nvoid main(){ vUv = aUv; gl_Position = uMVP * vec4(aPos, 1.0); }";
+        private const string FlatFragmentShader = "#version 330\nin vec2 vUv; uniform sampler2D uTex; out vec4 o;\nvoid main(){ o = texture(uTex, vUv); }";
 
         [DllImport("user32.dll", EntryPoint = "RegisterClassEx", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-        private static extern ushort RegisterClassEx(ref WindowClassInfo p0);
+        private static extern ushort RegisterClassEx(ref WindowClassInfo windowClass);
         [DllImport("user32.dll", EntryPoint = "CreateWindowEx", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-        private static extern nint CreateWindowEx(uint p0, string p1, string p2, uint p3, int p4, int p5, int p6, int p7, nint p8, nint p9, nint p10, nint p11);
+        private static extern nint CreateWindowEx(uint exStyle, string className, string windowName, uint style, int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
         [DllImport("user32.dll", EntryPoint = "DestroyWindow")]
-        private static extern bool DestroyWindow(nint p0);
+        private static extern bool DestroyWindow(nint hWnd);
         [DllImport("user32.dll", EntryPoint = "DefWindowProcW")]
-        private static extern nint DefWindowProc(nint p0, uint p1, nint p2, nint p3);
+        private static extern nint DefWindowProc(nint hWnd, uint msg, nint wParam, nint lParam);
         [DllImport("user32.dll", EntryPoint = "InvalidateRect")]
-        private static extern bool InvalidateRect(nint p0, nint p1, bool p2);
+        private static extern bool InvalidateRect(nint hWnd, nint rect, bool erase);
         [DllImport("user32.dll", EntryPoint = "ValidateRect")]
-        private static extern bool ValidateRect(nint p0, nint p1);
+        private static extern bool ValidateRect(nint hWnd, nint rect);
         [DllImport("user32.dll", EntryPoint = "SetFocus")]
-        private static extern nint SetFocus(nint p0);
+        private static extern nint SetFocus(nint hWnd);
         [DllImport("user32.dll", EntryPoint = "SetCapture")]
-        private static extern nint SetCapture(nint p0);
+        private static extern nint SetCapture(nint hWnd);
         [DllImport("user32.dll", EntryPoint = "ReleaseCapture")]
         private static extern bool ReleaseCapture();
         [DllImport("user32.dll", EntryPoint = "ScreenToClient")]
-        private static extern bool ScreenToClient(nint p0, ref ClientPoint p1);
+        private static extern bool ScreenToClient(nint hWnd, ref ClientPoint point);
         [DllImport("user32.dll", EntryPoint = "LoadCursor")]
-        private static extern nint LoadCursor(nint p0, int p1);
+        private static extern nint LoadCursor(nint instance, int cursorName);
         [DllImport("user32.dll", EntryPoint = "SetTimer")]
-        private static extern nint SetTimer(nint p0, nint p1, uint p2, nint p3);
+        private static extern nint SetTimer(nint hWnd, nint id, uint elapse, nint timerProc);
         [DllImport("user32.dll", EntryPoint = "KillTimer")]
-        private static extern bool KillTimer(nint p0, nint p1);
+        private static extern bool KillTimer(nint hWnd, nint id);
         [DllImport("user32.dll", EntryPoint = "GetKeyState")]
-        private static extern short GetKeyState(int p0);
+        private static extern short GetKeyState(int virtualKey);
         [DllImport("kernel32.dll", EntryPoint = "GetModuleHandle", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-        private static extern nint GetModuleHandle(string? p0);
+        private static extern nint GetModuleHandle(string? moduleName);
         [DllImport("opengl32.dll", EntryPoint = "glPointSize")]
-        private static extern void PointSize(float p0);
+        private static extern void PointSize(float size);
 
         public System.Collections.Generic.IReadOnlyCollection<int> Selection
         {
@@ -200,9 +200,9 @@ namespace App.Geometry
         private int dragHandle = -1;
         private readonly uint[] cubeTextures = new uint[6];
 
-        public ViewportHost(bool option)
+        public ViewportHost(bool hasRevit)
         {
-            this.option = option;
+            this.hasRevit = hasRevit;
         }
 
         protected override HandleRef BuildWindowCore(HandleRef parent)
@@ -221,7 +221,7 @@ namespace App.Geometry
                 // messages 515 and 521, and CS_OWNDC keeps the device context used by the GL
                 // context valid.
                 info.Style = 43u;
-                info.WndProc2 = Marshal.GetFunctionPointerForDelegate<WndProcFn>(ViewportHost.windowProc);
+                info.WndProc = Marshal.GetFunctionPointerForDelegate<WndProcFn>(ViewportHost.windowProc);
                 info.Instance = ViewportHost.GetModuleHandle(null);
                 info.Cursor = ViewportHost.LoadCursor(IntPtr.Zero, 32512);
                 info.ClassName = global::Resources.Strings.CmQ();
@@ -452,7 +452,7 @@ namespace App.Geometry
                 GCHandle pin = GCHandle.Alloc(chunk, GCHandleType.Pinned);
                 try
                 {
-                    GlNative.BufferSubDataFn(34962u, (nint)vertexOffset, (nint)(long)chunk.Length, pin.AddrOfPinnedObject());
+                    GlNative.BufferSubDataFn(34962u, (nint)vertexOffset, (nint)chunk.Length, pin.AddrOfPinnedObject());
                 }
                 finally
                 {
@@ -882,7 +882,7 @@ namespace App.Geometry
             Vector3D result = point;
             int first = this.scene.GroupOffsets[item];
             int count = this.scene.GroupCounts[item];
-            for (long i = first * 3L; i < ((long)first + (long)count) * 3L; i++)
+            for (long i = first * 3L; i < ((long)first + count) * 3L; i++)
             {
                 long offset = this.scene.Triangles[i] * 20L;
                 Vector3D vertex = new Vector3D(this.scene.Vertices.ReadSingle(offset), this.scene.Vertices.ReadSingle(offset + 4L), this.scene.Vertices.ReadSingle(offset + 8L));
@@ -1116,7 +1116,7 @@ namespace App.Geometry
                     vertices.AddRange(new float[] { (float)ToNdcX(x1), (float)ToNdcY(y1), 0f, (float)ToNdcX(x2), (float)ToNdcY(y2), 0f });
                     return;
                 }
-                double length = Math.Sqrt((double)((x2 - x1) * (x2 - x1) + (y2 - y1) * (y2 - y1)));
+                double length = Math.Sqrt((x2 - x1) * (x2 - x1) + (y2 - y1) * (y2 - y1));
                 // Dashes are 5 pixels long and start every 10 pixels. Zero-length sides add
                 // nothing.
                 for (double along = 0d; along < length; along += 10d)
@@ -1417,7 +1417,7 @@ namespace App.Geometry
             double farPlane = Math.Max(farthest, 1d) * 1.05;
             double nearPlane = Math.Max(Math.Max(nearest * 0.9, farPlane / 20000d), 0.02);
             double[] view = Matrix4Utils.LookAt(this.eye, this.eye + forward, this.Up);
-            return Matrix4Utils.Multiply(Matrix4Utils.Perspective(FieldOfView, (double)this.viewWidth / (double)Math.Max(1, this.viewHeight), nearPlane, farPlane), view);
+            return Matrix4Utils.Multiply(Matrix4Utils.Perspective(FieldOfView, (double)this.viewWidth / Math.Max(1, this.viewHeight), nearPlane, farPlane), view);
         }
 
         /// <summary>
@@ -1430,7 +1430,7 @@ namespace App.Geometry
             this.pitch = -0.5235987755982988;
             if (this.scene != null)
             {
-                this.FrameBounds((double)this.scene.MinX, (double)this.scene.MinY, (double)this.scene.MinZ, (double)this.scene.MaxX, (double)this.scene.MaxY, (double)this.scene.MaxZ, false);
+                this.FrameBounds(this.scene.MinX, this.scene.MinY, this.scene.MinZ, this.scene.MaxX, this.scene.MaxY, this.scene.MaxZ, false);
             }
         }
 
@@ -1440,7 +1440,7 @@ namespace App.Geometry
             // vertical, so distance = 8.66 / sin 22.5° × 1.05 ≈ 23.8.
             Vector3D center = new Vector3D((minX + maxX) / 2d, (minY + maxY) / 2d, (minZ + maxZ) / 2d);
             double radius = Math.Max(0.5, new Vector3D(maxX - minX, maxY - minY, maxZ - minZ).Len / 2d);
-            double aspect = (double)this.viewWidth / (double)Math.Max(1, this.viewHeight);
+            double aspect = (double)this.viewWidth / Math.Max(1, this.viewHeight);
             double halfAngle = Math.Min(FieldOfView / 2d, Math.Atan(Math.Tan(FieldOfView / 2d) * aspect));
             double distance = radius / Math.Sin(halfAngle) * 1.05;
             // Animation needs the window timer and GL, so otherwise the camera is set directly.
@@ -1507,12 +1507,12 @@ namespace App.Geometry
             foreach (int index in items)
             {
                 PartBounds part = this.scene.Bounds[index];
-                minX = Math.Min(minX, (double)part.MinX);
-                minY = Math.Min(minY, (double)part.MinY);
-                minZ = Math.Min(minZ, (double)part.MinZ);
-                maxX = Math.Max(maxX, (double)part.MaxX);
-                maxY = Math.Max(maxY, (double)part.MaxY);
-                maxZ = Math.Max(maxZ, (double)part.MaxZ);
+                minX = Math.Min(minX, part.MinX);
+                minY = Math.Min(minY, part.MinY);
+                minZ = Math.Min(minZ, part.MinZ);
+                maxX = Math.Max(maxX, part.MaxX);
+                maxY = Math.Max(maxY, part.MaxY);
+                maxZ = Math.Max(maxZ, part.MaxZ);
             }
             // With nothing selected or visible, this falls back to framing the whole model.
             if (minX > maxX)
@@ -1524,12 +1524,12 @@ namespace App.Geometry
             // framed.
             if (this.BoxOn)
             {
-                minX = Math.Max(minX, (double)this.boxMin[0]);
-                minY = Math.Max(minY, (double)this.boxMin[1]);
-                minZ = Math.Max(minZ, (double)this.boxMin[2]);
-                maxX = Math.Min(maxX, (double)this.boxMax[0]);
-                maxY = Math.Min(maxY, (double)this.boxMax[1]);
-                maxZ = Math.Min(maxZ, (double)this.boxMax[2]);
+                minX = Math.Max(minX, this.boxMin[0]);
+                minY = Math.Max(minY, this.boxMin[1]);
+                minZ = Math.Max(minZ, this.boxMin[2]);
+                maxX = Math.Min(maxX, this.boxMax[0]);
+                maxY = Math.Min(maxY, this.boxMax[1]);
+                maxZ = Math.Min(maxZ, this.boxMax[2]);
                 if (minX > maxX || minY > maxY || minZ > maxZ)
                 {
                     minX = this.boxMin[0];
@@ -1599,7 +1599,7 @@ namespace App.Geometry
             // Positive steps zoom in: 0.8² = 0.64 moves the eye 36% toward the anchor, and -1
             // gives 1.25. Only the eye moves along a fixed view direction, so the anchor stays
             // under the cursor.
-            factor = Math.Pow(0.8, (double)steps);
+            factor = Math.Pow(0.8, steps);
             this.eye = anchor + (this.eye - anchor) * factor;
             this.ReduceDetailWhileMoving();
             this.Invalidate();
@@ -1796,7 +1796,7 @@ namespace App.Geometry
             }
             this.SetBox(this.scene.MinX - 1f, this.scene.MinY - 1f, (float)bottom.Value, this.scene.MaxX + 1f, this.scene.MaxY + 1f, (float)top!.Value);
             this.BoxOn = true;
-            this.FrameBounds((double)this.boxMin[0], (double)this.boxMin[1], (double)this.boxMin[2], (double)this.boxMax[0], (double)this.boxMax[1], (double)this.boxMax[2], true);
+            this.FrameBounds(this.boxMin[0], this.boxMin[1], this.boxMin[2], this.boxMax[0], this.boxMax[1], this.boxMax[2], true);
             this.ViewChanged?.Invoke();
         }
 
@@ -2071,7 +2071,7 @@ namespace App.Geometry
                             {
                                 if (this.cubeDrag)
                                 {
-                                    this.Orbit((double)dx, (double)dy);
+                                    this.Orbit(dx, dy);
                                 }
                                 else if (this.dragHandle >= 0)
                                 {
@@ -2092,11 +2092,11 @@ namespace App.Geometry
                         {
                             if (shift)
                             {
-                                this.Orbit((double)dx, (double)dy);
+                                this.Orbit(dx, dy);
                             }
                             else
                             {
-                                this.Pan((double)dx, (double)dy);
+                                this.Pan(dx, dy);
                             }
                         }
                         else if (this.IsOverCube(x, y) || this.IsOverHome(x, y) || this.cubeHover || this.homeHover)
@@ -2473,7 +2473,7 @@ namespace App.Geometry
             {
                 vertices.AddRange(new float[] { (float)ToNdcX(x1), (float)ToNdcY(y1), 0f, (float)ToNdcX(x2), (float)ToNdcY(y2), 0f });
             }
-            double left = (double)(this.HomeLeft + 2);
+            double left = this.HomeLeft + 2;
             double top = 14.0;
             double size = 14.0;
             double middle = left + size / 2.0;
@@ -2664,12 +2664,12 @@ namespace App.Geometry
                     PartBounds part = this.scene.Bounds[i];
                     if (!(part.MaxX < part.MinX))
                     {
-                        minX = Math.Min(minX, (double)part.MinX);
-                        minY = Math.Min(minY, (double)part.MinY);
-                        minZ = Math.Min(minZ, (double)part.MinZ);
-                        maxX = Math.Max(maxX, (double)part.MaxX);
-                        maxY = Math.Max(maxY, (double)part.MaxY);
-                        maxZ = Math.Max(maxZ, (double)part.MaxZ);
+                        minX = Math.Min(minX, part.MinX);
+                        minY = Math.Min(minY, part.MinY);
+                        minZ = Math.Min(minZ, part.MinZ);
+                        maxX = Math.Max(maxX, part.MaxX);
+                        maxY = Math.Max(maxY, part.MaxY);
+                        maxZ = Math.Max(maxZ, part.MaxZ);
                     }
                 }
             }
@@ -2712,12 +2712,12 @@ namespace App.Geometry
                 PartBounds part = this.scene.Bounds[index];
                 if (!(part.MaxX < part.MinX))
                 {
-                    minX = Math.Min(minX, (double)part.MinX);
-                    minY = Math.Min(minY, (double)part.MinY);
-                    minZ = Math.Min(minZ, (double)part.MinZ);
-                    maxX = Math.Max(maxX, (double)part.MaxX);
-                    maxY = Math.Max(maxY, (double)part.MaxY);
-                    maxZ = Math.Max(maxZ, (double)part.MaxZ);
+                    minX = Math.Min(minX, part.MinX);
+                    minY = Math.Min(minY, part.MinY);
+                    minZ = Math.Min(minZ, part.MinZ);
+                    maxX = Math.Max(maxX, part.MaxX);
+                    maxY = Math.Max(maxY, part.MaxY);
+                    maxZ = Math.Max(maxZ, part.MaxZ);
                 }
             }
             if (!(minX > maxX))
@@ -2787,7 +2787,7 @@ namespace App.Geometry
             return value > 0.6 ? 1 : value < -0.6 ? -1 : 0;
         }
 
-        private delegate nint WndProcFn(nint p0, uint p1, nint p2, nint p3);
+        private delegate nint WndProcFn(nint hWnd, uint msg, nint wParam, nint lParam);
 
         private struct ClientPoint
         {
@@ -2803,7 +2803,7 @@ namespace App.Geometry
         {
             public int Size;
             public uint Style;
-            public nint WndProc2;
+            public nint WndProc;
             public int ClsExtra;
             public int WndExtra;
             public nint Instance;
