@@ -41,9 +41,9 @@ public static partial class OpeningCutService
             if (axis == null)
             { row.Status = QUANOVIO.Shared.Lang.T("Пропуск: криволинейная стена.", "Skipped: curved wall."); result.Rows.Add(row); result.SkippedWalls++; continue; }
 
-            var hosted = GetWallOpenings2(doc, wall);   // стандартные проёмы
-            var fis = GetFamilyInstanceCuts(doc, wall); // семейства-проёмы
-            row.OpeningCount = hosted.Count + fis.Count;
+            var hosted = GetHostedOpenings(doc, wall);   // стандартные проёмы
+            var familyCuts = GetFamilyInstanceCuts(doc, wall); // семейства-проёмы
+            row.OpeningCount = hosted.Count + familyCuts.Count;
             if (row.OpeningCount == 0)
             { row.Status = QUANOVIO.Shared.Lang.T("Без проёмов (пропуск).", "No openings (skipped)."); result.Rows.Add(row); result.SkippedWalls++; continue; }
 
@@ -58,12 +58,12 @@ public static partial class OpeningCutService
                 { row.Status = QUANOVIO.Shared.Lang.T("Пропуск: нельзя проверить/profile не поддерживается.", "Skipped: can't support/profile not supported."); result.Rows.Add(row); result.SkippedWalls++; continue; }
                 try
                 {
-                    using (Transaction tps = new Transaction(doc, "Создание профиля стены"))
+                    using (Transaction tx = new Transaction(doc, "Создание профиля стены"))
                     {
-                        tps.Start();
+                        tx.Start();
                         sketch = wall.CreateProfileSketch();
                         doc.Regenerate();
-                        TxCheck.CommitOrThrow(tps);
+                        TxCheck.CommitOrThrow(tx);
                     }
                     // The sketch is re-read after the commit so later code works with the element
                     // as stored in the document.
@@ -103,59 +103,59 @@ public static partial class OpeningCutService
             }
 
             var cuts = new List<List<Curve>>();
-            var addList = new List<ElementId>();
+            var deleteIds = new List<ElementId>();
             int overlapCnt = 0;
             var diagnostics = new List<string>();
             var external = new List<CutOpening>();
-            var exList = new List<CutSegment>();
+            var insideCuts = new List<CutSegment>();
 
             // Внешний контур стены: наибольший контур профиля, иначе габарит стены.
             Outline2 wallOutline = GetLargestProfilePolygon(sketch, p0, dir) ?? CreateRectangleProfile(tMin, tMax, zMin, zMax);
             // Holds every profile loop except the largest by area. An opening whose outline
             // touches one of these is counted as an overlap and not cut again.
-            var wallOutlines = new List<List<double[]>>();
+            var innerOutlines = new List<List<double[]>>();
 
             // Внутренние контуры профиля (все, кроме наибольшего)
-            var solidOutlines = GetProfileLoops(sketch, p0, dir);
+            var profileLoops = GetProfileLoops(sketch, p0, dir);
             int mainIdx = 0;
             // Starting below zero means the first loop is chosen even if its area is zero.
             double bestArea = -1;
-            for (int i = 0; i < solidOutlines.Count; i++)
+            for (int i = 0; i < profileLoops.Count; i++)
             {
-                double a = PolygonArea(solidOutlines[i].Item1);
+                double a = PolygonArea(profileLoops[i].Item1);
                 if (a > bestArea) { bestArea = a; mainIdx = i; }
             }
-            for (int i = 0; i < solidOutlines.Count; i++)
-                if (i != mainIdx) wallOutlines.Add(solidOutlines[i].Item1);
+            for (int i = 0; i < profileLoops.Count; i++)
+                if (i != mainIdx) innerOutlines.Add(profileLoops[i].Item1);
 
             foreach (var op in hosted)
             {
                 List<XYZ> shape = GetOpeningOutlinePoints(op, wallPlane, p0, dir);
                 if (shape.Count < 3) continue;
-                double sm0l, sm1l, szmn, szmx;
-                GetExtents(shape, p0, dir, out sm0l, out sm1l, out szmn, out szmx);
-                List<double[]> rect = MakeRectangle(sm0l, sm1l, szmn, szmx);
+                double minU, maxU, minZ, maxZ;
+                GetExtents(shape, p0, dir, out minU, out maxU, out minZ, out maxZ);
+                List<double[]> rect = MakeRectangle(minU, maxU, minZ, maxZ);
                 // The overlap test uses the opening's bounding rectangle in t/z, but an inside cut
                 // is drawn from its exact shape.
-                if (wallOutlines.Any(o => PolygonsOverlap(o, rect)))
+                if (innerOutlines.Any(o => PolygonsOverlap(o, rect)))
                 {
                     overlapCnt++;
                     AddUniqueMessage(diagnostics, "Проём пересекает внутренний контур профиля");
                     continue;
                 }
 
-                bool toSol;
-                double sm0, sm1, szmn2, szmx2, sharedSym, sharedHost;
+                bool horizontal;
+                double position, direction, cornerX, cornerY, directionX, directionY;
                 string note;
-                CutResult pick = ComputeCut(wallOutline, rect, out toSol, out sm0, out sm1,
-                    out szmn2, out szmx2, out sharedSym, out sharedHost, out note);
+                CutResult pick = ComputeCut(wallOutline, rect, out horizontal, out position, out direction,
+                    out cornerX, out cornerY, out directionX, out directionY, out note);
                 // Inside cuts are gathered for merging. Side or Double cuts reach the wall edge
                 // and are applied separately. Failed counts as an overlap.
                 if (pick == CutResult.Inside)
                 {
                     List<Curve> loopCurves = PolygonToCurves(shape);
                     if (loopCurves.Count < 3) continue;
-                    exList.Add(new CutSegment
+                    insideCuts.Add(new CutSegment
                     {
                         WallId2 = op.Id,
                         IsCircular = false,
@@ -171,8 +171,8 @@ public static partial class OpeningCutService
                 else
                 {
                     CutOpening spec = pick == CutResult.Double
-                        ? CreateCornerCutSpec(false, sm0l, sm1l, szmn, szmx, 0d, 0d, 0d, szmn2, szmx2, sharedSym, sharedHost)
-                        : CreateSideCutSpec(false, sm0l, sm1l, szmn, szmx, 0d, 0d, 0d, toSol, sm0, sm1);
+                        ? CreateCornerCutSpec(false, minU, maxU, minZ, maxZ, 0d, 0d, 0d, cornerX, cornerY, directionX, directionY)
+                        : CreateSideCutSpec(false, minU, maxU, minZ, maxZ, 0d, 0d, 0d, horizontal, position, direction);
                     if (spec == null)
                     {
                         overlapCnt++;
@@ -182,14 +182,14 @@ public static partial class OpeningCutService
                     {
                         spec.HostId = op.Id;
                         external.Add(spec);
-                        // addList collects the openings that are deleted when deleteOriginal is
+                        // deleteIds collects the openings that are deleted when deleteOriginal is
                         // set.
-                        addList.Add(op.Id);
+                        deleteIds.Add(op.Id);
                     }
                 }
             }
 
-            foreach (var fi in fis)
+            foreach (var fi in familyCuts)
             {
                 // Rotation holds half the opening size here (see GetFamilyInstanceCuts), so it
                 // serves as the circle radius; a near-zero radius would give a degenerate circle.
@@ -197,23 +197,23 @@ public static partial class OpeningCutService
                 double tC = (fi.Location - p0).DotProduct(dir);
                 double zC = fi.Location.Z;
                 List<double[]> circle = MakeCircle(tC, zC, fi.Rotation);
-                if (wallOutlines.Any(o => PolygonsOverlap(o, circle)))
+                if (innerOutlines.Any(o => PolygonsOverlap(o, circle)))
                 {
                     overlapCnt++;
                     AddUniqueMessage(diagnostics, "Проём пересекает внутренний контур профиля");
                     continue;
                 }
 
-                bool toSol;
-                double fsym0, fsym1, fzmn, fzmx, fsym, fhost;
-                string fnote;
-                CutResult pick = ComputeCut(wallOutline, circle, out toSol, out fsym0, out fsym1,
-                    out fzmn, out fzmx, out fsym, out fhost, out fnote);
+                bool horizontal;
+                double position, direction, cornerX, cornerY, directionX, directionY;
+                string note;
+                CutResult pick = ComputeCut(wallOutline, circle, out horizontal, out position, out direction,
+                    out cornerX, out cornerY, out directionX, out directionY, out note);
                 if (pick == CutResult.Inside)
                 {
                     List<Curve> circleCurves = CreateCircleCurves(wallPlane, fi.Location, fi.Rotation);
                     if (circleCurves.Count < 2) continue;
-                    exList.Add(new CutSegment
+                    insideCuts.Add(new CutSegment
                     {
                         WallId2 = fi.OpeningId,
                         IsCircular = true,
@@ -227,14 +227,14 @@ public static partial class OpeningCutService
                 else if (pick == CutResult.Failed)
                 {
                     overlapCnt++;
-                    AddUniqueMessage(diagnostics, fnote);
+                    AddUniqueMessage(diagnostics, note);
                 }
                 else
                 {
                     double r = fi.Rotation;
                     CutOpening spec = pick == CutResult.Double
-                        ? CreateCornerCutSpec(true, tC - r, tC + r, zC - r, zC + r, tC, zC, r, fzmn, fzmx, fsym, fhost)
-                        : CreateSideCutSpec(true, tC - r, tC + r, zC - r, zC + r, tC, zC, r, toSol, fsym0, fsym1);
+                        ? CreateCornerCutSpec(true, tC - r, tC + r, zC - r, zC + r, tC, zC, r, cornerX, cornerY, directionX, directionY)
+                        : CreateSideCutSpec(true, tC - r, tC + r, zC - r, zC + r, tC, zC, r, horizontal, position, direction);
                     if (spec == null)
                     {
                         overlapCnt++;
@@ -244,40 +244,40 @@ public static partial class OpeningCutService
                     {
                         spec.HostId = fi.OpeningId;
                         external.Add(spec);
-                        addList.Add(fi.OpeningId);
+                        deleteIds.Add(fi.OpeningId);
                     }
                 }
             }
 
             // Overlapping inside cuts are merged into one loop. Circle-only, rectangle-only and
             // mixed groups each use a different builder.
-            foreach (List<CutSegment> G in ChainCurvesToPoints(exList))
+            foreach (List<CutSegment> group in ChainCurvesToPoints(insideCuts))
             {
-                if (G.Count == 1)
+                if (group.Count == 1)
                 {
-                    cuts.Add(G[0].OutlineCurves);
-                    addList.Add(G[0].WallId2);
+                    cuts.Add(group[0].OutlineCurves);
+                    deleteIds.Add(group[0].WallId2);
                     continue;
                 }
                 List<Curve> poly = null;
-                if (G.All(g => g.IsCircular)) poly = BuildCircleCutCurves(G, wallPlane, p0, dir);
-                else if (G.All(g => !g.IsCircular)) poly = BuildGridOutlineCurves(G, wallPlane, p0, dir);
-                else poly = BuildMixedCutCurves(G, wallPlane, p0, dir);
+                if (group.All(g => g.IsCircular)) poly = BuildCircleCutCurves(group, wallPlane, p0, dir);
+                else if (group.All(g => !g.IsCircular)) poly = BuildGridOutlineCurves(group, wallPlane, p0, dir);
+                else poly = BuildMixedCutCurves(group, wallPlane, p0, dir);
                 if (poly != null)
                 {
                     cuts.Add(poly);
                     // Every opening in a merged group is queued for deletion.
-                    foreach (CutSegment g in G) addList.Add(g.WallId2);
-                    AddUniqueMessage(diagnostics, string.Format("Проёмы объединены в единый прямоугольник ({0})", G.Count));
+                    foreach (CutSegment g in group) deleteIds.Add(g.WallId2);
+                    AddUniqueMessage(diagnostics, string.Format("Проёмы объединены в единый прямоугольник ({0})", group.Count));
                     continue;
                 }
                 // Fallback when the group cannot be merged: only the largest outline is cut and
                 // queued for deletion. The other openings in the group stay in place and count as
                 // overlaps.
-                CutSegment best = G.OrderByDescending(x => PolygonArea(x.Outline)).First();
+                CutSegment best = group.OrderByDescending(x => PolygonArea(x.Outline)).First();
                 cuts.Add(best.OutlineCurves);
-                addList.Add(best.WallId2);
-                overlapCnt += G.Count - 1;
+                deleteIds.Add(best.WallId2);
+                overlapCnt += group.Count - 1;
                 AddUniqueMessage(diagnostics, "Проёмы объединить нельзя — оставлен самый большой");
             }
 
@@ -298,7 +298,7 @@ public static partial class OpeningCutService
                 using (Transaction tx = new Transaction(doc, "Удаление исходных проёмов"))
                 {
                     tx.Start();
-                    foreach (ElementId id in addList)
+                    foreach (ElementId id in deleteIds)
                     {
                         // Each delete is attempted on its own, so one failure does not stop the
                         // rest. Ids already removed as dependents of earlier deletions land here
@@ -321,7 +321,7 @@ public static partial class OpeningCutService
                 // have replaced or removed it. The loop stops once it is gone.
                 Sketch live = doc.GetElement(sketch.Id) as Sketch;
                 if (live == null) break;
-                SketchPlane sp = live.SketchPlane;
+                SketchPlane sketchPlane = live.SketchPlane;
                 SketchEditScope scope = null;
                 try
                 {
@@ -332,11 +332,11 @@ public static partial class OpeningCutService
                     using (Transaction txc = new Transaction(doc, "Профильный вырез проёма"))
                     {
                         txc.Start();
-                        foreach (Curve c in poly) doc.Create.NewModelCurve(c, sp);
-                        var txf = txc.GetFailureHandlingOptions();
-                        txf.SetFailuresPreprocessor(hook);
-                        txf.SetClearAfterRollback(true);
-                        txc.Commit(txf);
+                        foreach (Curve c in poly) doc.Create.NewModelCurve(c, sketchPlane);
+                        var failureOptions = txc.GetFailureHandlingOptions();
+                        failureOptions.SetFailuresPreprocessor(hook);
+                        failureOptions.SetClearAfterRollback(true);
+                        txc.Commit(failureOptions);
                     }
                     scope.Commit(hook);
                     converted++;
@@ -407,7 +407,7 @@ public static partial class OpeningCutService
         return outlines;
     }
 
-    private static List<Opening> GetWallOpenings2(Document doc, Wall wall)
+    private static List<Opening> GetHostedOpenings(Document doc, Wall wall)
     {
         var res = new List<Opening>();
         try
