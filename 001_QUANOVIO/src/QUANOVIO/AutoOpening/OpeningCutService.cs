@@ -29,7 +29,7 @@ namespace QUANOVIO.AutoOpening
 
             // 304.8 mm per foot, since Revit works in feet internally. Example: 50 mm / 304.8 ≈
             // 0.164 ft. Without options the clearance is 0.
-            double c = (opt != null ? opt.ClearanceMm : 0) / 304.8;
+            double clearanceFt = (opt != null ? opt.ClearanceMm : 0) / 304.8;
             var cutWallIds = new HashSet<ElementId>();
             bool replaceExisting = opt != null && opt.Existing == ExistingMode.Overwrite;
 
@@ -39,11 +39,11 @@ namespace QUANOVIO.AutoOpening
             // Null when replacing; the filter is then never called.
             var existing = replaceExisting ? null : CollectOpeningRanges(doc, walls);
 
-            var overs = FindBeamCuts(walls, solids, r, true);
-            // 'Skip openings that already exist' - drop an over that lands on an existing opening
-            if (!replaceExisting) overs = FilterCutsByExisting(overs, existing, r, ref r.SkippedExisting);
+            var placements = FindBeamCuts(walls, solids, r, true);
+            // 'Skip openings that already exist' - drop a placement that lands on an existing opening
+            if (!replaceExisting) placements = FilterCutsByExisting(placements, existing, r, ref r.SkippedExisting);
 
-            try { CreateOpenings(doc, overs, c, r, cutWallIds); }
+            try { CreateOpenings(doc, placements, clearanceFt, r, cutWallIds); }
             catch (Exception ex)
             {
                 r.Error = Lang.T(Resources.Strings.bZT(), Resources.Strings.bZt()) + ex.Message;
@@ -92,30 +92,30 @@ namespace QUANOVIO.AutoOpening
         static List<FamilyInstance> GetWallCutters(Document doc, Wall w)
         {
             var list = new List<FamilyInstance>();
-            var ids = new HashSet<ElementId>();
+            var voidIds = new HashSet<ElementId>();
             try
             {
-                var vcids = InstanceVoidCutUtils.GetCuttingVoidInstances(w);
-                if (vcids != null) foreach (var x in vcids) ids.Add(x);
+                var voidCutters = InstanceVoidCutUtils.GetCuttingVoidInstances(w);
+                if (voidCutters != null) foreach (var x in voidCutters) voidIds.Add(x);
             }
             catch { }
             // The union of void cutters and dependent instances; the family-name test below
             // applies only to the dependents.
-            var all = new HashSet<ElementId>(ids);
+            var all = new HashSet<ElementId>(voidIds);
             try
             {
-                var dep = w.GetDependentElements(new ElementClassFilter(typeof(FamilyInstance)));
-                foreach (var didx in dep) all.Add(didx);
+                var dependents = w.GetDependentElements(new ElementClassFilter(typeof(FamilyInstance)));
+                foreach (var dependentId in dependents) all.Add(dependentId);
             }
             catch { }
-            foreach (var did in all)
+            foreach (var id in all)
             {
-                var fi = doc.GetElement(did) as FamilyInstance;
+                var fi = doc.GetElement(id) as FamilyInstance;
                 if (fi == null) continue;
                 // A missing symbol or family compares as empty and so never matches.
-                var fam = fi.Symbol?.Family?.Name ?? string.Empty;
-                bool mine = string.Equals(fam, Resources.Strings.Ced(), StringComparison.OrdinalIgnoreCase);
-                bool voidCut = ids.Contains(did);
+                var familyName = fi.Symbol?.Family?.Name ?? string.Empty;
+                bool mine = string.Equals(familyName, Resources.Strings.Ced(), StringComparison.OrdinalIgnoreCase);
+                bool voidCut = voidIds.Contains(id);
                 if (mine || voidCut) list.Add(fi);
             }
             return list;
@@ -129,10 +129,10 @@ namespace QUANOVIO.AutoOpening
             foreach (var w in walls)
             {
                 // Only straight walls are handled; curved walls are skipped here.
-                var cl = (w.Location as LocationCurve)?.Curve as Line;
-                if (cl == null) continue;
-                var p0 = cl.GetEndPoint(0);
-                var d = (cl.GetEndPoint(1) - cl.GetEndPoint(0)).Normalize();
+                var wallLine = (w.Location as LocationCurve)?.Curve as Line;
+                if (wallLine == null) continue;
+                var p0 = wallLine.GetEndPoint(0);
+                var d = (wallLine.GetEndPoint(1) - wallLine.GetEndPoint(0)).Normalize();
                 foreach (var e in GetWallOpenings(doc, w))
                 {
                     var rec = ReadOpeningRange(e as Opening, p0, d);
@@ -140,20 +140,20 @@ namespace QUANOVIO.AutoOpening
                 }
                 foreach (var fi in GetWallCutters(doc, w))
                 {
-                    var lp = GetInstanceCenter(fi);
-                    if (lp == null) continue;
+                    var center = GetInstanceCenter(fi);
+                    if (center == null) continue;
                     double size = GetCutterDiameter(fi);
                     // Cutter ranges are a square band of the cutter's size, centred on the
                     // instance. An unreadable size falls back to ±0.05 ft. Example: diameter 0.5
                     // at x = 10 gives 9.75–10.25.
-                    double h = size > 1e-9 ? size * 0.5 : 0.05;
+                    double halfSize = size > 1e-9 ? size * 0.5 : 0.05;
                     // Projecting onto the unit direction gives the distance along the wall from
                     // its start point, the same X that FindBeamCuts uses.
-                    var x = (lp - p0).DotProduct(d);
+                    var x = (center - p0).DotProduct(d);
                     list.Add(new CutRange
                     {
                         FirstId = w.Id, SecondId = fi.Id,
-                        MinParam = x - h, MaxParam = x + h, Width = lp.Z - h, Height = lp.Z + h
+                        MinParam = x - halfSize, MaxParam = x + halfSize, Width = center.Z - halfSize, Height = center.Z + halfSize
                     });
                 }
             }
@@ -201,10 +201,10 @@ namespace QUANOVIO.AutoOpening
                 using (var tx = new Transaction(doc, Resources.Strings.CeE()))
                 {
                     tx.Start();
-                    var o = tx.GetFailureHandlingOptions();
-                    o.SetFailuresPreprocessor(new FailureSuppressor());
-                    o.SetClearAfterRollback(true);
-                    tx.SetFailureHandlingOptions(o);
+                    var options = tx.GetFailureHandlingOptions();
+                    options.SetFailuresPreprocessor(new FailureSuppressor());
+                    options.SetClearAfterRollback(true);
+                    tx.SetFailureHandlingOptions(options);
                     foreach (var eid in ids)
                     {
                         try
@@ -229,14 +229,14 @@ namespace QUANOVIO.AutoOpening
 
         /// Drop each placement whose centre lies, within 1 mm, inside an existing opening
         /// on the same wall (X = along the wall, Z = world Z). Drops are counted and logged.
-        static List<CutPlacement> FilterCutsByExisting(List<CutPlacement> overs, List<CutRange> existing, Outcome r, ref int count)
+        static List<CutPlacement> FilterCutsByExisting(List<CutPlacement> placements, List<CutRange> existing, Outcome r, ref int count)
         {
-            if (overs == null || overs.Count == 0) return overs;
-            if (existing == null || existing.Count == 0) return overs;
+            if (placements == null || placements.Count == 0) return placements;
+            if (existing == null || existing.Count == 0) return placements;
             // 1 / 304.8 ft.
             const double tol = 0.0032808398950131233;   // 1 mm in feet
             var kept = new List<CutPlacement>();
-            foreach (var o in overs)
+            foreach (var o in placements)
             {
                 // Only the centre is tested, so a new cut that only partly overlaps an existing
                 // opening is kept.
@@ -277,10 +277,10 @@ namespace QUANOVIO.AutoOpening
                 if (s == null) return 0;
                 foreach (Face f in s.Faces)
                 {
-                    var cf = f as CylindricalFace; if (cf == null) continue;
+                    var cylinder = f as CylindricalFace; if (cylinder == null) continue;
                     double a; try { a = f.Area; } catch { continue; }
                     if (a <= bestArea) continue;
-                    try { var r = cf.get_Radius(0).GetLength(); if (r > 1e-9) { best = r * 2; bestArea = a; } }
+                    try { var r = cylinder.get_Radius(0).GetLength(); if (r > 1e-9) { best = r * 2; bestArea = a; } }
                     catch { }
                 }
             }
@@ -288,7 +288,7 @@ namespace QUANOVIO.AutoOpening
             return best;
         }
 
-        // ---------------- overs => openings ----------------
+        // ---------------- placements => openings ----------------
 
         static List<CutPlacement> FindBeamCuts(List<Wall> walls, List<Solid> solids, Outcome r, bool warnEmptyWalls)
         {
@@ -296,25 +296,25 @@ namespace QUANOVIO.AutoOpening
             if (solids == null || solids.Count == 0) return result;
             foreach (var w in walls)
             {
-                var cl = (w.Location as LocationCurve)?.Curve as Line;
-                if (cl == null) { Increment(r.Skips, Lang.T(Resources.Strings.Ceg(), Resources.Strings.CeH())); continue; }
+                var wallLine = (w.Location as LocationCurve)?.Curve as Line;
+                if (wallLine == null) { Increment(r.Skips, Lang.T(Resources.Strings.Ceg(), Resources.Strings.CeH())); continue; }
 
                 // the wall's own solids, tested against each beam
-                var boxes = EnumerateElementSolids(w, null).ToList();
+                var wallSolids = EnumerateElementSolids(w, null).ToList();
                 // A wall without solids cannot be tested against beams, so it is reported and
                 // skipped.
-                if (boxes.Count == 0) { Increment(r.Skips, Lang.T(Resources.Strings.bZx(), Resources.Strings.bZY())); continue; }
-                var wbb = GetCombinedBoundingBox(boxes);
+                if (wallSolids.Count == 0) { Increment(r.Skips, Lang.T(Resources.Strings.bZx(), Resources.Strings.bZY())); continue; }
+                var wallBox = GetCombinedBoundingBox(wallSolids);
 
-                var p0 = cl.GetEndPoint(0);
-                var d = (cl.GetEndPoint(1) - cl.GetEndPoint(0)).Normalize();
-                int n = 0;
-                foreach (var box in solids)
+                var p0 = wallLine.GetEndPoint(0);
+                var d = (wallLine.GetEndPoint(1) - wallLine.GetEndPoint(0)).Normalize();
+                int hits = 0;
+                foreach (var beamSolid in solids)
                 {
                     // A cheap bounding-box test runs before the boolean operation, which is the
                     // costly step.
-                    if (!BoxesIntersect(wbb, GetCombinedBoundingBox(new[] { box }))) continue;
-                    var overlap = BooleanSubtractSolids(boxes, box);
+                    if (!BoxesIntersect(wallBox, GetCombinedBoundingBox(new[] { beamSolid }))) continue;
+                    var overlap = BooleanSubtractSolids(wallSolids, beamSolid);
                     double x0, x1, z0, z1;
                     if (overlap.Count == 0 || !GetExtents(overlap, p0, d, out x0, out x1, out z0, out z1)) continue;
                     // 3e-3 ft is about 0.9 mm. Overlaps thinner than this in either direction are
@@ -325,30 +325,30 @@ namespace QUANOVIO.AutoOpening
                     result.Add(new CutPlacement
                     {
                         HostWall = w, StartPoint = p0, EndPoint = d, MinParam = x0, MaxParam = x1, Width = z0, Height = z1,
-                        Depth = GetCylinderDiameter(box),
+                        Depth = GetCylinderDiameter(beamSolid),
                     });
-                    n++;
+                    hits++;
                 }
-                if (n == 0 && warnEmptyWalls) Increment(r.Skips, Lang.T(Resources.Strings.Ceh(), Resources.Strings.CeI()));
+                if (hits == 0 && warnEmptyWalls) Increment(r.Skips, Lang.T(Resources.Strings.Ceh(), Resources.Strings.CeI()));
             }
             return result;
         }
 
-        static int CreateOpenings(Document doc, List<CutPlacement> overs, double clearanceFt, Outcome r,
+        static int CreateOpenings(Document doc, List<CutPlacement> placements, double clearanceFt, Outcome r,
             HashSet<ElementId> cutWallIds)
         {
             int made = 0;
             // An empty list opens no transaction.
-            if (overs == null || overs.Count == 0) return 0;   // nothing to cut: no transaction at all
+            if (placements == null || placements.Count == 0) return 0;   // nothing to cut: no transaction at all
             using (var tx = new Transaction(doc, Resources.Strings.Cei()))
             {
                 tx.Start();
-                var op = tx.GetFailureHandlingOptions();
-                op.SetFailuresPreprocessor(new FailureSuppressor());
-                op.SetClearAfterRollback(true);
-                tx.SetFailureHandlingOptions(op);
+                var options = tx.GetFailureHandlingOptions();
+                options.SetFailuresPreprocessor(new FailureSuppressor());
+                options.SetClearAfterRollback(true);
+                tx.SetFailureHandlingOptions(options);
 
-                foreach (var o in overs)
+                foreach (var o in placements)
                 {
                     // The clearance widens the rectangle on all four sides. Example: a run 2.0–2.5
                     // ft with 0.164 ft clearance becomes 1.836–2.664 ft.
@@ -368,7 +368,7 @@ namespace QUANOVIO.AutoOpening
                         if (hole != null) { r.Openings++; made++; cutWallIds.Add(o.HostWall.Id); }
                         else Increment(r.Skips, Lang.T(Resources.Strings.CeJ(), Resources.Strings.Cej()));
                     }
-                    catch (Exception exo) { Increment(r.Skips, Lang.T(Resources.Strings.CeK(), Resources.Strings.Cek()) + exo.Message); }
+                    catch (Exception ex) { Increment(r.Skips, Lang.T(Resources.Strings.CeK(), Resources.Strings.Cek()) + ex.Message); }
                 }
                 TxCheck.CommitOrThrow(tx);
             }
@@ -385,14 +385,14 @@ namespace QUANOVIO.AutoOpening
             var r = new Outcome();
             if (walls == null || walls.Count == 0) { r.Error = Lang.T(Resources.Strings.bZg(), Resources.Strings.bZH()); return r; }
 
-            string fampath = FindFamilyFile(Resources.Strings.CeL(), doc);
+            string familyPath = FindFamilyFile(Resources.Strings.CeL(), doc);
 
             var ids = new HashSet<ElementId>(walls.Select(w => w.Id));
             var beams = CollectCutterSolids(doc, opt, ids);
             r.BeamSolids = beams.Count;
             if (beams.Count == 0) { r.Error = Lang.T(Resources.Strings.Ceb(), Resources.Strings.CeC()); return r; }
 
-            double c = (opt != null ? opt.ClearanceMm : 0) / 304.8;
+            double clearanceFt = (opt != null ? opt.ClearanceMm : 0) / 304.8;
             bool isCircle = opt != null && opt.Shape == OpeningShape.Circle;
 
             // Outside circle mode every beam counts as valid, so all go to family placement and
@@ -427,7 +427,7 @@ namespace QUANOVIO.AutoOpening
             {
                 // A failed rectangular pass is logged as a skip and does not stop the family
                 // placement.
-                try { rectCount = CreateOpenings(doc, rectList, c, r, cutWallIds); }
+                try { rectCount = CreateOpenings(doc, rectList, clearanceFt, r, cutWallIds); }
                 catch (Exception ex) { Increment(r.Skips, Lang.T(Resources.Strings.Cel(), Resources.Strings.CeM()) + ex.Message); }
             }
 
@@ -450,20 +450,20 @@ namespace QUANOVIO.AutoOpening
             // Sizing mode, settled on the first placed instance: 1 sets an instance parameter on
             // every instance, 2 picks a sized symbol before each later placement, 3 stops trying
             // and reports the parameter names once.
-            int fit = 0;   // 0 unknown, 1 instance parameter, 2 sized symbols, 3 not sizable
+            int sizingMode = 0;   // 0 unknown, 1 instance parameter, 2 sized symbols, 3 not sizable
             try
             {
                 using (var tx = new Transaction(doc, Resources.Strings.CeP()))
                 {
                     tx.Start();
 
-                    var op = tx.GetFailureHandlingOptions();
-                    op.SetFailuresPreprocessor(new FailureSuppressor());
-                    op.SetClearAfterRollback(true);
-                    tx.SetFailureHandlingOptions(op);
+                    var options = tx.GetFailureHandlingOptions();
+                    options.SetFailuresPreprocessor(new FailureSuppressor());
+                    options.SetClearAfterRollback(true);
+                    tx.SetFailureHandlingOptions(options);
 
                     string why;
-                    var baseSym = FindOrLoadFamilySymbol(doc, fampath, out why);
+                    var baseSym = FindOrLoadFamilySymbol(doc, familyPath, out why);
                     // A missing family aborts before anything is placed; the reason from the
                     // loader becomes the error.
                     if (baseSym == null) { TxCheck.RollBackIfOpen(tx); r.Error = why; return r; }
@@ -476,48 +476,48 @@ namespace QUANOVIO.AutoOpening
                     foreach (var o in placeList)
                     {
                         var w = o.HostWall;
-                        Level lv;
+                        Level level;
                         // The level is looked up once per wall and reused for every opening in it.
-                        if (!levelOf.TryGetValue(w.Id, out lv)) { lv = GetWallLevel(doc, w); levelOf[w.Id] = lv; }
+                        if (!levelOf.TryGetValue(w.Id, out level)) { level = GetWallLevel(doc, w); levelOf[w.Id] = level; }
 
                         // Example with a clearance of 0.164 ft: a run 0.8 ft long with a 0.6 ft Z
                         // band and a beam diameter of 0.5 gives 0.5 + 2 × 0.164 = 0.828. A Depth
                         // of 0 (not round) or not below the extent falls back to the extent, 0.8
                         // here.
                         double extent = Math.Max(o.MaxParam - o.MinParam, o.Height - o.Width);
-                        double reqD = o.Depth > 1e-9 && o.Depth < extent ? o.Depth : extent;
+                        double size = o.Depth > 1e-9 && o.Depth < extent ? o.Depth : extent;
                         // The clearance is added on both sides, so twice.
-                        reqD += c * 2;
+                        size += clearanceFt * 2;
 
                         var mid = o.StartPoint + o.EndPoint * ((o.MinParam + o.MaxParam) * 0.5);
                         var loc = new XYZ(mid.X, mid.Y, (o.Width + o.Height) * 0.5);
                         var sym = baseSym;
                         // Only after mode 2 is known are later instances placed with their sized
                         // symbol directly.
-                        if (fit == 2) sym = GetOrCreateSymbolForSize(doc, baseSym, reqD, symCache);
+                        if (sizingMode == 2) sym = GetOrCreateSymbolForSize(doc, baseSym, size, symCache);
 
-                        var fiNew = PlaceOpeningInstance(doc, w, sym, loc, o.EndPoint, lv);
+                        var fiNew = PlaceOpeningInstance(doc, w, sym, loc, o.EndPoint, level);
                         if (fiNew == null) { Increment(r.Skips, Lang.T(Resources.Strings.Cep(), Resources.Strings.CeQ())); continue; }
 
                         // on the first instance find out how the family is sized: by an
                         // instance parameter, or by a symbol per size.
-                        if (fit != 3)
+                        if (sizingMode != 3)
                         {
-                            if (fit is 0 or 1)
+                            if (sizingMode is 0 or 1)
                             {
-                                if (SetSizeParameter(fiNew, reqD)) fit = 1;
-                                else if (fit == 0)
+                                if (SetSizeParameter(fiNew, size)) sizingMode = 1;
+                                else if (sizingMode == 0)
                                 {
-                                    fit = FindSizeParameter(fiNew.Symbol) != null ? 2 : 3;
-                                    if (fit == 2)
+                                    sizingMode = FindSizeParameter(fiNew.Symbol) != null ? 2 : 3;
+                                    if (sizingMode == 2)
                                     {
                                         // The first instance was placed with the base symbol
                                         // before mode 2 was known, so it is switched to its sized
                                         // symbol after placement.
-                                        var own = GetOrCreateSymbolForSize(doc, baseSym, reqD, symCache);
+                                        var sizedSymbol = GetOrCreateSymbolForSize(doc, baseSym, size, symCache);
                                         // If the symbol cannot be swapped, the instance keeps its
                                         // base size rather than failing the run.
-                                        if (own != null) try { fiNew.Symbol = own; } catch { /* keep the placed symbol */ }
+                                        if (sizedSymbol != null) try { fiNew.Symbol = sizedSymbol; } catch { /* keep the placed symbol */ }
                                     }
                                     else Increment(r.Skips, Lang.T(Resources.Strings.Ceq(), Resources.Strings.CeR()) + CollectParameterNames(fiNew));
                                 }
@@ -525,7 +525,7 @@ namespace QUANOVIO.AutoOpening
                         }
 
                         // A failed move is reported, but the instance stays and is still counted.
-                        if (!MoveInstanceToPosition(doc, fiNew, loc, o.EndPoint, reqD))
+                        if (!MoveInstanceToPosition(doc, fiNew, loc, o.EndPoint, size))
                             Increment(r.Skips, Lang.T(Resources.Strings.Cer(), Resources.Strings.CeS()));
 
                         TryCutWallWithVoid(doc, w, fiNew);
@@ -562,33 +562,33 @@ namespace QUANOVIO.AutoOpening
         {
             try
             {
-                string ver = null;
-                try { ver = doc?.Application?.VersionNumber; } catch { }
+                string version = null;
+                try { version = doc?.Application?.VersionNumber; } catch { }
 
                 // GetDirectoryName gives null for a root path; an empty string keeps Path.Combine
                 // working.
-                string basedir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty;
+                string baseDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty;
                 var roots = new List<string>
                 {
-                    Path.Combine(basedir, Resources.Strings.Ceu()),
-                    Path.Combine(basedir, Resources.Strings.aZT()),
-                    Path.Combine(basedir, Resources.Strings.NS()),
-                    basedir,
+                    Path.Combine(baseDir, Resources.Strings.Ceu()),
+                    Path.Combine(baseDir, Resources.Strings.aZT()),
+                    Path.Combine(baseDir, Resources.Strings.NS()),
+                    baseDir,
                 };
-                var dir = new DirectoryInfo(basedir);
+                var dir = new DirectoryInfo(baseDir);
                 // Starts at the add-in folder itself and climbs at most six levels, stopping at
                 // the drive root.
                 for (int i = 0; i < 6 && dir != null; i++, dir = dir.Parent)
                     roots.Add(Path.Combine(dir.FullName, Resources.Strings.NS()));
 
                 var tried = new List<string>();
-                foreach (var rt in roots)
+                foreach (var root in roots)
                 {
-                    if (string.IsNullOrEmpty(rt)) continue;
+                    if (string.IsNullOrEmpty(root)) continue;
                     // The folder for the Revit version is tried before the plain folder, so a
                     // per-version copy wins.
-                    if (!string.IsNullOrEmpty(ver)) tried.Add(Path.Combine(rt, ver, name));
-                    tried.Add(Path.Combine(rt, name));
+                    if (!string.IsNullOrEmpty(version)) tried.Add(Path.Combine(root, version, name));
+                    tried.Add(Path.Combine(root, name));
                 }
                 // The first existing path in this order wins.
                 foreach (var p in tried)
