@@ -65,7 +65,7 @@ namespace QUANOVIO.DivideFloor.Events
                         short topColor = GetColorIndex(top);
                         // Only top-level entities are counted here, and an Insert counts once
                         // under its own colour.
-                        dxfStats[topColor] = dxfStats.TryGetValue(topColor, out int tDxc) ? tDxc + 1 : 1;
+                        dxfStats[topColor] = dxfStats.TryGetValue(topColor, out int count) ? count + 1 : 1;
                         CollectEntity(top, byColor, null, null, ref straightened, skippedByType);
                     }
                     unitToMm = GetInsUnitsFactor(doc, out unitName);
@@ -104,8 +104,8 @@ namespace QUANOVIO.DivideFloor.Events
             // Up to 10 skipped type names are listed, with the most frequent first.
             set.SkippedTypes = skippedByType.Count == 0 ? Strings.p() : string.Join(", ", skippedByType.OrderByDescending(kv => kv.Value).Take(10).Select(kv => $"{kv.Key}×{kv.Value}"));
 
-            var painted = byColor.TryGetValue(color, out var pl) ? pl : new List<LoopSegment>();
-            int pre = painted.Count;
+            var painted = byColor.TryGetValue(color, out var bucket) ? bucket : new List<LoopSegment>();
+            int paintedCount = painted.Count;
             set.Straightened = straightened;
 
             // spans of the painted geometry in file units, before conversion
@@ -118,14 +118,14 @@ namespace QUANOVIO.DivideFloor.Events
 
             set.UnitName = unitName;
             set.UnitToMm = unitToMm;
-            // For example, in centimetres uf = 10 / 304.8 ≈ 0.0328, so 100 units become about 3.28
+            // For example, in centimetres unitToFeet = 10 / 304.8 ≈ 0.0328, so 100 units become about 3.28
             // ft.
-            double uf = unitToMm / 304.8;   // file unit → Revit feet (internal is feet)
+            double unitToFeet = unitToMm / 304.8;   // file unit → Revit feet (internal is feet)
             foreach (var loop in painted)
                 for (int i = 0; i < loop.Points.Count; i++)
                 {
                     var v = loop.Points[i];
-                    var f = new XYZ(v.X * uf, v.Y * uf, 0);
+                    var f = new XYZ(v.X * unitToFeet, v.Y * unitToFeet, 0);
                     var t = pick.Transform != null ? pick.Transform.OfPoint(f) : f;
                     // The painted list shares its lists with byColor, so from here on the chosen
                     // colour's bucket in byColor holds Revit feet rather than file units. Scaling
@@ -142,23 +142,23 @@ namespace QUANOVIO.DivideFloor.Events
 
             // ---- Join into closed loops, then split into outers and islands ----
             // closed segments are loops as they are; open chains are joined end to end and count as loops once they close.
-            var allLoops = Join(painted, out int preAsm);
-            set.OpenChains = preAsm;            // the chains that could not close at all
+            var allLoops = Join(painted, out int openChains);
+            set.OpenChains = openChains;            // the chains that could not close at all
             // The island check runs only when no mark colour was requested, that is, through the
             // two-argument Read or an explicit -999. Islands are only counted and are never handed
             // to BuildSolids as holes.
             SplitIslands(allLoops, set, markColor == -999);
 
             // ---- MARK markers: painted-entity centers (separate colour), as Revit points on the current level ----
-            if (markColor != -999 && byColor.TryGetValue(markColor, out var markPl))
-                foreach (var m in markPl)
+            if (markColor != -999 && byColor.TryGetValue(markColor, out var marks))
+                foreach (var m in marks)
                 {
                     if (m.Points.Count == 0) continue;
-                    double mx0 = double.MaxValue, my0 = double.MaxValue, mx1 = double.MinValue, my1 = double.MinValue;
-                    foreach (var v in m.Points) { if (v.X < mx0) mx0 = v.X; if (v.X > mx1) mx1 = v.X; if (v.Y < my0) my0 = v.Y; if (v.Y > my1) my1 = v.Y; }
+                    double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
+                    foreach (var v in m.Points) { if (v.X < minX) minX = v.X; if (v.X > maxX) maxX = v.X; if (v.Y < minY) minY = v.Y; if (v.Y > maxY) maxY = v.Y; }
                     // The mark is the centre of the entity's bounding box, not its area centroid.
-                    // Scaling uses the same factor as the loops, uf.
-                    var f = new XYZ((mx0 + mx1) / 2 * unitToMm / 304.8, (my0 + my1) / 2 * unitToMm / 304.8, 0);   // file unit → mm → Revit feet
+                    // Scaling uses the same factor as the loops, unitToFeet.
+                    var f = new XYZ((minX + maxX) / 2 * unitToMm / 304.8, (minY + maxY) / 2 * unitToMm / 304.8, 0);   // file unit → mm → Revit feet
                     var t = pick.Transform != null ? pick.Transform.OfPoint(f) : f;
                     set.Marks.Add(new XYZ(t.X, t.Y, 0));
                 }
@@ -167,9 +167,9 @@ namespace QUANOVIO.DivideFloor.Events
             string otherColors = string.Join(", ", dxfStats.OrderByDescending(kv => kv.Value).Take(10)
                 .Select(kv => $"c{kv.Key}×{kv.Value}"));
             set.Diag =
-                QUANOVIO.Shared.Lang.T($"파일 엔터티 {totalCount}건  ·  지정색(c{color}) {pre}건", $"{totalCount} file entities  ·  {pre} of color c{color}") +
+                QUANOVIO.Shared.Lang.T($"파일 엔터티 {totalCount}건  ·  지정색(c{color}) {paintedCount}건", $"{totalCount} file entities  ·  {paintedCount} of color c{color}") +
                 QUANOVIO.Shared.Lang.T($"  ·  루프 {set.LoopCount}개", $"  ·  loops {set.LoopCount}") +
-                (preAsm > 0 ? QUANOVIO.Shared.Lang.T($" (열린 체인 {preAsm}건 — 실선 누락·끊김 의심)", $" (open chains {preAsm} — possible missing/broken line)") : "") +
+                (openChains > 0 ? QUANOVIO.Shared.Lang.T($" (열린 체인 {openChains}건 — 실선 누락·끊김 의심)", $" (open chains {openChains} — possible missing/broken line)") : "") +
                 (straightened > 0 ? QUANOVIO.Shared.Lang.T($"  ·  곡선 구간→꼭짓점 변환 {straightened}건", $"  ·  curve segments→vertices converted {straightened}") : "") +
                 QUANOVIO.Shared.Lang.T(Strings.bck() + otherColors + Strings.bcL(), Strings.amq() + otherColors + Strings.bcl());
             return set;
@@ -190,13 +190,13 @@ namespace QUANOVIO.DivideFloor.Events
                 // The outermost Insert's colour is passed down to every nested level, so block
                 // children never use their own colour.
                 short resolvedColor = blockChildColor ?? GetColorIndex(ins);
-                var child = ComposeInsert(ins, xform);
+                var childTransform = ComposeInsert(ins, xform);
                 try
                 {
                     var block = ins.Block;   // BlockRecord; Entities = children
                     if (block == null) return;
-                    foreach (Entity child2 in block.Entities)
-                        CollectEntity(child2, byColor, resolvedColor, child, ref straightened, skippedByType);
+                    foreach (Entity child in block.Entities)
+                        CollectEntity(child, byColor, resolvedColor, childTransform, ref straightened, skippedByType);
                 }
                 catch { }
                 return;
@@ -232,43 +232,43 @@ namespace QUANOVIO.DivideFloor.Events
                 foreach (var v in p3.Vertices) ring.Points.Add(tx(new XYZ(v.Location.X, v.Location.Y, 0)));
                 if (ring.Points.Count >= 2) bucket.Add(ring);
             }
-            else if (ent is ACadSharp.Entities.Line li)
+            else if (ent is ACadSharp.Entities.Line line)
             {
                 var ring = new LoopSegment();   // ends only — a straight segment isn't a curve approximation, doesn't count toward Straightened
-                ring.Points.Add(tx(new XYZ(li.StartPoint.X, li.StartPoint.Y, 0)));
-                ring.Points.Add(tx(new XYZ(li.EndPoint.X, li.EndPoint.Y, 0)));
+                ring.Points.Add(tx(new XYZ(line.StartPoint.X, line.StartPoint.Y, 0)));
+                ring.Points.Add(tx(new XYZ(line.EndPoint.X, line.EndPoint.Y, 0)));
                 bucket.Add(ring);
             }
-            else if (ent is ACadSharp.Entities.Circle ci)
+            else if (ent is ACadSharp.Entities.Circle circle)
             {
                 // a circle is a closed loop → N-gon polyline
                 var ring = new LoopSegment { Closed = true };
-                double cr = ci.Radius; CSMath.XYZ cctr = ci.Center;
+                double radius = circle.Radius; CSMath.XYZ center = circle.Center;
                 // This always evaluates to 24, so vertices sit 15° apart. The first point is not
                 // repeated, because Closed marks the loop.
                 int spanCount = Math.Max(12, (int)Math.Ceiling(24.0));   // flat 24, never below 12
                 for (int i = 0; i < spanCount; i++)
                 {
                     double ang = 2 * Math.PI * i / spanCount;
-                    ring.Points.Add(tx(new XYZ(cctr.X + cr * Math.Cos(ang), cctr.Y + cr * Math.Sin(ang), 0)));
+                    ring.Points.Add(tx(new XYZ(center.X + radius * Math.Cos(ang), center.Y + radius * Math.Sin(ang), 0)));
                 }
                 bucket.Add(ring);
                 straightened++;
             }
-            else if (ent is ACadSharp.Entities.Arc ar)
+            else if (ent is ACadSharp.Entities.Arc arc)
             {
                 var ring = new LoopSegment();
-                double acr = ar.Radius; CSMath.XYZ actr = ar.Center;
-                double aA = ar.StartAngle; double bA = ar.EndAngle;
+                double radius = arc.Radius; CSMath.XYZ center = arc.Center;
+                double startAngle = arc.StartAngle; double endAngle = arc.EndAngle;
                 // Angles are in radians. For example, 350° to 10° becomes a 20° sweep, which gives
                 // 2 segments and 3 points, while a 90° arc gives 6 segments and 7 points.
-                if (bA < aA) bA += 2 * Math.PI;   // strict CCW sweep: both endpoints land on the arc
-                double aspan = bA - aA;
-                int aseg = Math.Max(2, (int)Math.Ceiling(aspan / (Math.PI / 12)));   // flat 15°/segment (24 per full circle)
-                for (int i = 0; i <= aseg; i++)
+                if (endAngle < startAngle) endAngle += 2 * Math.PI;   // strict CCW sweep: both endpoints land on the arc
+                double sweep = endAngle - startAngle;
+                int segmentCount = Math.Max(2, (int)Math.Ceiling(sweep / (Math.PI / 12)));   // flat 15°/segment (24 per full circle)
+                for (int i = 0; i <= segmentCount; i++)
                 {
-                    double ang = aA + aspan * i / aseg;
-                    ring.Points.Add(tx(new XYZ(actr.X + acr * Math.Cos(ang), actr.Y + acr * Math.Sin(ang), 0)));
+                    double ang = startAngle + sweep * i / segmentCount;
+                    ring.Points.Add(tx(new XYZ(center.X + radius * Math.Cos(ang), center.Y + radius * Math.Sin(ang), 0)));
                 }
                 bucket.Add(ring);
                 straightened++;
@@ -279,8 +279,8 @@ namespace QUANOVIO.DivideFloor.Events
                 // so the shortfall stays explainable.
                 if (skippedByType != null)
                 {
-                    string tname; try { tname = ent.GetType().Name; } catch { tname = Strings.cm(); }
-                    skippedByType[tname] = skippedByType.TryGetValue(tname, out int c) ? c + 1 : 1;
+                    string typeName; try { typeName = ent.GetType().Name; } catch { typeName = Strings.cm(); }
+                    skippedByType[typeName] = skippedByType.TryGetValue(typeName, out int count) ? count + 1 : 1;
                 }
             }
         }
@@ -298,10 +298,10 @@ namespace QUANOVIO.DivideFloor.Events
         {
             double[] standards = { 1.0, 10.0, 25.4, 100.0, 304.8, 1000.0 };
             double best = 0, bestLog = double.MaxValue;
-            foreach (double st in standards)
+            foreach (double standard in standards)
             {
-                double lg = Math.Abs(Math.Log(rawFactor / st));
-                if (lg < bestLog) { bestLog = lg; best = st; }
+                double logDistance = Math.Abs(Math.Log(rawFactor / standard));
+                if (logDistance < bestLog) { bestLog = logDistance; best = standard; }
             }
             // ln(1.6) ≈ 0.47. For example, a raw factor of 500 is 1.64× from 304.8 (ln ≈ 0.495)
             // and 2× from 1000, so the result is 0.
@@ -311,9 +311,9 @@ namespace QUANOVIO.DivideFloor.Events
         /// <summary>File-unit → mm scale resolved from the geometry itself: the diagonal of the picked rectangle
         /// (Revit feet → mm) over the diagonal of all collected geometry in file units.
         /// Returns 0 when there's nothing to compare against.</summary>
-        static double ExtentFactor(Dictionary<short, List<LoopSegment>> byColor, Autodesk.Revit.DB.BoundingBoxXYZ wrapper)
+        static double ExtentFactor(Dictionary<short, List<LoopSegment>> byColor, Autodesk.Revit.DB.BoundingBoxXYZ bounds)
         {
-            if (wrapper == null || wrapper.Min == null || wrapper.Max == null) return 0;
+            if (bounds == null || bounds.Min == null || bounds.Max == null) return 0;
             double lMinX = double.MaxValue, lMinY = double.MaxValue, lMaxX = double.MinValue, lMaxY = double.MinValue;
             foreach (var kv in byColor)
                 foreach (var ring in kv.Value)
@@ -321,15 +321,15 @@ namespace QUANOVIO.DivideFloor.Events
                     { if (v.X < lMinX) lMinX = v.X; if (v.X > lMaxX) lMaxX = v.X; if (v.Y < lMinY) lMinY = v.Y; if (v.Y > lMaxY) lMaxY = v.Y; }
             // No collected vertex at all means there is no span to compare, so the result is 0.
             if (lMinX == double.MaxValue) return 0;
-            double shortSpan = Math.Sqrt((lMaxX - lMinX) * (lMaxX - lMinX) + (lMaxY - lMinY) * (lMaxY - lMinY));
-            if (shortSpan < 1e-9) return 0;
-            double wW = Math.Abs(wrapper.Max.X - wrapper.Min.X), wH = Math.Abs(wrapper.Max.Y - wrapper.Min.Y);
-            double revitSpanMm = Math.Sqrt(wW * wW + wH * wH) * 304.8;   // rectangle diagonal, Revit feet→mm
+            double geometrySpan = Math.Sqrt((lMaxX - lMinX) * (lMaxX - lMinX) + (lMaxY - lMinY) * (lMaxY - lMinY));
+            if (geometrySpan < 1e-9) return 0;
+            double boundsWidth = Math.Abs(bounds.Max.X - bounds.Min.X), boundsHeight = Math.Abs(bounds.Max.Y - bounds.Min.Y);
+            double revitSpanMm = Math.Sqrt(boundsWidth * boundsWidth + boundsHeight * boundsHeight) * 304.8;   // rectangle diagonal, Revit feet→mm
             if (revitSpanMm < 1e-6) return 0;
             // For example, a 30 × 40 ft rectangle has a diagonal of 50 ft, or 15240 mm. Geometry
             // with a 15240-unit diagonal gives 1 (mm), and one with a 15.24-unit diagonal gives
             // 1000 (m).
-            double factor = revitSpanMm / shortSpan;
+            double factor = revitSpanMm / geometrySpan;
             return (factor > 1e-3 && factor < 1e6) ? factor : 0;   // sanity bounds — protect against a completely degenerate/garbage input pair
         }
 
@@ -365,13 +365,13 @@ namespace QUANOVIO.DivideFloor.Events
             var xrefNames = new List<string>();
             try
             {
-                foreach (var br in doc.BlockRecords)
+                foreach (var record in doc.BlockRecords)
                 {
                     bool isXref = false;
                     // Flag reads that fail leave the record counted as not external, so
                     // diagnostics never abort the read.
-                    try { isXref = (br.Flags & ACadSharp.Tables.BlockTypeFlags.XRef) != 0 || (br.Flags & ACadSharp.Tables.BlockTypeFlags.XRefOverlay) != 0; } catch { }
-                    if (isXref) { string nm = Strings.cm(); try { nm = br.Name; } catch { } xrefNames.Add(nm); }
+                    try { isXref = (record.Flags & ACadSharp.Tables.BlockTypeFlags.XRef) != 0 || (record.Flags & ACadSharp.Tables.BlockTypeFlags.XRefOverlay) != 0; } catch { }
+                    if (isXref) { string name = Strings.cm(); try { name = record.Name; } catch { } xrefNames.Add(name); }
                 }
             }
             catch { }
@@ -383,14 +383,14 @@ namespace QUANOVIO.DivideFloor.Events
             try
             {
                 int anonCount = 0;
-                foreach (var br in doc.BlockRecords)
+                foreach (var record in doc.BlockRecords)
                 {
-                    string nm = br.Name ?? "";
+                    string name = record.Name ?? "";
                     // The name test uses a resource string. Every entity in a matching block
                     // record is added to the count.
-                    if (nm.StartsWith(Strings.bcO(), StringComparison.OrdinalIgnoreCase) || nm.Equals(Strings.bcO(), StringComparison.OrdinalIgnoreCase))
+                    if (name.StartsWith(Strings.bcO(), StringComparison.OrdinalIgnoreCase) || name.Equals(Strings.bcO(), StringComparison.OrdinalIgnoreCase))
                     {
-                        try { anonCount += br.Entities.Count; } catch { }
+                        try { anonCount += record.Entities.Count; } catch { }
                     }
                 }
                 if (anonCount > 0) parts.Add(QUANOVIO.Shared.Lang.T($"PAPERSPACE 엔터티 {anonCount}건", $"{anonCount} paperspace entities"));
@@ -405,15 +405,15 @@ namespace QUANOVIO.DivideFloor.Events
             foreach (var kv in byColor)
             {
                 double mnX = double.MaxValue, mnY = double.MaxValue, mxX = double.MinValue, mxY = double.MinValue;
-                int pc = 0;
+                int pointCount = 0;
                 foreach (var loop in kv.Value)
                     foreach (var v in loop.Points)
                     {
-                        pc++;
+                        pointCount++;
                         if (v.X < mnX) mnX = v.X; if (v.X > mxX) mxX = v.X;
                         if (v.Y < mnY) mnY = v.Y; if (v.Y > mxY) mxY = v.Y;
                     }
-                if (pc == 0) continue;
+                if (pointCount == 0) continue;
                 double w = mxX - mnX, h = mxY - mnY;
                 double span = Math.Max(w, h);
                 stats.Add(new KeyValuePair<double, string>(span, QUANOVIO.Shared.Lang.T($"색{kv.Key,3}: {kv.Value.Count,5}건   {w:F3} × {h:F3}", $"c{kv.Key,3}: {kv.Value.Count,5} entities   {w:F3} × {h:F3}")));
@@ -593,12 +593,12 @@ namespace QUANOVIO.DivideFloor.Events
         static void SplitIslands(List<List<XYZ>> outers, CadLoopSet set, bool hasSkipFlag)
         {
             // Sorting by absolute area puts every possible container after its contents, so
-            // IsIslandSold only needs to look forward.
+            // IsIsland only needs to look forward.
             var loops = outers.OrderBy(o => Math.Abs(Area(o))).ToList();   // smallest area first
             for (int i = 0; i < loops.Count; i++)
             {
                 var outer = loops[i];
-                if (hasSkipFlag && IsIslandSold(outer, loops, i))
+                if (hasSkipFlag && IsIsland(outer, loops, i))
                     set.IslandsSkipped++;   // nested inside a larger loop — recess/pit/column, excluded from the outers
                 else
                     set.Outers.Add(outer);
@@ -606,7 +606,7 @@ namespace QUANOVIO.DivideFloor.Events
         }
 
         /// <summary>Is the loop wholly inside a strictly larger loop later in the area-sorted list?</summary>
-        static bool IsIslandSold(List<XYZ> inner, List<List<XYZ>> all, int selfIdx)
+        static bool IsIsland(List<XYZ> inner, List<List<XYZ>> all, int selfIdx)
         {
             double selfAbsArea = Math.Abs(Area(inner));
             for (int j = selfIdx + 1; j < all.Count; j++)
@@ -630,19 +630,19 @@ namespace QUANOVIO.DivideFloor.Events
         /// <summary>Shortest distance from a point to the closed polyline's edges.</summary>
         static double PointToPolylineDist(XYZ p, List<XYZ> poly)
         {
-            double dmin = double.MaxValue;
+            double minDist = double.MaxValue;
             for (int i = 0; i < poly.Count; i++)
             {
                 XYZ a = poly[i], b = poly[(i + 1) % poly.Count];
-                double ddx = b.X - a.X, ddy = b.Y - a.Y;
-                double len2 = ddx * ddx + ddy * ddy;
+                double dx = b.X - a.X, dy = b.Y - a.Y;
+                double len2 = dx * dx + dy * dy;
                 // t is clamped to [0, 1] so the nearest point stays on the segment. A zero-length
                 // edge measures the distance to a.
-                double tt = len2 < 1e-18 ? 0 : Math.Max(0, Math.Min(1, ((p.X - a.X) * ddx + (p.Y - a.Y) * ddy) / len2));
-                double ex = a.X + ddx * tt - p.X, ey = a.Y + ddy * tt - p.Y;
-                dmin = Math.Min(dmin, Math.Sqrt(ex * ex + ey * ey));
+                double t = len2 < 1e-18 ? 0 : Math.Max(0, Math.Min(1, ((p.X - a.X) * dx + (p.Y - a.Y) * dy) / len2));
+                double ex = a.X + dx * t - p.X, ey = a.Y + dy * t - p.Y;
+                minDist = Math.Min(minDist, Math.Sqrt(ex * ex + ey * ey));
             }
-            return dmin;
+            return minDist;
         }
 
         /// <summary>Representative "inside" point: centroid if inside, else a perimeter tiny-step fallback.</summary>
@@ -663,10 +663,10 @@ namespace QUANOVIO.DivideFloor.Events
                 var perp = new XYZ(-edge.Y / len, edge.X / len, 0);
                 // The fallback tries 10 mm on each side of every edge midpoint and returns the
                 // first point that lies inside.
-                foreach (double sgn in new[] { tolFt * 10, -(tolFt * 10) })
+                foreach (double offset in new[] { tolFt * 10, -(tolFt * 10) })
                 {
-                    var cand = new XYZ(mid.X + perp.X * sgn, mid.Y + perp.Y * sgn, 0);
-                    if (PointInPoly(cand, poly)) return cand;
+                    var candidate = new XYZ(mid.X + perp.X * offset, mid.Y + perp.Y * offset, 0);
+                    if (PointInPoly(candidate, poly)) return candidate;
                 }
             }
             return centroid;
@@ -731,13 +731,13 @@ namespace QUANOVIO.DivideFloor.Events
                 // Only solids that were built are tested against the extent, so failures never
                 // count as outside.
                 if (extent != null && !InsideWrapper(outer, extent)) outside++;
-                double vMm3 = 0; try { vMm3 = solid.Volume; } catch { }
+                double volume = 0; try { volume = solid.Volume; } catch { }
                 // Volume divided by thickness gives the footprint area in ft². The same factor
                 // converts it to m² so that it can be compared with raw.
-                double heightMm = thickness > 1e-9 ? vMm3 / thickness * 0.09290304 : 0.0;   // volume / height → footprint area, ft² → m²
+                double footprintArea = thickness > 1e-9 ? volume / thickness * 0.09290304 : 0.0;   // volume / height → footprint area, ft² → m²
                 // The flag is appended when the two areas differ by more than the larger of 0.5
                 // and 5% of raw. For example, raw 200 allows a difference of 10.
-                diag.Add(QUANOVIO.Shared.Lang.T($"#{i + 1}  원시 {raw:F0}mm², 솔리드 체적 {vMm3:F0}mm³ (높이 {heightMm:F1}mm)" + (Math.Abs(raw - heightMm) > Math.Max(0.5, raw * 0.05) ? " [전수검사 4a 탈선]" : ""), $"#{i + 1}  raw {raw:F0}mm², solid volume {vMm3:F0}mm³ (height {heightMm:F1}mm)" + (Math.Abs(raw - heightMm) > Math.Max(0.5, raw * 0.05) ? " [full-team 4a off]" : "")));
+                diag.Add(QUANOVIO.Shared.Lang.T($"#{i + 1}  원시 {raw:F0}mm², 솔리드 체적 {volume:F0}mm³ (높이 {footprintArea:F1}mm)" + (Math.Abs(raw - footprintArea) > Math.Max(0.5, raw * 0.05) ? " [전수검사 4a 탈선]" : ""), $"#{i + 1}  raw {raw:F0}mm², solid volume {volume:F0}mm³ (height {footprintArea:F1}mm)" + (Math.Abs(raw - footprintArea) > Math.Max(0.5, raw * 0.05) ? " [full-team 4a off]" : "")));
                 solids.Add(solid);
             }
             LoopDetail = diag;
@@ -776,9 +776,9 @@ namespace QUANOVIO.DivideFloor.Events
                 if (outer == null) return null;
                 loops.Add(outer);
                 if (inners != null)
-                    foreach (var inn in inners)
+                    foreach (var hole in inners)
                     {
-                        var inner = PolyToCurveLoop(inn, zLo, false);
+                        var inner = PolyToCurveLoop(hole, zLo, false);
                         if (inner != null) loops.Add(inner);
                     }
                 // The loop lies at zLo and is extruded along +Z by height. Any exception,
@@ -820,16 +820,16 @@ namespace QUANOVIO.DivideFloor.Events
                 // outers end up counter-clockwise and holes clockwise, whatever the drawing's
                 // winding.
                 if ((sumArea > 0) != isOuter) ordered.Reverse();
-                var cl = new CurveLoop();
+                var loop = new CurveLoop();
                 for (int i = 0; i < ordered.Count; i++)
                 {
                     var a = ordered[i]; var b = ordered[(i + 1) % ordered.Count];
                     // Line.CreateBound fails on a near-zero length, so the whole loop is rejected
                     // instead of a degenerate edge being appended.
                     if (a.DistanceTo(b) < tolFt) return null;   // shouldn't happen after dedup, but safety
-                    cl.Append(Autodesk.Revit.DB.Line.CreateBound(a, b));
+                    loop.Append(Autodesk.Revit.DB.Line.CreateBound(a, b));
                 }
-                return cl;
+                return loop;
             }
             catch { return null; }
         }
