@@ -31,20 +31,20 @@ namespace QUANOVIO.AutoWall
             var lines = new List<LineSegment>();
             var labels = new List<WallQuery>();
 
-            string dxfPath = GetCadFilePath();
-            if (string.IsNullOrEmpty(dxfPath))
+            string cadPath = GetCadFilePath();
+            if (string.IsNullOrEmpty(cadPath))
                 throw new Exception(Lang.T("DXF file not found.", "DXF file non trovato."));
-            if (!File.Exists(dxfPath))
-                throw new FileNotFoundException(Lang.T("DXF file not found: " + dxfPath, "File DXF non trovato: " + dxfPath));
+            if (!File.Exists(cadPath))
+                throw new FileNotFoundException(Lang.T("DXF file not found: " + cadPath, "File DXF non trovato: " + cadPath));
 
             CadDocument doc;
             try
             {
                 // A case-insensitive suffix test picks the DWG reader. Every other path goes to
                 // the DXF reader.
-                doc = dxfPath.EndsWith(Strings.amJ(), StringComparison.OrdinalIgnoreCase)
-                    ? DwgReader.Read(dxfPath)
-                    : DxfReader.Read(dxfPath);
+                doc = cadPath.EndsWith(Strings.amJ(), StringComparison.OrdinalIgnoreCase)
+                    ? DwgReader.Read(cadPath)
+                    : DxfReader.Read(cadPath);
             }
             catch (Exception ex)
             {
@@ -53,12 +53,12 @@ namespace QUANOVIO.AutoWall
 
             // Only the named block record is read; without it nothing is returned.
             ACadSharp.Tables.BlockRecord paperBlock = null;
-            foreach (var br in doc.BlockRecords)
+            foreach (var record in doc.BlockRecords)
             {
                 // The first record whose name matches, ignoring case, wins.
-                if (br.Name.Equals(Strings.cKV(), StringComparison.OrdinalIgnoreCase))
+                if (record.Name.Equals(Strings.cKV(), StringComparison.OrdinalIgnoreCase))
                 {
-                    paperBlock = br;
+                    paperBlock = record;
                     break;
                 }
             }
@@ -75,10 +75,10 @@ namespace QUANOVIO.AutoWall
 
                 // ByLayer and ByBlock colours give -1, so such entities match only when the
                 // configured index is -1. Layer colour is not consulted here.
-                short c = GetColorIndex(ent);
+                short color = GetColorIndex(ent);
 
                 // LINE entities.
-                if (ent is ACadSharp.Entities.Line ln && c == LineColorIndex)
+                if (ent is ACadSharp.Entities.Line ln && color == LineColorIndex)
                 {
                     AddSegment(lines, ln.StartPoint.X, ln.StartPoint.Y,
                                 ln.EndPoint.X, ln.EndPoint.Y);
@@ -86,7 +86,7 @@ namespace QUANOVIO.AutoWall
                 }
 
                 // LWPOLYLINE: one segment per edge, closing edge when closed.
-                if (ent is LwPolyline lwp && c == LineColorIndex)
+                if (ent is LwPolyline lwp && color == LineColorIndex)
                 {
                     var verts = lwp.Vertices.ToList();
                     // n vertices give n − 1 edges. A closed polyline adds the last-to-first edge,
@@ -101,7 +101,7 @@ namespace QUANOVIO.AutoWall
                 }
 
                 // TEXT.
-                if (ent is TextEntity t && c == TextColorIndex)
+                if (ent is TextEntity t && color == TextColorIndex)
                 {
                     // Null or whitespace-only text yields no label.
                     string txt = t.Value?.Trim();
@@ -114,7 +114,7 @@ namespace QUANOVIO.AutoWall
                 }
 
                 // MTEXT — strip formatting codes.
-                if (ent is MText mt && c == TextColorIndex)
+                if (ent is MText mt && color == TextColorIndex)
                 {
                     // A null value is replaced before stripping, so StripFormatting never receives
                     // null.
@@ -234,12 +234,12 @@ namespace QUANOVIO.AutoWall
         /// When label thicknesses are given, a pair is kept only if one of them is within tolerance.
         /// </summary>
         private List<WallSegment> AssignLabelsByThickness(
-            List<LineSegment> lines, List<double> labelMls, double labelTolMm)
+            List<LineSegment> lines, List<double> thicknesses, double labelTolMm)
         {
-            var rects = new List<WallSegment>();
-            double tol = AngleToleranceDeg * Math.PI / 180.0; // degrees → radians
+            var segments = new List<WallSegment>();
+            double tolRad = AngleToleranceDeg * Math.PI / 180.0; // degrees → radians
 
-            bool labelGateEnabled = labelMls != null && labelMls.Count > 0;
+            bool labelGateEnabled = thicknesses != null && thicknesses.Count > 0;
 
             // Each unordered pair is tested once (j > i), in O(n²) time. A line may pair with
             // several others, so one drawn line can feed more than one wall.
@@ -253,7 +253,7 @@ namespace QUANOVIO.AutoWall
                     var l2 = lines[j];
 
                     // Angle check
-                    if (!AreParallel(l1, l2, tol)) continue;
+                    if (!AreParallel(l1, l2, tolRad)) continue;
 
                     // Perpendicular distance
                     width = PerpendicularDistance(l1, l2);
@@ -264,17 +264,17 @@ namespace QUANOVIO.AutoWall
                         continue;
 
                     // Label gate: accept only if at least one label thickness is within tolerance.
-                    if (labelGateEnabled && labelMls.Min(labMm => Math.Abs(labMm - width)) > labelTolMm + 0.01)
+                    if (labelGateEnabled && thicknesses.Min(thickness => Math.Abs(thickness - width)) > labelTolMm + 0.01)
                         continue;
 
-                    var corners = CreateOverlapSegment(l1, l2, width);
-                    if (corners == null) continue;
+                    var segment = CreateOverlapSegment(l1, l2, width);
+                    if (segment == null) continue;
 
-                    rects.Add(corners);
+                    segments.Add(segment);
                 }
             }
 
-            return rects;
+            return segments;
         }
 
         // ────────────────────────────────────────────────────────────────
@@ -305,9 +305,9 @@ namespace QUANOVIO.AutoWall
             // Only l2's start is measured, so for lines that are merely near-parallel the width
             // depends on which end is l2's start. For example, l1 from (0,0) along +x and l2
             // starting at (100,200) gives dot 100, remainder (0,200) and width 200.
-            double pxo = vx - dot * ux;
-            double pyo = vy - dot * uy;
-            return Math.Sqrt(pxo * pxo + pyo * pyo);
+            double px = vx - dot * ux;
+            double py = vy - dot * uy;
+            return Math.Sqrt(px * px + py * py);
         }
 
         /// <summary>
@@ -317,26 +317,26 @@ namespace QUANOVIO.AutoWall
         private static WallSegment CreateOverlapSegment(LineSegment l1, LineSegment l2, double gapMm)
         {
             var (ux, uy) = l1.Dir;
-            double ll1 = l1.Len;
+            double len1 = l1.Len;
 
             // Both ends of l2 are projected as distances along l1 from l1's start. The swap makes
-            // a reversed l2 still give t2s ≤ t2e.
-            double t2s = (l2.X1 - l1.X1) * ux + (l2.Y1 - l1.Y1) * uy;
-            double t2e = (l2.X2 - l1.X1) * ux + (l2.Y2 - l1.Y1) * uy;
-            if (t2s > t2e) (t2s, t2e) = (t2e, t2s);
+            // a reversed l2 still give t2Start ≤ t2End.
+            double t2Start = (l2.X1 - l1.X1) * ux + (l2.Y1 - l1.Y1) * uy;
+            double t2End = (l2.X2 - l1.X1) * ux + (l2.Y2 - l1.Y1) * uy;
+            if (t2Start > t2End) (t2Start, t2End) = (t2End, t2Start);
 
             // Clamping to [0, len(l1)] keeps only the shared stretch. For l1 (0,0)-(1000,0) and l2
             // (1200,200)-(300,200), t runs 300..1200 and clamps to 300..1000, an overlap of 700.
-            double tStart = Math.Max(0.0, t2s);
-            double tEnd = Math.Min(ll1, t2e);
+            double tStart = Math.Max(0.0, t2Start);
+            double tEnd = Math.Min(len1, t2End);
             double overlap = tEnd - tStart;
             // Disjoint lines give a negative overlap and are rejected here, together with overlaps
             // under 1 unit.
             if (overlap < 1.0) return null;
 
-            double aStart = l1.X1 + tStart * ux;
+            double aStartX = l1.X1 + tStart * ux;
             double aStartY = l1.Y1 + tStart * uy;
-            double aEnd = l1.X1 + tEnd * ux;
+            double aEndX = l1.X1 + tEnd * ux;
             double aEndY = l1.Y1 + tEnd * uy;
 
             var (vx, vy) = l2.Dir;
@@ -344,29 +344,29 @@ namespace QUANOVIO.AutoWall
             // The overlap ends are projected onto l2 to find the facing points. The midpoints form
             // the centre line, so in the example above (300,0) and (300,200) give a start of
             // (300,100).
-            double projStart = (aStart - l2.X1) * vx + (aStartY - l2.Y1) * vy;
+            double projStart = (aStartX - l2.X1) * vx + (aStartY - l2.Y1) * vy;
             double bStartX = l2.X1 + projStart * vx;
             double bStartY = l2.Y1 + projStart * vy;
 
-            double projEnd = (aEnd - l2.X1) * vx + (aEndY - l2.Y1) * vy;
+            double projEnd = (aEndX - l2.X1) * vx + (aEndY - l2.Y1) * vy;
             double bEndX = l2.X1 + projEnd * vx;
             double bEndY = l2.Y1 + projEnd * vy;
 
             return new WallSegment
             {
-                X1 = (aStart + bStartX) * 0.5,
+                X1 = (aStartX + bStartX) * 0.5,
                 Y1 = (aStartY + bStartY) * 0.5,
-                X2 = (aEnd + bEndX) * 0.5,
+                X2 = (aEndX + bEndX) * 0.5,
                 Y2 = (aEndY + bEndY) * 0.5,
                 Thickness = gapMm
             };
         }
 
         /// <summary>Text of the label nearest to the segment, if within tolerance.</summary>
-        private static string FindNearestText(WallSegment rect, List<WallQuery> labels, double tolMm)
+        private static string FindNearestText(WallSegment segment, List<WallQuery> labels, double tolMm)
         {
             if (labels.Count == 0) return null;
-            double dx = rect.X2 - rect.X1, dy = rect.Y2 - rect.Y1;
+            double dx = segment.X2 - segment.X1, dy = segment.Y2 - segment.Y1;
             double lenSq = dx * dx + dy * dy;
             // A zero-length segment has no direction to project onto, so no label can be matched.
             if (lenSq < 1e-12) return null;
@@ -374,24 +374,24 @@ namespace QUANOVIO.AutoWall
             WallQuery best = null;
             double bestDist = double.MaxValue;
 
-            foreach (var lbl in labels)
+            foreach (var label in labels)
             {
-                double ax = lbl.OriginX - rect.X1;
-                double ay = lbl.OriginY - rect.Y1;
+                double ax = label.OriginX - segment.X1;
+                double ay = label.OriginY - segment.Y1;
                 double t = (ax * dx + ay * dy) / lenSq;
                 // Clamping measures to the nearest point of the finite segment. A label past an
                 // end is measured to that endpoint.
                 t = Math.Max(0, Math.Min(1, t));
-                double cpx = rect.X1 + t * dx;
-                double cpy = rect.Y1 + t * dy;
-                double ex = lbl.OriginX - cpx;
-                double ey = lbl.OriginY - cpy;
+                double closestX = segment.X1 + t * dx;
+                double closestY = segment.Y1 + t * dy;
+                double ex = label.OriginX - closestX;
+                double ey = label.OriginY - closestY;
                 double d = Math.Sqrt(ex * ex + ey * ey);
                 // Strict < keeps the earliest label in list order when distances tie.
                 if (d < bestDist)
                 {
                     bestDist = d;
-                    best = lbl;
+                    best = label;
                 }
             }
 
@@ -413,7 +413,7 @@ namespace QUANOVIO.AutoWall
             new List<KeyValuePair<ElementId, WallRecord>>();
         private List<Level> levels = new List<Level>();
         private List<WallTypeItem> availableTypes = new List<WallTypeItem>();
-        private string levelName = Strings.p();
+        private string cadFileName = Strings.p();
 
         private short defaultLineColorIndex = 4;
         private short defaultTextColorIndex = 4;
@@ -421,14 +421,14 @@ namespace QUANOVIO.AutoWall
         private double defaultMaxWidthMm = 800;
         private double defaultHeightMm = 3000;
         private double angleToleranceDeg = 2;
-        private double defaultOffsetMm = 15;
-        private double defaultSpacingMm = 1500;
+        private double thicknessToleranceMm = 15;
+        private double maxLabelDistanceMm = 1500;
 
         private short archLineColorIndex = 3;
-        private short defaultAlignMode = 1;
-        private double defaultGridSizeMm = 600;
-        private short defaultSnapTolerance = 5;
-        private double defaultBaseOffsetMm = 200;
+        private short structRefColorIndex = 1;
+        private double singleLineMaxRefMm = 600;
+        private short leaderColorIndex = 5;
+        private double leaderHitToleranceMm = 200;
         private ElementId cadLevelId = ElementId.InvalidElementId;
 
         private List<ColumnResultRow> createdRows = new List<ColumnResultRow>();
@@ -481,8 +481,8 @@ namespace QUANOVIO.AutoWall
             {
                 for (long dy = -1; dy <= 1; dy++)
                 {
-                    if (!grid.Cells.TryGetValue(PackCellKey(binX + dx, binY + dy), out var idxList)) continue;
-                    foreach (int j in idxList)
+                    if (!grid.Cells.TryGetValue(PackCellKey(binX + dx, binY + dy), out var indices)) continue;
+                    foreach (int j in indices)
                     {
                         if (j == i) continue;
                         double ddx = GetAxisX(j, ref grid) - x;

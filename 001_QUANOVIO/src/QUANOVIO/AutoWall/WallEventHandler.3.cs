@@ -18,7 +18,7 @@ namespace QUANOVIO.AutoWall
         public List<WallTypeItem> AvailableTypes { get => availableTypes; private set => availableTypes = value; }
 
         public bool HasSelectedCAD => cadInstance != null;
-        public string SelectedCADFileName { get => levelName; private set => levelName = value; }
+        public string SelectedCADFileName { get => cadFileName; private set => cadFileName = value; }
         public Level SelectedLevel { get => baseLevel; set => baseLevel = value; }
 
         public short LineColorIndex { get => defaultLineColorIndex; set => defaultLineColorIndex = value; }
@@ -30,18 +30,18 @@ namespace QUANOVIO.AutoWall
         public Level TopLevel { get => topLevel; set => topLevel = value; }
 
         public double AngleToleranceDeg { get => angleToleranceDeg; set => angleToleranceDeg = value; }
-        public double ThicknessToleranceMm { get => defaultOffsetMm; set => defaultOffsetMm = value; }
-        public double MaxLabelDistanceMm { get => defaultSpacingMm; set => defaultSpacingMm = value; }
+        public double ThicknessToleranceMm { get => thicknessToleranceMm; set => thicknessToleranceMm = value; }
+        public double MaxLabelDistanceMm { get => maxLabelDistanceMm; set => maxLabelDistanceMm = value; }
 
         public short ArchLineColorIndex { get => archLineColorIndex; set => archLineColorIndex = value; }
-        public short StructRefColorIndex { get => defaultAlignMode; set => defaultAlignMode = value; }
+        public short StructRefColorIndex { get => structRefColorIndex; set => structRefColorIndex = value; }
 
         public bool TraceSingleLines { get => isTracing; set => isTracing = value; }
-        public double SingleLineMaxRefMm { get => defaultGridSizeMm; set => defaultGridSizeMm = value; }
+        public double SingleLineMaxRefMm { get => singleLineMaxRefMm; set => singleLineMaxRefMm = value; }
 
         public bool UseLeaderLines { get => isApplying; set => isApplying = value; }
-        public short LeaderColorIndex { get => defaultSnapTolerance; set => defaultSnapTolerance = value; }
-        public double LeaderHitToleranceMm { get => defaultBaseOffsetMm; set => defaultBaseOffsetMm = value; }
+        public short LeaderColorIndex { get => leaderColorIndex; set => leaderColorIndex = value; }
+        public double LeaderHitToleranceMm { get => leaderHitToleranceMm; set => leaderHitToleranceMm = value; }
 
         public bool GuessTypeByThickness { get => guessTypeByThickness; set => guessTypeByThickness = value; }
 
@@ -73,25 +73,25 @@ namespace QUANOVIO.AutoWall
                 using (var tx = new Transaction(doc, Resources.Strings.cJa()))
                 {
                     tx.Start();
-                    var fh = tx.GetFailureHandlingOptions();
-                    fh.SetFailuresPreprocessor(new FailureWarningSuppressor());
+                    var failureOptions = tx.GetFailureHandlingOptions();
+                    failureOptions.SetFailuresPreprocessor(new FailureWarningSuppressor());
                     // Failure messages are cleared if the transaction rolls back.
-                    fh.SetClearAfterRollback(true);
-                    tx.SetFailureHandlingOptions(fh);
+                    failureOptions.SetClearAfterRollback(true);
+                    tx.SetFailureHandlingOptions(failureOptions);
 
                     // Each row has its own try, so one failure is counted and the rest still
                     // apply. Edits, inserts and deletes run in this order within one transaction.
-                    foreach (var result in rows.Where(r => r.typeInfo == MatchLevel.Low))
+                    foreach (var row in rows.Where(r => r.typeInfo == MatchLevel.Low))
                     {
                         try
                         {
-                            var wall = doc.GetElement(result.TypeId) as Wall;
+                            var wall = doc.GetElement(row.TypeId) as Wall;
                             var wallCurve = wall?.Location as LocationCurve;
                             // Failures counted here and at the null level or type check add no
                             // reason, so failed can exceed the number of listed reasons.
                             if (wallCurve == null) { failed++; continue; }
 
-                            if (result.isSelected)
+                            if (row.isSelected)
                             {
                                 var originalCurve = wallCurve.Curve;
                                 // Only the plan position comes from the row; each endpoint keeps
@@ -99,42 +99,42 @@ namespace QUANOVIO.AutoWall
                                 var z1 = originalCurve.GetEndPoint(0).Z;
                                 var z2 = originalCurve.GetEndPoint(1).Z;
                                 wallCurve.Curve = Line.CreateBound(
-                                    new XYZ(result.startPoint.X, result.startPoint.Y, z1),
-                                    new XYZ(result.endPoint.X, result.endPoint.Y, z2));
+                                    new XYZ(row.startPoint.X, row.startPoint.Y, z1),
+                                    new XYZ(row.endPoint.X, row.endPoint.Y, z2));
                                 moved++;
                             }
-                            if (result.IsLocked && result.wallType != null && wall.WallType.Id != result.wallType.Id)
+                            if (row.IsLocked && row.wallType != null && wall.WallType.Id != row.wallType.Id)
                             {
-                                wall.ChangeTypeId(result.wallType.Id);
+                                wall.ChangeTypeId(row.wallType.Id);
                                 replaced++;
                             }
 
                             // 이동/타입 변경된 벽은 병합 풀에 포함
-                            if (result.isSelected || result.IsLocked)
+                            if (row.isSelected || row.IsLocked)
                                 mergePool.Add(wall.Id);
 
-                            var original = result.record.Clone();
-                            original.ApplySegment(result.segment);
-                            original.wallTypeName = cadLinkSource.FilePath;
+                            var record = row.record.Clone();
+                            record.ApplySegment(row.segment);
+                            record.wallTypeName = cadLinkSource.FilePath;
                             // This is read after the move, so the record stores the final
                             // endpoints whether or not the wall was moved.
-                            var wallCurve2 = (wall.Location as LocationCurve).Curve;
-                            var s2 = wallCurve2.GetEndPoint(0);
-                            var e2 = wallCurve2.GetEndPoint(1);
-                            original.originX = s2.X;  original.originY = s2.Y;
-                            original.directionX = e2.X;    original.directionY = e2.Y;
-                            original.uniqueId = wall.WallType.UniqueId;
-                            WallRecord.SaveTo(wall, original);
+                            var placedCurve = (wall.Location as LocationCurve).Curve;
+                            var placedStart = placedCurve.GetEndPoint(0);
+                            var placedEnd = placedCurve.GetEndPoint(1);
+                            record.originX = placedStart.X;  record.originY = placedStart.Y;
+                            record.directionX = placedEnd.X;    record.directionY = placedEnd.Y;
+                            record.uniqueId = wall.WallType.UniqueId;
+                            WallRecord.SaveTo(wall, record);
                         }
-                        catch (Exception ex) { failed++; failedReasons.Add($"{result.Label}{Resources.Strings.oZ()}{ex.Message}"); }
+                        catch (Exception ex) { failed++; failedReasons.Add($"{row.Label}{Resources.Strings.oZ()}{ex.Message}"); }
                     }
 
-                    foreach (var result in rows.Where(r => r.typeInfo == MatchLevel.LowAlt))
+                    foreach (var row in rows.Where(r => r.typeInfo == MatchLevel.LowAlt))
                     {
                         try
                         {
-                            var baseLevel = doc.GetElement(result.SymbolId) as Level;
-                            var wallType = result.wallType;
+                            var baseLevel = doc.GetElement(row.SymbolId) as Level;
+                            var wallType = row.wallType;
                             if (baseLevel == null || wallType == null) { failed++; continue; }
 
                             // The 3000 mm height and zero offsets remain when the source wall is
@@ -146,7 +146,7 @@ namespace QUANOVIO.AutoWall
                             ElementId topId = ElementId.InvalidElementId;
                             try
                             {
-                                var sourceWall = result.wall;
+                                var sourceWall = row.wall;
                                 height = sourceWall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.AsDouble() ?? height;
                                 baseOffset = sourceWall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0;
                                 topOffset = sourceWall.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET)?.AsDouble() ?? 0;
@@ -154,8 +154,8 @@ namespace QUANOVIO.AutoWall
                             }
                             catch { }
 
-                            var startP = new XYZ(result.startPoint.X, result.startPoint.Y, baseLevel.Elevation);
-                            var endP = new XYZ(result.endPoint.X, result.endPoint.Y, baseLevel.Elevation);
+                            var startP = new XYZ(row.startPoint.X, row.startPoint.Y, baseLevel.Elevation);
+                            var endP = new XYZ(row.endPoint.X, row.endPoint.Y, baseLevel.Elevation);
                             var created = Wall.Create(doc, Line.CreateBound(startP, endP), wallType.Id, baseLevel.Id, height, baseOffset, false, false);
                             // The top constraint and top offset are set only when the source wall
                             // had a top level. If setting them fails, the wall keeps the
@@ -166,26 +166,26 @@ namespace QUANOVIO.AutoWall
                                 try { created.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET).Set(topOffset); } catch { }
                             }
 
-                            var record = WallRecord.Create(result.segment, cadLinkSource.FilePath, result.record.wallKind, result.record.parameters, startP, endP, wallType);
+                            var record = WallRecord.Create(row.segment, cadLinkSource.FilePath, row.record.wallKind, row.record.parameters, startP, endP, wallType);
                             WallRecord.SaveTo(created, record);
                             mergePool.Add(created.Id);
                             punched++;
                         }
-                        catch (Exception ex) { failed++; failedReasons.Add($"{result.Label}{Resources.Strings.oZ()}{ex.Message}"); }
+                        catch (Exception ex) { failed++; failedReasons.Add($"{row.Label}{Resources.Strings.oZ()}{ex.Message}"); }
                     }
 
-                    foreach (var result in rows.Where(r => r.typeInfo == MatchLevel.High))
+                    foreach (var row in rows.Where(r => r.typeInfo == MatchLevel.High))
                     {
-                        try { doc.Delete(result.TypeId); deleted++; }
-                        catch (Exception ex) { failed++; failedReasons.Add($"{result.Label}{Resources.Strings.oZ()}{ex.Message}"); }
+                        try { doc.Delete(row.TypeId); deleted++; }
+                        catch (Exception ex) { failed++; failedReasons.Add($"{row.Label}{Resources.Strings.oZ()}{ex.Message}"); }
                     }
 
                     foreach (var pair in pendingUpdates)
                     {
                         // Walls deleted earlier in this transaction come back null here and are
                         // skipped.
-                        var markerWall = doc.GetElement(pair.Key);
-                        if (markerWall != null) WallRecord.SaveTo(markerWall, pair.Value);
+                        var element = doc.GetElement(pair.Key);
+                        if (element != null) WallRecord.SaveTo(element, pair.Value);
                     }
 
                     // A merge failure is swallowed so the revisions applied above still commit;
@@ -234,27 +234,27 @@ namespace QUANOVIO.AutoWall
             // The angle tolerance is clamped to 0.5–2 degrees and its sine is taken, because it is
             // compared with the cross product of two unit directions, which is the sine of the
             // angle between them. A tolerance of 5 becomes 2 degrees, giving about 0.0349.
-            double cosA = Math.Sin(Math.Max(0.5, Math.Min(AngleToleranceDeg, 2)) * Math.PI / 180);
+            double sinTolerance = Math.Sin(Math.Max(0.5, Math.Min(AngleToleranceDeg, 2)) * Math.PI / 180);
             double gapTolFt = 5 / 304.8; // 5mm
 
             bool again = true;
             while (again)
             {
                 again = false;
-                foreach (ElementId bid in pool.ToList())
+                foreach (ElementId id in pool.ToList())
                 {
-                    var A = doc.GetElement(bid) as Wall;
-                    var mA = A != null ? WallRecord.LoadFrom(A) : null;
-                    var lA = (A?.Location as LocationCurve)?.Curve as Line;
-                    if (mA == null || lA == null) continue;
-                    var a0 = lA.GetEndPoint(0);
-                    var aDir = lA.Direction;
+                    var A = doc.GetElement(id) as Wall;
+                    var recordA = A != null ? WallRecord.LoadFrom(A) : null;
+                    var lineA = (A?.Location as LocationCurve)?.Curve as Line;
+                    if (recordA == null || lineA == null) continue;
+                    var a0 = lineA.GetEndPoint(0);
+                    var aDir = lineA.Direction;
                     // along is the signed position on A's line from its start, and across is the
                     // perpendicular distance from that line. Both work in plan coordinates in
                     // feet, since aDir is a unit vector.
                     Func<XYZ, double> along = p => (p.X - a0.X) * aDir.X + (p.Y - a0.Y) * aDir.Y;
                     Func<XYZ, double> across = p => Math.Abs((p.X - a0.X) * aDir.Y - (p.Y - a0.Y) * aDir.X);
-                    double wA = lA.Length;
+                    double lengthA = lineA.Length;
                     // The lateral tolerance is 15% of A's width in mm, but at least 10 mm, then
                     // converted to feet. A 200 mm wall allows 30 mm and a 50 mm wall allows 10 mm.
                     double distTol = Math.Max(10, A.Width * 304.8 * 0.15) / 304.8;
@@ -267,54 +267,54 @@ namespace QUANOVIO.AutoWall
                         if (other.Id == A.Id) continue;
                         if (other.WallType.Id != A.WallType.Id) continue;
                         if (other.LevelId != A.LevelId) continue;
-                        var mB = WallRecord.LoadFrom(other);
-                        var lB = (other.Location as LocationCurve)?.Curve as Line;
-                        if (mB == null || lB == null) continue;
-                        var bDir = lB.Direction;
+                        var recordB = WallRecord.LoadFrom(other);
+                        var lineB = (other.Location as LocationCurve)?.Curve as Line;
+                        if (recordB == null || lineB == null) continue;
+                        var bDir = lineB.Direction;
                         // The absolute value makes walls running in opposite directions count as
                         // parallel too.
-                        if (Math.Abs(aDir.X * bDir.Y - aDir.Y * bDir.X) > cosA) continue;
+                        if (Math.Abs(aDir.X * bDir.Y - aDir.Y * bDir.X) > sinTolerance) continue;
 
-                        var bs = lB.GetEndPoint(0);
-                        var be = lB.GetEndPoint(1);
+                        var bStart = lineB.GetEndPoint(0);
+                        var bEnd = lineB.GetEndPoint(1);
 
                         bool IsHit(double dist) => dist <= distTol;
 
-                        if (IsHit(across(bs)) && IsHit(across(be)))
+                        if (IsHit(across(bStart)) && IsHit(across(bEnd)))
                         {
-                            double pS = Math.Min(along(bs), along(be));
-                            double pE = Math.Max(along(bs), along(be));
+                            double bFrom = Math.Min(along(bStart), along(bEnd));
+                            double bTo = Math.Max(along(bStart), along(bEnd));
                             // The gap is the distance between B's extent along A and A's own
-                            // extent 0..wA, and it is 0 when they overlap. With A spanning 0–3000
+                            // extent 0..lengthA, and it is 0 when they overlap. With A spanning 0–3000
                             // mm and B 3003–5000 mm the gap is 3 mm, under the 5 mm limit, so they
                             // merge.
-                            double gap = pS > wA ? pS - wA : pE < 0 ? -pE : 0;
+                            double gap = bFrom > lengthA ? bFrom - lengthA : bTo < 0 ? -bTo : 0;
                             if (gap <= gapTolFt)
                             {
                                 // A is stretched to cover the union of both extents. B's own
                                 // height and offsets are not carried over, since B is deleted.
-                                double lo = Math.Min(0, pS), hi = Math.Max(wA, pE);
-                                var np0 = new XYZ(a0.X + aDir.X * lo, a0.Y + aDir.Y * lo, a0.Z);
-                                var np1 = new XYZ(a0.X + aDir.X * hi, a0.Y + aDir.Y * hi, lA.GetEndPoint(1).Z);
-                                (A.Location as LocationCurve).Curve = Line.CreateBound(np0, np1);
-                                var segA = mA.ToSegment();
-                                var segB = mB.ToSegment();
+                                double lo = Math.Min(0, bFrom), hi = Math.Max(lengthA, bTo);
+                                var newStart = new XYZ(a0.X + aDir.X * lo, a0.Y + aDir.Y * lo, a0.Z);
+                                var newEnd = new XYZ(a0.X + aDir.X * hi, a0.Y + aDir.Y * hi, lineA.GetEndPoint(1).Z);
+                                (A.Location as LocationCurve).Curve = Line.CreateBound(newStart, newEnd);
+                                var segA = recordA.ToSegment();
+                                var segB = recordB.ToSegment();
                                 double lenA = SegmentLength(segA);
                                 if (lenA > 1e-6)
                                 {
                                     double dx = (segA.X2 - segA.X1) / lenA, dy = (segA.Y2 - segA.Y1) / lenA;
-                                    double tb = (segB.X1 - segA.X1) * dx + (segB.Y1 - segA.Y1) * dy;
-                                    double te = (segB.X2 - segA.X1) * dx + (segB.Y2 - segA.Y1) * dy;
+                                    double tStart = (segB.X1 - segA.X1) * dx + (segB.Y1 - segA.Y1) * dy;
+                                    double tEnd = (segB.X2 - segA.X1) * dx + (segB.Y2 - segA.Y1) * dy;
                                     // B's drawing segment is projected onto A's drawing segment,
                                     // so the stored segment grows the same way as the model line.
                                     // When A's segment is shorter than 1e-6 this step is skipped
                                     // and the stored start and end stay as they were.
-                                    double os = Math.Min(0, Math.Min(tb, te)), oe = Math.Max(lenA, Math.Max(tb, te));
-                                    mA.startX = segA.X1 + dx * os; mA.startY = segA.Y1 + dy * os;
-                                    mA.endX = segA.X1 + dx * oe; mA.endY = segA.Y1 + dy * oe;
+                                    double segStart = Math.Min(0, Math.Min(tStart, tEnd)), segEnd = Math.Max(lenA, Math.Max(tStart, tEnd));
+                                    recordA.startX = segA.X1 + dx * segStart; recordA.startY = segA.Y1 + dy * segStart;
+                                    recordA.endX = segA.X1 + dx * segEnd; recordA.endY = segA.Y1 + dy * segEnd;
                                 }
-                                mA.originX = np0.X; mA.originY = np0.Y; mA.directionX = np1.X; mA.directionY = np1.Y;
-                                WallRecord.SaveTo(A, mA);
+                                recordA.originX = newStart.X; recordA.originY = newStart.Y; recordA.directionX = newEnd.X; recordA.directionY = newEnd.Y;
+                                WallRecord.SaveTo(A, recordA);
                                 WriteDebugLog(
                                     $"{Resources.Strings.cJF()}{ElementIdHelper.GetValue(A.Id)}{Resources.Strings.cJf()}{ElementIdHelper.GetValue(other.Id)}" +
                                     $"{Resources.Strings.HG()}{A.WallType.Name}{Resources.Strings.cJG()}{(gap * 304.8).ToString(Resources.Strings.aee())}{Resources.Strings.acF()}");
@@ -362,11 +362,11 @@ namespace QUANOVIO.AutoWall
         /// </summary>
         private static bool AreNearlyParallel(WallSegment a, WallSegment b) { double ax = a.X2 - a.X1, ay = a.Y2 - a.Y1, bx = b.X2 - b.X1, by = b.Y2 - b.Y1, m1 = Math.Sqrt(ax * ax + ay * ay), m2 = Math.Sqrt(bx * bx + by * by); return m1 >= 1e-6 && m2 >= 1e-6 && Math.Abs((ax * bx + ay * by) / (m1 * m2)) >= Math.Cos(10 * Math.PI / 180); }
 
-        private static bool NeedsRealignment(Wall row, WallRecord rec)
+        private static bool NeedsRealignment(Wall wall, WallRecord rec)
         {
             try
             {
-                var curve = (row.Location as LocationCurve)?.Curve;
+                var curve = (wall.Location as LocationCurve)?.Curve;
                 if (curve != null)
                 {
                     var s = curve.GetEndPoint(0); var e = curve.GetEndPoint(1);
@@ -377,17 +377,17 @@ namespace QUANOVIO.AutoWall
                     if (Math.Min(Math.Max(PointDistance(s.X, s.Y, rec.originX, rec.originY), PointDistance(e.X, e.Y, rec.directionX, rec.directionY)), Math.Max(PointDistance(s.X, s.Y, rec.directionX, rec.directionY), PointDistance(e.X, e.Y, rec.originX, rec.originY))) * 304.8 > 1) return true;
                 }
                 // A type change counts only when the record holds a type UniqueId.
-                return rec.uniqueId != null && row.WallType.UniqueId != rec.uniqueId;
+                return rec.uniqueId != null && wall.WallType.UniqueId != rec.uniqueId;
             }
             catch { return false; }
         }
 
-        private static ElementId GetBaseLevelId(Wall row)
+        private static ElementId GetBaseLevelId(Wall wall)
         {
             // The base constraint parameter is preferred, with LevelId as the fallback when it is
             // missing, invalid or throws.
-            try { var e = row.get_Parameter(BuiltInParameter.WALL_BASE_CONSTRAINT)?.AsElementId(); if (e != null && e != ElementId.InvalidElementId) return e; } catch { }
-            return row.LevelId;
+            try { var id = wall.get_Parameter(BuiltInParameter.WALL_BASE_CONSTRAINT)?.AsElementId(); if (id != null && id != ElementId.InvalidElementId) return id; } catch { }
+            return wall.LevelId;
         }
     }
 }
