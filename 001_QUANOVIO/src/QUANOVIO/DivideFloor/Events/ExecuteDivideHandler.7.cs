@@ -145,30 +145,9 @@ namespace QUANOVIO.DivideFloor.Events
             {
                 var floorId = floor.Id.ToString();
                 var loops = GetSketchProfileLoops(floor);
-                // The constructor arguments are only initial buffer size hints. Literal text
-                // longer than the hint still formats correctly.
-                var countLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(32, 2);
-                countLog.AppendLiteral("[");
-                countLog.AppendFormatted(floorId);
-                countLog.AppendLiteral("] Найдено контуров: ");
-                string countText;
-                if (loops == null)
-                {
-                    countText = null;
-                }
-                else
-                {
-                    countText = loops.Count.ToString();
-                }
                 // Writes "null" rather than an empty count, so a missing profile can be told apart
                 // from zero loops in the log.
-                if (countText == null)
-                {
-                    countText = "null";
-                }
-                countLog.AppendFormatted(countText);
-                countLog.AppendLiteral("");
-                WriteLog(countLog.ToStringAndClear());
+                WriteLog($"[{floorId}] Найдено контуров: {loops?.Count.ToString() ?? "null"}");
 
                 // A single outline has no inner outlines to split along.
                 if (loops == null || loops.Count <= 1) return null;
@@ -189,13 +168,7 @@ namespace QUANOVIO.DivideFloor.Events
                 var offsetLoops = OffsetLoopsToHeight(loops, topZ);
                 var groups = GroupNestedLoops(offsetLoops);
 
-                var groupLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(21, 2);
-                groupLog.AppendLiteral("[");
-                groupLog.AppendFormatted(floorId);
-                groupLog.AppendLiteral("] Контуров пола для деления: ");
-                groupLog.AppendFormatted(groups.Count);
-                groupLog.AppendLiteral("");
-                WriteLog(groupLog.ToStringAndClear());
+                WriteLog($"[{floorId}] Контуров пола для деления: {groups.Count}");
 
                 if (groups.Count <= 1) return null;
 
@@ -203,12 +176,7 @@ namespace QUANOVIO.DivideFloor.Events
             }
             catch (Exception ex)
             {
-                var errorLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(30, 2);
-                errorLog.AppendLiteral("[");
-                errorLog.AppendFormatted(floor.Id);
-                errorLog.AppendLiteral(Resources.Strings.bFl());
-                errorLog.AppendFormatted(ex.Message);
-                WriteLog(errorLog.ToStringAndClear());
+                WriteLog($"[{floor.Id}{Resources.Strings.bFl()}{ex.Message}");
                 return null;
             }
         }
@@ -234,13 +202,7 @@ namespace QUANOVIO.DivideFloor.Events
             // against to detect a partial result.
             var attempts = groups.Count(p => p != null && p.Count > 0);
 
-            var attemptLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(31, 2);
-            attemptLog.AppendLiteral("[");
-            attemptLog.AppendFormatted(floorId);
-            attemptLog.AppendLiteral("] Попыток создания через SketchEditScope: ");
-            attemptLog.AppendFormatted(attempts);
-            attemptLog.AppendLiteral("");
-            WriteLog(attemptLog.ToStringAndClear());
+            WriteLog($"[{floorId}] Попыток создания через SketchEditScope: {attempts}");
 
             var created = new List<ElementId>();
 
@@ -274,12 +236,7 @@ namespace QUANOVIO.DivideFloor.Events
                             if (newId != null && newId != ElementId.InvalidElementId)
                             {
                                 created.Add(newId);
-                                var partLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(14, 2);
-                                partLog.AppendLiteral("[");
-                                partLog.AppendFormatted(floorId);
-                                partLog.AppendLiteral("] ✓ part=");
-                                partLog.AppendFormatted(newId);
-                                WriteLog(partLog.ToStringAndClear());
+                                WriteLog($"[{floorId}] ✓ part={newId}");
                             }
                         }
                         catch (Exception ex)
@@ -294,15 +251,7 @@ namespace QUANOVIO.DivideFloor.Events
                     {
                         if (created.Count < attempts)
                         {
-                            var partialLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(14, 3);
-                            partialLog.AppendLiteral("[");
-                            partialLog.AppendFormatted(floorId);
-                            partialLog.AppendLiteral("] partial apply rolled back ");
-                            partialLog.AppendFormatted(created.Count);
-                            partialLog.AppendLiteral("/");
-                            partialLog.AppendFormatted(attempts);
-                            partialLog.AppendLiteral("");
-                            WriteLog(partialLog.ToStringAndClear());
+                            WriteLog($"[{floorId}] partial apply rolled back {created.Count}/{attempts}");
                             TxCheck.RollBackIfOpen(tx);
                             return null;
                         }
@@ -318,12 +267,7 @@ namespace QUANOVIO.DivideFloor.Events
                     var status = tx.Commit();
                     if (status != TransactionStatus.Committed)
                     {
-                        var statusLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(19, 2);
-                        statusLog.AppendLiteral("[");
-                        statusLog.AppendFormatted(floorId);
-                        statusLog.AppendLiteral("] commit status=");
-                        statusLog.AppendFormatted<TransactionStatus>(status);
-                        WriteLog(statusLog.ToStringAndClear());
+                        WriteLog($"[{floorId}] commit status={status}");
                         if (tx.GetStatus() == TransactionStatus.Started) TxCheck.RollBackIfOpen(tx);
                         return null;
                     }
@@ -358,27 +302,12 @@ namespace QUANOVIO.DivideFloor.Events
                 string categoryName = element?.Category?.Name ?? "null";
                 string typeName = (element as Floor)?.FloorType?.Name ?? element?.GetType().Name ?? "null";
 
-                var detailLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(21, 4);
-                detailLog.AppendLiteral("[DEBUG ");
-                detailLog.AppendFormatted(tag);
-                detailLog.AppendLiteral("] id=");
-                detailLog.AppendFormatted(id);
-                detailLog.AppendLiteral(" categ=");
-                detailLog.AppendFormatted(categoryName);
-                detailLog.AppendLiteral(" type=");
-                detailLog.AppendFormatted(typeName);
-                WriteLog(detailLog.ToStringAndClear());
+                WriteLog($"[DEBUG {tag}] id={id} categ={categoryName} type={typeName}");
 
                 if (categoryName != Resources.Strings.nj() && categoryName != Resources.Strings.bFs() &&
                     categoryName.IndexOf(Resources.Strings.aDW(), StringComparison.OrdinalIgnoreCase) < 0)
                 {
-                    var warningLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(48, 2);
-                    warningLog.AppendLiteral("[DEBUG ");
-                    warningLog.AppendFormatted(tag);
-                    warningLog.AppendLiteral(" WARNING] Unexpected category: ");
-                    warningLog.AppendFormatted(categoryName);
-                    warningLog.AppendLiteral("");
-                    WriteLog(warningLog.ToStringAndClear());
+                    WriteLog($"[DEBUG {tag} WARNING] Unexpected category: {categoryName}");
                 }
             }
             catch (Exception ex)
@@ -399,28 +328,11 @@ namespace QUANOVIO.DivideFloor.Events
                 double outputArea = this.GetCachedArea(output);
                 double originalArea = this.GetCachedArea(original);
                 double ratio = (originalArea > 1e-9) ? outputArea / originalArea : 0.0;
-                var ratioLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(40, 4);
-                ratioLog.AppendLiteral("[DEBUG ");
-                ratioLog.AppendFormatted(tag);
-                ratioLog.AppendLiteral("] output=");
-                ratioLog.AppendLiteral(Resources.Strings.bFV());
-                ratioLog.AppendFormatted<double>(outputArea, Resources.Strings.beF());
-                ratioLog.AppendLiteral(" orig=");
-                ratioLog.AppendFormatted<double>(originalArea, Resources.Strings.beF());
-                ratioLog.AppendLiteral(" ");
-                ratioLog.AppendFormatted<double>(ratio, "P1");
-                WriteLog(ratioLog.ToStringAndClear());
+                WriteLog($"[DEBUG {tag}] output={Resources.Strings.bFV()}{outputArea.ToString(Resources.Strings.beF())} orig={originalArea.ToString(Resources.Strings.beF())} {ratio:P1}");
 
                 if (ratio > 0.85)
                 {
-                    var warningLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(49, 3);
-                    warningLog.AppendLiteral("[DEBUG ");
-                    warningLog.AppendFormatted(tag);
-                    warningLog.AppendLiteral("] WARNING: Output ratio ");
-                    warningLog.AppendFormatted<double>(ratio, Resources.Strings.amt());
-                    warningLog.AppendLiteral(" подозрительно большой для floorId=");
-                    warningLog.AppendFormatted<ElementId>(floorId);
-                    WriteLog(warningLog.ToStringAndClear());
+                    WriteLog($"[DEBUG {tag}] WARNING: Output ratio {ratio.ToString(Resources.Strings.amt())} подозрительно большой для floorId={floorId}");
                 }
             }
             catch { }
@@ -644,11 +556,7 @@ namespace QUANOVIO.DivideFloor.Events
 
                 var result = OffsetLoopsToHeight(topLoops, topZ);
 
-                var resultLog = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(45, 1);
-                resultLog.AppendLiteral("[DEBUG] Вычитание внутренностей: получено ");
-                resultLog.AppendFormatted<int>(result.Count);
-                resultLog.AppendLiteral(" контуров");
-                WriteLog(resultLog.ToStringAndClear());
+                WriteLog($"[DEBUG] Вычитание внутренностей: получено {result.Count} контуров");
 
                 return result;
             }
