@@ -165,7 +165,7 @@ namespace App.Failures
             _shownKey = null;
         }
 
-        public void Stop3()
+        public void Stop()
         {
             // The stored setting is cleared even when already stopped.
             RegistrySettings.On = false;
@@ -620,8 +620,8 @@ namespace App.Failures
             double height = (upperRight - lowerLeft).DotProduct(up);
             // Cursor pixels become fractions of the view window. v is flipped because screen Y
             // grows downward while the view's up direction points up.
-            double u = (double)(cursor.X - rect.Left) / (double)(rect.Right - rect.Left);
-            double v = (double)(rect.Bottom - cursor.Y) / (double)(rect.Bottom - rect.Top);
+            double u = (double)(cursor.X - rect.Left) / (rect.Right - rect.Left);
+            double v = (double)(rect.Bottom - cursor.Y) / (rect.Bottom - rect.Top);
             // Maps the fractions onto the zoom rectangle. In a 1000 px wide window showing 40 ft,
             // a cursor 250 px from the left edge gives u = 0.25, which lands 10 ft along
             // RightDirection from the lower-left corner.
