@@ -127,14 +127,14 @@ public class App : IExternalApplication
     /// <summary>
     /// Names for which any loaded copy is accepted, wherever it was loaded from.
     /// </summary>
-    private static bool SkipsVersionCheck(string k)
-        => k == Strings.eq()
-        || k == Strings.eR()
-        || k == Strings.er()
-        || k == Strings.eS()
-        || k == Strings.es()
-        || k == Strings.eT()
-        || k == Strings.et();
+    private static bool SkipsVersionCheck(string name)
+        => name == Strings.eq()
+        || name == Strings.eR()
+        || name == Strings.er()
+        || name == Strings.eS()
+        || name == Strings.es()
+        || name == Strings.eT()
+        || name == Strings.et();
 
     /// <summary>
     /// Adds a resolver that loads dependencies from the add-in's own folder. The flag is set before
@@ -146,8 +146,8 @@ public class App : IExternalApplication
         _assemblyResolverInstalled = true;
         try
         {
-            var base_ = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            if (string.IsNullOrEmpty(base_)) return;
+            var addinDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            if (string.IsNullOrEmpty(addinDir)) return;
             AppDomain.CurrentDomain.AssemblyResolve +=
                 (_, args) =>
                 {
@@ -165,13 +165,13 @@ public class App : IExternalApplication
                             // file location. Requests from any other folder are left to other
                             // resolvers.
                             if (!string.IsNullOrEmpty(requestingDir)
-                                && !string.Equals(Path.GetFullPath(requestingDir), Path.GetFullPath(base_), StringComparison.OrdinalIgnoreCase))
+                                && !string.Equals(Path.GetFullPath(requestingDir), Path.GetFullPath(addinDir), StringComparison.OrdinalIgnoreCase))
                             {
                                 return null;
                             }
                         }
 
-                        var path = Path.Combine(base_, name + Strings.cAy());
+                        var path = Path.Combine(addinDir, name + Strings.cAy());
                         var fileExists = File.Exists(path);
                         // A copy already loaded under this name is reused as is when no file
                         // exists here or the name is on the skip list. Otherwise it is reused only
@@ -624,11 +624,11 @@ public class App : IExternalApplication
             {
                 // The luma weights 77/151/28 add up to 256, so the shift by 8 gives a 0..255 grey;
                 // for example, pure white gives (255*256)>>8 = 255.
-                int gv = (((pix[i + 2] * 77) + (pix[i + 1] * 151) + (pix[i] * 28)) >> 8);
+                int gray = (((pix[i + 2] * 77) + (pix[i + 1] * 151) + (pix[i] * 28)) >> 8);
                 // Squeezes the grey into 70..185 to lower contrast. For example, 0 becomes
                 // 7040/100 = 70 and 255 becomes (11475+7040)/100 = 185.
-                gv = (gv * 45 + 40 * 176) / 100;
-                pix[i] = pix[i + 1] = pix[i + 2] = (byte)gv;
+                gray = (gray * 45 + 40 * 176) / 100;
+                pix[i] = pix[i + 1] = pix[i + 2] = (byte)gray;
                 // Keeps 22% of the alpha, so a fully opaque pixel (255) drops to 56.
                 pix[i + 3] = (byte)((pix[i + 3] * 22) / 100);
             }
@@ -653,8 +653,8 @@ public class App : IExternalApplication
             double size = targetPx;
             // The badge side is 52% of the icon, but never under 9 px. A 32 px icon gets a 16.64
             // px badge; a 16 px icon would get 8.32, which is raised to 9.
-            double eh = Math.Max(9, size * 0.52);
-            double x = size - eh, y = size - eh;
+            double badge = Math.Max(9, size * 0.52);
+            double x = size - badge, y = size - badge;
 
             var dv = new System.Windows.Media.DrawingVisual();
             using (var dc = dv.RenderOpen())
@@ -662,20 +662,20 @@ public class App : IExternalApplication
                 if (src != null) dc.DrawImage(src, new System.Windows.Rect(0, 0, size, size));
                 var fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(55, 71, 79));
                 var pen = new System.Windows.Media.Pen(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White), Math.Max(1, size * 0.05));
-                dc.DrawRoundedRectangle(fill, pen, new System.Windows.Rect(x, y, eh, eh), eh * 0.26, eh * 0.26);
+                dc.DrawRoundedRectangle(fill, pen, new System.Windows.Rect(x, y, badge, badge), badge * 0.26, badge * 0.26);
 
                 var white = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White);
-                double cx2 = x + eh / 2;
-                double bw = eh * 0.44;
-                double bh = eh * 0.3;
-                double bt = y + eh * 0.5;
-                dc.DrawRoundedRectangle(white, null, new System.Windows.Rect(cx2 - bw / 2, bt, bw, bh), bh * 0.18, bh * 0.18);
+                double centerX = x + badge / 2;
+                double bodyWidth = badge * 0.44;
+                double bodyHeight = badge * 0.3;
+                double bodyTop = y + badge * 0.5;
+                dc.DrawRoundedRectangle(white, null, new System.Windows.Rect(centerX - bodyWidth / 2, bodyTop, bodyWidth, bodyHeight), bodyHeight * 0.18, bodyHeight * 0.18);
 
-                double shackle = bw * 0.34;
-                var shacklePen = new System.Windows.Media.Pen(white, Math.Max(1, eh * 0.11));
-                var figure = new System.Windows.Media.PathFigure { StartPoint = new System.Windows.Point(cx2 - shackle, bt) };
+                double shackle = bodyWidth * 0.34;
+                var shacklePen = new System.Windows.Media.Pen(white, Math.Max(1, badge * 0.11));
+                var figure = new System.Windows.Media.PathFigure { StartPoint = new System.Windows.Point(centerX - shackle, bodyTop) };
                 figure.Segments.Add(new System.Windows.Media.ArcSegment(
-                    new System.Windows.Point(cx2 + shackle, bt),
+                    new System.Windows.Point(centerX + shackle, bodyTop),
                     new System.Windows.Size(shackle, shackle),
                     0, true, System.Windows.Media.SweepDirection.Clockwise, true));
                 dc.DrawGeometry(null, shacklePen, new System.Windows.Media.PathGeometry(new[] { figure }));
