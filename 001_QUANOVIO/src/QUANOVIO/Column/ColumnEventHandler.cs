@@ -220,8 +220,8 @@ namespace QUANOVIO.Column
                 // the loop and returns the entries gathered so far.
                 foreach (ImportInstance inst in new FilteredElementCollector(doc).OfClass(typeof(ImportInstance))) {
                     if (!(doc.GetElement(inst.GetTypeId()) is CADLinkType link) || !link.IsExternalFileReference()) continue;
-                    ExternalFileReference efr = link.GetExternalFileReference();
-                    list.Add(new LinkedFileInfo { FilePath = ModelPathUtils.ConvertModelPathToUserVisiblePath(efr.GetAbsolutePath()), Transform = inst.GetTransform() });
+                    ExternalFileReference fileRef = link.GetExternalFileReference();
+                    list.Add(new LinkedFileInfo { FilePath = ModelPathUtils.ConvertModelPathToUserVisiblePath(fileRef.GetAbsolutePath()), Transform = inst.GetTransform() });
                 }
             } catch { }
             return list;
@@ -832,8 +832,8 @@ namespace QUANOVIO.Column
                     metric.Radius = angle;
                 } else {
                     // 柱形状の四隅を鉄骨の軸で測り直す
-                    double c = Math.Cos(metric.Radius);
-                    double sn = Math.Sin(metric.Radius);
+                    double cos = Math.Cos(metric.Radius);
+                    double sin = Math.Sin(metric.Radius);
                     // The outline corners are re-measured along the steel axis, and Radius then
                     // follows the steel. A 600×400 outline at 0 rad with the axis at 90° becomes
                     // Depth 400, Offset 600.
@@ -842,8 +842,8 @@ namespace QUANOVIO.Column
                         foreach (int sySign in new[] { -1, 1 }) {
                             double lx = sxSign * metric.Depth / 2.0;
                             double ly = sySign * metric.Offset / 2.0;
-                            double wx = lx * c - ly * sn;
-                            double wy = lx * sn + ly * c;
+                            double wx = lx * cos - ly * sin;
+                            double wy = lx * sin + ly * cos;
                             double ax = wx * axisX + wy * axisY;
                             double ay = -wx * axisY + wy * axisX;
                             minX = Math.Min(minX, ax);
@@ -1007,7 +1007,7 @@ namespace QUANOVIO.Column
                 var fallback = named.FirstOrDefault(t => !TryGetSizeFromName(t, out _)) ?? named[0];
                 // Turned only when both the type and the drawing are non-square and their long
                 // sides disagree. Drawing 800×400 against a 400×800 type turns.
-                bool turn = TryGetWidthDepth(fallback, out double fw, out double fd) && Math.Abs(fw - fd) > 1.0 && Math.Abs(width - depth) > 1.0 && !(fw > fd == width > depth);
+                bool turn = TryGetWidthDepth(fallback, out double typeWidth, out double typeDepth) && Math.Abs(typeWidth - typeDepth) > 1.0 && Math.Abs(width - depth) > 1.0 && !(typeWidth > typeDepth == width > depth);
                 return new PlacementResult {
                     Symbol = fallback,
                     Rotated = turn,
@@ -1200,7 +1200,7 @@ namespace QUANOVIO.Column
                 // Existing columns are read once before the transaction, so columns planned in
                 // this run are never compared with each other.
                 var existing = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns).WhereElementIsNotElementType().Cast<FamilyInstance>()
-                    .Select(fi => new { fi.Id, Pt = (fi.Location as LocationPoint)?.Point, Bb = fi.get_BoundingBox(null) })
+                    .Select(fi => new { fi.Id, Pt = (fi.Location as LocationPoint)?.Point, Box = fi.get_BoundingBox(null) })
                     .Where(x => x.Pt != null).ToList();
                 double baseZ = SelectedLevel.Elevation;
                 // Without an upper level, the vertical range matches the fixed 3000 mm length used
@@ -1208,14 +1208,14 @@ namespace QUANOVIO.Column
                 double topZ = topLevel != null ? topLevel.Elevation : baseZ + 3000.0 / 304.8;
                 double epsilon = 10.0 / 304.8;
                 foreach (var col in planned) {
-                    foreach (var ex in existing) {
-                        double dx = ex.Pt.X - col.Point.X;
-                        double dy = ex.Pt.Y - col.Point.Y;
+                    foreach (var other in existing) {
+                        double dx = other.Pt.X - col.Point.X;
+                        double dy = other.Pt.Y - col.Point.Y;
                         if (Math.Sqrt(dx * dx + dy * dy) > nearFt) continue;
                         // An overlap is within 300 mm horizontally and not wholly below base+10 mm
                         // or above top−10 mm. A column ending 5 mm above the base is not an
                         // overlap, and one with no bounding box always is.
-                        if (ex.Bb == null || !(ex.Bb.Max.Z <= baseZ + epsilon) && !(ex.Bb.Min.Z >= topZ - epsilon)) col.Existing.Add(ex.Id);
+                        if (other.Box == null || !(other.Box.Max.Z <= baseZ + epsilon) && !(other.Box.Min.Z >= topZ - epsilon)) col.Existing.Add(other.Id);
                     }
                 }
 
