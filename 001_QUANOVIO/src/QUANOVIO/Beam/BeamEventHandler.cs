@@ -171,7 +171,7 @@ namespace QUANOVIO.Beam
                 if (_selectedCad == null) { ErrorOccurred?.Invoke(Lang.T(Strings.CHp(), Strings.CHQ())); return; }
                 if (!File.Exists(_selectedCad.FilePath)) { ErrorOccurred?.Invoke(Lang.T(Strings.amI(), Strings.ami())); return; }
 
-                var boards = new FilteredElementCollector(doc)
+                var beams = new FilteredElementCollector(doc)
                     .OfCategory(BuiltInCategory.OST_StructuralFraming).WhereElementIsNotElementType()
                     .OfType<FamilyInstance>()
                     .Select(fi => new ExistingBeam { Instance = fi, Tag = BeamTag.Load(fi) })
@@ -181,10 +181,10 @@ namespace QUANOVIO.Beam
 
                 // A null result ends the compare without a message of its own. An empty result is
                 // reported only on the primary side.
-                var ents = RevisionUtilities.FilterBySource(boards, f => f.Tag.FilePath, _selectedCad.FilePath, _compareMode, _excludeHandle, Strings.HX());
-                if (ents == null) return;
-                MatchedCount = ents.Count;
-                if (ents.Count == 0)
+                var sourceBeams = RevisionUtilities.FilterBySource(beams, f => f.Tag.FilePath, _selectedCad.FilePath, _compareMode, _excludeHandle, Strings.HX());
+                if (sourceBeams == null) return;
+                MatchedCount = sourceBeams.Count;
+                if (sourceBeams.Count == 0)
                 {
                     if (_compareMode != RevisionSide.Primary) return;
                     ErrorOccurred?.Invoke(Lang.T(Strings.cKw(), Strings.cKX()));
@@ -196,20 +196,20 @@ namespace QUANOVIO.Beam
                 _pendingApply = new List<KeyValuePair<ElementId, BeamTag>>();
                 int unchanged = 0;
 
-                foreach (var gr in ents.GroupBy(e => e.Tag.Mode))
+                foreach (var modeGroup in sourceBeams.GroupBy(e => e.Tag.Mode))
                 {
                     // A stored Mode of 1 means H and anything else means Yi. The drawing is read
                     // again for each mode group, using the colours that most of that group's tags
                     // were placed with.
-                    var mode = gr.Key == 1 ? BeamMode.H : BeamMode.Yi;
-                    short yiC = RevisionUtilities.MostFrequentShort(gr.Select(e => e.Tag.TextColor));
-                    short coreC = RevisionUtilities.MostFrequentShort(gr.Select(e => e.Tag.LineColor));
-                    var labels = CollectSegments(_selectedCad.FilePath, mode, yiC, coreC);
+                    var mode = modeGroup.Key == 1 ? BeamMode.H : BeamMode.Yi;
+                    short textColor = RevisionUtilities.MostFrequentShort(modeGroup.Select(e => e.Tag.TextColor));
+                    short lineColor = RevisionUtilities.MostFrequentShort(modeGroup.Select(e => e.Tag.LineColor));
+                    var labels = CollectSegments(_selectedCad.FilePath, mode, textColor, lineColor);
 
-                    foreach (var glv in gr.GroupBy(e => ReferenceLevelOf(e.Instance)))
+                    foreach (var levelGroup in modeGroup.GroupBy(e => ReferenceLevelOf(e.Instance)))
                     {
-                        var lvName = doc.GetElement(glv.Key)?.Name ?? Strings.p();
-                        var elems = glv.ToList();
+                        var levelName = doc.GetElement(levelGroup.Key)?.Name ?? Strings.p();
+                        var elems = levelGroup.ToList();
                         // Every level group starts again from the full label list, so one drawing
                         // label can match beams on several levels.
                         var unused = new List<Segment>(labels);
@@ -225,12 +225,12 @@ namespace QUANOVIO.Beam
                         // repeated handles fall through to the geometric passes.
                         foreach (var e in elems.ToList())
                         {
-                            if (e.Tag.Handle == null || elemCount[e.Tag.Handle] != 1 || !candCount.TryGetValue(e.Tag.Handle, out var em) || em != 1) continue;
+                            if (e.Tag.Handle == null || elemCount[e.Tag.Handle] != 1 || !candCount.TryGetValue(e.Tag.Handle, out var labelCount) || labelCount != 1) continue;
                             // First cannot throw here: candCount has just shown exactly one label
                             // with this handle.
-                            var u = unused.First(l => l.Handle == e.Tag.Handle);
-                            assigned.Add(Tuple.Create(e, u, false));
-                            elems.Remove(e); unused.Remove(u);
+                            var label = unused.First(l => l.Handle == e.Tag.Handle);
+                            assigned.Add(Tuple.Create(e, label, false));
+                            elems.Remove(e); unused.Remove(label);
                         }
                         // Pass 2 matches by position. A label may lie up to 300 mm away (worst
                         // endpoint, in either orientation) when its text is the same, or within 50
@@ -238,14 +238,14 @@ namespace QUANOVIO.Beam
                         // order.
                         foreach (var e in elems.ToList())
                         {
-                            var u = unused.Select(l => new { Segment = l, Distance = EndsDistance(e.Tag.ToSegment(), l) })
+                            var label = unused.Select(l => new { Segment = l, Distance = EndsDistance(e.Tag.ToSegment(), l) })
                                 .Where(c => c.Distance <= 300 && (c.Segment.Text == e.Tag.Text || c.Distance <= 50))
                                 .OrderBy(c => c.Distance)
                                 .Select(c => c.Segment)
                                 .FirstOrDefault();
-                            if (u == null) continue;
-                            assigned.Add(Tuple.Create(e, u, false));
-                            elems.Remove(e); unused.Remove(u);
+                            if (label == null) continue;
+                            assigned.Add(Tuple.Create(e, label, false));
+                            elems.Remove(e); unused.Remove(label);
                         }
 
                         // Pass 3 matches by text alone: same text, parallel within 10°, midpoints
@@ -268,10 +268,10 @@ namespace QUANOVIO.Beam
                             }
                         }
 
-                        var types = RevisionUtilities.GetFamilySymbols(doc, glv.Select(e => e.Instance));
+                        var types = RevisionUtilities.GetFamilySymbols(doc, levelGroup.Select(e => e.Instance));
                         foreach (var a in assigned)
                         {
-                            var r = CompareRow(a.Item1, a.Item2, a.Item3, lvName, mode);
+                            var r = CompareRow(a.Item1, a.Item2, a.Item3, levelName, mode);
                             if (r != null) rows.Add(r);
                             else unchanged++;
                         }
@@ -281,52 +281,52 @@ namespace QUANOVIO.Beam
                         // beams then sit at the same height as their neighbours; when it is null,
                         // ApplyRevision falls back to the level elevation. The empty catch covers
                         // a missing location curve.
-                        try { levelZ = (glv.First().Instance.Location as LocationCurve).Curve.GetEndPoint(0).Z; } catch { }
+                        try { levelZ = (levelGroup.First().Instance.Location as LocationCurve).Curve.GetEndPoint(0).Z; } catch { }
 
-                        foreach (var l in unused)
+                        foreach (var label in unused)
                         {
-                            var res = ResolveSize(l.Text, mode == BeamMode.Yi ? l.Width : -1, types, false, null);
+                            var size = ResolveSize(label.Text, mode == BeamMode.Yi ? label.Width : -1, types, false, null);
                             rows.Add(new BeamRevisionRow
                             {
                                 typeInfo = MatchLevel.LowAlt,
-                                newSegment = l,
-                                Level = lvName,
+                                newSegment = label,
+                                Level = levelName,
                                 Member = Noun,
-                                Label = l.Text,
+                                Label = label.Text,
                                 Kind = Lang.T(Strings.ZW(), Strings.Zw()),
-                                newStart = ToRevit(l.StartX, l.StartY),
-                                newEnd = ToRevit(l.EndX, l.EndY),
-                                Symbol = res.Match,
-                                SymbolId = glv.Key,
+                                newStart = ToRevit(label.StartX, label.StartY),
+                                newEnd = ToRevit(label.EndX, label.EndY),
+                                Symbol = size.Match,
+                                SymbolId = levelGroup.Key,
                                 elevation = levelZ,
-                                IsChecked = res.Match != null,
-                                Applicable = res.Match != null,
-                                Detail = res.Match != null
-                                    ? Lang.T(Strings.cil() + ProjUnits.LenMm(l.Length, true) + Strings.bj() + res.Match.Name, Strings.ciM() + ProjUnits.LenMm(l.Length, true) + Strings.bj() + res.Match.Name)
-                                    : Strings.aXU() + res.NoMatch,
-                                tag = new BeamTag { TextColor = yiC, LineColor = coreC, Mode = gr.Key },
+                                IsChecked = size.Match != null,
+                                Applicable = size.Match != null,
+                                Detail = size.Match != null
+                                    ? Lang.T(Strings.cil() + ProjUnits.LenMm(label.Length, true) + Strings.bj() + size.Match.Name, Strings.ciM() + ProjUnits.LenMm(label.Length, true) + Strings.bj() + size.Match.Name)
+                                    : Strings.aXU() + size.NoMatch,
+                                tag = new BeamTag { TextColor = textColor, LineColor = lineColor, Mode = modeGroup.Key },
                             });
                         }
 
                         // inDrawing is built once, on the first level group that gets this far,
                         // and reused for the rest.
                         if (inDrawing == null) inDrawing = CadUnits.InDrawing(_selectedCad.FilePath, _selectedCad.MmPerUnit, 500d);
-                        foreach (var f in elems)
+                        foreach (var beam in elems)
                         {
                             // Only beams whose two ends lie inside the drawing extent (with the
                             // 500 margin) are offered for deletion, so beams outside the revised
                             // sheet stay untouched. Deletion rows start unchecked.
-                            if (!inDrawing(f.Tag.StartX, f.Tag.StartY) || !inDrawing(f.Tag.EndX, f.Tag.EndY)) continue;
+                            if (!inDrawing(beam.Tag.StartX, beam.Tag.StartY) || !inDrawing(beam.Tag.EndX, beam.Tag.EndY)) continue;
                             rows.Add(new BeamRevisionRow
                             {
                                 typeInfo = MatchLevel.High,
-                                TypeId = f.Instance.Id,
-                                tag = f.Tag,
-                                Level = lvName,
+                                TypeId = beam.Instance.Id,
+                                tag = beam.Tag,
+                                Level = levelName,
                                 Member = Noun,
-                                Label = f.Tag.Text,
+                                Label = beam.Tag.Text,
                                 Kind = Lang.T(Strings.Zx(), Strings.Cjl()),
-                                Detail = Lang.T(Strings.cim(), Strings.ciN()) + (WasEditedInModel(f.Instance, f.Tag) ? Lang.T(Strings.cin(), Strings.ciO()) : Strings.p()),
+                                Detail = Lang.T(Strings.cim(), Strings.ciN()) + (WasEditedInModel(beam.Instance, beam.Tag) ? Lang.T(Strings.cin(), Strings.ciO()) : Strings.p()),
                                 IsChecked = false,
                             });
                         }
@@ -335,11 +335,11 @@ namespace QUANOVIO.Beam
 
                 RevisionRows = rows.OrderBy(r => r.Level, StringComparer.Ordinal).ThenBy(r => r.typeInfo)
                     .ThenBy(r => r.Label, QUANOVIO.Column.NaturalStringComparer.Instance).ToList();
-                int ch = rows.Count(r => r.typeInfo == MatchLevel.Low);
-                int a2 = rows.Count(r => r.typeInfo == MatchLevel.LowAlt);
-                int d = rows.Count(r => r.typeInfo == MatchLevel.High);
-                RevisionSummary = Lang.T(Strings.cKx() + ch + Strings.CjQ() + a2 + Strings.CKO() + d + Strings.Cjq() + unchanged,
-                    Strings.cKY() + ch + Strings.CjT() + a2 + Strings.CQF() + d + Strings.Cju() + unchanged);
+                int changed = rows.Count(r => r.typeInfo == MatchLevel.Low);
+                int added = rows.Count(r => r.typeInfo == MatchLevel.LowAlt);
+                int deleted = rows.Count(r => r.typeInfo == MatchLevel.High);
+                RevisionSummary = Lang.T(Strings.cKx() + changed + Strings.CjQ() + added + Strings.CKO() + deleted + Strings.Cjq() + unchanged,
+                    Strings.cKY() + changed + Strings.CjT() + added + Strings.CQF() + deleted + Strings.Cju() + unchanged);
                 RevisionCompared?.Invoke();
             }
             catch (Exception ex)
@@ -348,28 +348,28 @@ namespace QUANOVIO.Beam
             }
         }
 
-        private BeamRevisionRow CompareRow(ExistingBeam m, Segment l, bool idConflict, string lvName, BeamMode mode)
+        private BeamRevisionRow CompareRow(ExistingBeam existing, Segment label, bool idConflict, string levelName, BeamMode mode)
         {
-            var fi = m.Instance;
-            var t = m.Tag;
-            var oldL = t.ToSegment();
+            var fi = existing.Instance;
+            var oldTag = existing.Tag;
+            var oldSegment = oldTag.ToSegment();
             // Flipping the label to the beam's orientation keeps newStart/newEnd in the beam's own
             // start/end order, so moving it does not reverse the curve.
-            if (IsReversed(oldL, l)) l = l.Reversed();
-            double shift = EndsDistance(oldL, l);
+            if (IsReversed(oldSegment, label)) label = label.Reversed();
+            double shift = EndsDistance(oldSegment, label);
             // Geometry counts as changed when either endpoint moves more than 1 mm. Width is
             // compared only in Yi mode, where it comes from the gap between the paired lines.
             bool geomChanged = shift > 1;
-            bool wChanged = l.Text != t.Text;
-            bool dimChanged = mode == BeamMode.Yi && Math.Abs(l.Width - t.Width) > 1;
-            SymbolMatch res = null;
+            bool textChanged = label.Text != oldTag.Text;
+            bool widthChanged = mode == BeamMode.Yi && Math.Abs(label.Width - oldTag.Width) > 1;
+            SymbolMatch size = null;
             bool typeChanged = false;
             string noTypeMatch = null;
-            if (wChanged | dimChanged)
+            if (textChanged | widthChanged)
             {
-                res = ResolveSize(l.Text, mode == BeamMode.Yi ? l.Width : -1, RevisionUtilities.GetFamilySymbols(fi.Document, new[] { fi }), false, null);
-                if (res.Match == null) noTypeMatch = res.NoMatch;
-                else typeChanged = res.Match.Id != fi.Symbol.Id;
+                size = ResolveSize(label.Text, mode == BeamMode.Yi ? label.Width : -1, RevisionUtilities.GetFamilySymbols(fi.Document, new[] { fi }), false, null);
+                if (size.Match == null) noTypeMatch = size.NoMatch;
+                else typeChanged = size.Match.Id != fi.Symbol.Id;
             }
 
             // With no geometry or type change and a type match, no row is shown and the beam
@@ -377,30 +377,30 @@ namespace QUANOVIO.Beam
             // text or width changed, so the next compare starts from the new drawing.
             if (!geomChanged && !typeChanged && noTypeMatch == null)
             {
-                var fp = t.Clone();
-                fp.CopyFrom(l);
-                fp.FilePath = _selectedCad.FilePath;
-                if (!RevisionUtilities.AreSamePath(fp.FilePath, t.FilePath) || fp.Handle != t.Handle || fp.Text != t.Text || Math.Abs(fp.Width - t.Width) > 0.01)
-                    _pendingApply.Add(new KeyValuePair<ElementId, BeamTag>(fi.Id, fp));
+                var refreshed = oldTag.Clone();
+                refreshed.CopyFrom(label);
+                refreshed.FilePath = _selectedCad.FilePath;
+                if (!RevisionUtilities.AreSamePath(refreshed.FilePath, oldTag.FilePath) || refreshed.Handle != oldTag.Handle || refreshed.Text != oldTag.Text || Math.Abs(refreshed.Width - oldTag.Width) > 0.01)
+                    _pendingApply.Add(new KeyValuePair<ElementId, BeamTag>(fi.Id, refreshed));
                 return null;
             }
 
-            bool edited = WasEditedInModel(fi, t);
-            var del = new List<string>();
+            bool edited = WasEditedInModel(fi, oldTag);
+            var details = new List<string>();
             if (geomChanged)
             {
-                double dw = MidDistance(oldL, l);
-                double ds = l.Length - oldL.Length;
-                if (dw > 1) del.Add(Lang.T(ProjUnits.LenMm(dw, true) + Strings.CJO(), Strings.CJo() + ProjUnits.LenMm(dw, true)));
-                if (Math.Abs(ds) > 1) del.Add(Lang.T(Strings.cil() + ProjUnits.LenMmSigned(ds), Strings.ciM() + ProjUnits.LenMmSigned(ds)));
+                double midShift = MidDistance(oldSegment, label);
+                double lengthChange = label.Length - oldSegment.Length;
+                if (midShift > 1) details.Add(Lang.T(ProjUnits.LenMm(midShift, true) + Strings.CJO(), Strings.CJo() + ProjUnits.LenMm(midShift, true)));
+                if (Math.Abs(lengthChange) > 1) details.Add(Lang.T(Strings.cil() + ProjUnits.LenMmSigned(lengthChange), Strings.ciM() + ProjUnits.LenMmSigned(lengthChange)));
                 // Shift and length change can both stay under 1 mm while the ends still move. One
                 // case is a segment rotated about its midpoint, which keeps the same midpoint and
                 // length. The overall endpoint shift is reported then.
-                if (dw <= 1 && Math.Abs(ds) <= 1) del.Add(Lang.T(Strings.ciU() + ProjUnits.LenMm(shift, true) + Strings.CJO(), Strings.ciu() + ProjUnits.LenMm(shift, true)));
+                if (midShift <= 1 && Math.Abs(lengthChange) <= 1) details.Add(Lang.T(Strings.ciU() + ProjUnits.LenMm(shift, true) + Strings.CJO(), Strings.ciu() + ProjUnits.LenMm(shift, true)));
             }
-            if (typeChanged) del.Add(fi.Symbol.Name + Strings.bj() + res.Match.Name);
-            if (noTypeMatch != null) del.Add(Strings.aXU() + noTypeMatch + (geomChanged ? Lang.T(Strings.ciV(), Strings.civ()) : Strings.p()));
-            if (edited) del.Add(Lang.T(Strings.CJr(), Strings.CJS()));
+            if (typeChanged) details.Add(fi.Symbol.Name + Strings.bj() + size.Match.Name);
+            if (noTypeMatch != null) details.Add(Strings.aXU() + noTypeMatch + (geomChanged ? Lang.T(Strings.ciV(), Strings.civ()) : Strings.p()));
+            if (edited) details.Add(Lang.T(Strings.CJr(), Strings.CJS()));
 
             string kind;
             // A text-only match is labelled first, whatever else changed.
@@ -417,18 +417,18 @@ namespace QUANOVIO.Beam
             {
                 typeInfo = MatchLevel.Low,
                 TypeId = fi.Id,
-                tag = t,
-                newSegment = l,
-                Level = lvName,
+                tag = oldTag,
+                newSegment = label,
+                Level = levelName,
                 Member = Noun,
-                Label = wChanged ? t.Text + Strings.bj() + l.Text : l.Text,
+                Label = textChanged ? oldTag.Text + Strings.bj() + label.Text : label.Text,
                 Kind = kind,
-                Detail = string.Join(Strings.om(), del),
+                Detail = string.Join(Strings.om(), details),
                 geometryChanged = geomChanged,
                 IsLocked = typeChanged,
-                Symbol = res != null ? res.Match : null,
-                newStart = ToRevit(l.StartX, l.StartY),
-                newEnd = ToRevit(l.EndX, l.EndY),
+                Symbol = size != null ? size.Match : null,
+                newStart = ToRevit(label.StartX, label.StartY),
+                newEnd = ToRevit(label.EndX, label.EndY),
                 Applicable = applicable,
                 IsChecked = applicable && !idConflict && !edited,
             };
@@ -441,7 +441,7 @@ namespace QUANOVIO.Beam
                 // Only rows that are both checked and applicable are applied. Each row has its own
                 // try, so one failure is counted and the rest of the transaction still goes ahead.
                 var rows = RevisionRows.OfType<BeamRevisionRow>().Where(r => r.IsChecked && r.Applicable).ToList();
-                int dimN = 0, typeN = 0, addN = 0, delN = 0, failN = 0;
+                int movedN = 0, typeN = 0, addN = 0, delN = 0, failN = 0;
                 var reasons = new List<string>();
 
                 using (var tx = new Transaction(doc, Strings.cKy()))
@@ -460,13 +460,13 @@ namespace QUANOVIO.Beam
                             {
                                 // Only XY comes from the drawing; each endpoint keeps its current
                                 // Z, so sloped beams keep their slope.
-                                var oc = lc.Curve;
-                                double ez = oc.GetEndPoint(0).Z;
-                                double ez1 = oc.GetEndPoint(1).Z;
+                                var oldCurve = lc.Curve;
+                                double z0 = oldCurve.GetEndPoint(0).Z;
+                                double z1 = oldCurve.GetEndPoint(1).Z;
                                 lc.Curve = Line.CreateBound(
-                                    new XYZ(r.newStart.X, r.newStart.Y, ez),
-                                    new XYZ(r.newEnd.X, r.newEnd.Y, ez1));
-                                dimN++;
+                                    new XYZ(r.newStart.X, r.newStart.Y, z0),
+                                    new XYZ(r.newEnd.X, r.newEnd.Y, z1));
+                                movedN++;
                             }
 
                             if (r.IsLocked && r.Symbol != null)
@@ -478,16 +478,16 @@ namespace QUANOVIO.Beam
                                 typeN++;
                             }
 
-                            var tg = r.tag.Clone();
-                            tg.CopyFrom(r.newSegment);
-                            tg.FilePath = _selectedCad.FilePath;
+                            var tag = r.tag.Clone();
+                            tag.CopyFrom(r.newSegment);
+                            tag.FilePath = _selectedCad.FilePath;
                             // The placed endpoints are read back from the curve after any move.
                             // WasEditedInModel then compares against where the beam is now, not
                             // where it was.
-                            var oCu = ((LocationCurve)fi.Location).Curve;
-                            tg.SetPlaced(oCu.GetEndPoint(0), oCu.GetEndPoint(1));
-                            tg.SymbolUniqueId = fi.Symbol.UniqueId;
-                            BeamTag.Save(fi, tg);
+                            var placedCurve = ((LocationCurve)fi.Location).Curve;
+                            tag.SetPlaced(placedCurve.GetEndPoint(0), placedCurve.GetEndPoint(1));
+                            tag.SymbolUniqueId = fi.Symbol.UniqueId;
+                            BeamTag.Save(fi, tag);
                         }
                         catch (Exception ex) { failN++; reasons.Add(r.Label + Strings.oZ() + ex.Message); }
                     }
@@ -496,14 +496,14 @@ namespace QUANOVIO.Beam
                     {
                         try
                         {
-                            var lv = doc.GetElement(r.SymbolId) as Level;
-                            if (lv == null || r.Symbol == null) { failN++; continue; }
+                            var level = doc.GetElement(r.SymbolId) as Level;
+                            if (level == null || r.Symbol == null) { failN++; continue; }
                             if (!r.Symbol.IsActive) { r.Symbol.Activate(); doc.Regenerate(); }
 
-                            double z = r.elevation ?? lv.Elevation;
+                            double z = r.elevation ?? level.Elevation;
                             var p0 = new XYZ(r.newStart.X, r.newStart.Y, z);
                             var p1 = new XYZ(r.newEnd.X, r.newEnd.Y, z);
-                            var fi = doc.Create.NewFamilyInstance(Line.CreateBound(p0, p1), r.Symbol, lv, StructuralType.Beam);
+                            var fi = doc.Create.NewFamilyInstance(Line.CreateBound(p0, p1), r.Symbol, level, StructuralType.Beam);
                             var mode = r.tag.Mode == 1 ? BeamMode.H : BeamMode.Yi;
                             BeamTag.Save(fi, BeamTag.Create(r.newSegment, _selectedCad.FilePath, mode, r.tag.TextColor, r.tag.LineColor, p0, p1, r.Symbol));
                             addN++;
@@ -534,9 +534,9 @@ namespace QUANOVIO.Beam
                 }
 
                 RevisionUtilities.ReloadCadLink(doc, _selectedCad?.TypeId);
-                string core = Strings.cKZ() + dimN + Strings.cJb() + typeN + Strings.CjQ() + addN + Strings.CKO() + delN;
+                string core = Strings.cKZ() + movedN + Strings.cJb() + typeN + Strings.CjQ() + addN + Strings.CKO() + delN;
                 string fail = failN > 0 ? Strings.BWH() + failN : Strings.p();
-                string coreE = Strings.cKz() + dimN + Strings.cJD() + typeN + Strings.CjT() + addN + Strings.CQF() + delN;
+                string coreE = Strings.cKz() + movedN + Strings.cJD() + typeN + Strings.CjT() + addN + Strings.CQF() + delN;
                 string failE = failN > 0 ? Strings.CKA() + failN : Strings.p();
                 string msg = Lang.T(core + fail, coreE + failE);
                 if (reasons.Count > 0) msg = msg + Strings.gz() + ReasonGroup.Text(reasons, Strings.Cx(), 5);
@@ -773,24 +773,24 @@ namespace QUANOVIO.Beam
                     Lang.T(Strings.Cgr(), Strings.CgS()));
                 if (reference == null) return;
 
-                var ii = uidoc.Document.GetElement(reference) as ImportInstance;
-                if (ii == null) { ErrorOccurred?.Invoke(Lang.T(Strings.Cgt(), Strings.CgU())); return; }
+                var instance = uidoc.Document.GetElement(reference) as ImportInstance;
+                if (instance == null) { ErrorOccurred?.Invoke(Lang.T(Strings.Cgt(), Strings.CgU())); return; }
 
-                var clt = uidoc.Document.GetElement(ii.GetTypeId()) as CADLinkType;
-                if (clt == null || !clt.IsExternalFileReference())
+                var linkType = uidoc.Document.GetElement(instance.GetTypeId()) as CADLinkType;
+                if (linkType == null || !linkType.IsExternalFileReference())
                 { ErrorOccurred?.Invoke(Lang.T(Strings.Cgs(), Strings.CgT())); return; }
 
-                var extRef = clt.GetExternalFileReference();
+                var extRef = linkType.GetExternalFileReference();
                 string path = ModelPathUtils.ConvertModelPathToUserVisiblePath(extRef.GetAbsolutePath());
 
                 _selectedCad = new ImportSettings
                 {
                     FilePath = path,
-                    Transform = ii.GetTransform(),
-                    TypeId = ii.GetTypeId(),
-                    MmPerUnit = CadUnits.MmPerUnit(clt)
+                    Transform = instance.GetTransform(),
+                    TypeId = instance.GetTypeId(),
+                    MmPerUnit = CadUnits.MmPerUnit(linkType)
                 };
-                CadLevelId = CadUnits.LevelOf(ii);
+                CadLevelId = CadUnits.LevelOf(instance);
                 SelectedCADFileName = Path.GetFileName(path);
                 picked = true;
                 CADPicked?.Invoke();
@@ -992,7 +992,7 @@ namespace QUANOVIO.Beam
                     }
                 }
 
-                var yesblist = new List<Tuple<string, string, string, string>>();
+                var placed = new List<Tuple<string, string, string, string>>();
                 var typeOnlyEntries = new List<KeyValuePair<ElementId, string>>();
                 int placedN = 0, keptN = 0, replacedN = 0;
                 using (var tx = new Transaction(doc, Strings.cki()))
@@ -1039,7 +1039,7 @@ namespace QUANOVIO.Beam
                                 status += Lang.T(Strings.CHY(), Strings.CHy());
                                 typeOnlyEntries.Add(new KeyValuePair<ElementId, string>(fi.Id, entry.OriginalText + Strings.oZ() + entry.Note));
                             }
-                            yesblist.Add(Tuple.Create(entry.OriginalText, entry.SizeText, sym.Name, status));
+                            placed.Add(Tuple.Create(entry.OriginalText, entry.SizeText, sym.Name, status));
                         }
                         catch (Exception ex) { SkipEntry(Lang.T(Strings.CHZ() + ex.Message, Strings.CHz() + ex.Message)); }
                     }
@@ -1049,7 +1049,7 @@ namespace QUANOVIO.Beam
 
                 TypeOnlyMatch.Export(doc, Lang.T(Strings.na(), Strings.ckL()), typeOnlyEntries);
 
-                PlacedRows = yesblist
+                PlacedRows = placed
                     .GroupBy(t => new { t.Item1, t.Item2, t.Item3, t.Item4 })
                     .Select(g => new ColumnResultRow
                     {
@@ -1085,35 +1085,35 @@ namespace QUANOVIO.Beam
             var pairs = PairLines(data.TextData, data.LineData, _hardFailed);
             var steelLines = SteelLines();
 
-            foreach (var rel in pairs)
+            foreach (var pair in pairs)
             {
-                double dist = BetweenDistance(rel.Pair.Line1, rel.Pair.Line2);
-                var res = ResolveSize(rel.Text.Text, dist, SelectedTypes, TypeOnlyMatch.Enabled, EdgeThickness(steelLines, rel.Pair, dist));
+                double dist = BetweenDistance(pair.Pair.Line1, pair.Pair.Line2);
+                var size = ResolveSize(pair.Text.Text, dist, SelectedTypes, TypeOnlyMatch.Enabled, EdgeThickness(steelLines, pair.Pair, dist));
 
-                if (res.Match == null) { SkipEntry(res.NoMatch); continue; }
-                if (res.Ambiguous != null) AddMatchSkipNote(rel.Text.Text, dist, res.Ambiguous, res.Match.Name);
-                var symbol = res.Match;
+                if (size.Match == null) { SkipEntry(size.NoMatch); continue; }
+                if (size.Ambiguous != null) AddMatchSkipNote(pair.Text.Text, dist, size.Ambiguous, size.Match.Name);
+                var symbol = size.Match;
 
-                var entryLine1 = FindLongParallelLine(rel.Pair.Line1, rel.Pair.Line2);
-                if (entryLine1 == null)
-                    SkipEntry(Lang.T(Strings.Bv() + rel.Text.Text + Strings.ckm(), Strings.ckN() + rel.Text.Text + Strings.Bv()));
+                var centerline = FindLongParallelLine(pair.Pair.Line1, pair.Pair.Line2);
+                if (centerline == null)
+                    SkipEntry(Lang.T(Strings.Bv() + pair.Text.Text + Strings.ckm(), Strings.ckN() + pair.Text.Text + Strings.Bv()));
                 else
                 {
                     // The drawing point is moved into model space, and Z is then forced to the
                     // selected level's elevation.
-                    var start = ToRevit(entryLine1.StartPoint);
-                    var end = ToRevit(entryLine1.EndPoint);
+                    var start = ToRevit(centerline.StartPoint);
+                    var end = ToRevit(centerline.EndPoint);
                     start = new XYZ(start.X, start.Y, SelectedLevel.Elevation);
                     end = new XYZ(end.X, end.Y, SelectedLevel.Elevation);
                     newEntries.Add(new BeamPlacement
                     {
-                        OriginalText = NormalizeSize(rel.Text.Text),
+                        OriginalText = NormalizeSize(pair.Text.Text),
                         SizeText = Lang.T(Strings.ckn() + ProjUnits.LenMm(dist, false), Strings.ckO() + ProjUnits.LenMm(dist, false)),
                         Symbol = symbol,
                         StartPoint = start,
                         EndPoint = end,
-                        Label = Segment.Create(rel.Text, entryLine1, dist),
-                        Note = res.Note,
+                        Label = Segment.Create(pair.Text, centerline, dist),
+                        Note = size.Note,
                     });
                 }
             }
@@ -1123,15 +1123,15 @@ namespace QUANOVIO.Beam
         {
             var pairs = PairTextLines(data.TextData, data.LineData, _hardFailed);
 
-            foreach (var ptl in pairs)
+            foreach (var group in pairs)
             {
                 // This mode has no width, so matching is by name only and the type-only fallback
                 // is never used.
-                var res = ResolveSize(ptl.Text.Text, -1, SelectedTypes, false, null);
-                if (res.Match == null) { SkipEntry(res.NoMatch); continue; }
-                if (res.Ambiguous != null) AddMatchSkipNote(ptl.Text.Text, -1, res.Ambiguous, res.Match.Name);
+                var size = ResolveSize(group.Text.Text, -1, SelectedTypes, false, null);
+                if (size.Match == null) { SkipEntry(size.NoMatch); continue; }
+                if (size.Ambiguous != null) AddMatchSkipNote(group.Text.Text, -1, size.Ambiguous, size.Match.Name);
 
-                var line = ptl.Lines.FirstOrDefault();
+                var line = group.Lines.FirstOrDefault();
                 if (line == null) continue;
 
                 var start = ToRevit(line.StartPoint);
@@ -1141,12 +1141,12 @@ namespace QUANOVIO.Beam
 
                 newEntries.Add(new BeamPlacement
                 {
-                    OriginalText = NormalizeSize(ptl.Text.Text),
+                    OriginalText = NormalizeSize(group.Text.Text),
                     SizeText = Lang.T(Strings.cko(), Strings.ckP()),
-                    Symbol = res.Match,
+                    Symbol = size.Match,
                     StartPoint = start,
                     EndPoint = end,
-                    Label = Segment.Create(ptl.Text, line, -1)
+                    Label = Segment.Create(group.Text, line, -1)
                 });
             }
         }
@@ -1186,15 +1186,15 @@ namespace QUANOVIO.Beam
             var result = new List<ImportSettings>();
             try
             {
-                foreach (ImportInstance ii in new FilteredElementCollector(doc).OfClass(typeof(ImportInstance)))
+                foreach (ImportInstance instance in new FilteredElementCollector(doc).OfClass(typeof(ImportInstance)))
                 {
-                    var clt = doc.GetElement(ii.GetTypeId()) as CADLinkType;
-                    if (clt == null || !clt.IsExternalFileReference()) continue;
-                    var extRef = clt.GetExternalFileReference();
+                    var linkType = doc.GetElement(instance.GetTypeId()) as CADLinkType;
+                    if (linkType == null || !linkType.IsExternalFileReference()) continue;
+                    var extRef = linkType.GetExternalFileReference();
                     result.Add(new ImportSettings
                     {
                         FilePath = ModelPathUtils.ConvertModelPathToUserVisiblePath(extRef.GetAbsolutePath()),
-                        Transform = ii.GetTransform()
+                        Transform = instance.GetTransform()
                     });
                 }
             }
@@ -1543,33 +1543,33 @@ namespace QUANOVIO.Beam
         /// </summary>
         private double[] EdgeThickness(List<LineSegment2> extras, LinePair pair, double b)
         {
-            var wt = new double[2];
-            if (extras == null || extras.Count == 0 || b <= 0) return wt;
+            var none = new double[2];
+            if (extras == null || extras.Count == 0 || b <= 0) return none;
             var l1 = pair.Line1;
             var l2 = pair.Line2;
-            var pF = new List<double>();
-            foreach (var l3 in extras)
+            var offsets = new List<double>();
+            foreach (var line in extras)
             {
-                if (!AreParallel(l3, l1)) continue;
-                var q = (l3.StartPoint + l3.EndPoint) * 0.5;
-                var d1 = DistanceToSegment(q, l1.StartPoint, l1.EndPoint);
-                var d2 = DistanceToSegment(q, l2.StartPoint, l2.EndPoint);
+                if (!AreParallel(line, l1)) continue;
+                var midpoint = (line.StartPoint + line.EndPoint) * 0.5;
+                var d1 = DistanceToSegment(midpoint, l1.StartPoint, l1.EndPoint);
+                var d2 = DistanceToSegment(midpoint, l2.StartPoint, l2.EndPoint);
                 // The line's midpoint must be at least 1 mm inside both edges. Its two distances
                 // must also add up to b within max(2 mm, 2% of b), which puts it between the edges
                 // rather than beyond one of them.
-                if (d1 < b - 1 && d2 < b - 1 && Math.Abs(d1 + d2 - b) < Math.Max(2, b * 0.02)) pF.Add(d1);
+                if (d1 < b - 1 && d2 < b - 1 && Math.Abs(d1 + d2 - b) < Math.Max(2, b * 0.02)) offsets.Add(d1);
             }
-            pF.Sort();
-            var u = new List<double>();
+            offsets.Sort();
+            var distinct = new List<double>();
             // Distances within 0.5 mm of the previous kept value are treated as the same line, so
             // doubled steel lines count once.
-            foreach (var d in pF) if (u.Count == 0 || d - u[u.Count - 1] > 0.5) u.Add(d);
-            if (u.Count < 2) return wt;
-            double s = u[u.Count - 1] - u[0];
-            if (s <= 10) return wt;
-            double m = (u[0] + u[u.Count - 1]) / 2;
+            foreach (var d in offsets) if (distinct.Count == 0 || d - distinct[distinct.Count - 1] > 0.5) distinct.Add(d);
+            if (distinct.Count < 2) return none;
+            double s = distinct[distinct.Count - 1] - distinct[0];
+            if (s <= 10) return none;
+            double m = (distinct[0] + distinct[distinct.Count - 1]) / 2;
             double th = 0;
-            var inner = u.Skip(1).Take(u.Count - 2).ToList();
+            var inner = distinct.Skip(1).Take(distinct.Count - 2).ToList();
             double lo = inner.Where(d => d < m).DefaultIfEmpty(double.NaN).Max();
             double hi = inner.Where(d => d > m).DefaultIfEmpty(double.NaN).Min();
             if (!double.IsNaN(lo) && !double.IsNaN(hi))
