@@ -110,8 +110,8 @@ namespace App.Geometry
             grid.RowDefinitions.Add(lastRowDefinition);
             StackPanel stackPanel = new StackPanel();
             stackPanel.Children.Add(CreateHeading(Lang.T(Resources.Strings.CPK(), Resources.Strings.Bf())));
-            WrapPanel wrapPanel;
-            (wrapPanel = new WrapPanel()).Margin = new Thickness(0.0, 0.0, 0.0, 14.0);
+            WrapPanel wrapPanel = new WrapPanel();
+            wrapPanel.Margin = new Thickness(0.0, 0.0, 0.0, 14.0);
             // One swatch per preset, added to actionButtons in preset order. SelectBackground
             // depends on that order for its highlight.
             for (int i = 0; i < backgroundPresets.Length; i++)
@@ -119,16 +119,15 @@ namespace App.Geometry
                 SwatchClickHandler swatch = new SwatchClickHandler();
                 swatch.Actions = actions;
                 swatch.Index = i;
-                Border border2 = new Border();
-                border2.Width = 34.0;
-                border2.Height = 24.0;
-                border2.CornerRadius = new CornerRadius(4.0);
-                border2.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
-                border2.Cursor = Cursors.Hand;
-                border2.BorderThickness = new Thickness(2.0);
-                border2.Background = new LinearGradientBrush(ParseColor(backgroundPresets[i].Item2), ParseColor(backgroundPresets[i].Item3), 90.0);
-                border2.ToolTip = backgroundPresets[i].Item1;
-                Border border = border2;
+                Border border = new Border();
+                border.Width = 34.0;
+                border.Height = 24.0;
+                border.CornerRadius = new CornerRadius(4.0);
+                border.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
+                border.Cursor = Cursors.Hand;
+                border.BorderThickness = new Thickness(2.0);
+                border.Background = new LinearGradientBrush(ParseColor(backgroundPresets[i].Item2), ParseColor(backgroundPresets[i].Item3), 90.0);
+                border.ToolTip = backgroundPresets[i].Item1;
                 border.MouseLeftButtonUp += swatch.OnSwatchClick;
                 actionButtons.Add(border);
                 wrapPanel.Children.Add(border);
@@ -159,17 +158,17 @@ namespace App.Geometry
                 Padding = scrollPadding,
                 Content = footerPanel
             });
-            StackPanel stackPanel2 = new StackPanel
+            StackPanel rowButtons = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
             };
-            stackPanel2.Children.Add(CreateButton(Lang.T(Resources.Strings.CPn(), Resources.Strings.CPO()), actions.SelectAllRows, false, null));
-            stackPanel2.Children.Add(CreateButton(Lang.T(Resources.Strings.CPo(), Resources.Strings.CPP()), actions.AssignColors, false, null));
-            stackPanel.Children.Add(stackPanel2);
+            rowButtons.Children.Add(CreateButton(Lang.T(Resources.Strings.CPn(), Resources.Strings.CPO()), actions.SelectAllRows, false, null));
+            rowButtons.Children.Add(CreateButton(Lang.T(Resources.Strings.CPo(), Resources.Strings.CPP()), actions.AssignColors, false, null));
+            stackPanel.Children.Add(rowButtons);
             grid.Children.Add(CreateCard(stackPanel));
-            StackPanel stackPanel3 = new StackPanel();
-            stackPanel3.Children.Add(CreateHeading(Lang.T(Resources.Strings.CPp(), Resources.Strings.CPQ())));
+            StackPanel colorPanel = new StackPanel();
+            colorPanel.Children.Add(CreateHeading(Lang.T(Resources.Strings.CPp(), Resources.Strings.CPQ())));
             CheckBox checkBox = new CheckBox();
             checkBox.Content = Lang.T(Resources.Strings.CPq(), Resources.Strings.CPR());
             checkBox.IsChecked = isFlagChecked;
@@ -180,52 +179,52 @@ namespace App.Geometry
             checkBox.ToolTip = Lang.T(Resources.Strings.CPr(), Resources.Strings.CPS());
             actions.Box = checkBox;
             actions.Box.Click += actions.OnColorToggle;
-            stackPanel3.Children.Add(actions.Box);
-            stackPanel3.Children.Add(CreateCaption(Lang.T(Resources.Strings.CPs(), Resources.Strings.CPT())));
-            StackPanel stackPanel4;
-            (stackPanel4 = new StackPanel
+            colorPanel.Children.Add(actions.Box);
+            colorPanel.Children.Add(CreateCaption(Lang.T(Resources.Strings.CPs(), Resources.Strings.CPT())));
+            StackPanel colorButtons = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0.0, 10.0, 0.0, 0.0)
-            }).Children.Add(CreateButton(Lang.T(Resources.Strings.CPn(), Resources.Strings.CPO()), actions.ResetFilters, false, null));
-            stackPanel4.Children.Add(CreateButton(Lang.T(Resources.Strings.CPo(), Resources.Strings.CPP()), actions.ApplyCheckedColors, false, null));
-            stackPanel3.Children.Add(stackPanel4);
-            Border border3 = CreateCard(stackPanel3);
-            Grid.SetRow(border3, 1);
-            grid.Children.Add(border3);
+            };
+            colorButtons.Children.Add(CreateButton(Lang.T(Resources.Strings.CPn(), Resources.Strings.CPO()), actions.ResetFilters, false, null));
+            colorButtons.Children.Add(CreateButton(Lang.T(Resources.Strings.CPo(), Resources.Strings.CPP()), actions.ApplyCheckedColors, false, null));
+            colorPanel.Children.Add(colorButtons);
+            Border colorCard = CreateCard(colorPanel);
+            Grid.SetRow(colorCard, 1);
+            grid.Children.Add(colorCard);
             groupPanel = new StackPanel();
-            ScrollViewer scrollViewer = WrapInScrollViewer(groupPanel);
-            scrollViewer.MaxHeight = 360.0;
-            Grid.SetRow(scrollViewer, 2);
-            grid.Children.Add(scrollViewer);
-            StackPanel stackPanel5 = new StackPanel();
-            stackPanel5.Children.Add(CreateHeading(Lang.T(Resources.Strings.CPt(), Resources.Strings.CPU())));
+            ScrollViewer groupScroll = WrapInScrollViewer(groupPanel);
+            groupScroll.MaxHeight = 360.0;
+            Grid.SetRow(groupScroll, 2);
+            grid.Children.Add(groupScroll);
+            StackPanel reloadPanel = new StackPanel();
+            reloadPanel.Children.Add(CreateHeading(Lang.T(Resources.Strings.CPt(), Resources.Strings.CPU())));
             TextBlock textBlock = CreateCaption(Lang.T(Resources.Strings.CPu(), Resources.Strings.CPV()));
             textBlock.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
-            stackPanel5.Children.Add(textBlock);
-            StackPanel stackPanel6;
-            (stackPanel6 = new StackPanel
+            reloadPanel.Children.Add(textBlock);
+            StackPanel reloadButtons = new StackPanel
             {
                 Orientation = Orientation.Horizontal
-            }).Children.Add(CreateButton(Lang.T(Resources.Strings.CPv(), Resources.Strings.CPW()), ReloadFromRevit, true, null));
-            stackPanel6.Children.Add(CreateButton(Lang.T(Resources.Strings.CPw(), Resources.Strings.CPX()), actions.CheckAllRows, false, null));
-            stackPanel5.Children.Add(stackPanel6);
-            Border border4 = CreateCard(stackPanel5);
-            border4.Margin = new Thickness(0.0, 8.0, 0.0, 8.0);
+            };
+            reloadButtons.Children.Add(CreateButton(Lang.T(Resources.Strings.CPv(), Resources.Strings.CPW()), ReloadFromRevit, true, null));
+            reloadButtons.Children.Add(CreateButton(Lang.T(Resources.Strings.CPw(), Resources.Strings.CPX()), actions.CheckAllRows, false, null));
+            reloadPanel.Children.Add(reloadButtons);
+            Border reloadCard = CreateCard(reloadPanel);
+            reloadCard.Margin = new Thickness(0.0, 8.0, 0.0, 8.0);
             // Rows 3 and 4 get their positions set in any case, but they are added to the grid
             // only when Revit is present. Without Revit those rows stay empty.
-            Grid.SetRow(border4, 3);
+            Grid.SetRow(reloadCard, 3);
             if (SceneManager.HasRevit)
             {
-                grid.Children.Add(border4);
+                grid.Children.Add(reloadCard);
             }
             extraPanel = new StackPanel();
-            ScrollViewer scrollViewer2 = WrapInScrollViewer(extraPanel);
-            scrollViewer2.MaxHeight = 300.0;
-            Grid.SetRow(scrollViewer2, 4);
+            ScrollViewer extraScroll = WrapInScrollViewer(extraPanel);
+            extraScroll.MaxHeight = 300.0;
+            Grid.SetRow(extraScroll, 4);
             if (SceneManager.HasRevit)
             {
-                grid.Children.Add(scrollViewer2);
+                grid.Children.Add(extraScroll);
             }
             return new ScrollViewer
             {
@@ -251,11 +250,11 @@ namespace App.Geometry
 
         private void RefreshRowColors()
         {
-            foreach (GroupRow item in groupRows)
+            foreach (GroupRow row in groupRows)
             {
                 // Rows whose key is in collapsedNames get selectedColor, so this must run after
                 // collapsedNames changes.
-                item.RowGrid.Background = (collapsedNames.Contains(item.Key) ? ToBrush(selectedColor) : ToBrush(cardBackground));
+                row.RowGrid.Background = (collapsedNames.Contains(row.Key) ? ToBrush(selectedColor) : ToBrush(cardBackground));
             }
         }
 
@@ -290,18 +289,18 @@ namespace App.Geometry
             {
                 // Item 0 is the "all levels" entry added by RefreshLevelList, so level k sits at
                 // combo index k + 1. A negative result clears the height band.
-                int num = modeCombo.SelectedIndex - 1;
-                if (num < 0)
+                int levelIndex = modeCombo.SelectedIndex - 1;
+                if (levelIndex < 0)
                 {
                     sceneHost.SetBoxHeightRange(null, null);
                     return;
                 }
-                double value = scene.Statistics[num].Value;
+                double elevation = scene.Statistics[levelIndex].Value;
                 // The band runs from 0.1 below this level to 0.1 above the next one. Example:
                 // levels at 0 and 3 give -0.1 to 3.1 for the first. The top level reaches the
                 // model's MaxZ, or at least 10 above its own elevation.
-                double top = ((num + 1 < scene.Statistics.Count) ? (scene.Statistics[num + 1].Value + 0.1) : Math.Max(scene.MaxZ, value + 10.0));
-                sceneHost.SetBoxHeightRange(value - 0.1, top);
+                double top = ((levelIndex + 1 < scene.Statistics.Count) ? (scene.Statistics[levelIndex + 1].Value + 0.1) : Math.Max(scene.MaxZ, elevation + 10.0));
+                sceneHost.SetBoxHeightRange(elevation - 0.1, top);
             }
         }
 
@@ -317,13 +316,13 @@ namespace App.Geometry
             footerPanel.Children.Clear();
             // Maps each group id from GetGroupId to the element indexes in Bounds that carry it. A
             // source with no entry has no geometry.
-            Dictionary<int, List<int>> dictionary = Enumerable.Range(0, updater.Scene.Bounds.Count).GroupBy(updater.GetGroupId).ToDictionary((IGrouping<int, int> g) => g.Key, (IGrouping<int, int> g) => g.ToList());
+            Dictionary<int, List<int>> rowsByGroup = Enumerable.Range(0, updater.Scene.Bounds.Count).GroupBy(updater.GetGroupId).ToDictionary((IGrouping<int, int> g) => g.Key, (IGrouping<int, int> g) => g.ToList());
             if (countText != null)
             {
-                int num = updater.Scene.Sources.Count((PartInfo part) => part.IsHidden);
-                int num2 = updater.Scene.Sources.Count((PartInfo part) => part.IsSelected);
+                int hiddenCount = updater.Scene.Sources.Count((PartInfo part) => part.IsHidden);
+                int selectedCount = updater.Scene.Sources.Count((PartInfo part) => part.IsSelected);
                 // In Revit mode the count shows hidden sources. Otherwise it shows selected ones.
-                countText.Text = (SceneManager.HasRevit ? Lang.T(Resources.Strings.CpA() + num + Resources.Strings.Tb(), Resources.Strings.Cpa() + num + Resources.Strings.aHg()) : Lang.T(Resources.Strings.CPy() + num2 + Resources.Strings.Tb(), Resources.Strings.CPZ() + num2 + Resources.Strings.CPz()));
+                countText.Text = (SceneManager.HasRevit ? Lang.T(Resources.Strings.CpA() + hiddenCount + Resources.Strings.Tb(), Resources.Strings.Cpa() + hiddenCount + Resources.Strings.aHg()) : Lang.T(Resources.Strings.CPy() + selectedCount + Resources.Strings.Tb(), Resources.Strings.CPZ() + selectedCount + Resources.Strings.CPz()));
             }
             updater.Boxes = new List<CheckBox>();
             updater.RowGroups = new List<List<int>>();
@@ -334,7 +333,7 @@ namespace App.Geometry
                 PartInfo node = toggle.Owner.Scene.Sources[i];
                 // Sources without geometry get a plain text line instead of a check box. Because
                 // of this, Boxes and RowGroups are not indexed by source.
-                if (!dictionary.TryGetValue(i, out toggle.Rows))
+                if (!rowsByGroup.TryGetValue(i, out toggle.Rows))
                 {
                     TextBlock emptyText = new TextBlock
                     {
@@ -351,19 +350,18 @@ namespace App.Geometry
                     footerPanel.Children.Add(emptyText);
                     continue;
                 }
-                SubgroupToggle toggle2 = toggle;
-                CheckBox val;
-                (val = new CheckBox()).IsChecked = !toggle.Rows.All(sceneHost.IsHidden);
-                val.Foreground = ToBrush(textColor);
-                val.FontSize = 12.0;
-                val.Margin = new Thickness(0.0, 2.0, 0.0, 2.0);
-                val.VerticalAlignment = VerticalAlignment.Center;
-                toggle2.Box = val;
-                TextBlock textBlock;
-                (textBlock = new TextBlock
+                CheckBox box = new CheckBox();
+                box.IsChecked = !toggle.Rows.All(sceneHost.IsHidden);
+                box.Foreground = ToBrush(textColor);
+                box.FontSize = 12.0;
+                box.Margin = new Thickness(0.0, 2.0, 0.0, 2.0);
+                box.VerticalAlignment = VerticalAlignment.Center;
+                toggle.Box = box;
+                TextBlock textBlock = new TextBlock
                 {
                     Text = ((node.IsHidden ? Resources.Strings.bDc() : (node.IsSelected ? Resources.Strings.CpB() : Resources.Strings.aau())) + node.Title + Resources.Strings.gT())
-                }).Inlines.Add(new Run(toggle.Rows.Count.ToString(Resources.Strings.zJ()))
+                };
+                textBlock.Inlines.Add(new Run(toggle.Rows.Count.ToString(Resources.Strings.zJ()))
                 {
                     Foreground = ToBrush(detailForeground),
                     FontSize = 11.0
@@ -375,7 +373,7 @@ namespace App.Geometry
                 toggle.Owner.Boxes.Add(toggle.Box);
                 toggle.Owner.RowGroups.Add(toggle.Rows);
                 toggle.Key = GetNodeLabel(node);
-                bool hasColor = colorByKey.TryGetValue(toggle.Key, out var value);
+                bool hasColor = colorByKey.TryGetValue(toggle.Key, out var color);
                 toggle.Border = new Border
                 {
                     Width = 14.0,
@@ -384,86 +382,86 @@ namespace App.Geometry
                     BorderBrush = ToBrush(detailForeground),
                     BorderThickness = new Thickness(1.0),
                     Cursor = Cursors.Hand,
-                    Background = (hasColor ? ToBrush(value) : Brushes.Transparent),
+                    Background = (hasColor ? ToBrush(color) : Brushes.Transparent),
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(0.0, 0.0, 6.0, 0.0),
                     ToolTip = Lang.T(Resources.Strings.Cpc(), Resources.Strings.CpD())
                 };
                 toggle.Border.MouseLeftButtonUp += toggle.OnBorderClick;
-                StackPanel stackPanel;
-                (stackPanel = new StackPanel
+                StackPanel rowPanel = new StackPanel
                 {
                     Orientation = Orientation.Horizontal
-                }).Children.Add(toggle.Border);
-                stackPanel.Children.Add(toggle.Box);
-                footerPanel.Children.Add(stackPanel);
+                };
+                rowPanel.Children.Add(toggle.Border);
+                rowPanel.Children.Add(toggle.Box);
+                footerPanel.Children.Add(rowPanel);
             }
             AttachRangeSelection(Resources.Strings.Cpd(), updater.Boxes, updater.SetRowsChecked);
         }
 
         private static List<Color> GeneratePalette(int count)
         {
-            List<Color> list = new List<Color>();
-            double num = new Random().NextDouble();
+            List<Color> palette = new List<Color>();
+            double hue = new Random().NextDouble();
             for (int i = 0; i < count; i++)
             {
                 // Steps the hue by the golden-ratio fraction, so consecutive colours land far
                 // apart on the wheel. The start hue is random, so each call gives a different
                 // palette. A count of zero or less returns an empty list.
-                num = (num + 0.618033988749895) % 1.0;
-                double num2 = ((i % 2 == 0) ? 0.65 : 0.5);
-                double num3 = ((i % 3 == 0) ? 0.95 : 0.82);
-                // HSV to RGB: num is the hue, num2 the saturation (0.65 on even i, 0.5 on odd i),
-                // and num3 the value (0.95 when i is a multiple of 3, else 0.82). num5 is the
-                // sextant and num6 the fraction within it. Example: hue 0.25, s 0.65, v 0.95 gives
+                hue = (hue + 0.618033988749895) % 1.0;
+                double saturation = ((i % 2 == 0) ? 0.65 : 0.5);
+                double value = ((i % 3 == 0) ? 0.95 : 0.82);
+                // HSV to RGB: hue, saturation (0.65 on even i, 0.5 on odd i) and value (0.95
+                // when i is a multiple of 3, else 0.82). sextant is the sixth of the wheel and
+                // fraction the position within it. Example: hue 0.25, s 0.65, v 0.95 gives
                 // sextant 1 and f 0.5, so RGB is (0.641, 0.95, 0.3325), which is (163, 242, 84).
-                double num4 = num * 6.0;
-                int num5 = (int)Math.Floor(num4) % 6;
-                double num6 = num4 - Math.Floor(num4);
-                double num7 = num3 * (1.0 - num2);
-                double num8 = num3 * (1.0 - num2 * num6);
-                double num9 = num3 * (1.0 - num2 * (1.0 - num6));
-                double num10;
-                double num11;
-                double num12;
-                switch (num5)
+                double scaledHue = hue * 6.0;
+                int sextant = (int)Math.Floor(scaledHue) % 6;
+                double fraction = scaledHue - Math.Floor(scaledHue);
+                double p = value * (1.0 - saturation);
+                double q = value * (1.0 - saturation * fraction);
+                double t = value * (1.0 - saturation * (1.0 - fraction));
+                double red;
+                double green;
+                double blue;
+                switch (sextant)
                 {
                     case 0:
-                        num10 = num3;
-                        num11 = num9;
-                        num12 = num7;
+                        red = value;
+                        green = t;
+                        blue = p;
                         break;
                     case 1:
-                        num10 = num8;
-                        num11 = num3;
-                        num12 = num7;
+                        red = q;
+                        green = value;
+                        blue = p;
                         break;
                     case 2:
-                        num10 = num7;
-                        num11 = num3;
-                        num12 = num9;
+                        red = p;
+                        green = value;
+                        blue = t;
                         break;
                     case 3:
-                        num10 = num7;
-                        num11 = num8;
-                        num12 = num3;
+                        red = p;
+                        green = q;
+                        blue = value;
                         break;
                     case 4:
-                        num10 = num9;
-                        num11 = num7;
-                        num12 = num3;
+                        red = t;
+                        green = p;
+                        blue = value;
                         break;
                     default:
-                        num10 = num3;
-                        num11 = num7;
-                        num12 = num8;
+                        red = value;
+                        green = p;
+                        blue = q;
                         break;
                 }
                 // Every component is at most 0.95, so the byte cast truncates to 242 at most and
                 // never wraps.
-                list.Add(Color.FromRgb((byte)(num10 * 255.0), (byte)(num11 * 255.0), (byte)(num12 * 255.0)));
+                palette.Add(Color.FromRgb((byte)(red * 255.0), (byte)(green * 255.0), (byte)(blue * 255.0)));
             }
-            return list;
+            return palette;
         }
 
         private void ShowColorMenu(string key, Border target)
@@ -477,8 +475,7 @@ namespace App.Geometry
             {
                 Width = 182.0
             };
-            string[] array = fieldNames;
-            foreach (string hex in array)
+            foreach (string hex in fieldNames)
             {
                 ColorPickHandler pick = new ColorPickHandler();
                 pick.Owner = reset;
@@ -501,10 +498,10 @@ namespace App.Geometry
                 Header = wrapPanel,
                 StaysOpenOnClick = true
             });
-            MenuItem menuItem;
-            (menuItem = new MenuItem()).Header = Lang.T(Resources.Strings.CPn(), Resources.Strings.CPO());
-            menuItem.Click += reset.OnClearColor;
-            reset.Menu.Items.Add(menuItem);
+            MenuItem clearItem = new MenuItem();
+            clearItem.Header = Lang.T(Resources.Strings.CPn(), Resources.Strings.CPO());
+            clearItem.Click += reset.OnClearColor;
+            reset.Menu.Items.Add(clearItem);
             // Opens the menu at the colour square that was clicked.
             reset.Menu.PlacementTarget = reset.Border;
             reset.Menu.IsOpen = true;
@@ -512,20 +509,20 @@ namespace App.Geometry
 
         private void SyncCheckStates()
         {
-            foreach (GroupRow item in groupRows)
+            foreach (GroupRow row in groupRows)
             {
                 // A row with no members also gets All() == true and therefore shows unchecked.
-                item.RowCheck.IsChecked = !item.MemberIndexes.All(sceneHost.IsHidden);
+                row.RowCheck.IsChecked = !row.MemberIndexes.All(sceneHost.IsHidden);
             }
-            foreach (EntryState item2 in entries)
+            foreach (EntryState entry in entries)
             {
-                if (item2.Toggle != null && item2.Indexes.Count > 0)
+                if (entry.Toggle != null && entry.Indexes.Count > 0)
                 {
                     // Indexes must be non-empty here, because All() is true on an empty set
                     // and would mark the entry suppressed. Entries without elements keep their
                     // current state.
-                    item2.IsSuppressed = item2.Indexes.All(sceneHost.IsHidden);
-                    item2.Toggle.IsChecked = !item2.IsSuppressed;
+                    entry.IsSuppressed = entry.Indexes.All(sceneHost.IsHidden);
+                    entry.Toggle.IsChecked = !entry.IsSuppressed;
                 }
             }
         }
@@ -534,8 +531,7 @@ namespace App.Geometry
         {
             ScrollForwarder forwarder = new ScrollForwarder();
             forwarder.View = this;
-            ScrollForwarder forwarder2 = forwarder;
-            forwarder2.Viewer = new ScrollViewer
+            forwarder.Viewer = new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 Content = content
@@ -550,38 +546,38 @@ namespace App.Geometry
 
         private void AlignScrollbarGutter()
         {
-            foreach (KeyValuePair<ScrollViewer, FrameworkElement> item in scrollPairs)
+            foreach (KeyValuePair<ScrollViewer, FrameworkElement> pair in scrollPairs)
             {
                 // Takes the scroll bar width from any viewer that currently shows one. The 1.0
                 // margin ignores rounding noise. If none shows a bar, scrollBarWidth keeps its
                 // earlier value.
-                if (item.Key.ComputedVerticalScrollBarVisibility == Visibility.Visible && item.Key.ActualWidth > item.Key.ViewportWidth + 1.0)
+                if (pair.Key.ComputedVerticalScrollBarVisibility == Visibility.Visible && pair.Key.ActualWidth > pair.Key.ViewportWidth + 1.0)
                 {
-                    scrollBarWidth = item.Key.ActualWidth - item.Key.ViewportWidth;
+                    scrollBarWidth = pair.Key.ActualWidth - pair.Key.ViewportWidth;
                 }
             }
-            foreach (KeyValuePair<ScrollViewer, FrameworkElement> item2 in scrollPairs)
+            foreach (KeyValuePair<ScrollViewer, FrameworkElement> pair in scrollPairs)
             {
                 // Viewers without a visible bar pad their content by the bar width, so columns
                 // line up with viewers that have one.
-                Thickness margin = new Thickness(0.0, 0.0, (item2.Key.ComputedVerticalScrollBarVisibility == Visibility.Visible) ? 0.0 : scrollBarWidth, 0.0);
-                if (item2.Value.Margin != margin)
+                Thickness margin = new Thickness(0.0, 0.0, (pair.Key.ComputedVerticalScrollBarVisibility == Visibility.Visible) ? 0.0 : scrollBarWidth, 0.0);
+                if (pair.Value.Margin != margin)
                 {
-                    item2.Value.Margin = margin;
+                    pair.Value.Margin = margin;
                 }
             }
         }
 
         private void MoveSection(EntryState entry, int offset)
         {
-            int num = entries.IndexOf(entry);
-            int num2 = num + offset;
+            int index = entries.IndexOf(entry);
+            int target = index + offset;
             // Does nothing when the entry is not in the list or the target position is out of
             // range. Otherwise it swaps with the neighbour at offset.
-            if (num >= 0 && num2 >= 0 && num2 < entries.Count)
+            if (index >= 0 && target >= 0 && target < entries.Count)
             {
-                entries[num] = entries[num2];
-                entries[num2] = entry;
+                entries[index] = entries[target];
+                entries[target] = entry;
                 ApplyFilterVisibility();
                 RebuildSlotRows();
                 // Runs after ApplyFilterVisibility, so the boxes read the hidden state it leaves.
