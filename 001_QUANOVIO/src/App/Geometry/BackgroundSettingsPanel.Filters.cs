@@ -115,19 +115,17 @@ internal sealed partial class BackgroundSettingsPanel
 			};
 			if (sharedNow.Contains(item.Id))
 			{
-				InlineCollection inlines = textBlock.Inlines;
-				Run run = new Run(Lang.T(Strings.CpI(), Strings.Cpi()));
-				run.Foreground = ToBrush(accentColor);
-				run.FontSize = 11.0;
-				inlines.Add(run);
+				Run sharedRun = new Run(Lang.T(Strings.CpI(), Strings.Cpi()));
+				sharedRun.Foreground = ToBrush(accentColor);
+				sharedRun.FontSize = 11.0;
+				textBlock.Inlines.Add(sharedRun);
 			}
 			if (!string.IsNullOrEmpty(item.Description))
 			{
-				InlineCollection inlines2 = textBlock.Inlines;
-				Run obj2 = new Run(Strings.aPn() + item.Description);
-				obj2.Foreground = ToBrush(detailForeground);
-				obj2.FontSize = 11.0;
-				inlines2.Add(obj2);
+				Run descriptionRun = new Run(Strings.aPn() + item.Description);
+				descriptionRun.Foreground = ToBrush(detailForeground);
+				descriptionRun.FontSize = 11.0;
+				textBlock.Inlines.Add(descriptionRun);
 			}
 			handler.CheckBox = new CheckBox
 			{
@@ -171,11 +169,11 @@ internal sealed partial class BackgroundSettingsPanel
 		dockPanel.Children.Add(selectAllButton);
 		dockPanel.Children.Add(clearButton);
 		Border cancelButton = CreateButton(Lang.T(Strings.BR(), Strings.Br()), filter.CloseWindow, false, null);
-		Border border2 = CreateButton(Lang.T(Strings.Blk(), Strings.BlL()), filter.Confirm, true, null);
-		border2.Margin = new Thickness(0.0);
-		DockPanel.SetDock(border2, Dock.Right);
+		Border confirmButton = CreateButton(Lang.T(Strings.Blk(), Strings.BlL()), filter.Confirm, true, null);
+		confirmButton.Margin = new Thickness(0.0);
+		DockPanel.SetDock(confirmButton, Dock.Right);
 		DockPanel.SetDock(cancelButton, Dock.Right);
-		dockPanel.Children.Add(border2);
+		dockPanel.Children.Add(confirmButton);
 		dockPanel.Children.Add(cancelButton);
 		Grid.SetRow(dockPanel, 3);
 		grid.Children.Add(dockPanel);
@@ -191,27 +189,27 @@ internal sealed partial class BackgroundSettingsPanel
 	/// </summary>
 	private void RemoveFilters(List<ItemRecord> items, bool replace)
 	{
-		List<long> list = new List<long>();
+		List<long> changedIds = new List<long>();
 		foreach (ItemRecord item in items)
 		{
-			EntryState val = FindEntry(item);
-			if (val == null)
+			EntryState existing = FindEntry(item);
+			if (existing == null)
 			{
 				entries.Add(new EntryState
 				{
 					ElementId = item.Id,
 					Name = item.Name
 				});
-				list.Add(item.Id);
+				changedIds.Add(item.Id);
 			}
 			else if (replace)
 			{
-				val.ElementId = item.Id;
-				val.Name = item.Name;
-				list.Add(item.Id);
+				existing.ElementId = item.Id;
+				existing.Name = item.Name;
+				changedIds.Add(item.Id);
 			}
 		}
-		ApplyFilterChanges(list);
+		ApplyFilterChanges(changedIds);
 	}
 
 	/// <summary>
@@ -251,25 +249,25 @@ internal sealed partial class BackgroundSettingsPanel
 			TextWrapping = TextWrapping.Wrap,
 			Margin = new Thickness(0.0, 0.0, 0.0, 16.0)
 		});
-		StackPanel stackPanel2 = new StackPanel
+		StackPanel buttonRow = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
 			HorizontalAlignment = HorizontalAlignment.Right
 		};
-		for (int num = 0; num < buttons.Length; num++)
+		for (int i = 0; i < buttons.Length; i++)
 		{
 			CloseWindowAction action = new CloseWindowAction();
 			action.Closer = dialog;
-			action.Result = num;
-			Border border = CreateButton(buttons[num], action.Execute, num == 0, null);
+			action.Result = i;
+			Border border = CreateButton(buttons[i], action.Execute, i == 0, null);
 			// The last button has no margin, so the row ends flush with the panel edge.
-			if (num == buttons.Length - 1)
+			if (i == buttons.Length - 1)
 			{
 				border.Margin = new Thickness(0.0);
 			}
-			stackPanel2.Children.Add(border);
+			buttonRow.Children.Add(border);
 		}
-		stackPanel.Children.Add(stackPanel2);
+		stackPanel.Children.Add(buttonRow);
 		dialog.Dialog.Content = stackPanel;
 		dialog.Dialog.PreviewKeyDown += dialog.OnKeyDown;
 		dialog.Dialog.ShowDialog();
@@ -301,19 +299,18 @@ internal sealed partial class BackgroundSettingsPanel
 	/// </summary>
 	private static string GetElementKey(MeshModel scene, int index)
 	{
-		PartBounds obj = scene.Bounds[index];
-		PartInfo obj2 = scene.Sources[obj.PartIndex];
-		string text;
-		if (obj2.IsHidden)
+		PartBounds bounds = scene.Bounds[index];
+		PartInfo source = scene.Sources[bounds.PartIndex];
+		string sourceKey;
+		if (source.IsHidden)
 		{
-			text = Strings.abX();
+			sourceKey = Strings.abX();
 		}
 		else
 		{
-			string text2 = (obj2.Path ?? obj2.Title);
-			text = text2;
+			sourceKey = (source.Path ?? source.Title);
 		}
-		return text + Strings.cE() + obj.FirstKey;
+		return sourceKey + Strings.cE() + bounds.FirstKey;
 	}
 
 	/// <summary>
@@ -346,23 +343,18 @@ internal sealed partial class BackgroundSettingsPanel
 		{
 			return;
 		}
-		foreach (int item in indices)
+		foreach (int index in indices)
 		{
-			string key = GetElementKey(scene, item);
-			Color value;
+			string key = GetElementKey(scene, index);
 			if (color.HasValue)
 			{
-				Dictionary<string, Color> dictionary = colorOverridesByKey;
-				value = color.Value;
-				dictionary[key] = value;
-				Dictionary<int, Color> dictionary2 = colorOverridesByIndex;
-				value = color.Value;
-				dictionary2[item] = value;
+				colorOverridesByKey[key] = color.Value;
+				colorOverridesByIndex[index] = color.Value;
 			}
 			else
 			{
 				colorOverridesByKey.Remove(key);
-				colorOverridesByIndex.Remove(item);
+				colorOverridesByIndex.Remove(index);
 			}
 		}
 		ApplyColorBuffer();
@@ -391,11 +383,11 @@ internal sealed partial class BackgroundSettingsPanel
 		{
 			Width = 182.0
 		};
-		foreach (string text in fieldNames)
+		foreach (string hex in fieldNames)
 		{
 			ColorPickHandler2 pick = new ColorPickHandler2();
 			pick.Handlers = handlers;
-			pick.Color = ParseColor(text);
+			pick.Color = ParseColor(hex);
 			Border border = new Border
 			{
 				Width = 20.0,
@@ -414,20 +406,20 @@ internal sealed partial class BackgroundSettingsPanel
 			Header = wrapPanel,
 			StaysOpenOnClick = true
 		});
-		MenuItem obj = new MenuItem
+		MenuItem clearSelectedItem = new MenuItem
 		{
 			Header = Lang.T(Strings.CpL(), Strings.Cpl()),
 			IsEnabled = handlers.Rows.Any(colorOverridesByIndex.ContainsKey)
 		};
-		obj.Click += handlers.OnSelectNoneClick;
-		handlers.Menu.Items.Add(obj);
-		MenuItem obj2 = new MenuItem
+		clearSelectedItem.Click += handlers.OnSelectNoneClick;
+		handlers.Menu.Items.Add(clearSelectedItem);
+		MenuItem resetItem = new MenuItem
 		{
 			Header = Lang.T(Strings.CpM(), Strings.Cpm()),
 			IsEnabled = (colorOverridesByKey.Count > 0)
 		};
-		obj2.Click += handlers.OnResetClick;
-		handlers.Menu.Items.Add(obj2);
+		resetItem.Click += handlers.OnResetClick;
+		handlers.Menu.Items.Add(resetItem);
 		handlers.Menu.Placement = PlacementMode.Mouse;
 		handlers.Menu.IsOpen = true;
 	}
@@ -462,30 +454,30 @@ internal sealed partial class BackgroundSettingsPanel
 		filter.ExcludedIndices = new HashSet<int>();
 		// Entries are applied in row order, so a later unsuppressed entry un-hides an index that
 		// an earlier suppressed entry hid.
-		foreach (EntryState item in entries.OrderBy(DelegateCache.Instance.RowIndex))
+		foreach (EntryState entry in entries.OrderBy(DelegateCache.Instance.RowIndex))
 		{
-			foreach (int item2 in item.Indexes)
+			foreach (int index in entry.Indexes)
 			{
 				// Indices beyond the current part count are ignored.
-				if (item2 < filter.Source.Bounds.Count)
+				if (index < filter.Source.Bounds.Count)
 				{
-					if (item.IsSuppressed)
+					if (entry.IsSuppressed)
 					{
-						filter.ExcludedIndices.Add(item2);
+						filter.ExcludedIndices.Add(index);
 					}
 					else
 					{
-						filter.ExcludedIndices.Remove(item2);
+						filter.ExcludedIndices.Remove(index);
 					}
 				}
 			}
 		}
 		// Parts hidden last time and no longer excluded are shown again before the new set is
 		// hidden.
-		List<int> list = lastSelection.Where(filter.IsAvailable).ToList();
-		if (list.Count > 0)
+		List<int> toShow = lastSelection.Where(filter.IsAvailable).ToList();
+		if (toShow.Count > 0)
 		{
-			sceneHost.SetItemsHidden(list, false);
+			sceneHost.SetItemsHidden(toShow, false);
 		}
 		if (filter.ExcludedIndices.Count > 0)
 		{
@@ -513,8 +505,7 @@ internal sealed partial class BackgroundSettingsPanel
 		loader.ExtraIds = entries.Select(DelegateCache.Instance.RowTotal).ToList();
 		// pendingVersion is shared with RefreshFilters, so each enqueued load carries a distinct,
 		// increasing version.
-		int num = ++pendingVersion;
-		loader.Version = num;
+		loader.Version = ++pendingVersion;
 		SetStatus(Lang.T(Strings.CpN(), Strings.Cpn()));
 		SceneManager.Post(loader.Load);
 	}
@@ -530,19 +521,19 @@ internal sealed partial class BackgroundSettingsPanel
 			return;
 		}
 		loader.IndexByName = new Dictionary<string, int>();
-		for (int num = 0; num < loader.Scene.Bounds.Count; num++)
+		for (int i = 0; i < loader.Scene.Bounds.Count; i++)
 		{
-			string key = GetElementKey(loader.Scene, num);
+			string key = GetElementKey(loader.Scene, i);
 			// When keys repeat, the lowest index wins.
 			if (!loader.IndexByName.ContainsKey(key))
 			{
-				loader.IndexByName[key] = num;
+				loader.IndexByName[key] = i;
 			}
 		}
-		foreach (EntryState item in entries)
+		foreach (EntryState entry in entries)
 		{
 			// Tags that have no key in the current scene are dropped from the entry's indices.
-			item.Indexes = item.Tags.Where(loader.IndexByName.ContainsKey).Select(loader.GetIndex).ToList();
+			entry.Indexes = entry.Tags.Where(loader.IndexByName.ContainsKey).Select(loader.GetIndex).ToList();
 		}
 		// The view is updated synchronously before the parameter load is enqueued.
 		ApplyFilterVisibility();
@@ -551,8 +542,7 @@ internal sealed partial class BackgroundSettingsPanel
 		RefreshRows();
 		ApplyColorBuffer();
 		loader.Ids = entries.Select(DelegateCache.Instance.RowLongValue).ToList();
-		int num2 = ++pendingVersion;
-		loader.Version = num2;
+		loader.Version = ++pendingVersion;
 		SceneManager.Post(loader.Load);
 	}
 
@@ -588,38 +578,36 @@ internal sealed partial class BackgroundSettingsPanel
 		{
 			if (SceneManager.HasRevit && FiltersFile != null && File.Exists(FiltersFile))
 			{
-				string[] array = File.ReadAllLines(FiltersFile);
-				foreach (string text in array)
+				foreach (string line in File.ReadAllLines(FiltersFile))
 				{
 					// The fields are id, suppressed flag, weight, colour and name. With a limit of
 					// 5 splits, tabs inside the name survive. Lines with fewer fields or a
 					// non-numeric id are skipped.
-					string[] array2 = text.Split(new char[1] { '\t' }, 5);
-					if (array2.Length >= 5 && long.TryParse(array2[0], out var result))
+					string[] fields = line.Split(new char[1] { '\t' }, 5);
+					if (fields.Length >= 5 && long.TryParse(fields[0], out var id))
 					{
-						EntryState val = new EntryState
+						EntryState entry = new EntryState
 						{
-							ElementId = result,
-							IsSuppressed = (array2[1] == Strings.W()),
-							Name = array2[4]
+							ElementId = id,
+							IsSuppressed = (fields[1] == Strings.W()),
+							Name = fields[4]
 						};
 						// An unparsable weight leaves 0.
-						int.TryParse(array2[2], out var result2);
-						val.OverrideWeight = result2;
-						EntryState val2 = val;
-						if (array2[3].Length != 0)
+						int.TryParse(fields[2], out var weight);
+						entry.OverrideWeight = weight;
+						if (fields[3].Length != 0)
 						{
 							try
 							{
 								// An unparsable colour leaves the override unset instead of
 								// dropping the line.
-								val2.OverrideColor = new Color?(ParseColor(array2[3]));
+								entry.OverrideColor = ParseColor(fields[3]);
 							}
 							catch
 							{
 							}
 						}
-						loader.Items.Add(val2);
+						loader.Items.Add(entry);
 					}
 				}
 			}
