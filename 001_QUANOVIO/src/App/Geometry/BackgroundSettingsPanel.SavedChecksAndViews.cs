@@ -24,15 +24,15 @@ namespace App.Geometry
         private void RebuildRows()
         {
             MeshModel scene = this.sceneHost?.Scene;
-            rowItems = new List<BackgroundSettingsPanel.RowItem>();
+            rowItems = new List<RowItem>();
             if (scene != null)
             {
                 // Counts every check, including filtered ones, so a row's Number is its position
                 // in the full list. Hidden checks leave gaps, for example rows 1, 2 and 5.
-                int num = 0;
+                int number = 0;
                 foreach (CheckPair item in checks)
                 {
-                    num++;
+                    number++;
                     // Exact checks are hidden only when exactCheckBox is explicitly unchecked, and
                     // the rest only when groupCheck is. A missing box or an indeterminate (null)
                     // state keeps the row.
@@ -42,9 +42,9 @@ namespace App.Geometry
                         // each must be below Bounds.Count or the indexer throws.
                         PartBounds first = scene.Bounds[item.StartIndex];
                         PartBounds second = scene.Bounds[item.ItemCount];
-                        rowItems.Add(new BackgroundSettingsPanel.RowItem
+                        rowItems.Add(new RowItem
                         {
-                            Number = num,
+                            Number = number,
                             Kind = GetLocalizedLabel(item.Kind),
                             Percent = ((!item.IsExact) ? item.Tolerance.ToString(Strings.Uc(), CultureInfo.InvariantCulture) : Strings.aaU()),
                             FirstId = first.FirstKey,
@@ -67,8 +67,8 @@ namespace App.Geometry
                 // Counts the exact checks. The summary reports the total, the exact count, the
                 // rest and the rows shown. For example, 10 checks with 3 exact give 7 others, and
                 // the row count can be lower after filtering.
-                int num = checks.Count((CheckPair check) => check.IsExact);
-                descriptionText.Text = ((checks.Count == 0) ? Lang.T(Strings.Cot(), Strings.CoU()) : Lang.T(Strings.am() + checks.Count.ToString(Strings.zJ()) + Strings.Coq() + num.ToString(Strings.zJ()) + Strings.CoR() + (checks.Count - num).ToString(Strings.zJ()) + Strings.Cor() + rowItems.Count.ToString(Strings.zJ()) + Strings.QW(), checks.Count.ToString(Strings.zJ()) + Strings.CoS() + num.ToString(Strings.zJ()) + Strings.Cos() + (checks.Count - num).ToString(Strings.zJ()) + Strings.CoT() + rowItems.Count.ToString(Strings.zJ())));
+                int exactCount = checks.Count((CheckPair check) => check.IsExact);
+                descriptionText.Text = ((checks.Count == 0) ? Lang.T(Strings.Cot(), Strings.CoU()) : Lang.T(Strings.am() + checks.Count.ToString(Strings.zJ()) + Strings.Coq() + exactCount.ToString(Strings.zJ()) + Strings.CoR() + (checks.Count - exactCount).ToString(Strings.zJ()) + Strings.Cor() + rowItems.Count.ToString(Strings.zJ()) + Strings.QW(), checks.Count.ToString(Strings.zJ()) + Strings.CoS() + exactCount.ToString(Strings.zJ()) + Strings.Cos() + (checks.Count - exactCount).ToString(Strings.zJ()) + Strings.CoT() + rowItems.Count.ToString(Strings.zJ())));
             }
         }
 
@@ -78,9 +78,8 @@ namespace App.Geometry
         /// </summary>
         private void SelectCheckedInScene()
         {
-            List<CheckPair> sel = (from row in rowItems select row.Element).ToList<CheckPair>();
-            bool flag = sel.Count == 0;
-            if (flag)
+            List<CheckPair> shown = (from row in rowItems select row.Element).ToList();
+            if (shown.Count == 0)
             {
                 countBlock.Text = Lang.T(Strings.Cou(), Strings.CoV());
             }
@@ -88,11 +87,11 @@ namespace App.Geometry
             {
                 // Each pair adds both of its element indexes. Distinct drops elements shared by
                 // several pairs, so each is selected once.
-                this.sceneHost.SetSelection(sel.SelectMany((CheckPair check) => new int[]
+                this.sceneHost.SetSelection(shown.SelectMany((CheckPair check) => new int[]
                 {
                     check.StartIndex,
                     check.ItemCount
-                }).Distinct<int>(), false);
+                }).Distinct(), false);
                 this.sceneHost.ExecuteSelectionCommand(LetterGroup.AlphaLower);
             }
         }
@@ -104,8 +103,7 @@ namespace App.Geometry
         private void SaveToExcel()
         {
             MeshModel scene = this.sceneHost.Scene;
-            bool flag = scene == null || rowItems.Count == 0;
-            if (flag)
+            if (scene == null || rowItems.Count == 0)
             {
                 countBlock.Text = Lang.T(Strings.bCt(), Strings.aCD());
             }
@@ -120,14 +118,13 @@ namespace App.Geometry
                     DefaultExt = Strings.zu(),
                     FileName = DocKey.SafeName(Path.GetFileNameWithoutExtension(scene.Sources[0].Title ?? Strings.FN())) + Strings.Cov() + DateTime.Now.ToString(Strings.aAZ())
                 };
-                bool? flag2 = saveFileDialog.ShowDialog(this.ownerWindow);
-                if (flag2 == true)
+                if (saveFileDialog.ShowDialog(this.ownerWindow) == true)
                 {
                     DataTable dataTable = new DataTable();
                     // Header order must match the value order in the row array below.
                     // DataTable.Rows.Add matches values to columns by position, and more values
                     // than columns throws.
-                    string[] array = new string[]
+                    string[] headers = new string[]
                     {
                         Strings.X(),
                         Lang.T(Strings.aCk(), Strings.aCL()),
@@ -141,11 +138,11 @@ namespace App.Geometry
                         Lang.T(Strings.aCp(), Strings.aCQ()),
                         Lang.T(Strings.aCq(), Strings.aCR())
                     };
-                    foreach (string columnName in array)
+                    foreach (string columnName in headers)
                     {
                         dataTable.Columns.Add(columnName);
                     }
-                    foreach (BackgroundSettingsPanel.RowItem row in rowItems)
+                    foreach (RowItem row in rowItems)
                     {
                         PartBounds first = scene.Bounds[row.Element.StartIndex];
                         PartBounds second = scene.Bounds[row.Element.ItemCount];
@@ -191,17 +188,11 @@ namespace App.Geometry
         {
             get
             {
-                bool flag = this.cacheFilePath != null;
-                string result;
-                if (flag)
+                if (this.cacheFilePath != null)
                 {
-                    result = Path.Combine(Path.GetDirectoryName(this.cacheFilePath), Path.GetFileName(this.cacheFilePath).Replace(Strings.Clk(), Strings.CoY()));
+                    return Path.Combine(Path.GetDirectoryName(this.cacheFilePath), Path.GetFileName(this.cacheFilePath).Replace(Strings.Clk(), Strings.CoY()));
                 }
-                else
-                {
-                    result = null;
-                }
-                return result;
+                return null;
             }
         }
 
@@ -221,31 +212,28 @@ namespace App.Geometry
         /// </summary>
         private List<KeyValuePair<string, List<string>>> LoadChecks()
         {
-            List<KeyValuePair<string, List<string>>> list = new List<KeyValuePair<string, List<string>>>();
+            List<KeyValuePair<string, List<string>>> groups = new List<KeyValuePair<string, List<string>>>();
             try
             {
-                bool flag = this.ChecksFile == null || !File.Exists(this.ChecksFile);
-                if (flag)
+                if (this.ChecksFile == null || !File.Exists(this.ChecksFile))
                 {
-                    return list;
+                    return groups;
                 }
-                List<string> value = null;
-                foreach (string text in File.ReadAllLines(this.ChecksFile))
+                List<string> groupLines = null;
+                foreach (string line in File.ReadAllLines(this.ChecksFile))
                 {
-                    bool flag2 = text.StartsWith(Strings.X());
-                    if (flag2)
+                    if (line.StartsWith(Strings.X()))
                     {
-                        value = new List<string>();
+                        groupLines = new List<string>();
                         // Substring(1) drops exactly one character, so the header marker is taken
                         // to be one character long.
-                        list.Add(new KeyValuePair<string, List<string>>(text.Substring(1), value));
+                        groups.Add(new KeyValuePair<string, List<string>>(line.Substring(1), groupLines));
                     }
                     else
                     {
-                        bool flag3 = value != null && text.Length > 0;
-                        if (flag3)
+                        if (groupLines != null && line.Length > 0)
                         {
-                            value.Add(text);
+                            groupLines.Add(line);
                         }
                     }
                 }
@@ -253,7 +241,7 @@ namespace App.Geometry
             catch
             {
             }
-            return list;
+            return groups;
         }
 
         /// <summary>
@@ -266,13 +254,13 @@ namespace App.Geometry
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(this.ChecksFile));
-                List<string> list = new List<string>();
-                foreach (KeyValuePair<string, List<string>> keyValuePair in all)
+                List<string> lines = new List<string>();
+                foreach (KeyValuePair<string, List<string>> group in all)
                 {
-                    list.Add(Strings.X() + keyValuePair.Key);
-                    list.AddRange(keyValuePair.Value);
+                    lines.Add(Strings.X() + group.Key);
+                    lines.AddRange(group.Value);
                 }
-                File.WriteAllLines(this.ChecksFile, list.ToArray());
+                File.WriteAllLines(this.ChecksFile, lines.ToArray());
             }
             catch
             {
@@ -285,10 +273,9 @@ namespace App.Geometry
         /// </summary>
         private void SaveCurrentChecks()
         {
-            BackgroundSettingsPanel.ResultFormatter formatter = new BackgroundSettingsPanel.ResultFormatter();
+            ResultFormatter formatter = new ResultFormatter();
             formatter.Scene = this.sceneHost.Scene;
-            bool flag = formatter.Scene == null || checks.Count == 0;
-            if (flag)
+            if (formatter.Scene == null || checks.Count == 0)
             {
                 countBlock.Text = Lang.T(Strings.Coy(), Strings.CoZ());
             }
@@ -297,8 +284,7 @@ namespace App.Geometry
                 // The token used to join the key parts is replaced inside the name, so splitting
                 // the key cannot cut the name apart.
                 formatter.GroupName = (filterTextBox.Text ?? Strings.p()).Trim().Replace(Strings.U(), Strings.gI());
-                bool flag2 = formatter.GroupName.Length == 0;
-                if (flag2)
+                if (formatter.GroupName.Length == 0)
                 {
                     countBlock.Text = Lang.T(Strings.Bpp(), Strings.BpQ());
                 }
@@ -307,16 +293,16 @@ namespace App.Geometry
                     // Invariant culture makes tolerances round-trip through double.Parse with
                     // InvariantCulture when a group is loaded back.
                     formatter.Culture = CultureInfo.InvariantCulture;
-                    List<string> value = (from check in checks
-                        select formatter.FormatMatch(check)).ToList<string>();
-                    List<KeyValuePair<string, List<string>>> list = this.LoadChecks();
+                    List<string> lines = (from check in checks
+                        select formatter.FormatMatch(check)).ToList();
+                    List<KeyValuePair<string, List<string>>> groups = this.LoadChecks();
                     // Key layout: name, timestamp, then check count, joined by the same separator.
                     string key = formatter.GroupName + Strings.U() + DateTime.Now.ToString(Strings.Xn()) + Strings.U() + checks.Count.ToString();
-                    list.RemoveAll(new Predicate<KeyValuePair<string, List<string>>>(formatter.MatchesGroup));
+                    groups.RemoveAll(formatter.MatchesGroup);
                     // The new group goes first, so the saved list shows the most recent entry at
                     // the top.
-                    list.Insert(0, new KeyValuePair<string, List<string>>(key, value));
-                    this.ApplyFilterChanges(list);
+                    groups.Insert(0, new KeyValuePair<string, List<string>>(key, lines));
+                    this.ApplyFilterChanges(groups);
                     filterTextBox.Text = Strings.p();
                     this.RefreshSavedList();
                     countBlock.Text = Lang.T(Strings.CoX() + formatter.GroupName, Strings.Cox() + formatter.GroupName);
@@ -330,15 +316,14 @@ namespace App.Geometry
         /// </summary>
         private void RefreshSavedList()
         {
-            bool flag = this.categoryList == null;
-            if (!flag)
+            if (this.categoryList != null)
             {
                 this.categoryList.Items.Clear();
-                foreach (KeyValuePair<string, List<string>> keyValuePair in this.LoadChecks())
+                foreach (KeyValuePair<string, List<string>> group in this.LoadChecks())
                 {
                     // Keys that split into fewer than three tab-separated parts show only the
                     // name, with no detail text.
-                    string[] array = keyValuePair.Key.Split('\t', StringSplitOptions.None);
+                    string[] parts = group.Key.Split('\t', StringSplitOptions.None);
                     Grid grid = new Grid();
                     grid.ColumnDefinitions.Add(new ColumnDefinition
                     {
@@ -350,13 +335,13 @@ namespace App.Geometry
                     });
                     grid.Children.Add(new TextBlock
                     {
-                        Text = array[0],
+                        Text = parts[0],
                         Foreground = ToBrush(textColor),
                         TextTrimming = TextTrimming.CharacterEllipsis
                     });
                     TextBlock textBlock = new TextBlock
                     {
-                        Text = ((array.Length > 2) ? (array[1] + Strings.gt() + array[2] + Lang.T(Strings.QW(), Strings.p())) : Strings.p()),
+                        Text = ((parts.Length > 2) ? (parts[1] + Strings.gt() + parts[2] + Lang.T(Strings.QW(), Strings.p())) : Strings.p()),
                         Foreground = ToBrush(detailForeground),
                         FontSize = 11.5,
                         Margin = new Thickness(8.0, 0.0, 0.0, 0.0)
@@ -366,7 +351,7 @@ namespace App.Geometry
                     this.categoryList.Items.Add(new ListBoxItem
                     {
                         Content = grid,
-                        Tag = array[0],
+                        Tag = parts[0],
                         Padding = new Thickness(4.0, 3.0, 4.0, 3.0),
                         HorizontalContentAlignment = HorizontalAlignment.Stretch
                     });
@@ -380,21 +365,20 @@ namespace App.Geometry
         /// </summary>
         private void DeleteSelectedChecks()
         {
-            BackgroundSettingsPanel.TagFilter filter = new BackgroundSettingsPanel.TagFilter();
+            TagFilter filter = new TagFilter();
             filter.Tags = (from item in this.categoryList.SelectedItems.OfType<ListBoxItem>()
                 select item.Tag as string into tag
                 where tag != null
-                select tag).ToList<string>();
-            bool flag = filter.Tags.Count == 0;
-            if (flag)
+                select tag).ToList();
+            if (filter.Tags.Count == 0)
             {
                 countBlock.Text = Lang.T(Strings.Coz(), Strings.CPA());
             }
             else
             {
-                List<KeyValuePair<string, List<string>>> list = this.LoadChecks();
-                list.RemoveAll(new Predicate<KeyValuePair<string, List<string>>>(filter.MatchesAnyTag));
-                this.ApplyFilterChanges(list);
+                List<KeyValuePair<string, List<string>>> groups = this.LoadChecks();
+                groups.RemoveAll(filter.MatchesAnyTag);
+                this.ApplyFilterChanges(groups);
                 this.RefreshSavedList();
                 countBlock.Text = Lang.T(Strings.CPa() + string.Join(Strings.Bz(), filter.Tags), Strings.CPB() + string.Join(Strings.Bz(), filter.Tags));
             }
@@ -402,15 +386,14 @@ namespace App.Geometry
 
         private void LoadSavedCheck(string name)
         {
-            BackgroundSettingsPanel.GroupTagFilter filter = new BackgroundSettingsPanel.GroupTagFilter();
+            GroupTagFilter filter = new GroupTagFilter();
             filter.Tag = name;
             // When nothing matches, FirstOrDefault returns a default pair whose Value is null, so
             // the call ends silently.
-            KeyValuePair<string, List<string>> keyValuePair = this.LoadChecks().FirstOrDefault(new Func<KeyValuePair<string, List<string>>, bool>(filter.MatchesTag));
-            bool flag = keyValuePair.Value != null;
-            if (flag)
+            KeyValuePair<string, List<string>> group = this.LoadChecks().FirstOrDefault(filter.MatchesTag);
+            if (group.Value != null)
             {
-                this.ApplySavedLines(keyValuePair.Value, filter.Tag);
+                this.ApplySavedLines(group.Value, filter.Tag);
             }
         }
 
@@ -421,59 +404,53 @@ namespace App.Geometry
         private void ApplySavedLines(List<string> lines, string name)
         {
             MeshModel scene = this.sceneHost.Scene;
-            bool flag = scene == null;
-            if (!flag)
+            if (scene != null)
             {
-                CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-                Dictionary<string, int> dictionary = new Dictionary<string, int>(StringComparer.Ordinal);
+                Dictionary<string, int> indexByKey = new Dictionary<string, int>(StringComparer.Ordinal);
                 for (int i = 0; i < scene.Bounds.Count; i++)
                 {
                     PartBounds bounds = scene.Bounds[i];
-                    string text = BackgroundSettingsPanel.GetNodeLabel(scene.Sources[bounds.PartIndex]) + Strings.gS() + bounds.FirstKey;
-                    bool flag2 = !dictionary.ContainsKey(text);
-                    if (flag2)
+                    string key = GetNodeLabel(scene.Sources[bounds.PartIndex]) + Strings.gS() + bounds.FirstKey;
+                    if (!indexByKey.ContainsKey(key))
                     {
-                        dictionary[text] = i;
+                        indexByKey[key] = i;
                     }
                 }
-                List<CheckPair> list = new List<CheckPair>();
-                int num = 0;
-                foreach (string text2 in lines)
+                List<CheckPair> pairs = new List<CheckPair>();
+                int dropped = 0;
+                foreach (string line in lines)
                 {
                     // Field layout: 0 kind, 1 tolerance, 2–3 first element's label and key, 4–5
                     // second's. Lines with fewer than six fields are skipped without being
                     // counted. The parses below throw on malformed numbers.
-                    string[] array = text2.Split('\t', StringSplitOptions.None);
-                    bool flag3 = array.Length < 6;
-                    if (!flag3)
+                    string[] fields = line.Split('\t', StringSplitOptions.None);
+                    if (fields.Length >= 6)
                     {
-                        int value;
-                        int value2 = 0;
-                        bool flag4 = !dictionary.TryGetValue(array[2] + Strings.gS() + array[3], out value) || !dictionary.TryGetValue(array[4] + Strings.gS() + array[5], out value2);
-                        if (flag4)
+                        int first;
+                        int second;
+                        if (!indexByKey.TryGetValue(fields[2] + Strings.gS() + fields[3], out first) || !indexByKey.TryGetValue(fields[4] + Strings.gS() + fields[5], out second))
                         {
                             // Counts lines whose elements are not in the current scene, so the
                             // message can report how many were dropped.
-                            num++;
+                            dropped++;
                         }
                         else
                         {
-                            list.Add(new CheckPair
+                            pairs.Add(new CheckPair
                             {
-                                StartIndex = value,
-                                ItemCount = value2,
-                                Kind = (GroupKind)int.Parse(array[0]),
-                                Tolerance = double.Parse(array[1], invariantCulture)
+                                StartIndex = first,
+                                ItemCount = second,
+                                Kind = (GroupKind)int.Parse(fields[0]),
+                                Tolerance = double.Parse(fields[1], CultureInfo.InvariantCulture)
                             });
                         }
                     }
                 }
-                this.ApplyFilterChanges(list);
-                TextBlock textBlock = this.countBlock;
-                string text3 = Lang.T(Strings.CPb() + name, Strings.CPC() + name);
+                this.ApplyFilterChanges(pairs);
+                string message = Lang.T(Strings.CPb() + name, Strings.CPC() + name);
                 // The dropped-count suffix is added only when at least one line was dropped.
-                string text4 = (num > 0) ? Lang.T($"{Strings.CPc()}{num}{Strings.CPD()}", $"{Strings.om()}{num}{Strings.CPd()}") : Strings.p();
-                textBlock.Text = text3 + text4;
+                string droppedSuffix = (dropped > 0) ? Lang.T($"{Strings.CPc()}{dropped}{Strings.CPD()}", $"{Strings.om()}{dropped}{Strings.CPd()}") : Strings.p();
+                this.countBlock.Text = message + droppedSuffix;
             }
         }
 
@@ -498,23 +475,23 @@ namespace App.Geometry
             });
             StackPanel stackPanel = new StackPanel();
             stackPanel.Children.Add(this.CreateHeading(Lang.T(Strings.CPE(), Strings.CPe())));
-            Grid grid2 = new Grid();
-            grid2.ColumnDefinitions.Add(new ColumnDefinition
+            Grid inputRow = new Grid();
+            inputRow.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = new GridLength(1.0, GridUnitType.Star)
             });
-            grid2.ColumnDefinitions.Add(new ColumnDefinition
+            inputRow.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = GridLength.Auto
             });
             this.commentBox = this.CreateTextBox(Strings.p(), double.NaN);
             this.commentBox.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
-            grid2.Children.Add(this.commentBox);
-            Border border = this.CreateButton(Lang.T(Strings.CPF(), Strings.CoN()), new Action(this.SavePageFromInput), true, null);
-            border.Margin = default(Thickness);
-            Grid.SetColumn(border, 1);
-            grid2.Children.Add(border);
-            stackPanel.Children.Add(grid2);
+            inputRow.Children.Add(this.commentBox);
+            Border saveButton = this.CreateButton(Lang.T(Strings.CPF(), Strings.CoN()), this.SavePageFromInput, true, null);
+            saveButton.Margin = default(Thickness);
+            Grid.SetColumn(saveButton, 1);
+            inputRow.Children.Add(saveButton);
+            stackPanel.Children.Add(inputRow);
             stackPanel.Children.Add(new Border
             {
                 Height = 6.0
@@ -535,16 +512,16 @@ namespace App.Geometry
             pageList.SelectionChanged += this.OnSceneSelected;
             Grid.SetRow(pageList, 1);
             grid.Children.Add(pageList);
-            StackPanel stackPanel2 = new StackPanel
+            StackPanel buttonRow = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
             };
-            stackPanel2.Children.Add(this.CreateButton(Lang.T(Strings.BM(), Strings.Bm()), new Action(this.CheckAllBoxes), false, null));
-            stackPanel2.Children.Add(this.CreateButton(Lang.T(Strings.Bn(), Strings.BO()), new Action(this.UncheckAllBoxes), false, null));
-            stackPanel2.Children.Add(this.CreateButton(Lang.T(Strings.Zx(), Strings.Cjl()), new Action(this.RemoveCheckedPages), false, Lang.T(Strings.CPg(), Strings.CPH())));
-            Grid.SetRow(stackPanel2, 2);
-            grid.Children.Add(stackPanel2);
+            buttonRow.Children.Add(this.CreateButton(Lang.T(Strings.BM(), Strings.Bm()), this.CheckAllBoxes, false, null));
+            buttonRow.Children.Add(this.CreateButton(Lang.T(Strings.Bn(), Strings.BO()), this.UncheckAllBoxes, false, null));
+            buttonRow.Children.Add(this.CreateButton(Lang.T(Strings.Zx(), Strings.Cjl()), this.RemoveCheckedPages, false, Lang.T(Strings.CPg(), Strings.CPH())));
+            Grid.SetRow(buttonRow, 2);
+            grid.Children.Add(buttonRow);
             return grid;
         }
 
@@ -554,31 +531,28 @@ namespace App.Geometry
         /// </summary>
         private void SavePageFromInput()
         {
-            BackgroundSettingsPanel.KeyMatcher matcher = new BackgroundSettingsPanel.KeyMatcher();
-            bool flag = this.sceneHost.Scene == null;
-            if (!flag)
+            KeyMatcher matcher = new KeyMatcher();
+            if (this.sceneHost.Scene != null)
             {
                 matcher.Key = (commentBox.Text ?? Strings.p()).Trim();
-                bool flag2 = matcher.Key.Length == 0;
-                if (flag2)
+                if (matcher.Key.Length == 0)
                 {
                     matcher.Key = Lang.T(Strings.CPh(), Strings.CPI()) + (cacheEntries.Count + 1).ToString();
                 }
                 matcher.Key = matcher.Key.Replace(Strings.gS(), Strings.aGN());
                 // The camera is shifted by the scene origin before it is stored. UnoffsetRect
                 // reverses the shift.
-                CameraState value = this.OffsetRect(sceneHost.SaveCamera());
-                int num = this.cacheEntries.FindIndex(new Predicate<KeyValuePair<string, CameraState>>(matcher.MatchesKey));
-                bool flag3 = num >= 0;
-                if (flag3)
+                CameraState camera = this.OffsetRect(sceneHost.SaveCamera());
+                int index = this.cacheEntries.FindIndex(matcher.MatchesKey);
+                if (index >= 0)
                 {
                     // A matching key replaces the entry in place, keeping its position in the
                     // list.
-                    cacheEntries[num] = new KeyValuePair<string, CameraState>(matcher.Key, value);
+                    cacheEntries[index] = new KeyValuePair<string, CameraState>(matcher.Key, camera);
                 }
                 else
                 {
-                    cacheEntries.Add(new KeyValuePair<string, CameraState>(matcher.Key, value));
+                    cacheEntries.Add(new KeyValuePair<string, CameraState>(matcher.Key, camera));
                 }
                 commentBox.Text = Strings.p();
                 this.SaveCache();
@@ -591,33 +565,29 @@ namespace App.Geometry
         /// </summary>
         private void RemoveCheckedPages()
         {
-            HashSet<int> hashSet = new HashSet<int>();
+            HashSet<int> toRemove = new HashSet<int>();
             for (int i = 0; i < checkBoxes.Count; i++)
             {
-                bool? @checked = checkBoxes[i].IsChecked;
-                if (@checked.GetValueOrDefault())
+                if (checkBoxes[i].IsChecked == true)
                 {
-                    hashSet.Add(i);
+                    toRemove.Add(i);
                 }
             }
-            bool flag = hashSet.Count == 0;
-            if (flag)
+            if (toRemove.Count == 0)
             {
-                foreach (object obj in pageList.SelectedItems)
+                foreach (object item in pageList.SelectedItems)
                 {
-                    hashSet.Add(pageList.Items.IndexOf(obj));
+                    toRemove.Add(pageList.Items.IndexOf(item));
                 }
             }
-            bool flag2 = hashSet.Count == 0;
-            if (!flag2)
+            if (toRemove.Count != 0)
             {
                 // Goes backwards so each RemoveAt leaves the indexes still to be checked
                 // unchanged. These indexes match cacheEntries because RefreshPageList builds boxes
                 // and items in that order.
                 for (int j = cacheEntries.Count - 1; j >= 0; j--)
                 {
-                    bool flag3 = hashSet.Contains(j);
-                    if (flag3)
+                    if (toRemove.Contains(j))
                     {
                         cacheEntries.RemoveAt(j);
                     }
@@ -638,9 +608,9 @@ namespace App.Geometry
             this.selectedIndex = -1;
             for (int i = 0; i < cacheEntries.Count; i++)
             {
-                BackgroundSettingsPanel.ItemCheckHandler handler = new BackgroundSettingsPanel.ItemCheckHandler();
+                ItemCheckHandler handler = new ItemCheckHandler();
                 handler.View = this;
-                KeyValuePair<string, CameraState> keyValuePair = cacheEntries[i];
+                KeyValuePair<string, CameraState> entry = cacheEntries[i];
                 handler.Index = i;
                 StackPanel stackPanel = new StackPanel
                 {
@@ -654,7 +624,7 @@ namespace App.Geometry
                 stackPanel.Children.Add(handler.Box);
                 stackPanel.Children.Add(new TextBlock
                 {
-                    Text = ((keyValuePair.Value.IsDirty ? Strings.CPJ() : Strings.CPi()) + keyValuePair.Key),
+                    Text = ((entry.Value.IsDirty ? Strings.CPJ() : Strings.CPi()) + entry.Key),
                     VerticalAlignment = VerticalAlignment.Center
                 });
                 this.checkBoxes.Add(handler.Box);
@@ -674,39 +644,37 @@ namespace App.Geometry
         private CameraState OffsetRect(CameraState c)
         {
             MeshModel scene = this.sceneHost.Scene;
-            CameraState m = new CameraState();
-            m.Left = c.Left + scene.OriginX;
-            m.Right = c.Right + scene.OriginY;
-            m.Top = c.Top + scene.OriginZ;
-            m.Bottom = c.Bottom;
-            m.Near = c.Near;
-            m.Far = c.Far + scene.OriginX;
-            m.Scale = c.Scale + scene.OriginY;
-            m.Offset = c.Offset + scene.OriginZ;
-            m.IsDirty = c.IsDirty;
-            CameraState m2 = m;
+            CameraState shifted = new CameraState();
+            shifted.Left = c.Left + scene.OriginX;
+            shifted.Right = c.Right + scene.OriginY;
+            shifted.Top = c.Top + scene.OriginZ;
+            shifted.Bottom = c.Bottom;
+            shifted.Near = c.Near;
+            shifted.Far = c.Far + scene.OriginX;
+            shifted.Scale = c.Scale + scene.OriginY;
+            shifted.Offset = c.Offset + scene.OriginZ;
+            shifted.IsDirty = c.IsDirty;
             for (int i = 0; i < 3; i++)
             {
-                double num;
+                double origin;
                 switch (i)
                 {
                     case 0:
-                        num = scene.OriginX;
+                        origin = scene.OriginX;
                         break;
                     case 1:
-                        num = scene.OriginY;
+                        origin = scene.OriginY;
                         break;
                     default:
-                        num = scene.OriginZ;
+                        origin = scene.OriginZ;
                         break;
                 }
-                double num2 = num;
                 // The sum is taken in double and then narrowed to float, so large origins lose
                 // precision in Position and Direction.
-                m2.Position[i] = (float)((double)c.Position[i] + num2);
-                m2.Direction[i] = (float)((double)c.Direction[i] + num2);
+                shifted.Position[i] = (float)(c.Position[i] + origin);
+                shifted.Direction[i] = (float)(c.Direction[i] + origin);
             }
-            return m2;
+            return shifted;
         }
 
         /// <summary>
@@ -716,37 +684,35 @@ namespace App.Geometry
         private CameraState UnoffsetRect(CameraState p)
         {
             MeshModel scene = this.sceneHost.Scene;
-            CameraState m = new CameraState();
-            m.Left = p.Left - scene.OriginX;
-            m.Right = p.Right - scene.OriginY;
-            m.Top = p.Top - scene.OriginZ;
-            m.Bottom = p.Bottom;
-            m.Near = p.Near;
-            m.Far = p.Far - scene.OriginX;
-            m.Scale = p.Scale - scene.OriginY;
-            m.Offset = p.Offset - scene.OriginZ;
-            m.IsDirty = p.IsDirty;
-            CameraState m2 = m;
+            CameraState shifted = new CameraState();
+            shifted.Left = p.Left - scene.OriginX;
+            shifted.Right = p.Right - scene.OriginY;
+            shifted.Top = p.Top - scene.OriginZ;
+            shifted.Bottom = p.Bottom;
+            shifted.Near = p.Near;
+            shifted.Far = p.Far - scene.OriginX;
+            shifted.Scale = p.Scale - scene.OriginY;
+            shifted.Offset = p.Offset - scene.OriginZ;
+            shifted.IsDirty = p.IsDirty;
             for (int i = 0; i < 3; i++)
             {
-                double num;
+                double origin;
                 switch (i)
                 {
                     case 0:
-                        num = scene.OriginX;
+                        origin = scene.OriginX;
                         break;
                     case 1:
-                        num = scene.OriginY;
+                        origin = scene.OriginY;
                         break;
                     default:
-                        num = scene.OriginZ;
+                        origin = scene.OriginZ;
                         break;
                 }
-                double num2 = num;
-                m2.Position[i] = (float)((double)p.Position[i] - num2);
-                m2.Direction[i] = (float)((double)p.Direction[i] - num2);
+                shifted.Position[i] = (float)(p.Position[i] - origin);
+                shifted.Direction[i] = (float)(p.Direction[i] - origin);
             }
-            return m2;
+            return shifted;
         }
 
         /// <summary>
@@ -759,39 +725,36 @@ namespace App.Geometry
             this.cacheEntries.Clear();
             try
             {
-                bool flag = this.cacheFilePath == null || !File.Exists(this.cacheFilePath);
-                if (!flag)
+                if (this.cacheFilePath != null && File.Exists(this.cacheFilePath))
                 {
-                    foreach (string text in File.ReadAllLines(this.cacheFilePath))
+                    foreach (string line in File.ReadAllLines(this.cacheFilePath))
                     {
-                        BackgroundSettingsPanel.ValueParser parser = new BackgroundSettingsPanel.ValueParser();
-                        parser.Values = text.Split('|', StringSplitOptions.None);
-                        bool flag2 = parser.Values.Length < 16;
-                        if (!flag2)
+                        ValueParser parser = new ValueParser();
+                        parser.Values = line.Split('|', StringSplitOptions.None);
+                        if (parser.Values.Length >= 16)
                         {
                             // The culture is set before ParseAt is bound and called, so every
                             // number on the line is read with it.
                             parser.Culture = CultureInfo.InvariantCulture;
-                            Func<int, double> func = new Func<int, double>(parser.ParseAt);
-                            CameraState m = new CameraState();
+                            Func<int, double> field = parser.ParseAt;
+                            CameraState camera = new CameraState();
                             // Field layout: 0 name, 1–8 the scalar fields, 9 the dirty flag, 10–12
                             // Position, 13–15 Direction.
-                            m.Left = func(1);
-                            m.Right = func(2);
-                            m.Top = func(3);
-                            m.Bottom = func(4);
-                            m.Near = func(5);
-                            m.Far = func(6);
-                            m.Scale = func(7);
-                            m.Offset = func(8);
-                            m.IsDirty = (parser.Values[9] == Strings.W());
-                            CameraState m2 = m;
+                            camera.Left = field(1);
+                            camera.Right = field(2);
+                            camera.Top = field(3);
+                            camera.Bottom = field(4);
+                            camera.Near = field(5);
+                            camera.Far = field(6);
+                            camera.Scale = field(7);
+                            camera.Offset = field(8);
+                            camera.IsDirty = (parser.Values[9] == Strings.W());
                             for (int i = 0; i < 3; i++)
                             {
-                                m2.Position[i] = (float)func(10 + i);
-                                m2.Direction[i] = (float)func(13 + i);
+                                camera.Position[i] = (float)field(10 + i);
+                                camera.Direction[i] = (float)field(13 + i);
                             }
-                            this.cacheEntries.Add(new KeyValuePair<string, CameraState>(parser.Values[0], m2));
+                            this.cacheEntries.Add(new KeyValuePair<string, CameraState>(parser.Values[0], camera));
                         }
                     }
                 }
