@@ -25,34 +25,32 @@ namespace RevitBridge
         {
             // Case-insensitive keys, so pairs differing only in case collapse, and the later one
             // wins.
-            Dictionary<string, string> Hidden = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, string> shortcuts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(Resources.Strings.RO()))
                 {
-                    string text = ((registryKey != null) ? (registryKey.GetValue(Resources.Strings.rX()) as string) : null);
-                    bool flag = string.IsNullOrEmpty(text);
-                    if (flag)
+                    string stored = ((registryKey != null) ? (registryKey.GetValue(Resources.Strings.rX()) as string) : null);
+                    if (string.IsNullOrEmpty(stored))
                     {
-                        return Hidden;
+                        return shortcuts;
                     }
                     // Empty pairs from doubled or trailing ';' are dropped.
-                    string[] array = text.Split(new char[]
+                    string[] pairs = stored.Split(new char[]
                     {
-                        ';'
+                        PairSeparator
                     }, StringSplitOptions.RemoveEmptyEntries);
-                    foreach (string text2 in array)
+                    foreach (string pair in pairs)
                     {
-                        string[] array2 = text2.Split(new char[]
+                        string[] fields = pair.Split(new char[]
                         {
-                            '\t'
+                            KeySeparator
                         });
                         // Pairs with a blank side are skipped. Fields after the second are
                         // ignored.
-                        bool flag2 = array2.Length >= 2 && !string.IsNullOrWhiteSpace(array2[0]) && !string.IsNullOrWhiteSpace(array2[1]);
-                        if (flag2)
+                        if (fields.Length >= 2 && !string.IsNullOrWhiteSpace(fields[0]) && !string.IsNullOrWhiteSpace(fields[1]))
                         {
-                            Hidden[array2[0].Trim()] = array2[1].Trim();
+                            shortcuts[fields[0].Trim()] = fields[1].Trim();
                         }
                     }
                 }
@@ -61,30 +59,27 @@ namespace RevitBridge
             {
             }
             // A read failure returns whatever pairs were parsed before it, or an empty map.
-            return Hidden;
+            return shortcuts;
         }
         /// <summary>
         /// Replaces the whole stored value. A null or all-blank map stores an empty value rather
         /// than deleting it. Keys and shortcuts must not contain ';' or a tab, or they split
         /// differently when reloaded.
         /// </summary>
-        public static void SaveShortcuts(Dictionary<string, string> Hidden)
+        public static void SaveShortcuts(Dictionary<string, string> shortcuts)
         {
-            string text = string.Empty;
-            bool flag = Hidden != null;
-            if (flag)
+            string stored = string.Empty;
+            if (shortcuts != null)
             {
-                foreach (KeyValuePair<string, string> keyValuePair in Hidden)
+                foreach (KeyValuePair<string, string> keyValuePair in shortcuts)
                 {
-                    bool flag2 = !string.IsNullOrWhiteSpace(keyValuePair.Key) && !string.IsNullOrWhiteSpace(keyValuePair.Value);
-                    if (flag2)
+                    if (!string.IsNullOrWhiteSpace(keyValuePair.Key) && !string.IsNullOrWhiteSpace(keyValuePair.Value))
                     {
-                        bool flag3 = text.Length > 0;
-                        if (flag3)
+                        if (stored.Length > 0)
                         {
-                            text += ';';
+                            stored += PairSeparator;
                         }
-                        text = text + keyValuePair.Key.Trim() + '\t' + keyValuePair.Value.Trim();
+                        stored = stored + keyValuePair.Key.Trim() + KeySeparator + keyValuePair.Value.Trim();
                     }
                 }
             }
@@ -92,10 +87,9 @@ namespace RevitBridge
             {
                 using (RegistryKey registryKey = Registry.CurrentUser.CreateSubKey(Resources.Strings.RO()))
                 {
-                    bool flag4 = registryKey != null;
-                    if (flag4)
+                    if (registryKey != null)
                     {
-                        registryKey.SetValue(Resources.Strings.rX(), text);
+                        registryKey.SetValue(Resources.Strings.rX(), stored);
                     }
                 }
             }
@@ -110,90 +104,81 @@ namespace RevitBridge
         // Normalized shortcut -> command key ('#' separates several shortcuts of one command)
         public static Dictionary<string, string> BuildKeyIndex()
         {
-            Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, string> index = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (KeyValuePair<string, string> keyValuePair in LoadShortcuts())
             {
-                char[] array = new char[]
-                {
-                    '#'
-                };
                 // One command may hold several shortcuts joined by '#'. Each part is indexed
                 // separately, and parts that normalize to an empty key are skipped.
-                string[] array2 = keyValuePair.Value.Split(array);
-                for (int i = 0; i < array2.Length; i++)
+                string[] parts = keyValuePair.Value.Split(new char[]
                 {
-                    string key = NormalizeKey(array2[i]);
-                    bool flag = key.Length != 0;
-                    if (flag)
+                    '#'
+                });
+                for (int i = 0; i < parts.Length; i++)
+                {
+                    string key = NormalizeKey(parts[i]);
+                    if (key.Length != 0)
                     {
                         // When two commands claim one shortcut, the command enumerated first keeps
                         // it.
-                        bool flag2 = !dictionary.ContainsKey(key);
-                        if (flag2)
+                        if (!index.ContainsKey(key))
                         {
-                            dictionary[key] = keyValuePair.Key;
+                            index[key] = keyValuePair.Key;
                         }
                     }
                 }
             }
-            return dictionary;
+            return index;
         }
-        public static string NormalizeKey(string Key)
+        public static string NormalizeKey(string key)
         {
-            bool flag = string.IsNullOrWhiteSpace(Key);
             string result;
-            if (flag)
+            if (string.IsNullOrWhiteSpace(key))
             {
                 result = Resources.Strings.p();
             }
             else
             {
                 // Uppercased invariantly, so matching ignores case.
-                string text = Key.Trim().Replace(Resources.Strings.gI(), Resources.Strings.p()).ToUpperInvariant();
-                bool flag2 = text.IndexOf('+') < 0;
-                if (flag2)
+                string normalized = key.Trim().Replace(Resources.Strings.gI(), Resources.Strings.p()).ToUpperInvariant();
+                if (normalized.IndexOf('+') < 0)
                 {
-                    result = text;
+                    result = normalized;
                 }
                 else
                 {
-                    bool flag3 = false;
-                    bool flag4 = false;
-                    bool flag5 = false;
+                    bool ctrl = false;
+                    bool shift = false;
+                    bool alt = false;
                     string part = Resources.Strings.p();
-                    string[] array = text.Split(new char[]
+                    string[] tokens = normalized.Split(new char[]
                     {
                         '+'
                     });
                     // Empty parts from "++" are skipped. Of several non-modifier parts only the
                     // last is kept.
-                    foreach (string text2 in array)
+                    foreach (string token in tokens)
                     {
-                        bool flag6 = text2.Length == 0;
-                        if (!flag6)
+                        if (token.Length != 0)
                         {
-                            bool flag7 = text2 == Resources.Strings.rx() || text2 == Resources.Strings.rY();
-                            if (flag7)
+                            if (token == Resources.Strings.rx() || token == Resources.Strings.rY())
                             {
-                                flag3 = true;
+                                ctrl = true;
                             }
                             else
                             {
-                                bool flag8 = text2 == Resources.Strings.ry();
-                                if (flag8)
+                                if (token == Resources.Strings.ry())
                                 {
-                                    flag4 = true;
+                                    shift = true;
                                 }
                                 else
                                 {
-                                    bool flag9 = text2 == Resources.Strings.rZ();
-                                    if (flag9)
+                                    if (token == Resources.Strings.rZ())
                                     {
-                                        flag5 = true;
+                                        alt = true;
                                     }
                                     else
                                     {
-                                        part = text2;
+                                        part = token;
                                     }
                                 }
                             }
@@ -202,18 +187,15 @@ namespace RevitBridge
                     // Modifiers are emitted in a fixed order whatever order they were typed in.
                     // ProcessKeyDown builds chords in this same order, or chords never match.
                     System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
-                    bool flag10 = flag3;
-                    if (flag10)
+                    if (ctrl)
                     {
                         stringBuilder.Append(Resources.Strings.rz());
                     }
-                    bool flag11 = flag4;
-                    if (flag11)
+                    if (shift)
                     {
                         stringBuilder.Append(Resources.Strings.SA());
                     }
-                    bool flag12 = flag5;
-                    if (flag12)
+                    if (alt)
                     {
                         stringBuilder.Append(Resources.Strings.Sa());
                     }
@@ -233,8 +215,7 @@ namespace RevitBridge
                 {
                     // The marker only needs to exist, whatever its value. A read failure falls
                     // through and migration runs.
-                    bool flag = registryKey != null && registryKey.GetValue(Resources.Strings.SB()) != null;
-                    if (flag)
+                    if (registryKey != null && registryKey.GetValue(Resources.Strings.SB()) != null)
                     {
                         return;
                     }
@@ -245,68 +226,60 @@ namespace RevitBridge
             }
             try
             {
-                Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, string> commandKeysById = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (CommandEntry commandEntry in CommandCatalog.All)
                 {
                     string commandId = commandEntry.CommandId;
                     // First entry wins for a duplicate id. Entries whose id cannot be resolved are
                     // skipped.
-                    bool flag = !string.IsNullOrEmpty(commandId) && !dictionary.ContainsKey(commandId);
-                    if (flag)
+                    if (!string.IsNullOrEmpty(commandId) && !commandKeysById.ContainsKey(commandId))
                     {
-                        dictionary[commandId] = commandEntry.Key;
+                        commandKeysById[commandId] = commandEntry.Key;
                     }
                 }
                 // With an empty catalog nothing migrates, but the marker below is still written,
                 // so later starts do not retry.
-                bool flag2 = dictionary.Count == 0;
-                if (!flag2)
+                if (commandKeysById.Count != 0)
                 {
-                    Dictionary<string, string> hidden = LoadShortcuts();
-                    List<string> list = new List<string>();
+                    Dictionary<string, string> shortcuts = LoadShortcuts();
+                    List<string> migratedKinds = new List<string>();
                     foreach (ProfileStore.ProfileEntry entry in ProfileStore.LoadEntries())
                     {
-                        bool flag3 = !string.IsNullOrEmpty(entry.Kind);
-                        if (flag3)
+                        if (!string.IsNullOrEmpty(entry.Kind))
                         {
-                            bool flag4 = ProfileStore.IsEnabled(entry);
-                            string text;
-                            bool flag5 = dictionary.TryGetValue(entry.Kind, out text) || flag4;
-                            if (flag5)
+                            bool enabled = ProfileStore.IsEnabled(entry);
+                            string commandKey;
+                            if (commandKeysById.TryGetValue(entry.Kind, out commandKey) || enabled)
                             {
                                 // An enabled entry with an unknown id is matched by the last
                                 // '%'-separated segment of its kind against catalog labels.
-                                bool flag6 = text == null && flag4;
-                                if (flag6)
+                                if (commandKey == null && enabled)
                                 {
-                                    string[] array = entry.Kind.Split(new char[]
+                                    string[] segments = entry.Kind.Split(new char[]
                                     {
                                         '%'
                                     });
-                                    string fApplyTo = ((array.Length != 0) ? array[array.Length - 1] : null);
-                                    text = FindKeyByLabel(fApplyTo);
+                                    string label = ((segments.Length != 0) ? segments[segments.Length - 1] : null);
+                                    commandKey = FindKeyByLabel(label);
                                 }
                                 // The entry is removed even when no command key was found or it
                                 // had no tags.
-                                list.Add(entry.Kind);
+                                migratedKinds.Add(entry.Kind);
                                 // Shortcuts already in the registry win over profile tags.
-                                bool flag7 = text != null && !string.IsNullOrWhiteSpace(entry.Tags) && !hidden.ContainsKey(text);
-                                if (flag7)
+                                if (commandKey != null && !string.IsNullOrWhiteSpace(entry.Tags) && !shortcuts.ContainsKey(commandKey))
                                 {
-                                    hidden[text] = entry.Tags.Trim();
+                                    shortcuts[commandKey] = entry.Tags.Trim();
                                 }
                             }
                         }
                     }
-                    bool flag8 = hidden.Count > 0;
-                    if (flag8)
+                    if (shortcuts.Count > 0)
                     {
-                        SaveShortcuts(hidden);
+                        SaveShortcuts(shortcuts);
                     }
-                    bool flag9 = list.Count > 0;
-                    if (flag9)
+                    if (migratedKinds.Count > 0)
                     {
-                        ProfileStore.RemoveEntries((IEnumerable<string>)list);
+                        ProfileStore.RemoveEntries(migratedKinds);
                     }
                 }
             }
@@ -315,14 +288,13 @@ namespace RevitBridge
             }
             try
             {
-                using (RegistryKey registryKey2 = Registry.CurrentUser.CreateSubKey(Resources.Strings.RO()))
+                using (RegistryKey registryKey = Registry.CurrentUser.CreateSubKey(Resources.Strings.RO()))
                 {
-                    bool flag10 = registryKey2 != null;
-                    if (flag10)
+                    if (registryKey != null)
                     {
                         // Written after the attempt even when it threw, so migration runs at most
                         // once per user once this write succeeds.
-                        registryKey2.SetValue(Resources.Strings.SB(), 1, RegistryValueKind.DWord);
+                        registryKey.SetValue(Resources.Strings.SB(), 1, RegistryValueKind.DWord);
                     }
                 }
             }
@@ -332,27 +304,25 @@ namespace RevitBridge
         }
 
         // Command key of the catalog entry whose label matches the given text
-        private static string FindKeyByLabel(string fApplyTo)
+        private static string FindKeyByLabel(string label)
         {
-            bool flag = string.IsNullOrWhiteSpace(fApplyTo);
             string result;
-            if (flag)
+            if (string.IsNullOrWhiteSpace(label))
             {
                 result = null;
             }
             else
             {
-                string text = fApplyTo.Replace(Resources.Strings.gh(), Resources.Strings.gI()).Replace('\n', ' ').Replace('\r', ' ').Trim();
+                string normalized = label.Replace(Resources.Strings.gh(), Resources.Strings.gI()).Replace('\n', ' ').Replace('\r', ' ').Trim();
                 // Repeats until gT() no longer occurs, since one Replace pass can leave new
                 // occurrences.
-                for (; text.IndexOf(Resources.Strings.gT(), StringComparison.Ordinal) >= 0; text = text.Replace(Resources.Strings.gT(), Resources.Strings.gI()))
+                for (; normalized.IndexOf(Resources.Strings.gT(), StringComparison.Ordinal) >= 0; normalized = normalized.Replace(Resources.Strings.gT(), Resources.Strings.gI()))
                 {
                 }
                 foreach (CommandEntry commandEntry in CommandCatalog.All)
                 {
                     // The first entry whose label matches case-insensitively wins.
-                    bool flag2 = string.Equals(commandEntry.Label, text, StringComparison.OrdinalIgnoreCase);
-                    if (flag2)
+                    if (string.Equals(commandEntry.Label, normalized, StringComparison.OrdinalIgnoreCase))
                     {
                         return commandEntry.Key;
                     }
@@ -363,14 +333,13 @@ namespace RevitBridge
         }
 
         // Adds a default shortcut once (guarded by the given marker value) unless the shortcut or command is already taken
-        public static void AddShortcutOnce(string fShortcut, string fApplyTo, string fMarkerValue)
+        public static void AddShortcutOnce(string commandKey, string shortcut, string markerValue)
         {
             try
             {
                 using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(Resources.Strings.RO()))
                 {
-                    bool flag = registryKey != null && registryKey.GetValue(fMarkerValue) != null;
-                    if (flag)
+                    if (registryKey != null && registryKey.GetValue(markerValue) != null)
                     {
                         return;
                     }
@@ -381,34 +350,32 @@ namespace RevitBridge
             }
             try
             {
-                Dictionary<string, string> hidden = LoadShortcuts();
-                string text = NormalizeKey(fApplyTo);
-                bool flag2 = false;
+                Dictionary<string, string> shortcuts = LoadShortcuts();
+                string normalizedShortcut = NormalizeKey(shortcut);
+                bool usedByProfile = false;
                 try
                 {
                     // A failure reading profiles counts as the shortcut not being used there.
-                    flag2 = ProfileStore.GroupByTag(ProfileStore.LoadEntries()).ContainsKey(text);
+                    usedByProfile = ProfileStore.GroupByTag(ProfileStore.LoadEntries()).ContainsKey(normalizedShortcut);
                 }
                 catch
                 {
                 }
                 // Skipped if the command already has a shortcut, another command uses this one, or
                 // profile entries use it as a tag.
-                bool flag3 = !hidden.ContainsKey(fShortcut) && !BuildKeyIndex().ContainsKey(text) && !flag2;
-                if (flag3)
+                if (!shortcuts.ContainsKey(commandKey) && !BuildKeyIndex().ContainsKey(normalizedShortcut) && !usedByProfile)
                 {
-                    hidden[fShortcut] = fApplyTo;
-                    SaveShortcuts(hidden);
+                    shortcuts[commandKey] = shortcut;
+                    SaveShortcuts(shortcuts);
                 }
-                using (RegistryKey registryKey2 = Registry.CurrentUser.CreateSubKey(Resources.Strings.RO()))
+                using (RegistryKey registryKey = Registry.CurrentUser.CreateSubKey(Resources.Strings.RO()))
                 {
-                    bool flag4 = registryKey2 != null;
-                    if (flag4)
+                    if (registryKey != null)
                     {
                         // Written whether or not the shortcut was added, so a default the user
                         // later clears is not added back. After a failure above, the next call
                         // retries.
-                        registryKey2.SetValue(fMarkerValue, 1, RegistryValueKind.DWord);
+                        registryKey.SetValue(markerValue, 1, RegistryValueKind.DWord);
                     }
                 }
             }
@@ -423,8 +390,7 @@ namespace RevitBridge
                 // The migration marker stays, so clearing does not trigger a new migration.
                 using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(Resources.Strings.RO(), true))
                 {
-                    bool flag = registryKey != null;
-                    if (flag)
+                    if (registryKey != null)
                     {
                         registryKey.DeleteValue(Resources.Strings.rX(), false);
                     }
