@@ -73,8 +73,7 @@ namespace RevitBridge
 
         public static void Install()
         {
-            bool flag = KeyboardHook.installed;
-            if (!flag)
+            if (!KeyboardHook.installed)
             {
                 // Set before the steps below, so a later call never installs a second hook, even
                 // if a step fails.
@@ -116,22 +115,20 @@ namespace RevitBridge
             KeyboardHook.typedSequence = Resources.Strings.p();
             try
             {
-                HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                HashSet<string> excluded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (KeyValuePair<string, List<ProfileStore.ProfileEntry>> keyValuePair in ProfileStore.GroupByTag(ProfileStore.LoadEntries()))
                 {
-                    bool flag = keyValuePair.Key.IndexOf('+') >= 0;
-                    if (!flag)
+                    if (keyValuePair.Key.IndexOf('+') < 0)
                     {
                         // A tag counts when any entry under it is not enabled. Tags with '+' are
                         // chords and are never tracked.
-                        bool flag2 = keyValuePair.Value.Exists(KeyboardHook.FocusHandlers.ExistsPredicate ?? (KeyboardHook.FocusHandlers.ExistsPredicate = new Predicate<ProfileStore.ProfileEntry>(KeyboardHook.FocusHandlers.Instance.IsNotExcluded)));
-                        if (flag2)
+                        if (keyValuePair.Value.Exists(KeyboardHook.FocusHandlers.ExistsPredicate ?? (KeyboardHook.FocusHandlers.ExistsPredicate = new Predicate<ProfileStore.ProfileEntry>(KeyboardHook.FocusHandlers.Instance.IsDisabled))))
                         {
-                            hashSet.Add(keyValuePair.Key);
+                            excluded.Add(keyValuePair.Key);
                         }
                     }
                 }
-                KeyboardHook.excludedPrefixes = hashSet;
+                KeyboardHook.excludedPrefixes = excluded;
             }
             catch
             {
@@ -150,23 +147,20 @@ namespace RevitBridge
             {
             }
         }
-        private static void ClearFocusVisuals(DependencyObject Obj, int Depth)
+        private static void ClearFocusVisuals(DependencyObject parent, int depth)
         {
             // The walk stops below depth 12, but it visits every child up to there. Only the
             // listed container types are changed.
-            bool flag = Obj == null || Depth > 12;
-            if (!flag)
+            if (!(parent == null || depth > 12))
             {
-                int childrenCount = VisualTreeHelper.GetChildrenCount(Obj);
+                int childrenCount = VisualTreeHelper.GetChildrenCount(parent);
                 for (int i = 0; i < childrenCount; i++)
                 {
-                    DependencyObject child = VisualTreeHelper.GetChild(Obj, i);
-                    bool flag2 = child is TabControl || child is TabItem || child is ScrollViewer || child is ItemsPresenter;
-                    if (flag2)
+                    DependencyObject child = VisualTreeHelper.GetChild(parent, i);
+                    if (child is TabControl || child is TabItem || child is ScrollViewer || child is ItemsPresenter)
                     {
                         FrameworkElement frameworkElement = child as FrameworkElement;
-                        bool flag3 = frameworkElement != null;
-                        if (flag3)
+                        if (frameworkElement != null)
                         {
                             try
                             {
@@ -177,27 +171,25 @@ namespace RevitBridge
                             }
                         }
                     }
-                    KeyboardHook.ClearFocusVisuals(child, Depth + 1);
+                    KeyboardHook.ClearFocusVisuals(child, depth + 1);
                 }
             }
         }
 
         // True if the sequence can still lead to an excluded shortcut (or there are none)
-        private static bool MatchesExcludedPrefix(string fSeq)
+        private static bool MatchesExcludedPrefix(string sequence)
         {
-            bool flag = KeyboardHook.excludedPrefixes.Count == 0;
             bool result;
-            if (flag)
+            if (KeyboardHook.excludedPrefixes.Count == 0)
             {
                 result = true;
             }
             else
             {
-                foreach (string text in KeyboardHook.excludedPrefixes)
+                foreach (string prefix in KeyboardHook.excludedPrefixes)
                 {
                     // For example, with "AB" excluded, "A" and "AB" match but "B" does not.
-                    bool flag2 = text.StartsWith(fSeq, StringComparison.OrdinalIgnoreCase);
-                    if (flag2)
+                    if (prefix.StartsWith(sequence, StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }
@@ -208,25 +200,23 @@ namespace RevitBridge
         }
 
         // Puts the first held key in place of the current message and posts the other held keys back
-        private static void ReleaseHeldKeys(IntPtr ptr_fi, bool fEatKey)
+        private static void ReleaseHeldKeys(IntPtr msgPtr, bool repostCurrentKey)
         {
-            bool flag = KeyboardHook.heldKeys.Count == 0;
-            if (!flag)
+            if (KeyboardHook.heldKeys.Count != 0)
             {
                 KeyboardHook.passThroughSequence = Resources.Strings.p();
-                NativeMessage message = (NativeMessage)Marshal.PtrToStructure(ptr_fi, typeof(NativeMessage));
+                NativeMessage message = (NativeMessage)Marshal.PtrToStructure(msgPtr, typeof(NativeMessage));
                 NativeMessage first = KeyboardHook.heldKeys[0];
-                List<NativeMessage> list = new List<NativeMessage>();
+                List<NativeMessage> toRepost = new List<NativeMessage>();
                 for (int i = 1; i < KeyboardHook.heldKeys.Count; i++)
                 {
-                    list.Add(KeyboardHook.heldKeys[i]);
+                    toRepost.Add(KeyboardHook.heldKeys[i]);
                 }
-                bool flag2 = fEatKey;
-                if (flag2)
+                if (repostCurrentKey)
                 {
-                    // With fEatKey set, the current key is not lost. It is reposted after the held
-                    // ones.
-                    list.Add(message);
+                    // With repostCurrentKey set, the current key is not lost. It is reposted after the
+                    // held ones.
+                    toRepost.Add(message);
                 }
                 KeyboardHook.heldKeys.Clear();
                 // The current message is rewritten into the first held key, so held keys reach the
@@ -235,40 +225,37 @@ namespace RevitBridge
                 message.Message = first.Message;
                 message.WParam = first.WParam;
                 message.LParam = first.LParam;
-                Marshal.StructureToPtr<NativeMessage>(message, ptr_fi, false);
-                foreach (NativeMessage held in list)
+                Marshal.StructureToPtr<NativeMessage>(message, msgPtr, false);
+                foreach (NativeMessage held in toRepost)
                 {
-                    NativeMessage item = held;
                     // Each reposted key is queued so the hook skips it once when it comes back.
                     // Otherwise it would be processed as a new keystroke.
-                    KeyboardHook.resentKeys.Enqueue(item.WParam.ToInt32());
-                    KeyboardHook.PostMessage(item.Hwnd, (int)item.Message, item.WParam, item.LParam);
+                    KeyboardHook.resentKeys.Enqueue(held.WParam.ToInt32());
+                    KeyboardHook.PostMessage(held.Hwnd, (int)held.Message, held.WParam, held.LParam);
                 }
             }
         }
 
         // Holds the key back and turns the message into a no-op
-        private static void HoldKey(IntPtr ptr_fi)
+        private static void HoldKey(IntPtr msgPtr)
         {
-            KeyboardHook.heldKeys.Add((NativeMessage)Marshal.PtrToStructure(ptr_fi, typeof(NativeMessage)));
+            KeyboardHook.heldKeys.Add((NativeMessage)Marshal.PtrToStructure(msgPtr, typeof(NativeMessage)));
             // MSG begins with the window handle, so offset IntPtr.Size is its message field, and 0
             // there is WM_NULL. The application then receives a message it ignores. The same write
             // at the other points swallows a key.
-            Marshal.WriteInt32(ptr_fi, IntPtr.Size, 0);
+            Marshal.WriteInt32(msgPtr, IntPtr.Size, 0);
         }
         /// <summary>
         /// Handles one key-down. Ctrl or Alt chords are looked up directly. Unmodified keys build a
         /// sequence, and keys that may start a longer shortcut are held back. Keys passed to the
         /// application are tracked so profile shortcuts are not taken over.
         /// </summary>
-        private static void ProcessKeyDown(int fVk, IntPtr fHwnd, IntPtr ptr_fi)
+        private static void ProcessKeyDown(int vk, IntPtr hwnd, IntPtr msgPtr)
         {
             KeyboardHook.PendingCommand pending = new KeyboardHook.PendingCommand();
-            bool flag = KeyboardHook.shortcutMap.Count == 0;
-            if (!flag)
+            if (KeyboardHook.shortcutMap.Count != 0)
             {
-                bool flag2 = KeyboardHook.IsTextInputFocused(fHwnd);
-                if (flag2)
+                if (KeyboardHook.IsTextInputFocused(hwnd))
                 {
                     KeyboardHook.typedSequence = Resources.Strings.p();
                     KeyboardHook.heldKeys.Clear();
@@ -277,51 +264,45 @@ namespace RevitBridge
                 {
                     // Keys without a label reset the sequence and flush held keys. This includes
                     // Shift, Ctrl and Alt pressed on their own.
-                    string text = KeyboardHook.KeyLabel(fVk);
-                    bool flag3 = text == null;
-                    if (flag3)
+                    string label = KeyboardHook.KeyLabel(vk);
+                    if (label == null)
                     {
                         KeyboardHook.typedSequence = Resources.Strings.p();
-                        KeyboardHook.ReleaseHeldKeys(ptr_fi, true);
+                        KeyboardHook.ReleaseHeldKeys(msgPtr, true);
                     }
                     else
                     {
-                        bool num = KeyboardHook.IsKeyDown(VkControl);
-                        bool flag4 = KeyboardHook.IsKeyDown(VkShift);
-                        bool flag5 = KeyboardHook.IsKeyDown(VkMenu);
-                        string text2 = null;
+                        bool ctrl = KeyboardHook.IsKeyDown(VkControl);
+                        bool shift = KeyboardHook.IsKeyDown(VkShift);
+                        bool alt = KeyboardHook.IsKeyDown(VkMenu);
+                        string commandKey = null;
                         // Shift alone does not make a chord, so Shift+A is handled as the plain
                         // key A.
-                        bool flag6 = num | flag5;
-                        if (flag6)
+                        if (ctrl | alt)
                         {
                             StringBuilder stringBuilder = new StringBuilder();
-                            bool flag7 = num;
-                            if (flag7)
+                            if (ctrl)
                             {
                                 stringBuilder.Append(Resources.Strings.rz());
                             }
-                            bool flag8 = flag4;
-                            if (flag8)
+                            if (shift)
                             {
                                 stringBuilder.Append(Resources.Strings.SA());
                             }
-                            bool flag9 = flag5;
-                            if (flag9)
+                            if (alt)
                             {
                                 stringBuilder.Append(Resources.Strings.Sa());
                             }
                             // Built in the same modifier order as NormalizeKey, so stored chords
                             // match.
-                            stringBuilder.Append(text);
+                            stringBuilder.Append(label);
                             KeyboardHook.typedSequence = Resources.Strings.p();
                             KeyboardHook.heldKeys.Clear();
-                            bool flag10 = KeyboardHook.shortcutMap.TryGetValue(stringBuilder.ToString(), out text2);
-                            if (flag10)
+                            if (KeyboardHook.shortcutMap.TryGetValue(stringBuilder.ToString(), out commandKey))
                             {
                                 // A matching chord is swallowed. A non-matching chord passes
                                 // through untouched.
-                                Marshal.WriteInt32(ptr_fi, IntPtr.Size, 0);
+                                Marshal.WriteInt32(msgPtr, IntPtr.Size, 0);
                             }
                         }
                         else
@@ -329,18 +310,16 @@ namespace RevitBridge
                             int tickCount = Environment.TickCount;
                             // A gap over 1200 ms starts a new sequence. Int subtraction keeps the
                             // difference correct across the TickCount wrap.
-                            bool flag11 = KeyboardHook.typedSequence.Length > 0 && tickCount - KeyboardHook.lastKeyTick > 1200;
+                            bool sequenceExpired = KeyboardHook.typedSequence.Length > 0 && tickCount - KeyboardHook.lastKeyTick > ChordTimeoutMs;
                             KeyboardHook.lastKeyTick = tickCount;
-                            bool flag12 = flag11;
-                            if (flag12)
+                            if (sequenceExpired)
                             {
                                 KeyboardHook.typedSequence = Resources.Strings.p();
-                                bool flag13 = KeyboardHook.heldKeys.Count > 0;
-                                if (flag13)
+                                if (KeyboardHook.heldKeys.Count > 0)
                                 {
                                     // The current key is reposted behind the held ones and skipped
                                     // when it returns, so it does not start a new sequence.
-                                    KeyboardHook.ReleaseHeldKeys(ptr_fi, true);
+                                    KeyboardHook.ReleaseHeldKeys(msgPtr, true);
                                     return;
                                 }
                             }
@@ -348,51 +327,46 @@ namespace RevitBridge
                             // pass-through instead of matching add-in shortcuts. This holds while
                             // they can still form an excluded profile shortcut, so that shortcut
                             // reaches the application.
-                            bool flag14 = KeyboardHook.typedSequence.Length == 0 && KeyboardHook.passThroughSequence.Length > 0 && tickCount - KeyboardHook.passThroughTick <= 1200 && KeyboardHook.MatchesExcludedPrefix(KeyboardHook.passThroughSequence + text);
-                            if (flag14)
+                            if (KeyboardHook.typedSequence.Length == 0 && KeyboardHook.passThroughSequence.Length > 0 && tickCount - KeyboardHook.passThroughTick <= ChordTimeoutMs && KeyboardHook.MatchesExcludedPrefix(KeyboardHook.passThroughSequence + label))
                             {
                                 // The pass-through ends once it equals an excluded shortcut, or
                                 // when none exist.
-                                KeyboardHook.passThroughSequence = ((KeyboardHook.excludedPrefixes.Count == 0 || KeyboardHook.excludedPrefixes.Contains(KeyboardHook.passThroughSequence + text)) ? Resources.Strings.p() : (KeyboardHook.passThroughSequence + text));
+                                KeyboardHook.passThroughSequence = ((KeyboardHook.excludedPrefixes.Count == 0 || KeyboardHook.excludedPrefixes.Contains(KeyboardHook.passThroughSequence + label)) ? Resources.Strings.p() : (KeyboardHook.passThroughSequence + label));
                                 KeyboardHook.passThroughTick = tickCount;
                                 return;
                             }
-                            KeyboardHook.typedSequence += text;
+                            KeyboardHook.typedSequence += label;
                             // For example, with "AB" mapped, A is held, then B within 1200 ms
                             // matches. B is swallowed and the held A discarded. An exact match
                             // wins over longer ones, so with both "A" and "AB" mapped, "AB" never
                             // fires.
-                            bool flag15 = KeyboardHook.shortcutMap.TryGetValue(KeyboardHook.typedSequence, out text2);
-                            if (flag15)
+                            if (KeyboardHook.shortcutMap.TryGetValue(KeyboardHook.typedSequence, out commandKey))
                             {
                                 KeyboardHook.heldKeys.Clear();
-                                Marshal.WriteInt32(ptr_fi, IntPtr.Size, 0);
+                                Marshal.WriteInt32(msgPtr, IntPtr.Size, 0);
                             }
                             else
                             {
-                                bool flag16 = KeyboardHook.HasLongerShortcut(KeyboardHook.typedSequence);
-                                if (flag16)
+                                if (KeyboardHook.HasLongerShortcut(KeyboardHook.typedSequence))
                                 {
                                     // Held only while a strictly longer shortcut starts with the
                                     // sequence.
-                                    KeyboardHook.HoldKey(ptr_fi);
+                                    KeyboardHook.HoldKey(msgPtr);
                                 }
                                 else
                                 {
-                                    bool flag17 = KeyboardHook.heldKeys.Count > 0;
-                                    if (flag17)
+                                    if (KeyboardHook.heldKeys.Count > 0)
                                     {
                                         KeyboardHook.typedSequence = Resources.Strings.p();
-                                        KeyboardHook.ReleaseHeldKeys(ptr_fi, true);
+                                        KeyboardHook.ReleaseHeldKeys(msgPtr, true);
                                         return;
                                     }
                                     KeyboardHook.typedSequence = Resources.Strings.p();
                                     // A dead-end key passes to the application and is appended to
                                     // the pass-through sequence. That sequence restarts after 1200
                                     // ms, or every time when nothing is excluded.
-                                    KeyboardHook.passThroughSequence = ((tickCount - KeyboardHook.passThroughTick > 1200 || KeyboardHook.excludedPrefixes.Count == 0) ? Resources.Strings.p() : KeyboardHook.passThroughSequence) + text;
-                                    bool flag18 = KeyboardHook.excludedPrefixes.Contains(KeyboardHook.passThroughSequence);
-                                    if (flag18)
+                                    KeyboardHook.passThroughSequence = ((tickCount - KeyboardHook.passThroughTick > ChordTimeoutMs || KeyboardHook.excludedPrefixes.Count == 0) ? Resources.Strings.p() : KeyboardHook.passThroughSequence) + label;
+                                    if (KeyboardHook.excludedPrefixes.Contains(KeyboardHook.passThroughSequence))
                                     {
                                         KeyboardHook.passThroughSequence = Resources.Strings.p();
                                     }
@@ -400,16 +374,14 @@ namespace RevitBridge
                                 }
                             }
                         }
-                        bool flag19 = text2 != null;
-                        if (flag19)
+                        if (commandKey != null)
                         {
                             KeyboardHook.typedSequence = Resources.Strings.p();
                             KeyboardHook.passThroughSequence = Resources.Strings.p();
-                            pending.CommandKey = text2;
+                            pending.CommandKey = commandKey;
                             try
                             {
-                                bool flag20 = KeyboardHook.dispatcher != null;
-                                if (flag20)
+                                if (KeyboardHook.dispatcher != null)
                                 {
                                     // Queued at Background priority, so the command runs after the
                                     // hook returns, not inside the hook callback.
@@ -452,15 +424,13 @@ namespace RevitBridge
         }
 
         // True if some shortcut is longer than the sequence and starts with it
-        private static bool HasLongerShortcut(string fSeq)
+        private static bool HasLongerShortcut(string sequence)
         {
-            foreach (string text in KeyboardHook.shortcutMap.Keys)
+            foreach (string shortcut in KeyboardHook.shortcutMap.Keys)
             {
-                bool flag = text.Length <= fSeq.Length;
-                if (!flag)
+                if (shortcut.Length > sequence.Length)
                 {
-                    bool flag2 = text.StartsWith(fSeq, StringComparison.OrdinalIgnoreCase);
-                    if (flag2)
+                    if (shortcut.StartsWith(sequence, StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }
@@ -470,38 +440,34 @@ namespace RevitBridge
         }
 
         // Label of a letter, digit, numpad digit or function key; null for other keys
-        private static string KeyLabel(int fVk)
+        private static string KeyLabel(int vk)
         {
             // Virtual keys of A–Z (65–90) and 0–9 (48–57) equal their characters. Numpad keys
             // 96–105 map to the same digits, for example VK 99 becomes "3", so numpad and top-row
             // digits are one shortcut.
-            bool flag = fVk >= 65 && fVk <= 90;
             string result;
-            if (flag)
+            if (vk >= 65 && vk <= 90)
             {
-                result = ((char)fVk).ToString();
+                result = ((char)vk).ToString();
             }
             else
             {
-                bool flag2 = fVk >= 48 && fVk <= 57;
-                if (flag2)
+                if (vk >= 48 && vk <= 57)
                 {
-                    result = ((char)fVk).ToString();
+                    result = ((char)vk).ToString();
                 }
                 else
                 {
-                    bool flag3 = fVk >= 96 && fVk <= 105;
-                    if (flag3)
+                    if (vk >= 96 && vk <= 105)
                     {
-                        result = ((char)(48 + (fVk - 96))).ToString();
+                        result = ((char)(48 + (vk - 96))).ToString();
                     }
                     else
                     {
-                        bool flag4 = fVk >= 112 && fVk <= 123;
-                        if (flag4)
+                        if (vk >= 112 && vk <= 123)
                         {
                             // F1–F12 are 112–123, so VK 114 gives Sb() followed by "3".
-                            result = Resources.Strings.Sb() + (fVk - 112 + 1).ToString();
+                            result = Resources.Strings.Sb() + (vk - 112 + 1).ToString();
                         }
                         else
                         {
@@ -514,19 +480,17 @@ namespace RevitBridge
         }
 
         // True if a text input has focus, so keys must go to it
-        private static bool IsTextInputFocused(IntPtr fHwnd)
+        private static bool IsTextInputFocused(IntPtr hwnd)
         {
             try
             {
                 object focusedElement = Keyboard.FocusedElement;
                 // A WPF text control only counts when its window is active. Otherwise the native
                 // class name of the target window decides.
-                bool flag = focusedElement is System.Windows.Controls.Primitives.TextBoxBase || focusedElement is PasswordBox || focusedElement is ComboBox;
-                if (flag)
+                if (focusedElement is System.Windows.Controls.Primitives.TextBoxBase || focusedElement is PasswordBox || focusedElement is ComboBox)
                 {
                     Window window = Window.GetWindow(focusedElement as DependencyObject);
-                    bool flag2 = window != null && window.IsActive;
-                    if (flag2)
+                    if (window != null && window.IsActive)
                     {
                         return true;
                     }
@@ -540,18 +504,15 @@ namespace RevitBridge
                 StringBuilder stringBuilder = new StringBuilder(64);
                 // Class names are read up to 63 characters and matched by case-insensitive
                 // substring.
-                int num = KeyboardHook.GetClassName(fHwnd, stringBuilder, stringBuilder.Capacity);
-                bool flag3 = num > 0;
-                if (flag3)
+                int length = KeyboardHook.GetClassName(hwnd, stringBuilder, stringBuilder.Capacity);
+                if (length > 0)
                 {
-                    string text = stringBuilder.ToString();
-                    bool flag4 = text.IndexOf(Resources.Strings.SC(), StringComparison.OrdinalIgnoreCase) >= 0;
-                    if (flag4)
+                    string className = stringBuilder.ToString();
+                    if (className.IndexOf(Resources.Strings.SC(), StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         return true;
                     }
-                    bool flag5 = text.IndexOf(Resources.Strings.Sc(), StringComparison.OrdinalIgnoreCase) >= 0;
-                    if (flag5)
+                    if (className.IndexOf(Resources.Strings.Sc(), StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         return true;
                     }
@@ -562,35 +523,33 @@ namespace RevitBridge
             }
             return false;
         }
-        private static bool IsKeyDown(int fVk)
+        private static bool IsKeyDown(int vk)
         {
             // The high bit set means down. GetKeyState reflects the state when the message was
             // queued, which matches the key being processed.
-            return (KeyboardHook.GetKeyState(fVk) & 0x8000) != 0;
+            return (KeyboardHook.GetKeyState(vk) & 0x8000) != 0;
         }
-        private static IntPtr HookCallback(int nCode, IntPtr wParam, IntPtr ptr_fi)
+        private static IntPtr HookCallback(int nCode, IntPtr wParam, IntPtr msgPtr)
         {
             try
             {
                 // Only PM_REMOVE calls are handled, so a message that is first peeked and later
                 // removed is counted once. The message field is read at the same offset HoldKey
                 // writes.
-                int msgId = nCode == HcAction ? Marshal.ReadInt32(ptr_fi, IntPtr.Size) : 0;
-                bool flag = nCode == HcAction && wParam.ToInt32() == PmRemove && (msgId == WmKeyDown || msgId == WmSysKeyDown);
-                if (flag)
+                int msgId = nCode == HcAction ? Marshal.ReadInt32(msgPtr, IntPtr.Size) : 0;
+                if (nCode == HcAction && wParam.ToInt32() == PmRemove && (msgId == WmKeyDown || msgId == WmSysKeyDown))
                 {
-                    KeyboardHook.NativeMessage message = (KeyboardHook.NativeMessage)Marshal.PtrToStructure(ptr_fi, typeof(KeyboardHook.NativeMessage));
-                    int num = message.WParam.ToInt32();
+                    KeyboardHook.NativeMessage message = (KeyboardHook.NativeMessage)Marshal.PtrToStructure(msgPtr, typeof(KeyboardHook.NativeMessage));
+                    int vk = message.WParam.ToInt32();
                     // Only the head of the queue is compared, by virtual key alone. A different
                     // key arriving first is processed normally, and the queue keeps waiting.
-                    bool flag2 = KeyboardHook.resentKeys.Count > 0 && KeyboardHook.resentKeys.Peek() == num;
-                    if (flag2)
+                    if (KeyboardHook.resentKeys.Count > 0 && KeyboardHook.resentKeys.Peek() == vk)
                     {
                         KeyboardHook.resentKeys.Dequeue();
                     }
                     else
                     {
-                        KeyboardHook.ProcessKeyDown(num, message.Hwnd, ptr_fi);
+                        KeyboardHook.ProcessKeyDown(vk, message.Hwnd, msgPtr);
                     }
                 }
             }
@@ -598,7 +557,7 @@ namespace RevitBridge
             {
             }
             // Always chains to the next hook, including after the message was rewritten.
-            return KeyboardHook.CallNextHookEx(KeyboardHook.hookHandle, nCode, wParam, ptr_fi);
+            return KeyboardHook.CallNextHookEx(KeyboardHook.hookHandle, nCode, wParam, msgPtr);
         }
         [Serializable]
         private sealed class FocusHandlers
@@ -608,29 +567,26 @@ namespace RevitBridge
             public static KeyboardFocusChangedEventHandler GotFocusHandler;
             public static readonly KeyboardHook.FocusHandlers Instance = new KeyboardHook.FocusHandlers();
 
-            internal bool IsNotExcluded(ProfileStore.ProfileEntry aa)
+            internal bool IsDisabled(ProfileStore.ProfileEntry entry)
             {
-                return !ProfileStore.IsEnabled(aa);
+                return !ProfileStore.IsEnabled(entry);
             }
 
             // Only this assembly's windows: clears the focus rectangles of the window and its tab containers
-            internal void OnWindowLoaded(object aa, RoutedEventArgs ab)
+            internal void OnWindowLoaded(object sender, RoutedEventArgs e)
             {
-                Window window = aa as Window;
-                bool flag = window == null;
-                if (!flag)
+                Window window = sender as Window;
+                if (window != null)
                 {
                     // The class handler fires for every Window in the process, so windows of other
                     // assemblies are left alone.
-                    bool flag2 = window.GetType().Assembly != typeof(KeyboardHook).Assembly;
-                    if (!flag2)
+                    if (window.GetType().Assembly == typeof(KeyboardHook).Assembly)
                     {
                         try
                         {
                             window.FocusVisualStyle = null;
                             FrameworkElement frameworkElement = window.Content as FrameworkElement;
-                            bool flag3 = frameworkElement != null;
-                            if (flag3)
+                            if (frameworkElement != null)
                             {
                                 frameworkElement.FocusVisualStyle = null;
                             }
@@ -644,19 +600,16 @@ namespace RevitBridge
             }
 
             // Clears the focus rectangle of the newly focused tab container in this assembly's windows
-            internal void OnWindowGotKeyboardFocus(object aa, KeyboardFocusChangedEventArgs ab)
+            internal void OnWindowGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
             {
-                Window window = aa as Window;
-                bool flag = window == null || window.GetType().Assembly != typeof(KeyboardHook).Assembly;
-                if (!flag)
+                Window window = sender as Window;
+                if (!(window == null || window.GetType().Assembly != typeof(KeyboardHook).Assembly))
                 {
-                    FrameworkElement frameworkElement = ab.NewFocus as FrameworkElement;
-                    bool flag2 = frameworkElement == null;
-                    if (!flag2)
+                    FrameworkElement frameworkElement = e.NewFocus as FrameworkElement;
+                    if (frameworkElement != null)
                     {
                         // Unlike the tree walk, the window itself is included here.
-                        bool flag3 = frameworkElement is System.Windows.Controls.TabControl || frameworkElement is TabItem || frameworkElement is ScrollViewer || frameworkElement is ItemsPresenter || frameworkElement is Window;
-                        if (flag3)
+                        if (frameworkElement is System.Windows.Controls.TabControl || frameworkElement is TabItem || frameworkElement is ScrollViewer || frameworkElement is ItemsPresenter || frameworkElement is Window)
                         {
                             try
                             {
@@ -682,7 +635,7 @@ namespace RevitBridge
             }
         }
 
-        private delegate IntPtr HookProc(int p0, IntPtr p1, IntPtr p2);
+        private delegate IntPtr HookProc(int nCode, IntPtr wParam, IntPtr lParam);
 
         private static class HookProcCache
         {
