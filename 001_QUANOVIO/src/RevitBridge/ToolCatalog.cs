@@ -124,10 +124,10 @@ internal static class ToolCatalog
         // Handled before the active-document check, so help works even when no model is open.
         if (name == Strings.mm())
         {
-            string text = ((bool?)args[Strings.mo()]).GetValueOrDefault()
+            string helpText = ((bool?)args[Strings.mo()]).GetValueOrDefault()
                 ? HelpIndex.BuildFullListing()
                 : HelpIndex.BuildSummary((string?)args[Strings.mn()] ?? Strings.p(), 4);
-            return new JObject { [Strings.mT()] = text };
+            return new JObject { [Strings.mT()] = helpText };
         }
 
         UIDocument? uiDoc = app.ActiveUIDocument;
@@ -525,8 +525,8 @@ internal static class ToolCatalog
             matched++;
             if (!string.IsNullOrEmpty(groupBy))
             {
-                string? bucket = Read(doc, element, groupBy, out bool seen2);
-                if (seen2)
+                string? bucket = Read(doc, element, groupBy, out bool groupKeySeen);
+                if (groupKeySeen)
                 {
                     groupSeen = true;
                 }
@@ -547,15 +547,15 @@ internal static class ToolCatalog
 
                 foreach (string additional in extra)
                 {
-                    string? value2 = Read(doc, element, additional, out bool seen3);
-                    if (seen3)
+                    string? extraValue = Read(doc, element, additional, out bool extraSeen);
+                    if (extraSeen)
                     {
                         missing.Remove(additional);
                     }
 
                     if (!StandardKeys.Contains(additional.Trim()))
                     {
-                        payload[additional] = value2;
+                        payload[additional] = extraValue;
                     }
                 }
 
@@ -612,7 +612,7 @@ internal static class ToolCatalog
     {
         // An element's own parameter wins over its type's parameter of the same name. A parameter
         // also wins over a standard key of the same name.
-        Parameter? p = LookupParameter2(doc, element, paramName);
+        Parameter? p = LookupOwnOrTypeParameter(doc, element, paramName);
         if (p != null)
         {
             seen = true;
@@ -733,7 +733,7 @@ internal static class ToolCatalog
         return previous[b.Length];
     }
 
-    internal static Parameter? LookupParameter2(Document doc, Element element, string name)
+    internal static Parameter? LookupOwnOrTypeParameter(Document doc, Element element, string name)
     {
         Parameter? p = element.LookupParameter(name);
         if (p != null)
@@ -859,23 +859,23 @@ internal static class ToolCatalog
         Dictionary<string, JArray> groups = new();
         foreach (FailureMessage warning in doc.GetWarnings())
         {
-            string text = warning.GetDescriptionText() ?? Strings.p();
-            if (!groups.TryGetValue(text, out JArray? list))
+            string description = warning.GetDescriptionText() ?? Strings.p();
+            if (!groups.TryGetValue(description, out JArray? idLists))
             {
-                groups[text] = list = new JArray();
+                groups[description] = idLists = new JArray();
             }
 
             // Past the per-group cap a null placeholder is added, so the group count still covers
             // every warning. The placeholders are removed before output. A cap of 0 or below keeps
             // counts only.
-            if (list.Count >= perGroup)
+            if (idLists.Count >= perGroup)
             {
-                list.Add(JValue.CreateNull());
+                idLists.Add(JValue.CreateNull());
             }
             else
             {
                 // Failing and additional elements are merged, and each id is listed once.
-                list.Add(new JArray(warning.GetFailingElements().Concat(warning.GetAdditionalElements()).Select(id => ElementIdHelper.GetValue(id)).Distinct()));
+                idLists.Add(new JArray(warning.GetFailingElements().Concat(warning.GetAdditionalElements()).Select(id => ElementIdHelper.GetValue(id)).Distinct()));
             }
         }
 
