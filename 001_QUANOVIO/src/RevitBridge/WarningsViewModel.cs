@@ -37,40 +37,40 @@ namespace RevitBridge
 	{
 		public static List<WarningGroup> Collect(Document document)
 		{
-			Dictionary<string, WarningGroup> dictionary = new Dictionary<string, WarningGroup>();
+			Dictionary<string, WarningGroup> groups = new Dictionary<string, WarningGroup>();
 			// Shared across all warnings, so each element is looked up and named once.
-			Dictionary<long, WarningElement> dictionary2 = new Dictionary<long, WarningElement>();
+			Dictionary<long, WarningElement> elementsById = new Dictionary<long, WarningElement>();
 			IList<FailureMessage> warnings = document.GetWarnings();
 			foreach (FailureMessage warning in warnings)
 			{
 				// A null description becomes empty, and trimming puts texts that differ only in
 				// outer whitespace in the same group.
-				string text = (warning.GetDescriptionText() ?? Strings.p()).Trim();
-				if (!dictionary.TryGetValue(text, out WarningGroup value))
+				string description = (warning.GetDescriptionText() ?? Strings.p()).Trim();
+				if (!groups.TryGetValue(description, out WarningGroup group))
 				{
-					value = (dictionary[text] = new WarningGroup
+					group = (groups[description] = new WarningGroup
 					{
-						Description = text
+						Description = description
 					});
 				}
 				// Numbered from 1 within its group, so the third warning with a given text gets 3.
 				WarningOccurrence occurrence = new WarningOccurrence
 				{
-					Occurrence = value.Occurrences.Count + 1
+					Occurrence = group.Occurrences.Count + 1
 				};
-				List<ElementId> list = new List<ElementId>();
-				list.AddRange(warning.GetFailingElements());
-				list.AddRange(warning.GetAdditionalElements());
-				foreach (ElementId item in list)
+				List<ElementId> elementIds = new List<ElementId>();
+				elementIds.AddRange(warning.GetFailingElements());
+				elementIds.AddRange(warning.GetAdditionalElements());
+				foreach (ElementId elementId in elementIds)
 				{
-					long id = ElementIdHelper.GetValue(item);
+					long id = ElementIdHelper.GetValue(elementId);
 					// An element named in both the failing and additional lists appears once per
 					// occurrence.
 					if (!occurrence.Elements.Any((WarningElement x) => x.ElementId == id))
 					{
-						if (!dictionary2.TryGetValue(id, out var value2))
+						if (!elementsById.TryGetValue(id, out var warningElement))
 						{
-							Element element = document.GetElement(item);
+							Element element = document.GetElement(elementId);
 							string name = Strings.p();
 							try
 							{
@@ -81,21 +81,21 @@ namespace RevitBridge
 							catch
 							{
 							}
-							value2 = (dictionary2[id] = new WarningElement
+							warningElement = (elementsById[id] = new WarningElement
 							{
 								ElementId = id,
 								CategoryName = (element?.Category?.Name ?? Strings.gs()),
 								ElementName = name
 							});
 						}
-						occurrence.Elements.Add(value2);
+						occurrence.Elements.Add(warningElement);
 					}
 				}
-				value.Occurrences.Add(occurrence);
+				group.Occurrences.Add(occurrence);
 			}
 			// Most frequent first, ties by description. A group with 5 occurrences comes before
 			// one with 2.
-			return dictionary.Values.OrderByDescending((WarningGroup x) => x.Occurrences.Count).ThenBy((WarningGroup x) => x.Description).ToList();
+			return groups.Values.OrderByDescending((WarningGroup x) => x.Occurrences.Count).ThenBy((WarningGroup x) => x.Description).ToList();
 		}
 	}
 }
