@@ -48,9 +48,9 @@ public class ColumnTests
             List<ColumnMetrics> metrics = new ColumnEventHandler().ReadCadCandidates(path, 7, 2);
             Assert.Equal(2, metrics.Count);
             ColumnMetrics first = metrics.Single(m => m.Anchor.Text == "C1");
-            Assert.Equal(new[] { 300.0, 300, 600, 600 }, new[] { first.Length, first.Height, first.Depth, first.Offset });
+            Assert.Equal(new[] { 300.0, 300, 600, 600 }, new[] { first.CenterX, first.CenterY, first.Width, first.Depth });
             ColumnMetrics second = metrics.Single(m => m.Anchor.Text == "c 2");
-            Assert.Equal(new[] { 400.0, 800 }, new[] { second.Depth, second.Offset }.OrderBy(v => v));
+            Assert.Equal(new[] { 400.0, 800 }, new[] { second.Width, second.Depth }.OrderBy(v => v));
         }
         finally { File.Delete(path); }
     }

@@ -63,24 +63,24 @@ namespace App.Geometry
     internal class ColumnMetrics
     {
         /// <summary>
-        /// Anchor stays null until assigned, and Notes is the only field here given a starting
+        /// Anchor stays null until assigned, and Handles is the only field here given a starting
         /// value.
         /// </summary>
         public LabelInfo Anchor;
-        public double Length;
-        public double Height;
+        public double CenterX;
+        public double CenterY;
+        public double Width;
         public double Depth;
-        public double Offset;
-        public double Radius;
-        public bool IncludeTop;
-        public bool IncludeBottom;
-        public bool Reversed;
-        public bool Hidden;
         public double Angle;
-        public double Thickness;
-        public double Spacing;
-        public double Tolerance;
-        public List<string> Notes = new List<string>();
+        public bool HasSize;
+        public bool IsCircle;
+        public bool HasSection;
+        public bool HasSteel;
+        public double SteelDepth;
+        public double SteelWidth;
+        public double WebThickness;
+        public double FlangeThickness;
+        public List<string> Handles = new List<string>();
     }
 
     internal class LinkedFileInfo

@@ -37,7 +37,7 @@ namespace App.Geometry
             {
                 Name = name, RowIndex = rowIndex, ColumnIndex = columnIndex, IsPlaced = isPlaced
             };
-            // Source must not be null, but its Anchor and Notes may be.
+            // Source must not be null, but its Anchor and Handles may be.
             snapshot.ApplySource(source);
 
             // A null position leaves X and Y at 0. Z is never kept.
@@ -49,16 +49,16 @@ namespace App.Geometry
         internal void ApplySource(ColumnMetrics source)
         {
             ElementHandle = source.Anchor?.Handle;
-            // The notes are copied into a new list so later changes to source do not reach the
-            // snapshot. Null notes give an empty list.
-            RelatedIds = new List<string>(source.Notes ?? new List<string>());
+            // The handles are copied into a new list so later changes to source do not reach the
+            // snapshot. Null handles give an empty list.
+            RelatedIds = new List<string>(source.Handles ?? new List<string>());
             LabelText = ColumnEventHandler.NormalizeForKey(source.Anchor?.Text);
-            // The names differ from the source: Offset takes Length, Width takes Height, and
-            // Rotation takes Offset.
-            Offset = source.Length;
-            Width = source.Height;
-            Depth = source.Depth;
-            Rotation = source.Offset;
+            // The names differ from the source: Offset takes CenterX, Width takes CenterY, Depth
+            // takes Width, and Rotation takes Depth.
+            Offset = source.CenterX;
+            Width = source.CenterY;
+            Depth = source.Width;
+            Rotation = source.Depth;
         }
 
         internal ColumnSnapshot Clone()

@@ -113,7 +113,7 @@ namespace QUANOVIO.Column
                 short columnColor = RevisionUtilities.MostFrequentShort(matched.Select(h => h.Snapshot.ColumnIndex));
                 CadMmPerUnit = CadUnits.MmPerUnit(doc, cadInfo.TypeId);
                 var candidates = ReadCadCandidates(cadInfo.FilePath, textColor, columnColor)
-                    .Where(c => c.IncludeTop && NormText(c.Anchor.Text).Length > 0).ToList();
+                    .Where(c => c.HasSize && NormText(c.Anchor.Text).Length > 0).ToList();
 
                 var rows = new List<ColumnRevisionRow>();
                 Func<double, double, bool> inDrawing = null;
@@ -189,8 +189,8 @@ namespace QUANOVIO.Column
                     // ApplyRevision reads back as a Level.
                     List<FamilySymbol> symbols = RevisionUtilities.GetFamilySymbols(doc, group.Select(h => h.Instance));
                     foreach (var cad in cadLeft) {
-                        PlacementResult result = MatchType(NormText(cad.Anchor.Text), cad.Depth, cad.Offset, symbols, cad.IncludeBottom, false,
-                            cad.IncludeBottom ? cad.Reversed : (bool?)null);
+                        PlacementResult result = MatchType(NormText(cad.Anchor.Text), cad.Width, cad.Depth, symbols, cad.IsCircle, false,
+                            cad.IsCircle ? cad.HasSection : (bool?)null);
                         var row = new PointRevisionRow {
                             typeInfo = MatchLevel.LowAlt,
                             Source = cad,
@@ -205,7 +205,7 @@ namespace QUANOVIO.Column
                             IsChecked = result.Symbol != null,
                             Applicable = result.Symbol != null,
                             Detail = result.Symbol != null
-                                ? FormatSize(cad.Depth, cad.Offset, cad.IncludeBottom) + Strings.bj() + result.Symbol.Name
+                                ? FormatSize(cad.Width, cad.Depth, cad.IsCircle) + Strings.bj() + result.Symbol.Name
                                     + (result.Rotated ? Lang.T(Strings.HG() + ProjUnits.AngDeg(90.0, true) + Strings.cmy(), Strings.cmZ() + ProjUnits.AngDeg(90.0, true) + Strings.bA()) : "")
                                 : Strings.aXU() + result.Reason
                         };
@@ -261,16 +261,16 @@ namespace QUANOVIO.Column
             bool moved = moveMm > 1.0;
             string label = NormText(cad.Anchor.Text);
             bool labelChanged = label != snapshot.LabelText;
-            // cad.Offset, the measured depth, is compared with snapshot.Rotation.
-            bool sizeChanged = Math.Abs(cad.Depth - snapshot.Depth) > 1.0 || Math.Abs(cad.Offset - snapshot.Rotation) > 1.0;
+            // cad.Depth, the measured depth, is compared with snapshot.Rotation.
+            bool sizeChanged = Math.Abs(cad.Width - snapshot.Depth) > 1.0 || Math.Abs(cad.Depth - snapshot.Rotation) > 1.0;
             PlacementResult match = null;
             bool typeChanged = false;
             string reason = null;
             // The type is re-matched only when the label or size changed. Otherwise typeChanged
             // stays false.
             if (labelChanged | sizeChanged) {
-                match = MatchType(label, cad.Depth, cad.Offset, RevisionUtilities.GetFamilySymbols(instance.Document, new[] { instance }),
-                    cad.IncludeBottom, false, cad.IncludeBottom ? cad.Reversed : (bool?)null);
+                match = MatchType(label, cad.Width, cad.Depth, RevisionUtilities.GetFamilySymbols(instance.Document, new[] { instance }),
+                    cad.IsCircle, false, cad.IsCircle ? cad.HasSection : (bool?)null);
                 if (match.Symbol == null) reason = match.Reason;
                 else typeChanged = match.Symbol.Id != instance.Symbol.Id || match.Rotated != snapshot.IsPlaced;
             }
@@ -487,14 +487,14 @@ namespace QUANOVIO.Column
         private XYZ ToProject(ColumnMetrics metric)
         {
             // CAD mm are converted to feet, then the stored link transform is applied.
-            return cadInfo.Transform.OfPoint(new XYZ(metric.Length / 304.8, metric.Height / 304.8, 0));
+            return cadInfo.Transform.OfPoint(new XYZ(metric.CenterX / 304.8, metric.CenterY / 304.8, 0));
         }
 
         private static double SnapshotDistance(ColumnSnapshot snapshot, ColumnMetrics metric)
         {
             // Offset and Width are compared with the candidate center as CAD X/Y in mm.
-            double dx = metric.Length - snapshot.Offset;
-            double dy = metric.Height - snapshot.Width;
+            double dx = metric.CenterX - snapshot.Offset;
+            double dy = metric.CenterY - snapshot.Width;
             return Math.Sqrt(dx * dx + dy * dy);
         }
 

@@ -604,18 +604,18 @@ namespace QUANOVIO.Column
                     points.AddRange(pl.Points);
                     if (pl.Handle != null && !handles.Contains(pl.Handle)) handles.Add(pl.Handle);
                 }
-                // Notes collects the distinct handles of all geometry used for this label.
-                var metric = new ColumnMetrics { Anchor = label, Notes = handles };
-                // For circles, Depth and Offset both hold the diameter, Length and Height hold the
-                // center, and IncludeBottom marks the circle. IncludeTop needs a diameter over 1.
+                // Handles collects the distinct handles of all geometry used for this label.
+                var metric = new ColumnMetrics { Anchor = label, Handles = handles };
+                // For circles, Width and Depth both hold the diameter, CenterX and CenterY hold the
+                // center, and IsCircle marks the circle. HasSize needs a diameter over 1.
                 if (points.Count >= 2 && TryGetLargestCircle(nearby, out double diameter, out double circleX, out double circleY)) {
-                    metric.Depth = metric.Offset = diameter;
-                    metric.Length = circleX;
-                    metric.Height = circleY;
-                    metric.IncludeBottom = true;
-                    metric.IncludeTop = diameter > 1.0;
+                    metric.Width = metric.Depth = diameter;
+                    metric.CenterX = circleX;
+                    metric.CenterY = circleY;
+                    metric.IsCircle = true;
+                    metric.HasSize = diameter > 1.0;
                     // When a section is found inside the circle, its axis becomes the angle and
-                    // Reversed is set. Matching later reads Reversed to require plate-parameter
+                    // HasSection is set. Matching later reads HasSection to require plate-parameter
                     // types.
                     if (TypeMakerHandler.TryGetSectionSizeDetailed(nearby, out _, out _, out _, out _, out double axisX, out double axisY)) {
                         // The axis sign carries no meaning, so the angle is folded into (-π/2,
@@ -623,8 +623,8 @@ namespace QUANOVIO.Column
                         double angle = Math.Atan2(axisY, axisX);
                         while (angle <= -Math.PI / 2) angle += Math.PI;
                         while (angle > Math.PI / 2) angle -= Math.PI;
-                        metric.Radius = angle;
-                        metric.Reversed = true;
+                        metric.Angle = angle;
+                        metric.HasSection = true;
                     }
                 } else if (points.Count >= 2) {
                     // The axis-aligned bounding box is the default. The minimum-area rectangle
@@ -664,15 +664,15 @@ namespace QUANOVIO.Column
                             angle = rectAngle;
                         }
                     }
-                    // For rectangles: Depth = width along the angle, Offset = depth, Radius =
-                    // angle in radians, Length/Height = center X/Y, all in mm. Both sides must
-                    // exceed 1 for IncludeTop.
-                    metric.Depth = width;
-                    metric.Offset = depth;
-                    metric.Radius = angle;
-                    metric.Length = centerX;
-                    metric.Height = centerY;
-                    metric.IncludeTop = width > 1.0 && depth > 1.0;
+                    // For rectangles: Width = width along the angle, Depth = depth, Angle =
+                    // angle in radians, CenterX/CenterY = center X/Y, all in mm. Both sides must
+                    // exceed 1 for HasSize.
+                    metric.Width = width;
+                    metric.Depth = depth;
+                    metric.Angle = angle;
+                    metric.CenterX = centerX;
+                    metric.CenterY = centerY;
+                    metric.HasSize = width > 1.0 && depth > 1.0;
                 }
                 result.Add(metric);
             }
@@ -700,16 +700,16 @@ namespace QUANOVIO.Column
                 var groups = new Dictionary<string, List<ColumnMetrics>>(StringComparer.Ordinal);
                 foreach (var metric in metrics) {
                     // Candidates without a usable size are left out of the analysis.
-                    if (!metric.IncludeTop) continue;
+                    if (!metric.HasSize) continue;
                     string label = NormText(metric.Anchor.Text);
                     if (string.IsNullOrEmpty(label)) continue;
                     // Sizes are rounded for grouping, so 599.6 and 600.2 share key 600. Circles
-                    // key on the diameter alone, and steel cores add their rounded Angle and
-                    // Thickness.
-                    long w = (long)Math.Round(metric.Depth);
-                    long h = (long)Math.Round(metric.Offset);
-                    string key = metric.IncludeBottom ? $"{label}{Strings.cmE()}{w}" : $"{label}{Strings.gS()}{w}{Strings.PU()}{h}";
-                    if (metric.Hidden) key += $"{Strings.cka()}{Math.Round(metric.Angle)}{Strings.PU()}{Math.Round(metric.Thickness)}";
+                    // key on the diameter alone, and steel cores add their rounded SteelDepth and
+                    // SteelWidth.
+                    long w = (long)Math.Round(metric.Width);
+                    long h = (long)Math.Round(metric.Depth);
+                    string key = metric.IsCircle ? $"{label}{Strings.cmE()}{w}" : $"{label}{Strings.gS()}{w}{Strings.PU()}{h}";
+                    if (metric.HasSteel) key += $"{Strings.cka()}{Math.Round(metric.SteelDepth)}{Strings.PU()}{Math.Round(metric.SteelWidth)}";
                     if (!groups.ContainsKey(key)) groups[key] = new List<ColumnMetrics>();
                     groups[key].Add(metric);
                 }
@@ -727,17 +727,17 @@ namespace QUANOVIO.Column
         {
             ColumnMetrics first = group[0];
             string label = NormText(first.Anchor.Text);
-            double width = Math.Round(group.Average(x => x.Depth));
-            double depth = Math.Round(group.Average(x => x.Offset));
+            double width = Math.Round(group.Average(x => x.Width));
+            double depth = Math.Round(group.Average(x => x.Depth));
             string matchInfo;
             if (selected.Count == 0) {
                 matchInfo = Lang.T(Strings.Chi(), Strings.cNK());
             } else {
                 // Fallback is off here, so analysis never reports a type that matched by label
                 // alone.
-                PlacementResult result = Mode == ColumnMode.Src && !first.IncludeBottom
+                PlacementResult result = Mode == ColumnMode.Src && !first.IsCircle
                     ? MatchSteelType(label, first, selected, false)
-                    : MatchType(label, width, depth, FilterByShape(selected, first), first.IncludeBottom, false, null);
+                    : MatchType(label, width, depth, FilterByShape(selected, first), first.IsCircle, false, null);
                 if (result.Symbol == null) {
                     matchInfo = Strings.aXU() + result.Reason;
                 } else {
@@ -751,7 +751,7 @@ namespace QUANOVIO.Column
                 TextValue = label,
                 Width_mm = width,
                 Height_mm = depth,
-                SizeText = first.Hidden ? FormatCandidate(first) : FormatSize(width, depth, first.IncludeBottom),
+                SizeText = first.HasSteel ? FormatCandidate(first) : FormatSize(width, depth, first.IsCircle),
                 Count = group.Count,
                 MatchInfo = matchInfo
             };
@@ -766,12 +766,12 @@ namespace QUANOVIO.Column
 
         internal static string FormatCandidate(ColumnMetrics metric)
         {
-            string text = FormatSize(metric.Depth, metric.Offset, metric.IncludeBottom);
-            // Steel adds Angle and Thickness. Spacing and Tolerance are added only when both are
+            string text = FormatSize(metric.Width, metric.Depth, metric.IsCircle);
+            // Steel adds SteelDepth and SteelWidth. WebThickness and FlangeThickness are added only when both are
             // positive.
-            if (metric.Hidden) {
-                text = text + Strings.CSq() + ProjUnits.LenMm(metric.Angle, false) + Strings.COy() + ProjUnits.LenMm(metric.Thickness, false)
-                    + (metric.Spacing > 0 && metric.Tolerance > 0 ? Strings.COy() + ProjUnits.LenMm(metric.Spacing, false) + Strings.COy() + ProjUnits.LenMm(metric.Tolerance, false) : "")
+            if (metric.HasSteel) {
+                text = text + Strings.CSq() + ProjUnits.LenMm(metric.SteelDepth, false) + Strings.COy() + ProjUnits.LenMm(metric.SteelWidth, false)
+                    + (metric.WebThickness > 0 && metric.FlangeThickness > 0 ? Strings.COy() + ProjUnits.LenMm(metric.WebThickness, false) + Strings.COy() + ProjUnits.LenMm(metric.FlangeThickness, false) : "")
                     + Strings.bA();
             }
             return text;
@@ -785,63 +785,63 @@ namespace QUANOVIO.Column
             // Circles and outlines with fewer than two points are never read as steel.
             steel = steel.Where(p => p.Circle == null && !(p.Points.Count < 2)).ToList();
             foreach (var metric in metrics) {
-                if (!metric.IncludeTop) continue;
+                if (!metric.HasSize) continue;
                 List<PolylineData> inside;
                 // Circle: every vertex must lie within the radius less 2%. A diameter of 800
                 // allows 392 from the center.
-                if (metric.IncludeBottom) {
-                    double radius = metric.Depth / 2.0;
+                if (metric.IsCircle) {
+                    double radius = metric.Width / 2.0;
                     double margin = radius * 0.02;
                     inside = steel.Where(pl => pl.Points.All(p =>
-                        Math.Sqrt((p.X - metric.Length) * (p.X - metric.Length) + (p.Y - metric.Height) * (p.Y - metric.Height)) < radius - margin)).ToList();
+                        Math.Sqrt((p.X - metric.CenterX) * (p.X - metric.CenterX) + (p.Y - metric.CenterY) * (p.Y - metric.CenterY)) < radius - margin)).ToList();
                 } else {
                     // Rectangle: points are rotated into the outline's frame and must stay inside
                     // it, with a margin of 1% of the larger side.
-                    double cos = Math.Cos(metric.Radius);
-                    double sin = Math.Sin(metric.Radius);
-                    double margin = Math.Max(metric.Depth, metric.Offset) * 0.01;
+                    double cos = Math.Cos(metric.Angle);
+                    double sin = Math.Sin(metric.Angle);
+                    double margin = Math.Max(metric.Width, metric.Depth) * 0.01;
                     inside = steel.Where(pl => pl.Points.All(p => {
-                        double dx = p.X - metric.Length;
-                        double dy = p.Y - metric.Height;
+                        double dx = p.X - metric.CenterX;
+                        double dy = p.Y - metric.CenterY;
                         double lx = dx * cos + dy * sin;
                         double ly = -dx * sin + dy * cos;
-                        return Math.Abs(lx) < metric.Depth / 2.0 - margin && Math.Abs(ly) < metric.Offset / 2.0 - margin;
+                        return Math.Abs(lx) < metric.Width / 2.0 - margin && Math.Abs(ly) < metric.Depth / 2.0 - margin;
                     })).ToList();
                 }
                 // When nothing lies inside or no section is recognised, the metric is left
                 // unchanged.
                 if (inside.Count == 0 || !TypeMakerHandler.TryGetSectionSizeDetailed(inside, out double s, out double t, out double u, out double v, out double axisX, out double axisY)) continue;
 
-                // Angle and Thickness are later compared with the type's flange and web values,
-                // and Spacing and Tolerance with its plate values.
-                metric.Hidden = true;
-                metric.Angle = t;
-                metric.Thickness = s;
-                metric.Spacing = u;
-                metric.Tolerance = v;
+                // SteelDepth and SteelWidth are later compared with the type's flange and web values,
+                // and WebThickness and FlangeThickness with its plate values.
+                metric.HasSteel = true;
+                metric.SteelDepth = t;
+                metric.SteelWidth = s;
+                metric.WebThickness = u;
+                metric.FlangeThickness = v;
                 foreach (var pl in inside) {
-                    if (pl.Handle != null && !metric.Notes.Contains(pl.Handle)) metric.Notes.Add(pl.Handle);
+                    if (pl.Handle != null && !metric.Handles.Contains(pl.Handle)) metric.Handles.Add(pl.Handle);
                 }
                 // The steel axis is folded into (-π/2, π/2] because its direction sign carries no
                 // meaning.
                 double angle = Math.Atan2(axisY, axisX);
                 while (angle <= -Math.PI / 2) angle += Math.PI;
                 while (angle > Math.PI / 2) angle -= Math.PI;
-                if (metric.IncludeBottom) {
-                    metric.Reversed = true;
-                    metric.Radius = angle;
+                if (metric.IsCircle) {
+                    metric.HasSection = true;
+                    metric.Angle = angle;
                 } else {
                     // 柱形状の四隅を鉄骨の軸で測り直す
-                    double cos = Math.Cos(metric.Radius);
-                    double sin = Math.Sin(metric.Radius);
-                    // The outline corners are re-measured along the steel axis, and Radius then
+                    double cos = Math.Cos(metric.Angle);
+                    double sin = Math.Sin(metric.Angle);
+                    // The outline corners are re-measured along the steel axis, and Angle then
                     // follows the steel. A 600×400 outline at 0 rad with the axis at 90° becomes
-                    // Depth 400, Offset 600.
+                    // Width 400, Depth 600.
                     double minX = double.MaxValue, maxX = double.MinValue, minY = double.MaxValue, maxY = double.MinValue;
                     foreach (int sxSign in new[] { -1, 1 }) {
                         foreach (int sySign in new[] { -1, 1 }) {
-                            double lx = sxSign * metric.Depth / 2.0;
-                            double ly = sySign * metric.Offset / 2.0;
+                            double lx = sxSign * metric.Width / 2.0;
+                            double ly = sySign * metric.Depth / 2.0;
                             double wx = lx * cos - ly * sin;
                             double wy = lx * sin + ly * cos;
                             double ax = wx * axisX + wy * axisY;
@@ -852,9 +852,9 @@ namespace QUANOVIO.Column
                             maxY = Math.Max(maxY, ay);
                         }
                     }
-                    metric.Depth = maxX - minX;
-                    metric.Offset = maxY - minY;
-                    metric.Radius = angle;
+                    metric.Width = maxX - minX;
+                    metric.Depth = maxY - minY;
+                    metric.Angle = angle;
                 }
             }
         }
@@ -891,7 +891,7 @@ namespace QUANOVIO.Column
             // Checks run in order: no types, no steel found, no name match, no steel parameters,
             // then size. The first check that fails gives the Reason.
             if (types == null || types.Count == 0) return new PlacementResult { Reason = Lang.T(Strings.CHe(), Strings.CHF()) };
-            if (!metric.Hidden) return new PlacementResult { Reason = Lang.T(Strings.Bv() + label + Strings.cmg(), Strings.Bv() + label + Strings.cmH()) };
+            if (!metric.HasSteel) return new PlacementResult { Reason = Lang.T(Strings.Bv() + label + Strings.cmg(), Strings.Bv() + label + Strings.cmH()) };
             string key = NormText(label);
             var named = types.Where(t => IsNameMatch(NormText(t.Name), key)).ToList();
             if (named.Count == 0) {
@@ -903,7 +903,7 @@ namespace QUANOVIO.Column
             // plates fit wins.
             foreach (var t in steelTypes) {
                 TryGetSteelDimensions(t, out double w, out double d, out double flange, out double web);
-                if (Near(w, metric.Depth) && Near(d, metric.Offset) && Near(flange, metric.Angle) && Near(web, metric.Thickness) && PlateMatches(t, metric))
+                if (Near(w, metric.Width) && Near(d, metric.Depth) && Near(flange, metric.SteelDepth) && Near(web, metric.SteelWidth) && PlateMatches(t, metric))
                     return new PlacementResult { Symbol = t };
             }
             string size = FormatCandidate(metric);
@@ -918,20 +918,20 @@ namespace QUANOVIO.Column
             // A missing value on either side counts as a match. Otherwise the tolerance is the
             // larger of 1 mm and 10% of the measured value: 12 allows ±1.2, and 5 allows ±1.
             Func<double, double, bool> close = (a, b) => a <= 0 || b <= 0 || Math.Abs(a - b) <= Math.Max(1.0, b * 0.1);
-            return close(ReadDimension(symbol, Strings.CSs(), Strings.CST(), Strings.CSt(), Strings.CSu(), Strings.CSv()), metric.Spacing)
-                && close(ReadDimension(symbol, Strings.CSW(), Strings.CSw(), Strings.CSX(), Strings.CSY(), Strings.CSZ()), metric.Tolerance);
+            return close(ReadDimension(symbol, Strings.CSs(), Strings.CST(), Strings.CSt(), Strings.CSu(), Strings.CSv()), metric.WebThickness)
+                && close(ReadDimension(symbol, Strings.CSW(), Strings.CSw(), Strings.CSX(), Strings.CSY(), Strings.CSZ()), metric.FlangeThickness);
         }
 
         // 鉄骨入りの円柱では、板寸法を持つタイプを鉄骨寸法で絞り込む
         private List<FamilySymbol> FilterByShape(List<FamilySymbol> types, ColumnMetrics metric)
         {
             // Only steel-cored circles are filtered. Types without plate parameters always pass.
-            if (types == null || metric == null || !metric.IncludeBottom || !metric.Hidden) return types;
+            if (types == null || metric == null || !metric.IsCircle || !metric.HasSteel) return types;
             return types.Where(t => {
                 if (!HasPlateParams(t)) return true;
                 double flange = ReadDimension(t, Strings.abX(), Strings.CSz(), Strings.CsA(), Strings.Csa(), Strings.cmf(), Strings.CVL());
                 double web = ReadDimension(t, Strings.buN(), Strings.CsB(), Strings.Csb(), Strings.CsC(), Strings.cmG(), Strings.CVM());
-                if ((flange <= 0 || Near(flange, metric.Angle)) && (web <= 0 || Near(web, metric.Thickness))) return PlateMatches(t, metric);
+                if ((flange <= 0 || Near(flange, metric.SteelDepth)) && (web <= 0 || Near(web, metric.SteelWidth))) return PlateMatches(t, metric);
                 return false;
             }).ToList();
         }
@@ -1164,16 +1164,16 @@ namespace QUANOVIO.Column
                 var planned = new List<PlacedColumn>();
                 var skipped = new Dictionary<string, int>();
                 foreach (var metric in metrics) {
-                    if (!metric.IncludeTop) {
+                    if (!metric.HasSize) {
                         CountReason(skipped, Lang.T(string.Concat(Strings.Bv(), metric.Anchor.Text, Strings.CHs()), string.Concat(Strings.CHT(), metric.Anchor.Text, Strings.Bv())));
                         continue;
                     }
                     PlacementResult result;
-                    // For circles the Reversed flag (steel section found) is passed as wantPlates.
+                    // For circles the HasSection flag (steel section found) is passed as wantPlates.
                     // Rectangles in Src mode go to the steel matcher.
-                    if (Mode != ColumnMode.Src || metric.IncludeBottom) {
-                        result = MatchType(NormText(metric.Anchor.Text), metric.Depth, metric.Offset, FilterByShape(SelectedTypes, metric),
-                            metric.IncludeBottom, TypeOnlyMatch.Enabled, metric.IncludeBottom ? metric.Reversed : (bool?)null);
+                    if (Mode != ColumnMode.Src || metric.IsCircle) {
+                        result = MatchType(NormText(metric.Anchor.Text), metric.Width, metric.Depth, FilterByShape(SelectedTypes, metric),
+                            metric.IsCircle, TypeOnlyMatch.Enabled, metric.IsCircle ? metric.HasSection : (bool?)null);
                     } else {
                         result = MatchSteelType(NormText(metric.Anchor.Text), metric, SelectedTypes, TypeOnlyMatch.Enabled);
                     }
@@ -1183,7 +1183,7 @@ namespace QUANOVIO.Column
                     }
                     // CAD mm are converted to feet (6096 mm = 20 ft), then the link transform
                     // stored at pick time is applied.
-                    var local = new XYZ(metric.Length / 304.8, metric.Height / 304.8, 0);
+                    var local = new XYZ(metric.CenterX / 304.8, metric.CenterY / 304.8, 0);
                     planned.Add(new PlacedColumn {
                         Point = cadInfo.Transform.OfPoint(local),
                         Symbol = result.Symbol,
@@ -1284,7 +1284,7 @@ namespace QUANOVIO.Column
                             }
                             // The matched 90° turn is added to the measured angle. Angles near
                             // zero skip the rotation.
-                            double angle = (col.Rotated ? Math.PI / 2 : 0) + (col.Metrics?.Radius ?? 0);
+                            double angle = (col.Rotated ? Math.PI / 2 : 0) + (col.Metrics?.Angle ?? 0);
                             if (Math.Abs(angle) > 1e-9) {
                                 Line axis = Line.CreateBound(col.Point, col.Point + XYZ.BasisZ);
                                 ElementTransformUtils.RotateElement(doc, inst.Id, axis, angle);

@@ -564,14 +564,14 @@ namespace QUANOVIO.Footing
                     // 1219.2. Larger spans are kept as they are.
                     if (widthFt < 10) widthFt *= 304.8;
                     if (heightFt < 10) heightFt *= 304.8;
-                    // Depth receives the box width (X span) and Offset the box height (Y span).
-                    // Length and Height receive the box centre X and Y. IncludeTop is true only
+                    // Width receives the box width (X span) and Depth the box height (Y span).
+                    // CenterX and CenterY receive the box centre X and Y. HasSize is true only
                     // when both spans exceed 1.0.
-                    entry.Depth = widthFt;
-                    entry.Offset = heightFt;
-                    entry.Length = (minX + maxX) / 2.0;
-                    entry.Height = (minY + maxY) / 2.0;
-                    entry.IncludeTop = (widthFt > 1.0 && heightFt > 1.0);
+                    entry.Width = widthFt;
+                    entry.Depth = heightFt;
+                    entry.CenterX = (minX + maxX) / 2.0;
+                    entry.CenterY = (minY + maxY) / 2.0;
+                    entry.HasSize = (widthFt > 1.0 && heightFt > 1.0);
                 }
 
                 entries.Add(entry);
@@ -810,25 +810,25 @@ namespace QUANOVIO.Footing
                 {
                     // A block whose outline could not be sized is listed as an issue and never
                     // matched to a type.
-                    if (!block.IncludeTop)
+                    if (!block.HasSize)
                     {
                         AddPanelItem(panelCounters, QUANOVIO.Shared.Lang.T("'" + block.Anchor.Text + "' blok tidak valid - ukuran tidak dapat ditentukan", "Invalid block, size could not be determined: '" + block.Anchor.Text + "'"));
                         continue;
                     }
 
-                    var match = TryFindTypeBySizePairOnly(NormalizeSizeText(block.Anchor.Text), block.Depth, block.Offset, SelectedTypes, QUANOVIO.Shared.TypeOnlyMatch.Enabled);
+                    var match = TryFindTypeBySizePairOnly(NormalizeSizeText(block.Anchor.Text), block.Width, block.Depth, SelectedTypes, QUANOVIO.Shared.TypeOnlyMatch.Enabled);
                     if (match.Symbol == null)
                     {
                         AddPanelItem(panelCounters, match.Message);
                         continue;
                     }
 
-                    // Length and Height carry the outline centre, treated as CAD millimetres.
+                    // CenterX and CenterY carry the outline centre, treated as CAD millimetres.
                     // Dividing by 304.8 gives feet before the link's transform maps the point into
                     // the model. Z is 0 here; the level passed to NewFamilyInstance sets the
                     // height.
                     var modelPoint = selectedCad.Transform.OfPoint(
-                        new XYZ(block.Length / 304.8, block.Height / 304.8, 0));
+                        new XYZ(block.CenterX / 304.8, block.CenterY / 304.8, 0));
 
                     placedList.Add(new PendingFooting
                     {
@@ -836,7 +836,7 @@ namespace QUANOVIO.Footing
                         Symbol = match.Symbol,
                         Rotate = match.Mirrored,
                         Text = NormalizeSizeText(block.Anchor.Text),
-                        SizeText = QUANOVIO.Shared.ProjUnits.LenMm(block.Depth, false) + "x" + QUANOVIO.Shared.ProjUnits.LenMm(block.Offset, false),
+                        SizeText = QUANOVIO.Shared.ProjUnits.LenMm(block.Width, false) + "x" + QUANOVIO.Shared.ProjUnits.LenMm(block.Depth, false),
                         Segment = block,
                         Status = match.Description,
                     });
