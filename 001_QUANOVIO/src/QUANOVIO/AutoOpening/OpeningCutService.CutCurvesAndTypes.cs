@@ -829,7 +829,7 @@ namespace QUANOVIO.AutoOpening
         {
             public ElementId OpeningId;
             public XYZ Location;
-            public double Rotation;
+            public double Radius;
         }
 
         private class CutOpening
@@ -875,7 +875,7 @@ namespace QUANOVIO.AutoOpening
 
         private class CutSegment
         {
-            public ElementId WallId2;
+            public ElementId OpeningId;
             public bool IsCircular;
             public double CenterX;
             public double CenterY;

@@ -157,7 +157,7 @@ public static partial class OpeningCutService
                     if (loopCurves.Count < 3) continue;
                     insideCuts.Add(new CutSegment
                     {
-                        WallId2 = op.Id,
+                        OpeningId = op.Id,
                         IsCircular = false,
                         Outline = rect,
                         OutlineCurves = loopCurves
@@ -191,12 +191,12 @@ public static partial class OpeningCutService
 
             foreach (var fi in familyCuts)
             {
-                // Rotation holds half the opening size here (see GetFamilyInstanceCuts), so it
-                // serves as the circle radius; a near-zero radius would give a degenerate circle.
-                if (fi.Rotation < 1e-06) continue;
+                // Radius holds half the opening size (see GetFamilyInstanceCuts); a near-zero
+                // radius would give a degenerate circle.
+                if (fi.Radius < 1e-06) continue;
                 double tC = (fi.Location - p0).DotProduct(dir);
                 double zC = fi.Location.Z;
-                List<double[]> circle = MakeCircle(tC, zC, fi.Rotation);
+                List<double[]> circle = MakeCircle(tC, zC, fi.Radius);
                 if (innerOutlines.Any(o => PolygonsOverlap(o, circle)))
                 {
                     overlapCnt++;
@@ -211,15 +211,15 @@ public static partial class OpeningCutService
                     out cornerX, out cornerY, out directionX, out directionY, out note);
                 if (pick == CutResult.Inside)
                 {
-                    List<Curve> circleCurves = CreateCircleCurves(wallPlane, fi.Location, fi.Rotation);
+                    List<Curve> circleCurves = CreateCircleCurves(wallPlane, fi.Location, fi.Radius);
                     if (circleCurves.Count < 2) continue;
                     insideCuts.Add(new CutSegment
                     {
-                        WallId2 = fi.OpeningId,
+                        OpeningId = fi.OpeningId,
                         IsCircular = true,
                         CenterX = tC,
                         CenterY = zC,
-                        Radius = fi.Rotation,
+                        Radius = fi.Radius,
                         Outline = circle,
                         OutlineCurves = circleCurves
                     });
@@ -231,7 +231,7 @@ public static partial class OpeningCutService
                 }
                 else
                 {
-                    double r = fi.Rotation;
+                    double r = fi.Radius;
                     CutOpening spec = pick == CutResult.Double
                         ? CreateCornerCutSpec(true, tC - r, tC + r, zC - r, zC + r, tC, zC, r, cornerX, cornerY, directionX, directionY)
                         : CreateSideCutSpec(true, tC - r, tC + r, zC - r, zC + r, tC, zC, r, horizontal, position, direction);
@@ -256,7 +256,7 @@ public static partial class OpeningCutService
                 if (group.Count == 1)
                 {
                     cuts.Add(group[0].OutlineCurves);
-                    deleteIds.Add(group[0].WallId2);
+                    deleteIds.Add(group[0].OpeningId);
                     continue;
                 }
                 List<Curve> poly = null;
@@ -267,7 +267,7 @@ public static partial class OpeningCutService
                 {
                     cuts.Add(poly);
                     // Every opening in a merged group is queued for deletion.
-                    foreach (CutSegment g in group) deleteIds.Add(g.WallId2);
+                    foreach (CutSegment g in group) deleteIds.Add(g.OpeningId);
                     AddUniqueMessage(diagnostics, string.Format("Проёмы объединены в единый прямоугольник ({0})", group.Count));
                     continue;
                 }
@@ -276,7 +276,7 @@ public static partial class OpeningCutService
                 // overlaps.
                 CutSegment best = group.OrderByDescending(x => PolygonArea(x.Outline)).First();
                 cuts.Add(best.OutlineCurves);
-                deleteIds.Add(best.WallId2);
+                deleteIds.Add(best.OpeningId);
                 overlapCnt += group.Count - 1;
                 AddUniqueMessage(diagnostics, "Проёмы объединить нельзя — оставлен самый большой");
             }
@@ -438,7 +438,7 @@ public static partial class OpeningCutService
             {
                 OpeningId = fi.Id,
                 Location = center,
-                Rotation = size * 0.5
+                Radius = size * 0.5
             });
         }
         return res;
