@@ -37,7 +37,7 @@ namespace QUANOVIO.AutoStructure
                 return $"{z.Width}{Resources.Strings.gS()}{z.Thickness}{Resources.Strings.gS()}{z.MinValue}{Resources.Strings.gS()}{z.MaxValue}{Resources.Strings.gS()}{z.Depth}{Resources.Strings.gS()}{z.Length}{Resources.Strings.gS()}{z.IsActive}";
             }
 
-            internal double GetDistanceValue(BoundsRecord z) => z.Radius;
+            internal double GetDistanceValue(BoundsRecord z) => z.Length;
 
             internal double Identity(double z) => z;
 

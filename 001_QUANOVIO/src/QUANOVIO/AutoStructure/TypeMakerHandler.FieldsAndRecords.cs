@@ -417,19 +417,19 @@ namespace QUANOVIO.AutoStructure
 
         private class BoundsRecord
         {
-            public double MinX;
+            public double StartX;
 
-            public double MinY;
+            public double StartY;
 
-            public double MaxX;
+            public double EndX;
 
-            public double MaxY;
+            public double EndY;
 
-            public double CenterX;
+            public double DirX;
 
-            public double CenterY;
+            public double DirY;
 
-            public double Radius;
+            public double Length;
         }
 
         private class PlanItem

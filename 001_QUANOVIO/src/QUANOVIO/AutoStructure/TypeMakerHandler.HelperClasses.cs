@@ -654,7 +654,7 @@ namespace QUANOVIO.AutoStructure
             internal bool IsDeepEnough(BoundsRecord bounds)
             {
                 // Inclusive threshold at 30 % of MinDepth.
-                return bounds.Radius >= MinDepth * 0.3;
+                return bounds.Length >= MinDepth * 0.3;
             }
         }
 

@@ -30,14 +30,12 @@ namespace QUANOVIO.AutoStructure
                     {
                         double ax = pl[i + 1][0] - pl[i][0], ay = pl[i + 1][1] - pl[i][1];
                         double L = Math.Sqrt(ax * ax + ay * ay);
-                        // Radius holds the segment length, CenterX/CenterY its unit direction, and
-                        // Min/Max its start and end points rather than sorted bounds.
                         if (L > 1e-6)
-                            aus.Add(new BoundsRecord { MinX = pl[i][0], MinY = pl[i][1], MaxX = pl[i + 1][0], MaxY = pl[i + 1][1], CenterX = ax / L, CenterY = ay / L, Radius = L });
+                            aus.Add(new BoundsRecord { StartX = pl[i][0], StartY = pl[i][1], EndX = pl[i + 1][0], EndY = pl[i + 1][1], DirX = ax / L, DirY = ay / L, Length = L });
                     }
                 if (aus.Count == 0) return result;
 
-                depthFilter.MinDepth = aus.Max(e => e.Radius);
+                depthFilter.MinDepth = aus.Max(e => e.Length);
                 var cands = aus.Where(depthFilter.IsDeepEnough).ToList();
                 var widthSet = new HashSet<double>();
                 foreach (var ea in cands)
@@ -48,18 +46,18 @@ namespace QUANOVIO.AutoStructure
                         if (ReferenceEquals(ea, eb)) continue;
                         // The cross product of two unit directions is the sine of their angle, so
                         // 0.0175 admits lines within about one degree, pointing either way.
-                        if (Math.Abs(ea.CenterX * eb.CenterY - ea.CenterY * eb.CenterX) > 0.0175) continue; // not parallel
-                        double d = Math.Abs(-(eb.MinX - ea.MinX) * ea.CenterY + (eb.MinY - ea.MinY) * ea.CenterX);
+                        if (Math.Abs(ea.DirX * eb.DirY - ea.DirY * eb.DirX) > 0.0175) continue; // not parallel
+                        double d = Math.Abs(-(eb.StartX - ea.StartX) * ea.DirY + (eb.StartY - ea.StartY) * ea.DirX);
                         // Pairs closer than 50 or farther than 3000 in segment coordinates are not
                         // taken as strips.
                         if (d < 50 || d > 3000) continue;
-                        double t1 = (eb.MinX - ea.MinX) * ea.CenterX + (eb.MinY - ea.MinY) * ea.CenterY;
-                        double t2 = (eb.MaxX - ea.MinX) * ea.CenterX + (eb.MaxY - ea.MinY) * ea.CenterY;
+                        double t1 = (eb.StartX - ea.StartX) * ea.DirX + (eb.StartY - ea.StartY) * ea.DirY;
+                        double t2 = (eb.EndX - ea.StartX) * ea.DirX + (eb.EndY - ea.StartY) * ea.DirY;
                         // Overlap of ea's span [0, length] with eb projected onto ea. Example: ea
                         // of length 1000 and eb at t 600 to 1400 give 1000 - 600 = 400, above the
                         // 0.3 x 800 = 240 required.
-                        double overlap = Math.Min(ea.Radius, Math.Max(t1, t2)) - Math.Max(0, Math.Min(t1, t2));
-                        if (overlap < Math.Min(ea.Radius, eb.Radius) * 0.3) continue;
+                        double overlap = Math.Min(ea.Length, Math.Max(t1, t2)) - Math.Max(0, Math.Min(t1, t2));
+                        if (overlap < Math.Min(ea.Length, eb.Length) * 0.3) continue;
                         bestDist = Math.Min(bestDist, d);
                     }
                     // A segment with no parallel partner in range adds no width; equal rounded
@@ -454,7 +452,7 @@ namespace QUANOVIO.AutoStructure
                     // Z is ignored; near-zero segments are skipped because their direction cannot
                     // be normalised.
                     if (L < 1e-6) continue;
-                    edges.Add(new BoundsRecord { MinX = p.X, MinY = p.Y, MaxX = q.X, MaxY = q.Y, CenterX = dx / L, CenterY = dy / L, Radius = L });
+                    edges.Add(new BoundsRecord { StartX = p.X, StartY = p.Y, EndX = q.X, EndY = q.Y, DirX = dx / L, DirY = dy / L, Length = L });
                 }
             }
             return edges;

@@ -60,21 +60,21 @@ namespace QUANOVIO.AutoStructure
                 {
                     var lineA = nearby[i];
                     var lineB = nearby[j];
-                    // CenterX and CenterY are used as a unit direction, so this cross product is
+                    // DirX and DirY are a unit direction, so this cross product is
                     // the sine of the angle between the lines; 0.0175 allows roughly one degree
                     // off parallel.
-                    if (Math.Abs(lineA.CenterX * lineB.CenterY - lineA.CenterY * lineB.CenterX) > 0.0175) continue; // not parallel
+                    if (Math.Abs(lineA.DirX * lineB.DirY - lineA.DirY * lineB.DirX) > 0.0175) continue; // not parallel
                     // Perpendicular distance from lineB's start to lineA's line; this is the candidate
                     // width.
-                    double gap = Math.Abs(-(lineB.MinX - lineA.MinX) * lineA.CenterY + (lineB.MinY - lineA.MinY) * lineA.CenterX);
+                    double gap = Math.Abs(-(lineB.StartX - lineA.StartX) * lineA.DirY + (lineB.StartY - lineA.StartY) * lineA.DirX);
                     if (gap < minWidth || gap > maxWidth) continue;
                     // Projects both ends of lineB onto lineA's direction; the overlap is measured from
-                    // these, with lineA running from 0 to its Radius.
-                    double projStart = (lineB.MinX - lineA.MinX) * lineA.CenterX + (lineB.MinY - lineA.MinY) * lineA.CenterY, projEnd = (lineB.MaxX - lineA.MinX) * lineA.CenterX + (lineB.MaxY - lineA.MinY) * lineA.CenterY;
+                    // these, with lineA running from 0 to its Length.
+                    double projStart = (lineB.StartX - lineA.StartX) * lineA.DirX + (lineB.StartY - lineA.StartY) * lineA.DirY, projEnd = (lineB.EndX - lineA.StartX) * lineA.DirX + (lineB.EndY - lineA.StartY) * lineA.DirY;
                     double overlapStart = Math.Max(0, Math.Min(projStart, projEnd));
                     // The pair must overlap by at least 30% of the shorter line. For lengths 1000
                     // and 400, that is at least 120.
-                    if (Math.Min(lineA.Radius, Math.Max(projStart, projEnd)) - overlapStart < Math.Min(lineA.Radius, lineB.Radius) * 0.3) continue;
+                    if (Math.Min(lineA.Length, Math.Max(projStart, projEnd)) - overlapStart < Math.Min(lineA.Length, lineB.Length) * 0.3) continue;
                     // Score is the mean distance from the origin to both lines. The 1% width term
                     // breaks near ties toward the narrower pair.
                     double score = (DistanceToSegment(placement.OriginX, placement.OriginY, lineA) + DistanceToSegment(placement.OriginX, placement.OriginY, lineB)) / 2 + gap * 0.01;
@@ -86,12 +86,12 @@ namespace QUANOVIO.AutoStructure
                     var nearest = nearby[0];
                     double bestGap = double.MaxValue;
                     foreach (var wallLine in wallLines) {
-                        if (Math.Abs(nearest.CenterX * wallLine.CenterY - nearest.CenterY * wallLine.CenterX) > 0.0175) continue;
-                        double gap = Math.Abs(-(wallLine.MinX - nearest.MinX) * nearest.CenterY + (wallLine.MinY - nearest.MinY) * nearest.CenterX);
+                        if (Math.Abs(nearest.DirX * wallLine.DirY - nearest.DirY * wallLine.DirX) > 0.0175) continue;
+                        double gap = Math.Abs(-(wallLine.StartX - nearest.StartX) * nearest.DirY + (wallLine.StartY - nearest.StartY) * nearest.DirX);
                         if (gap < minWidth || gap > maxWidth) continue;
-                        double projStart = (wallLine.MinX - nearest.MinX) * nearest.CenterX + (wallLine.MinY - nearest.MinY) * nearest.CenterY, projEnd = (wallLine.MaxX - nearest.MinX) * nearest.CenterX + (wallLine.MaxY - nearest.MinY) * nearest.CenterY;
+                        double projStart = (wallLine.StartX - nearest.StartX) * nearest.DirX + (wallLine.StartY - nearest.StartY) * nearest.DirY, projEnd = (wallLine.EndX - nearest.StartX) * nearest.DirX + (wallLine.EndY - nearest.StartY) * nearest.DirY;
                         double overlapStart = Math.Max(0, Math.Min(projStart, projEnd));
-                        if (Math.Min(nearest.Radius, Math.Max(projStart, projEnd)) - overlapStart <= 0.0) continue;
+                        if (Math.Min(nearest.Length, Math.Max(projStart, projEnd)) - overlapStart <= 0.0) continue;
                         if (gap < bestGap) bestGap = gap;
                     }
                     if (bestGap < double.MaxValue) width = bestGap;
@@ -165,9 +165,9 @@ namespace QUANOVIO.AutoStructure
             return chains;
         }
         static double DistanceToSegment(double x, double y, TypeMakerHandler.BoundsRecord segment) {
-            double t = (x - segment.MinX) * segment.CenterX + (y - segment.MinY) * segment.CenterY;
-            t = Math.Max(0, Math.Min(segment.Radius, t));
-            return Distance(x, y, segment.MinX + segment.CenterX * t, segment.MinY + segment.CenterY * t);
+            double t = (x - segment.StartX) * segment.DirX + (y - segment.StartY) * segment.DirY;
+            t = Math.Max(0, Math.Min(segment.Length, t));
+            return Distance(x, y, segment.StartX + segment.DirX * t, segment.StartY + segment.DirY * t);
         }
         static double Distance(double x1, double y1, double x2, double y2) {
             return Math.Sqrt((x1 - x2) * (x1 - x2) + (y1 - y2) * (y1 - y2));
