@@ -61,21 +61,21 @@ public partial class TypeMakerHandler : IExternalEventHandler
                 && ColumnEventHandler.TryGetLargestCircle(nearby, out double size, out _, out _))
             {
                 // A circle whose size rounds below 1 is dropped and adds no candidate.
-                if (!(RoundToGrid2(size) < 1))
+                if (!(RoundToCoarseGrid(size) < 1))
                 {
                     var candidate = new LabelSource
                     {
                         Key = name,
-                        Width = RoundToGrid2(size),
-                        Thickness = RoundToGrid2(size),
+                        Width = RoundToCoarseGrid(size),
+                        Thickness = RoundToCoarseGrid(size),
                         IsActive = true
                     };
                     // The steel detail is attached only when the section measurement succeeds.
                     // Width and thickness still come from the circle.
                     if (useSteel && TryGetSectionSize(restrict(nearby), out double maxValue, out double minValue, out double depth, out double length))
                     {
-                        candidate.MaxValue = RoundToGrid2(maxValue);
-                        candidate.MinValue = RoundToGrid2(minValue);
+                        candidate.MaxValue = RoundToCoarseGrid(maxValue);
+                        candidate.MinValue = RoundToCoarseGrid(minValue);
                         candidate.Depth = RoundToGrid(depth);
                         candidate.Length = RoundToGrid(length);
                     }
@@ -131,16 +131,16 @@ public partial class TypeMakerHandler : IExternalEventHandler
             var item = new LabelSource
             {
                 Key = name,
-                Width = RoundToGrid2(spanX * scale),
-                Thickness = RoundToGrid2(spanY * scale)
+                Width = RoundToCoarseGrid(spanX * scale),
+                Thickness = RoundToCoarseGrid(spanY * scale)
             };
             // The out arguments write the rotation into filter.CosAngle and filter.SinAngle, and
             // RotateX, RotateY and their Alt forms read them, so the rotated box below is valid
             // only after this call succeeds. At least 8 inner points are required.
             if (inner.Count >= 8 && TryMeasureSectionDetailed(inner, out double maxValue, out double minValue, out double depth, out double length, out filter.CosAngle, out filter.SinAngle))
             {
-                item.MaxValue = RoundToGrid2(maxValue * scale);
-                item.MinValue = RoundToGrid2(minValue * scale);
+                item.MaxValue = RoundToCoarseGrid(maxValue * scale);
+                item.MinValue = RoundToCoarseGrid(minValue * scale);
                 item.Depth = RoundToGrid(depth * scale);
                 item.Length = RoundToGrid(length * scale);
                 // 以鋼筋方向旋轉後的外框作為寬、厚
@@ -148,8 +148,8 @@ public partial class TypeMakerHandler : IExternalEventHandler
                 double maxX = points.Max(filter.RotateXAlt);
                 double minY = points.Min(filter.RotateY);
                 double maxY = points.Max(filter.RotateYAlt);
-                item.Width = RoundToGrid2((maxX - minX) * scale);
-                item.Thickness = RoundToGrid2((maxY - minY) * scale);
+                item.Width = RoundToCoarseGrid((maxX - minX) * scale);
+                item.Thickness = RoundToCoarseGrid((maxY - minY) * scale);
             }
 
             // The negated comparison also rejects NaN sizes, not only sizes below 1.
@@ -168,15 +168,15 @@ public partial class TypeMakerHandler : IExternalEventHandler
             return new LabelSource
             {
                 Key = name,
-                Width = RoundToGrid2(width * scale),
-                Thickness = RoundToGrid2(thickness * scale),
+                Width = RoundToCoarseGrid(width * scale),
+                Thickness = RoundToCoarseGrid(thickness * scale),
                 Depth = RoundToGrid(sectionDepth * scale),
                 Length = RoundToGrid(sectionLength * scale)
             };
         }
 
-        spanX = RoundToGrid2(spanX);
-        spanY = RoundToGrid2(spanY);
+        spanX = RoundToCoarseGrid(spanX);
+        spanY = RoundToCoarseGrid(spanY);
         if (spanX < 1 || spanY < 1)
         {
             return null;
@@ -536,7 +536,7 @@ public partial class TypeMakerHandler : IExternalEventHandler
                             {
                                 Key = typeKey,
                                 Name = levelName,
-                                Width = RoundToGrid2(dim.Height)
+                                Width = RoundToCoarseGrid(dim.Height)
                             });
                         }
                         else if (!isWall && dim.StartPoint != null)
@@ -545,8 +545,8 @@ public partial class TypeMakerHandler : IExternalEventHandler
                             {
                                 Key = typeKey,
                                 Name = levelName,
-                                Width = RoundToGrid2(dim.StartPoint[0]),
-                                Thickness = RoundToGrid2(dim.StartPoint[1])
+                                Width = RoundToCoarseGrid(dim.StartPoint[0]),
+                                Thickness = RoundToCoarseGrid(dim.StartPoint[1])
                             });
                         }
                         else if (isColumn && dim.Length > 0)
@@ -555,8 +555,8 @@ public partial class TypeMakerHandler : IExternalEventHandler
                             {
                                 Key = typeKey,
                                 Name = levelName,
-                                Width = RoundToGrid2(dim.Length),
-                                Thickness = RoundToGrid2(dim.Length),
+                                Width = RoundToCoarseGrid(dim.Length),
+                                Thickness = RoundToCoarseGrid(dim.Length),
                                 IsActive = true
                             });
                         }
@@ -584,8 +584,8 @@ public partial class TypeMakerHandler : IExternalEventHandler
                         {
                             Key = typeKey,
                             Name = pair.Value,
-                            Width = RoundToGrid2(materialDim.Height),
-                            Thickness = RoundToGrid2(endDim.Height)
+                            Width = RoundToCoarseGrid(materialDim.Height),
+                            Thickness = RoundToCoarseGrid(endDim.Height)
                         });
                     }
                 }

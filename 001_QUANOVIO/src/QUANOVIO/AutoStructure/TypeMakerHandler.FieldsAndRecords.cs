@@ -1033,7 +1033,7 @@ namespace QUANOVIO.AutoStructure
 
             internal double LengthInMeters(TypeMakerHandler.CadSegment segment)
             {
-                return TypeMakerHandler.RoundToGrid2(segment.Length);
+                return TypeMakerHandler.RoundToCoarseGrid(segment.Length);
             }
 
             internal bool HasCoordinateSet(TypeMakerHandler.CadSegment segment)

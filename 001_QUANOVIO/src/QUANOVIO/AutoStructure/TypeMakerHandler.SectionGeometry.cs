@@ -62,7 +62,7 @@ namespace QUANOVIO.AutoStructure
                     }
                     // A segment with no parallel partner in range adds no width; equal rounded
                     // widths collapse into one.
-                    if (bestDist < double.MaxValue) widthSet.Add(RoundToGrid2(bestDist));
+                    if (bestDist < double.MaxValue) widthSet.Add(RoundToCoarseGrid(bestDist));
                 }
                 foreach (var width in widthSet.OrderBy(v => v))
                     result.Add(new LabelSource { Key = layer0, Name = layer, Width = width });
@@ -150,8 +150,8 @@ namespace QUANOVIO.AutoStructure
                     // Width is the horizontal distance between the outermost kept verticals;
                     // thickness is the longest vertical.
                     double spread = tall.Max(v => v[0]) - tall.Min(v => v[0]);
-                    if (spread < 1 || RoundToGrid2(heightFilter.MinHeight) < 1) continue;
-                    result.Add(new LabelSource { Key = layer0, Name = layer, Width = RoundToGrid2(spread), Thickness = RoundToGrid2(heightFilter.MinHeight) });
+                    if (spread < 1 || RoundToCoarseGrid(heightFilter.MinHeight) < 1) continue;
+                    result.Add(new LabelSource { Key = layer0, Name = layer, Width = RoundToCoarseGrid(spread), Thickness = RoundToCoarseGrid(heightFilter.MinHeight) });
                 }
                 return result;
             }
@@ -167,7 +167,7 @@ namespace QUANOVIO.AutoStructure
             // section.
             if (detectRound && !sectionMode && circle != null && circle[2] * 2 * graph.Scale >= maxExtent * 0.97)
             {
-                double diameter = RoundToGrid2(circle[2] * 2 * graph.Scale);
+                double diameter = RoundToCoarseGrid(circle[2] * 2 * graph.Scale);
                 if (diameter >= 1)
                     result.Add(new LabelSource { Key = layer0, Name = layer, Width = diameter, Thickness = diameter, IsActive = true });
                 return result;

@@ -321,7 +321,7 @@ namespace QUANOVIO.AutoStructure
 						{
 							Key = key,
 							Name = name,
-							Width = RoundToGrid2(width)
+							Width = RoundToCoarseGrid(width)
 						});
 					}
 				}
@@ -349,8 +349,8 @@ namespace QUANOVIO.AutoStructure
 								source = new LabelSource();
 								source.Key = key;
 								source.Name = name;
-								source.Width = RoundToGrid2(set[1]);
-								source.Thickness = RoundToGrid2(set[0]);
+								source.Width = RoundToCoarseGrid(set[1]);
+								source.Thickness = RoundToCoarseGrid(set[0]);
 								source.Depth = RoundToGrid(set[2]);
 								source.Length = RoundToGrid(set[3]);
 							}
@@ -359,10 +359,10 @@ namespace QUANOVIO.AutoStructure
 								source = new LabelSource();
 								source.Key = key;
 								source.Name = name;
-								source.Width = RoundToGrid2(width);
-								source.Thickness = RoundToGrid2(thickness);
-								source.MinValue = RoundToGrid2(set[0]);
-								source.MaxValue = RoundToGrid2(set[1]);
+								source.Width = RoundToCoarseGrid(width);
+								source.Thickness = RoundToCoarseGrid(thickness);
+								source.MinValue = RoundToCoarseGrid(set[0]);
+								source.MaxValue = RoundToCoarseGrid(set[1]);
 								source.Depth = RoundToGrid(set[2]);
 								source.Length = RoundToGrid(set[3]);
 							}
@@ -378,8 +378,8 @@ namespace QUANOVIO.AutoStructure
 						{
 							Key = key,
 							Name = name,
-							Width = RoundToGrid2(set[0]),
-							Thickness = RoundToGrid2(set[1])
+							Width = RoundToCoarseGrid(set[0]),
+							Thickness = RoundToCoarseGrid(set[1])
 						});
 					}
 				}
@@ -398,8 +398,8 @@ namespace QUANOVIO.AutoStructure
 							{
 								Key = key,
 								Name = name,
-								Width = RoundToGrid2(nearest.Height),
-								Thickness = RoundToGrid2(originDistance.Origin.Height)
+								Width = RoundToCoarseGrid(nearest.Height),
+								Thickness = RoundToCoarseGrid(originDistance.Origin.Height)
 							});
 						}
 					}
@@ -412,8 +412,8 @@ namespace QUANOVIO.AutoStructure
 					{
 						Key = key,
 						Name = name,
-						Width = RoundToGrid2(widthValue),
-						Thickness = RoundToGrid2(thicknessValue)
+						Width = RoundToCoarseGrid(widthValue),
+						Thickness = RoundToCoarseGrid(thicknessValue)
 					});
 				}
 				if (sources.Count == 0)

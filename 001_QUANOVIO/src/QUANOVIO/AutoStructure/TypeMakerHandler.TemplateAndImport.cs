@@ -256,7 +256,7 @@ namespace QUANOVIO.AutoStructure
             {
                 var tplE = TemplateId != null ? doc.GetElement(TemplateId) as FamilySymbol : null;
                 if (tplE?.LookupParameter(DepthParam) is Parameter dep && dep.StorageType == StorageType.Double)
-                    depth = RoundToGrid2(dep.AsDouble() * 304.8);   // feet → mm
+                    depth = RoundToCoarseGrid(dep.AsDouble() * 304.8);   // feet → mm
             }
             // Existing names are matched case-insensitively, unlike the ordinal candidate keys.
             var existing = new HashSet<string>(GetExistingTypeNames(doc), StringComparer.OrdinalIgnoreCase);

@@ -98,9 +98,9 @@ namespace QUANOVIO.AutoStructure
                 }
                 // Labels with no width are dropped and produce no row.
                 if (width <= 0.0) continue;
-                var roundedWidth = RoundToGrid2(width);
+                var roundedWidth = RoundToCoarseGrid(width);
                 // Masonry rows never carry a thickness.
-                double thickness = isWall || label.Depth == null ? 0.0 : RoundToGrid2(label.Depth.Value * activeMmPerUnit);
+                double thickness = isWall || label.Depth == null ? 0.0 : RoundToCoarseGrid(label.Depth.Value * activeMmPerUnit);
                 rows.Add(new TypeMakerHandler.LabelSource { Key = label.Label, Width = roundedWidth, Thickness = thickness });
             }
             return rows;
@@ -176,7 +176,7 @@ namespace QUANOVIO.AutoStructure
         /// Values under 10 are taken as feet, so 0.5 gives 152.4.
         /// </summary>
         static double ConvertToMillimeters(double value) { return value < 10 ? value * 304.8 : value; }
-        static double RoundToGrid2(double value)
+        static double RoundToCoarseGrid(double value)
         {
             // Imperial sizes snap to the nearest eighth inch. For 100 mm: 100 / 25.4 × 8 = 31.5,
             // rounded to 31, gives 98.425 mm.
