@@ -22,10 +22,10 @@ namespace QUANOVIO.Shared
     public sealed class SplitPlan
     {
         /// <summary>
-        /// Null means nothing is excluded.
+        /// Null means nothing is picked yet.
         /// </summary>
-        internal HashSet<string> excludedPaths;
-        internal HashSet<string> ignoredPaths;
+        internal HashSet<string> pickedPaths;
+        internal HashSet<string> nextPickedPaths;
 
         public string Feature;
         /// <summary>跟進提示的標題</summary>
@@ -90,7 +90,7 @@ namespace QUANOVIO.Shared
 
         private bool IsUnpicked(SplitItem item)
         {
-            return !item.Done && (excludedPaths == null || !excludedPaths.Contains(item.Path));
+            return !item.Done && (pickedPaths == null || !pickedPaths.Contains(item.Path));
         }
 
         /// <summary>
