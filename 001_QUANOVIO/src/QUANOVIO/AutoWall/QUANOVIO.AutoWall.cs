@@ -616,7 +616,7 @@ namespace QUANOVIO.AutoWall
         {
             internal WallRecord record;
             internal WallSegment segment;
-            internal bool isSelected;
+            internal bool isMoved;
             internal XYZ startPoint;
             internal XYZ endPoint;
             internal WallType wallType;

@@ -91,7 +91,7 @@ namespace QUANOVIO.AutoWall
                             // reason, so failed can exceed the number of listed reasons.
                             if (wallCurve == null) { failed++; continue; }
 
-                            if (row.isSelected)
+                            if (row.isMoved)
                             {
                                 var originalCurve = wallCurve.Curve;
                                 // Only the plan position comes from the row; each endpoint keeps
@@ -110,7 +110,7 @@ namespace QUANOVIO.AutoWall
                             }
 
                             // 이동/타입 변경된 벽은 병합 풀에 포함
-                            if (row.isSelected || row.IsLocked)
+                            if (row.isMoved || row.IsLocked)
                                 mergePool.Add(wall.Id);
 
                             var record = row.record.Clone();

@@ -380,7 +380,7 @@ namespace QUANOVIO.AutoWall
                     : label),
                 Kind = kind,
                 Detail = string.Join(Resources.Strings.om(), details),
-                isSelected = moved,
+                isMoved = moved,
                 IsLocked = typeChanged,
                 wallType = trace.wallType,
                 startPoint = ToModelPoint(traced.X1, traced.Y1),
