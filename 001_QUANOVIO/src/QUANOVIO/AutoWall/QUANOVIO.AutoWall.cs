@@ -233,7 +233,7 @@ namespace QUANOVIO.AutoWall
         /// [MinWallWidthMm, MaxWallWidthMm] and emit one centre segment per pair.
         /// When label thicknesses are given, a pair is kept only if one of them is within tolerance.
         /// </summary>
-        private List<WallSegment> AssignLabelsByThickness(
+        private List<WallSegment> PairParallelLines(
             List<LineSegment> lines, List<double> thicknesses, double labelTolMm)
         {
             var segments = new List<WallSegment>();

@@ -227,7 +227,7 @@ namespace QUANOVIO.AutoWall
                 .Distinct().ToList();
 
             // 2) จับคู่เส้นตามความหนา wall type ที่เลือก
-            var segments = AssignLabelsByThickness(cadLines, thicknesses, ThicknessToleranceMm);
+            var segments = PairParallelLines(cadLines, thicknesses, ThicknessToleranceMm);
             if (segments.Count == 0)
             {
                 errorCallback?.Invoke(Shared.Lang.T("ไม่มีเส้นที่ตรงกับความหนาของ wall type ที่เลือก", "No lines match the selected wall type thickness"));

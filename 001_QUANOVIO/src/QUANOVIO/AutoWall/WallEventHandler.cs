@@ -392,7 +392,7 @@ public partial class WallEventHandler : IRevisionMatcher, IExternalEventHandler
                     .Where(thickness => thickness > 0d)
                     .Distinct()
                     .ToList();
-                List<WallSegment> segments = this.AssignLabelsByThickness(lines, thicknesses, this.ThicknessToleranceMm);
+                List<WallSegment> segments = this.PairParallelLines(lines, thicknesses, this.ThicknessToleranceMm);
                 foreach (WallSegment segment in segments)
                 {
                     segment.NameFilter = FindNearestText(segment, labels, this.MaxLabelDistanceMm);
