@@ -39,7 +39,7 @@ namespace QUANOVIO.AutoWall
         public bool TraceSingleLines { get => isTracing; set => isTracing = value; }
         public double SingleLineMaxRefMm { get => singleLineMaxRefMm; set => singleLineMaxRefMm = value; }
 
-        public bool UseLeaderLines { get => isApplying; set => isApplying = value; }
+        public bool UseLeaderLines { get => useLeaderLines; set => useLeaderLines = value; }
         public short LeaderColorIndex { get => leaderColorIndex; set => leaderColorIndex = value; }
         public double LeaderHitToleranceMm { get => leaderHitToleranceMm; set => leaderHitToleranceMm = value; }
 

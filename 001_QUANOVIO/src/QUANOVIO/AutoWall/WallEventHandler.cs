@@ -46,7 +46,7 @@ public partial class WallEventHandler : IRevisionMatcher, IExternalEventHandler
 
     private bool isTracing;
 
-    private bool isApplying;
+    private bool useLeaderLines;
 
     private bool guessTypeByThickness;
 
