@@ -297,13 +297,13 @@ public partial class CompareModelWindow : Window
         string? path       = pathABox.Text?.Trim().Trim('"');
         string? reference  = pathBBox.Text?.Trim().Trim('"');
         bool links      = linksCheck.IsChecked ?? false,
-             size       = sizeCheck.IsChecked ?? false,
-             location   = locationCheck.IsChecked ?? false,
-             parameters = paramsCheck.IsChecked ?? false;
+             allowExact = sizeCheck.IsChecked ?? false,
+             allowPartial = locationCheck.IsChecked ?? false,
+             allowFuzzy = paramsCheck.IsChecked ?? false;
 
         if (_mode != 0)
         {
-            BuildPairsFrom(path, reference, size, location, parameters);
+            BuildPairsFrom(path, reference, allowExact, allowPartial, allowFuzzy);
             return;
         }
 
@@ -313,7 +313,7 @@ public partial class CompareModelWindow : Window
         { _pairs.Clear(); _detectKey = null; UpdateCounts(); return; }
 
         string key = path + Strings.gS() + reference + Strings.gS()
-                   + links.ToString() + size.ToString() + location.ToString() + parameters.ToString();
+                   + links.ToString() + allowExact.ToString() + allowPartial.ToString() + allowFuzzy.ToString();
         if (key == _detectKey) return;             // 옵션이 바뀌지 않았으면 다시 감지하지 않음
         _detectKey = key;
 
@@ -329,15 +329,15 @@ public partial class CompareModelWindow : Window
         SetStatus(Lang.T(Strings.CrL(), Strings.Crl()));
         // Document-mode detection goes through the Revit dispatcher, and its result returns
         // through PostUi.
-        _revitTasks.Enqueue(app => DetectPairsDocumentCore(path!, reference!, links, size, location, parameters));
+        _revitTasks.Enqueue(app => DetectPairsDocumentCore(path!, reference!, links, allowExact, allowPartial, allowFuzzy));
     }
 
-    private void DetectPairsDocumentCore(string path, string reference, bool links, bool size, bool location, bool parameters)
+    private void DetectPairsDocumentCore(string path, string reference, bool links, bool allowExact, bool allowPartial, bool allowFuzzy)
     {
         List<FilePair> found;
         try
         {
-            found = CompareEngine.CompareFolderTrees(path, reference, links, size, location, parameters);
+            found = CompareEngine.CompareFolderTrees(path, reference, links, allowExact, allowPartial, allowFuzzy);
         }
         catch (Exception ex)
         {
@@ -358,7 +358,7 @@ public partial class CompareModelWindow : Window
         });
     }
 
-    private void BuildPairsFrom(string? path, string? reference, bool size, bool location, bool parameters)
+    private void BuildPairsFrom(string? path, string? reference, bool allowExact, bool allowPartial, bool allowFuzzy)
     {
         bool isFolder = _mode == 2;
 
@@ -373,7 +373,7 @@ public partial class CompareModelWindow : Window
         int  oldBack     = OldBack;
 
         string key = _mode.ToString() + Strings.gS() + path + Strings.gS() + reference + Strings.gS()
-                   + size.ToString() + location.ToString() + parameters.ToString()
+                   + allowExact.ToString() + allowPartial.ToString() + allowFuzzy.ToString()
                    + Strings.gS() + perFolder.ToString() + latestOnly.ToString() + oldBack.ToString();
         if (key == _detectKey) return;              // 같은 입력은 다시 감지하지 않음
         _detectKey = key;
@@ -390,14 +390,14 @@ public partial class CompareModelWindow : Window
         // Listing and matching run on a pool thread. Every control value they need was read above
         // on the UI thread, and results come back only through PostUi.
         _ = Task.Run(() => DetectPairsFromFiles(isFolder, path, reference, perFolder, latestOnly, oldBack,
-                                                size, location, parameters, key));
+                                                allowExact, allowPartial, allowFuzzy, key));
     }
 
     /// <summary>
     /// Runs off the UI thread, so it touches no controls and hands results and errors to PostUi.
     /// </summary>
     private void DetectPairsFromFiles(bool isFolder, string? path, string? reference, bool perFolder, bool latestOnly,
-                                      int oldBack, bool size, bool location, bool parameters, string key)
+                                      int oldBack, bool allowExact, bool allowPartial, bool allowFuzzy, string key)
     {
         List<FilePair> found;
         int countA, countB;
@@ -414,8 +414,8 @@ public partial class CompareModelWindow : Window
             // Subfolder matching is used only when both per-folder and latest-only are on.
             // Otherwise the two lists are matched directly.
             found = perFolder & latestOnly
-                ? CompareEngine.MatchSubfolders(path, filesA, reference, filesB, size, location, parameters)
-                : CompareEngine.MatchFileLists(filesA, filesB, size, location, parameters);
+                ? CompareEngine.MatchSubfolders(path, filesA, reference, filesB, allowExact, allowPartial, allowFuzzy)
+                : CompareEngine.MatchFileLists(filesA, filesB, allowExact, allowPartial, allowFuzzy);
         }
         catch (Exception ex)
         {
