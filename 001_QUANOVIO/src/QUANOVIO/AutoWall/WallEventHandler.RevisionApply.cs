@@ -39,7 +39,7 @@ namespace QUANOVIO.AutoWall
         public bool TraceSingleLines { get => isTracing; set => isTracing = value; }
         public double SingleLineMaxRefMm { get => singleLineMaxRefMm; set => singleLineMaxRefMm = value; }
 
-        public bool UseLeaderLines { get => isApplying; set => isApplying = value; }
+        public bool UseLeaderLines { get => useLeaderLines; set => useLeaderLines = value; }
         public short LeaderColorIndex { get => leaderColorIndex; set => leaderColorIndex = value; }
         public double LeaderHitToleranceMm { get => leaderHitToleranceMm; set => leaderHitToleranceMm = value; }
 
@@ -91,7 +91,7 @@ namespace QUANOVIO.AutoWall
                             // reason, so failed can exceed the number of listed reasons.
                             if (wallCurve == null) { failed++; continue; }
 
-                            if (row.isSelected)
+                            if (row.isMoved)
                             {
                                 var originalCurve = wallCurve.Curve;
                                 // Only the plan position comes from the row; each endpoint keeps
@@ -110,7 +110,7 @@ namespace QUANOVIO.AutoWall
                             }
 
                             // 이동/타입 변경된 벽은 병합 풀에 포함
-                            if (row.isSelected || row.IsLocked)
+                            if (row.isMoved || row.IsLocked)
                                 mergePool.Add(wall.Id);
 
                             var record = row.record.Clone();
