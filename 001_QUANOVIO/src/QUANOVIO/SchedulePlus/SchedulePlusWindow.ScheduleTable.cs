@@ -36,8 +36,8 @@ namespace QUANOVIO.SchedulePlus
                 // This must run before any rows are added, even when a cached table will replace
                 // it, because it also clears the per-build name, column-kind and format caches.
                 scheduleTable = CreateResultTable(parameters);
-                int num = 0;
-                int num2 = 0;
+                int hostRowCount = 0;
+                int linkedRowCount = 0;
 
                 View activeView = this.ScopeIsView ? this.ResolveSavedView(doc) : null;
 
@@ -51,10 +51,10 @@ namespace QUANOVIO.SchedulePlus
                 pendingAction = () => BuildSchedule(categories, parameters);
                 scheduleNames = new List<string>();
 
-                List<string> all = new List<string>();
-                string text = BuildSignature(categories, parameters, false);
-                PreloadEntry preloaded = TakePreloaded(text);
-                bool flag = false;
+                List<string> unknownCategories = new List<string>();
+                string signature = BuildSignature(categories, parameters, false);
+                PreloadEntry preloaded = TakePreloaded(signature);
+                bool fromPreload = false;
 
                 // A cached entry is reused only when its signature matches and its columns equal
                 // the freshly built table. It is copied so grid edits never change the cached
@@ -62,35 +62,35 @@ namespace QUANOVIO.SchedulePlus
                 if (preloaded != null && ColumnNamesMatch(preloaded.Table, scheduleTable))
                 {
                     scheduleTable = preloaded.Table.Copy();
-                    num = preloaded.RowCount;
-                    num2 = preloaded.ColumnCount;
-                    flag = true;
+                    hostRowCount = preloaded.RowCount;
+                    linkedRowCount = preloaded.ColumnCount;
+                    fromPreload = true;
                 }
 
-                if (!flag)
+                if (!fromPreload)
                 {
                     foreach (string categoryName in categories)
                     {
                         var category = FindBuiltInCategory(doc, categoryName);
                         if (category.HasValue)
                         {
-                            IEnumerable<Element> enumerable;
+                            IEnumerable<Element> elements;
                             if (activeView != null)
                             {
-                                enumerable = new FilteredElementCollector(doc, activeView.Id).OfCategory(category.Value).WhereElementIsNotElementType().ToElements();
+                                elements = new FilteredElementCollector(doc, activeView.Id).OfCategory(category.Value).WhereElementIsNotElementType().ToElements();
                             }
                             else
                             {
-                                enumerable = new FilteredElementCollector(doc).OfCategory(category.Value).WhereElementIsNotElementType().ToElements();
+                                elements = new FilteredElementCollector(doc).OfCategory(category.Value).WhereElementIsNotElementType().ToElements();
                             }
-                            foreach (Element element in enumerable)
+                            foreach (Element element in elements)
                             {
                                 // Host elements must pass both the design-option check and the
                                 // phase gate. Linked elements below go through FilterByPhase with
                                 // the link's remapped gate only.
                                 if (this.IsElementInActiveOption(doc, element) && this.PassesPhaseGate(element))
                                 {
-                                    if (this.AddElementRow(element, categoryName, -1L, false, parameters)) num++;
+                                    if (this.AddElementRow(element, categoryName, -1L, false, parameters)) hostRowCount++;
                                 }
                             }
 
@@ -107,28 +107,28 @@ namespace QUANOVIO.SchedulePlus
                                         this.RecordClosedWorksets(linkDoc, link.Name);
                                         // The host link instance id is stored on each linked row;
                                         // GetElementName later resolves it in the host document.
-                                        long num3 = ToLong(link.HostInstanceId);
-                                        string name = link.Name;
+                                        long hostInstanceId = ToLong(link.HostInstanceId);
+                                        string linkName = link.Name;
                                         // Linked elements cannot be collected through a host view.
                                         // In view scope they are filtered by bounding-box overlap
                                         // with an outline built from the view and the link
                                         // transform instead.
                                         Outline outline = activeView != null ? ComputeViewOutline(activeView, link.Transform) : null;
 
-                                        FilteredElementCollector filteredElementCollector2 =
+                                        FilteredElementCollector linkCollector =
                                              new FilteredElementCollector(linkDoc).OfCategory(category.Value).WhereElementIsNotElementType();
                                         if (outline != null)
                                         {
-                                            filteredElementCollector2 = filteredElementCollector2.WherePasses(new BoundingBoxIntersectsFilter(outline));
+                                            linkCollector = linkCollector.WherePasses(new BoundingBoxIntersectsFilter(outline));
                                         }
 
-                                        foreach (Element element2 in this.FilterByPhase(phaseGate, filteredElementCollector2.ToElements(), name))
+                                        foreach (Element linkedElement in this.FilterByPhase(phaseGate, linkCollector.ToElements(), linkName))
                                         {
                                             // Linked rows get a prefixed category label;
                                             // StripPrefix removes the same prefix.
-                                            if (this.AddElementRow(element2, Strings.Big() + categoryName, num3, true, parameters, name))
+                                            if (this.AddElementRow(linkedElement, Strings.Big() + categoryName, hostInstanceId, true, parameters, linkName))
                                             {
-                                                num2++;
+                                                linkedRowCount++;
                                             }
                                         }
                                     }
@@ -137,14 +137,14 @@ namespace QUANOVIO.SchedulePlus
                         }
                         else
                         {
-                            all.Add(categoryName);
+                            unknownCategories.Add(categoryName);
                         }
                     }
                 }
-                if (!flag)
+                if (!fromPreload)
                 {
                     // Only freshly collected results are cached; a cache hit is not stored again.
-                    this.PreloadSchedule(text, scheduleTable, num, num2, 0);
+                    this.PreloadSchedule(signature, scheduleTable, hostRowCount, linkedRowCount, 0);
                 }
                 // The copy is taken after the rows are final and before the grid is bound,
                 // together with IsDirty = false.
@@ -156,50 +156,50 @@ namespace QUANOVIO.SchedulePlus
                 RefreshSchedule(scheduleTable);
 
                 UpdateUnsavedMarker();
-                this.ShowFilteredCount(num + num2);
+                this.ShowFilteredCount(hostRowCount + linkedRowCount);
                 SetModeBadge(this.ScopeIsView);
                 UpdatePhaseBadge();
                 ResetHeaderHeights();
                 UpdateSummaries();
 
-                if (num2 > 0)
+                if (linkedRowCount > 0)
                 {
                     NoticeBorder.Visibility = Visibility.Visible;
                     NoticeText.Text = Lang.T(
-                        Strings.BiH() + num2.ToString(Strings.zJ()) + Strings.Tb(),
-                        Strings.Bih() + num2.ToString(Strings.zJ()));
+                        Strings.BiH() + linkedRowCount.ToString(Strings.zJ()) + Strings.Tb(),
+                        Strings.Bih() + linkedRowCount.ToString(Strings.zJ()));
                 }
                 else
                 {
                     NoticeBorder.Visibility = Visibility.Collapsed;
                 }
 
-                string text3 = Lang.T(Strings.BiU(), Strings.Biu())
-                    + num.ToString(Strings.zJ())
+                string status = Lang.T(Strings.BiU(), Strings.Biu())
+                    + hostRowCount.ToString(Strings.zJ())
                     + Lang.T(Strings.Tb(), Strings.Bij())
-                    + (num2 > 0
-                        ? Lang.T(Strings.BIk(), Strings.BIL()) + num2.ToString(Strings.zJ()) + Lang.T(Strings.Tb(), string.Empty)
+                    + (linkedRowCount > 0
+                        ? Lang.T(Strings.BIk(), Strings.BIL()) + linkedRowCount.ToString(Strings.zJ()) + Lang.T(Strings.Tb(), string.Empty)
                         : string.Empty);
-                text3 += BuildStatusSummary();
+                status += BuildStatusSummary();
 
-                if (flag)
+                if (fromPreload)
                 {
-                    text3 += Lang.T(Strings.BiV(), Strings.Biv());
+                    status += Lang.T(Strings.BiV(), Strings.Biv());
                 }
 
-                if (num + num2 == 0)
+                if (hostRowCount + linkedRowCount == 0)
                 {
-                    text3 += this.DescribeViewScope(doc, activeView);
+                    status += this.DescribeViewScope(doc, activeView);
                 }
-                if (all.Count > 0)
+                if (unknownCategories.Count > 0)
                 {
                     // At most the first three unknown category names are listed, with a trailing
                     // marker when there are more.
-                    text3 += Lang.T(
-                        Strings.BiW() + all.Count + Strings.Biw() + string.Join(Strings.Bz(), all.Take(3)) + ((all.Count > 3) ? Strings.le() : string.Empty),
-                        Strings.agY() + all.Count + Strings.BiX() + string.Join(Strings.Bz(), all.Take(3)) + ((all.Count > 3) ? Strings.le() : string.Empty));
+                    status += Lang.T(
+                        Strings.BiW() + unknownCategories.Count + Strings.Biw() + string.Join(Strings.Bz(), unknownCategories.Take(3)) + ((unknownCategories.Count > 3) ? Strings.le() : string.Empty),
+                        Strings.agY() + unknownCategories.Count + Strings.BiX() + string.Join(Strings.Bz(), unknownCategories.Take(3)) + ((unknownCategories.Count > 3) ? Strings.le() : string.Empty));
                 }
-                SetMessage(text3);
+                SetMessage(status);
             }
             catch (Exception ex)
             {
@@ -220,7 +220,7 @@ namespace QUANOVIO.SchedulePlus
                 // define the columns.
                 if (secondary)
                 {
-                    List<string> list = parameterItems2.Where((ParameterItem p) => p.IsSelected).Select((ParameterItem p) => p.Name).ToList();
+                    List<string> selectedNames = parameterItems2.Where((ParameterItem p) => p.IsSelected).Select((ParameterItem p) => p.Name).ToList();
 
                     mtoTable = new DataTable();
 
@@ -239,7 +239,7 @@ namespace QUANOVIO.SchedulePlus
                     mtoTable.Columns.Add(Strings.BiZ(), typeof(long));
                     mtoTable.Columns.Add(Strings.Biz(), typeof(bool));
 
-                    foreach (string name in list)
+                    foreach (string name in selectedNames)
                     {
                         // Parameter names that repeat a fixed column or each other are added only
                         // once.
@@ -286,20 +286,20 @@ namespace QUANOVIO.SchedulePlus
             }
 
             // Tab 0 exports the schedule; any other tab exports the secondary table.
-            bool flag = this.tabControl.SelectedIndex == 0;
-            DataTable dataTable = flag ? this.scheduleTable : this.mtoTable;
-            if (dataTable == null || dataTable.Rows.Count == 0)
+            bool isScheduleTab = this.tabControl.SelectedIndex == 0;
+            DataTable sourceTable = isScheduleTab ? this.scheduleTable : this.mtoTable;
+            if (sourceTable == null || sourceTable.Rows.Count == 0)
             {
                 // Returns null when the active tab's table is missing or empty; callers must
                 // handle that.
                 return null;
             }
 
-            DataGrid grid = flag ? this.MainGrid : this.SecondaryGrid;
+            DataGrid grid = isScheduleTab ? this.MainGrid : this.SecondaryGrid;
             // The grid's own view is preferred so its sort carries into the export.
-            DataView dataView = (grid?.ItemsSource) as DataView;
-            DataTable table = dataView?.Table ?? dataTable;
-            DataView view = dataView ?? table.DefaultView;
+            DataView gridView = (grid?.ItemsSource) as DataView;
+            DataTable table = gridView?.Table ?? sourceTable;
+            DataView view = gridView ?? table.DefaultView;
             // With HasHeader false, the grid's row filter is dropped but its sort is kept, so
             // every row is exported in on-screen order.
             if (!options.HasHeader)
@@ -315,64 +315,64 @@ namespace QUANOVIO.SchedulePlus
                                select c.ColumnName into name
                                where name != string.Empty
                                select name).ToList();
-            bool flag2 = false;
+            bool addedIdColumn = false;
             // The id column is exported under the aNr name only when no aNr column exists already.
             // It is then placed first.
             if (!columnNames.Contains(Strings.aNr())
                 && table.Columns.Contains(Strings.awW()))
             {
                 columnNames.Insert(0, Strings.awW());
-                flag2 = true;
+                addedIdColumn = true;
             }
 
-            bool flag3 = false;
+            bool addedParentIdColumn = false;
             if (table.Columns.Contains(Strings.awX())
                 && HasCheckedRows(table)
                 && !columnNames.Contains(Strings.Bhq()))
             {
                 // The parent-id column is added only when some rows are checked, and sits after
                 // the id column if that was inserted.
-                columnNames.Insert(flag2 ? 1 : 0, Strings.awX());
-                flag3 = true;
+                columnNames.Insert(addedIdColumn ? 1 : 0, Strings.awX());
+                addedParentIdColumn = true;
             }
 
-            bool flag4 = false;
+            bool addedDocumentColumn = false;
             if (table.Columns.Contains(Strings.aXD())
                 && !columnNames.Contains(Strings.BhQ()))
             {
                 // The document column goes right after the parent-id column when that was
                 // inserted, otherwise after the id column or at the front. With all three
                 // inserted, the order starts id, parent id, document.
-                int index = flag3
+                int index = addedParentIdColumn
                     ? columnNames.IndexOf(Strings.awX()) + 1
-                    : (flag2 ? 1 : 0);
+                    : (addedIdColumn ? 1 : 0);
                 columnNames.Insert(index, Strings.aXD());
-                flag4 = true;
+                addedDocumentColumn = true;
             }
 
             // Passing false keeps duplicate rows.
-            DataTable dataTable2 = view.ToTable(false, ResolveColumns(table, columnNames).ToArray());
-            if (flag2)
+            DataTable exported = view.ToTable(false, ResolveColumns(table, columnNames).ToArray());
+            if (addedIdColumn)
             {
                 // Renames happen only after ToTable, because ResolveColumns and ToTable look
                 // columns up by their source names.
-                dataTable2.Columns[Strings.awW()].ColumnName = Strings.aNr();
+                exported.Columns[Strings.awW()].ColumnName = Strings.aNr();
             }
 
-            if (flag3)
+            if (addedParentIdColumn)
             {
-                dataTable2.Columns[Strings.awX()].ColumnName = Strings.Bhq();
+                exported.Columns[Strings.awX()].ColumnName = Strings.Bhq();
             }
 
-            if (flag4)
+            if (addedDocumentColumn)
             {
-                dataTable2.Columns[Strings.aXD()].ColumnName = Strings.BhQ();
-                this.FillDocumentColumn(dataTable2);
+                exported.Columns[Strings.aXD()].ColumnName = Strings.BhQ();
+                this.FillDocumentColumn(exported);
             }
 
-            foreach (DataRow row in dataTable2.Rows)
+            foreach (DataRow row in exported.Rows)
             {
-                foreach (DataColumn column in dataTable2.Columns)
+                foreach (DataColumn column in exported.Columns)
                 {
                     // This marker is what AddElementRow writes for a missing or non-target value,
                     // so exported cells show it as blank.
@@ -386,14 +386,14 @@ namespace QUANOVIO.SchedulePlus
             // Numeric normalisation and formatting run only when hasFooter is set.
             if (options.hasFooter)
             {
-                this.NormalizeNumericColumns(dataTable2);
-                this.FormatNumericStrings(dataTable2);
+                this.NormalizeNumericColumns(exported);
+                this.FormatNumericStrings(exported);
             }
 
             // Helper columns are removed last, after the renames and the document fill have used
             // them.
-            this.RemoveHelperColumns(dataTable2);
-            return dataTable2;
+            this.RemoveHelperColumns(exported);
+            return exported;
         }
 
         private void ConfirmAndOpen(string message, string path, int count)
@@ -404,11 +404,10 @@ namespace QUANOVIO.SchedulePlus
             }
 
             // A count of 0 or 1 uses the singular wording.
-            string text2 = count <= 1 ? Lang.T(Strings.aai(), Strings.aaJ()) : Lang.T(Strings.BJB(), Strings.BJb());
-            MessageBoxResult messageBoxResult = Msg.Show(this, message + text2,
+            string openPrompt = count <= 1 ? Lang.T(Strings.aai(), Strings.aaJ()) : Lang.T(Strings.BJB(), Strings.BJb());
+            if (Msg.Show(this, message + openPrompt,
                 Lang.T(Strings.BJC(), Strings.adQ()),
-                MessageBoxButton.YesNo, MessageBoxImage.Question);
-            if (messageBoxResult == MessageBoxResult.Yes)
+                MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 SchedulePlusWindow.OpenPath(path);
             }
@@ -457,8 +456,8 @@ namespace QUANOVIO.SchedulePlus
             {
                 return;
             }
-            string text = StripRevitExtension(GetDocumentTitle());
-            if (string.IsNullOrEmpty(text))
+            string documentTitle = StripRevitExtension(GetDocumentTitle());
+            if (string.IsNullOrEmpty(documentTitle))
             {
                 return;
             }
@@ -467,7 +466,7 @@ namespace QUANOVIO.SchedulePlus
                 // Only blank or whitespace cells are filled; existing document names are kept.
                 if (string.IsNullOrWhiteSpace(dataRow[Strings.BhQ()]?.ToString()))
                 {
-                    dataRow[Strings.BhQ()] = text;
+                    dataRow[Strings.BhQ()] = documentTitle;
                 }
             }
         }
@@ -590,22 +589,22 @@ namespace QUANOVIO.SchedulePlus
             }
         }
 
-        private bool AddElementRow(Element element, string text, long num, bool bl, List<string> list, string text2 = "")
+        private bool AddElementRow(Element element, string categoryLabel, long linkInstanceId, bool isLinked, List<string> parameterNames, string linkName = "")
         {
             // Rejected elements return false so the caller does not count them.
             if (!Composites.Passes(element, this.CompositeMode))
             {
                 return false;
             }
-            List<KeyValuePair<string, double>> list2 = null;
+            List<KeyValuePair<string, double>> displayValues = null;
             DataRow dataRow = scheduleTable.NewRow();
             dataRow[Strings.awW()] = ToLong(element.Id);
-            dataRow[Strings.awX()] = num;
+            dataRow[Strings.awX()] = linkInstanceId;
             // The parent id is -1 for host rows. The document path is filled only for linked rows.
-            dataRow[Strings.aww()] = bl;
-            dataRow[Strings.aXD()] = text2;
-            dataRow[Strings.aXC()] = bl ? (GetDocumentPath(element) ?? string.Empty) : string.Empty;
-            dataRow[Strings.Biy()] = text;
+            dataRow[Strings.aww()] = isLinked;
+            dataRow[Strings.aXD()] = linkName;
+            dataRow[Strings.aXC()] = isLinked ? (GetDocumentPath(element) ?? string.Empty) : string.Empty;
+            dataRow[Strings.Biy()] = categoryLabel;
 
             if (scheduleTable.Columns.Contains(Strings.aNr()))
             {
@@ -615,42 +614,42 @@ namespace QUANOVIO.SchedulePlus
             {
                 // Linked rows use the link name, with a fallback text when it is empty; host rows
                 // use the current document title.
-                dataRow[Strings.BhQ()] = bl
-                    ? (string.IsNullOrEmpty(text2) ? Lang.T(Strings.BJD(), Strings.BJd()) : text2)
+                dataRow[Strings.BhQ()] = isLinked
+                    ? (string.IsNullOrEmpty(linkName) ? Lang.T(Strings.BJD(), Strings.BJd()) : linkName)
                     : this.GetDocumentTitle();
             }
 
-            foreach (string text3 in list)
+            foreach (string column in parameterNames)
             {
-                if (text3 == Strings.aNr()
-                    || text3 == Strings.BhQ())
+                if (column == Strings.aNr()
+                    || column == Strings.BhQ())
                 {
                     continue;
                 }
 
-                if (text3 == Strings.acq())
+                if (column == Strings.acq())
                 {
-                    dataRow[text3] = element.Category?.Name ?? string.Empty;
+                    dataRow[column] = element.Category?.Name ?? string.Empty;
                 }
-                else if (text3 == Strings.BhR())
+                else if (column == Strings.BhR())
                 {
-                    dataRow[text3] = bl ? (text2 ?? string.Empty) : string.Empty;
+                    dataRow[column] = isLinked ? (linkName ?? string.Empty) : string.Empty;
                 }
-                else if (text3 == Strings.Bhr())
+                else if (column == Strings.Bhr())
                 {
-                    dataRow[text3] = bl ? this.GetElementName(num) : string.Empty;
+                    dataRow[column] = isLinked ? this.GetElementName(linkInstanceId) : string.Empty;
                 }
                 else
                 {
-                    Parameter parameter = ParamKey.Find(element, text3);
+                    Parameter parameter = ParamKey.Find(element, column);
                     // The fallback lookup by bare name runs only for non-user keys. Read-only
                     // parameters found this way are recorded in knownColumns.
-                    if (parameter == null && ParamKey.KindOfKey(text3) != ParamKind.User)
+                    if (parameter == null && ParamKey.KindOfKey(column) != ParamKind.User)
                     {
-                        parameter = SchedulableFieldService.GetParameter(element, ParamKey.Bare(text3));
+                        parameter = SchedulableFieldService.GetParameter(element, ParamKey.Bare(column));
                         if (parameter != null && parameter.IsReadOnly)
                         {
-                            knownColumns.Add(text3);
+                            knownColumns.Add(column);
                         }
                     }
 
@@ -661,41 +660,41 @@ namespace QUANOVIO.SchedulePlus
                         // never downgrades an earlier Primary.
                         if (ClassifyParameter(parameter, element.Document) == ColumnEditMode.Primary)
                         {
-                            columnKinds[text3] = ColumnEditMode.Primary;
+                            columnKinds[column] = ColumnEditMode.Primary;
                         }
-                        else if (!columnKinds.ContainsKey(text3))
+                        else if (!columnKinds.ContainsKey(column))
                         {
-                            columnKinds[text3] = ColumnEditMode.Secondary;
+                            columnKinds[column] = ColumnEditMode.Secondary;
                         }
                     }
-                    FormatOptions formatOptions = (parameter != null) ? this.GetFormatOptions(parameter, text3) : null;
-                    dataRow[text3] = ((parameter != null) ? FormatParameterValue(parameter, element.Document, formatOptions) : Strings.SH());
+                    FormatOptions formatOptions = (parameter != null) ? this.GetFormatOptions(parameter, column) : null;
+                    dataRow[column] = ((parameter != null) ? FormatParameterValue(parameter, element.Document, formatOptions) : Strings.SH());
 
                     // For linked rows, plan parameters show the marker unless the link's document
                     // is the copy target. For a target document, a missing parameter becomes an
                     // empty string instead of the marker.
-                    if (bl && this.IsPlanParameter(text3))
+                    if (isLinked && this.IsPlanParameter(column))
                     {
                         if (!copyLinkResult.IsTarget(GetDocumentPath(element)))
                         {
-                            dataRow[text3] = Strings.SH();
+                            dataRow[column] = Strings.SH();
                         }
                         else if (parameter == null)
                         {
-                            dataRow[text3] = string.Empty;
+                            dataRow[column] = string.Empty;
                         }
                     }
 
                     // Display-unit values are gathered here and written only after the row has
                     // been added to the table.
                     if (parameter != null && parameter.StorageType == StorageType.Double
-                        && SchedUnits.TryToDisplayUnits(parameter, formatOptions, parameter.AsDouble(), out var num2, HostDocument))
+                        && SchedUnits.TryToDisplayUnits(parameter, formatOptions, parameter.AsDouble(), out var displayValue, HostDocument))
                     {
-                        if (list2 == null)
+                        if (displayValues == null)
                         {
-                            list2 = new List<KeyValuePair<string, double>>();
+                            displayValues = new List<KeyValuePair<string, double>>();
                         }
-                        list2.Add(new KeyValuePair<string, double>(text3, num2));
+                        displayValues.Add(new KeyValuePair<string, double>(column, displayValue));
                     }
                 }
             }
@@ -704,9 +703,9 @@ namespace QUANOVIO.SchedulePlus
             dataRow[Strings.BiZ()] = (long)scheduleTable.Rows.Count;
             dataRow[Strings.Biz()] = true;
             scheduleTable.Rows.Add(dataRow);
-            if (list2 != null)
+            if (displayValues != null)
             {
-                foreach (KeyValuePair<string, double> item in list2)
+                foreach (KeyValuePair<string, double> item in displayValues)
                 {
                     SetRowValue(scheduleTable, dataRow, item.Key, item.Value);
                 }
@@ -722,17 +721,17 @@ namespace QUANOVIO.SchedulePlus
                 return string.Empty;
             }
 
-            if (elementNameCache.TryGetValue(id, out var value))
+            if (elementNameCache.TryGetValue(id, out var cachedName))
             {
-                return value;
+                return cachedName;
             }
 
-            string text = string.Empty;
+            string name = string.Empty;
             try
             {
                 Document document = this.uiApplication.ActiveUIDocument?.Document;
                 Element element = document?.GetElement(QUANOVIO.IssueRecord.Utils.ElementIdHelper.Create(id));
-                text = element?.Name ?? string.Empty;
+                name = element?.Name ?? string.Empty;
             }
             catch
             {
@@ -740,8 +739,8 @@ namespace QUANOVIO.SchedulePlus
 
             // Empty results and failed lookups are cached too, so they are not retried until
             // CreateResultTable clears the cache.
-            elementNameCache[id] = text;
-            return text;
+            elementNameCache[id] = name;
+            return name;
         }
 
         private void OnRunClicked2(object sender, RoutedEventArgs e)
@@ -750,7 +749,7 @@ namespace QUANOVIO.SchedulePlus
             {
                 SetMessage(Lang.T(Strings.BJE(), Strings.BJe()));
 
-                List<string> list = mtoCategoryItems.Where(delegate (CategoryItem c)
+                List<string> categories = mtoCategoryItems.Where(delegate (CategoryItem c)
                 {
                     return c.IsSelected;
                 }).Select(delegate (CategoryItem c)
@@ -759,7 +758,7 @@ namespace QUANOVIO.SchedulePlus
                 }).ToList();
 
                 // With no category selected, the user is told and nothing is built.
-                if (!list.Any())
+                if (!categories.Any())
                 {
                     SetMessage(Lang.T(Strings.BJF(), Strings.BJf()));
                     Msg.Notify(this, Lang.T(Strings.BJG(), Strings.BJg()), Lang.T(Strings.Cd(), Strings.CE()));
@@ -788,8 +787,8 @@ namespace QUANOVIO.SchedulePlus
                     }
                 }
 
-                List<string> shell = parameterItems2.Where((ParameterItem p) => p.IsSelected).Select((ParameterItem p) => p.Name).ToList();
-                this.BuildSchedule2(list, shell);
+                List<string> parameterNames = parameterItems2.Where((ParameterItem p) => p.IsSelected).Select((ParameterItem p) => p.Name).ToList();
+                this.BuildSchedule2(categories, parameterNames);
             }
             catch (Exception ex)
             {
