@@ -37,11 +37,10 @@ namespace QUANOVIO
             // Without the name index this scans every filter in the document on each call.
             if (FilterElementsByName == null)
             {
-                IEnumerable<ParameterFilterElement> allFilters =
+                candidates =
                     (from ParameterFilterElement f
                         in new FilteredElementCollector(document).OfClass(typeof(ParameterFilterElement))
                         select f);
-                candidates = allFilters;
             }
             else
             {
@@ -74,14 +73,14 @@ namespace QUANOVIO
             if (matches.Count == 0) return null;
             // First pass: the category set is exactly the requested one. Ids are compared as long
             // values, so the order of the lists does not matter.
-            foreach (ParameterFilterElement item in matches)
+            foreach (ParameterFilterElement match in matches)
             {
                 try
                 {
-                    ICollection<ElementId> categories = item.GetCategories();
+                    ICollection<ElementId> categories = match.GetCategories();
                     if (categories != null && categorySet.SetEquals(categories.Select(ToLongId)))
                     {
-                        return item;
+                        return match;
                     }
                 }
                 catch
@@ -91,14 +90,14 @@ namespace QUANOVIO
 
             // Second pass: the candidate already covers every requested category, so it is reused
             // unchanged. Example: requested {A,B}, candidate {A,B,C}.
-            foreach (ParameterFilterElement item2 in matches)
+            foreach (ParameterFilterElement match in matches)
             {
                 try
                 {
-                    ICollection<ElementId> categories2 = item2.GetCategories();
-                    if (categories2 != null && categorySet.IsSubsetOf(categories2.Select(ToLongId)))
+                    ICollection<ElementId> categories = match.GetCategories();
+                    if (categories != null && categorySet.IsSubsetOf(categories.Select(ToLongId)))
                     {
-                        return item2;
+                        return match;
                     }
                 }
                 catch
@@ -109,23 +108,23 @@ namespace QUANOVIO
             // Last resort: widen the first candidate that accepts the union. Example: candidate
             // {A} and request {A,B} become {A,B}. This changes the document, so an open
             // transaction is required.
-            foreach (ParameterFilterElement item3 in matches)
+            foreach (ParameterFilterElement match in matches)
             {
                 try
                 {
-                    List<ElementId> mergedCategories = new List<ElementId>(item3.GetCategories());
+                    List<ElementId> mergedCategories = new List<ElementId>(match.GetCategories());
                     HashSet<long> mergedSet = new HashSet<long>(mergedCategories.Select(ToLongId));
-                    foreach (ElementId item4 in categoryIds)
+                    foreach (ElementId categoryId in categoryIds)
                     {
-                        if (mergedSet.Add(ToLongId(item4)))
+                        if (mergedSet.Add(ToLongId(categoryId)))
                         {
-                            mergedCategories.Add(item4);
+                            mergedCategories.Add(categoryId);
                         }
                     }
 
                     // If Revit rejects the widened set, the loop moves on to the next candidate.
-                    item3.SetCategories(mergedCategories);
-                    return item3;
+                    match.SetCategories(mergedCategories);
+                    return match;
                 }
                 catch
                 {
@@ -146,14 +145,14 @@ namespace QUANOVIO
                     OverridesByElementId = new Dictionary<long, OverrideGraphicSettings>();
                     try
                     {
-                        foreach (View item in from View v in new FilteredElementCollector(document).OfClass(typeof(View))
+                        foreach (View view in from View v in new FilteredElementCollector(document).OfClass(typeof(View))
                             where !v.IsTemplate
                             select v)
                         {
                             ICollection<ElementId> filters;
                             try
                             {
-                                filters = item.GetFilters();
+                                filters = view.GetFilters();
                             }
                             catch
                             {
@@ -161,16 +160,16 @@ namespace QUANOVIO
                             }
 
                             if (filters == null) continue;
-                            foreach (ElementId item2 in filters)
+                            foreach (ElementId viewFilterId in filters)
                             {
-                                long key = ToLongId(item2);
+                                long key = ToLongId(viewFilterId);
                                 // For each filter the first view found wins. Overrides that differ
                                 // in later views are ignored.
                                 if (!OverridesByElementId.ContainsKey(key))
                                 {
                                     try
                                     {
-                                        OverridesByElementId[key] = item.GetFilterOverrides(item2);
+                                        OverridesByElementId[key] = view.GetFilterOverrides(viewFilterId);
                                     }
                                     catch
                                     {
@@ -196,14 +195,14 @@ namespace QUANOVIO
             {
                 // Without the index, each call rescans the views and returns the overrides from
                 // the first view that uses the filter.
-                foreach (View item3 in from View v in new FilteredElementCollector(document).OfClass(typeof(View))
+                foreach (View view in from View v in new FilteredElementCollector(document).OfClass(typeof(View))
                     where !v.IsTemplate
                     select v)
                 {
                     ICollection<ElementId> viewFilters;
                     try
                     {
-                        viewFilters = item3.GetFilters();
+                        viewFilters = view.GetFilters();
                     }
                     catch
                     {
@@ -212,7 +211,7 @@ namespace QUANOVIO
 
                     if (viewFilters != null && viewFilters.Contains(filterId))
                     {
-                        return item3.GetFilterOverrides(filterId);
+                        return view.GetFilterOverrides(filterId);
                     }
                 }
             }
@@ -233,13 +232,13 @@ namespace QUANOVIO
             }
 
             view.SetFilterVisibility(filterId, visible: true);
-            OverrideGraphicSettings ogs_ = new OverrideGraphicSettings();
-            ElementId elementId = LastElementId;
-            if (elementId == null)
+            OverrideGraphicSettings overrides = new OverrideGraphicSettings();
+            ElementId solidFillId = LastElementId;
+            if (solidFillId == null)
             {
                 // Uses the first solid fill pattern found. If there is none, InvalidElementId is
                 // used and no pattern is set.
-                elementId = (from FillPatternElement f in new FilteredElementCollector(((Element)view).Document).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>()
+                solidFillId = (from FillPatternElement f in new FilteredElementCollector(view.Document).OfClass(typeof(FillPatternElement)).Cast<FillPatternElement>()
                         where f.GetFillPattern().IsSolidFill
                         select f)
                     .FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
@@ -247,39 +246,39 @@ namespace QUANOVIO
                 {
                     // Only cached while the name index exists. An InvalidElementId result is
                     // cached too, so the lookup is not repeated.
-                    LastElementId = elementId;
+                    LastElementId = solidFillId;
                 }
             }
 
-            if (elementId != ElementId.InvalidElementId)
+            if (solidFillId != ElementId.InvalidElementId)
             {
-                ogs_.SetSurfaceForegroundPatternId(elementId);
-                ogs_.SetSurfaceForegroundPatternColor(color);
-                ogs_.SetCutForegroundPatternId(elementId);
-                ogs_.SetCutForegroundPatternColor(color);
+                overrides.SetSurfaceForegroundPatternId(solidFillId);
+                overrides.SetSurfaceForegroundPatternColor(color);
+                overrides.SetCutForegroundPatternId(solidFillId);
+                overrides.SetCutForegroundPatternColor(color);
             }
 
             // Replaces any earlier overrides for this filter in the view. With no solid fill this
             // writes default settings.
-            view.SetFilterOverrides(filterId, ogs_);
+            view.SetFilterOverrides(filterId, overrides);
         }
 
         private void DeleteSelectedFilters(Document document)
         {
             // The multi-selection list wins. Null, invalid and duplicate ids are dropped, so each
             // filter is handled once.
-            List<ElementId> list = ((FilterIdsToDelete != null && FilterIdsToDelete.Count > 0)
+            List<ElementId> filterIds = ((FilterIdsToDelete != null && FilterIdsToDelete.Count > 0)
                 ? (from f in FilterIdsToDelete.Where((ElementId f) => f != null && f != ElementId.InvalidElementId)
                     .Distinct()
                     select f).ToList()
                 : new List<ElementId>());
             // The single id is used only when the list yields nothing.
-            if (list.Count == 0 && FilterIdToDelete != null && FilterIdToDelete != ElementId.InvalidElementId)
+            if (filterIds.Count == 0 && FilterIdToDelete != null && FilterIdToDelete != ElementId.InvalidElementId)
             {
-                list.Add(FilterIdToDelete);
+                filterIds.Add(FilterIdToDelete);
             }
 
-            if (list.Count == 0)
+            if (filterIds.Count == 0)
             {
                 Msg.Show(ParentWindow, Lang.T("GHI ĐÈ: Chưa có filter nào được chọn để xóa.", "OVERRIDE: No filter has been selected to delete."), Lang.T("XÓA FILTER", "DELETE FILTER"), MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -289,22 +288,22 @@ namespace QUANOVIO
             transaction.Start();
             try
             {
-                List<View> list2 = (from View v in new FilteredElementCollector(document).OfClass(typeof(View))
+                List<View> views = (from View v in new FilteredElementCollector(document).OfClass(typeof(View))
                     where !v.IsTemplate
                     select v).ToList();
                 string owner = GetDocumentKey(document);
-                int num = 0;
-                foreach (ElementId item in list)
+                int deletedCount = 0;
+                foreach (ElementId filterId in filterIds)
                 {
                     // The filter is removed from each non-template view before it is deleted.
                     // Template views are not touched here.
-                    foreach (View item2 in list2)
+                    foreach (View view in views)
                     {
                         try
                         {
-                            if (item2.GetFilters().Contains(item))
+                            if (view.GetFilters().Contains(filterId))
                             {
-                                item2.RemoveFilter(item);
+                                view.RemoveFilter(filterId);
                             }
                         }
                         catch
@@ -312,20 +311,20 @@ namespace QUANOVIO
                         }
                     }
 
-                    // A failed delete is skipped silently. num counts only successful deletions
+                    // A failed delete is skipped silently. deletedCount counts only successful deletions
                     // and feeds the message below.
                     try
                     {
-                        document.Delete(item);
+                        document.Delete(filterId);
                         if (documentFilterCache.ContainsKey(owner))
                         {
-                            documentFilterCache[owner].Remove(item);
+                            documentFilterCache[owner].Remove(filterId);
                             // The stored ids are saved after each deletion, so they stay in step
                             // with the cache within the transaction.
                             SaveStoredIds(document, owner);
                         }
 
-                        num++;
+                        deletedCount++;
                     }
                     catch
                     {
@@ -338,10 +337,10 @@ namespace QUANOVIO
                 FilterIdsToDelete = null;
                 FilterIdToDelete = null;
                 this.completionCallback?.Invoke(new List<string>());
-                string text = num != 1
-                    ? Lang.T($"{num}{Resources.Strings.CF()}", $"{num}{Resources.Strings.Cf()}")
+                string message = deletedCount != 1
+                    ? Lang.T($"{deletedCount}{Resources.Strings.CF()}", $"{deletedCount}{Resources.Strings.Cf()}")
                     : Lang.T(Resources.Strings.CG(), Resources.Strings.Cg());
-                Msg.Show(ParentWindow, text, Lang.T("HOÀN THÀNH", "COMPLETED"), MessageBoxButton.OK, MessageBoxImage.Information);
+                Msg.Show(ParentWindow, message, Lang.T("HOÀN THÀNH", "COMPLETED"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
@@ -354,31 +353,31 @@ namespace QUANOVIO
         {
             try
             {
-                List<ParameterFilterElement> list = (from ParameterFilterElement f in new FilteredElementCollector(document).OfClass(typeof(ParameterFilterElement))
+                List<ParameterFilterElement> allFilters = (from ParameterFilterElement f in new FilteredElementCollector(document).OfClass(typeof(ParameterFilterElement))
                     select f).ToList();
-                if (list.Count == 0)
+                if (allFilters.Count == 0)
                 {
                     Msg.Show(ParentWindow, Lang.T("Project hiện không có parameter filter nào để xóa.", "The current project has no parameter filters to delete."), Lang.T("XÓA FILTER", "DELETE FILTER"), MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
                 var excludedIds = new HashSet<ElementId>();
-                int num = 0;
+                int checkedViewCount = 0;
                 // Template views are scanned too, so a filter used only by a template counts as
                 // used and is not offered.
-                foreach (View item in (from View v in new FilteredElementCollector(document).OfClass(typeof(View))
+                foreach (View view in (from View v in new FilteredElementCollector(document).OfClass(typeof(View))
                     select v).ToList())
                 {
                     try
                     {
-                        ICollection<ElementId> filters = item.GetFilters();
-                        // num counts only views whose filters could be read. It is shown to the
+                        ICollection<ElementId> filters = view.GetFilters();
+                        // checkedViewCount counts only views whose filters could be read. It is shown to the
                         // user as the number of views checked.
-                        num++;
+                        checkedViewCount++;
                         if (filters == null) continue;
-                        foreach (ElementId item2 in filters)
+                        foreach (ElementId filterId in filters)
                         {
-                            excludedIds.Add(item2);
+                            excludedIds.Add(filterId);
                         }
                     }
                     catch
@@ -388,51 +387,51 @@ namespace QUANOVIO
 
                 // Used filters are excluded by id. The rest are sorted by name, ignoring case, for
                 // the picker.
-                List<ParameterFilterElement> list2 = list.Where((ParameterFilterElement f) => !excludedIds.Contains(f.Id))
+                List<ParameterFilterElement> unusedFilters = allFilters.Where((ParameterFilterElement f) => !excludedIds.Contains(f.Id))
                     .OrderBy((ParameterFilterElement f) => f.Name, StringComparer.CurrentCultureIgnoreCase)
                     .ToList();
-                if (list2.Count == 0)
+                if (unusedFilters.Count == 0)
                 {
                     Msg.Show(ParentWindow,
-                        Lang.T($"{Resources.Strings.CJ()}{list.Count}{Resources.Strings.Cj()}{num}{Resources.Strings.CK()}",
-                            $"{Resources.Strings.Ck()}{list.Count}{Resources.Strings.CL()}{num}{Resources.Strings.Cl()}"),
+                        Lang.T($"{Resources.Strings.CJ()}{allFilters.Count}{Resources.Strings.Cj()}{checkedViewCount}{Resources.Strings.CK()}",
+                            $"{Resources.Strings.Ck()}{allFilters.Count}{Resources.Strings.CL()}{checkedViewCount}{Resources.Strings.Cl()}"),
                         Lang.T("HOÀN THÀNH", "COMPLETED"), MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
-                string text = Lang.T("XÓA TOÀN BỘ PARAMETER FILTER", "DELETE ALL PARAMETER FILTERS");
-                string text2 = Lang.T(
-                    $"{Resources.Strings.CN()}{list2.Count}{Resources.Strings.Cn()}{list.Count}{Resources.Strings.Cj()}{num}{Resources.Strings.CO()}",
-                    $"{list2.Count}{Resources.Strings.Co()}{list.Count}{Resources.Strings.CP()}{num}{Resources.Strings.Cp()}");
-                List<ParameterFilterElement> list3 = ShowPickDialog(text, text2, list2, (ParameterFilterElement f) => f.Name, Lang.T("Chỉ hiển thị Parameter Filter có thể xóa an toàn.", "Showing only Parameter Filters that can be deleted safely."), true);
+                string title = Lang.T("XÓA TOÀN BỘ PARAMETER FILTER", "DELETE ALL PARAMETER FILTERS");
+                string prompt = Lang.T(
+                    $"{Resources.Strings.CN()}{unusedFilters.Count}{Resources.Strings.Cn()}{allFilters.Count}{Resources.Strings.Cj()}{checkedViewCount}{Resources.Strings.CO()}",
+                    $"{unusedFilters.Count}{Resources.Strings.Co()}{allFilters.Count}{Resources.Strings.CP()}{checkedViewCount}{Resources.Strings.Cp()}");
+                List<ParameterFilterElement> picked = ShowPickDialog(title, prompt, unusedFilters, (ParameterFilterElement f) => f.Name, Lang.T("Chỉ hiển thị Parameter Filter có thể xóa an toàn.", "Showing only Parameter Filters that can be deleted safely."), true);
                 // Cancel or an empty pick ends without changes.
-                if (list3 == null || list3.Count == 0)
+                if (picked == null || picked.Count == 0)
                 {
                     return;
                 }
 
                 string confirmText = Lang.T(
-                    $"{Resources.Strings.CR()}{list3.Count}{Resources.Strings.Cr()}",
-                    $"{Resources.Strings.CS()}{list3.Count}{Resources.Strings.Cs()}");
+                    $"{Resources.Strings.CR()}{picked.Count}{Resources.Strings.Cr()}",
+                    $"{Resources.Strings.CS()}{picked.Count}{Resources.Strings.Cs()}");
                 if (Msg.Show(ParentWindow, confirmText, Lang.T(Resources.Strings.CT(), Resources.Strings.Ct()), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 {
                     return;
                 }
 
-                int num2 = 0;
-                List<string> list4 = new List<string>();
+                int deletedCount = 0;
+                List<string> failures = new List<string>();
                 string owner = GetDocumentKey(document);
                 using (Transaction transaction = new Transaction(document, "XOA TOAN BO PARAMETER FILTER"))
                 {
                     transaction.Start();
-                    foreach (ParameterFilterElement item3 in list3)
+                    foreach (ParameterFilterElement filter in picked)
                     {
                         // The name is read before the delete, while the element is still valid, so
                         // failures can be reported by name.
-                        string name = item3.Name;
+                        string name = filter.Name;
                         try
                         {
-                            ElementId id = item3.Id;
+                            ElementId id = filter.Id;
                             document.Delete(id);
                             if (documentFilterCache.ContainsKey(owner))
                             {
@@ -440,13 +439,13 @@ namespace QUANOVIO
                                 SaveStoredIds(document, owner);
                             }
 
-                            num2++;
+                            deletedCount++;
                         }
                         catch (Exception ex)
                         {
                             // Per-filter failures do not stop the loop. They are collected and
                             // listed in the final message.
-                            list4.Add(name + " - " + ex.Message);
+                            failures.Add(name + " - " + ex.Message);
                         }
                     }
 
@@ -454,19 +453,19 @@ namespace QUANOVIO
                 }
 
                 this.completionCallback?.Invoke(new List<string>());
-                string text3 = Lang.T($"{num2}{Resources.Strings.CV()}", $"{num2}{Resources.Strings.Cf()}");
-                if (list4.Count > 0)
+                string message = Lang.T($"{deletedCount}{Resources.Strings.CV()}", $"{deletedCount}{Resources.Strings.Cf()}");
+                if (failures.Count > 0)
                 {
-                    text3 = text3 + Lang.T(
-                        $"{Resources.Strings.Cv()}{list4.Count}{Resources.Strings.CW()}",
-                        $"{Resources.Strings.Cw()}{list4.Count}{Resources.Strings.CX()}") + ReasonGroup.Text(list4, Resources.Strings.Cx(), 5);
+                    message = message + Lang.T(
+                        $"{Resources.Strings.Cv()}{failures.Count}{Resources.Strings.CW()}",
+                        $"{Resources.Strings.Cw()}{failures.Count}{Resources.Strings.CX()}") + ReasonGroup.Text(failures, Resources.Strings.Cx(), 5);
                 }
 
-                Msg.Show(ParentWindow, text3, Lang.T("HOÀN THÀNH", "COMPLETED"), MessageBoxButton.OK, list4.Count > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
+                Msg.Show(ParentWindow, message, Lang.T("HOÀN THÀNH", "COMPLETED"), MessageBoxButton.OK, failures.Count > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Msg.Show(ParentWindow, Lang.T(Resources.Strings.CY() + ex2.Message, "An error occurred when deleting all parameter filters: " + ex2.Message), Lang.T("LỖI", "ERROR"), MessageBoxButton.OK, MessageBoxImage.Hand);
+                Msg.Show(ParentWindow, Lang.T(Resources.Strings.CY() + ex.Message, "An error occurred when deleting all parameter filters: " + ex.Message), Lang.T("LỖI", "ERROR"), MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
 
@@ -522,12 +521,12 @@ namespace QUANOVIO
 
             if (filter is LogicalAndFilter logicalAndFilter)
             {
-                return DescribeLogicalFilter("AND", ((ElementLogicalFilter)logicalAndFilter).GetFilters());
+                return DescribeLogicalFilter("AND", logicalAndFilter.GetFilters());
             }
 
             if (filter is LogicalOrFilter logicalOrFilter)
             {
-                return DescribeLogicalFilter("OR", ((ElementLogicalFilter)logicalOrFilter).GetFilters());
+                return DescribeLogicalFilter("OR", logicalOrFilter.GetFilters());
             }
 
             if (filter is ElementCategoryFilter elementCategoryFilter)
@@ -564,7 +563,7 @@ namespace QUANOVIO
 
             if (filter is ElementParameterFilter elementParameterFilter)
             {
-                List<string> list = new List<string>();
+                List<string> ruleTexts = new List<string>();
                 IList<FilterRule> rules;
                 try
                 {
@@ -580,19 +579,19 @@ namespace QUANOVIO
                     return null;
                 }
 
-                foreach (FilterRule item in rules)
+                foreach (FilterRule rule in rules)
                 {
-                    string item2 = DescribeRule(item);
-                    if (item2 == null)
+                    string ruleText = DescribeRule(rule);
+                    if (ruleText == null)
                     {
                         return null;
                     }
 
-                    list.Add(item2);
+                    ruleTexts.Add(ruleText);
                 }
 
-                list.Sort(StringComparer.Ordinal);
-                return "PARM:" + (filter.Inverted ? "NOT" : Resources.Strings.p()) + ":" + string.Join(",", list) + ")";
+                ruleTexts.Sort(StringComparer.Ordinal);
+                return "PARM:" + (filter.Inverted ? "NOT" : Resources.Strings.p()) + ":" + string.Join(",", ruleTexts) + ")";
             }
 
             // Unsupported filter types give null. That makes the whole description null, so such
@@ -619,45 +618,45 @@ namespace QUANOVIO
         private static string DescribeLogicalFilter(string kind, IList<ElementFilter> filters)
         {
             if (filters == null) return null;
-            bool flag = kind == "AND";
-            List<string> list = new List<string>();
-            foreach (ElementFilter item in filters)
+            bool isAnd = kind == "AND";
+            List<string> descriptions = new List<string>();
+            foreach (ElementFilter child in filters)
             {
                 // Inside AND, plain category filters are skipped because the filter's category
                 // list already covers them. OR keeps them because they change the meaning there.
-                if (flag && IsCategoryOnlyFilter(item))
+                if (isAnd && IsCategoryOnlyFilter(child))
                 {
                     continue;
                 }
 
-                string text = DescribeElementFilter(item);
-                if (text == null)
+                string description = DescribeElementFilter(child);
+                if (description == null)
                 {
                     return null;
                 }
 
-                list.Add(text);
+                descriptions.Add(description);
             }
 
-            if (flag)
+            if (isAnd)
             {
                 // An AND made only of category filters describes the same as a category-only
                 // filter.
-                if (list.Count == 0)
+                if (descriptions.Count == 0)
                 {
                     return "";
                 }
 
                 // An AND with one remaining child collapses to that child. Example: AND(category,
                 // parameter rule) matches a bare parameter rule.
-                if (list.Count == 1)
+                if (descriptions.Count == 1)
                 {
-                    return list[0];
+                    return descriptions[0];
                 }
             }
 
-            list.Sort(StringComparer.Ordinal);
-            return kind + ":" + string.Join(",", list) + ")";
+            descriptions.Sort(StringComparer.Ordinal);
+            return kind + ":" + string.Join(",", descriptions) + ")";
         }
     }
 }
