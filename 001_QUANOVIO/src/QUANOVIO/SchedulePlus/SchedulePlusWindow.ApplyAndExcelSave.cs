@@ -14,7 +14,7 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        private void OnApplyClick3(object sender, RoutedEventArgs e)
+        private void OnApplyToRevitClick(object sender, RoutedEventArgs e)
         {
             // Ignores the click while an earlier apply request is still pending, so the handler's
             // inputs are not overwritten before Revit runs it.

@@ -31,7 +31,7 @@ namespace QUANOVIO.SchedulePlus
 
         // Linked-model rows cannot be edited unless link editing is enabled. An edit marks
         // the tables changed only if the value really changed.
-        private void OnCellEditEnding2(object? sender, DataGridCellEditEndingEventArgs e)
+        private void OnSecondaryCellEditEnding(object? sender, DataGridCellEditEndingEventArgs e)
         {
             // This runs before the Esc check, so an edit on a locked linked row is always
             // cancelled.

@@ -133,7 +133,7 @@ namespace QUANOVIO.SchedulePlus
                     ((SchedulePlusWindow)target).Closing += new System.ComponentModel.CancelEventHandler(this.OnWindowClosing);
                     return;
                 case 2:
-                    ((Button)target).Click += new RoutedEventHandler(OnApplyClick3);
+                    ((Button)target).Click += new RoutedEventHandler(OnApplyToRevitClick);
                     return;
                 case 3:
                     LinkEditCheckBox = (CheckBox)target;
@@ -158,7 +158,7 @@ namespace QUANOVIO.SchedulePlus
                     return;
                 case 8:
                     RefreshButton = (Button)target;
-                    RefreshButton.Click += new RoutedEventHandler(OnOpenClicked2);
+                    RefreshButton.Click += new RoutedEventHandler(OnRefreshClicked);
                     return;
                 case 9:
                     ((Button)target).Click += new RoutedEventHandler(OnSelectElementsClicked);
@@ -336,7 +336,7 @@ namespace QUANOVIO.SchedulePlus
                     SearchTextBox.TextChanged += new TextChangedEventHandler(this.UpdateSearchHint);
                     return;
                 case 62:
-                    ((Button)target).Click += new RoutedEventHandler(OnSaveClick2);
+                    ((Button)target).Click += new RoutedEventHandler(OnSaveProfileClick);
                     return;
                 case 63:
                     ((Button)target).Click += new RoutedEventHandler(OnRenameClick);
@@ -410,7 +410,7 @@ namespace QUANOVIO.SchedulePlus
                     return;
                 case 86:
                     ThirdTextBox = (TextBox)target;
-                    ThirdTextBox.TextChanged += new TextChangedEventHandler(this.OnSearchTextChanged2);
+                    ThirdTextBox.TextChanged += new TextChangedEventHandler(this.OnParameterSearchTextChanged);
                     return;
                 case 87:
                     ThirdTitleText = (TextBlock)target;
@@ -430,7 +430,7 @@ namespace QUANOVIO.SchedulePlus
                     return;
                 case 93:
                     FourthButton = (Button)target;
-                    FourthButton.Click += new RoutedEventHandler(OnRunClicked2);
+                    FourthButton.Click += new RoutedEventHandler(OnMtoRunClicked);
                     return;
                 case 94:
                     FourthLabelText = (TextBlock)target;
@@ -462,7 +462,7 @@ namespace QUANOVIO.SchedulePlus
                     FilterCountText2 = (TextBlock)target;
                     return;
                 case 103:
-                    ((Button)target).Click += new RoutedEventHandler(OnApplyClick2);
+                    ((Button)target).Click += new RoutedEventHandler(OnApplyFiltersClick);
                     return;
                 case 104:
                     ((Button)target).Click += new RoutedEventHandler(OnClearAllClick);
@@ -637,9 +637,9 @@ namespace QUANOVIO.SchedulePlus
                     return;
                 case 153:
                     SecondaryGrid = (DataGrid)target;
-                    SecondaryGrid.AutoGeneratingColumn += new EventHandler<DataGridAutoGeneratingColumnEventArgs>(this.OnAutoGeneratingColumn2);
+                    SecondaryGrid.AutoGeneratingColumn += new EventHandler<DataGridAutoGeneratingColumnEventArgs>(this.OnSecondaryAutoGeneratingColumn);
                     SecondaryGrid.BeginningEdit += new EventHandler<DataGridBeginningEditEventArgs>(this.OnBeginningEditValidate);
-                    SecondaryGrid.CellEditEnding += new EventHandler<DataGridCellEditEndingEventArgs>(this.OnCellEditEnding2);
+                    SecondaryGrid.CellEditEnding += new EventHandler<DataGridCellEditEndingEventArgs>(this.OnSecondaryCellEditEnding);
                     SecondaryGrid.Sorting += new DataGridSortingEventHandler(this.OnSorting);
                     SecondaryGrid.SelectedCellsChanged += new SelectedCellsChangedEventHandler(this.OnSelectedCellsChanged);
                     return;

@@ -55,7 +55,7 @@ namespace QUANOVIO.SchedulePlus
             }
         }
 
-        private void OnApplyClick2(object sender, RoutedEventArgs e)
+        private void OnApplyFiltersClick(object sender, RoutedEventArgs e)
         {
             DataTable table = ActiveTable;
             DataGrid grid = ActiveGrid;

@@ -18,7 +18,7 @@ namespace QUANOVIO.SchedulePlus
 {
     public partial class SchedulePlusWindow : Window
     {
-        private void OnAutoGeneratingColumn2(object sender, DataGridAutoGeneratingColumnEventArgs e)
+        private void OnSecondaryAutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
         {
             // Columns whose key starts with this prefix are cancelled before any header, width or
             // style is set, so they never reach the grid.

@@ -500,7 +500,7 @@ namespace QUANOVIO.SchedulePlus
 
             if (IsMtoOnly(config))
             {
-                OnRunClicked2(null, null);
+                OnMtoRunClicked(null, null);
                 return;
             }
 

@@ -422,7 +422,7 @@ namespace QUANOVIO.SchedulePlus
             return true;
         }
 
-        private void OnSaveClick2(object sender, RoutedEventArgs e)
+        private void OnSaveProfileClick(object sender, RoutedEventArgs e)
         {
             currentProfileName = null;
             ShowNamePrompt(defaultFileName ?? documentName);
@@ -480,9 +480,9 @@ namespace QUANOVIO.SchedulePlus
         }
 
         /// <summary>Rebuilds the active tab from its current categories and fields.</summary>
-        private void OnOpenClicked2(object sender, RoutedEventArgs e)
+        private void OnRefreshClicked(object sender, RoutedEventArgs e)
         {
-            if (IsMtoMode()) OnRunClicked2(sender, e);
+            if (IsMtoMode()) OnMtoRunClicked(sender, e);
             else OnRunClick(sender, e);
         }
 

@@ -186,7 +186,7 @@ namespace QUANOVIO.SchedulePlus
             }
         }
 
-        private void OnSearchTextChanged2(object sender, TextChangedEventArgs e)
+        private void OnParameterSearchTextChanged(object sender, TextChangedEventArgs e)
         {
             string text = ThirdTextBox.Text?.Trim() ?? Strings.p();
             ThirdTitleText.Visibility = string.IsNullOrEmpty(text) ? Visibility.Visible : Visibility.Collapsed;

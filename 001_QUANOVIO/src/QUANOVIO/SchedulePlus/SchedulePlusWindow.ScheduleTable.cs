@@ -743,7 +743,7 @@ namespace QUANOVIO.SchedulePlus
             return name;
         }
 
-        private void OnRunClicked2(object sender, RoutedEventArgs e)
+        private void OnMtoRunClicked(object sender, RoutedEventArgs e)
         {
             try
             {
