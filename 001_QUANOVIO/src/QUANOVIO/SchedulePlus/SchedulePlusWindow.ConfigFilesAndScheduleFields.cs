@@ -157,7 +157,7 @@ namespace QUANOVIO.SchedulePlus
                 var schedules = new FilteredElementCollector(doc)
                     .OfClass(typeof(ViewSchedule))
                     .Cast<ViewSchedule>()
-                    .Where(IsExportableSchedule2)
+                    .Where(IsExportableMaterialTakeoff)
                     .OrderBy(v => GetViewName(v), global::App.Failures.NaturalComparer.Default)
                     .ToList();
 
@@ -179,7 +179,7 @@ namespace QUANOVIO.SchedulePlus
         }
 
         /// <summary>True for a valid material-takeoff view schedule that is neither a template nor a revision schedule.</summary>
-        private static bool IsExportableSchedule2(ViewSchedule v)
+        private static bool IsExportableMaterialTakeoff(ViewSchedule v)
         {
             // Any API exception, for example on a stale element, counts as not exportable.
             try
@@ -291,7 +291,7 @@ namespace QUANOVIO.SchedulePlus
                 InitializeFromView(doc, selected[0]);
                 // The checkbox is only ever switched on here; an unchecked state is left as it is.
                 try { if (selected[0].Definition.IncludeLinkedFiles) IncludeLinksCheck.IsChecked = true; } catch { }
-                BuildSchedule2(catSet, all);
+                BuildMaterialTable(catSet, all);
                 tabControl.SelectedIndex = 1;
                 scheduleNames = selected.Select(v => GetViewName(v)).Where(n => !string.IsNullOrEmpty(n)).ToList();
                 filtersPending = true;

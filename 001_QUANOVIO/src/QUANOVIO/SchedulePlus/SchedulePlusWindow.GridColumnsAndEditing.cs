@@ -602,11 +602,11 @@ namespace QUANOVIO.SchedulePlus
                 return new CellValue { Kind = 0, Weight = number };
             // Text that starts with a number sorts by that number. For example, "12.5 m" sorts as
             // 12.5.
-            if (TryParseLeadingNumber2(text, out double leading)) return new CellValue { Kind = 0, Weight = leading };
+            if (TryParseLeadingSortNumber(text, out double leading)) return new CellValue { Kind = 0, Weight = leading };
             return new CellValue { Kind = 1, Label = text };
         }
 
-        private static bool TryParseLeadingNumber2(string text, out double number)
+        private static bool TryParseLeadingSortNumber(string text, out double number)
         {
             number = 0;
             if (string.IsNullOrWhiteSpace(text)) return false;

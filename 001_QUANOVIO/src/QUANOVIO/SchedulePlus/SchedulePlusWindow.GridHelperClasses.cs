@@ -404,7 +404,7 @@ namespace QUANOVIO.SchedulePlus
             {
                 // As above, the flag is set before the build runs.
                 Window.discardNextPreload = true;
-                Window.BuildSchedule2(Items, Values);
+                Window.BuildMaterialTable(Items, Values);
             }
         }
 

@@ -20,7 +20,7 @@ namespace QUANOVIO.SchedulePlus
         /// matching preloaded table when one exists, then binds the table and reports counts,
         /// links, skipped categories and failed reads.
         /// </summary>
-        private void BuildSchedule2(List<string> checkedKeys, List<string> checkedUserKeys)
+        private void BuildMaterialTable(List<string> checkedKeys, List<string> checkedUserKeys)
         {
             FlaggedValuesApplier applier = new FlaggedValuesApplier();
             applier.Window = this;
@@ -256,7 +256,7 @@ namespace QUANOVIO.SchedulePlus
             catch { cachedMaterial = null; }
 
             // Null results are cached as well, so a missing or unreadable material is looked up
-            // only once per build. BuildSchedule2 clears the cache before each build.
+            // only once per build. BuildMaterialTable clears the cache before each build.
             materialCache[key] = cachedMaterial;
             return cachedMaterial;
         }
@@ -433,7 +433,7 @@ namespace QUANOVIO.SchedulePlus
                 return;
             }
 
-            e.Column.Header = GetHeading2(key) ?? ParamKey.Display(key);
+            e.Column.Header = GetScheduleHeading(key) ?? ParamKey.Display(key);
             e.Column.Width = new DataGridLength(110);
 
             e.Column.CellStyle = CreateReadOnlyCellStyle(key);
@@ -482,7 +482,7 @@ namespace QUANOVIO.SchedulePlus
                         // replacement.
                         var combo = new DataGridComboBoxColumn
                         {
-                            Header = GetHeading2(key) ?? ParamKey.Display(key),
+                            Header = GetScheduleHeading(key) ?? ParamKey.Display(key),
                             Width = new DataGridLength(110),
                             SortMemberPath = key,
                             SelectedItemBinding = new System.Windows.Data.Binding(key),

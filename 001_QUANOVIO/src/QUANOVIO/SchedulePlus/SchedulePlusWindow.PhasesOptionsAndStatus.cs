@@ -202,7 +202,7 @@ public partial class SchedulePlusWindow : Window
         }
         catch { }
         finally { isLinkSelection = false; }
-        UpdateStatusText2();
+        UpdatePhaseStatusText();
     }
 
     private void OnPhaseSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -218,7 +218,7 @@ public partial class SchedulePlusWindow : Window
         // Marks the choice as not yet applied, so the status prompts for Apply until OnApplyClick
         // succeeds.
         isCancelled = true;
-        UpdateStatusText2();
+        UpdatePhaseStatusText();
     }
 
     private void OnApplyClick(object sender, RoutedEventArgs e)
@@ -234,10 +234,10 @@ public partial class SchedulePlusWindow : Window
         {
             ShowError(Lang.T("Не удалось применить контекст фаз.", "Could not apply the phase context."), ex);
         }
-        UpdateStatusText2();
+        UpdatePhaseStatusText();
     }
 
-    private void UpdateStatusText2()
+    private void UpdatePhaseStatusText()
     {
         if (SeventhLabelText == null) return;
         // A pending change takes priority over the applied or unapplied state. For example, phase
@@ -352,7 +352,7 @@ public partial class SchedulePlusWindow : Window
         }
         PhaseBadgeText.Text = "Phase: " + phaseGate.Label;
         PhaseBadge.Visibility = Visibility.Visible;
-        UpdateStatusText2();
+        UpdatePhaseStatusText();
     }
 
     private int CountActiveGates()

@@ -364,7 +364,7 @@ namespace QUANOVIO.SchedulePlus
             {
                 // The mode decides which exportability test applies.
                 if (!IsNativeMode) return SchedulePlusWindow.IsExportableSchedule(schedule);
-                return SchedulePlusWindow.IsExportableSchedule2(schedule);
+                return SchedulePlusWindow.IsExportableMaterialTakeoff(schedule);
             }
 
             /// <summary>

@@ -788,7 +788,7 @@ namespace QUANOVIO.SchedulePlus
                 }
 
                 List<string> parameterNames = parameterItems2.Where((ParameterItem p) => p.IsSelected).Select((ParameterItem p) => p.Name).ToList();
-                this.BuildSchedule2(categories, parameterNames);
+                this.BuildMaterialTable(categories, parameterNames);
             }
             catch (Exception ex)
             {

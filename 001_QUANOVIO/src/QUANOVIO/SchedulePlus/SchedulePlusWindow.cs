@@ -285,7 +285,7 @@ namespace QUANOVIO.SchedulePlus
             return options;
         }
 
-        private string GetHeading2(string name)
+        private string GetScheduleHeading(string name)
         {
             FieldFormat format = GetFieldFormat(name, false);
             // Null when the field has no format or its heading is empty, so callers can fall back

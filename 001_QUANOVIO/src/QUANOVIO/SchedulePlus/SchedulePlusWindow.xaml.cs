@@ -402,7 +402,7 @@ namespace QUANOVIO.SchedulePlus
                 var cats = mtoCategoryItems.Where(x => x.IsSelected).Select(x => x.Name).ToList();
                 if (cats.Count == 0) throw new InvalidOperationException(Lang.T("未选择任何MTO类别", "未選擇任何MTO類別"));
                 var parmaFilters = parameterItems2.Where(x => x.IsSelected).Select(x => x.Name).ToList();
-                BuildSchedule2(cats, parmaFilters);
+                BuildMaterialTable(cats, parmaFilters);
                 return;
             }
             var cats2 = categoryItems.Where(x => x.IsSelected).Select(x => x.Name).ToList();
