@@ -267,11 +267,11 @@ namespace QUANOVIO.SchedulePlus
 
                 foreach (var nm in all)
                 {
-                    if (!parameterItems2.Any(p => p.Name == nm)) parameterItems2.Add(new ParameterItem { Name = nm });
+                    if (!mtoParameterItems.Any(p => p.Name == nm)) mtoParameterItems.Add(new ParameterItem { Name = nm });
                 }
                 // Keep the selection in sync with the import: only the fields of the selected schedules stay selected
                 var allSet = new HashSet<string>(all, StringComparer.OrdinalIgnoreCase);
-                foreach (var p in parameterItems2) p.IsSelected = allSet.Contains(p.Name);
+                foreach (var p in mtoParameterItems) p.IsSelected = allSet.Contains(p.Name);
                 ApplyParameterFilter();
                 UpdateParameterCount();
                 var newFamilies = new List<ParameterItem>();

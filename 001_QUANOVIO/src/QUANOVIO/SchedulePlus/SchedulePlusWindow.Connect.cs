@@ -459,7 +459,7 @@ namespace QUANOVIO.SchedulePlus
                     FilterPanel = (Border)target;
                     return;
                 case 102:
-                    FilterCountText2 = (TextBlock)target;
+                    ActiveFilterCountText = (TextBlock)target;
                     return;
                 case 103:
                     ((Button)target).Click += new RoutedEventHandler(OnApplyFiltersClick);
@@ -489,7 +489,7 @@ namespace QUANOVIO.SchedulePlus
                     ParameterTitleText = (TextBlock)target;
                     return;
                 case 112:
-                    DetailText2 = (TextBlock)target;
+                    FilterResultCountText = (TextBlock)target;
                     return;
                 case 113:
                     ReserveBorder = (Border)target;

@@ -34,8 +34,8 @@ namespace QUANOVIO.SchedulePlus
 
             var failures = new List<string>();
 
-            var wasBusy = isBusy2;
-            isBusy2 = true;
+            var wasBusy = isQuietImport;
+            isQuietImport = true;
             bool wasDirty = IsDirty, hadMtoData = hasExistingMtoData;
             try
             {
@@ -79,7 +79,7 @@ namespace QUANOVIO.SchedulePlus
             {
                 // currentSheet is cleared so a later single-file import does not pick up a stale
                 // sheet name.
-                isBusy2 = wasBusy; currentSheet = null;
+                isQuietImport = wasBusy; currentSheet = null;
                 // ImportExcel marks the open tab dirty and sets hasExistingMtoData. Restoring both
                 // keeps a batch import into profiles from flagging the open tab as changed.
                 IsDirty = wasDirty; hasExistingMtoData = hadMtoData;
@@ -178,7 +178,7 @@ namespace QUANOVIO.SchedulePlus
         private void ImportExcel(string filePath, bool quiet)
         {
             bool isScheduleTab = tabControl.SelectedIndex == 0;
-            isBusy2 = quiet;
+            isQuietImport = quiet;
             if (!CheckFileAccess(filePath, false, quiet)) return;
             try
             {
@@ -339,7 +339,7 @@ namespace QUANOVIO.SchedulePlus
                 Mouse.OverrideCursor = null;
                 // Set to false rather than restored. ImportExcelSheets restores its own saved
                 // value afterwards.
-                isBusy2 = false;
+                isQuietImport = false;
             }
         }
 

@@ -435,8 +435,8 @@ namespace QUANOVIO.SchedulePlus
 
         private void ShowWarningCountMessage(int count)
         {
-            // Messages are suppressed while isBusy2 is set.
-            if (isBusy2) return;
+            // Messages are suppressed while isQuietImport is set.
+            if (isQuietImport) return;
             string jp = Strings.WarningCountJpPrefix() + count.ToString(Strings.CountFormat()) + Strings.WarningCountJpSuffix();
             string cn = Strings.WarningCountCnPrefix() + count.ToString(Strings.CountFormat()) + Strings.WarningCountCnSuffix();
             Msg.Notify(Lang.T(jp, cn), Lang.T(Strings.WarningCountTitleJp(), Strings.WarningCountTitleCn()), MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -444,13 +444,13 @@ namespace QUANOVIO.SchedulePlus
 
         private void ShowNoDataMessage()
         {
-            if (isBusy2) return;
+            if (isQuietImport) return;
             Msg.Notify(Lang.T(Strings.NoDataMessageJp(), Strings.NoDataMessageCn()), Lang.T(Strings.NoDataTitleJp(), Strings.NoDataTitleCn()), MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         private void ShowSkippedRowsMessage(int count)
         {
-            if (isBusy2) return;
+            if (isQuietImport) return;
             string jp = count.ToString(Strings.CountFormat()) + Strings.SkippedRowsJpSuffix();
             string cn = count.ToString(Strings.CountFormat()) + Strings.SkippedRowsCnSuffix();
             Msg.Notify(Lang.T(jp, cn), Lang.T(Strings.SkippedRowsTitleJp(), Strings.SkippedRowsTitleCn()), MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -458,7 +458,7 @@ namespace QUANOVIO.SchedulePlus
 
         private void ShowRowErrorsMessage(int count)
         {
-            if (isBusy2) return;
+            if (isQuietImport) return;
             string jp = count.ToString(Strings.CountFormat()) + Strings.RowErrorsJpSuffix()
                 + (excelUnsupportedTypes.Count > 0
                     ? Strings.RowErrorsListHeader() + string.Join(Strings.LineSeparator(), excelUnsupportedTypes) + (count > excelUnsupportedTypes.Count ? Strings.MoreRowsSuffix() : HeaderLabels.EditingDash)

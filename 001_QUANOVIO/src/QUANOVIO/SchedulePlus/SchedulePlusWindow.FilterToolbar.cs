@@ -86,12 +86,12 @@ namespace QUANOVIO.SchedulePlus
                 if (string.IsNullOrEmpty(filter))
                 {
                     ParameterTitleText.Text = Lang.T(global::Resources.Strings.BqV(), global::Resources.Strings.Bqv());
-                    DetailText2.Text = Lang.T(totalBefore.ToString(numberFormat) + global::Resources.Strings.zj(), totalBefore.ToString(numberFormat) + global::Resources.Strings.zK());
+                    FilterResultCountText.Text = Lang.T(totalBefore.ToString(numberFormat) + global::Resources.Strings.zj(), totalBefore.ToString(numberFormat) + global::Resources.Strings.zK());
                 }
                 else
                 {
                     ParameterTitleText.Text = Lang.T(global::Resources.Strings.BqW() + hidden.ToString(numberFormat) + global::Resources.Strings.Bqw(), hidden.ToString(numberFormat) + global::Resources.Strings.BqX());
-                    DetailText2.Text = Lang.T(
+                    FilterResultCountText.Text = Lang.T(
                         showing.ToString(numberFormat) + global::Resources.Strings.eP() + totalBefore.ToString(numberFormat) + global::Resources.Strings.Bqx(),
                         showing.ToString(numberFormat) + global::Resources.Strings.eP() + totalBefore.ToString(numberFormat) + global::Resources.Strings.BqY());
                 }
@@ -141,7 +141,7 @@ namespace QUANOVIO.SchedulePlus
                 ActiveGrid.ItemsSource = table.DefaultView;
             }
             ParameterTitleText.Text = Lang.T(global::Resources.Strings.BRC(), global::Resources.Strings.BRc());
-            DetailText2.Text = table != null
+            FilterResultCountText.Text = table != null
                 ? Lang.T(
                     table.Rows.Count.ToString(global::Resources.Strings.zJ()) + global::Resources.Strings.zj(),
                     table.Rows.Count.ToString(global::Resources.Strings.zJ()) + global::Resources.Strings.zK())
@@ -177,7 +177,7 @@ namespace QUANOVIO.SchedulePlus
         {
             if (filterRows == null) return;
             int cnt = filterRows.Count(DelegateCache2.FilterRowFilter04 ?? (DelegateCache2.FilterRowFilter04 = new Func<FilterRowModel, bool>(DelegateCache2.Instance.HasFilterField2)));
-            FilterCountText2.Text = Lang.T($"{cnt}{(global::Resources.Strings.BRe())}", $"{cnt}{(global::Resources.Strings.BRF())}");
+            ActiveFilterCountText.Text = Lang.T($"{cnt}{(global::Resources.Strings.BRe())}", $"{cnt}{(global::Resources.Strings.BRF())}");
         }
 
         // ---------- Внутренняя механика фильтра ----------

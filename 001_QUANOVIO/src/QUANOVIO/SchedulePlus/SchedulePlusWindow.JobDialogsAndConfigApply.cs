@@ -19,7 +19,7 @@ namespace QUANOVIO.SchedulePlus
             // columns.
             if (materialParams != null && materialParams.Count > 0)
                 return materialParams.Select(p => p.Name).ToList();
-            return MergeWithDefaultColumns(parameterItems2.Where(p => p.IsSelected).Select(p => p.Name).ToList());
+            return MergeWithDefaultColumns(mtoParameterItems.Where(p => p.IsSelected).Select(p => p.Name).ToList());
         }
 
         /// <summary>
@@ -430,7 +430,7 @@ namespace QUANOVIO.SchedulePlus
             var excludedNames = new HashSet<string>(parameterItems.Select(p => p.Name), StringComparer.OrdinalIgnoreCase);
             selectedParameters = selectedParameters.Where(p => !excludedNames.Contains(p.Name)).ToList();
 
-            foreach (var p in parameterItems2) p.IsSelected = mtoParamSelSet.Contains(p.Name);
+            foreach (var p in mtoParameterItems) p.IsSelected = mtoParamSelSet.Contains(p.Name);
             RefreshAvailableParameters();
             RefreshSelectedParameters();
             ApplyParameterFilter();
@@ -554,7 +554,7 @@ namespace QUANOVIO.SchedulePlus
                     !System.IO.File.Exists(config.SourceExcelPath)) return false;
 
                 currentSheet = config.SourceExcelSheet;
-                isBusy2 = true;
+                isQuietImport = true;
                 // The sheet name and busy flag are set only for the duration of the load and are
                 // always reset, even when the load throws.
                 try
@@ -563,7 +563,7 @@ namespace QUANOVIO.SchedulePlus
                 }
                 finally
                 {
-                    isBusy2 = false;
+                    isQuietImport = false;
                     currentSheet = null;
                 }
 

@@ -80,7 +80,7 @@ namespace QUANOVIO.SchedulePlus
                 SelectedCategories = categoryItems.Where(c => c.IsSelected).Select(c => c.Name).ToList(),
                 SelectedParameters = parameterItems.Select(p => p.Name).ToList(),
                 SelectedMtoCategories = mtoCategoryItems.Where(c => c.IsSelected).Select(c => c.Name).ToList(),
-                SelectedMtoParameters = parameterItems2.Where(p => p.IsSelected).Select(p => p.Name).ToList(),
+                SelectedMtoParameters = mtoParameterItems.Where(p => p.IsSelected).Select(p => p.Name).ToList(),
                 Filters = (filterRows ?? new List<FilterRowModel>()).Select(DelegateCache2.Instance.ToFilterConfigC).ToList(),
                 FieldFormats = parameterItems.Where(p => p.Format != null).Select(p => FieldFormatConfig.From(p.Name, p.Format)).ToList(),
                 CopyLink = copyLinkResult != null ? JsonConvert.SerializeObject(copyLinkResult) : null

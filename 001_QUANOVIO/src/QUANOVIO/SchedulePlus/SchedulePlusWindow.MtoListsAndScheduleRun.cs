@@ -57,7 +57,7 @@ namespace QUANOVIO.SchedulePlus
                 RebuildParameters();
                 return;
             }
-            parameterItems2.Clear();
+            mtoParameterItems.Clear();
             ApplyParameterFilter();
             UpdateParameterCount();
         }
@@ -78,7 +78,7 @@ namespace QUANOVIO.SchedulePlus
             List<CategoryItem> selectedCategories = mtoCategoryItems.Where(c => c.IsSelected).ToList();
             if (!selectedCategories.Any())
             {
-                parameterItems2.Clear();
+                mtoParameterItems.Clear();
                 ApplyParameterFilter();
                 UpdateParameterCount();
                 UpdateStatusText();
@@ -93,7 +93,7 @@ namespace QUANOVIO.SchedulePlus
                 }
                 // Checked names are captured before the list is rebuilt so a user's ticks survive
                 // adding or removing a category. Matching ignores case, like the name set below.
-                var previouslySelected = new HashSet<string>(parameterItems2.Where(p => p.IsSelected).Select(p => p.Name), StringComparer.OrdinalIgnoreCase);
+                var previouslySelected = new HashSet<string>(mtoParameterItems.Where(p => p.IsSelected).Select(p => p.Name), StringComparer.OrdinalIgnoreCase);
                 var names = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
                 categoryCounts.Clear();
                 parameterSources.Clear();
@@ -165,8 +165,8 @@ namespace QUANOVIO.SchedulePlus
                 }
                 // ToList fixes the generated items in place. A lazy sequence would create new
                 // items on each enumeration and lose the IsSelected values restored just below.
-                parameterItems2 = names.SelectMany(EnumerateParameterPlans).ToList();
-                foreach (ParameterItem item in parameterItems2)
+                mtoParameterItems = names.SelectMany(EnumerateParameterPlans).ToList();
+                foreach (ParameterItem item in mtoParameterItems)
                 {
                     item.IsSelected = previouslySelected.Contains(item.Name);
                 }
@@ -207,8 +207,8 @@ namespace QUANOVIO.SchedulePlus
             // With a filter, the source is a lazy Where that is re-evaluated each time the list
             // box enumerates it. With no filter, it is the list itself.
             FourthListBox.ItemsSource = !string.IsNullOrEmpty(matcher.Filter)
-                ? parameterItems2.Where(matcher.MatchesParameterName)
-                : parameterItems2;
+                ? mtoParameterItems.Where(matcher.MatchesParameterName)
+                : mtoParameterItems;
         }
 
         private void OnParameterChecked(object sender, RoutedEventArgs e)
@@ -245,7 +245,7 @@ namespace QUANOVIO.SchedulePlus
 
         private void UpdateParameterCount()
         {
-            ThirdLabelText.Text = parameterItems2.Count(p => p.IsSelected).ToString() + Strings.eP() + parameterItems2.Count.ToString();
+            ThirdLabelText.Text = mtoParameterItems.Count(p => p.IsSelected).ToString() + Strings.eP() + mtoParameterItems.Count.ToString();
         }
 
         private void UpdateStatusText()

@@ -128,9 +128,9 @@ namespace QUANOVIO.SchedulePlus
 
             // The handler runs later, when Revit processes the queued external event, so every
             // handler property and lastApplyTime must be set before raising. OnViewsCreated reads
-            // lastApplyTime for its timed message. isInitialized2 is cleared again in
+            // lastApplyTime for its timed message. isNativeCreationPending is cleared again in
             // OnViewsCreated and ShowCompletionReport.
-            isInitialized2 = true;
+            isNativeCreationPending = true;
             lastApplyTime = DateTime.Now;
             SafeEvent.RaiseQueued(nativeScheduleEvent);
         }
@@ -369,7 +369,7 @@ namespace QUANOVIO.SchedulePlus
 
         private void OnViewsCreated(string label, string viewUniqueId)
         {
-            isInitialized2 = false;
+            isNativeCreationPending = false;
             // A non-null second argument is treated as a failure. Ids, notes and progress are left
             // untouched.
             if (viewUniqueId != null)
@@ -398,7 +398,7 @@ namespace QUANOVIO.SchedulePlus
         private void ShowCompletionReport(bool success, string createError)
         {
             this.SetBusy(false);
-            isInitialized2 = false;
+            isNativeCreationPending = false;
             try
             {
                 // Export runs before the report is built because it appends its result lines to

@@ -91,14 +91,14 @@ namespace QUANOVIO.SchedulePlus
         internal Button FifthButton;
         internal Button SixthButton;
         internal Border FilterPanel;
-        internal TextBlock FilterCountText2;
+        internal TextBlock ActiveFilterCountText;
         internal ComboBox PhaseComboBox;
         internal ComboBox FilterComboBox;
         internal TextBlock SeventhLabelText;
         internal Button SeventhButton;
         internal ItemsControl FilterItems;
         internal TextBlock ParameterTitleText;
-        internal TextBlock DetailText2;
+        internal TextBlock FilterResultCountText;
         internal Border ReserveBorder;
         internal TextBox ReserveTextBox;
         internal Button ReserveAddButton;
@@ -165,7 +165,7 @@ namespace QUANOVIO.SchedulePlus
         private List<CategoryItem> categoryItems = new List<CategoryItem>();
         private List<CategoryItem> mtoCategoryItems = new List<CategoryItem>();
         internal List<ParameterItem> parameterItems = new List<ParameterItem>();
-        internal List<ParameterItem> parameterItems2 = new List<ParameterItem>();
+        internal List<ParameterItem> mtoParameterItems = new List<ParameterItem>();
         internal List<ParameterItem> selectedParameters = new List<ParameterItem>();
         internal List<ParameterItem> materialParams = new List<ParameterItem>();
         private List<IssueGroupItem> issueGroups = new List<IssueGroupItem>();

@@ -166,7 +166,7 @@ namespace QUANOVIO.SchedulePlus
         private static void ApplyButtonBrush(System.Windows.Controls.Button button, bool on)
         {
             if (button == null) return;
-            button.Background = on ? activeBrush2 : inactiveBrush2;
+            button.Background = on ? activeButtonBrush : inactiveButtonBrush;
         }
 
         private List<ScheduleConfig> LoadProfileConfigs()

@@ -251,7 +251,7 @@ namespace QUANOVIO.SchedulePlus
                     ParameterTitleText.Text = Lang.T(
                         $"{Strings.BON()}{appliedFilters}{Strings.BOn()}",
                         $"{Strings.BOO()}{appliedFilters}{Strings.BOo()}");
-                    DetailText2.Text = string.Empty;
+                    FilterResultCountText.Text = string.Empty;
                 }
                 else
                 {

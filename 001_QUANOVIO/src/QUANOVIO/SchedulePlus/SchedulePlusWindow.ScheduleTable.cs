@@ -220,7 +220,7 @@ namespace QUANOVIO.SchedulePlus
                 // define the columns.
                 if (secondary)
                 {
-                    List<string> selectedNames = parameterItems2.Where((ParameterItem p) => p.IsSelected).Select((ParameterItem p) => p.Name).ToList();
+                    List<string> selectedNames = mtoParameterItems.Where((ParameterItem p) => p.IsSelected).Select((ParameterItem p) => p.Name).ToList();
 
                     mtoTable = new DataTable();
 
@@ -787,7 +787,7 @@ namespace QUANOVIO.SchedulePlus
                     }
                 }
 
-                List<string> parameterNames = parameterItems2.Where((ParameterItem p) => p.IsSelected).Select((ParameterItem p) => p.Name).ToList();
+                List<string> parameterNames = mtoParameterItems.Where((ParameterItem p) => p.IsSelected).Select((ParameterItem p) => p.Name).ToList();
                 this.BuildMaterialTable(categories, parameterNames);
             }
             catch (Exception ex)

@@ -96,7 +96,7 @@ namespace QUANOVIO.SchedulePlus
         private int pendingCount;
         private int completedSteps;
         private int profileIndex;
-        private bool isInitialized2;
+        private bool isNativeCreationPending;
         private List<string> fieldNames;
         private DateTime startTime;
 
@@ -149,7 +149,7 @@ namespace QUANOVIO.SchedulePlus
         private bool isDeliveryActive;
         private int deliveryAttempts;
         private static bool isDeliveryRunning;
-        private bool isBusy2;
+        private bool isQuietImport;
         private string currentSheet;
         private int deliveryProgress;
         private const int maxDeliveryAttempts = 9;
@@ -173,8 +173,8 @@ namespace QUANOVIO.SchedulePlus
         private string activeProfileKey;
         private bool isApplying;
         private static bool eventsHooked;
-        private static readonly System.Windows.Media.Brush inactiveBrush2;
-        private static readonly System.Windows.Media.Brush activeBrush2;
+        private static readonly System.Windows.Media.Brush inactiveButtonBrush;
+        private static readonly System.Windows.Media.Brush activeButtonBrush;
         private Window exportWindow;
         private bool isEditingLink;
         private string currentProfileName;
@@ -451,7 +451,7 @@ namespace QUANOVIO.SchedulePlus
                 scheduleTable = null; snapshotTable = null; mtoTable = null; linkedOriginalData = null; selectedIds.Clear(); IsDirty = false; hasExistingMtoData = false;
                 MainGrid.ItemsSource = null; SecondaryGrid.ItemsSource = null;
                 categoryItems = new List<CategoryItem>(); mtoCategoryItems = new List<CategoryItem>();
-                selectedParameters = new List<ParameterItem>(); parameterItems = new List<ParameterItem>(); parameterItems2 = new List<ParameterItem>(); materialParams = new List<ParameterItem>();
+                selectedParameters = new List<ParameterItem>(); parameterItems = new List<ParameterItem>(); mtoParameterItems = new List<ParameterItem>(); materialParams = new List<ParameterItem>();
                 // Replaced with new case-insensitive dictionaries, matching the comparer used when
                 // these maps are built elsewhere.
                 fieldFormats = new Dictionary<string, FieldFormat>(System.StringComparer.OrdinalIgnoreCase);

@@ -401,7 +401,7 @@ namespace QUANOVIO.SchedulePlus
             {
                 var cats = mtoCategoryItems.Where(x => x.IsSelected).Select(x => x.Name).ToList();
                 if (cats.Count == 0) throw new InvalidOperationException(Lang.T("未选择任何MTO类别", "未選擇任何MTO類別"));
-                var parmaFilters = parameterItems2.Where(x => x.IsSelected).Select(x => x.Name).ToList();
+                var parmaFilters = mtoParameterItems.Where(x => x.IsSelected).Select(x => x.Name).ToList();
                 BuildMaterialTable(cats, parmaFilters);
                 return;
             }
