@@ -163,7 +163,7 @@ namespace QUANOVIO.SchedulePlus
                 // Returns an empty suffix when no profile matches the name.
                 if (cfg == null) return string.Empty;
                 // применить текущие фильтры
-                cfg.Filters = (filterRows ?? new List<FilterRowModel>()).Select(DelegateCache2.FilterConfigSelector03 ?? (DelegateCache2.FilterConfigSelector03 = new Func<FilterRowModel, FilterConfig>(DelegateCache2.Instance.ToFilterConfigC))).ToList();
+                cfg.Filters = (filterRows ?? new List<FilterRowModel>()).Select(DelegateCache2.FilterConfigSelector ?? (DelegateCache2.FilterConfigSelector = new Func<FilterRowModel, FilterConfig>(DelegateCache2.Instance.ToFilterConfigC))).ToList();
                 // Any failure while saving also yields an empty suffix, so the caller's message
                 // does not show it.
                 SaveConfigs();
@@ -176,7 +176,7 @@ namespace QUANOVIO.SchedulePlus
         private void UpdateFilterCount()
         {
             if (filterRows == null) return;
-            int cnt = filterRows.Count(DelegateCache2.FilterRowFilter04 ?? (DelegateCache2.FilterRowFilter04 = new Func<FilterRowModel, bool>(DelegateCache2.Instance.HasFilterField2)));
+            int cnt = filterRows.Count(DelegateCache2.UsableFilterRowFilter ?? (DelegateCache2.UsableFilterRowFilter = new Func<FilterRowModel, bool>(DelegateCache2.Instance.HasUsableValues)));
             ActiveFilterCountText.Text = Lang.T($"{cnt}{(global::Resources.Strings.BRe())}", $"{cnt}{(global::Resources.Strings.BRF())}");
         }
 
@@ -194,12 +194,12 @@ namespace QUANOVIO.SchedulePlus
             };
             availableFields.AddRange(
                 table.Columns.Cast<DataColumn>()
-                    .Where(DelegateCache2.ColumnFilter03 ?? (DelegateCache2.ColumnFilter03 = new Func<DataColumn, bool>(DelegateCache2.Instance.ColumnNotReservedB)))
-                    .Select(DelegateCache2.ColumnNameSelector11 ?? (DelegateCache2.ColumnNameSelector11 = new Func<DataColumn, string>(DelegateCache2.Instance.ColumnNameL)))
+                    .Where(DelegateCache2.UnreservedColumnFilter ?? (DelegateCache2.UnreservedColumnFilter = new Func<DataColumn, bool>(DelegateCache2.Instance.ColumnNotReservedB)))
+                    .Select(DelegateCache2.ColumnNameSelector ?? (DelegateCache2.ColumnNameSelector = new Func<DataColumn, string>(DelegateCache2.Instance.ColumnNameL)))
             );
             // The list is taken before the loop, which reassigns each row's fields and reloads its
             // values, and it is applied again after rebinding.
-            updater.Names = filterRows.Select(DelegateCache2.FilterRowNameSelector01 ?? (DelegateCache2.FilterRowNameSelector01 = new Func<FilterRowModel, string>(DelegateCache2.Instance.FilterRowValue))).ToList();
+            updater.Names = filterRows.Select(DelegateCache2.FilterRowValueSelector ?? (DelegateCache2.FilterRowValueSelector = new Func<FilterRowModel, string>(DelegateCache2.Instance.FilterRowValue))).ToList();
 
             foreach (FilterRowModel row in filterRows)
             {

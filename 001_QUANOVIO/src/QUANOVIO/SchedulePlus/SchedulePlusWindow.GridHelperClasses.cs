@@ -228,7 +228,7 @@ namespace QUANOVIO.SchedulePlus
 
         private sealed class ExportFinisher
         {
-            public string Name3;
+            public string PromptName;
             public SchedulePlusWindow Window;
 
             internal void FinishExport()
@@ -262,7 +262,7 @@ namespace QUANOVIO.SchedulePlus
                 Window.UpdateUnsavedMarker();
                 // Clears the cursor override so the normal cursor returns before the prompt.
                 Mouse.OverrideCursor = null;
-                Window.ShowNamePrompt(Name3);
+                Window.ShowNamePrompt(PromptName);
                 if (!hasIssues)
                 {
                     Window.CaptureGridSelections();

@@ -571,7 +571,7 @@ namespace QUANOVIO.SchedulePlus
             {
                 List<string> names = (items ?? new List<ParameterItem>())
                     .Where(DelegateCache2.Instance.IsTotaledVisibleParameter)
-                    .Select(DelegateCache2.Instance.ParameterName11)
+                    .Select(DelegateCache2.Instance.ParameterName)
                     .Where(context.HasColumn)
                     .ToList();
                 if (names.Count == 0 || context.Table == null)

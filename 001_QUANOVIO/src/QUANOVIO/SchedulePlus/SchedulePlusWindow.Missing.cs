@@ -544,14 +544,14 @@ namespace QUANOVIO.SchedulePlus
         private sealed class DelegateCache2
         {
             public static readonly DelegateCache2 Instance = new DelegateCache2();
-            public static Func<FilterRowModel, FilterConfig> FilterConfigSelector03;
-            public static Func<FilterRowModel, bool> FilterRowFilter04;
-            public static Func<DataColumn, bool> ColumnFilter03;
-            public static Func<DataColumn, string> ColumnNameSelector11;
-            public static Func<FilterRowModel, string> FilterRowNameSelector01;
+            public static Func<FilterRowModel, FilterConfig> FilterConfigSelector;
+            public static Func<FilterRowModel, bool> UsableFilterRowFilter;
+            public static Func<DataColumn, bool> UnreservedColumnFilter;
+            public static Func<DataColumn, string> ColumnNameSelector;
+            public static Func<FilterRowModel, string> FilterRowValueSelector;
 
             internal FilterConfig ToFilterConfigC(FilterRowModel r) => new FilterConfig { Field = r.SelectedField, Condition = r.SelectedCondition, Value = r.Value };
-            internal bool HasFilterField2(FilterRowModel r) => r.HasUsableValues;
+            internal bool HasUsableValues(FilterRowModel r) => r.HasUsableValues;
             internal bool ColumnNotReservedB(DataColumn c) => !c.ColumnName.StartsWith("_");
             internal string ColumnNameL(DataColumn c) => c.ColumnName;
             internal string ColumnNameI(DataColumn c) => c.ColumnName;
@@ -566,9 +566,9 @@ namespace QUANOVIO.SchedulePlus
             internal string GroupKey(IGrouping<string, string> g) => g.Key;
             internal string HasOpenCacheEntry(KeyValuePair<string, string> pair) => pair.Key;
             internal bool IsTotaledVisibleParameter(ParameterItem p) => p.Format != null && p.Format.CalculateTotals == true && p.Format.Hidden != true;
-            internal string ParameterName11(ParameterItem p) => p.Name;
+            internal string ParameterName(ParameterItem p) => p.Name;
             internal bool IsOpenCacheEntry(PreloadEntry e) => e != null && e.Path == null;
-            internal DateTime CacheEntryTime3(PreloadEntry e) => e.LoadedAt;
+            internal DateTime CacheEntryTime(PreloadEntry e) => e.LoadedAt;
             internal DateTime RecordTime(PreloadStore.Record r) => r.At;
             internal bool HasProfileA(ScheduleProfileItem item) => item?.Profile != null;
             internal bool StartsWithReservedPrefixA(string line) => line.TrimStart().StartsWith(LinePrefix(Lang.SPCreateScheduleCreatedFmt));

@@ -55,7 +55,7 @@ public partial class SchedulePlusWindow : Window
         {
             // The profile name goes onto the newest open entry. Any failure here leaves the name
             // added but the entry unchanged.
-            var latest = _preload.Values.Where(DelegateCache2.Instance.IsOpenCacheEntry).OrderByDescending(DelegateCache2.Instance.CacheEntryTime3).FirstOrDefault();
+            var latest = _preload.Values.Where(DelegateCache2.Instance.IsOpenCacheEntry).OrderByDescending(DelegateCache2.Instance.CacheEntryTime).FirstOrDefault();
             if (latest != null)
             {
                 latest.Path = profileName;
