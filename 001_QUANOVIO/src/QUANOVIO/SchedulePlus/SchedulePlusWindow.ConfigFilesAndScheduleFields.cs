@@ -157,7 +157,7 @@ namespace QUANOVIO.SchedulePlus
                 var schedules = new FilteredElementCollector(doc)
                     .OfClass(typeof(ViewSchedule))
                     .Cast<ViewSchedule>()
-                    .Where(IsExportableSchedule2)
+                    .Where(IsExportableMaterialTakeoff)
                     .OrderBy(v => GetViewName(v), global::App.Failures.NaturalComparer.Default)
                     .ToList();
 
@@ -179,7 +179,7 @@ namespace QUANOVIO.SchedulePlus
         }
 
         /// <summary>True for a valid material-takeoff view schedule that is neither a template nor a revision schedule.</summary>
-        private static bool IsExportableSchedule2(ViewSchedule v)
+        private static bool IsExportableMaterialTakeoff(ViewSchedule v)
         {
             // Any API exception, for example on a stale element, counts as not exportable.
             try
@@ -267,11 +267,11 @@ namespace QUANOVIO.SchedulePlus
 
                 foreach (var nm in all)
                 {
-                    if (!parameterItems2.Any(p => p.Name == nm)) parameterItems2.Add(new ParameterItem { Name = nm });
+                    if (!mtoParameterItems.Any(p => p.Name == nm)) mtoParameterItems.Add(new ParameterItem { Name = nm });
                 }
                 // Keep the selection in sync with the import: only the fields of the selected schedules stay selected
                 var allSet = new HashSet<string>(all, StringComparer.OrdinalIgnoreCase);
-                foreach (var p in parameterItems2) p.IsSelected = allSet.Contains(p.Name);
+                foreach (var p in mtoParameterItems) p.IsSelected = allSet.Contains(p.Name);
                 ApplyParameterFilter();
                 UpdateParameterCount();
                 var newFamilies = new List<ParameterItem>();
@@ -291,7 +291,7 @@ namespace QUANOVIO.SchedulePlus
                 InitializeFromView(doc, selected[0]);
                 // The checkbox is only ever switched on here; an unchecked state is left as it is.
                 try { if (selected[0].Definition.IncludeLinkedFiles) IncludeLinksCheck.IsChecked = true; } catch { }
-                BuildSchedule2(catSet, all);
+                BuildMaterialTable(catSet, all);
                 tabControl.SelectedIndex = 1;
                 scheduleNames = selected.Select(v => GetViewName(v)).Where(n => !string.IsNullOrEmpty(n)).ToList();
                 filtersPending = true;

@@ -55,7 +55,7 @@ namespace QUANOVIO.SchedulePlus
             }
         }
 
-        private void OnApplyClick2(object sender, RoutedEventArgs e)
+        private void OnApplyFiltersClick(object sender, RoutedEventArgs e)
         {
             DataTable table = ActiveTable;
             DataGrid grid = ActiveGrid;
@@ -86,12 +86,12 @@ namespace QUANOVIO.SchedulePlus
                 if (string.IsNullOrEmpty(filter))
                 {
                     ParameterTitleText.Text = Lang.T(global::Resources.Strings.BqV(), global::Resources.Strings.Bqv());
-                    DetailText2.Text = Lang.T(totalBefore.ToString(numberFormat) + global::Resources.Strings.zj(), totalBefore.ToString(numberFormat) + global::Resources.Strings.zK());
+                    FilterResultCountText.Text = Lang.T(totalBefore.ToString(numberFormat) + global::Resources.Strings.zj(), totalBefore.ToString(numberFormat) + global::Resources.Strings.zK());
                 }
                 else
                 {
                     ParameterTitleText.Text = Lang.T(global::Resources.Strings.BqW() + hidden.ToString(numberFormat) + global::Resources.Strings.Bqw(), hidden.ToString(numberFormat) + global::Resources.Strings.BqX());
-                    DetailText2.Text = Lang.T(
+                    FilterResultCountText.Text = Lang.T(
                         showing.ToString(numberFormat) + global::Resources.Strings.eP() + totalBefore.ToString(numberFormat) + global::Resources.Strings.Bqx(),
                         showing.ToString(numberFormat) + global::Resources.Strings.eP() + totalBefore.ToString(numberFormat) + global::Resources.Strings.BqY());
                 }
@@ -141,7 +141,7 @@ namespace QUANOVIO.SchedulePlus
                 ActiveGrid.ItemsSource = table.DefaultView;
             }
             ParameterTitleText.Text = Lang.T(global::Resources.Strings.BRC(), global::Resources.Strings.BRc());
-            DetailText2.Text = table != null
+            FilterResultCountText.Text = table != null
                 ? Lang.T(
                     table.Rows.Count.ToString(global::Resources.Strings.zJ()) + global::Resources.Strings.zj(),
                     table.Rows.Count.ToString(global::Resources.Strings.zJ()) + global::Resources.Strings.zK())
@@ -163,7 +163,7 @@ namespace QUANOVIO.SchedulePlus
                 // Returns an empty suffix when no profile matches the name.
                 if (cfg == null) return string.Empty;
                 // применить текущие фильтры
-                cfg.Filters = (filterRows ?? new List<FilterRowModel>()).Select(DelegateCache2.FilterConfigSelector03 ?? (DelegateCache2.FilterConfigSelector03 = new Func<FilterRowModel, FilterConfig>(DelegateCache2.Instance.ToFilterConfigC))).ToList();
+                cfg.Filters = (filterRows ?? new List<FilterRowModel>()).Select(DelegateCache2.FilterConfigSelector ?? (DelegateCache2.FilterConfigSelector = new Func<FilterRowModel, FilterConfig>(DelegateCache2.Instance.ToFilterConfigC))).ToList();
                 // Any failure while saving also yields an empty suffix, so the caller's message
                 // does not show it.
                 SaveConfigs();
@@ -176,8 +176,8 @@ namespace QUANOVIO.SchedulePlus
         private void UpdateFilterCount()
         {
             if (filterRows == null) return;
-            int cnt = filterRows.Count(DelegateCache2.FilterRowFilter04 ?? (DelegateCache2.FilterRowFilter04 = new Func<FilterRowModel, bool>(DelegateCache2.Instance.HasFilterField2)));
-            FilterCountText2.Text = Lang.T($"{cnt}{(global::Resources.Strings.BRe())}", $"{cnt}{(global::Resources.Strings.BRF())}");
+            int cnt = filterRows.Count(DelegateCache2.UsableFilterRowFilter ?? (DelegateCache2.UsableFilterRowFilter = new Func<FilterRowModel, bool>(DelegateCache2.Instance.HasUsableValues)));
+            ActiveFilterCountText.Text = Lang.T($"{cnt}{(global::Resources.Strings.BRe())}", $"{cnt}{(global::Resources.Strings.BRF())}");
         }
 
         // ---------- Внутренняя механика фильтра ----------
@@ -194,12 +194,12 @@ namespace QUANOVIO.SchedulePlus
             };
             availableFields.AddRange(
                 table.Columns.Cast<DataColumn>()
-                    .Where(DelegateCache2.ColumnFilter03 ?? (DelegateCache2.ColumnFilter03 = new Func<DataColumn, bool>(DelegateCache2.Instance.ColumnNotReservedB)))
-                    .Select(DelegateCache2.ColumnNameSelector11 ?? (DelegateCache2.ColumnNameSelector11 = new Func<DataColumn, string>(DelegateCache2.Instance.ColumnNameL)))
+                    .Where(DelegateCache2.UnreservedColumnFilter ?? (DelegateCache2.UnreservedColumnFilter = new Func<DataColumn, bool>(DelegateCache2.Instance.ColumnNotReservedB)))
+                    .Select(DelegateCache2.ColumnNameSelector ?? (DelegateCache2.ColumnNameSelector = new Func<DataColumn, string>(DelegateCache2.Instance.ColumnNameL)))
             );
             // The list is taken before the loop, which reassigns each row's fields and reloads its
             // values, and it is applied again after rebinding.
-            updater.Names = filterRows.Select(DelegateCache2.FilterRowNameSelector01 ?? (DelegateCache2.FilterRowNameSelector01 = new Func<FilterRowModel, string>(DelegateCache2.Instance.FilterRowValue))).ToList();
+            updater.Names = filterRows.Select(DelegateCache2.FilterRowValueSelector ?? (DelegateCache2.FilterRowValueSelector = new Func<FilterRowModel, string>(DelegateCache2.Instance.FilterRowValue))).ToList();
 
             foreach (FilterRowModel row in filterRows)
             {

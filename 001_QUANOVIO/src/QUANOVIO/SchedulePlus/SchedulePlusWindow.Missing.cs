@@ -80,7 +80,7 @@ namespace QUANOVIO.SchedulePlus
                 SelectedCategories = categoryItems.Where(c => c.IsSelected).Select(c => c.Name).ToList(),
                 SelectedParameters = parameterItems.Select(p => p.Name).ToList(),
                 SelectedMtoCategories = mtoCategoryItems.Where(c => c.IsSelected).Select(c => c.Name).ToList(),
-                SelectedMtoParameters = parameterItems2.Where(p => p.IsSelected).Select(p => p.Name).ToList(),
+                SelectedMtoParameters = mtoParameterItems.Where(p => p.IsSelected).Select(p => p.Name).ToList(),
                 Filters = (filterRows ?? new List<FilterRowModel>()).Select(DelegateCache2.Instance.ToFilterConfigC).ToList(),
                 FieldFormats = parameterItems.Where(p => p.Format != null).Select(p => FieldFormatConfig.From(p.Name, p.Format)).ToList(),
                 CopyLink = copyLinkResult != null ? JsonConvert.SerializeObject(copyLinkResult) : null
@@ -422,7 +422,7 @@ namespace QUANOVIO.SchedulePlus
             return true;
         }
 
-        private void OnSaveClick2(object sender, RoutedEventArgs e)
+        private void OnSaveProfileClick(object sender, RoutedEventArgs e)
         {
             currentProfileName = null;
             ShowNamePrompt(defaultFileName ?? documentName);
@@ -480,9 +480,9 @@ namespace QUANOVIO.SchedulePlus
         }
 
         /// <summary>Rebuilds the active tab from its current categories and fields.</summary>
-        private void OnOpenClicked2(object sender, RoutedEventArgs e)
+        private void OnRefreshClicked(object sender, RoutedEventArgs e)
         {
-            if (IsMtoMode()) OnRunClicked2(sender, e);
+            if (IsMtoMode()) OnMtoRunClicked(sender, e);
             else OnRunClick(sender, e);
         }
 
@@ -544,14 +544,14 @@ namespace QUANOVIO.SchedulePlus
         private sealed class DelegateCache2
         {
             public static readonly DelegateCache2 Instance = new DelegateCache2();
-            public static Func<FilterRowModel, FilterConfig> FilterConfigSelector03;
-            public static Func<FilterRowModel, bool> FilterRowFilter04;
-            public static Func<DataColumn, bool> ColumnFilter03;
-            public static Func<DataColumn, string> ColumnNameSelector11;
-            public static Func<FilterRowModel, string> FilterRowNameSelector01;
+            public static Func<FilterRowModel, FilterConfig> FilterConfigSelector;
+            public static Func<FilterRowModel, bool> UsableFilterRowFilter;
+            public static Func<DataColumn, bool> UnreservedColumnFilter;
+            public static Func<DataColumn, string> ColumnNameSelector;
+            public static Func<FilterRowModel, string> FilterRowValueSelector;
 
             internal FilterConfig ToFilterConfigC(FilterRowModel r) => new FilterConfig { Field = r.SelectedField, Condition = r.SelectedCondition, Value = r.Value };
-            internal bool HasFilterField2(FilterRowModel r) => r.HasUsableValues;
+            internal bool HasUsableValues(FilterRowModel r) => r.HasUsableValues;
             internal bool ColumnNotReservedB(DataColumn c) => !c.ColumnName.StartsWith("_");
             internal string ColumnNameL(DataColumn c) => c.ColumnName;
             internal string ColumnNameI(DataColumn c) => c.ColumnName;
@@ -566,9 +566,9 @@ namespace QUANOVIO.SchedulePlus
             internal string GroupKey(IGrouping<string, string> g) => g.Key;
             internal string HasOpenCacheEntry(KeyValuePair<string, string> pair) => pair.Key;
             internal bool IsTotaledVisibleParameter(ParameterItem p) => p.Format != null && p.Format.CalculateTotals == true && p.Format.Hidden != true;
-            internal string ParameterName11(ParameterItem p) => p.Name;
+            internal string ParameterName(ParameterItem p) => p.Name;
             internal bool IsOpenCacheEntry(PreloadEntry e) => e != null && e.Path == null;
-            internal DateTime CacheEntryTime3(PreloadEntry e) => e.LoadedAt;
+            internal DateTime CacheEntryTime(PreloadEntry e) => e.LoadedAt;
             internal DateTime RecordTime(PreloadStore.Record r) => r.At;
             internal bool HasProfileA(ScheduleProfileItem item) => item?.Profile != null;
             internal bool StartsWithReservedPrefixA(string line) => line.TrimStart().StartsWith(LinePrefix(Lang.SPCreateScheduleCreatedFmt));
