@@ -107,7 +107,7 @@ namespace QUANOVIO.CopyParameter.Views
 		/// An open queue window is brought back instead of creating a second one. When it closes,
 		/// the data is collected again, and any failure of that new collection is ignored.
 		/// </summary>
-		private void OpenWindowButton_Click(object o, RoutedEventArgs p)
+		private void OpenWindowButton_Click(object sender, RoutedEventArgs e)
 		{
 		  RevitQueue queue = App.CopyParamQueue;
 		  if (queue == null)
@@ -179,35 +179,35 @@ namespace QUANOVIO.CopyParameter.Views
 		  this.suppressEvents = true;
 		  try
 		  {
-		    CopyParamLinkResult? val = this.linkExisting;
+		    CopyParamLinkResult? existing = this.linkExisting;
 		    // Maps a Guid to its 1-based position in the existing plans. The first occurrence
 		    // wins, so plans [A, B, A] give A=1, B=2.
-		    Dictionary<Guid, int> val2 = new Dictionary<Guid, int>();
-		    if (val != null)
+		    Dictionary<Guid, int> positions = new Dictionary<Guid, int>();
+		    if (existing != null)
 		    {
-		      for (int i = 0; i < val.Plans.Count; i++)
+		      for (int i = 0; i < existing.Plans.Count; i++)
 		      {
-		        if (!val2.ContainsKey(val.Plans[i].Guid))
+		        if (!positions.ContainsKey(existing.Plans[i].Guid))
 		        {
-		          val2[val.Plans[i].Guid] = i + 1;
+		          positions[existing.Plans[i].Guid] = i + 1;
 		        }
 		      }
 		    }
 		    foreach (SharedParamItem item in this.paramItems)
 		    {
-		      int value;
-		      item.Selected = val2.TryGetValue(item.Guid, out value);
-		      item.Order = (item.Selected ? value : 0);
+		      int position;
+		      item.Selected = positions.TryGetValue(item.Guid, out position);
+		      item.Order = (item.Selected ? position : 0);
 		    }
 		    // The next checked parameter gets Order = count + 1, after the restored ones.
-		    this.nextOrder = val2.Count;
-		    if (val != null)
+		    this.nextOrder = positions.Count;
+		    if (existing != null)
 		    {
-		      if (val.Mode == ExistingParamMode.Overwrite)
+		      if (existing.Mode == ExistingParamMode.Overwrite)
 		      {
 		        this.overwriteRadio.IsChecked = true;
 		      }
-		      else if (val.Mode == ExistingParamMode.Skip)
+		      else if (existing.Mode == ExistingParamMode.Skip)
 		      {
 		        this.skipExistingRadio.IsChecked = true;
 		      }
@@ -219,18 +219,17 @@ namespace QUANOVIO.CopyParameter.Views
 		      // files are passed back there.
 		      if (!this.deliveryMode)
 		      {
-		        foreach (TargetFileItem item2 in this.collectedTargets)
+		        foreach (TargetFileItem target in this.collectedTargets)
 		        {
-		          TargetFileItem q = item2;
-		          q.Selected = val.Targets.Any((TargetFileItem t) => string.Equals(t.FullPath, q.FullPath, StringComparison.OrdinalIgnoreCase));
+		          target.Selected = existing.Targets.Any((TargetFileItem t) => string.Equals(t.FullPath, target.FullPath, StringComparison.OrdinalIgnoreCase));
 		        }
 		      }
 		    }
 		    else if (!this.deliveryMode)
 		    {
-		      foreach (TargetFileItem item3 in this.collectedTargets)
+		      foreach (TargetFileItem target in this.collectedTargets)
 		      {
-		        item3.Selected = false;
+		        target.Selected = false;
 		      }
 		    }
 		  }
@@ -243,7 +242,7 @@ namespace QUANOVIO.CopyParameter.Views
 		  }
 		}
 
-		private void HostSkipCheck_Click(object o, RoutedEventArgs p)
+		private void HostSkipCheck_Click(object sender, RoutedEventArgs e)
 		{
 		  this.StoreHostSkip();
 		}
@@ -252,15 +251,15 @@ namespace QUANOVIO.CopyParameter.Views
 		/// The workset dialog gets the checked files, or all files on the current tab when none are
 		/// checked.
 		/// </summary>
-		private void WorksetSkipButton_Click(object o, RoutedEventArgs p)
+		private void WorksetSkipButton_Click(object sender, RoutedEventArgs e)
 		{
-		  List<TargetFileItem> q = this.CurrentTargets();
-		  List<string> list = q.Where((TargetFileItem i) => i.Selected).Select((TargetFileItem i) => i.FullPath).ToList();
-		  if (list.Count == 0)
+		  List<TargetFileItem> targets = this.CurrentTargets();
+		  List<string> paths = targets.Where((TargetFileItem i) => i.Selected).Select((TargetFileItem i) => i.FullPath).ToList();
+		  if (paths.Count == 0)
 		  {
-		    list = q.Select((TargetFileItem i) => i.FullPath).ToList();
+		    paths = targets.Select((TargetFileItem i) => i.FullPath).ToList();
 		  }
-		  if (WorksetSkip.Pick(this, list, "Copy Parameter"))
+		  if (WorksetSkip.Pick(this, paths, "Copy Parameter"))
 		  {
 		    this.worksetSkipButton.Content = WorksetSkip.ButtonText();
 		  }
@@ -282,32 +281,32 @@ namespace QUANOVIO.CopyParameter.Views
 		/// On error, the previous lists stay as they were and only the message changes. Stored
 		/// state is restored before link state, and both are applied before the views refresh.
 		/// </summary>
-		private void ApplyCollected(List<SharedParamItem>? o, List<CategoryPick>? p, List<TargetFileItem>? q, string? r)
+		private void ApplyCollected(List<SharedParamItem>? items, List<CategoryPick>? cats, List<TargetFileItem>? targets, string? error)
 		{
 		  this.SetBusy(false, null);
-		  if (r != null)
+		  if (error != null)
 		  {
-		    this.SetMessage(Lang.T("エラー: ", "Error: ") + r);
+		    this.SetMessage(Lang.T("エラー: ", "Error: ") + error);
 		    return;
 		  }
 		  this.docKey = this.handler.DocKey ?? "";
 		  this.paramItems.Clear();
-		  if (o != null)
+		  if (items != null)
 		  {
-		    foreach (SharedParamItem item in o)
+		    foreach (SharedParamItem item in items)
 		    {
 		      this.paramItems.Add(item);
 		    }
 		  }
 		  this.categories.Clear();
-		  if (p != null)
+		  if (cats != null)
 		  {
-		    this.categories.AddRange(p);
+		    this.categories.AddRange(cats);
 		  }
 		  this.collectedTargets.Clear();
-		  if (q != null)
+		  if (targets != null)
 		  {
-		    this.collectedTargets.AddRange(q);
+		    this.collectedTargets.AddRange(targets);
 		  }
 		  this.LoadParamFiles();
 		  this.RestoreState();
@@ -315,13 +314,12 @@ namespace QUANOVIO.CopyParameter.Views
 		  this.paramView.Refresh();
 		  this.categoryList.Items.Refresh();
 		  this.BindTargetList();
-		  bool flag = !this.UseSourceCats;
-		  this.categorySearchBox.IsEnabled = flag;
-		  this.categoryList.IsEnabled = flag;
-		  this.categoryList.Opacity = (flag ? 1.0 : 0.45);
+		  bool customCats = !this.UseSourceCats;
+		  this.categorySearchBox.IsEnabled = customCats;
+		  this.categoryList.IsEnabled = customCats;
+		  this.categoryList.Opacity = (customCats ? 1.0 : 0.45);
 		  this.UpdateCategoryText();
-		  string obj = Lang.T("項目 " + this.paramItems.Count + " 件 / カテゴリー " + this.categories.Count + " 件 / ファイル " + this.collectedTargets.Count + " 件 を取得しました。", this.paramItems.Count + " params / " + this.categories.Count + " categories / " + this.collectedTargets.Count + " files collected.");
-		  this.SetMessage(obj);
+		  this.SetMessage(Lang.T("項目 " + this.paramItems.Count + " 件 / カテゴリー " + this.categories.Count + " 件 / ファイル " + this.collectedTargets.Count + " 件 を取得しました。", this.paramItems.Count + " params / " + this.categories.Count + " categories / " + this.collectedTargets.Count + " files collected."));
 		  // With no parameters, this warning replaces the count message.
 		  if (this.paramItems.Count == 0)
 		  {
@@ -329,7 +327,7 @@ namespace QUANOVIO.CopyParameter.Views
 		  }
 		}
 
-		private void CollectButton_Click(object o, RoutedEventArgs p)
+		private void CollectButton_Click(object sender, RoutedEventArgs e)
 		{
 		  if (!this.busy)
 		  {
@@ -337,7 +335,7 @@ namespace QUANOVIO.CopyParameter.Views
 		  }
 		}
 
-		private void ParamSearchBox_TextChanged(object o, TextChangedEventArgs p)
+		private void ParamSearchBox_TextChanged(object sender, TextChangedEventArgs e)
 		{
 		  if (this.paramView != null)
 		  {
@@ -348,22 +346,22 @@ namespace QUANOVIO.CopyParameter.Views
 		/// <summary>
 		/// An empty search shows everything. Items with a null name never match a non-empty search.
 		/// </summary>
-		private bool ParamFilter(object o)
+		private bool ParamFilter(object obj)
 		{
-		  if (!(o is SharedParamItem sharedParamItem))
+		  if (!(obj is SharedParamItem item))
 		  {
 		    return false;
 		  }
-		  string text = ((this.paramSearchBox == null) ? "" : (this.paramSearchBox.Text ?? "").Trim());
-		  if (text.Length == 0)
+		  string search = ((this.paramSearchBox == null) ? "" : (this.paramSearchBox.Text ?? "").Trim());
+		  if (search.Length == 0)
 		  {
 		    return true;
 		  }
-		  string name = sharedParamItem.Name;
-		  return name != null && name.IndexOf(text, StringComparison.CurrentCultureIgnoreCase) >= 0;
+		  string name = item.Name;
+		  return name != null && name.IndexOf(search, StringComparison.CurrentCultureIgnoreCase) >= 0;
 		}
 
-		private void GroupByFileCheck_Click(object o, RoutedEventArgs p)
+		private void GroupByFileCheck_Click(object sender, RoutedEventArgs e)
 		{
 		  this.ApplyGrouping();
 		}
@@ -415,77 +413,76 @@ namespace QUANOVIO.CopyParameter.Views
 		/// </summary>
 		private void RefreshSourceGroups()
 		{
-		  Dictionary<Guid, SharedParamFileReader.Entry> dictionary = new Dictionary<Guid, SharedParamFileReader.Entry>();
-		  List<string> list = new List<string>();
-		  foreach (string mu in this.paramFiles)
+		  Dictionary<Guid, SharedParamFileReader.Entry> entries = new Dictionary<Guid, SharedParamFileReader.Entry>();
+		  List<string> loadedNames = new List<string>();
+		  foreach (string path in this.paramFiles)
 		  {
-		    Dictionary<Guid, SharedParamFileReader.Entry> dictionary2;
+		    Dictionary<Guid, SharedParamFileReader.Entry> fileEntries;
 		    try
 		    {
-		      dictionary2 = SharedParamFileReader.Read(mu);
+		      fileEntries = SharedParamFileReader.Read(path);
 		    }
 		    catch
 		    {
 		      continue;
 		    }
-		    if (dictionary2.Count == 0)
+		    if (fileEntries.Count == 0)
 		    {
 		      continue;
 		    }
-		    list.Add(Path.GetFileName(mu));
-		    foreach (KeyValuePair<Guid, SharedParamFileReader.Entry> item in dictionary2)
+		    loadedNames.Add(Path.GetFileName(path));
+		    foreach (KeyValuePair<Guid, SharedParamFileReader.Entry> entry in fileEntries)
 		    {
-		      if (!dictionary.ContainsKey(item.Key))
+		      if (!entries.ContainsKey(entry.Key))
 		      {
-		        dictionary[item.Key] = item.Value;
+		        entries[entry.Key] = entry.Value;
 		      }
 		    }
 		  }
-		  foreach (SharedParamItem item2 in this.paramItems)
+		  foreach (SharedParamItem item in this.paramItems)
 		  {
-		    if (dictionary.TryGetValue(item2.Guid, out var value))
+		    if (entries.TryGetValue(item.Guid, out var value))
 		    {
-		      item2.SourceFile = value.File;
-		      item2.SourceGroup = value.Group;
+		      item.SourceFile = value.File;
+		      item.SourceGroup = value.Group;
 		    }
 		    else
 		    {
-		      item2.SourceFile = null;
-		      item2.SourceGroup = null;
+		      item.SourceFile = null;
+		      item.SourceGroup = null;
 		    }
-		    string file = string.IsNullOrWhiteSpace(item2.SourceFile) ? null : item2.SourceFile;
-		    string group = string.IsNullOrWhiteSpace(item2.RevitGroup) ? null : item2.RevitGroup;
+		    string file = string.IsNullOrWhiteSpace(item.SourceFile) ? null : item.SourceFile;
+		    string group = string.IsNullOrWhiteSpace(item.RevitGroup) ? null : item.RevitGroup;
 		    // The header is "file / group" when both exist, otherwise whichever exists, otherwise
 		    // "(No group)". The XAML group header shows the first item's header in each file
 		    // group.
 		    if (file == null || group == null)
 		    {
-		      item2.GroupHeader = group ?? file ?? Lang.T("（グループなし）", "(No group)");
+		      item.GroupHeader = group ?? file ?? Lang.T("（グループなし）", "(No group)");
 		    }
 		    else
 		    {
-		      item2.GroupHeader = file + " / " + group;
+		      item.GroupHeader = file + " / " + group;
 		    }
 		  }
 		  if (this.fileSummaryText != null)
 		  {
-		    this.fileSummaryText.Text = ((list.Count == 0) ? Lang.T("未読込（ファイルなし・作成はエクスポート）", "Not loaded (no file — create one with Export)") : Lang.T("読込中: ", "Loaded: ") + string.Join(", ", list.ToArray()));
+		    this.fileSummaryText.Text = ((loadedNames.Count == 0) ? Lang.T("未読込（ファイルなし・作成はエクスポート）", "Not loaded (no file — create one with Export)") : Lang.T("読込中: ", "Loaded: ") + string.Join(", ", loadedNames.ToArray()));
 		  }
 		}
 
-		private void LoadParamFileButton_Click(object o, RoutedEventArgs p)
+		private void LoadParamFileButton_Click(object sender, RoutedEventArgs e)
 		{
-		  OpenFileDialog val = new OpenFileDialog();
-		  val.Title = Lang.T("共有パラメーターファイルを読み込む", "Load shared parameter file");
-		  val.Filter = Lang.T("共有パラメーターファイル (*.txt)|*.txt|すべてのファイル (*.*)|*.*", "Shared parameter file (*.txt)|*.txt|All files (*.*)|*.*");
-		  val.Multiselect = true;
-		  OpenFileDialog val2 = val;
-		  if (!val2.ShowDialog(this).GetValueOrDefault())
+		  OpenFileDialog dialog = new OpenFileDialog();
+		  dialog.Title = Lang.T("共有パラメーターファイルを読み込む", "Load shared parameter file");
+		  dialog.Filter = Lang.T("共有パラメーターファイル (*.txt)|*.txt|すべてのファイル (*.*)|*.*", "Shared parameter file (*.txt)|*.txt|All files (*.*)|*.*");
+		  dialog.Multiselect = true;
+		  if (!dialog.ShowDialog(this).GetValueOrDefault())
 		  {
 		    return;
 		  }
 		  CopyParamStore.State state = CopyParamStore.For(this.docKey);
-		  string[] fileNames = val2.FileNames;
+		  string[] fileNames = dialog.FileNames;
 		  // New paths are also added to the per-document store, so they are read again on the next
 		  // collect.
 		  foreach (string path in fileNames)
@@ -507,27 +504,27 @@ namespace QUANOVIO.CopyParameter.Views
 		/// </summary>
 		private void CompactOrder()
 		{
-		  int num = 0;
+		  int order = 0;
 		  foreach (SharedParamItem item in from i in this.paramItems
 		    where i.Selected
 		    orderby (i.Order != 0) ? i.Order : int.MaxValue
 		    select i)
 		  {
-		    item.Order = ++num;
+		    item.Order = ++order;
 		  }
-		  foreach (SharedParamItem item2 in this.paramItems.Where((SharedParamItem i) => !i.Selected))
+		  foreach (SharedParamItem item in this.paramItems.Where((SharedParamItem i) => !i.Selected))
 		  {
-		    item2.Order = 0;
+		    item.Order = 0;
 		  }
-		  this.nextOrder = num;
+		  this.nextOrder = order;
 		}
 
-		private void MoveUpButton_Click(object o, RoutedEventArgs p)
+		private void MoveUpButton_Click(object sender, RoutedEventArgs e)
 		{
 		  this.MoveOrder(-1);
 		}
 
-		private void MoveDownButton_Click(object o, RoutedEventArgs p)
+		private void MoveDownButton_Click(object sender, RoutedEventArgs e)
 		{
 		  this.MoveOrder(1);
 		}
@@ -536,21 +533,21 @@ namespace QUANOVIO.CopyParameter.Views
 		/// Numbers the checked items by their position in the source, not by the order they were
 		/// checked. Any manual order is discarded.
 		/// </summary>
-		private void RenumberButton_Click(object o, RoutedEventArgs p)
+		private void RenumberButton_Click(object sender, RoutedEventArgs e)
 		{
-		  int num = 0;
+		  int order = 0;
 		  foreach (SharedParamItem item in from i in this.paramItems
 		    where i.Selected
 		    orderby i.SourceIndex
 		    select i)
 		  {
-		    item.Order = ++num;
+		    item.Order = ++order;
 		  }
-		  this.nextOrder = num;
-		  this.SetMessage(Lang.T("選定した項目に 1〜" + num + " の差入順を付けました。", "Numbered the selected params 1–" + num + "."));
+		  this.nextOrder = order;
+		  this.SetMessage(Lang.T("選定した項目に 1〜" + order + " の差入順を付けました。", "Numbered the selected params 1–" + order + "."));
 		}
 
-		private void SortToggleButton_Click(object o, RoutedEventArgs p)
+		private void SortToggleButton_Click(object sender, RoutedEventArgs e)
 		{
 		  this.sortByName = !this.sortByName;
 		  this.ApplySort();
@@ -579,19 +576,19 @@ namespace QUANOVIO.CopyParameter.Views
 		/// The swap only works because CompactOrder keeps orders contiguous. Moving the first item
 		/// up or the last item down finds no neighbour and does nothing.
 		/// </summary>
-		private void MoveOrder(int o)
+		private void MoveOrder(int step)
 		{
-		  if (!(this.paramList.SelectedItem is SharedParamItem sharedParamItem) || !sharedParamItem.Selected || sharedParamItem.Order <= 0)
+		  if (!(this.paramList.SelectedItem is SharedParamItem item) || !item.Selected || item.Order <= 0)
 		  {
 		    this.SetMessage(Lang.T("順序を変えたい項目を选択してください。", "Select a parameter whose order you want to change."));
 		    return;
 		  }
-		  int target = sharedParamItem.Order + o;
-		  SharedParamItem sharedParamItem2 = this.paramItems.FirstOrDefault((SharedParamItem i) => i.Selected && i.Order == target);
-		  if (sharedParamItem2 != null)
+		  int target = item.Order + step;
+		  SharedParamItem neighbour = this.paramItems.FirstOrDefault((SharedParamItem i) => i.Selected && i.Order == target);
+		  if (neighbour != null)
 		  {
-		    sharedParamItem2.Order = sharedParamItem.Order;
-		    sharedParamItem.Order = target;
+		    neighbour.Order = item.Order;
+		    item.Order = target;
 		  }
 		}
 
@@ -599,7 +596,7 @@ namespace QUANOVIO.CopyParameter.Views
 		/// Only items passing the search filter are affected. Newly checked items are added after
 		/// the existing order before it is compacted.
 		/// </summary>
-		private void SelectAllParams_Click(object o, RoutedEventArgs p)
+		private void SelectAllParams_Click(object sender, RoutedEventArgs e)
 		{
 		  foreach (SharedParamItem item in this.VisibleParams())
 		  {
@@ -613,7 +610,7 @@ namespace QUANOVIO.CopyParameter.Views
 		  this.UpdateCategoryText();
 		}
 
-		private void ClearParams_Click(object o, RoutedEventArgs p)
+		private void ClearParams_Click(object sender, RoutedEventArgs e)
 		{
 		  foreach (SharedParamItem item in this.VisibleParams())
 		  {
@@ -637,22 +634,21 @@ namespace QUANOVIO.CopyParameter.Views
 		  return this.paramItems;
 		}
 
-		private void ParamCheck_Click(object o, RoutedEventArgs p)
+		private void ParamCheck_Click(object sender, RoutedEventArgs e)
 		{
-		  this.ApplyCheckToSelection<SharedParamItem>(o, this.paramList, this.SetParamChecked);
+		  this.ApplyCheckToSelection<SharedParamItem>(sender, this.paramList, this.SetParamChecked);
 		  this.CompactOrder();
 		  this.UpdateCategoryText();
 		  this.UpdateStartButton();
 		}
 
-		private void ParamCategoryButton_Click(object o, RoutedEventArgs p)
+		private void ParamCategoryButton_Click(object sender, RoutedEventArgs e)
 		{
-		  Button val = o as Button;
-		  if (!(((val == null) ? null : val.Tag) is SharedParamItem q))
+		  if (!((sender as Button)?.Tag is SharedParamItem item))
 		  {
 		    return;
 		  }
-		  if (new CategoryPickDialog(this.categories, q, this.GetCategoriesFor(q))
+		  if (new CategoryPickDialog(this.categories, item, this.GetCategoriesFor(item))
 		  {
 		    Owner = this
 		  }.ShowDialog().GetValueOrDefault())
@@ -683,26 +679,26 @@ namespace QUANOVIO.CopyParameter.Views
 		/// controls exist. Events before Loaded are therefore ignored. TargetTab_Checked follows
 		/// the same rule.
 		/// </summary>
-		private void CategoryMode_Checked(object o, RoutedEventArgs p)
+		private void CategoryMode_Checked(object sender, RoutedEventArgs e)
 		{
 		  if (!base.IsLoaded)
 		  {
 		    return;
 		  }
-		  bool flag = !this.UseSourceCats;
-		  this.categorySearchBox.IsEnabled = flag;
-		  this.categoryList.IsEnabled = flag;
-		  this.categoryList.Opacity = (flag ? 1.0 : 0.45);
+		  bool customCats = !this.UseSourceCats;
+		  this.categorySearchBox.IsEnabled = customCats;
+		  this.categoryList.IsEnabled = customCats;
+		  this.categoryList.Opacity = (customCats ? 1.0 : 0.45);
 		  this.UpdateCategoryText();
 		  this.UpdateStartButton();
 		}
 
-		private void CategorySearchBox_TextChanged(object o, TextChangedEventArgs p)
+		private void CategorySearchBox_TextChanged(object sender, TextChangedEventArgs e)
 		{
 		  string text = (this.categorySearchBox.Text ?? "").Trim();
-		  foreach (CategoryPick mun in this.categories)
+		  foreach (CategoryPick category in this.categories)
 		  {
-		    mun.Visible = text.Length == 0 || (mun.Name != null && mun.Name.IndexOf(text, StringComparison.CurrentCultureIgnoreCase) >= 0);
+		    category.Visible = text.Length == 0 || (category.Name != null && category.Name.IndexOf(text, StringComparison.CurrentCultureIgnoreCase) >= 0);
 		  }
 		}
 
@@ -710,22 +706,22 @@ namespace QUANOVIO.CopyParameter.Views
 		/// Only categories visible under the current search are cleared. Select All follows the
 		/// same rule.
 		/// </summary>
-		private void ClearCategories_Click(object o, RoutedEventArgs p)
+		private void ClearCategories_Click(object sender, RoutedEventArgs e)
 		{
-		  foreach (CategoryPick mun in this.categories)
+		  foreach (CategoryPick category in this.categories)
 		  {
-		    if (mun.Visible)
+		    if (category.Visible)
 		    {
-		      mun.Selected = false;
+		      category.Selected = false;
 		    }
 		  }
 		  this.UpdateCategoryText();
 		  this.UpdateStartButton();
 		}
 
-		private void CategoryCheck_Click(object o, RoutedEventArgs p)
+		private void CategoryCheck_Click(object sender, RoutedEventArgs e)
 		{
-		  this.ApplyCheckToSelection<CategoryPick>(o, this.categoryList, delegate(CategoryPick i, bool v)
+		  this.ApplyCheckToSelection<CategoryPick>(sender, this.categoryList, delegate(CategoryPick i, bool v)
 		  {
 		    i.Selected = v;
 		  });
@@ -733,13 +729,13 @@ namespace QUANOVIO.CopyParameter.Views
 		  this.UpdateStartButton();
 		}
 
-		private void SelectAllCategories_Click(object o, RoutedEventArgs p)
+		private void SelectAllCategories_Click(object sender, RoutedEventArgs e)
 		{
-		  foreach (CategoryPick mun in this.categories)
+		  foreach (CategoryPick category in this.categories)
 		  {
-		    if (mun.Visible)
+		    if (category.Visible)
 		    {
-		      mun.Selected = true;
+		      category.Selected = true;
 		    }
 		  }
 		  this.UpdateCategoryText();
@@ -755,28 +751,28 @@ namespace QUANOVIO.CopyParameter.Views
 
 		private void UpdateCategoryText()
 		{
-		  List<string> list = (from i in this.categories
+		  List<string> commonNames = (from i in this.categories
 		    where i.Selected
 		    select i.Name).ToList();
-		  string text = ((list.Count == 0) ? Lang.T("（未選択）", "(none)") : string.Join(", ", list.ToArray()));
+		  string commonText = ((commonNames.Count == 0) ? Lang.T("（未選択）", "(none)") : string.Join(", ", commonNames.ToArray()));
 		  // ToDictionary throws if two categories share a Bic, so the collected categories must be
 		  // unique by Bic. Own category ids not in this list are left out of the text.
 		  Dictionary<int, string> names = this.categories.ToDictionary((CategoryPick i) => i.Bic, (CategoryPick i) => i.Name);
 		  bool useSourceCats = this.UseSourceCats;
-		  foreach (SharedParamItem mum in this.paramItems)
+		  foreach (SharedParamItem item in this.paramItems)
 		  {
-		    if (mum.UseOwn)
+		    if (item.UseOwn)
 		    {
-		      List<string> list2 = mum.OwnCategories.Select((int id) => names.ContainsKey(id) ? names[id] : null).Where((string n) => n != null).ToList();
-		      mum.CategoryText = "カテゴリー: " + ((list2.Count == 0) ? Lang.T("（個別・未設定）", "(custom, not set)") : string.Join(", ", list2.ToArray()));
+		      List<string> ownNames = item.OwnCategories.Select((int id) => names.ContainsKey(id) ? names[id] : null).Where((string n) => n != null).ToList();
+		      item.CategoryText = "カテゴリー: " + ((ownNames.Count == 0) ? Lang.T("（個別・未設定）", "(custom, not set)") : string.Join(", ", ownNames.ToArray()));
 		    }
 		    else if (useSourceCats)
 		    {
-		      mum.CategoryText = "カテゴリー: " + ((mum.SourceCategoryIds.Count != 0) ? mum.SourceCategories : Lang.T("（ソースにカテゴリーなし）", "(no categories in source)"));
+		      item.CategoryText = "カテゴリー: " + ((item.SourceCategoryIds.Count != 0) ? item.SourceCategories : Lang.T("（ソースにカテゴリーなし）", "(no categories in source)"));
 		    }
 		    else
 		    {
-		      mum.CategoryText = "カテゴリー: " + text;
+		      item.CategoryText = "カテゴリー: " + commonText;
 		    }
 		  }
 		}
@@ -785,27 +781,27 @@ namespace QUANOVIO.CopyParameter.Views
 		/// Category priority for a parameter: its own categories first, then the source categories
 		/// in source mode, then the common checked categories. A copy is returned each time.
 		/// </summary>
-		private List<int> GetCategoriesFor(SharedParamItem o)
+		private List<int> GetCategoriesFor(SharedParamItem item)
 		{
-		  if (o.UseOwn)
+		  if (item.UseOwn)
 		  {
-		    return o.OwnCategories.ToList();
+		    return item.OwnCategories.ToList();
 		  }
 		  if (this.UseSourceCats)
 		  {
-		    return o.SourceCategoryIds.ToList();
+		    return item.SourceCategoryIds.ToList();
 		  }
 		  return this.CheckedCategoryIds();
 		}
 
-		private void TargetTab_Checked(object o, RoutedEventArgs p)
+		private void TargetTab_Checked(object sender, RoutedEventArgs e)
 		{
 		  if (!base.IsLoaded)
 		  {
 		    return;
 		  }
-		  bool num = this.folderTabRadio.IsChecked.GetValueOrDefault();
-		  this.folderPanel.Visibility = (num ? Visibility.Visible : Visibility.Collapsed);
+		  bool folderTab = this.folderTabRadio.IsChecked.GetValueOrDefault();
+		  this.folderPanel.Visibility = (folderTab ? Visibility.Visible : Visibility.Collapsed);
 		  this.BindTargetList();
 		  this.UpdateStartButton();
 		}
@@ -816,9 +812,9 @@ namespace QUANOVIO.CopyParameter.Views
 		/// </summary>
 		private void BindTargetList()
 		{
-		  bool flag = this.folderTabRadio == null || this.folderTabRadio.IsChecked.GetValueOrDefault();
+		  bool folderTab = this.folderTabRadio == null || this.folderTabRadio.IsChecked.GetValueOrDefault();
 		  this.targetList.ItemsSource = null;
-		  this.targetList.ItemsSource = (flag ? this.folderTargets : this.collectedTargets);
+		  this.targetList.ItemsSource = (folderTab ? this.folderTargets : this.collectedTargets);
 		}
 
 		private List<TargetFileItem> CurrentTargets()
@@ -830,7 +826,7 @@ namespace QUANOVIO.CopyParameter.Views
 		  return this.folderTargets;
 		}
 
-		private void BrowseFolder_Click(object o, RoutedEventArgs p)
+		private void BrowseFolder_Click(object sender, RoutedEventArgs e)
 		{
 		  string picked = ExplorerFolderPicker.Pick(Lang.T("図面フォルダーを選択してください", "Select the drawing folder"), this.folderBox.Text);
 		  if (!string.IsNullOrEmpty(picked))
@@ -844,7 +840,7 @@ namespace QUANOVIO.CopyParameter.Views
 		/// Debounces typing: each change restarts a 400 ms timer, so only the last edit triggers a
 		/// scan. Changes before Loaded or during restore are ignored.
 		/// </summary>
-		private void FolderBox_TextChanged(object o, TextChangedEventArgs p)
+		private void FolderBox_TextChanged(object sender, TextChangedEventArgs e)
 		{
 		  if (!base.IsLoaded || this.suppressEvents)
 		  {
@@ -868,8 +864,8 @@ namespace QUANOVIO.CopyParameter.Views
 		/// </summary>
 		private void ScanFolder(bool interactive)
 		{
-		  string text = (this.folderBox.Text ?? "").Trim();
-		  if (!Directory.Exists(text))
+		  string folder = (this.folderBox.Text ?? "").Trim();
+		  if (!Directory.Exists(folder))
 		  {
 		    this.folderTargets.Clear();
 		    this.BindTargetList();
@@ -884,18 +880,18 @@ namespace QUANOVIO.CopyParameter.Views
 		  int cancelled = 0;
 		  try
 		  {
-		    foreach (string text2 in SafeScan.FilesWithProgress(text, "*.rvt", out cancelled))
+		    foreach (string path in SafeScan.FilesWithProgress(folder, "*.rvt", out cancelled))
 		    {
-		      if (!IsNumberedBackup(Path.GetFileNameWithoutExtension(text2)))
+		      if (!IsNumberedBackup(Path.GetFileNameWithoutExtension(path)))
 		      {
 		        // The path relative to the chosen folder. Trailing separators are trimmed so
 		        // "C:\a" and "C:\a\" both give "b\c.dwg" for "C:\a\b\c.dwg".
-		        string subText = text2.Length > text.Length ? text2.Substring(text.TrimEnd('\\', '/').Length).TrimStart('\\', '/') : text2;
+		        string subText = path.Length > folder.Length ? path.Substring(folder.TrimEnd('\\', '/').Length).TrimStart('\\', '/') : path;
 		        this.folderTargets.Add(new TargetFileItem
 		        {
 		          Selected = true,
-		          Name = Path.GetFileName(text2),
-		          FullPath = text2,
+		          Name = Path.GetFileName(path),
+		          FullPath = path,
 		          SubText = subText
 		        });
 		      }
@@ -909,11 +905,11 @@ namespace QUANOVIO.CopyParameter.Views
 		  this.folderTargets.Sort((TargetFileItem a, TargetFileItem b) => string.Compare(a.SubText, b.SubText, StringComparison.CurrentCulture));
 		  this.BindTargetList();
 		  this.UpdateStartButton();
-		  string text3 = Lang.T("検出: " + this.folderTargets.Count + " 件", "Detected: " + this.folderTargets.Count + " files");
+		  string detected = Lang.T("検出: " + this.folderTargets.Count + " 件", "Detected: " + this.folderTargets.Count + " files");
 		  // A positive cancelled value is the cap at which the scan stopped, so the list may be
 		  // incomplete.
-		  string text4 = ((cancelled <= 0) ? "" : Lang.T("  （上限 " + cancelled + " 件で打ち切り・ファイルを減らしてください）", "  (capped at " + cancelled + " — narrow the folder)"));
-		  this.SetMessage(text3 + text4);
+		  string capNote = ((cancelled <= 0) ? "" : Lang.T("  （上限 " + cancelled + " 件で打ち切り・ファイルを減らしてください）", "  (capped at " + cancelled + " — narrow the folder)"));
+		  this.SetMessage(detected + capNote);
 		}
 
 		/// <summary>
@@ -927,12 +923,12 @@ namespace QUANOVIO.CopyParameter.Views
 		  {
 		    return false;
 		  }
-		  int num = value.LastIndexOf('.');
-		  if (num < 0 || value.Length - num - 1 != 4)
+		  int dot = value.LastIndexOf('.');
+		  if (dot < 0 || value.Length - dot - 1 != 4)
 		  {
 		    return false;
 		  }
-		  for (int i = num + 1; i < value.Length; i++)
+		  for (int i = dot + 1; i < value.Length; i++)
 		  {
 		    if (!char.IsDigit(value[i]))
 		    {
@@ -942,7 +938,7 @@ namespace QUANOVIO.CopyParameter.Views
 		  return true;
 		}
 
-		private void SelectAllTargets_Click(object o, RoutedEventArgs p)
+		private void SelectAllTargets_Click(object sender, RoutedEventArgs e)
 		{
 		  foreach (TargetFileItem item in this.CurrentTargets())
 		  {
@@ -951,7 +947,7 @@ namespace QUANOVIO.CopyParameter.Views
 		  this.UpdateStartButton();
 		}
 
-		private void ClearTargets_Click(object o, RoutedEventArgs p)
+		private void ClearTargets_Click(object sender, RoutedEventArgs e)
 		{
 		  foreach (TargetFileItem item in this.CurrentTargets())
 		  {
@@ -960,61 +956,61 @@ namespace QUANOVIO.CopyParameter.Views
 		  this.UpdateStartButton();
 		}
 
-		private void TargetCheck_Click(object o, RoutedEventArgs p)
+		private void TargetCheck_Click(object sender, RoutedEventArgs e)
 		{
-		  this.ApplyCheckToSelection<TargetFileItem>(o, this.targetList, delegate(TargetFileItem i, bool v)
+		  this.ApplyCheckToSelection<TargetFileItem>(sender, this.targetList, delegate(TargetFileItem i, bool v)
 		  {
 		    i.Selected = v;
 		  });
 		  this.UpdateStartButton();
 		}
 
-		private void StartButton_Click(object o, RoutedEventArgs p)
+		private void StartButton_Click(object sender, RoutedEventArgs e)
 		{
 		  if (this.busy)
 		  {
 		    return;
 		  }
 		  this.CompactOrder();
-		  List<SharedParamItem> list = (from i in this.paramItems
+		  List<SharedParamItem> selected = (from i in this.paramItems
 		    where i.Selected && i.Order > 0
 		    orderby i.Order
 		    select i).ToList();
-		  if (list.Count == 0)
+		  if (selected.Count == 0)
 		  {
 		    Msg.Notify(this, Lang.T("コピーする共有パラメーター項目を選択してください。", "Select the shared parameter(s) to copy."), "Copy Parameter");
 		    return;
 		  }
 		  // Parameters that resolve to no categories are left out of the plans and listed as "Not
 		  // set" in the confirmation. If none remain, nothing runs.
-		  List<ParamPlan> list2 = new List<ParamPlan>();
-		  List<string> list3 = new List<string>();
-		  foreach (SharedParamItem item in list)
+		  List<ParamPlan> plans = new List<ParamPlan>();
+		  List<string> notSet = new List<string>();
+		  foreach (SharedParamItem item in selected)
 		  {
-		    List<int> list4 = this.GetCategoriesFor(item);
-		    if (list4.Count == 0)
+		    List<int> categoryIds = this.GetCategoriesFor(item);
+		    if (categoryIds.Count == 0)
 		    {
-		      list3.Add(item.Name);
+		      notSet.Add(item.Name);
 		    }
 		    else
 		    {
-		      list2.Add(new ParamPlan
+		      plans.Add(new ParamPlan
 		      {
 		        Guid = item.Guid,
 		        Name = item.Name,
 		        IsInstance = item.IsInstance,
-		        Categories = list4
+		        Categories = categoryIds
 		      });
 		    }
 		  }
-		  if (list2.Count == 0)
+		  if (plans.Count == 0)
 		  {
 		    Msg.Notify(this, UseSourceCats ? Lang.T("選択した項目にソースのカテゴリーがありません（「カスタム」に切替で個別指定できます）。", "The selected parameters have no categories in the source (use \"Custom\" to assign them individually).") : Lang.T("カテゴリーを選択してください。", "Select at least one category."), "Copy Parameter");
 		    return;
 		  }
 		  // Delivery mode always sends an empty target list and skips the target check.
-		  List<TargetFileItem> list6 = this.deliveryMode ? new List<TargetFileItem>() : this.CurrentTargets().Where((TargetFileItem i) => i.Selected).ToList();
-		  if (list6.Count == 0 && !this.deliveryMode)
+		  List<TargetFileItem> targets = this.deliveryMode ? new List<TargetFileItem>() : this.CurrentTargets().Where((TargetFileItem i) => i.Selected).ToList();
+		  if (targets.Count == 0 && !this.deliveryMode)
 		  {
 		    Msg.Notify(this, Lang.T("コピー先の図面ファイルをファイルタブでチェックしてください。", "Check the target drawing files in the Files tab."), "Copy Parameter");
 		    return;
@@ -1027,8 +1023,8 @@ namespace QUANOVIO.CopyParameter.Views
 		    this.SaveState();
 		    CopyParamLinkResult result = new CopyParamLinkResult
 		    {
-		      Plans = list2,
-		      Targets = list6,
+		      Plans = plans,
+		      Targets = targets,
 		      Mode = ((!this.overwriteRadio.IsChecked.GetValueOrDefault()) ? (this.skipExistingRadio.IsChecked.GetValueOrDefault() ? ExistingParamMode.Skip : ExistingParamMode.Keep) : ExistingParamMode.Overwrite)
 		    };
 		    Action<CopyParamLinkResult?> chosen = this.linkChosen;
@@ -1036,15 +1032,15 @@ namespace QUANOVIO.CopyParameter.Views
 		    chosen(result);
 		    return;
 		  }
-		  string text = Lang.T("対象ファイル: " + list6.Count + " 件 / 選択項目: " + list2.Count + " 件" + "\n\nコピーを実行しますか?", list2.Count + " params will be copied to " + list6.Count + " files." + "\n\nRun the copy?");
-		  if (list3.Count > 0)
+		  string text = Lang.T("対象ファイル: " + targets.Count + " 件 / 選択項目: " + plans.Count + " 件" + "\n\nコピーを実行しますか?", plans.Count + " params will be copied to " + targets.Count + " files." + "\n\nRun the copy?");
+		  if (notSet.Count > 0)
 		  {
-		    text = Lang.T("⚠未設定: " + string.Join(", ", list3.ToArray()) + "\n", "⚠ Not set: " + string.Join(", ", list3.ToArray()) + "\n") + text;
+		    text = Lang.T("⚠未設定: " + string.Join(", ", notSet.ToArray()) + "\n", "⚠ Not set: " + string.Join(", ", notSet.ToArray()) + "\n") + text;
 		  }
 		  // The confirmation lists at most six names. With 9 plans it shows six names, then "… 9
 		  // in total".
-		  string more = (list2.Count <= 6) ? "" : Lang.T("\n      …全 " + list2.Count + " 件", "\n      … " + list2.Count + " in total");
-		  text = Lang.T("項目: ", "Params: ") + string.Join("\n      ", list2.Take(6).Select((ParamPlan q) => q.Name).ToArray()) + more + "\n" + text;
+		  string more = (plans.Count <= 6) ? "" : Lang.T("\n      …全 " + plans.Count + " 件", "\n      … " + plans.Count + " in total");
+		  text = Lang.T("項目: ", "Params: ") + string.Join("\n      ", plans.Take(6).Select((ParamPlan plan) => plan.Name).ToArray()) + more + "\n" + text;
 		  if (this.overwriteRadio.IsChecked.GetValueOrDefault())
 		  {
 		    text = Lang.T("⚠ 既存のパラメーター値も上書きします。\n", "⚠ Existing parameter values will be overwritten.\n") + text;
@@ -1056,14 +1052,14 @@ namespace QUANOVIO.CopyParameter.Views
 		  this.SaveState();
 		  // Statuses are cleared before the run, so the per-file refreshes only show results from
 		  // this run.
-		  foreach (TargetFileItem item2 in list6)
+		  foreach (TargetFileItem target in targets)
 		  {
-		    item2.Status = "";
+		    target.Status = "";
 		  }
 		  this.targetList.Items.Refresh();
 		  this.handler.Mode = CopyParamMode.Apply;
-		  this.handler.Plans = list2;
-		  this.handler.Targets = list6;
+		  this.handler.Plans = plans;
+		  this.handler.Targets = targets;
 		  // Overwrite takes precedence over Skip. With neither checked, the mode is Keep.
 		  // SaveState uses the same choice, stored as 0 = Keep, 1 = Overwrite, 2 = Skip.
 		  this.handler.ExistingMode = ((!this.overwriteRadio.IsChecked.GetValueOrDefault()) ? (this.skipExistingRadio.IsChecked.GetValueOrDefault() ? ExistingParamMode.Skip : ExistingParamMode.Keep) : ExistingParamMode.Overwrite);
@@ -1100,7 +1096,7 @@ namespace QUANOVIO.CopyParameter.Views
 		    }
 		    state.UseSourceCats = this.UseSourceCats;
 		    state.CommonCats = this.CheckedCategoryIds();
-		    state.ExistingMode = ((!this.overwriteRadio.IsChecked.GetValueOrDefault()) ? (this.skipExistingRadio.IsChecked.GetValueOrDefault() ? 2 : 0) : 1);
+		    state.ExistingMode = ((!this.overwriteRadio.IsChecked.GetValueOrDefault()) ? (this.skipExistingRadio.IsChecked.GetValueOrDefault() ? (int)ExistingParamMode.Skip : (int)ExistingParamMode.Keep) : (int)ExistingParamMode.Overwrite);
 		    state.GroupByFile = this.groupByFileCheck.IsChecked.GetValueOrDefault();
 		    state.SortByName = this.sortByName;
 		    state.FolderTab = this.folderTabRadio.IsChecked.GetValueOrDefault();
@@ -1130,32 +1126,32 @@ namespace QUANOVIO.CopyParameter.Views
 		      // are.
 		      return;
 		    }
-		    Dictionary<Guid, int> dictionary = new Dictionary<Guid, int>();
+		    Dictionary<Guid, int> positions = new Dictionary<Guid, int>();
 		    for (int i = 0; i < state.Order.Count; i++)
 		    {
-		      if (!dictionary.ContainsKey(state.Order[i]))
+		      if (!positions.ContainsKey(state.Order[i]))
 		      {
-		        dictionary[state.Order[i]] = i + 1;
+		        positions[state.Order[i]] = i + 1;
 		      }
 		    }
 		    foreach (SharedParamItem item in this.paramItems)
 		    {
-		      int value;
-		      item.Selected = dictionary.TryGetValue(item.Guid, out value);
-		      item.Order = (item.Selected ? value : 0);
+		      int position;
+		      item.Selected = positions.TryGetValue(item.Guid, out position);
+		      item.Order = (item.Selected ? position : 0);
 		      // Stored own categories only switch UseOwn on. An item without a stored entry keeps
 		      // the UseOwn value it was collected with.
-		      if (state.OwnCats.TryGetValue(item.Guid, out var value2) && value2 != null && value2.Count > 0)
+		      if (state.OwnCats.TryGetValue(item.Guid, out var ownCats) && ownCats != null && ownCats.Count > 0)
 		      {
-		        item.OwnCategories = new HashSet<int>(value2);
+		        item.OwnCategories = new HashSet<int>(ownCats);
 		        item.UseOwn = true;
 		      }
 		    }
 		    this.nextOrder = state.Order.Count;
-		    HashSet<int> hashSet = new HashSet<int>(state.CommonCats);
-		    foreach (CategoryPick item2 in this.categories)
+		    HashSet<int> commonCats = new HashSet<int>(state.CommonCats);
+		    foreach (CategoryPick category in this.categories)
 		    {
-		      item2.Selected = hashSet.Contains(item2.Bic);
+		      category.Selected = commonCats.Contains(category.Bic);
 		    }
 		    if (state.UseSourceCats)
 		    {
@@ -1165,11 +1161,11 @@ namespace QUANOVIO.CopyParameter.Views
 		    {
 		      this.useOwnRadio.IsChecked = true;
 		    }
-		    if (state.ExistingMode == 1)
+		    if (state.ExistingMode == (int)ExistingParamMode.Overwrite)
 		    {
 		      this.overwriteRadio.IsChecked = true;
 		    }
-		    else if (state.ExistingMode == 2)
+		    else if (state.ExistingMode == (int)ExistingParamMode.Skip)
 		    {
 		      this.skipExistingRadio.IsChecked = true;
 		    }
@@ -1190,20 +1186,20 @@ namespace QUANOVIO.CopyParameter.Views
 		      this.fileTabRadio.IsChecked = true;
 		    }
 		    this.folderBox.Text = state.Folder ?? "";
-		    HashSet<string> hashSet2 = new HashSet<string>(state.Targets ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
+		    HashSet<string> targetPaths = new HashSet<string>(state.Targets ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
 		    if (state.FolderTab && !string.IsNullOrWhiteSpace(state.Folder) && Directory.Exists(state.Folder))
 		    {
 		      // The scan checks every file it finds. The loop below then sets each check from the
 		      // saved paths, compared case-insensitively.
 		      this.ScanFolder(interactive: true);
 		    }
-		    foreach (TargetFileItem item3 in this.folderTargets)
+		    foreach (TargetFileItem target in this.folderTargets)
 		    {
-		      item3.Selected = hashSet2.Contains(item3.FullPath);
+		      target.Selected = targetPaths.Contains(target.FullPath);
 		    }
-		    foreach (TargetFileItem item4 in this.collectedTargets)
+		    foreach (TargetFileItem target in this.collectedTargets)
 		    {
-		      item4.Selected = hashSet2.Contains(item4.FullPath);
+		      target.Selected = targetPaths.Contains(target.FullPath);
 		    }
 		  }
 		  catch
@@ -1218,12 +1214,12 @@ namespace QUANOVIO.CopyParameter.Views
 		/// <summary>
 		/// The status line drops the check mark, while the notification shows the full text.
 		/// </summary>
-		private void ApplyDone(string? o)
+		private void ApplyDone(string? message)
 		{
 		  this.SetBusy(false, null);
 		  this.targetList.Items.Refresh();
-		  this.SetMessage(o.Replace("✅ ", ""));
-		  Msg.Notify(this, o, "Copy Parameter");
+		  this.SetMessage(message.Replace("✅ ", ""));
+		  Msg.Notify(this, message, "Copy Parameter");
 		}
 
 		/// <summary>
@@ -1231,14 +1227,14 @@ namespace QUANOVIO.CopyParameter.Views
 		/// selection of two or more items as it stood before the click. A single selection is
 		/// stored as empty.
 		/// </summary>
-		private void List_PreviewMouseLeftButtonDown(object o, MouseButtonEventArgs p)
+		private void List_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
-		  if (!(o is ListBox listBox))
+		  if (!(sender is ListBox listBox))
 		  {
 		    return;
 		  }
-		  List<object> list = listBox.SelectedItems.Cast<object>().ToList();
-		  this.dragSelection = ((list.Count >= 2) ? list : new List<object>());
+		  List<object> selected = listBox.SelectedItems.Cast<object>().ToList();
+		  this.dragSelection = ((selected.Count >= 2) ? selected : new List<object>());
 		}
 
 		private void UpdateStartButton()
@@ -1272,12 +1268,12 @@ namespace QUANOVIO.CopyParameter.Views
 		  }
 		}
 
-		private void CloseButton_Click(object o, RoutedEventArgs p)
+		private void CloseButton_Click(object sender, RoutedEventArgs e)
 		{
 		  base.Close();
 		}
 
-		private void ThemeButton_Click(object o, RoutedEventArgs p)
+		private void ThemeButton_Click(object sender, RoutedEventArgs e)
 		{
 		  ThemeManager.ToggleWindow(this);
 		  this.ApplyTheme(ThemeManager.ForWindow(this));
@@ -1337,20 +1333,20 @@ namespace QUANOVIO.CopyParameter.Views
 		  base.Resources[key] = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
 		}
 
-		private void HandleCollected(List<SharedParamItem> o, List<CategoryPick> p, List<TargetFileItem> q, string r)
+		private void HandleCollected(List<SharedParamItem> items, List<CategoryPick> cats, List<TargetFileItem> targets, string error)
 		{
 		  // Handler callbacks are queued onto this window's dispatcher with BeginInvoke, so the
 		  // handler never waits on the window and all list and control changes happen on the
 		  // window's thread.
-		  base.Dispatcher.BeginInvoke(new Action(() => this.ApplyCollected(o, p, q, r)));
+		  base.Dispatcher.BeginInvoke(new Action(() => this.ApplyCollected(items, cats, targets, error)));
 		}
 
-		private void HandleProgress(string o)
+		private void HandleProgress(string message)
 		{
-		  base.Dispatcher.BeginInvoke(new Action(() => this.SetMessage(o)));
+		  base.Dispatcher.BeginInvoke(new Action(() => this.SetMessage(message)));
 		}
 
-		private void HandleFileDone(TargetFileItem o, string p)
+		private void HandleFileDone(TargetFileItem item, string text)
 		{
 		  // The file item and text are ignored; the handler changes items in place (for example
 		  // Status), and the plain List source raises no change events, so the list is re-rendered
@@ -1363,12 +1359,12 @@ namespace QUANOVIO.CopyParameter.Views
 		  this.targetList.Items.Refresh();
 		}
 
-		private void HandleDone(string o)
+		private void HandleDone(string message)
 		{
-		  base.Dispatcher.BeginInvoke(new Action(() => this.ApplyDone(o)));
+		  base.Dispatcher.BeginInvoke(new Action(() => this.ApplyDone(message)));
 		}
 
-		private void Window_Loaded(object o, RoutedEventArgs p)
+		private void Window_Loaded(object sender, RoutedEventArgs e)
 		{
 		  this.StartCollect();
 		}
@@ -1376,7 +1372,7 @@ namespace QUANOVIO.CopyParameter.Views
 		/// <summary>
 		/// Schedule link mode works only from the collected file list.
 		/// </summary>
-		private void ScheduleLinkMode_Loaded(object o, RoutedEventArgs p)
+		private void ScheduleLinkMode_Loaded(object sender, RoutedEventArgs e)
 		{
 		  try
 		  {
@@ -1394,7 +1390,7 @@ namespace QUANOVIO.CopyParameter.Views
 		/// child (Select All/Clear) and the last (workset button) are hidden. Only the
 		/// existing-value choice remains.
 		/// </summary>
-		private void DeliveryLinkMode_Loaded(object o, RoutedEventArgs p)
+		private void DeliveryLinkMode_Loaded(object sender, RoutedEventArgs e)
 		{
 		  try
 		  {
