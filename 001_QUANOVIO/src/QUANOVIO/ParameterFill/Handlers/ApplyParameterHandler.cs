@@ -619,11 +619,11 @@ namespace QUANOVIO.ParameterFill.Handlers
             // FinishHost runs after both the flush path and the fill path, whatever the outcome.
             FinishHost(app);
         }
-        private void FinishHost(Autodesk.Revit.UI.UIApplication K)
+        private void FinishHost(Autodesk.Revit.UI.UIApplication app)
         {
             try
             {
-                QUANOVIO.Shared.ShutdownAfter.Finish(K, "Parameter Fill", linkSkips.ToList(), undoMessage != null);
+                QUANOVIO.Shared.ShutdownAfter.Finish(app, "Parameter Fill", linkSkips.ToList(), undoMessage != null);
             }
             catch { }
         }
@@ -643,27 +643,27 @@ namespace QUANOVIO.ParameterFill.Handlers
             }
             catch { }
         }
-        private void Run(Autodesk.Revit.UI.UIApplication K)
+        private void Run(Autodesk.Revit.UI.UIApplication app)
         {
             // Modes are checked in this order, and only the first set flag runs.
             if (CadMode)
             {
-                RunCad(K);
+                RunCad(app);
                 return;
             }
             if (MassMode)
             {
-                RunMass(K);
+                RunMass(app);
                 return;
             }
             if (SubColumnMode)
             {
-                RunSubColumn(K);
+                RunSubColumn(app);
                 return;
             }
             if (GridMode)
             {
-                RunGrid(K);
+                RunGrid(app);
                 return;
             }
             // A null value is treated as empty, which clears the parameter in SetValue.
@@ -674,9 +674,9 @@ namespace QUANOVIO.ParameterFill.Handlers
                 OnComplete?.Invoke(0, 0, QUANOVIO.Shared.Lang.T("   .", "대상 파라미터가 설정되지 않았습니다."));
                 return;
             }
-            Autodesk.Revit.DB.Document document = K.ActiveUIDocument.Document;
-            int num = 0;
-            int num2 = 0;
+            Autodesk.Revit.DB.Document document = app.ActiveUIDocument.Document;
+            int filled = 0;
+            int skipped = 0;
             // ConfirmOverwrite returns true only when some target already holds a value. The run
             // then stops and OnNeedConfirm reports the counts, so a rerun with another mode is
             // needed.
@@ -695,14 +695,14 @@ namespace QUANOVIO.ParameterFill.Handlers
                     Autodesk.Revit.DB.Element element = document.GetElement(elementId);
                     if (element == null)
                     {
-                        num2++;
+                        skipped++;
                     }
                     else
                     {
                         Autodesk.Revit.DB.Parameter parameter = FindParameter(element, TargetParameter);
                         if (parameter == null || parameter.IsReadOnly)
                         {
-                            num2++;
+                            skipped++;
                         }
                         else
                         {
@@ -711,29 +711,29 @@ namespace QUANOVIO.ParameterFill.Handlers
                             // queued again.
                             if (queuedValues != null)
                             {
-                                string x = null;
+                                string queued = null;
                                 try
-                                { x = LinkQueueStore.Peek(hostKey, "", elementId, TargetParameter); }
+                                { queued = LinkQueueStore.Peek(hostKey, "", elementId, TargetParameter); }
                                 catch { }
-                                if (x != null)
+                                if (queued != null)
                                 {
-                                    if (string.Equals(x, ValueToApply, System.StringComparison.Ordinal) || (ExistingValueMode == ExistingMode.SkipFilled && !string.IsNullOrWhiteSpace(x)))
+                                    if (string.Equals(queued, ValueToApply, System.StringComparison.Ordinal) || (ExistingValueMode == ExistingMode.SkipFilled && !string.IsNullOrWhiteSpace(queued)))
                                     {
                                         alreadyQueued++;
-                                        num2++;
+                                        skipped++;
                                         continue;
                                     }
                                 }
                             }
                             if (ExistingValueMode == ExistingMode.SkipFilled && HasValueOrQueued(parameter))
                             {
-                                num2++;
+                                skipped++;
                                 continue;
                             }
                             if (SetOrQueue(parameter, ValueToApply))
-                                num++;
+                                filled++;
                             else
-                                num2++;
+                                skipped++;
                         }
                     }
                 }
@@ -741,7 +741,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                 // busyTracker. The catch below rolls back and reports.
                 if (transaction.Commit() != Autodesk.Revit.DB.TransactionStatus.Committed)
                 {
-                    num = 0;
+                    filled = 0;
                     throw new System.InvalidOperationException(global::App.Failures.WorksharingInfo.BuildBusyMessage(busyTracker));
                 }
             }
@@ -749,7 +749,7 @@ namespace QUANOVIO.ParameterFill.Handlers
             {
                 if (transaction != null && transaction.HasStarted() && !transaction.HasEnded())
                     TxCheck.RollBackIfOpen(transaction);
-                OnComplete?.Invoke(num, num2, ex.Message);
+                OnComplete?.Invoke(filled, skipped, ex.Message);
                 return;
             }
             finally
@@ -757,15 +757,15 @@ namespace QUANOVIO.ParameterFill.Handlers
                 if (transaction != null)
                     transaction.Dispose();
             }
-            int num3;
-            int num4;
+            int linkFilled;
+            int linkSkipped;
             // Linked files are handled only after the host transaction committed, so a host
             // failure never opens any link.
-            ApplyToLinks(K, document, null, out num3, out num4);
+            ApplyToLinks(app, document, null, out linkFilled, out linkSkipped);
             PublishLinkSummary();
-            OnComplete?.Invoke(num + num3, num2 + num4, null);
+            OnComplete?.Invoke(filled + linkFilled, skipped + linkSkipped, null);
         }
-        private void RunCad(Autodesk.Revit.UI.UIApplication K)
+        private void RunCad(Autodesk.Revit.UI.UIApplication app)
         {
             if (TargetParameter == null)
             {
@@ -777,19 +777,19 @@ namespace QUANOVIO.ParameterFill.Handlers
                 OnCadComplete?.Invoke(0, 0, 0, QUANOVIO.Shared.Lang.T("가져온 DXF에서 표시할 수 있는 TEXT/MTEXT 항목을 찾지 못했습니다.", "가져온 DXF에서 표시할 수 있는 TEXT/MTEXT 항목을 찾지 못했습니다."));
                 return;
             }
-            Autodesk.Revit.DB.Document document = K.ActiveUIDocument.Document;
+            Autodesk.Revit.DB.Document document = app.ActiveUIDocument.Document;
             // Built before the overwrite check. The same locator serves host elements and linked
             // elements.
             CadTextLocator cadTextLocator = new CadTextLocator(CadTexts, CadToleranceFeet, CadNearestOnly, CadBoundaries, CadPriority);
             if (ExistingValueMode == ExistingMode.AskFirst && ConfirmOverwrite(document))
                 return;
-            int num = 0;
-            int num2 = 0;
-            int num3 = 0;
+            int filled = 0;
+            int skipped = 0;
+            int missed = 0;
             Autodesk.Revit.DB.Transaction transaction = null;
-            int num4;
-            int num5;
-            int num6;
+            int linkFilled;
+            int linkSkipped;
+            int linkMissed;
             try
             {
                 transaction = new Autodesk.Revit.DB.Transaction(document, "Fill CAD Texts");
@@ -801,7 +801,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                     Autodesk.Revit.DB.Element element = document.GetElement(elementId);
                     if (element == null)
                     {
-                        num2++;
+                        skipped++;
                     }
                     else
                     {
@@ -812,33 +812,33 @@ namespace QUANOVIO.ParameterFill.Handlers
                         {
                             // Elements with no CAD text found count as misses, kept apart from
                             // skips.
-                            num3++;
+                            missed++;
                         }
                         else
                         {
                             Autodesk.Revit.DB.Parameter parameter = FindParameter(element, TargetParameter);
                             if (parameter == null || parameter.IsReadOnly)
                             {
-                                num2++;
+                                skipped++;
                             }
                             else if (ExistingValueMode == ExistingMode.SkipFilled && HasValueOrQueued(parameter))
                             {
-                                num2++;
+                                skipped++;
                             }
                             else if (SetOrQueue(parameter, text))
                             {
-                                num++;
+                                filled++;
                             }
                             else
                             {
-                                num2++;
+                                skipped++;
                             }
                         }
                     }
                 }
                 if (transaction.Commit() != Autodesk.Revit.DB.TransactionStatus.Committed)
                 {
-                    num = 0;
+                    filled = 0;
                     throw new System.InvalidOperationException(global::App.Failures.WorksharingInfo.BuildBusyMessage(busyTracker));
                 }
             }
@@ -846,7 +846,7 @@ namespace QUANOVIO.ParameterFill.Handlers
             {
                 if (transaction != null && transaction.HasStarted() && !transaction.HasEnded())
                     TxCheck.RollBackIfOpen(transaction);
-                OnCadComplete?.Invoke(num, num2, num3, ex.Message);
+                OnCadComplete?.Invoke(filled, skipped, missed, ex.Message);
                 return;
             }
             finally
@@ -854,19 +854,19 @@ namespace QUANOVIO.ParameterFill.Handlers
                 if (transaction != null)
                     transaction.Dispose();
             }
-            // The miss count from ApplyToLinks is added to num3.
-            num6 = ApplyToLinks(K, document, (c, m) => cadTextLocator.FindText(c, m), out num4, out num5);
+            // The miss count from ApplyToLinks is added to missed.
+            linkMissed = ApplyToLinks(app, document, (c, m) => cadTextLocator.FindText(c, m), out linkFilled, out linkSkipped);
             PublishLinkSummary();
-            OnCadComplete?.Invoke(num + num4, num2 + num5, num3 + num6, null);
+            OnCadComplete?.Invoke(filled + linkFilled, skipped + linkSkipped, missed + linkMissed, null);
         }
-        private void RunSubColumn(Autodesk.Revit.UI.UIApplication K)
+        private void RunSubColumn(Autodesk.Revit.UI.UIApplication app)
         {
             if (TargetParameter == null)
             {
                 OnGridComplete?.Invoke(0, 0, 0, QUANOVIO.Shared.Lang.T("    .", "대상 파라미터가 없어 채우기를 수행할 수 없습니다."));
                 return;
             }
-            Autodesk.Revit.DB.Document document = K.ActiveUIDocument.Document;
+            Autodesk.Revit.DB.Document document = app.ActiveUIDocument.Document;
             // GridIds here are the level lines the sub-column locator is built from.
             var locator = QUANOVIO.ParameterFill.Services.SubColumnLocator.Build(document, GridIds);
             if (!locator.IsValid)
@@ -897,11 +897,11 @@ namespace QUANOVIO.ParameterFill.Handlers
                 if (refCount == 0 && !onlyMain) { OnGridComplete?.Invoke(0, 0, 0, QUANOVIO.Shared.Lang.T("      .  (   ).", "우하단 번호 채우기는 선택된 2.5m 시스템 창호의 상단 평면 배치 정밀도가 충분하지 않아 처리할 수 없었습니다. 한 번에 선택한 창호 개수를 줄이거나 전체 창호 한 번에 재시도하세요.")); return; }
                 labelFn = e =>
                 {
-                    bool flag;
-                    string label = locator.LabelAt(LowerLeftPoint(locator, e, null), onlyMain, out flag);
+                    bool flagged;
+                    string label = locator.LabelAt(LowerLeftPoint(locator, e, null), onlyMain, out flagged);
                     // Outside main-only mode, a flagged result gives no label and counts as a
                     // miss.
-                    return !onlyMain & flag ? null : label;
+                    return !onlyMain & flagged ? null : label;
                 };
                 stepText = onlyMain ? "우하단 층별 번호 채우기" : "우하단 번호 채우기";
             }
@@ -913,7 +913,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                 labelFn = e => MixedLabelAt(locator, QUANOVIO.ParameterFill.Services.SubColumnLocator.CenterPointOf(e, null));
                 stepText = "2.5m 영역 번호 채우기";
             }
-            int num = 0, num2 = 0, num3 = 0;
+            int filled = 0, skipped = 0, missed = 0;
             Autodesk.Revit.DB.Transaction transaction = null;
             try
             {
@@ -921,22 +921,22 @@ namespace QUANOVIO.ParameterFill.Handlers
                 AttachFailureHandling(transaction);
                 CheckOutTargets(document);
                 transaction.Start();
-                foreach (var r in refs)
+                foreach (var element in refs)
                 {
-                    string t = null;
+                    string label = null;
                     // A labeling exception counts the element as a miss, and the loop goes on.
-                    try { t = labelFn(r); }
+                    try { label = labelFn(element); }
                     catch { }
-                    if (string.IsNullOrEmpty(t)) { num3++; continue; }
-                    var pr = FindParameter(r, TargetParameter);
-                    if (pr == null || pr.IsReadOnly) { num2++; continue; }
-                    if (ExistingValueMode == ExistingMode.SkipFilled && HasValueOrQueued(pr)) { num2++; continue; }
-                    if (SetOrQueue(pr, t)) num++;
-                    else num2++;
+                    if (string.IsNullOrEmpty(label)) { missed++; continue; }
+                    var pr = FindParameter(element, TargetParameter);
+                    if (pr == null || pr.IsReadOnly) { skipped++; continue; }
+                    if (ExistingValueMode == ExistingMode.SkipFilled && HasValueOrQueued(pr)) { skipped++; continue; }
+                    if (SetOrQueue(pr, label)) filled++;
+                    else skipped++;
                 }
                 if (transaction.Commit() != Autodesk.Revit.DB.TransactionStatus.Committed)
                 {
-                    num = 0;
+                    filled = 0;
                     throw new System.InvalidOperationException(global::App.Failures.WorksharingInfo.BuildBusyMessage(busyTracker));
                 }
             }
@@ -944,7 +944,7 @@ namespace QUANOVIO.ParameterFill.Handlers
             {
                 if (transaction != null && transaction.HasStarted() && !transaction.HasEnded())
                     TxCheck.RollBackIfOpen(transaction);
-                OnGridComplete?.Invoke(num, num2, num3, ex.Message);
+                OnGridComplete?.Invoke(filled, skipped, missed, ex.Message);
                 return;
             }
             finally
@@ -955,16 +955,16 @@ namespace QUANOVIO.ParameterFill.Handlers
             int extraOk, extraSkip, extraMiss;
             // Linked elements follow the same label rules as the host, with their instance
             // transform as m.
-            extraMiss = ApplyToLinks(K, document, (c, m) =>
+            extraMiss = ApplyToLinks(app, document, (c, m) =>
             {
                 if (!LowerLeftMode)
                     return MixedLabelAt(locator, QUANOVIO.ParameterFill.Services.SubColumnLocator.CenterPointOf(c, m));
-                bool flag;
-                string label = locator.LabelAt(LowerLeftPoint(locator, c, m), onlyMain, out flag);
-                return !onlyMain & flag ? null : label;
+                bool flagged;
+                string label = locator.LabelAt(LowerLeftPoint(locator, c, m), onlyMain, out flagged);
+                return !onlyMain & flagged ? null : label;
             }, out extraOk, out extraSkip);
             PublishLinkSummary();
-            OnGridComplete?.Invoke(num + extraOk, num2 + extraSkip, num3 + extraMiss, null);
+            OnGridComplete?.Invoke(filled + extraOk, skipped + extraSkip, missed + extraMiss, null);
         }
         private string massSkipNote;
         public string MassSkipNote
@@ -978,10 +978,10 @@ namespace QUANOVIO.ParameterFill.Handlers
                 massSkipNote = value;
             }
         }
-        private void CountMassSkip(global::App.Failures.MassCalculator.SkipReason l)
+        private void CountMassSkip(global::App.Failures.MassCalculator.SkipReason reason)
         {
             // Reasons other than these three are not counted.
-            switch (l)
+            switch (reason)
             {
                 case global::App.Failures.MassCalculator.SkipReason.NoGeometry:
                     massNoGeometry++;
@@ -1009,14 +1009,14 @@ namespace QUANOVIO.ParameterFill.Handlers
         }
         private Autodesk.Revit.DB.XYZ LowerLeftPoint(QUANOVIO.ParameterFill.Services.SubColumnLocator locator, Autodesk.Revit.DB.Element element, Autodesk.Revit.DB.Transform xf)
         {
-            Autodesk.Revit.DB.XYZ p = null;
+            Autodesk.Revit.DB.XYZ point = null;
             // The column-based point with LowerLeftMarginFt is tried first, then LowerLeftOf. null
             // when both fail, which leaves the element unlabeled.
             try
-            { p = locator.LowerLeftColumnPoint(element, xf, LowerLeftMarginFt); }
+            { point = locator.LowerLeftColumnPoint(element, xf, LowerLeftMarginFt); }
             catch { }
-            if (p != null)
-                return p;
+            if (point != null)
+                return point;
             try
             {
                 return locator.LowerLeftOf(element, xf);
@@ -1026,16 +1026,16 @@ namespace QUANOVIO.ParameterFill.Handlers
                 return null;
             }
         }
-        private string MixedLabelAt(QUANOVIO.ParameterFill.Services.SubColumnLocator locator, Autodesk.Revit.DB.XYZ p)
+        private string MixedLabelAt(QUANOVIO.ParameterFill.Services.SubColumnLocator locator, Autodesk.Revit.DB.XYZ point)
         {
             bool exact, main;
             // Labels are dropped for whichever kind, main or sub, has been turned off.
-            string lab = locator.LabelAt(p, false, out exact, out main);
-            if (lab == null)
+            string label = locator.LabelAt(point, false, out exact, out main);
+            if (label == null)
                 return null;
             if (main ? !FillMainColumns : !FillSubColumns)
                 return null;
-            return lab;
+            return label;
         }
         private int PrepareSequence(Autodesk.Revit.DB.Document host, QUANOVIO.ParameterFill.Services.SubColumnLocator locator)
         {
@@ -1262,14 +1262,14 @@ namespace QUANOVIO.ParameterFill.Handlers
             }
             catch { return true; }
         }
-        private void RunMass(Autodesk.Revit.UI.UIApplication K)
+        private void RunMass(Autodesk.Revit.UI.UIApplication app)
         {
             if (TargetParameter == null)
             {
                 OnGridComplete?.Invoke(0, 0, 0, QUANOVIO.Shared.Lang.T("    .", "대상 파라미터가 없어 채우기를 수행할 수 없습니다."));
                 return;
             }
-            Autodesk.Revit.DB.Document document = K.ActiveUIDocument.Document;
+            Autodesk.Revit.DB.Document document = app.ActiveUIDocument.Document;
             // Counters and the note are reset per run. Both host and link labeling add to them.
             massNoGeometry = massNoMatch = massNoLabels = 0;
             MassSkipNote = null;
@@ -1340,7 +1340,7 @@ namespace QUANOVIO.ParameterFill.Handlers
             // appended to MassSkipNote.
             try
             {
-                cMs = ApplyToLinks(K, document, (c, m) =>
+                cMs = ApplyToLinks(app, document, (c, m) =>
                 {
                     string label = null;
                     try { label = analyzer.Sample(c, m); }
@@ -1360,14 +1360,14 @@ namespace QUANOVIO.ParameterFill.Handlers
             // result from going below zero.
             OnGridComplete?.Invoke(okc + cOk, skipc + cSk, System.Math.Max(0, missc + cMs - massNoGeometry), null);
         }
-        private void RunGrid(Autodesk.Revit.UI.UIApplication K)
+        private void RunGrid(Autodesk.Revit.UI.UIApplication app)
         {
             if (TargetParameter == null)
             {
                 OnGridComplete?.Invoke(0, 0, 0, QUANOVIO.Shared.Lang.T("    .", "대상 파라미터가 없어 채우기를 수행할 수 없습니다."));
                 return;
             }
-            Autodesk.Revit.DB.Document document = K.ActiveUIDocument.Document;
+            Autodesk.Revit.DB.Document document = app.ActiveUIDocument.Document;
             var locator = GridLocator.Build(document, GridIds);
             // The tolerance is set before IsValid and before any label is asked for.
             locator.CenterToleranceFt = GridCenterToleranceFt;
@@ -1378,13 +1378,13 @@ namespace QUANOVIO.ParameterFill.Handlers
             }
             if (ExistingValueMode == ExistingMode.AskFirst && ConfirmOverwrite(document))
                 return;
-            int num = 0;
-            int num2 = 0;
-            int num3 = 0;
+            int filled = 0;
+            int skipped = 0;
+            int missed = 0;
             Autodesk.Revit.DB.Transaction transaction = null;
-            int num4;
-            int num5;
-            int num6;
+            int linkFilled;
+            int linkSkipped;
+            int linkMissed;
             try
             {
                 transaction = new Autodesk.Revit.DB.Transaction(document, "Fill Column Grid");
@@ -1396,40 +1396,40 @@ namespace QUANOVIO.ParameterFill.Handlers
                     Autodesk.Revit.DB.Element element = document.GetElement(elementId);
                     if (element == null)
                     {
-                        num2++;
+                        skipped++;
                     }
                     else
                     {
                         string text = locator.GetLabel(element, GridOptions);
                         if (string.IsNullOrEmpty(text))
                         {
-                            num3++;
+                            missed++;
                         }
                         else
                         {
                             Autodesk.Revit.DB.Parameter parameter = FindParameter(element, TargetParameter);
                             if (parameter == null || parameter.IsReadOnly)
                             {
-                                num2++;
+                                skipped++;
                             }
                             else if (ExistingValueMode == ExistingMode.SkipFilled && HasValueOrQueued(parameter))
                             {
-                                num2++;
+                                skipped++;
                             }
                             else if (SetOrQueue(parameter, text))
                             {
-                                num++;
+                                filled++;
                             }
                             else
                             {
-                                num2++;
+                                skipped++;
                             }
                         }
                     }
                 }
                 if (transaction.Commit() != Autodesk.Revit.DB.TransactionStatus.Committed)
                 {
-                    num = 0;
+                    filled = 0;
                     throw new System.InvalidOperationException(global::App.Failures.WorksharingInfo.BuildBusyMessage(busyTracker));
                 }
             }
@@ -1437,7 +1437,7 @@ namespace QUANOVIO.ParameterFill.Handlers
             {
                 if (transaction != null && transaction.HasStarted() && !transaction.HasEnded())
                     TxCheck.RollBackIfOpen(transaction);
-                OnGridComplete?.Invoke(num, num2, num3, ex.Message);
+                OnGridComplete?.Invoke(filled, skipped, missed, ex.Message);
                 return;
             }
             finally
@@ -1446,9 +1446,9 @@ namespace QUANOVIO.ParameterFill.Handlers
                     transaction.Dispose();
             }
             // Linked elements pass their instance transform as the third argument of GetLabel.
-            num6 = ApplyToLinks(K, document, (c, m) => locator.GetLabel(c, GridOptions, m), out num4, out num5);
+            linkMissed = ApplyToLinks(app, document, (c, m) => locator.GetLabel(c, GridOptions, m), out linkFilled, out linkSkipped);
             PublishLinkSummary();
-            OnGridComplete?.Invoke(num + num4, num2 + num5, num3 + num6, null);
+            OnGridComplete?.Invoke(filled + linkFilled, skipped + linkSkipped, missed + linkMissed, null);
         }
         /// <summary>
         /// Used as the Step label of queued work. The mode order matches Run.
@@ -1471,14 +1471,14 @@ namespace QUANOVIO.ParameterFill.Handlers
             return text;
         }
         /// <summary>
-        /// n labels a linked element from the element and its instance transform; null means
-        /// ValueToApply. o and p2 receive the filled and skipped counts. The return value is the
-        /// number of elements n left without a label.
+        /// labelFor labels a linked element from the element and its instance transform; null means
+        /// ValueToApply. ok and skip receive the filled and skipped counts. The return value is the
+        /// number of elements labelFor left without a label.
         /// </summary>
-        private int ApplyToLinks(Autodesk.Revit.UI.UIApplication K, Autodesk.Revit.DB.Document host, System.Func<Autodesk.Revit.DB.Element, Autodesk.Revit.DB.Transform, string> n, out int o, out int p2)
+        private int ApplyToLinks(Autodesk.Revit.UI.UIApplication app, Autodesk.Revit.DB.Document host, System.Func<Autodesk.Revit.DB.Element, Autodesk.Revit.DB.Transform, string> labelFor, out int ok, out int skip)
         {
-            o = 0; p2 = 0;
-            int q = 0;
+            ok = 0; skip = 0;
+            int missed = 0;
             // All link counters are reset here, so the summary describes only this call.
             linkFilesDone = 0; linkFilesFailed = 0; linkValuesSet = 0; linkFilesSkipped = 0; queuedFiles = 0; queuedElems = 0;
             linkSkips.Clear();
@@ -1546,10 +1546,10 @@ namespace QUANOVIO.ParameterFill.Handlers
                 ids.Add(lr.ElementId);
                 // The path for each element is the ref's DocPath, else the path LinkOwnerFinder
                 // reports, else the link type's file further down.
-                string p = lr.DocPath;
-                if (string.IsNullOrWhiteSpace(p)) p = lOwner.PathOf(lr.LinkInstanceId, lr.ElementId);
-                if (!string.IsNullOrWhiteSpace(p))
-                    docById[lr.LinkInstanceId?.ToString() + "|" + lr.ElementId?.ToString()] = p;
+                string filePath = lr.DocPath;
+                if (string.IsNullOrWhiteSpace(filePath)) filePath = lOwner.PathOf(lr.LinkInstanceId, lr.ElementId);
+                if (!string.IsNullOrWhiteSpace(filePath))
+                    docById[lr.LinkInstanceId?.ToString() + "|" + lr.ElementId?.ToString()] = filePath;
             }
             var targetsByFile = new System.Collections.Generic.Dictionary<string, LinkFileWork>(System.StringComparer.OrdinalIgnoreCase);
             foreach (var kv in byInst)
@@ -1571,24 +1571,24 @@ namespace QUANOVIO.ParameterFill.Handlers
                 int fmis = 0;
                 foreach (var eid in kv.Value)
                 {
-                    string p;
-                    if (!docById.TryGetValue(kv.Key?.ToString() + "|" + eid?.ToString(), out p)) p = null;
-                    if (string.IsNullOrWhiteSpace(p)) p = ltypeFile;
+                    string filePath;
+                    if (!docById.TryGetValue(kv.Key?.ToString() + "|" + eid?.ToString(), out filePath)) filePath = null;
+                    if (string.IsNullOrWhiteSpace(filePath)) filePath = ltypeFile;
                     // An element whose file is not on disk is not counted as skipped. fmis turns
                     // into one failure note for the link instance after the loop.
-                    if (string.IsNullOrWhiteSpace(p) || !System.IO.File.Exists(p)) { fmis++; continue; }
+                    if (string.IsNullOrWhiteSpace(filePath) || !System.IO.File.Exists(filePath)) { fmis++; continue; }
                     // LinkOwnerFinder gives the document that owns the element, which may be a
                     // nested link. The top-level link document is the fallback.
                     var fDoc = lOwner.Find(kv.Key, eid) ?? ld;
                     string label;
-                    // An empty label from n is a miss (q), not a skip. A missing element is a
+                    // An empty label from labelFor is a miss, not a skip. A missing element is a
                     // skip.
-                    if (n != null)
+                    if (labelFor != null)
                     {
                         var e = fDoc.GetElement(eid);
-                        if (e == null) { p2++; continue; }
-                        label = n(e, tf);
-                        if (string.IsNullOrEmpty(label)) { q++; continue; }
+                        if (e == null) { skip++; continue; }
+                        label = labelFor(e, tf);
+                        if (string.IsNullOrEmpty(label)) { missed++; continue; }
                     }
                     else
                         label = ValueToApply;
@@ -1598,27 +1598,27 @@ namespace QUANOVIO.ParameterFill.Handlers
                         var param = FindParameter(lEl, TargetParameter);
                         // When the element lacks the parameter but a copy plan will add it to this
                         // file, every check below is bypassed and the value is sent as is.
-                        bool copyTarget = param == null && plan != null && link.IsTarget(p);
+                        bool copyTarget = param == null && plan != null && link.IsTarget(filePath);
                         if (!copyTarget)
                         {
-                            if (param == null || param.IsReadOnly) { p2++; continue; }
+                            if (param == null || param.IsReadOnly) { skip++; continue; }
                             // A value already queued for this element decides, not the model's
                             // current value. Under SkipFilled a non-blank queued value skips, and
                             // an identical queued value is never queued twice. Both cases count in
                             // alreadyQueued.
-                            string queued = LinkQueueStore.Peek(docKey, p, eid, TargetParameter);
+                            string queued = LinkQueueStore.Peek(docKey, filePath, eid, TargetParameter);
                             if (queued != null)
                             {
-                                if (ExistingValueMode == ExistingMode.SkipFilled && !string.IsNullOrWhiteSpace(queued)) { alreadyQueued++; p2++; continue; }
-                                if (string.Equals(queued, label, System.StringComparison.Ordinal)) { alreadyQueued++; p2++; continue; }
+                                if (ExistingValueMode == ExistingMode.SkipFilled && !string.IsNullOrWhiteSpace(queued)) { alreadyQueued++; skip++; continue; }
+                                if (string.Equals(queued, label, System.StringComparison.Ordinal)) { alreadyQueued++; skip++; continue; }
                             }
                             else
                             {
-                                if (ExistingValueMode == ExistingMode.SkipFilled && HasValue(param)) { p2++; continue; }
+                                if (ExistingValueMode == ExistingMode.SkipFilled && HasValue(param)) { skip++; continue; }
                                 // Elements that already hold the same value are skipped. A file
                                 // whose elements all match is never added to targetsByFile and so
                                 // never opened.
-                                if (HasSameValue(param, label)) { p2++; continue; }
+                                if (HasSameValue(param, label)) { skip++; continue; }
                             }
                         }
                         try
@@ -1632,11 +1632,11 @@ namespace QUANOVIO.ParameterFill.Handlers
                     // Files are keyed by path ignoring case, so several link instances of one file
                     // share one open and save. The instance name is shown only when the path is
                     // the link type's own file; any other file shows its file name.
-                    if (!targetsByFile.TryGetValue(p, out tgt))
-                        targetsByFile[p] = tgt = new LinkFileWork
+                    if (!targetsByFile.TryGetValue(filePath, out tgt))
+                        targetsByFile[filePath] = tgt = new LinkFileWork
                         {
-                            path = p,
-                            displayName = string.Equals(p, ltypeFile, System.StringComparison.OrdinalIgnoreCase) ? ln : System.IO.Path.GetFileName(p)
+                            path = filePath,
+                            displayName = string.Equals(filePath, ltypeFile, System.StringComparison.OrdinalIgnoreCase) ? ln : System.IO.Path.GetFileName(filePath)
                         };
                     // Every link type of the file is kept, so all of them can be unloaded before
                     // opening and loaded again afterwards.
@@ -1692,9 +1692,9 @@ namespace QUANOVIO.ParameterFill.Handlers
                         }
                     QueueWork(host, targetsByFile, owners, link);
                 }
-                // In queue mode no file is opened. Only the miss count is returned, and o and p2
+                // In queue mode no file is opened. Only the miss count is returned, and ok and skip
                 // keep the counts made above.
-                return q;
+                return missed;
             }
             bool queueChanged = false;
             foreach (var tgt in targetsByFile.Values)
@@ -1737,13 +1737,13 @@ namespace QUANOVIO.ParameterFill.Handlers
             // receives fin done files and the pending rest.
             bool askFin = QUANOVIO.Shared.ResumeLedger.AskSkipDone(
                 fin, targetsByFile.Count - fin, "Parameter Fill");
-            // o skips ledger-done files only when askFin is set. p marks the ledger after a file
-            // succeeds.
-            ProcessLinkFiles(K, host, targetsByFile.Values.ToList(),
+            // isFinished skips ledger-done files only when askFin is set. markDone marks the ledger
+            // after a file succeeds.
+            ProcessLinkFiles(app, host, targetsByFile.Values.ToList(),
                 tgt => askFin && led.IsDone(tgt.path, sig[tgt.path]),
                 tgt => led.Mark(tgt.path, sig[tgt.path]),
-                ref o, ref p2, null);
-            return q;
+                ref ok, ref skip, null);
+            return missed;
         }
         private void QueueWork(Autodesk.Revit.DB.Document host, System.Collections.Generic.Dictionary<string, LinkFileWork> targets, System.Collections.Generic.SortedSet<string> owners, QUANOVIO.CopyParameter.Models.CopyParamLinkResult link)
         {
@@ -1916,11 +1916,12 @@ namespace QUANOVIO.ParameterFill.Handlers
         /// <summary>
         /// 연결 원본 파일들을 차례로 열어 값을 채우고 저장합니다. 처리를 마친 경로를 돌려줍니다.
         /// </summary>
-        private System.Collections.Generic.HashSet<string> ProcessLinkFiles(Autodesk.Revit.UI.UIApplication K, Autodesk.Revit.DB.Document m, System.Collections.Generic.List<LinkFileWork> n, System.Func<LinkFileWork, bool> o, System.Action<LinkFileWork> p, ref int q, ref int r, LinkFileWork s = null)
+        private System.Collections.Generic.HashSet<string> ProcessLinkFiles(Autodesk.Revit.UI.UIApplication app, Autodesk.Revit.DB.Document host, System.Collections.Generic.List<LinkFileWork> files, System.Func<LinkFileWork, bool> isFinished, System.Action<LinkFileWork> markDone, ref int ok, ref int skip, LinkFileWork hostWork = null)
         {
-            // o excludes files already finished, p runs after each file succeeds, and q and r
-            // collect filled and skipped counts. s is optional host work run before any file.
-            // Returns the paths written in this call, with "" standing for the host work.
+            // isFinished excludes files already finished, markDone runs after each file succeeds,
+            // and ok and skip collect filled and skipped counts. hostWork is optional host work run
+            // before any file. Returns the paths written in this call, with "" standing for the
+            // host work.
             var done = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
             pendingReloads.Clear();
             // Off for the whole batch, so SetOrQueue does not drop queue entries and SetValue does
@@ -1931,36 +1932,36 @@ namespace QUANOVIO.ParameterFill.Handlers
             {
                 // No progress window is made when there are no files and no host work. Every use
                 // of runDialog below checks for null.
-                var runDialog = n.Count > 0 || s != null
+                var runDialog = files.Count > 0 || hostWork != null
                     ? global::CheckBoxSelection.ProgressWindow.Create("Parameter Fill", true, parameterHelper, true) : null;
                 try
                 {
                     int k = 0;
-                    // One extra step is counted for the host work s, which runs as step 1 before
+                    // One extra step is counted for hostWork, which runs as step 1 before
                     // any file.
-                    int total = n.Count + (s != null ? 1 : 0);
-                    System.Action<string> S = (t) =>
+                    int total = files.Count + (hostWork != null ? 1 : 0);
+                    System.Action<string> report = (t) =>
                     {
                         if (runDialog == null) return;
                         // The progress index is k - 1 because k is raised before a file starts:
                         // the third file shows as index 2 of total.
                         runDialog.ReportProgress(t, k - 1, total, QUANOVIO.Shared.Lang.T($"{k}/{total}", $"{k}/{total}"));
                     };
-                    if (s != null)
+                    if (hostWork != null)
                     {
                         k = 1;
-                        S(QUANOVIO.Shared.Lang.T($"{s.displayName}: {s.Count:N0} items", $"{s.displayName}: {s.Count:N0}개 항목 채우는 중"));
-                        ApplyToHost(m, s, done, ref q, ref r);
+                        report(QUANOVIO.Shared.Lang.T($"{hostWork.displayName}: {hostWork.Count:N0} items", $"{hostWork.displayName}: {hostWork.Count:N0}개 항목 채우는 중"));
+                        ApplyToHost(host, hostWork, done, ref ok, ref skip);
                     }
                     System.Collections.Generic.HashSet<string> remaining;
                     bool resetRun;
-                    // Files with a blank path, or already excluded by o, never enter the split
-                    // plan. remaining comes back as the paths still to do in this run, or null
-                    // when every file is allowed.
+                    // Files with a blank path, or already excluded by isFinished, never enter the
+                    // split plan. remaining comes back as the paths still to do in this run, or
+                    // null when every file is allowed.
                     var plan = QUANOVIO.Shared.SplitRun.Begin("Parameter Fill",
                         QUANOVIO.Shared.Lang.T("Parameter Fill       . Add-ins         .", "Parameter Fill에서 연결 문서 수정을 중단했습니다. 애드인 다시 실행하면 이어서 시작합니다."),
-                        "ParameterFill", QUANOVIO.Shared.DocKey.For(m), m.Title,
-                        n.Where(x => !string.IsNullOrWhiteSpace(x.path) && (o == null || !o(x)))
+                        "ParameterFill", QUANOVIO.Shared.DocKey.For(host), host.Title,
+                        files.Where(x => !string.IsNullOrWhiteSpace(x.path) && (isFinished == null || !isFinished(x)))
                          .Select(t => new System.Collections.Generic.KeyValuePair<string, string>(t.path, t.displayName))
                          .ToList(), out remaining, out resetRun);
                     if (resetRun)
@@ -1970,25 +1971,25 @@ namespace QUANOVIO.ParameterFill.Handlers
                     }
                     // A null remaining set lets every file through. Otherwise only paths still
                     // listed in the split plan are eligible.
-                    System.Func<LinkFileWork, bool> eligible = o2 => remaining == null || (o2.path != null && remaining.Contains(o2.path));
-                    // A file counts as done when it was written in this call or when o excludes it
-                    // as already finished.
-                    System.Func<LinkFileWork, bool> isDone = o2 => o2.path != null && (done.Contains(o2.path) || (o != null && o(o2)));
-                    var pending = n.Where(eligible).ToList();
-                    total = pending.Count + (s != null ? 1 : 0);
+                    System.Func<LinkFileWork, bool> eligible = work => remaining == null || (work.path != null && remaining.Contains(work.path));
+                    // A file counts as done when it was written in this call or when isFinished
+                    // excludes it as already finished.
+                    System.Func<LinkFileWork, bool> isDone = work => work.path != null && (done.Contains(work.path) || (isFinished != null && isFinished(work)));
+                    var pending = files.Where(eligible).ToList();
+                    total = pending.Count + (hostWork != null ? 1 : 0);
                     System.Action showFiles = () =>
                     {
                         if (runDialog == null) return;
                         var items = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
-                        if (s != null)
-                            items.Add(new System.Collections.Generic.KeyValuePair<string, string>("현재 Revit 모델", s.displayName));
-                        foreach (var ld in n.Where(eligible))
+                        if (hostWork != null)
+                            items.Add(new System.Collections.Generic.KeyValuePair<string, string>("현재 Revit 모델", hostWork.displayName));
+                        foreach (var work in files.Where(eligible))
                         {
-                            if (string.IsNullOrWhiteSpace(ld.path)) continue;
-                            items.Add(new System.Collections.Generic.KeyValuePair<string, string>(ld.path, ld.displayName));
+                            if (string.IsNullOrWhiteSpace(work.path)) continue;
+                            items.Add(new System.Collections.Generic.KeyValuePair<string, string>(work.path, work.displayName));
                         }
-                        var skipped = n.Where(isDone).Select(t => t.path).ToList();
-                        if (s != null) skipped.Add("현재 Revit 모델");
+                        var skipped = files.Where(isDone).Select(t => t.path).ToList();
+                        if (hostWork != null) skipped.Add("현재 Revit 모델");
                         runDialog.ShowFiles(items, skipped);
                     };
                     showFiles();
@@ -2020,25 +2021,25 @@ namespace QUANOVIO.ParameterFill.Handlers
                     };
                     // The host model is only swapped out while flushing the queue. A normal run
                     // always keeps it open.
-                    var hc = flushing ? CloseHost : QUANOVIO.Shared.HostCloseMode.Keep;
+                    var closeMode = flushing ? CloseHost : QUANOVIO.Shared.HostCloseMode.Keep;
                     QUANOVIO.Shared.HostSwap hostSwap = null;
                     linksStayLoaded = QUANOVIO.Shared.HostSwap.LinksStayLoaded;
                     // A swap is not begun when nothing is pending or when links already stay
                     // loaded.
-                    if (hc != QUANOVIO.Shared.HostCloseMode.Keep && pending.Count > 0 && !linksStayLoaded)
+                    if (closeMode != QUANOVIO.Shared.HostCloseMode.Keep && pending.Count > 0 && !linksStayLoaded)
                     {
-                        // Shared-parameter scopes are built from the host document m. They are
+                        // Shared-parameter scopes are built from the host document. They are
                         // created and cached here, before the host may be closed, and later
                         // GetSharedScope calls return the cached scope.
-                        var copyLinks = n.SelectMany(t => t.plans.Select(x => x.copyLink))
-                            .Where(c => c != null && n.Any(t => c.IsTarget(t.path)))
+                        var copyLinks = files.SelectMany(t => t.plans.Select(x => x.copyLink))
+                            .Where(c => c != null && files.Any(t => c.IsTarget(t.path)))
                             .Distinct()
                             .ToList();
                         foreach (var cl in copyLinks)
-                            GetSharedScope(K, m, cl);
+                            GetSharedScope(app, host, cl);
                         runDialog?.ReportProgress(QUANOVIO.Shared.Lang.T("Document is closing..", "문서를 닫는 중..."), -1, -1, null);
                         string swapSkip;
-                        hostSwap = QUANOVIO.Shared.HostSwap.Begin(K, m, hc, out swapSkip);
+                        hostSwap = QUANOVIO.Shared.HostSwap.Begin(app, host, closeMode, out swapSkip);
                         // With the host swapped out, no link types are unloaded or reloaded, and
                         // QueueReload does nothing.
                         if (hostSwap != null)
@@ -2053,10 +2054,10 @@ namespace QUANOVIO.ParameterFill.Handlers
                         // plan, or when AfterBatch returns anything but Continue.
                         for (; ; )
                         {
-                            // The loop walks a copy of n because retried files are appended to it
-                            // while it runs. The for condition reads list.Count on every pass, so
-                            // appended entries are reached in the same batch.
-                            var list = n.ToList();
+                            // The loop walks a copy of files because retried files are appended to
+                            // it while it runs. The for condition reads list.Count on every pass,
+                            // so appended entries are reached in the same batch.
+                            var list = files.ToList();
                             // Holds the files already retried after a SkippedException. It is
                             // rebuilt for every batch, so a file can be retried once per batch.
                             var gaveUp = new System.Collections.Generic.HashSet<object>();
@@ -2069,9 +2070,9 @@ namespace QUANOVIO.ParameterFill.Handlers
                                 if (runDialog != null && !runDialog.WaitWhilePaused()) break;
                                 if (!eligible(t)) continue;
                                 k++;
-                                // Files skipped by o still advance k, so the counter stays in step
-                                // with total.
-                                if (o != null && o(t))
+                                // Files skipped by isFinished still advance k, so the counter stays
+                                // in step with total.
+                                if (isFinished != null && isFinished(t))
                                 {
                                     linkFilesSkipped++;
                                     continue;
@@ -2086,17 +2087,17 @@ namespace QUANOVIO.ParameterFill.Handlers
                                     messageBase = linkSkips.Count;
                                     runDialog?.SetFileState(t.path, 1, null);
                                 }
-                                S(QUANOVIO.Shared.Lang.T(t.displayName + " ", t.displayName + " 처리"));
+                                report(QUANOVIO.Shared.Lang.T(t.displayName + " ", t.displayName + " 처리"));
                                 // A link source already open in this session is written in place
                                 // and not saved, so it is never opened a second time.
-                                var openDoc = global::App.Failures.DocumentLocator.FindOpenDocument(K, t.path);
+                                var openDoc = global::App.Failures.DocumentLocator.FindOpenDocument(app, t.path);
                                 if (openDoc != null)
                                 {
                                     int failedBefore = linkFilesFailed;
-                                    ApplyToOpenDocument(openDoc, t, ref q, ref r);
+                                    ApplyToOpenDocument(openDoc, t, ref ok, ref skip);
                                     if (linkFilesFailed == failedBefore)
                                     {
-                                        p?.Invoke(t);
+                                        markDone?.Invoke(t);
                                         plan?.MarkDone(t.path);
                                         done.Add(t.path);
                                     }
@@ -2104,8 +2105,8 @@ namespace QUANOVIO.ParameterFill.Handlers
                                 else
                                 {
                                     OnLinkProgress?.Invoke(QUANOVIO.Shared.Lang.T($"Opening {t.displayName} ({t.Count} items)", $"연결 문서 {t.displayName} 여는 중 ({t.Count}개 항목)"));
-                                    Autodesk.Revit.DB.Document ld0 = null;
-                                    QUANOVIO.Shared.CentralLocal ld = null;
+                                    Autodesk.Revit.DB.Document linkDoc = null;
+                                    QUANOVIO.Shared.CentralLocal localCopy = null;
                                     try
                                     {
                                         // Link types pointing at this file are unloaded first.
@@ -2113,18 +2114,18 @@ namespace QUANOVIO.ParameterFill.Handlers
                                         // of this try, and the finally block loads them again.
                                         if (!linksStayLoaded)
                                         {
-                                            global::App.Failures.SelectionHelper.ClearSelection(K);
-                                            foreach (var lt2 in t.linkTypes)
-                                                try { lt2.Unload(null); } catch { }
+                                            global::App.Failures.SelectionHelper.ClearSelection(app);
+                                            foreach (var linkType in t.linkTypes)
+                                                try { linkType.Unload(null); } catch { }
                                         }
                                         Autodesk.Revit.DB.ModelPathUtils.ConvertUserVisiblePathToModelPath(t.path);
-                                        var oo = new Autodesk.Revit.DB.OpenOptions();
+                                        var options = new Autodesk.Revit.DB.OpenOptions();
                                         // All worksets are opened, so elements on any workset can
                                         // be found and written.
-                                        oo.SetOpenWorksetsConfiguration(new Autodesk.Revit.DB.WorksetConfiguration(Autodesk.Revit.DB.WorksetConfigurationOption.OpenAllWorksets));
-                                        ld = QUANOVIO.Shared.CentralLocal.Open(K.Application, t.path, oo, LinkSyncMode, true);
-                                        ld0 = ld.Doc;
-                                        if (ld0 == null)
+                                        options.SetOpenWorksetsConfiguration(new Autodesk.Revit.DB.WorksetConfiguration(Autodesk.Revit.DB.WorksetConfigurationOption.OpenAllWorksets));
+                                        localCopy = QUANOVIO.Shared.CentralLocal.Open(app.Application, t.path, options, LinkSyncMode, true);
+                                        linkDoc = localCopy.Doc;
+                                        if (linkDoc == null)
                                         {
                                             this.QueueReload(t);
                                             linkFilesFailed++;
@@ -2137,34 +2138,34 @@ namespace QUANOVIO.ParameterFill.Handlers
                                         // only adds a skip note, and writing still goes on.
                                         foreach (var lnk in t.plans.Select(x => x.copyLink).Where(c => c != null && c.IsTarget(t.path)).Distinct())
                                         {
-                                            var scope = GetSharedScope(K, m, lnk);
+                                            var scope = GetSharedScope(app, host, lnk);
                                             if (scope?.File == null)
                                             {
                                                 linkSkips.Add(t.displayName + ": " + scope?.Error);
                                             }
                                             else
                                             {
-                                                S(QUANOVIO.Shared.Lang.T(t.displayName + ": adding shared parameters", t.displayName + ": 공유 파라미터 추가 중"));
-                                                var result = QUANOVIO.CopyParameter.Services.CopyParamService.ApplyTo(ld0, scope.File, lnk.Plans, lnk.Mode);
+                                                report(QUANOVIO.Shared.Lang.T(t.displayName + ": adding shared parameters", t.displayName + ": 공유 파라미터 추가 중"));
+                                                var result = QUANOVIO.CopyParameter.Services.CopyParamService.ApplyTo(linkDoc, scope.File, lnk.Plans, lnk.Mode);
                                                 if (result.Failed > 0)
                                                     linkSkips.Add(QUANOVIO.Shared.Lang.T(t.displayName + ": " + string.Join(", ", result.Notes.Take(3).ToArray()), t.displayName + ": " + string.Join(", ", result.Notes.Take(3).ToArray())));
                                             }
                                         }
-                                        S(QUANOVIO.Shared.Lang.T($"{t.displayName}: {t.Count:N0} items", $"{t.displayName}: {t.Count:N0}개 항목 채우는 중"));
+                                        report(QUANOVIO.Shared.Lang.T($"{t.displayName}: {t.Count:N0} items", $"{t.displayName}: {t.Count:N0}개 항목 채우는 중"));
                                         var okIds = new System.Collections.Generic.HashSet<Autodesk.Revit.DB.ElementId>();
                                         var workedIds = new System.Collections.Generic.HashSet<Autodesk.Revit.DB.ElementId>();
                                         Autodesk.Revit.DB.IFailuresPreprocessor processor = UngroupGroups
                                             ? (Autodesk.Revit.DB.IFailuresPreprocessor)new GroupFailurePreprocessor(true)
                                             : new ErrorCapturePreprocessor();
-                                        Autodesk.Revit.DB.TransactionStatus st;
-                                        using (var transaction = new Autodesk.Revit.DB.Transaction(ld0, "Fill Parameter (Link)"))
+                                        Autodesk.Revit.DB.TransactionStatus status;
+                                        using (var transaction = new Autodesk.Revit.DB.Transaction(linkDoc, "Fill Parameter (Link)"))
                                         {
                                             var fho = transaction.GetFailureHandlingOptions();
                                             fho.SetFailuresPreprocessor(processor);
                                             fho.SetClearAfterRollback(true);
                                             transaction.SetFailureHandlingOptions(fho);
                                             try
-                                            { busyTracker.CheckOutElements(ld0, t.plans.SelectMany(x => x.valuesByElement.Keys).ToList()); }
+                                            { busyTracker.CheckOutElements(linkDoc, t.plans.SelectMany(x => x.valuesByElement.Keys).ToList()); }
                                             catch { }
                                             transaction.Start();
                                             foreach (var item in t.plans)
@@ -2172,7 +2173,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                                                 foreach (var kv in item.valuesByElement)
                                                 {
                                                     workedIds.Add(kv.Key);
-                                                    var e = ld0.GetElement(kv.Key);
+                                                    var e = linkDoc.GetElement(kv.Key);
                                                     if (e == null) continue;
                                                     var pr = FindParameter(e, item.parameter);
                                                     if (pr == null || pr.IsReadOnly) continue;
@@ -2181,18 +2182,18 @@ namespace QUANOVIO.ParameterFill.Handlers
                                                         okIds.Add(kv.Key);
                                                 }
                                             }
-                                            st = transaction.Commit();
+                                            status = transaction.Commit();
                                         }
                                         // A transaction that did not commit leaves the file
                                         // unsaved. The file is closed, its link types are queued
-                                        // for reload and it counts as failed. p and plan.MarkDone
-                                        // are not called, so the file stays pending for a later
-                                        // run.
-                                        if (st != Autodesk.Revit.DB.TransactionStatus.Committed)
+                                        // for reload and it counts as failed. markDone and
+                                        // plan.MarkDone are not called, so the file stays pending
+                                        // for a later run.
+                                        if (status != Autodesk.Revit.DB.TransactionStatus.Committed)
                                         {
-                                            string why = (processor as IFailureErrorSource)?.Error ?? st.ToString();
-                                            ld.Close();
-                                            ld0 = null;
+                                            string why = (processor as IFailureErrorSource)?.Error ?? status.ToString();
+                                            localCopy.Close();
+                                            linkDoc = null;
                                             this.QueueReload(t);
                                             linkFilesFailed++;
                                             linkSkips.Add(QUANOVIO.Shared.Lang.T(t.displayName + ":  " + why, t.displayName + ": 저장 중단 " + why));
@@ -2200,48 +2201,48 @@ namespace QUANOVIO.ParameterFill.Handlers
                                         }
                                         int tOk = okIds.Count;
                                         int tSkip = workedIds.Count - okIds.Count;
-                                        S(QUANOVIO.Shared.Lang.T(t.displayName + ": saving", t.displayName + ": 저장 중"));
+                                        report(QUANOVIO.Shared.Lang.T(t.displayName + ": saving", t.displayName + ": 저장 중"));
                                         try
                                         {
-                                            // Called before SaveBack while ld0 is still open. If
-                                            // either call throws, the file is closed, counted as
+                                            // Called before SaveBack while linkDoc is still open.
+                                            // If either call throws, the file is closed, counted as
                                             // failed and nothing is marked done.
-                                            runDialog?.Undo.A(ld0, t.path, t.displayName);
-                                            ld.SaveBack("Fill Parameter: feed back to source");
+                                            runDialog?.Undo.A(linkDoc, t.path, t.displayName);
+                                            localCopy.SaveBack("Fill Parameter: feed back to source");
                                         }
                                         catch (System.Exception ex2)
                                         {
-                                            ld.Close();
-                                            ld0 = null;
+                                            localCopy.Close();
+                                            linkDoc = null;
                                             this.QueueReload(t);
                                             linkFilesFailed++;
                                             linkSkips.Add(QUANOVIO.Shared.Lang.T(t.displayName + ": save failed - " + ex2.Message, t.displayName + ": 저장 실패 - " + ex2.Message));
                                             continue;
                                         }
-                                        ld.Close();
-                                        ld0 = null;
+                                        localCopy.Close();
+                                        linkDoc = null;
                                         this.QueueReload(t);
                                         // Counts grow only after a successful save, so values in a
                                         // file that failed to save are never reported as filled.
-                                        q += tOk;
-                                        r += tSkip;
+                                        ok += tOk;
+                                        skip += tSkip;
                                         linkFilesDone++;
                                         linkValuesSet += tOk;
-                                        // p marks the resume ledger and plan.MarkDone marks the
-                                        // split plan, both only after the save. A stop before this
-                                        // point leaves the file pending.
-                                        p?.Invoke(t);
+                                        // markDone marks the resume ledger and plan.MarkDone marks
+                                        // the split plan, both only after the save. A stop before
+                                        // this point leaves the file pending.
+                                        markDone?.Invoke(t);
                                         plan?.MarkDone(t.path);
                                         done.Add(t.path);
                                         OnLinkProgress?.Invoke(QUANOVIO.Shared.Lang.T($"✔ {t.displayName}: {tOk} ", $"✔ {t.displayName}: {tOk}개 채움"));
                                     }
                                     catch (System.Exception ex)
                                     {
-                                        // ld owns ld0 when it is set. If only ld0 exists, it is
-                                        // closed without saving.
-                                        if (ld != null) ld.Close();
-                                        else if (ld0 != null)
-                                            try { ld0.Close(false); } catch { }
+                                        // localCopy owns linkDoc when it is set. If only linkDoc
+                                        // exists, it is closed without saving.
+                                        if (localCopy != null) localCopy.Close();
+                                        else if (linkDoc != null)
+                                            try { linkDoc.Close(false); } catch { }
                                         this.QueueReload(t);
                                         // A SkippedException gets exactly one more try. The file
                                         // is appended to the end of the list and k is stepped back
@@ -2268,7 +2269,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                             k = 0;
                             // The counter restarts for each batch, and total counts only files
                             // still in the plan. The host step is not counted again.
-                            total = n.Count(eligible);
+                            total = files.Count(eligible);
                             showFiles();
                         }
                         if (next == QUANOVIO.Shared.SplitNext.Later)
@@ -2276,10 +2277,10 @@ namespace QUANOVIO.ParameterFill.Handlers
                     }
                     finally
                     {
-                        // After a cancel, undoMessage comes from runDialog.Undo.A. The host m is
+                        // After a cancel, undoMessage comes from runDialog.Undo.A. The host is
                         // passed only while it is still open, that is, when no host swap began.
                         if (runDialog != null && runDialog.IsCancelled)
-                            undoMessage = runDialog.Undo.A(hostSwap != null ? null : m);
+                            undoMessage = runDialog.Undo.A(hostSwap != null ? null : host);
                         // Reloading sits in finally, so link types unloaded for a failed or
                         // cancelled file are loaded back as well.
                         int qi = 0, qt = pendingReloads.Count;
@@ -2294,7 +2295,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                         QUANOVIO.Shared.SplitRun.EndActive();
                         // HostSwap.End takes hostSwap by ref and is called even when no swap
                         // began.
-                        var swapMsg = QUANOVIO.Shared.HostSwap.End(K, ref hostSwap);
+                        var swapMsg = QUANOVIO.Shared.HostSwap.End(app, ref hostSwap);
                         if (swapMsg != null)
                             linkSkips.Add(swapMsg);
                         linksStayLoaded = false;
@@ -2307,9 +2308,9 @@ namespace QUANOVIO.ParameterFill.Handlers
             }
             return done;
         }
-        private void FlushQueuedWork(Autodesk.Revit.UI.UIApplication K)
+        private void FlushQueuedWork(Autodesk.Revit.UI.UIApplication app)
         {
-            var doc = K.ActiveUIDocument.Document;
+            var doc = app.ActiveUIDocument.Document;
             var host = QUANOVIO.Shared.DocKey.For(doc);
             // The selection is consumed, so the next flush starts from every stored work again.
             // null selects all work stored for this host.
@@ -2318,7 +2319,7 @@ namespace QUANOVIO.ParameterFill.Handlers
             var jobs = LinkQueueStore.For(host).Where(w => sel == null || sel.Contains(w)).ToList();
             if (jobs.Count == 0) { OnFlushComplete?.Invoke(QUANOVIO.Shared.Lang.T("실행할 껍데기 파라미터 대기열이 없습니다.", "실행할 대기열 작업이 없습니다.")); return; }
             var targets = new System.Collections.Generic.Dictionary<string, LinkFileWork>(System.StringComparer.OrdinalIgnoreCase);
-            LinkFileWork cur = null;
+            LinkFileWork hostWork = null;
             foreach (var w in jobs)
                 foreach (var f in w.Files)
                 {
@@ -2326,33 +2327,33 @@ namespace QUANOVIO.ParameterFill.Handlers
                     // before the link files. They carry no copyLink.
                     if (f.Path == "")
                     {
-                        if (cur == null) cur = new LinkFileWork { path = f.Path, displayName = f.Name };
-                        cur.plans.Add(new ParamWriteItem { parameter = w.Param, existingMode = w.Mode, valuesByElement = f.Values });
+                        if (hostWork == null) hostWork = new LinkFileWork { path = f.Path, displayName = f.Name };
+                        hostWork.plans.Add(new ParamWriteItem { parameter = w.Param, existingMode = w.Mode, valuesByElement = f.Values });
                     }
                     else
                     {
-                        LinkFileWork tm;
+                        LinkFileWork fileWork;
                         // The same path from several jobs collects into one file with several
                         // plans, written in one open and save.
-                        if (!targets.TryGetValue(f.Path, out tm))
-                            targets[f.Path] = tm = new LinkFileWork { path = f.Path, displayName = f.Name };
+                        if (!targets.TryGetValue(f.Path, out fileWork))
+                            targets[f.Path] = fileWork = new LinkFileWork { path = f.Path, displayName = f.Name };
                         foreach (var id in f.TypeIds)
                         {
                             // Link types are resolved in the current document. Ids that no longer
                             // resolve are dropped, so those types are neither unloaded nor
                             // reloaded.
                             var lt = doc.GetElement(id) as Autodesk.Revit.DB.RevitLinkType;
-                            if (lt != null && !tm.linkTypes.Any(t => t.Id == lt.Id))
-                                tm.linkTypes.Add(lt);
+                            if (lt != null && !fileWork.linkTypes.Any(t => t.Id == lt.Id))
+                                fileWork.linkTypes.Add(lt);
                         }
-                        tm.plans.Add(new ParamWriteItem { parameter = w.Param, existingMode = w.Mode, valuesByElement = f.Values, copyLink = w.CopyLink });
+                        fileWork.plans.Add(new ParamWriteItem { parameter = w.Param, existingMode = w.Mode, valuesByElement = f.Values, copyLink = w.CopyLink });
                     }
                 }
             linkFilesDone = 0; linkFilesFailed = 0; linkValuesSet = 0; linkFilesSkipped = 0; queuedFiles = 0; queuedElems = 0;
             linkSkips.Clear();
             linkApplied.Clear();
-            int fok = 0, fms = 0;
-            var done = ProcessLinkFiles(K, doc, targets.Values.ToList(), null, null, ref fok, ref fms, cur);
+            int filled = 0, skipped = 0;
+            var done = ProcessLinkFiles(app, doc, targets.Values.ToList(), null, null, ref filled, ref skipped, hostWork);
             LinkQueueStore.DropDone(host, done, jobs);
             try { OnQueueChanged?.Invoke(); }
             catch { }
@@ -2363,24 +2364,24 @@ namespace QUANOVIO.ParameterFill.Handlers
             if (fin > 0) msg.Append(QUANOVIO.Shared.Lang.T($" {fin}     Refresh .", $"아직 연결 문서가 {fin}개 남았습니다. '잠긴 연결 다시 읽기'를 다시 실행하세요."));
             OnFlushComplete?.Invoke(msg.ToString());
         }
-        private QUANOVIO.CopyParameter.Services.CopyParamService.SharedFileScope GetSharedScope(Autodesk.Revit.UI.UIApplication K, Autodesk.Revit.DB.Document m, QUANOVIO.CopyParameter.Models.CopyParamLinkResult n)
+        private QUANOVIO.CopyParameter.Services.CopyParamService.SharedFileScope GetSharedScope(Autodesk.Revit.UI.UIApplication app, Autodesk.Revit.DB.Document host, QUANOVIO.CopyParameter.Models.CopyParamLinkResult link)
         {
-            QUANOVIO.CopyParameter.Services.CopyParamService.SharedFileScope hit;
+            QUANOVIO.CopyParameter.Services.CopyParamService.SharedFileScope scope;
             // Cached per copy link result, including a null from a failed build, so a broken scope
             // is tried only once. DisposeSharedScopes clears the cache in the finally of
             // ProcessLinkFiles.
-            if (sharedScopes.TryGetValue(n, out hit))
-                return hit;
+            if (sharedScopes.TryGetValue(link, out scope))
+                return scope;
             try
             {
                 // CaptureGroups runs on the host before the scope is created.
-                QUANOVIO.CopyParameter.Services.CopyParamService.CaptureGroups(m, n.Plans);
-                hit = new QUANOVIO.CopyParameter.Services.CopyParamService.SharedFileScope(K.Application, m, n.Plans);
+                QUANOVIO.CopyParameter.Services.CopyParamService.CaptureGroups(host, link.Plans);
+                scope = new QUANOVIO.CopyParameter.Services.CopyParamService.SharedFileScope(app.Application, host, link.Plans);
             }
             catch
-            { hit = null; }
-            sharedScopes[n] = hit;
-            return hit;
+            { scope = null; }
+            sharedScopes[link] = scope;
+            return scope;
         }
         private static bool SamePath(string a, string b)
         {
@@ -2420,12 +2421,12 @@ namespace QUANOVIO.ParameterFill.Handlers
             }
             sharedScopes.Clear();
         }
-        private void QueueReload(LinkFileWork l)
+        private void QueueReload(LinkFileWork work)
         {
             // Nothing is queued while links stay loaded, since nothing was unloaded. Types already
             // pending, matched by Id, are not added twice.
-            if (l == null || this.linksStayLoaded) return;
-            foreach (var ltype in l.linkTypes)
+            if (work == null || this.linksStayLoaded) return;
+            foreach (var ltype in work.linkTypes)
             {
                 if (ltype == null) continue;
                 if (!pendingReloads.Any(x => x.Id == ltype.Id))
@@ -2466,57 +2467,57 @@ namespace QUANOVIO.ParameterFill.Handlers
             }
             return sb.ToString().TrimEnd();
         }
-        private static string LinkDisplayName(Autodesk.Revit.DB.RevitLinkInstance l)
+        private static string LinkDisplayName(Autodesk.Revit.DB.RevitLinkInstance instance)
         {
             try
             {
-                var doc = l.GetLinkDocument();
+                var doc = instance.GetLinkDocument();
                 // The link document title without extension, else the instance name, else a fixed
                 // fallback.
-                return doc != null ? System.IO.Path.GetFileNameWithoutExtension(doc.Title) : l.Name ?? "연결 모델";
+                return doc != null ? System.IO.Path.GetFileNameWithoutExtension(doc.Title) : instance.Name ?? "연결 모델";
             }
             catch
             {
                 return "연결 모델";
             }
         }
-        private static string LinkTypePath(Autodesk.Revit.DB.RevitLinkType l)
+        private static string LinkTypePath(Autodesk.Revit.DB.RevitLinkType linkType)
         {
             try
             {
-                var ext = l.GetExternalFileReference();
+                var ext = linkType.GetExternalFileReference();
                 // null for links without an external reference or with a blank path. Callers then
                 // fall back to another path or skip the file.
                 if (ext == null) return null;
-                var mp = ext.GetAbsolutePath();
-                if (mp == null) return null;
-                string p = Autodesk.Revit.DB.ModelPathUtils.ConvertModelPathToUserVisiblePath(mp);
-                return string.IsNullOrWhiteSpace(p) ? null : p;
+                var modelPath = ext.GetAbsolutePath();
+                if (modelPath == null) return null;
+                string path = Autodesk.Revit.DB.ModelPathUtils.ConvertModelPathToUserVisiblePath(modelPath);
+                return string.IsNullOrWhiteSpace(path) ? null : path;
             }
             catch { return null; }
         }
-        private static void ReloadLinkType(Autodesk.Revit.DB.RevitLinkType l)
+        private static void ReloadLinkType(Autodesk.Revit.DB.RevitLinkType linkType)
         {
-            if (l == null) return;
+            if (linkType == null) return;
             try
             {
-                l.Load();
+                linkType.Load();
             }
             catch { }
         }
-        private bool ConfirmOverwrite(Autodesk.Revit.DB.Document l)
+        private bool ConfirmOverwrite(Autodesk.Revit.DB.Document doc)
         {
-            // n counts writable targets that already hold a value, and t counts all writable
-            // targets, host and links together.
-            int n = 0, t = 0;
+            // filled counts writable targets that already hold a value, and writable counts all
+            // writable targets, host and links together.
+            int filled = 0, writable = 0;
             foreach (var eid in TargetParameter.ElementsWithParam)
             {
-                var e = l.GetElement(eid);
+                var e = doc.GetElement(eid);
                 if (e == null) continue;
                 var p = FindParameter(e, TargetParameter);
                 if (p == null || p.IsReadOnly) continue;
-                t++;
-                if (HasValueOrQueued(p)) n++;
+                writable++;
+                if (HasValueOrQueued(p)) filled++;
             }
             var linkDocs = new System.Collections.Generic.Dictionary<Autodesk.Revit.DB.ElementId, Autodesk.Revit.DB.Document>();
             foreach (var lr in TargetParameter.LinkedElements)
@@ -2525,7 +2526,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                 Autodesk.Revit.DB.Document ld;
                 if (!linkDocs.TryGetValue(lr.LinkInstanceId, out ld))
                 {
-                    var inst = l.GetElement(lr.LinkInstanceId) as Autodesk.Revit.DB.RevitLinkInstance;
+                    var inst = doc.GetElement(lr.LinkInstanceId) as Autodesk.Revit.DB.RevitLinkInstance;
                     ld = inst != null ? inst.GetLinkDocument() : null;
                     linkDocs[lr.LinkInstanceId] = ld;
                 }
@@ -2534,87 +2535,87 @@ namespace QUANOVIO.ParameterFill.Handlers
                 if (e == null) continue;
                 var p = FindParameter(e, TargetParameter);
                 if (p == null || p.IsReadOnly) continue;
-                t++;
+                writable++;
                 string queuedValue = null;
-                try { queuedValue = LinkQueueStore.Peek(QUANOVIO.Shared.DocKey.For(l), ld.PathName, lr.ElementId, TargetParameter); }
+                try { queuedValue = LinkQueueStore.Peek(QUANOVIO.Shared.DocKey.For(doc), ld.PathName, lr.ElementId, TargetParameter); }
                 catch { }
                 // For linked elements a queued value wins over the model value, and a blank queued
                 // value counts as empty.
-                if (queuedValue != null ? !string.IsNullOrWhiteSpace(queuedValue) : HasValue(p)) n++;
+                if (queuedValue != null ? !string.IsNullOrWhiteSpace(queuedValue) : HasValue(p)) filled++;
             }
             // With no filled target the run goes on without asking.
-            if (n == 0) return false;
-            OnNeedConfirm?.Invoke(n, t);
+            if (filled == 0) return false;
+            OnNeedConfirm?.Invoke(filled, writable);
             return true;
         }
-        private static bool HasSameValue(Autodesk.Revit.DB.Parameter l, string m)
+        private static bool HasSameValue(Autodesk.Revit.DB.Parameter parameter, string value)
         {
             try
             {
                 // Only string and integer parameters are compared. Double and element id
                 // parameters always count as different and are written again. A null string equals
                 // "".
-                if (l == null || !l.HasValue) return false;
-                if (l.StorageType == Autodesk.Revit.DB.StorageType.String)
-                    return string.Equals(l.AsString() ?? "", m ?? "", System.StringComparison.Ordinal);
-                if (l.StorageType == Autodesk.Revit.DB.StorageType.Integer)
+                if (parameter == null || !parameter.HasValue) return false;
+                if (parameter.StorageType == Autodesk.Revit.DB.StorageType.String)
+                    return string.Equals(parameter.AsString() ?? "", value ?? "", System.StringComparison.Ordinal);
+                if (parameter.StorageType == Autodesk.Revit.DB.StorageType.Integer)
                 {
-                    int val;
-                    return int.TryParse(m, out val) && (val == l.AsInteger());
+                    int number;
+                    return int.TryParse(value, out number) && (number == parameter.AsInteger());
                 }
             }
             catch { }
             return false;
         }
-        private bool HasValueOrQueued(Autodesk.Revit.DB.Parameter l)
+        private bool HasValueOrQueued(Autodesk.Revit.DB.Parameter parameter)
         {
             // Only in queue mode: a queued value, even a blank one, decides over the value in the
             // model.
             if (queuedValues != null)
             {
                 string queued = null;
-                try { queued = LinkQueueStore.Peek(hostKey, "", l.Element.Id, TargetParameter); }
+                try { queued = LinkQueueStore.Peek(hostKey, "", parameter.Element.Id, TargetParameter); }
                 catch { }
                 if (queued != null) return !string.IsNullOrWhiteSpace(queued);
             }
-            return HasValue(l);
+            return HasValue(parameter);
         }
-        private static bool HasValue(Autodesk.Revit.DB.Parameter l)
+        private static bool HasValue(Autodesk.Revit.DB.Parameter parameter)
         {
             try
             {
-                if (l == null || !l.HasValue) return false;
+                if (parameter == null || !parameter.HasValue) return false;
                 // Zero counts as empty for integers, so a Yes/No set to No or a count of 0 is
                 // overwritten under SkipFilled. Doubles within 1e-9 of zero also count as empty.
-                switch (l.StorageType)
+                switch (parameter.StorageType)
                 {
                     case Autodesk.Revit.DB.StorageType.String:
-                        return !string.IsNullOrWhiteSpace(l.AsString());
+                        return !string.IsNullOrWhiteSpace(parameter.AsString());
                     case Autodesk.Revit.DB.StorageType.Integer:
-                        return l.AsInteger() != 0;
+                        return parameter.AsInteger() != 0;
                     case Autodesk.Revit.DB.StorageType.Double:
-                        return System.Math.Abs(l.AsDouble()) > 1e-9;
+                        return System.Math.Abs(parameter.AsDouble()) > 1e-9;
                     case Autodesk.Revit.DB.StorageType.ElementId:
-                        var id = l.AsElementId();
+                        var id = parameter.AsElementId();
                         return id != null && id != Autodesk.Revit.DB.ElementId.InvalidElementId;
                 }
             }
             catch { }
             return false;
         }
-        private Autodesk.Revit.DB.Parameter FindParameter(Autodesk.Revit.DB.Element l, QUANOVIO.ParameterFill.Models.ParameterInfo m)
+        private Autodesk.Revit.DB.Parameter FindParameter(Autodesk.Revit.DB.Element element, QUANOVIO.ParameterFill.Models.ParameterInfo info)
         {
             // By name: same name and storage type, built-in parameters excluded, and a writable
             // match preferred over a read-only one. With no match, the lookup falls through to the
             // GUID, built-in and name lookups below.
-            if (m.MatchByName)
+            if (info.MatchByName)
             {
                 try
                 {
                     Autodesk.Revit.DB.Parameter firstReadOnly = null, firstWritable = null;
-                    foreach (Autodesk.Revit.DB.Parameter pm in l.GetParameters(m.Name))
+                    foreach (Autodesk.Revit.DB.Parameter pm in element.GetParameters(info.Name))
                     {
-                        if (pm == null || pm.StorageType != m.StorageType) continue;
+                        if (pm == null || pm.StorageType != info.StorageType) continue;
                         var imd = pm.Definition as Autodesk.Revit.DB.InternalDefinition;
                         if (imd != null && imd.BuiltInParameter != Autodesk.Revit.DB.BuiltInParameter.INVALID)
                             continue;
@@ -2628,22 +2629,22 @@ namespace QUANOVIO.ParameterFill.Handlers
                 catch { }
             }
             // A shared parameter without a GUID falls through to the built-in and name lookups.
-            if (m.IsShared)
+            if (info.IsShared)
             {
-                if (m.SharedParamGuid.HasValue)
-                    return l.get_Parameter(m.SharedParamGuid.Value);
+                if (info.SharedParamGuid.HasValue)
+                    return element.get_Parameter(info.SharedParamGuid.Value);
             }
-            if (m.BuiltInParam != Autodesk.Revit.DB.BuiltInParameter.INVALID)
-                return l.get_Parameter(m.BuiltInParam);
-            return l.LookupParameter(m.Name);
+            if (info.BuiltInParam != Autodesk.Revit.DB.BuiltInParameter.INVALID)
+                return element.get_Parameter(info.BuiltInParam);
+            return element.LookupParameter(info.Name);
         }
         /// <summary>
         /// 그룹 안의 요소라면 (허용된 경우) 그룹을 풀어 값을 쓸 수 있게 합니다. 쓸 수 있으면 true.
         /// </summary>
-        private bool EnsureOutsideGroup(Autodesk.Revit.DB.Parameter l)
+        private bool EnsureOutsideGroup(Autodesk.Revit.DB.Parameter parameter)
         {
             Autodesk.Revit.DB.Element elem = null;
-            try { elem = l.Element; }
+            try { elem = parameter.Element; }
             catch { }
             // Element types, and elements outside any group, can be written directly.
             if (elem == null || elem is Autodesk.Revit.DB.ElementType)
@@ -2651,7 +2652,7 @@ namespace QUANOVIO.ParameterFill.Handlers
             if (!IsInGroup(elem))
                 return true;
             // A parameter that varies across groups can be set on a member without ungrouping.
-            try { if (((l.Definition as Autodesk.Revit.DB.InternalDefinition)?.VariesAcrossGroups ?? false)) return true; }
+            try { if (((parameter.Definition as Autodesk.Revit.DB.InternalDefinition)?.VariesAcrossGroups ?? false)) return true; }
             catch { }
             // Without permission to ungroup, the write is refused and counted in groupSkipped.
             if (!UngroupGroups) { this.groupSkipped++; return false; }
@@ -2677,56 +2678,56 @@ namespace QUANOVIO.ParameterFill.Handlers
             if (e2 == null || IsInGroup(e2)) { this.groupSkipped++; return false; }
             return true;
         }
-        private static bool IsInGroup(Autodesk.Revit.DB.Element l)
+        private static bool IsInGroup(Autodesk.Revit.DB.Element element)
         {
-            try { return l.GroupId != null && l.GroupId != Autodesk.Revit.DB.ElementId.InvalidElementId; }
+            try { return element.GroupId != null && element.GroupId != Autodesk.Revit.DB.ElementId.InvalidElementId; }
             catch { return false; }
         }
-        private void CheckOutTargets(Autodesk.Revit.DB.Document l)
+        private void CheckOutTargets(Autodesk.Revit.DB.Document doc)
         {
             // In queue mode nothing is written to the host, so nothing is checked out.
             if (queuedValues != null || TargetParameter == null) return;
             try
-            { busyTracker.CheckOutElements(l, TargetParameter.ElementsWithParam); }
+            { busyTracker.CheckOutElements(doc, TargetParameter.ElementsWithParam); }
             catch { }
         }
-        private void AttachFailureHandling(Autodesk.Revit.DB.Transaction l)
+        private void AttachFailureHandling(Autodesk.Revit.DB.Transaction transaction)
         {
-            if (l == null) return;
+            if (transaction == null) return;
             // Without ungrouping, JoinFailures.Attach is used. With it, group failures are
             // resolved and other errors are not captured here, so they reach Revit's normal
             // handling through Continue.
             if (!UngroupGroups)
             {
-                QUANOVIO.Shared.JoinFailures.Attach(l);
+                QUANOVIO.Shared.JoinFailures.Attach(transaction);
                 return;
             }
             try
             {
-                var fho = l.GetFailureHandlingOptions();
+                var fho = transaction.GetFailureHandlingOptions();
                 fho.SetFailuresPreprocessor(new GroupFailurePreprocessor(false));
                 fho.SetClearAfterRollback(true);
-                l.SetFailureHandlingOptions(fho);
+                transaction.SetFailureHandlingOptions(fho);
             }
             catch { }
         }
-        private bool SetOrQueue(Autodesk.Revit.DB.Parameter l, string m)
+        private bool SetOrQueue(Autodesk.Revit.DB.Parameter parameter, string value)
         {
             // Queue mode records the value and reports success without touching the model. The
             // last value per element wins.
             if (queuedValues != null)
             {
-                try { queuedValues[l.Element.Id] = m; return true; }
+                try { queuedValues[parameter.Element.Id] = value; return true; }
                 catch { return false; }
             }
-            bool done = SetValue(l, m);
+            bool done = SetValue(parameter, value);
             // After a direct write, a queued value for the same host element is stale and is
             // forgotten. queueDirty makes ApplyToLinks raise OnQueueChanged once. This step is
             // skipped while flushing.
             if (done && trackChanges && !flushing)
                 try
                 {
-                    var id = l.Element.Id;
+                    var id = parameter.Element.Id;
                     if (LinkQueueStore.Peek(hostKey, "", id, TargetParameter) != null)
                     {
                         LinkQueueStore.Forget(hostKey, "", id, TargetParameter);
@@ -2736,92 +2737,92 @@ namespace QUANOVIO.ParameterFill.Handlers
                 catch { }
             return done;
         }
-        private bool SetValue(Autodesk.Revit.DB.Parameter l, string m)
+        private bool SetValue(Autodesk.Revit.DB.Parameter parameter, string value)
         {
             try
             {
                 // A true result from TryTrackElement refuses the write. Exceptions there are
                 // ignored, and the write goes on.
-                if (busyTracker.TryTrackElement(l.Element)) return false;
+                if (busyTracker.TryTrackElement(parameter.Element)) return false;
             }
             catch { }
             // Group handling comes before parameterHelper sees the parameter, so refused group
             // members are not recorded.
-            if (!EnsureOutsideGroup(l)) return false;
-            if (trackChanges) parameterHelper?.ApplyParameter(l);
+            if (!EnsureOutsideGroup(parameter)) return false;
+            if (trackChanges) parameterHelper?.ApplyParameter(parameter);
             try
             {
                 // An empty value clears the parameter: strings become "" and ids become invalid.
                 // Other types are cleared through a ClearValue method found by reflection, and
                 // only when IsUserModifiable is not false. Without that method the element is
                 // skipped.
-                if (string.IsNullOrEmpty(m))
+                if (string.IsNullOrEmpty(value))
                 {
-                    switch (l.StorageType)
+                    switch (parameter.StorageType)
                     {
                         case Autodesk.Revit.DB.StorageType.String:
-                            return l.Set("");
+                            return parameter.Set("");
                         case Autodesk.Revit.DB.StorageType.ElementId:
-                            return l.Set(Autodesk.Revit.DB.ElementId.InvalidElementId);
+                            return parameter.Set(Autodesk.Revit.DB.ElementId.InvalidElementId);
                         default:
                             try
                             {
-                                var mi = l.GetType().GetMethod("ClearValue", System.Type.EmptyTypes);
+                                var mi = parameter.GetType().GetMethod("ClearValue", System.Type.EmptyTypes);
                                 if (mi == null) return false;
-                                var pi = l.GetType().GetProperty("IsUserModifiable");
-                                if (pi != null && !(bool)pi.GetValue(l, null)) return false;
-                                mi.Invoke(l, null);
+                                var pi = parameter.GetType().GetProperty("IsUserModifiable");
+                                if (pi != null && !(bool)pi.GetValue(parameter, null)) return false;
+                                mi.Invoke(parameter, null);
                                 return true;
                             }
                             catch { return false; }
                     }
                 }
-                switch (l.StorageType)
+                switch (parameter.StorageType)
                 {
                     case Autodesk.Revit.DB.StorageType.String:
-                        return l.Set(m);
+                        return parameter.Set(value);
                     // Integer text must parse as a whole number, so "3.0" is refused.
                     case Autodesk.Revit.DB.StorageType.Integer:
-                        int n;
-                        if (int.TryParse(m, out n))
+                        int number;
+                        if (int.TryParse(value, out number))
                         {
-                            return l.Set(n);
+                            return parameter.Set(number);
                         }
                         return false;
                     case Autodesk.Revit.DB.StorageType.Double:
-                        return this.SetDouble(l, m);
+                        return this.SetDouble(parameter, value);
                     case Autodesk.Revit.DB.StorageType.ElementId:
-                        return this.SetElementId(l, m);
+                        return this.SetElementId(parameter, value);
                 }
             }
             catch { }
             return false;
         }
-        private bool SetDouble(Autodesk.Revit.DB.Parameter l, string m)
+        private bool SetDouble(Autodesk.Revit.DB.Parameter parameter, string value)
         {
-            double n;
+            double number;
             // Parsed with the invariant culture and NumberStyles.Any. "." is the decimal point and
             // commas are read as group separators, so "1,250" gives 1250.
-            if (!double.TryParse(m, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out n)) return false;
+            if (!double.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out number)) return false;
             try
             {
                 // The number is taken in the parameter's unit and converted to internal units:
                 // "1000" on a millimetre parameter is stored as 1000 / 304.8 ≈ 3.281 ft. With no
                 // unit, or if conversion fails, the raw number is stored.
-                var u = l.GetUnitTypeId();
+                var u = parameter.GetUnitTypeId();
                 if (u != null && !u.Empty())
-                    try { return l.Set(Autodesk.Revit.DB.UnitUtils.ConvertToInternalUnits(n, u)); }
-                    catch { return l.Set(n); }
-                return l.Set(n);
+                    try { return parameter.Set(Autodesk.Revit.DB.UnitUtils.ConvertToInternalUnits(number, u)); }
+                    catch { return parameter.Set(number); }
+                return parameter.Set(number);
             }
-            catch { try { return l.Set(n); } catch { return false; } }
+            catch { try { return parameter.Set(number); } catch { return false; } }
         }
-        private bool SetElementId(Autodesk.Revit.DB.Parameter l, string m)
+        private bool SetElementId(Autodesk.Revit.DB.Parameter parameter, string value)
         {
-            long n;
+            long number;
             // The text must be the numeric id value.
-            if (!long.TryParse(m, out n)) return false;
-            return l.Set(new Autodesk.Revit.DB.ElementId(n));
+            if (!long.TryParse(value, out number)) return false;
+            return parameter.Set(new Autodesk.Revit.DB.ElementId(number));
         }
         public string GetName()
         {
