@@ -1099,37 +1099,37 @@ namespace QUANOVIO.ParameterFill.Handlers
         private System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Autodesk.Revit.DB.Element, Autodesk.Revit.DB.Transform>> ScopeRefs(Autodesk.Revit.DB.Document host)
         {
             // Covers architectural and structural columns.
-            var grs = new Autodesk.Revit.DB.ElementMulticategoryFilter(new System.Collections.Generic.List<Autodesk.Revit.DB.BuiltInCategory>
+            var columnFilter = new Autodesk.Revit.DB.ElementMulticategoryFilter(new System.Collections.Generic.List<Autodesk.Revit.DB.BuiltInCategory>
             {
                 Autodesk.Revit.DB.BuiltInCategory.OST_Columns,
                 Autodesk.Revit.DB.BuiltInCategory.OST_StructuralColumns
             });
             var refs = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Autodesk.Revit.DB.Element, Autodesk.Revit.DB.Transform>>();
 
-            global::App.Failures.ViewVisibilityFilter vs = null;
-            Autodesk.Revit.DB.View rv = null;
+            global::App.Failures.ViewVisibilityFilter visibility = null;
+            Autodesk.Revit.DB.View view = null;
             // SameLevel limits references to what the active view shows and to the vertical range
             // of the selected targets. Without an active view, visibility is not filtered.
             if (RefColumnScope == ColumnRefScope.SameLevel)
             {
-                try { rv = host.ActiveView; if (rv != null) vs = new global::App.Failures.ViewVisibilityFilter(host, rv); }
-                catch { rv = null; vs = null; }
+                try { view = host.ActiveView; if (view != null) visibility = new global::App.Failures.ViewVisibilityFilter(host, view); }
+                catch { view = null; visibility = null; }
             }
             // Unbounded unless SameLevel. OverlapsZRange passes everything for these two values.
             double rfZlo = double.MinValue, rfZhi = double.MaxValue;
             if (RefColumnScope == ColumnRefScope.SameLevel)
                 ReferenceZRange(host, out rfZlo, out rfZhi);
 
-            foreach (var element in (vs != null && rv != null
-                    ? new Autodesk.Revit.DB.FilteredElementCollector(host, rv.Id)
+            foreach (var element in (visibility != null && view != null
+                    ? new Autodesk.Revit.DB.FilteredElementCollector(host, view.Id)
                     : new Autodesk.Revit.DB.FilteredElementCollector(host))
-                .WherePasses(grs)
+                .WherePasses(columnFilter)
                 .WhereElementIsNotElementType()
                 .ToElements())
             {
                 if (!IsPrimaryDesign(element))
                     continue;
-                if (vs != null && !vs.IsElementVisible(element))
+                if (visibility != null && !visibility.IsElementVisible(element))
                     continue;
                 if (!OverlapsZRange(element, null, rfZlo, rfZhi))
                     continue;
@@ -1143,31 +1143,31 @@ namespace QUANOVIO.ParameterFill.Handlers
                 {
                     var inst = host.GetElement(ld.HostInstanceId) as Autodesk.Revit.DB.RevitLinkInstance;
                     // Links hidden in the view are skipped while view filtering is on.
-                    if (vs != null && (inst == null || !vs.IsLinkVisible(inst)))
+                    if (visibility != null && (inst == null || !visibility.IsLinkVisible(inst)))
                         continue;
                     var linkDoc = ld.Document;
                     var xf = ld.Transform;
                     var linkCol = new Autodesk.Revit.DB.FilteredElementCollector(linkDoc)
-                        .WherePasses(grs)
+                        .WherePasses(columnFilter)
                         .WhereElementIsNotElementType();
-                    global::App.Failures.ViewVisibilityFilter.VisibilityFilter xr = null;
-                    if (vs != null)
+                    global::App.Failures.ViewVisibilityFilter.VisibilityFilter linkFilter = null;
+                    if (visibility != null)
                     {
-                        xr = vs.CreateVisibilityFilter(xf, linkDoc);
+                        linkFilter = visibility.CreateVisibilityFilter(xf, linkDoc);
                         // The visible outline prefilters by bounding box before the per-element
                         // visibility check.
-                        if (xr.Outline != null)
-                            linkCol = linkCol.WherePasses(new Autodesk.Revit.DB.BoundingBoxIntersectsFilter(xr.Outline));
+                        if (linkFilter.Outline != null)
+                            linkCol = linkCol.WherePasses(new Autodesk.Revit.DB.BoundingBoxIntersectsFilter(linkFilter.Outline));
                     }
                     foreach (var element in linkCol.ToElements())
                     {
                         if (!IsPrimaryDesign(element))
                             continue;
-                        if (xr != null)
+                        if (linkFilter != null)
                         {
                             Autodesk.Revit.DB.Category cat = null;
                             try { cat = element.Category; } catch { }
-                            if (!xr.IsVisible(element, cat)) continue;
+                            if (!linkFilter.IsVisible(element, cat)) continue;
                         }
                         if (!OverlapsZRange(element, xf, rfZlo, rfZhi))
                             continue;
@@ -1287,7 +1287,7 @@ namespace QUANOVIO.ParameterFill.Handlers
             }
             if (ExistingValueMode == ExistingMode.AskFirst && ConfirmOverwrite(document))
                 return;
-            int okc = 0, skipc = 0, missc = 0;
+            int filled = 0, skipped = 0, missed = 0;
             Autodesk.Revit.DB.Transaction transaction = null;
             try
             {
@@ -1298,27 +1298,27 @@ namespace QUANOVIO.ParameterFill.Handlers
                 foreach (var id in TargetParameter.ElementsWithParam)
                 {
                     var e = document.GetElement(id);
-                    if (e == null) { skipc++; continue; }
+                    if (e == null) { skipped++; continue; }
                     string label = null;
                     try { label = analyzer.Sample(e, null); }
                     catch { }
                     if (string.IsNullOrEmpty(label))
                     {
-                        missc++;
+                        missed++;
                         // LastWhy belongs to the last Sample call, so it must be read
                         // right after that call.
                         CountMassSkip(analyzer.LastWhy);
                         continue;
                     }
                     var p = FindParameter(e, TargetParameter);
-                    if (p == null || p.IsReadOnly) { skipc++; continue; }
-                    if (ExistingValueMode == ExistingMode.SkipFilled && HasValueOrQueued(p)) { skipc++; continue; }
-                    if (SetOrQueue(p, label)) okc++;
-                    else skipc++;
+                    if (p == null || p.IsReadOnly) { skipped++; continue; }
+                    if (ExistingValueMode == ExistingMode.SkipFilled && HasValueOrQueued(p)) { skipped++; continue; }
+                    if (SetOrQueue(p, label)) filled++;
+                    else skipped++;
                 }
                 if (transaction.Commit() != Autodesk.Revit.DB.TransactionStatus.Committed)
                 {
-                    okc = 0;
+                    filled = 0;
                     throw new System.InvalidOperationException(global::App.Failures.WorksharingInfo.BuildBusyMessage(busyTracker));
                 }
             }
@@ -1326,7 +1326,7 @@ namespace QUANOVIO.ParameterFill.Handlers
             {
                 if (transaction != null && transaction.HasStarted() && !transaction.HasEnded())
                     TxCheck.RollBackIfOpen(transaction);
-                OnGridComplete?.Invoke(okc, skipc, missc, ex.Message);
+                OnGridComplete?.Invoke(filled, skipped, missed, ex.Message);
                 return;
             }
             finally
@@ -1334,13 +1334,13 @@ namespace QUANOVIO.ParameterFill.Handlers
                 if (transaction != null)
                     transaction.Dispose();
             }
-            int cOk = 0, cSk = 0, cMs = 0;
-            string cErr = null;
+            int linkFilled = 0, linkSkipped = 0, linkMissed = 0;
+            string linkError = null;
             // Link errors are caught here so host results are still reported. The error is
             // appended to MassSkipNote.
             try
             {
-                cMs = ApplyToLinks(app, document, (c, m) =>
+                linkMissed = ApplyToLinks(app, document, (c, m) =>
                 {
                     string label = null;
                     try { label = analyzer.Sample(c, m); }
@@ -1348,17 +1348,17 @@ namespace QUANOVIO.ParameterFill.Handlers
                     if (string.IsNullOrEmpty(label))
                         CountMassSkip(analyzer.LastWhy);
                     return label;
-                }, out cOk, out cSk);
+                }, out linkFilled, out linkSkipped);
             }
-            catch (System.Exception ex2) { cErr = ex2.Message; }
+            catch (System.Exception ex2) { linkError = ex2.Message; }
             try { PublishLinkSummary(); }
             catch { }
             BuildMassSkipNote();
-            if (cErr != null) MassSkipNote += QUANOVIO.Shared.Lang.T(" /    : " + cErr, " / 연결 문서 일괄 처리 중단: " + cErr);
+            if (linkError != null) MassSkipNote += QUANOVIO.Shared.Lang.T(" /    : " + linkError, " / 연결 문서 일괄 처리 중단: " + linkError);
             // NoGeometry skips are reported through the note, not the miss count, hence the
             // subtraction. 5 host misses, 2 link misses and 3 NoGeometry give 4; Max keeps the
             // result from going below zero.
-            OnGridComplete?.Invoke(okc + cOk, skipc + cSk, System.Math.Max(0, missc + cMs - massNoGeometry), null);
+            OnGridComplete?.Invoke(filled + linkFilled, skipped + linkSkipped, System.Math.Max(0, missed + linkMissed - massNoGeometry), null);
         }
         private void RunGrid(Autodesk.Revit.UI.UIApplication app)
         {
@@ -1557,10 +1557,10 @@ namespace QUANOVIO.ParameterFill.Handlers
                 var inst = host.GetElement(kv.Key) as Autodesk.Revit.DB.RevitLinkInstance;
                 if (inst == null) { linkFilesFailed++; linkSkips.Add(QUANOVIO.Shared.Lang.T("   ", "연결 단위로 수정 실패")); continue; }
                 var ltype = host.GetElement(inst.GetTypeId()) as Autodesk.Revit.DB.RevitLinkType;
-                string ln = LinkDisplayName(inst);
+                string linkName = LinkDisplayName(inst);
                 var ld = inst.GetLinkDocument();
-                if (ld == null) { linkFilesFailed++; linkSkips.Add(QUANOVIO.Shared.Lang.T(ln + ": 연결 문서를 열 수 없음", ln + ": 연결 문서를 열 수 없음")); continue; }
-                if (ltype == null) { linkFilesFailed++; linkSkips.Add(QUANOVIO.Shared.Lang.T(ln + ": 연결 유형을 찾지 못함", ln + ": 연결 유형을 찾지 못함")); continue; }
+                if (ld == null) { linkFilesFailed++; linkSkips.Add(QUANOVIO.Shared.Lang.T(linkName + ": 연결 문서를 열 수 없음", linkName + ": 연결 문서를 열 수 없음")); continue; }
+                if (ltype == null) { linkFilesFailed++; linkSkips.Add(QUANOVIO.Shared.Lang.T(linkName + ": 연결 유형을 찾지 못함", linkName + ": 연결 유형을 찾지 못함")); continue; }
                 string ltypeFile = LinkTypePath(ltype);
                 Autodesk.Revit.DB.Transform tf = null;
                 try
@@ -1568,15 +1568,15 @@ namespace QUANOVIO.ParameterFill.Handlers
                     tf = inst.GetTotalTransform();
                 }
                 catch { }
-                int fmis = 0;
+                int missingFiles = 0;
                 foreach (var eid in kv.Value)
                 {
                     string filePath;
                     if (!docById.TryGetValue(kv.Key?.ToString() + "|" + eid?.ToString(), out filePath)) filePath = null;
                     if (string.IsNullOrWhiteSpace(filePath)) filePath = ltypeFile;
-                    // An element whose file is not on disk is not counted as skipped. fmis turns
-                    // into one failure note for the link instance after the loop.
-                    if (string.IsNullOrWhiteSpace(filePath) || !System.IO.File.Exists(filePath)) { fmis++; continue; }
+                    // An element whose file is not on disk is not counted as skipped. missingFiles
+                    // turns into one failure note for the link instance after the loop.
+                    if (string.IsNullOrWhiteSpace(filePath) || !System.IO.File.Exists(filePath)) { missingFiles++; continue; }
                     // LinkOwnerFinder gives the document that owns the element, which may be a
                     // nested link. The top-level link document is the fallback.
                     var fDoc = lOwner.Find(kv.Key, eid) ?? ld;
@@ -1592,10 +1592,10 @@ namespace QUANOVIO.ParameterFill.Handlers
                     }
                     else
                         label = ValueToApply;
-                    var lEl = fDoc.GetElement(eid);
-                    if (lEl != null)
+                    var linkedElement = fDoc.GetElement(eid);
+                    if (linkedElement != null)
                     {
-                        var param = FindParameter(lEl, TargetParameter);
+                        var param = FindParameter(linkedElement, TargetParameter);
                         // When the element lacks the parameter but a copy plan will add it to this
                         // file, every check below is bypassed and the value is sent as is.
                         bool copyTarget = param == null && plan != null && link.IsTarget(filePath);
@@ -1623,8 +1623,8 @@ namespace QUANOVIO.ParameterFill.Handlers
                         }
                         try
                         {
-                            string lc = lEl.Category?.Name;
-                            if (!string.IsNullOrEmpty(lc)) owners.Add(lc);
+                            string categoryName = linkedElement.Category?.Name;
+                            if (!string.IsNullOrEmpty(categoryName)) owners.Add(categoryName);
                         }
                         catch { }
                     }
@@ -1636,7 +1636,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                         targetsByFile[filePath] = tgt = new LinkFileWork
                         {
                             path = filePath,
-                            displayName = string.Equals(filePath, ltypeFile, System.StringComparison.OrdinalIgnoreCase) ? ln : System.IO.Path.GetFileName(filePath)
+                            displayName = string.Equals(filePath, ltypeFile, System.StringComparison.OrdinalIgnoreCase) ? linkName : System.IO.Path.GetFileName(filePath)
                         };
                     // Every link type of the file is kept, so all of them can be unloaded before
                     // opening and loaded again afterwards.
@@ -1646,7 +1646,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                     // that file.
                     tgt.valuesByElement[eid] = label;
                 }
-                if (fmis > 0) { linkFilesFailed++; linkSkips.Add(QUANOVIO.Shared.Lang.T($"{ln}:   ({fmis} )   .", $"{ln}: 연결 문서 {fmis}개가 열리지 않아 보류.")); }
+                if (missingFiles > 0) { linkFilesFailed++; linkSkips.Add(QUANOVIO.Shared.Lang.T($"{linkName}:   ({missingFiles} )   .", $"{linkName}: 연결 문서 {missingFiles}개가 열리지 않아 보류.")); }
             }
             // Copy-link targets are added even without any values, so their shared parameters get
             // created. Files already collected above, and files whose loaded link already has the
@@ -1685,8 +1685,8 @@ namespace QUANOVIO.ParameterFill.Handlers
                             try
                             {
                                 var d = lOwner.Find(r.LinkInstanceId, r.ElementId) ?? (host.GetElement(r.LinkInstanceId) as Autodesk.Revit.DB.RevitLinkInstance)?.GetLinkDocument();
-                                string lc = d?.GetElement(r.ElementId)?.Category?.Name;
-                                if (!string.IsNullOrEmpty(lc)) owners.Add(lc);
+                                string categoryName = d?.GetElement(r.ElementId)?.Category?.Name;
+                                if (!string.IsNullOrEmpty(categoryName)) owners.Add(categoryName);
                             }
                             catch { }
                         }
@@ -1857,7 +1857,7 @@ namespace QUANOVIO.ParameterFill.Handlers
             // With UngroupGroups, the group preprocessor also captures the first error. Otherwise
             // ErrorCapturePreprocessor rolls back on any error it keeps.
             Autodesk.Revit.DB.IFailuresPreprocessor processor = UngroupGroups
-                ? (Autodesk.Revit.DB.IFailuresPreprocessor)new GroupFailurePreprocessor(true)
+                ? new GroupFailurePreprocessor(true)
                 : new ErrorCapturePreprocessor();
             Autodesk.Revit.DB.TransactionStatus st;
             try
@@ -2155,7 +2155,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                                         var okIds = new System.Collections.Generic.HashSet<Autodesk.Revit.DB.ElementId>();
                                         var workedIds = new System.Collections.Generic.HashSet<Autodesk.Revit.DB.ElementId>();
                                         Autodesk.Revit.DB.IFailuresPreprocessor processor = UngroupGroups
-                                            ? (Autodesk.Revit.DB.IFailuresPreprocessor)new GroupFailurePreprocessor(true)
+                                            ? new GroupFailurePreprocessor(true)
                                             : new ErrorCapturePreprocessor();
                                         Autodesk.Revit.DB.TransactionStatus status;
                                         using (var transaction = new Autodesk.Revit.DB.Transaction(linkDoc, "Fill Parameter (Link)"))
@@ -2303,7 +2303,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                 }
                 finally
                 {
-                    if (runDialog != null) ((System.IDisposable)runDialog).Dispose();
+                    if (runDialog != null) runDialog.Dispose();
                 }
             }
             return done;
