@@ -114,7 +114,7 @@ namespace QUANOVIO.Shared
             {
                 // TreeView is checked before the TreeViewItem skip, so typing inside nested nodes
                 // searches the whole tree.
-                if (cur is TreeView) return (TreeView)cur;
+                if (cur is TreeView tree) return tree;
                 if (cur is TreeViewItem) continue;
                 ItemsControl control = cur as ItemsControl;
                 if (control == null) continue;
@@ -372,8 +372,8 @@ namespace QUANOVIO.Shared
             CollectTreeItems(tree, list);
             if (list.Count == 0) return false;
 
-            int num = list.FindIndex((TreeViewItem t) => t.IsSelected);
-            int start = cycle ? num + 1 : (num < 0 ? 0 : num);
+            int selected = list.FindIndex((TreeViewItem t) => t.IsSelected);
+            int start = cycle ? selected + 1 : (selected < 0 ? 0 : selected);
             int index = FindTreeIndex(list, prefix, start, startsWith: true);
             if (index < 0)
             {
@@ -382,10 +382,10 @@ namespace QUANOVIO.Shared
 
             if (index < 0) return false;
 
-            TreeViewItem turn = list[index];
-            turn.IsSelected = true;
-            turn.BringIntoView();
-            turn.Focus();
+            TreeViewItem found = list[index];
+            found.IsSelected = true;
+            found.BringIntoView();
+            found.Focus();
             return true;
         }
 
@@ -394,14 +394,14 @@ namespace QUANOVIO.Shared
             int count = items.Count;
             for (int i = 0; i < count; i++)
             {
-                int num = ((start + i) % count + count) % count;
-                string text = GetItemText(items[num]);
+                int index = ((start + i) % count + count) % count;
+                string text = GetItemText(items[index]);
                 if (!string.IsNullOrEmpty(text))
                 {
-                    bool flag = (startsWith ? text.StartsWith(prefix, StringComparison.CurrentCultureIgnoreCase) : (text.IndexOf(prefix, StringComparison.CurrentCultureIgnoreCase) >= 0));
-                    if (flag)
+                    bool match = (startsWith ? text.StartsWith(prefix, StringComparison.CurrentCultureIgnoreCase) : (text.IndexOf(prefix, StringComparison.CurrentCultureIgnoreCase) >= 0));
+                    if (match)
                     {
-                        return num;
+                        return index;
                     }
                 }
             }
@@ -434,54 +434,54 @@ namespace QUANOVIO.Shared
             if (item is TreeViewItem t) return TrimLeadingSymbols((t.Header == null) ? null : t.Header.ToString());
             if (!string.IsNullOrEmpty(path))
             {
-                object obj = GetPathValue(item, path);
-                return (obj != null) ? TrimLeadingSymbols(System.Convert.ToString(obj)) : null;
+                object value = GetPathValue(item, path);
+                return (value != null) ? TrimLeadingSymbols(System.Convert.ToString(value)) : null;
             }
             Type type = item.GetType();
-            PropertyInfo value;
+            PropertyInfo property;
             lock (propertyCache)
             {
-                if (!propertyCache.TryGetValue(type, out value))
+                if (!propertyCache.TryGetValue(type, out property))
                 {
                     // For each type: the first preferred name that is a readable string property,
                     // otherwise the first readable public string property. A null result is cached
                     // too, so that type always falls back to ToString.
-                    value = (PreferredPropertyNames.Select((string name) => type.GetProperty(name, BindingFlags.Instance | BindingFlags.Public)).FirstOrDefault((PropertyInfo p) => p != null && p.PropertyType == typeof(string) && p.CanRead) ?? type.GetProperties(BindingFlags.Instance | BindingFlags.Public).FirstOrDefault((PropertyInfo p) => p.PropertyType == typeof(string) && p.CanRead));
-                    propertyCache[type] = value;
+                    property = (PreferredPropertyNames.Select((string name) => type.GetProperty(name, BindingFlags.Instance | BindingFlags.Public)).FirstOrDefault((PropertyInfo p) => p != null && p.PropertyType == typeof(string) && p.CanRead) ?? type.GetProperties(BindingFlags.Instance | BindingFlags.Public).FirstOrDefault((PropertyInfo p) => p.PropertyType == typeof(string) && p.CanRead));
+                    propertyCache[type] = property;
                 }
             }
 
-            if (value != null)
+            if (property != null)
             {
                 try
                 {
-                    return TrimLeadingSymbols(value.GetValue(item, null) as string);
+                    return TrimLeadingSymbols(property.GetValue(item, null) as string);
                 }
                 catch { }
             }
 
-            string text2 = item.ToString();
+            string shown = item.ToString();
             // A ToString that returns just the type name counts as no text.
-            if (text2 == type.FullName || text2 == type.Name) return null;
-            return TrimLeadingSymbols(text2);
+            if (shown == type.FullName || shown == type.Name) return null;
+            return TrimLeadingSymbols(shown);
         }
 
         private static object GetPathValue(object item, string path)
         {
             try
             {
-                object obj = item;
+                object current = item;
                 // Each dot walks one public instance property; a segment such as "Items[0]" finds
                 // no property and yields null.
-                foreach (string text in path.Split('.'))
+                foreach (string segment in path.Split('.'))
                 {
-                    if (obj == null) return null;
-                    PropertyInfo property = obj.GetType().GetProperty(text, BindingFlags.Instance | BindingFlags.Public);
+                    if (current == null) return null;
+                    PropertyInfo property = current.GetType().GetProperty(segment, BindingFlags.Instance | BindingFlags.Public);
                     if (property == null || !property.CanRead) return null;
-                    obj = property.GetValue(obj, null);
+                    current = property.GetValue(current, null);
                 }
 
-                return obj;
+                return current;
             }
             catch
             {
