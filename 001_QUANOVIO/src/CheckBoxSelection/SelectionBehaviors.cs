@@ -69,10 +69,10 @@ internal static class SelectionBehaviors
 
 	private static bool IsInOwnedControl(DependencyObject element)
 	{
-		DependencyObject dependencyObject = element;
-		while (dependencyObject != null)
+		DependencyObject current = element;
+		while (current != null)
 		{
-			if (dependencyObject is UserControl userControl)
+			if (current is UserControl userControl)
 			{
 				Type type = userControl.GetType();
 				if (type.Assembly == typeof(SelectionBehaviors).Assembly)
@@ -80,27 +80,27 @@ internal static class SelectionBehaviors
 					return !ExcludedTypeNames.Contains(type.FullName ?? Resources.Strings.p());
 				}
 			}
-			if (dependencyObject is Window)
+			if (current is Window)
 			{
 				break;
 			}
-			dependencyObject = VisualTreeHelper.GetParent(dependencyObject) ?? LogicalTreeHelper.GetParent(dependencyObject);
+			current = VisualTreeHelper.GetParent(current) ?? LogicalTreeHelper.GetParent(current);
 		}
 		Window window = Window.GetWindow(element);
 		if (window == null)
 		{
 			return false;
 		}
-		Type type2 = window.GetType();
+		Type windowType = window.GetType();
 		// A plain Window never counts as owned here, even though IsInOwnedWindow accepts one whose
 		// Owner comes from this assembly.
-		if (type2 == typeof(Window))
+		if (windowType == typeof(Window))
 		{
 			return false;
 		}
-		if (type2.Assembly == typeof(SelectionBehaviors).Assembly)
+		if (windowType.Assembly == typeof(SelectionBehaviors).Assembly)
 		{
-			return !ExcludedTypeNames.Contains(type2.FullName ?? Resources.Strings.p());
+			return !ExcludedTypeNames.Contains(windowType.FullName ?? Resources.Strings.p());
 		}
 		return false;
 	}
@@ -174,8 +174,8 @@ internal static class SelectionBehaviors
 			}
 			// Only the first five containers are inspected. Containers that are not realized come
 			// back null and are skipped.
-			int num = Math.Min(listBox.Items.Count, 5);
-			for (int i = 0; i < num; i++)
+			int sampleCount = Math.Min(listBox.Items.Count, 5);
+			for (int i = 0; i < sampleCount; i++)
 			{
 				if (listBox.ItemContainerGenerator.ContainerFromIndex(i) is DependencyObject container && FindBoundCheckBox(container) != null)
 				{
@@ -185,7 +185,7 @@ internal static class SelectionBehaviors
 			}
 			// False (keep waiting) only when no items exist. Items without a bound checkbox, or an
 			// exception, end the retry.
-			return num > 0;
+			return sampleCount > 0;
 		}
 		catch
 		{
@@ -198,14 +198,14 @@ internal static class SelectionBehaviors
 		int childrenCount = VisualTreeHelper.GetChildrenCount(parent);
 		for (int i = 0; i < childrenCount; i++)
 		{
-			DependencyObject dependencyObject = VisualTreeHelper.GetChild(parent, i);
+			DependencyObject child = VisualTreeHelper.GetChild(parent, i);
 			// Only a checkbox whose IsChecked has a binding counts, and the first one found
 			// depth-first is returned.
-			if (dependencyObject is CheckBox result && BindingOperations.GetBindingExpression(result, ToggleButton.IsCheckedProperty) != null)
+			if (child is CheckBox result && BindingOperations.GetBindingExpression(result, ToggleButton.IsCheckedProperty) != null)
 			{
 				return result;
 			}
-			CheckBox nested = FindBoundCheckBox(dependencyObject);
+			CheckBox nested = FindBoundCheckBox(child);
 			if (nested != null)
 			{
 				return nested;
@@ -247,11 +247,11 @@ internal static class SelectionBehaviors
 			CheckBox checkBox = target;
 			if (checkBox == null)
 			{
-				int num = 0;
-				while (num < Math.Min(itemsControl.Items.Count, 50) && checkBox == null)
+				int index = 0;
+				while (index < Math.Min(itemsControl.Items.Count, 50) && checkBox == null)
 				{
-					checkBox = ((itemsControl.ItemContainerGenerator.ContainerFromIndex(num) is DependencyObject container) ? FindBoundCheckBox(container) : null);
-					num++;
+					checkBox = ((itemsControl.ItemContainerGenerator.ContainerFromIndex(index) is DependencyObject container) ? FindBoundCheckBox(container) : null);
+					index++;
 				}
 			}
 			if (checkBox != null)
@@ -301,26 +301,26 @@ internal static class SelectionBehaviors
 			// Click fires after the toggle, so this is already the new state that the other rows
 			// receive.
 			bool isChecked = checkBox.IsChecked == true;
-			List<object> sequenza = null;
-			if ((Keyboard.Modifiers & ModifierKeys.Shift) != ModifierKeys.None && SelectionColumnInjector.AnchorItems.TryGetValue(itemsControl, out var precedente) && precedente[0] != null)
+			List<object> targets = null;
+			if ((Keyboard.Modifiers & ModifierKeys.Shift) != ModifierKeys.None && SelectionColumnInjector.AnchorItems.TryGetValue(itemsControl, out var anchorItems) && anchorItems[0] != null)
 			{
-				List<object> lista = itemsControl.Items.Cast<object>().ToList();
-				int indicePrecedente = lista.IndexOf(precedente[0]);
-				int indiceAttuale = lista.IndexOf(item);
-				if (indicePrecedente >= 0 && indiceAttuale >= 0)
+				List<object> allItems = itemsControl.Items.Cast<object>().ToList();
+				int anchorIndex = allItems.IndexOf(anchorItems[0]);
+				int clickedIndex = allItems.IndexOf(item);
+				if (anchorIndex >= 0 && clickedIndex >= 0)
 				{
 					// The range is inclusive at both ends. With the anchor at 7 and the click at
 					// 3, GetRange(3, 5) covers indices 3 to 7.
-					sequenza = lista.GetRange(Math.Min(indicePrecedente, indiceAttuale), Math.Abs(indicePrecedente - indiceAttuale) + 1);
+					targets = allItems.GetRange(Math.Min(anchorIndex, clickedIndex), Math.Abs(anchorIndex - clickedIndex) + 1);
 				}
 			}
 			else if (pendingItems != null)
 			{
-				sequenza = pendingItems;
+				targets = pendingItems;
 			}
-			if (sequenza != null)
+			if (targets != null)
 			{
-				foreach (object other in sequenza)
+				foreach (object other in targets)
 				{
 					// The clicked item is skipped because its own binding has already written the
 					// value.
@@ -339,7 +339,7 @@ internal static class SelectionBehaviors
 				SelectionColumnInjector.AnchorItems.Remove(itemsControl);
 				SelectionColumnInjector.AnchorItems.Add(itemsControl, new object[1] { item });
 			}
-			else if (!SelectionColumnInjector.AnchorItems.TryGetValue(itemsControl, out precedente))
+			else if (!SelectionColumnInjector.AnchorItems.TryGetValue(itemsControl, out anchorItems))
 			{
 				SelectionColumnInjector.AnchorItems.Add(itemsControl, new object[1] { item });
 			}
@@ -361,10 +361,10 @@ internal static class SelectionBehaviors
 				// change, and the armed action reverts it.
 				if (pendingDoubleClickAction != null && lastClickTarget != null && lastClickTarget.Target == frameworkElement && Environment.TickCount - lastClickTick < 1500)
 				{
-					Action action2 = pendingDoubleClickAction;
+					Action undo = pendingDoubleClickAction;
 					pendingDoubleClickAction = null;
 					lastClickTarget = null;
-					action2();
+					undo();
 				}
 			}
 			else
@@ -382,11 +382,11 @@ internal static class SelectionBehaviors
 				{
 					return;
 				}
-				for (DependencyObject dependencyObject = e.OriginalSource as DependencyObject; dependencyObject != null && dependencyObject != frameworkElement; dependencyObject = GetParent(dependencyObject))
+				for (DependencyObject current = e.OriginalSource as DependencyObject; current != null && current != frameworkElement; current = GetParent(current))
 				{
 					// Presses on buttons, text boxes, combo boxes, thumbs and scrollbars inside
 					// the row are left to those controls.
-					if (dependencyObject is ButtonBase || dependencyObject is TextBoxBase || dependencyObject is ComboBox || dependencyObject is Thumb || dependencyObject is System.Windows.Controls.Primitives.ScrollBar)
+					if (current is ButtonBase || current is TextBoxBase || current is ComboBox || current is Thumb || current is System.Windows.Controls.Primitives.ScrollBar)
 					{
 						return;
 					}
@@ -406,18 +406,18 @@ internal static class SelectionBehaviors
 				// control. Such rows never get Shift ranges and never move the anchor.
 				bool isInline = !IsInOwnedControl(frameworkElement);
 				object[] anchorItems;
-				List<object> elenco = new List<object> { item };
+				List<object> targets = new List<object> { item };
 				if (!isInline && useModifier && SelectionColumnInjector.AnchorItems.TryGetValue(itemsControl, out anchorItems) && anchorItems[0] != null)
 				{
-					List<object> list = itemsControl.Items.Cast<object>().ToList();
-					int num = list.IndexOf(anchorItems[0]);
-					int num2 = list.IndexOf(item);
-					if (num >= 0 && num2 >= 0)
+					List<object> allItems = itemsControl.Items.Cast<object>().ToList();
+					int anchorIndex = allItems.IndexOf(anchorItems[0]);
+					int clickedIndex = allItems.IndexOf(item);
+					if (anchorIndex >= 0 && clickedIndex >= 0)
 					{
-						elenco = list.GetRange(Math.Min(num, num2), Math.Abs(num - num2) + 1);
+						targets = allItems.GetRange(Math.Min(anchorIndex, clickedIndex), Math.Abs(anchorIndex - clickedIndex) + 1);
 					}
 				}
-				System.Action attivaelenco = delegate
+				System.Action updateAnchor = delegate
 				{
 					if (!useModifier)
 					{
@@ -435,27 +435,25 @@ internal static class SelectionBehaviors
 					// If every item in the range is already selected, the press deselects them;
 					// otherwise it selects them. For a Shift range, the anchor's selection state
 					// decides instead.
-					bool flag = elenco.All(selected.Contains);
-					bool select = !flag;
-					if (useModifier && elenco.Count > 1 && SelectionColumnInjector.AnchorItems.TryGetValue(itemsControl, out anchorItems) && anchorItems[0] != null)
+					bool allSelected = targets.All(selected.Contains);
+					bool select = !allSelected;
+					if (useModifier && targets.Count > 1 && SelectionColumnInjector.AnchorItems.TryGetValue(itemsControl, out anchorItems) && anchorItems[0] != null)
 					{
 						select = selected.Contains(anchorItems[0]);
 					}
-					foreach (object item2 in elenco)
+					foreach (object target in targets)
 					{
-						SelectionColumnInjector.SetItemSelected(itemsControl, item2, select);
+						SelectionColumnInjector.SetItemSelected(itemsControl, target, select);
 					}
-					// flag now holds the opposite of what was applied, which is the state the
-					// double-click undo restores.
-					flag = !select;
-					attivaelenco();
-					List<object> selectionCapture = elenco.ToList();
-					bool selectCapture = flag;
+					updateAnchor();
+					List<object> selectionCapture = targets.ToList();
+					// The double-click undo restores the opposite of what was applied.
+					bool selectCapture = !select;
 					ArmDoubleClick(frameworkElement, delegate
 					{
-						foreach (object item3 in selectionCapture)
+						foreach (object target in selectionCapture)
 						{
-							SelectionColumnInjector.SetItemSelected(itemsControl, item3, selectCapture);
+							SelectionColumnInjector.SetItemSelected(itemsControl, target, selectCapture);
 						}
 					});
 					frameworkElement?.Focus();
@@ -490,13 +488,13 @@ internal static class SelectionBehaviors
 					try
 					{
 						isForwardingMouseDown = true;
-						MouseButtonEventArgs mouseButtonEventArgs = new MouseButtonEventArgs(e.MouseDevice, e.Timestamp, MouseButton.Left)
+						MouseButtonEventArgs forwarded = new MouseButtonEventArgs(e.MouseDevice, e.Timestamp, MouseButton.Left)
 						{
 							RoutedEvent = UIElement.PreviewMouseLeftButtonDownEvent,
 							Source = checkBox
 						};
-						checkBox.RaiseEvent(mouseButtonEventArgs);
-						handled = mouseButtonEventArgs.Handled;
+						checkBox.RaiseEvent(forwarded);
+						handled = forwarded.Handled;
 					}
 					catch
 					{
@@ -515,12 +513,12 @@ internal static class SelectionBehaviors
 				{
 					return;
 				}
-				if (isInline || toggleOnly || elenco.Count == 1)
+				if (isInline || toggleOnly || targets.Count == 1)
 				{
 					ToggleCheckBox(checkBox);
 					if (!isInline)
 					{
-						attivaelenco();
+						updateAnchor();
 					}
 					ArmDoubleClick(frameworkElement, delegate
 					{
@@ -531,29 +529,28 @@ internal static class SelectionBehaviors
 				// If every item in the range is already true, all become false; otherwise all
 				// become true. A Shift range whose anchor is a different item copies the anchor's
 				// value instead. For example, an anchor at true sets the whole range to true.
-				bool flag2 = elenco.All((object x2) => GetBoolProperty(x2, boundPath));
-				bool value = !flag2;
+				bool allTrue = targets.All((object target) => GetBoolProperty(target, boundPath));
+				bool value = !allTrue;
 				if (useModifier && SelectionColumnInjector.AnchorItems.TryGetValue(itemsControl, out anchorItems) && anchorItems[0] != null && anchorItems[0] != item)
 				{
 					value = GetBoolProperty(anchorItems[0], boundPath);
 				}
-				foreach (object item5 in elenco)
+				foreach (object target in targets)
 				{
-					SetBoolProperty(item5, boundPath, value);
+					SetBoolProperty(target, boundPath, value);
 				}
-				flag2 = !value;
-				attivaelenco();
+				updateAnchor();
 				// Click is raised after the property writes so Click listeners see them.
 				// isRaisingClick keeps OnCheckBoxClick from propagating the values a second time.
 				RaiseCheckBoxClick(itemsControl, checkBox);
-				List<object> elencoCapture = elenco.ToList();
-				string propertyCapture = boundPath;
-				bool valueCapture = flag2;
+				List<object> targetsCapture = targets.ToList();
+				// The double-click undo restores the opposite of what was applied.
+				bool valueCapture = !value;
 				ArmDoubleClick(frameworkElement, delegate
 				{
-					foreach (object item4 in elencoCapture)
+					foreach (object target in targetsCapture)
 					{
-						SetBoolProperty(item4, propertyCapture, valueCapture);
+						SetBoolProperty(target, boundPath, valueCapture);
 					}
 				});
 			}
@@ -588,11 +585,11 @@ internal static class SelectionBehaviors
 			{
 				return;
 			}
-			for (DependencyObject dependencyObject = e.OriginalSource as DependencyObject; dependencyObject != null && dependencyObject != itemsControl; dependencyObject = GetParent(dependencyObject))
+			for (DependencyObject current = e.OriginalSource as DependencyObject; current != null && current != itemsControl; current = GetParent(current))
 			{
 				// Only presses on empty space clear the ticks. Presses on rows, group headers,
 				// scrollbars, column headers and input controls are ignored.
-				if (dependencyObject is ListBoxItem || dependencyObject is DataGridRow || dependencyObject is GroupItem || dependencyObject is System.Windows.Controls.Primitives.ScrollBar || dependencyObject is Thumb || dependencyObject is DataGridColumnHeader || dependencyObject is ButtonBase || dependencyObject is TextBoxBase || dependencyObject is ComboBox)
+				if (current is ListBoxItem || current is DataGridRow || current is GroupItem || current is System.Windows.Controls.Primitives.ScrollBar || current is Thumb || current is DataGridColumnHeader || current is ButtonBase || current is TextBoxBase || current is ComboBox)
 				{
 					return;
 				}
@@ -614,30 +611,29 @@ internal static class SelectionBehaviors
 				}
 				return;
 			}
-			string text = null;
+			string tickPath = null;
 			// The first usable bound path found among the first 20 realized containers is taken as
 			// the tick property.
-			for (int num = 0; num < Math.Min(itemsControl.Items.Count, 20) && text == null; num++)
+			for (int i = 0; i < Math.Min(itemsControl.Items.Count, 20) && tickPath == null; i++)
 			{
-				DependencyObject container = itemsControl.ItemContainerGenerator.ContainerFromIndex(num);
+				DependencyObject container = itemsControl.ItemContainerGenerator.ContainerFromIndex(i);
 				CheckBox checkBox = ((container != null) ? FindBoundCheckBox(container) : null);
 				string path = ((checkBox != null && BindingOperations.GetBindingExpression(checkBox, ToggleButton.IsCheckedProperty) is BindingExpression bindingExpression) ? bindingExpression.ParentBinding?.Path?.Path : null);
 				if (!string.IsNullOrEmpty(path) && !path.Contains(Resources.Strings.aiV()) && !path.Contains(Resources.Strings.r()))
 				{
-					text = path;
+					tickPath = path;
 				}
 			}
-			if (text == null)
+			if (tickPath == null)
 			{
 				return;
 			}
 			bool changed = false;
-			List<object> list = itemsControl.Items.Cast<object>().ToList();
-			foreach (object x in list)
+			foreach (object x in itemsControl.Items.Cast<object>().ToList())
 			{
-				if (GetBoolProperty(x, text))
+				if (GetBoolProperty(x, tickPath))
 				{
-					SetBoolProperty(x, text, value: false);
+					SetBoolProperty(x, tickPath, value: false);
 					changed = true;
 				}
 			}
@@ -658,7 +654,7 @@ internal static class SelectionBehaviors
 	{
 		PropertyInfo property = target?.GetType().GetProperty(propertyName, BindingFlags.Instance | BindingFlags.Public);
 		// A missing property, a non-bool value or a null bool? all read as false.
-		return (property?.GetValue(target, null) is bool flag) && flag;
+		return (property?.GetValue(target, null) is bool value) && value;
 	}
 
 	private static void SetBoolProperty(object target, string propertyName, bool value)
@@ -670,7 +666,7 @@ internal static class SelectionBehaviors
 		PropertyInfo property = target.GetType().GetProperty(propertyName, BindingFlags.Instance | BindingFlags.Public);
 		// Only writable public instance bool and bool? properties are set; anything else is
 		// silently ignored.
-		if (!(property == null) && property.CanWrite)
+		if (property != null && property.CanWrite)
 		{
 			if (property.PropertyType == typeof(bool))
 			{
@@ -687,9 +683,9 @@ internal static class SelectionBehaviors
 	{
 		owner = null;
 		item = null;
-		for (DependencyObject dependencyObject = element; dependencyObject != null; dependencyObject = GetParent(dependencyObject))
+		for (DependencyObject current = element; current != null; current = GetParent(current))
 		{
-			ItemsControl itemsControl = ItemsControl.ItemsControlFromItemContainer(dependencyObject);
+			ItemsControl itemsControl = ItemsControl.ItemsControlFromItemContainer(current);
 			// Cell presenters are passed over, so the owner found is the DataGrid or ListBox that
 			// holds the row.
 			if (itemsControl is DataGridCellsPresenter || itemsControl == null)
@@ -697,7 +693,7 @@ internal static class SelectionBehaviors
 				continue;
 			}
 			owner = itemsControl;
-			item = itemsControl.ItemContainerGenerator.ItemFromContainer(dependencyObject);
+			item = itemsControl.ItemContainerGenerator.ItemFromContainer(current);
 			if (item != null)
 			{
 				return item != DependencyProperty.UnsetValue;
