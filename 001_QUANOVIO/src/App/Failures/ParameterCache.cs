@@ -32,18 +32,17 @@ namespace App.Failures
                 return;
             // Entries are grouped by bare name, case-insensitively, so a bare key and a tagged raw
             // key with the same name share one list and are checked against the same parameter.
-            string text = ParamKey.Bare(key);
+            string bare = ParamKey.Bare(key);
             List<CacheEntry> list;
-            if (!entriesByName.TryGetValue(text, out list))
+            if (!entriesByName.TryGetValue(bare, out list))
             {
                 list = new List<CacheEntry>();
-                entriesByName[text] = list;
+                entriesByName[bare] = list;
             }
-            List<CacheEntry> value = list;
-            CacheEntry item = new CacheEntry();
-            item.Key = key;
-            item.Kind = ParamKey.KindOfKey(key);
-            value.Add(item);
+            CacheEntry entry = new CacheEntry();
+            entry.Key = key;
+            entry.Kind = ParamKey.KindOfKey(key);
+            list.Add(entry);
             Count++;
         }
 
@@ -54,38 +53,38 @@ namespace App.Failures
         {
             // Results are keyed by the registered key, ignoring case, so keys that differ only in
             // case share one slot.
-            System.Collections.Generic.Dictionary<string, DB.Parameter> dictionary = new System.Collections.Generic.Dictionary<string, DB.Parameter>(System.StringComparer.OrdinalIgnoreCase);
+            System.Collections.Generic.Dictionary<string, DB.Parameter> matches = new System.Collections.Generic.Dictionary<string, DB.Parameter>(System.StringComparer.OrdinalIgnoreCase);
             if (element == null || entriesByName.Count == 0)
-                return dictionary;
+                return matches;
             // An exception while enumerating ends the scan but keeps the matches found so far.
             try
             {
-                foreach (DB.Parameter item in element.Parameters)
+                foreach (DB.Parameter parameter in element.Parameters)
                 {
-                    string text = null;
+                    string name = null;
                     // A parameter whose definition cannot be read is skipped instead of ending the
                     // scan.
                     try
                     {
-                        text = item?.Definition?.Name;
+                        name = parameter?.Definition?.Name;
                     }
                     catch { }
-                    List<CacheEntry> value;
-                    if (!string.IsNullOrEmpty(text) && entriesByName.TryGetValue(text, out value))
+                    List<CacheEntry> entries;
+                    if (!string.IsNullOrEmpty(name) && entriesByName.TryGetValue(name, out entries))
                     {
-                        foreach (CacheEntry item2 in value)
+                        foreach (CacheEntry entry in entries)
                         {
                             // The first matching parameter wins, and a later parameter of the same
                             // name does not replace it. BuiltIn keys accept any parameter with
                             // that name without checking ParamKey.Matches.
-                            if (!dictionary.ContainsKey(item2.Key)
-                                && (item2.Kind == ParamKind.BuiltIn || ParamKey.Matches(item, item2.Key)))
+                            if (!matches.ContainsKey(entry.Key)
+                                && (entry.Kind == ParamKind.BuiltIn || ParamKey.Matches(parameter, entry.Key)))
                             {
-                                dictionary[item2.Key] = item;
+                                matches[entry.Key] = parameter;
                             }
                         }
                         // Stops early once the result holds as many keys as were registered.
-                        if (dictionary.Count >= Count)
+                        if (matches.Count >= Count)
                             break;
                     }
                 }
@@ -93,9 +92,9 @@ namespace App.Failures
             catch { }
             // The fallback runs only when it is enabled and some registered key is still
             // unmatched.
-            if (UseFallbackLookup && dictionary.Count < Count)
-                AddFallbackMatches(element, dictionary);
-            return dictionary;
+            if (UseFallbackLookup && matches.Count < Count)
+                AddFallbackMatches(element, matches);
+            return matches;
         }
 
         /// <summary>
@@ -106,41 +105,41 @@ namespace App.Failures
         {
             try
             {
-                var dictionary = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<DB.Parameter>>(System.StringComparer.OrdinalIgnoreCase);
-                foreach (DB.Parameter item in element.Parameters)
+                var userParametersByName = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<DB.Parameter>>(System.StringComparer.OrdinalIgnoreCase);
+                foreach (DB.Parameter parameter in element.Parameters)
                 {
-                    string text = null;
+                    string name = null;
                     try
                     {
-                        text = item?.Definition?.Name;
+                        name = parameter?.Definition?.Name;
                     }
                     catch { }
                     // Only user parameters are counted. Built-in parameters never take part in the
                     // fallback.
-                    if (!string.IsNullOrEmpty(text) && entriesByName.ContainsKey(text)
-                        && ParamKey.KindOf(item) == ParamKind.User)
+                    if (!string.IsNullOrEmpty(name) && entriesByName.ContainsKey(name)
+                        && ParamKey.KindOf(parameter) == ParamKind.User)
                     {
-                        System.Collections.Generic.List<DB.Parameter> value;
-                        if (!dictionary.TryGetValue(text, out value))
-                            dictionary[text] = value = new System.Collections.Generic.List<DB.Parameter>();
-                        value.Add(item);
+                        System.Collections.Generic.List<DB.Parameter> sameName;
+                        if (!userParametersByName.TryGetValue(name, out sameName))
+                            userParametersByName[name] = sameName = new System.Collections.Generic.List<DB.Parameter>();
+                        sameName.Add(parameter);
                     }
                 }
-                foreach (System.Collections.Generic.KeyValuePair<string, List<CacheEntry>> item2 in entriesByName)
+                foreach (System.Collections.Generic.KeyValuePair<string, List<CacheEntry>> registered in entriesByName)
                 {
-                    System.Collections.Generic.List<DB.Parameter> value2;
+                    System.Collections.Generic.List<DB.Parameter> candidates;
                     // Two or more user parameters with the same name are ambiguous, so that name
                     // fills nothing.
-                    if (dictionary.TryGetValue(item2.Key, out value2) && value2.Count == 1)
+                    if (userParametersByName.TryGetValue(registered.Key, out candidates) && candidates.Count == 1)
                     {
-                        foreach (CacheEntry item3 in item2.Value)
+                        foreach (CacheEntry entry in registered.Value)
                         {
                             // Keys that are already matched and keys without a TAG suffix are left
                             // untouched.
-                            if (!matches.ContainsKey(item3.Key)
-                                && ParamKey.TagOfKey(item3.Key) != null)
+                            if (!matches.ContainsKey(entry.Key)
+                                && ParamKey.TagOfKey(entry.Key) != null)
                             {
-                                matches[item3.Key] = value2[0];
+                                matches[entry.Key] = candidates[0];
                             }
                         }
                     }
