@@ -67,9 +67,9 @@ namespace App.Failures
                     parameter.Set(value);
                     return;
                 case DB.StorageType.Integer:
-                    if (TryParseInteger(parameter, value, out var num))
+                    if (TryParseInteger(parameter, value, out var integer))
                     {
-                        parameter.Set(num);
+                        parameter.Set(integer);
                         return;
                     }
                     throw new System.FormatException();
@@ -88,9 +88,9 @@ namespace App.Failures
                             // The raw number is taken as an internal-unit value. For example,
                             // "1,250.5" parses to 1250.5 because NumberStyles.Any allows group
                             // separators.
-                            if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var result))
+                            if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var number))
                             {
-                                parameter.Set(result);
+                                parameter.Set(number);
                             }
                             else
                             {
@@ -121,23 +121,23 @@ namespace App.Failures
         {
             try
             {
-                DB.Document document = this.TargetDocument;
+                DB.Document targetDocument = this.TargetDocument;
                 // Needs at least one source of units. Blank text is left for the later paths.
-                if ((document == null && this.TargetUnits == null) || string.IsNullOrWhiteSpace(value))
+                if ((targetDocument == null && this.TargetUnits == null) || string.IsNullOrWhiteSpace(value))
                 {
                     return false;
                 }
-                DB.Document document2 = parameter.Element?.Document;
+                DB.Document elementDocument = parameter.Element?.Document;
                 // Elements in the target document fall through to SetValueString. When
                 // TargetDocument is null but TargetUnits is set, any element that has a document
                 // qualifies.
-                if (document2 == null || (document != null && document2 == document))
+                if (elementDocument == null || (targetDocument != null && elementDocument == targetDocument))
                 {
                     return false;
                 }
-                // TargetUnits wins. If it is null, document is non-null because of the first
+                // TargetUnits wins. If it is null, targetDocument is non-null because of the first
                 // check.
-                DB.Units units = this.TargetUnits ?? document.GetUnits();
+                DB.Units units = this.TargetUnits ?? targetDocument.GetUnits();
                 DB.Definition definition = parameter.Definition;
                 if (definition == null)
                 {
@@ -180,9 +180,9 @@ namespace App.Failures
             }
             // Numeric text is used as a raw element id value and is not checked against the
             // document.
-            if (long.TryParse(value, out var result))
+            if (long.TryParse(value, out var idValue))
             {
-                return new DB.ElementId(result);
+                return new DB.ElementId(idValue);
             }
             return null;
         }
@@ -217,27 +217,27 @@ namespace App.Failures
                 DB.Document document = element.Document;
                 // Only type names are trimmed. Level lookup uses the untrimmed value with ordinal,
                 // case-sensitive comparison.
-                string text = value.Trim();
+                string wanted = value.Trim();
                 foreach (DB.ElementId validType in element.GetValidTypes())
                 {
-                    DB.Element element2 = document.GetElement(validType);
-                    if (element2 != null)
+                    DB.Element typeElement = document.GetElement(validType);
+                    if (typeElement != null)
                     {
-                        string text2 = null;
+                        string typeName = null;
                         try
                         {
-                            text2 = element2.Name;
+                            typeName = typeElement.Name;
                         }
                         catch { }
-                        if (!string.IsNullOrEmpty(text2) && string.Equals(text2, text, System.StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrEmpty(typeName) && string.Equals(typeName, wanted, System.StringComparison.OrdinalIgnoreCase))
                         {
                             return validType;
                         }
                         // The second accepted form is the family name, then the
                         // Resources.Strings.cM() separator, then the type name, compared ignoring
                         // case.
-                        if (element2 is DB.FamilySymbol familySymbol && familySymbol.Family != null
-                            && string.Equals(familySymbol.Family.Name + Resources.Strings.cM() + text2, text, System.StringComparison.OrdinalIgnoreCase))
+                        if (typeElement is DB.FamilySymbol familySymbol && familySymbol.Family != null
+                            && string.Equals(familySymbol.Family.Name + Resources.Strings.cM() + typeName, wanted, System.StringComparison.OrdinalIgnoreCase))
                         {
                             return validType;
                         }
@@ -265,15 +265,15 @@ namespace App.Failures
             if (!levelsByDocument.TryGetValue(document, out var levels))
             {
                 levels = new System.Collections.Generic.Dictionary<string, DB.ElementId>(System.StringComparer.Ordinal);
-                foreach (DB.Level item in new DB.FilteredElementCollector(document).OfClass(typeof(DB.Level)).Cast<DB.Level>())
+                foreach (DB.Level level in new DB.FilteredElementCollector(document).OfClass(typeof(DB.Level)).Cast<DB.Level>())
                 {
                     try
                     {
                         // When level names are duplicated, the first level collected keeps the
                         // name.
-                        if (!levels.ContainsKey(item.Name))
+                        if (!levels.ContainsKey(level.Name))
                         {
-                            levels[item.Name] = item.Id;
+                            levels[level.Name] = level.Id;
                         }
                     }
                     catch { }
@@ -300,13 +300,13 @@ namespace App.Failures
             if (IsYesNo(parameter))
             {
                 // The value is trimmed, and the sets compare ignoring case.
-                string item = (value ?? string.Empty).Trim();
-                if (trueWords.Contains(item))
+                string word = (value ?? string.Empty).Trim();
+                if (trueWords.Contains(word))
                 {
                     result = 1;
                     return true;
                 }
-                if (falseWords.Contains(item))
+                if (falseWords.Contains(word))
                 {
                     result = 0;
                     return true;
