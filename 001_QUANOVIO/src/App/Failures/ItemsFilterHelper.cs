@@ -24,11 +24,11 @@ namespace App.Failures
         /// </summary>
         private static readonly Dictionary<Type, PropertyInfo[]> PropertyCache = [];
 
-        public static string JoinStringProperties(object aa)
+        public static string JoinStringProperties(object item)
         {
-            if (aa == null)
+            if (item == null)
                 return Resources.Strings.p();
-            Type type = aa.GetType();
+            Type type = item.GetType();
             if (!PropertyCache.TryGetValue(type, out var props))
             {
                 // Only public, non-indexed instance properties of type string are kept. The order
@@ -39,32 +39,32 @@ namespace App.Failures
                 PropertyCache[type] = props;
             }
             if (props.Length == 0)
-                return aa.ToString() ?? Resources.Strings.p();
-            List<string> list = [];
+                return item.ToString() ?? Resources.Strings.p();
+            List<string> parts = [];
             foreach (PropertyInfo prop in props)
             {
                 // A getter that throws is skipped, so one bad property does not drop the rest of
                 // the item's text.
                 try
                 {
-                    if (prop!.GetValue(aa) is string text && !string.IsNullOrEmpty(text))
-                        list.Add(text);
+                    if (prop!.GetValue(item) is string text && !string.IsNullOrEmpty(text))
+                        parts.Add(text);
                 }
                 catch
                 {
                 }
             }
-            return string.Join(Resources.Strings.gI(), list);
+            return string.Join(Resources.Strings.gI(), parts);
         }
 
         /// <summary>
-        /// Returns a Grid holding a TextBox with a hint laid over it. ab maps an item to its
-        /// searchable text and defaults to JoinStringProperties. ac is the width; NaN leaves the
+        /// Returns a Grid holding a TextBox with a hint laid over it. itemText maps an item to its
+        /// searchable text and defaults to JoinStringProperties. width sets the width; NaN leaves the
         /// width to layout.
         /// </summary>
-        public static FrameworkElement CreateFilterBox(ItemsControl aa, Func<object, string> ab = null, double ac = double.NaN)
+        public static FrameworkElement CreateFilterBox(ItemsControl itemsControl, Func<object, string> itemText = null, double width = double.NaN)
         {
-            ab = ab ?? new Func<object, string>(JoinStringProperties);
+            itemText = itemText ?? new Func<object, string>(JoinStringProperties);
             TextBox textBox = new TextBox
             {
                 Height = 28.0,
@@ -90,16 +90,16 @@ namespace App.Failures
                 Source = textBox
             });
             Grid grid = new Grid();
-            if (!double.IsNaN(ac))
+            if (!double.IsNaN(width))
             {
-                grid.Width = ac;
+                grid.Width = width;
             }
             grid.Children.Add(textBox);
             grid.Children.Add(textBlock);
             void ApplyFilter()
             {
                 textBlock.Visibility = string.IsNullOrEmpty(textBox.Text) ? Visibility.Visible : Visibility.Collapsed;
-                IEnumerable itemsSource = aa.ItemsSource;
+                IEnumerable itemsSource = itemsControl.ItemsSource;
                 if (itemsSource == null)
                 {
                     return;
@@ -118,7 +118,7 @@ namespace App.Failures
                 {
                     return;
                 }
-                if (aa is DataGrid dataGrid)
+                if (itemsControl is DataGrid dataGrid)
                 {
                     try
                     {
@@ -133,10 +133,10 @@ namespace App.Failures
                 }
                 // Terms are separated by spaces and every term must occur, case-insensitively.
                 // "wall 30" matches "Basic Wall 300" but not "Wall A".
-                string[] text = (textBox.Text ?? Resources.Strings.p()).Split(new char[1] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] terms = (textBox.Text ?? Resources.Strings.p()).Split(new char[1] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
                 {
-                    if (text.Length == 0)
+                    if (terms.Length == 0)
                     {
                         // Clearing happens only when a filter is set, so an empty box does not
                         // keep refreshing the view.
@@ -151,11 +151,10 @@ namespace App.Failures
                         // text is null matches nothing.
                         defaultView.Filter = delegate (object o)
                         {
-                            string text2 = ab(o) ?? Resources.Strings.p();
-                            string[] array = text;
-                            foreach (string value in array)
+                            string searchable = itemText(o) ?? Resources.Strings.p();
+                            foreach (string term in terms)
                             {
-                                if (text2.IndexOf(value, StringComparison.OrdinalIgnoreCase) < 0)
+                                if (searchable.IndexOf(term, StringComparison.OrdinalIgnoreCase) < 0)
                                 {
                                     return false;
                                 }
@@ -187,7 +186,7 @@ namespace App.Failures
             {
                 if (!attached && dependencyPropertyDescriptor != null)
                 {
-                    dependencyPropertyDescriptor.AddValueChanged(aa, itemsSourceChanged);
+                    dependencyPropertyDescriptor.AddValueChanged(itemsControl, itemsSourceChanged);
                     attached = true;
                 }
             }
@@ -197,14 +196,14 @@ namespace App.Failures
                 if (!attached)
                 {
                     Attach();
-                    itemsSourceChanged(aa, EventArgs.Empty);
+                    itemsSourceChanged(itemsControl, EventArgs.Empty);
                 }
             };
             grid.Unloaded += delegate
             {
                 if (attached)
                 {
-                    dependencyPropertyDescriptor.RemoveValueChanged(aa, itemsSourceChanged);
+                    dependencyPropertyDescriptor.RemoveValueChanged(itemsControl, itemsSourceChanged);
                     attached = false;
                 }
             };
@@ -212,30 +211,30 @@ namespace App.Failures
         }
 
         /// <summary>
-        /// Puts ab into a two-row Grid with the filter box above it, in ab's old slot in its parent
-        /// Panel. When ab is null or not in a Panel, the box is returned unplaced and the caller
+        /// Puts target into a two-row Grid with the filter box above it, in target's old slot in its parent
+        /// Panel. When target is null or not in a Panel, the box is returned unplaced and the caller
         /// must add it.
         /// </summary>
-        public static FrameworkElement WrapWithFilterBox(ItemsControl aa, FrameworkElement ab, Func<object, string> ac = null)
+        public static FrameworkElement WrapWithFilterBox(ItemsControl itemsControl, FrameworkElement target, Func<object, string> itemText = null)
         {
-            FrameworkElement result = CreateFilterBox(aa, ac);
-            if (ab?.Parent is Panel panel)
+            FrameworkElement result = CreateFilterBox(itemsControl, itemText);
+            if (target?.Parent is Panel panel)
             {
                 // The index is taken before removal so the wrapper goes back into the same slot.
-                int num = panel.Children.IndexOf(ab);
+                int index = panel.Children.IndexOf(target);
                 Grid grid = new Grid
                 {
-                    Margin = ab.Margin,
-                    HorizontalAlignment = ab.HorizontalAlignment,
-                    VerticalAlignment = ab.VerticalAlignment
+                    Margin = target.Margin,
+                    HorizontalAlignment = target.HorizontalAlignment,
+                    VerticalAlignment = target.VerticalAlignment
                 };
-                // The attached layout values are copied so the wrapper takes ab's place in a
+                // The attached layout values are copied so the wrapper takes target's place in a
                 // parent Grid or DockPanel.
-                Grid.SetRow(grid, Grid.GetRow(ab));
-                Grid.SetColumn(grid, Grid.GetColumn(ab));
-                Grid.SetRowSpan(grid, Grid.GetRowSpan(ab));
-                Grid.SetColumnSpan(grid, Grid.GetColumnSpan(ab));
-                DockPanel.SetDock(grid, DockPanel.GetDock(ab));
+                Grid.SetRow(grid, Grid.GetRow(target));
+                Grid.SetColumn(grid, Grid.GetColumn(target));
+                Grid.SetRowSpan(grid, Grid.GetRowSpan(target));
+                Grid.SetColumnSpan(grid, Grid.GetColumnSpan(target));
+                DockPanel.SetDock(grid, DockPanel.GetDock(target));
                 grid.RowDefinitions.Add(new RowDefinition
                 {
                     Height = GridLength.Auto
@@ -244,39 +243,39 @@ namespace App.Failures
                 {
                     Height = new GridLength(1.0, GridUnitType.Star)
                 });
-                // ab must leave the panel before it joins the new grid, since an element can have
+                // target must leave the panel before it joins the new grid, since an element can have
                 // only one logical parent.
-                panel.Children.RemoveAt(num);
-                // ab's margin now lives on the wrapper, so it is cleared here to avoid applying it
+                panel.Children.RemoveAt(index);
+                // target's margin now lives on the wrapper, so it is cleared here to avoid applying it
                 // twice.
-                ab.Margin = new Thickness(0.0);
+                target.Margin = new Thickness(0.0);
                 result.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
                 Grid.SetRow(result, 0);
-                Grid.SetRow(ab, 1);
+                Grid.SetRow(target, 1);
                 grid.Children.Add(result);
-                grid.Children.Add(ab);
-                panel.Children.Insert(num, grid);
+                grid.Children.Add(target);
+                panel.Children.Insert(index, grid);
             }
             return result;
         }
 
         /// <summary>
         /// Walks up the logical tree and returns the first Border whose parent is a Panel. Returns
-        /// aa when there is none.
+        /// element when there is none.
         /// </summary>
-        public static FrameworkElement FindEnclosingBorder(FrameworkElement aa)
+        public static FrameworkElement FindEnclosingBorder(FrameworkElement element)
         {
-            DependencyObject dependencyObject = aa;
-            while (dependencyObject != null)
+            DependencyObject current = element;
+            while (current != null)
             {
-                DependencyObject parent = LogicalTreeHelper.GetParent(dependencyObject);
-                if (dependencyObject is Border result && parent is Panel)
+                DependencyObject parent = LogicalTreeHelper.GetParent(current);
+                if (current is Border result && parent is Panel)
                 {
                     return result;
                 }
-                dependencyObject = parent;
+                current = parent;
             }
-            return aa;
+            return element;
         }
     }
 }
