@@ -67,21 +67,21 @@ namespace CheckBoxSelection
         {
             // The curve is cloned so the snapshot stays usable after the original wall is changed
             // or deleted. It is null when the wall has no location curve.
-            locationCurve = ((Element)wall).Location is LocationCurve wallLocation ? wallLocation.Curve?.Clone() : null;
-            wallTypeId = ((Element)wall.WallType).Id;
-            levelId = ((Element)wall).LevelId;
-            height = ((Element)wall).get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble();
-            baseOffset = ((Element)wall).get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble();
+            locationCurve = wall.Location is LocationCurve wallLocation ? wallLocation.Curve?.Clone() : null;
+            wallTypeId = wall.WallType.Id;
+            levelId = wall.LevelId;
+            height = wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble();
+            baseOffset = wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble();
             flipped = wall.Flipped;
             // True only when the parameter exists and is above zero. A missing parameter compares
             // null > 0, which gives false.
-            structural = ((Element)wall).get_Parameter((BuiltInParameter)(-1001119))?.AsInteger() > 0;
+            structural = wall.get_Parameter((BuiltInParameter)(-1001119))?.AsInteger() > 0;
             // A missing level counts as elevation 0. Example: level elevation 10.0, base offset
             // 2.0 and height 8.0 give AbsoluteBottom 12.0 and AbsoluteTop 20.0.
-            double elevation = (doc.GetElement(((Element)wall).LevelId) as Level)?.Elevation ?? 0.0;
+            double elevation = (doc.GetElement(wall.LevelId) as Level)?.Elevation ?? 0.0;
             absoluteBottom = elevation + BaseOffset;
             absoluteTop = AbsoluteBottom + Height;
-            joinedElementIds = JoinGeometryUtils.GetJoinedElements(doc, (Element)wall).ToList();
+            joinedElementIds = JoinGeometryUtils.GetJoinedElements(doc, wall).ToList();
             end0JoinAllowed = WallUtils.IsWallJoinAllowedAtEnd(wall, 0);
             end1JoinAllowed = WallUtils.IsWallJoinAllowedAtEnd(wall, 1);
             // Cut/cut-by state is recorded per neighbour before anything changes. If the query
@@ -94,7 +94,7 @@ namespace CheckBoxSelection
                     Element element = doc.GetElement(joinedElementId);
                     if (element == null)
                         continue;
-                    cuttingStates[joinedElementId] = JoinGeometryUtils.IsCuttingElementInJoin(doc, (Element)wall, element);
+                    cuttingStates[joinedElementId] = JoinGeometryUtils.IsCuttingElementInJoin(doc, wall, element);
                 }
                 catch
                 {
@@ -109,33 +109,33 @@ namespace CheckBoxSelection
         /// </summary>
         private static List<(Definition, StorageType, object)> CaptureParameters(Wall wall)
         {
-            List<(Definition, StorageType, object)> list = new List<(Definition, StorageType, object)>();
-            foreach (Parameter parameter in ((Element)wall).Parameters)
+            List<(Definition, StorageType, object)> captured = new List<(Definition, StorageType, object)>();
+            foreach (Parameter parameter in wall.Parameters)
             {
                 if (((APIObject)parameter).IsReadOnly || parameter.StorageType == StorageType.None)
                     continue;
                 if (parameter.Definition is InternalDefinition internalDefinition && excludedParameters.Contains(internalDefinition.BuiltInParameter))
                     continue;
-                object impl = null;
+                object value = null;
                 switch (parameter.StorageType)
                 {
                     case StorageType.Double:
-                        impl = parameter.AsDouble();
+                        value = parameter.AsDouble();
                         break;
                     case StorageType.Integer:
-                        impl = parameter.AsInteger();
+                        value = parameter.AsInteger();
                         break;
                     case StorageType.String:
-                        impl = parameter.AsString() ?? string.Empty;
+                        value = parameter.AsString() ?? string.Empty;
                         break;
                     case StorageType.ElementId:
-                        impl = parameter.AsElementId();
+                        value = parameter.AsElementId();
                         break;
                 }
-                if (impl != null)
-                    list.Add((parameter.Definition, parameter.StorageType, impl));
+                if (value != null)
+                    captured.Add((parameter.Definition, parameter.StorageType, value));
             }
-            return list;
+            return captured;
         }
 
         /// <summary>
@@ -144,29 +144,26 @@ namespace CheckBoxSelection
         /// </summary>
         public void RestoreParameters(Wall wall)
         {
-            foreach (var item in savedParameters)
+            foreach (var (definition, storageType, value) in savedParameters)
             {
-                Definition item2 = item.def;
-                StorageType item3 = item.st;
-                object item4 = item.value;
-                Parameter parameter = ((Element)wall).get_Parameter(item2);
+                Parameter parameter = wall.get_Parameter(definition);
                 if (parameter == null || ((APIObject)parameter).IsReadOnly)
                     continue;
                 try
                 {
-                    switch (item3)
+                    switch (storageType)
                     {
                         case StorageType.Double:
-                            parameter.Set((double)item4);
+                            parameter.Set((double)value);
                             break;
                         case StorageType.Integer:
-                            parameter.Set((int)item4);
+                            parameter.Set((int)value);
                             break;
                         case StorageType.String:
-                            parameter.Set((string)item4);
+                            parameter.Set((string)value);
                             break;
                         case StorageType.ElementId:
-                            parameter.Set((ElementId)item4);
+                            parameter.Set((ElementId)value);
                             break;
                     }
                 }
@@ -189,15 +186,15 @@ namespace CheckBoxSelection
             {
                 for (int i = 0; i < walls.Count; i++)
                 {
-                    bool flag = i == 0;
-                    bool flag2 = i == walls.Count - 1;
-                    if (!flag)
+                    bool isFirst = i == 0;
+                    bool isLast = i == walls.Count - 1;
+                    if (!isFirst)
                         WallUtils.DisallowWallJoinAtEnd(walls[i], 0);
-                    if (!flag2)
+                    if (!isLast)
                         WallUtils.DisallowWallJoinAtEnd(walls[i], 1);
-                    if (flag && !End0JoinAllowed)
+                    if (isFirst && !End0JoinAllowed)
                         WallUtils.DisallowWallJoinAtEnd(walls[i], 0);
-                    if (flag2 && !End1JoinAllowed)
+                    if (isLast && !End1JoinAllowed)
                         WallUtils.DisallowWallJoinAtEnd(walls[i], 1);
                 }
                 foreach (ElementId joinedElementId in JoinedElementIds)
@@ -215,7 +212,7 @@ namespace CheckBoxSelection
                     };
                     foreach (Wall wall in wallEnds)
                     {
-                        if (!BoundingBoxesOverlap((Element)wall, element))
+                        if (!BoundingBoxesOverlap(wall, element))
                             continue;
                         JoinWithElement(doc, wall, element, joinedElementId);
                     }
@@ -225,27 +222,27 @@ namespace CheckBoxSelection
             {
                 DebugLog.AppendLog(Resources.Strings.bQd() + JoinedElementIds.Count + Resources.Strings.bQE() + walls.Count + Resources.Strings.Tb());
                 // Non-sequential mode gives every piece both end allowances of the original.
-                foreach (Wall item in walls)
+                foreach (Wall piece in walls)
                 {
                     if (!End0JoinAllowed)
-                        WallUtils.DisallowWallJoinAtEnd(item, 0);
+                        WallUtils.DisallowWallJoinAtEnd(piece, 0);
                     if (!End1JoinAllowed)
-                        WallUtils.DisallowWallJoinAtEnd(item, 1);
+                        WallUtils.DisallowWallJoinAtEnd(piece, 1);
                 }
-                foreach (ElementId joinedElementId2 in JoinedElementIds)
+                foreach (ElementId joinedElementId in JoinedElementIds)
                 {
-                    Element element2 = doc.GetElement(joinedElementId2);
-                    if (element2 == null)
+                    Element element = doc.GetElement(joinedElementId);
+                    if (element == null)
                     {
-                        DebugLog.AppendLog(Resources.Strings.bQe() + joinedElementId2 + Resources.Strings.bQF());
+                        DebugLog.AppendLog(Resources.Strings.bQe() + joinedElementId + Resources.Strings.bQF());
                         continue;
                     }
                     // Every piece whose box touches the neighbour is joined, not just the ends.
-                    foreach (Wall item2 in walls)
+                    foreach (Wall piece in walls)
                     {
-                        if (!BoundingBoxesOverlap((Element)item2, element2))
+                        if (!BoundingBoxesOverlap(piece, element))
                             continue;
-                        JoinWithElement(doc, item2, element2, joinedElementId2);
+                        JoinWithElement(doc, piece, element, joinedElementId);
                     }
                 }
             }
@@ -258,17 +255,17 @@ namespace CheckBoxSelection
         {
             try
             {
-                if (!JoinGeometryUtils.AreElementsJoined(doc, (Element)wall, element))
-                    JoinGeometryUtils.JoinGeometry(doc, (Element)wall, element);
+                if (!JoinGeometryUtils.AreElementsJoined(doc, wall, element))
+                    JoinGeometryUtils.JoinGeometry(doc, wall, element);
                 // The order is switched only when a state was recorded and the current state
                 // differs, so repeat calls leave it unchanged.
-                if (cuttingStates.TryGetValue(joinedElementId, out var value) && JoinGeometryUtils.IsCuttingElementInJoin(doc, (Element)wall, element) != value)
-                    JoinGeometryUtils.SwitchJoinOrder(doc, (Element)wall, element);
-                DebugLog.AppendLog(Resources.Strings.bQf() + ((Element)wall).Id + Resources.Strings.bQG() + joinedElementId + Resources.Strings.bQg() + (cuttingStates.TryGetValue(joinedElementId, out var value2) ? new bool?(value2) : null) + Resources.Strings.bA());
+                if (cuttingStates.TryGetValue(joinedElementId, out var wasCutting) && JoinGeometryUtils.IsCuttingElementInJoin(doc, wall, element) != wasCutting)
+                    JoinGeometryUtils.SwitchJoinOrder(doc, wall, element);
+                DebugLog.AppendLog(Resources.Strings.bQf() + wall.Id + Resources.Strings.bQG() + joinedElementId + Resources.Strings.bQg() + (cuttingStates.TryGetValue(joinedElementId, out var recorded) ? new bool?(recorded) : null) + Resources.Strings.bA());
             }
             catch (Exception ex)
             {
-                DebugLog.AppendLog(Resources.Strings.bQH() + ((Element)wall).Id + Resources.Strings.bQh() + joinedElementId + Resources.Strings.oZ() + ex.Message);
+                DebugLog.AppendLog(Resources.Strings.bQH() + wall.Id + Resources.Strings.bQh() + joinedElementId + Resources.Strings.oZ() + ex.Message);
             }
         }
 
@@ -279,12 +276,12 @@ namespace CheckBoxSelection
         /// </summary>
         private static bool BoundingBoxesOverlap(Element first, Element second)
         {
-            BoundingBoxXYZ boundingBoxXYZ = first.get_BoundingBox((View)null);
-            BoundingBoxXYZ boundingBoxXYZ2 = second.get_BoundingBox((View)null);
-            if (boundingBoxXYZ == null || boundingBoxXYZ2 == null)
+            BoundingBoxXYZ firstBox = first.get_BoundingBox(null);
+            BoundingBoxXYZ secondBox = second.get_BoundingBox(null);
+            if (firstBox == null || secondBox == null)
                 return false;
-            if (boundingBoxXYZ.Max.X >= boundingBoxXYZ2.Min.X - 0.001 && boundingBoxXYZ.Min.X <= boundingBoxXYZ2.Max.X + 0.001 && boundingBoxXYZ.Max.Y >= boundingBoxXYZ2.Min.Y - 0.001 && boundingBoxXYZ.Min.Y <= boundingBoxXYZ2.Max.Y + 0.001 && boundingBoxXYZ.Max.Z >= boundingBoxXYZ2.Min.Z - 0.001)
-                return boundingBoxXYZ.Min.Z <= boundingBoxXYZ2.Max.Z + 0.001;
+            if (firstBox.Max.X >= secondBox.Min.X - 0.001 && firstBox.Min.X <= secondBox.Max.X + 0.001 && firstBox.Max.Y >= secondBox.Min.Y - 0.001 && firstBox.Min.Y <= secondBox.Max.Y + 0.001 && firstBox.Max.Z >= secondBox.Min.Z - 0.001)
+                return firstBox.Min.Z <= secondBox.Max.Z + 0.001;
             return false;
         }
     }
