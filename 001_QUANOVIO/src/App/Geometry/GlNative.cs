@@ -91,11 +91,11 @@ internal static class GlNative
 
     public delegate void Uniform4fDelegate(int p0, float p1, float p2, float p3, float p4);
 
-    public delegate void BindAttribDelegate(uint p0, uint p1, uint p2);
+    public delegate void TexBufferDelegate(uint p0, uint p1, uint p2);
 
-    public delegate void VertexAttribDelegate(uint p0, uint p1, int p2, int p3);
+    public delegate void RenderbufferStorageDelegate(uint p0, uint p1, int p2, int p3);
 
-    public delegate void DeleteHandleDelegate(uint p0);
+    public delegate void ActiveTextureDelegate(uint p0);
 
     /// <summary>
     /// Holds only the first missing entry point name; later misses leave it unchanged.
@@ -110,7 +110,7 @@ internal static class GlNative
 
     public delegate void BufferSubDataDelegate(uint p0, nint p1, nint p2, nint p3);
 
-    public delegate void IndexedPointerDelegate(uint p0, int p1, uint p2, int p3, nint p4);
+    public delegate void VertexAttribIPointerDelegate(uint p0, int p1, uint p2, int p3, nint p4);
 
     public delegate uint CreateShaderDelegate(uint p0);
 
@@ -118,13 +118,13 @@ internal static class GlNative
 
     public delegate uint CreateProgramDelegate();
 
-    public delegate int GetAttribDelegate(uint p0, string p1);
+    public delegate int GetUniformLocationDelegate(uint p0, string p1);
 
     public delegate void Uniform3fDelegate(int p0, float p1, float p2, float p3);
 
     public delegate void Uniform1iDelegate(int p0, int p1);
 
-    public delegate void FramebufferTextureDelegate(uint p0, uint p1, uint p2, uint p3);
+    public delegate void FramebufferRenderbufferDelegate(uint p0, uint p1, uint p2, uint p3);
 
     public delegate uint CreateBufferDelegate(uint p0);
 
@@ -230,33 +230,33 @@ internal static class GlNative
 
     public static GenNamesDelegate GenRenderbuffersFn;
 
-    public static GenNamesDelegate GenQueriesFn;
+    public static GenNamesDelegate DeleteBuffersFn;
 
-    public static GenNamesDelegate GenSamplersFn;
+    public static GenNamesDelegate DeleteVertexArraysFn;
 
-    public static GenNamesDelegate GenListsFn;
+    public static GenNamesDelegate DeleteFramebuffersFn;
 
-    public static GenNamesDelegate GenFencesFn;
+    public static GenNamesDelegate DeleteRenderbuffersFn;
 
     public static BindDelegate BindBufferFn;
 
-    public static BindDelegate BindVertexArrayFn;
-
     public static BindDelegate BindFramebufferFn;
 
-    public static SingleHandleDelegate ValidateProgramFn;
+    public static BindDelegate BindRenderbufferFn;
 
-    public static SingleHandleDelegate UseProgramFn;
+    public static SingleHandleDelegate BindVertexArrayFn;
+
+    public static SingleHandleDelegate EnableVertexAttribArrayFn;
 
     public static SingleHandleDelegate CompileShaderFn;
 
     public static SingleHandleDelegate LinkProgramFn;
 
-    public static SingleHandleDelegate DeleteProgramFn;
+    public static SingleHandleDelegate UseProgramFn;
 
     public static SingleHandleDelegate DeleteShaderFn;
 
-    public static SingleHandleDelegate DeleteBuffersFn;
+    public static SingleHandleDelegate UnusedSingleHandleFn;
 
     public static BufferDataDelegate BufferDataFn;
 
@@ -264,7 +264,7 @@ internal static class GlNative
 
     public static VertexAttribPointerDelegate VertexAttribPointerFn;
 
-    public static IndexedPointerDelegate IndexedAttribPointerFn;
+    public static VertexAttribIPointerDelegate VertexAttribIPointerFn;
 
     public static CreateShaderDelegate CreateShaderFn;
 
@@ -282,7 +282,7 @@ internal static class GlNative
 
     public static AttachDelegate AttachShaderFn;
 
-    public static GetAttribDelegate GetAttribLocationFn;
+    public static GetUniformLocationDelegate GetUniformLocationFn;
 
     public static UniformMatrixDelegate UniformMatrixFn;
 
@@ -292,15 +292,15 @@ internal static class GlNative
 
     public static Uniform1iDelegate Uniform1iFn;
 
-    public static BindAttribDelegate BindAttribLocationFn;
+    public static TexBufferDelegate TexBufferFn;
 
-    public static FramebufferTextureDelegate FramebufferTextureFn;
+    public static FramebufferRenderbufferDelegate FramebufferRenderbufferFn;
 
-    public static VertexAttribDelegate VertexAttribFn;
+    public static RenderbufferStorageDelegate RenderbufferStorageFn;
 
     public static CreateBufferDelegate CreateBufferFn;
 
-    public static DeleteHandleDelegate DeleteHandleFn;
+    public static ActiveTextureDelegate ActiveTextureFn;
 
     [DllImport("opengl32.dll", EntryPoint = "glClear")]
     public static extern void Clear(uint mask);
@@ -419,24 +419,24 @@ internal static class GlNative
         GenVertexArraysFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMv(), ref val);
         GenFramebuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMW(), ref val);
         GenRenderbuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMw(), ref val);
-        GenQueriesFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMX(), ref val);
-        GenSamplersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMx(), ref val);
-        GenListsFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMY(), ref val);
-        GenFencesFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMy(), ref val);
+        DeleteBuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMX(), ref val);
+        DeleteVertexArraysFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMx(), ref val);
+        DeleteFramebuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMY(), ref val);
+        DeleteRenderbuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMy(), ref val);
         BindBufferFn = LoadFunction<BindDelegate>(Resources.Strings.CMZ(), ref val);
-        BindVertexArrayFn = LoadFunction<BindDelegate>(Resources.Strings.CMz(), ref val);
-        BindFramebufferFn = LoadFunction<BindDelegate>(Resources.Strings.CmA(), ref val);
-        ValidateProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cma(), ref val);
-        UseProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmB(), ref val);
+        BindFramebufferFn = LoadFunction<BindDelegate>(Resources.Strings.CMz(), ref val);
+        BindRenderbufferFn = LoadFunction<BindDelegate>(Resources.Strings.CmA(), ref val);
+        BindVertexArrayFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cma(), ref val);
+        EnableVertexAttribArrayFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmB(), ref val);
         CompileShaderFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmb(), ref val);
         LinkProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmC(), ref val);
-        DeleteProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmc(), ref val);
+        UseProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmc(), ref val);
         DeleteShaderFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmD(), ref val);
-        DeleteBuffersFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmd(), ref val);
+        UnusedSingleHandleFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmd(), ref val);
         BufferDataFn = LoadFunction<BufferDataDelegate>(Resources.Strings.CmE(), ref val);
         BufferSubDataFn = LoadFunction<BufferSubDataDelegate>(Resources.Strings.Cme(), ref val);
         VertexAttribPointerFn = LoadFunction<VertexAttribPointerDelegate>(Resources.Strings.CmF(), ref val);
-        IndexedAttribPointerFn = LoadFunction<IndexedPointerDelegate>(Resources.Strings.Cmf(), ref val);
+        VertexAttribIPointerFn = LoadFunction<VertexAttribIPointerDelegate>(Resources.Strings.Cmf(), ref val);
         CreateShaderFn = LoadFunction<CreateShaderDelegate>(Resources.Strings.CmG(), ref val);
         ShaderSourceFn = LoadFunction<ShaderSourceDelegate>(Resources.Strings.Cmg(), ref val);
         GetShaderIvFn = LoadFunction<GetObjectIvDelegate>(Resources.Strings.CmH(), ref val);
@@ -445,16 +445,16 @@ internal static class GlNative
         GetProgramInfoLogFn = LoadFunction<InfoLogDelegate>(Resources.Strings.Cmi(), ref val);
         CreateProgramFn = LoadFunction<CreateProgramDelegate>(Resources.Strings.CmJ(), ref val);
         AttachShaderFn = LoadFunction<AttachDelegate>(Resources.Strings.Cmj(), ref val);
-        GetAttribLocationFn = LoadFunction<GetAttribDelegate>(Resources.Strings.CmK(), ref val);
+        GetUniformLocationFn = LoadFunction<GetUniformLocationDelegate>(Resources.Strings.CmK(), ref val);
         UniformMatrixFn = LoadFunction<UniformMatrixDelegate>(Resources.Strings.Cmk(), ref val);
         Uniform3fFn = LoadFunction<Uniform3fDelegate>(Resources.Strings.CmL(), ref val);
         Uniform4fFn = LoadFunction<Uniform4fDelegate>(Resources.Strings.Cml(), ref val);
         Uniform1iFn = LoadFunction<Uniform1iDelegate>(Resources.Strings.CmM(), ref val);
-        BindAttribLocationFn = LoadFunction<BindAttribDelegate>(Resources.Strings.Cmm(), ref val);
-        FramebufferTextureFn = LoadFunction<FramebufferTextureDelegate>(Resources.Strings.CmN(), ref val);
-        VertexAttribFn = LoadFunction<VertexAttribDelegate>(Resources.Strings.Cmn(), ref val);
+        TexBufferFn = LoadFunction<TexBufferDelegate>(Resources.Strings.Cmm(), ref val);
+        FramebufferRenderbufferFn = LoadFunction<FramebufferRenderbufferDelegate>(Resources.Strings.CmN(), ref val);
+        RenderbufferStorageFn = LoadFunction<RenderbufferStorageDelegate>(Resources.Strings.Cmn(), ref val);
         CreateBufferFn = LoadFunction<CreateBufferDelegate>(Resources.Strings.CmO(), ref val);
-        DeleteHandleFn = LoadFunction<DeleteHandleDelegate>(Resources.Strings.Cmo(), ref val);
+        ActiveTextureFn = LoadFunction<ActiveTextureDelegate>(Resources.Strings.Cmo(), ref val);
         return val.ErrorMessage;
     }
 

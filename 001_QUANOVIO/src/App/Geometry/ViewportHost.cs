@@ -300,11 +300,11 @@ namespace App.Geometry
                 // triplets.
                 this.dynamicVao = GlNative.GenerateName(GlNative.GenVertexArraysFn);
                 this.dynamicVbo = GlNative.GenerateName(GlNative.GenBuffersFn);
-                GlNative.ValidateProgramFn(this.dynamicVao);
+                GlNative.BindVertexArrayFn(this.dynamicVao);
                 GlNative.BindBufferFn(34962u, this.dynamicVbo);
-                GlNative.UseProgramFn(0u);
+                GlNative.EnableVertexAttribArrayFn(0u);
                 GlNative.VertexAttribPointerFn(0u, 3, 5126u, false, 12, IntPtr.Zero);
-                GlNative.ValidateProgramFn(0u);
+                GlNative.BindVertexArrayFn(0u);
                 // Set only after all programs exist. InitViewCube catches its own failures and
                 // leaves cubeReady false instead.
                 this.glReady = true;
@@ -402,19 +402,19 @@ namespace App.Geometry
         {
             if (this.meshVao != 0u)
             {
-                GlNative.GenSamplersFn(1, new uint[] { this.meshVao });
+                GlNative.DeleteVertexArraysFn(1, new uint[] { this.meshVao });
             }
             if (this.vertexBuffer != 0u)
             {
-                GlNative.GenQueriesFn(1, new uint[] { this.vertexBuffer });
+                GlNative.DeleteBuffersFn(1, new uint[] { this.vertexBuffer });
             }
             if (this.indexBuffer != 0u)
             {
-                GlNative.GenQueriesFn(1, new uint[] { this.indexBuffer });
+                GlNative.DeleteBuffersFn(1, new uint[] { this.indexBuffer });
             }
             if (this.stateBuffer != 0u)
             {
-                GlNative.GenQueriesFn(1, new uint[] { this.stateBuffer });
+                GlNative.DeleteBuffersFn(1, new uint[] { this.stateBuffer });
             }
             if (this.stateTexture != 0u)
             {
@@ -422,7 +422,7 @@ namespace App.Geometry
             }
             if (this.colorBuffer != 0u)
             {
-                GlNative.GenQueriesFn(1, new uint[] { this.colorBuffer });
+                GlNative.DeleteBuffersFn(1, new uint[] { this.colorBuffer });
             }
             if (this.colorTexture != 0u)
             {
@@ -439,7 +439,7 @@ namespace App.Geometry
             this.DeleteSceneBuffers();
             MeshModel model = this.scene!;
             this.meshVao = GlNative.GenerateName(GlNative.GenVertexArraysFn);
-            GlNative.ValidateProgramFn(this.meshVao);
+            GlNative.BindVertexArrayFn(this.meshVao);
             this.vertexBuffer = GlNative.GenerateName(GlNative.GenBuffersFn);
             GlNative.BindBufferFn(34962u, this.vertexBuffer);
             // The buffer is sized in full first and then filled chunk by chunk, so no single
@@ -463,12 +463,12 @@ namespace App.Geometry
             // Vertex layout is 20 bytes: xyz floats at 0, RGBA bytes normalized at 12, and a uint
             // item id at 16 read as an integer. SnapToVertex reads positions with the same 20-byte
             // stride.
-            GlNative.UseProgramFn(0u);
+            GlNative.EnableVertexAttribArrayFn(0u);
             GlNative.VertexAttribPointerFn(0u, 3, 5126u, false, 20, IntPtr.Zero);
-            GlNative.UseProgramFn(1u);
+            GlNative.EnableVertexAttribArrayFn(1u);
             GlNative.VertexAttribPointerFn(1u, 4, 5121u, true, 20, 12);
-            GlNative.UseProgramFn(2u);
-            GlNative.IndexedAttribPointerFn(2u, 1, 5125u, 20, 16);
+            GlNative.EnableVertexAttribArrayFn(2u);
+            GlNative.VertexAttribIPointerFn(2u, 1, 5125u, 20, 16);
             this.indexBuffer = GlNative.GenerateName(GlNative.GenBuffersFn);
             GlNative.BindBufferFn(34963u, this.indexBuffer);
             // rnb counts indices. Each is 4 bytes, matching 5125 (GL_UNSIGNED_INT) in
@@ -489,7 +489,7 @@ namespace App.Geometry
                 indexOffset += chunk.Length * 4L;
             }
             this.indexCount = (int)model.Triangles.rnb;
-            GlNative.ValidateProgramFn(0u);
+            GlNative.BindVertexArrayFn(0u);
             this.stateBuffer = GlNative.GenerateName(GlNative.GenBuffersFn);
             GlNative.BindBufferFn(35882u, this.stateBuffer);
             GCHandle statePin = GCHandle.Alloc(this.itemState, GCHandleType.Pinned);
@@ -509,7 +509,7 @@ namespace App.Geometry
             this.stateTexture = stateNames[0];
             GlNative.BindTexture(35882u, this.stateTexture);
             // 33330 is GL_R8UI: one unsigned byte per item, the same layout as itemState.
-            GlNative.BindAttribLocationFn(35882u, 33330u, this.stateBuffer);
+            GlNative.TexBufferFn(35882u, 33330u, this.stateBuffer);
             this.colorBuffer = GlNative.GenerateName(GlNative.GenBuffersFn);
             GlNative.BindBufferFn(35882u, this.colorBuffer);
             GCHandle colorPin = GCHandle.Alloc(this.itemColors, GCHandleType.Pinned);
@@ -526,7 +526,7 @@ namespace App.Geometry
             this.colorTexture = colorNames[0];
             GlNative.BindTexture(35882u, this.colorTexture);
             // 36220 is GL_RGBA8UI: four bytes per item, the same layout as itemColors.
-            GlNative.BindAttribLocationFn(35882u, 36220u, this.colorBuffer);
+            GlNative.TexBufferFn(35882u, 36220u, this.colorBuffer);
         }
 
         /// <summary>
@@ -659,23 +659,23 @@ namespace App.Geometry
                 GlNative.Disable(3042u);
                 GlNative.DepthMask(true);
             }
-            GlNative.DeleteProgramFn(this.meshProgram);
-            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(mvp));
-            GlNative.Uniform3fFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.CmV()), (float)this.eye.X, (float)this.eye.Y, (float)this.eye.Z);
-            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.Cmv()), pass);
-            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.CmW()), this.BoxOn ? 1 : 0);
-            GlNative.Uniform3fFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.Cmw()), this.boxMin[0], this.boxMin[1], this.boxMin[2]);
-            GlNative.Uniform3fFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.CmX()), this.boxMax[0], this.boxMax[1], this.boxMax[2]);
+            GlNative.UseProgramFn(this.meshProgram);
+            GlNative.UniformMatrixFn(GlNative.GetUniformLocationFn(this.meshProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(mvp));
+            GlNative.Uniform3fFn(GlNative.GetUniformLocationFn(this.meshProgram, global::Resources.Strings.CmV()), (float)this.eye.X, (float)this.eye.Y, (float)this.eye.Z);
+            GlNative.Uniform1iFn(GlNative.GetUniformLocationFn(this.meshProgram, global::Resources.Strings.Cmv()), pass);
+            GlNative.Uniform1iFn(GlNative.GetUniformLocationFn(this.meshProgram, global::Resources.Strings.CmW()), this.BoxOn ? 1 : 0);
+            GlNative.Uniform3fFn(GlNative.GetUniformLocationFn(this.meshProgram, global::Resources.Strings.Cmw()), this.boxMin[0], this.boxMin[1], this.boxMin[2]);
+            GlNative.Uniform3fFn(GlNative.GetUniformLocationFn(this.meshProgram, global::Resources.Strings.CmX()), this.boxMax[0], this.boxMax[1], this.boxMax[2]);
             // The two sampler uniforms are set to units 0 and 1. Below, 33985 (GL_TEXTURE1) gets
             // the color texture and 33984 (GL_TEXTURE0) the state texture. Change both sides
             // together.
-            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.Cmx()), 0);
-            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.meshProgram, global::Resources.Strings.CmY()), 1);
-            GlNative.DeleteHandleFn(33985u);
+            GlNative.Uniform1iFn(GlNative.GetUniformLocationFn(this.meshProgram, global::Resources.Strings.Cmx()), 0);
+            GlNative.Uniform1iFn(GlNative.GetUniformLocationFn(this.meshProgram, global::Resources.Strings.CmY()), 1);
+            GlNative.ActiveTextureFn(33985u);
             GlNative.BindTexture(35882u, this.colorTexture);
-            GlNative.DeleteHandleFn(33984u);
+            GlNative.ActiveTextureFn(33984u);
             GlNative.BindTexture(35882u, this.stateTexture);
-            GlNative.ValidateProgramFn(this.meshVao);
+            GlNative.BindVertexArrayFn(this.meshVao);
             int count = this.indexCount;
             // While the view moves on a large scene, only the first TriangleLimit * 3 = 4,500,000
             // indices are drawn, so which items drop out depends on their order in the index
@@ -685,7 +685,7 @@ namespace App.Geometry
                 count = TriangleLimit * 3;
             }
             GlNative.DrawElements(4u, count, 5125u, IntPtr.Zero);
-            GlNative.ValidateProgramFn(0u);
+            GlNative.BindVertexArrayFn(0u);
             // Restores depth writes and turns blending off, so later draws start from a known
             // state.
             GlNative.DepthMask(true);
@@ -723,9 +723,9 @@ namespace App.Geometry
             GlNative.MakeCurrent(this.deviceContext, this.glContext);
             // Depth test off, so the box and its handles draw over the model.
             GlNative.Disable(2929u);
-            GlNative.DeleteProgramFn(this.lineProgram);
-            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(mvp));
-            GlNative.ValidateProgramFn(this.dynamicVao);
+            GlNative.UseProgramFn(this.lineProgram);
+            GlNative.UniformMatrixFn(GlNative.GetUniformLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(mvp));
+            GlNative.BindVertexArrayFn(this.dynamicVao);
             GlNative.BindBufferFn(34962u, this.dynamicVbo);
             float[] data = lines.ToArray();
             GCHandle pin = GCHandle.Alloc(data, GCHandleType.Pinned);
@@ -737,7 +737,7 @@ namespace App.Geometry
             {
                 pin.Free();
             }
-            int colorLocation = GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmy());
+            int colorLocation = GlNative.GetUniformLocationFn(this.lineProgram, global::Resources.Strings.Cmy());
             GlNative.Uniform4fFn(colorLocation, 0.95f, 0.55f, 0.1f, 1f);
             GlNative.LineWidth(1.5f);
             // 1 is GL_LINES. The handles are drawn one at a time as GL_POINTS (0) so the hovered
@@ -756,7 +756,7 @@ namespace App.Geometry
                 }
                 GlNative.DrawArrays(0u, edgeVertexCount + i, 1);
             }
-            GlNative.ValidateProgramFn(0u);
+            GlNative.BindVertexArrayFn(0u);
             GlNative.Enable(2929u);
         }
 
@@ -779,9 +779,9 @@ namespace App.Geometry
             }
             GlNative.Disable(2929u);
             GlNative.DepthMask(false);
-            GlNative.DeleteProgramFn(this.backgroundProgram);
-            GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.backgroundProgram, global::Resources.Strings.CmZ()), this.gradientTop[0], this.gradientTop[1], this.gradientTop[2], 1f);
-            GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.backgroundProgram, global::Resources.Strings.Cmz()), this.gradientBottom[0], this.gradientBottom[1], this.gradientBottom[2], 1f);
+            GlNative.UseProgramFn(this.backgroundProgram);
+            GlNative.Uniform4fFn(GlNative.GetUniformLocationFn(this.backgroundProgram, global::Resources.Strings.CmZ()), this.gradientTop[0], this.gradientTop[1], this.gradientTop[2], 1f);
+            GlNative.Uniform4fFn(GlNative.GetUniformLocationFn(this.backgroundProgram, global::Resources.Strings.Cmz()), this.gradientBottom[0], this.gradientBottom[1], this.gradientBottom[2], 1f);
             this.DrawDynamic(new float[] { -1f, -1f, 0f, 1f, -1f, 0f, 1f, 1f, 0f, -1f, -1f, 0f, 1f, 1f, 0f, -1f, 1f, 0f }, 4u);
             GlNative.DepthMask(true);
             GlNative.Enable(2929u);
@@ -792,7 +792,7 @@ namespace App.Geometry
         /// </summary>
         private void DrawDynamic(float[] vertices, uint primitive)
         {
-            GlNative.ValidateProgramFn(this.dynamicVao);
+            GlNative.BindVertexArrayFn(this.dynamicVao);
             GlNative.BindBufferFn(34962u, this.dynamicVbo);
             GCHandle pin = GCHandle.Alloc(vertices, GCHandleType.Pinned);
             try
@@ -804,7 +804,7 @@ namespace App.Geometry
                 pin.Free();
             }
             GlNative.DrawArrays(primitive, 0, vertices.Length / 3);
-            GlNative.ValidateProgramFn(0u);
+            GlNative.BindVertexArrayFn(0u);
         }
 
         /// <summary>
@@ -814,9 +814,9 @@ namespace App.Geometry
         private void DrawMeasurement(double[] mvp)
         {
             GlNative.Disable(2929u);
-            GlNative.DeleteProgramFn(this.lineProgram);
-            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(mvp));
-            int colorLocation = GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmy());
+            GlNative.UseProgramFn(this.lineProgram);
+            GlNative.UniformMatrixFn(GlNative.GetUniformLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(mvp));
+            int colorLocation = GlNative.GetUniformLocationFn(this.lineProgram, global::Resources.Strings.Cmy());
             Vector3D start = this.measureStart!.Value;
             float[] points;
             if (this.measureEnd.HasValue)
@@ -1140,10 +1140,10 @@ namespace App.Geometry
             // Identity, because the vertices are already in NDC.
             double[] identity = { 1d, 0d, 0d, 0d, 0d, 1d, 0d, 0d, 0d, 0d, 1d, 0d, 0d, 0d, 0d, 1d };
             GlNative.Disable(2929u);
-            GlNative.DeleteProgramFn(this.lineProgram);
-            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(identity));
-            GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmy()), mirrored ? 0.15f : 0.12f, mirrored ? 0.7f : 0.5f, mirrored ? 0.35f : 1f, 1f);
-            GlNative.ValidateProgramFn(this.dynamicVao);
+            GlNative.UseProgramFn(this.lineProgram);
+            GlNative.UniformMatrixFn(GlNative.GetUniformLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(identity));
+            GlNative.Uniform4fFn(GlNative.GetUniformLocationFn(this.lineProgram, global::Resources.Strings.Cmy()), mirrored ? 0.15f : 0.12f, mirrored ? 0.7f : 0.5f, mirrored ? 0.35f : 1f, 1f);
+            GlNative.BindVertexArrayFn(this.dynamicVao);
             GlNative.BindBufferFn(34962u, this.dynamicVbo);
             float[] data = vertices.ToArray();
             GCHandle pin = GCHandle.Alloc(data, GCHandleType.Pinned);
@@ -1157,7 +1157,7 @@ namespace App.Geometry
             }
             GlNative.LineWidth(1.2f);
             GlNative.DrawArrays(1u, 0, data.Length / 3);
-            GlNative.ValidateProgramFn(0u);
+            GlNative.BindVertexArrayFn(0u);
             GlNative.Enable(2929u);
         }
 
@@ -1228,7 +1228,7 @@ namespace App.Geometry
             {
                 GlNative.MakeCurrent(this.deviceContext, this.glContext);
                 this.EnsurePickFramebuffer();
-                GlNative.BindVertexArrayFn(36160u, this.pickFramebuffer);
+                GlNative.BindFramebufferFn(36160u, this.pickFramebuffer);
                 GlNative.Viewport(0, 0, this.viewWidth, this.viewHeight);
                 GlNative.ClearColor(0f, 0f, 0f, 0f);
                 GlNative.Clear(16640u);
@@ -1239,7 +1239,7 @@ namespace App.Geometry
                 // GL rows run bottom-up, so the window rectangle's lowest screen row (bottom)
                 // becomes GL row viewHeight - 1 - bottom.
                 GlNative.ReadPixels(left, this.viewHeight - 1 - bottom, width, height, 6408u, 5121u, pixels);
-                GlNative.BindVertexArrayFn(36160u, 0u);
+                GlNative.BindFramebufferFn(36160u, 0u);
                 for (int p = 0; p < pixels.Length; p += 4)
                 {
                     // Each pick pixel holds item index + 1 in 24 bits of R, G and B. The
@@ -1298,7 +1298,7 @@ namespace App.Geometry
             }
             GlNative.MakeCurrent(this.deviceContext, this.glContext);
             this.EnsurePickFramebuffer();
-            GlNative.BindVertexArrayFn(36160u, this.pickFramebuffer);
+            GlNative.BindFramebufferFn(36160u, this.pickFramebuffer);
             GlNative.Viewport(0, 0, this.viewWidth, this.viewHeight);
             GlNative.ClearColor(0f, 0f, 0f, 0f);
             GlNative.Clear(16640u);
@@ -1309,7 +1309,7 @@ namespace App.Geometry
             GlNative.ReadPixels(x, this.viewHeight - 1 - y, 1, 1, 6408u, 5121u, pixel);
             // 6402 is GL_DEPTH_COMPONENT, read as a float.
             GlNative.ReadPixels(x, this.viewHeight - 1 - y, 1, 1, 6402u, 5126u, depth);
-            GlNative.BindVertexArrayFn(36160u, 0u);
+            GlNative.BindFramebufferFn(36160u, 0u);
             int id = pixel[0] | pixel[1] << 8 | pixel[2] << 16;
             if (id == 0)
             {
@@ -1344,22 +1344,22 @@ namespace App.Geometry
             }
             if (this.pickFramebuffer != 0u)
             {
-                GlNative.GenListsFn(1, new uint[] { this.pickFramebuffer });
-                GlNative.GenFencesFn(2, new uint[] { this.pickColorBuffer, this.pickDepthBuffer });
+                GlNative.DeleteFramebuffersFn(1, new uint[] { this.pickFramebuffer });
+                GlNative.DeleteRenderbuffersFn(2, new uint[] { this.pickColorBuffer, this.pickDepthBuffer });
             }
             this.pickFramebuffer = GlNative.GenerateName(GlNative.GenFramebuffersFn);
             uint[] names = new uint[2];
             GlNative.GenRenderbuffersFn(2, names);
             this.pickColorBuffer = names[0];
             this.pickDepthBuffer = names[1];
-            GlNative.BindVertexArrayFn(36160u, this.pickFramebuffer);
-            GlNative.BindFramebufferFn(36161u, this.pickColorBuffer);
-            GlNative.VertexAttribFn(36161u, 32856u, this.viewWidth, this.viewHeight);
-            GlNative.FramebufferTextureFn(36160u, 36064u, 36161u, this.pickColorBuffer);
-            GlNative.BindFramebufferFn(36161u, this.pickDepthBuffer);
-            GlNative.VertexAttribFn(36161u, 33190u, this.viewWidth, this.viewHeight);
-            GlNative.FramebufferTextureFn(36160u, 36096u, 36161u, this.pickDepthBuffer);
-            GlNative.BindVertexArrayFn(36160u, 0u);
+            GlNative.BindFramebufferFn(36160u, this.pickFramebuffer);
+            GlNative.BindRenderbufferFn(36161u, this.pickColorBuffer);
+            GlNative.RenderbufferStorageFn(36161u, 32856u, this.viewWidth, this.viewHeight);
+            GlNative.FramebufferRenderbufferFn(36160u, 36064u, 36161u, this.pickColorBuffer);
+            GlNative.BindRenderbufferFn(36161u, this.pickDepthBuffer);
+            GlNative.RenderbufferStorageFn(36161u, 33190u, this.viewWidth, this.viewHeight);
+            GlNative.FramebufferRenderbufferFn(36160u, 36096u, 36161u, this.pickDepthBuffer);
+            GlNative.BindFramebufferFn(36160u, 0u);
             this.pickWidth = this.viewWidth;
             this.pickHeight = this.viewHeight;
         }
@@ -2317,7 +2317,7 @@ namespace App.Geometry
                 }
                 this.cubeVao = GlNative.GenerateName(GlNative.GenVertexArraysFn);
                 this.cubeVbo = GlNative.GenerateName(GlNative.GenBuffersFn);
-                GlNative.ValidateProgramFn(this.cubeVao);
+                GlNative.BindVertexArrayFn(this.cubeVao);
                 GlNative.BindBufferFn(34962u, this.cubeVbo);
                 float[] data = cubeVertices.ToArray();
                 GCHandle pin = GCHandle.Alloc(data, GCHandleType.Pinned);
@@ -2329,12 +2329,12 @@ namespace App.Geometry
                 {
                     pin.Free();
                 }
-                GlNative.UseProgramFn(0u);
+                GlNative.EnableVertexAttribArrayFn(0u);
                 // Cube vertices are xyz plus uv, stride 20.
                 GlNative.VertexAttribPointerFn(0u, 3, 5126u, false, 20, IntPtr.Zero);
-                GlNative.UseProgramFn(1u);
+                GlNative.EnableVertexAttribArrayFn(1u);
                 GlNative.VertexAttribPointerFn(1u, 2, 5126u, false, 20, 12);
-                GlNative.ValidateProgramFn(0u);
+                GlNative.BindVertexArrayFn(0u);
                 GlNative.GenTextures(6, this.cubeTextures);
                 for (int face = 0; face < 6; face++)
                 {
@@ -2413,23 +2413,23 @@ namespace App.Geometry
             GlNative.Enable(2929u);
             GlNative.DepthFunc(515u);
             float[] mvp = ViewportHost.ToFloats(this.CubeViewProjection());
-            GlNative.DeleteProgramFn(this.cubeProgram);
-            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.cubeProgram, global::Resources.Strings.Cmu()), 1, false, mvp);
-            GlNative.Uniform1iFn(GlNative.GetAttribLocationFn(this.cubeProgram, global::Resources.Strings.CNL()), 0);
-            GlNative.DeleteHandleFn(33984u);
-            GlNative.ValidateProgramFn(this.cubeVao);
+            GlNative.UseProgramFn(this.cubeProgram);
+            GlNative.UniformMatrixFn(GlNative.GetUniformLocationFn(this.cubeProgram, global::Resources.Strings.Cmu()), 1, false, mvp);
+            GlNative.Uniform1iFn(GlNative.GetUniformLocationFn(this.cubeProgram, global::Resources.Strings.CNL()), 0);
+            GlNative.ActiveTextureFn(33984u);
+            GlNative.BindVertexArrayFn(this.cubeVao);
             for (int face = 0; face < 6; face++)
             {
                 GlNative.BindTexture(3553u, this.cubeTextures[face]);
                 GlNative.DrawArrays(4u, face * 6, 6);
             }
-            GlNative.ValidateProgramFn(0u);
+            GlNative.BindVertexArrayFn(0u);
             GlNative.BindTexture(3553u, 0u);
             if (this.cubeHover)
             {
-                GlNative.DeleteProgramFn(this.lineProgram);
-                GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, mvp);
-                GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmy()), 0.13f, 0.55f, 0.95f, 0.55f);
+                GlNative.UseProgramFn(this.lineProgram);
+                GlNative.UniformMatrixFn(GlNative.GetUniformLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, mvp);
+                GlNative.Uniform4fFn(GlNative.GetUniformLocationFn(this.lineProgram, global::Resources.Strings.Cmy()), 0.13f, 0.55f, 0.95f, 0.55f);
                 GlNative.Enable(3042u);
                 GlNative.BlendFunc(770u, 771u);
                 GlNative.DepthMask(false);
@@ -2490,15 +2490,15 @@ namespace App.Geometry
             AddLine(middle - size * 0.12, bottom - size * 0.3, middle + size * 0.12, bottom - size * 0.3);
             double[] identity = { 1.0, 0.0, 0.0, 0.0, 0.0, 1.0, 0.0, 0.0, 0.0, 0.0, 1.0, 0.0, 0.0, 0.0, 0.0, 1.0 };
             GlNative.Disable(2929u);
-            GlNative.DeleteProgramFn(this.lineProgram);
-            GlNative.UniformMatrixFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(identity));
+            GlNative.UseProgramFn(this.lineProgram);
+            GlNative.UniformMatrixFn(GlNative.GetUniformLocationFn(this.lineProgram, global::Resources.Strings.Cmu()), 1, false, ViewportHost.ToFloats(identity));
             if (this.homeHover)
             {
-                GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmy()), 0.13f, 0.55f, 0.95f, 1f);
+                GlNative.Uniform4fFn(GlNative.GetUniformLocationFn(this.lineProgram, global::Resources.Strings.Cmy()), 0.13f, 0.55f, 0.95f, 1f);
             }
             else
             {
-                GlNative.Uniform4fFn(GlNative.GetAttribLocationFn(this.lineProgram, global::Resources.Strings.Cmy()), 0.62f, 0.66f, 0.72f, 1f);
+                GlNative.Uniform4fFn(GlNative.GetUniformLocationFn(this.lineProgram, global::Resources.Strings.Cmy()), 0.62f, 0.66f, 0.72f, 1f);
             }
             GlNative.LineWidth(1.6f);
             this.DrawDynamic(vertices.ToArray(), 1u);
