@@ -52,28 +52,28 @@ namespace App.Geometry
         }
     }
 
-    /// <summary>A growable uint array kept in fixed-size chunks (<see cref="rna"/>), holding <see cref="rnb"/> values.</summary>
+    /// <summary>A growable uint array kept in fixed-size chunks (<see cref="Chunks"/>), holding <see cref="Count"/> values.</summary>
     public sealed class ChunkedUIntArray
     {
         private const int ChunkSize = 1 << 18;
 
-        public readonly List<uint[]> rna = new List<uint[]>();
-        public long rnb;
+        public readonly List<uint[]> Chunks = new List<uint[]>();
+        public long Count;
 
-        public uint this[long index] => rna[(int)(index / ChunkSize)][index % ChunkSize];
+        public uint this[long index] => Chunks[(int)(index / ChunkSize)][index % ChunkSize];
 
         public void Add(uint value)
         {
-            if (rnb == (long)rna.Count * ChunkSize) rna.Add(new uint[ChunkSize]);
-            rna[(int)(rnb / ChunkSize)][rnb % ChunkSize] = value;
-            rnb++;
+            if (Count == (long)Chunks.Count * ChunkSize) Chunks.Add(new uint[ChunkSize]);
+            Chunks[(int)(Count / ChunkSize)][Count % ChunkSize] = value;
+            Count++;
         }
 
-        /// <summary>Cut the last chunk to the values it holds, so the chunks hold exactly <see cref="rnb"/> values.</summary>
+        /// <summary>Cut the last chunk to the values it holds, so the chunks hold exactly <see cref="Count"/> values.</summary>
         public void Trim()
         {
-            int used = (int)(rnb - (long)(rna.Count - 1) * ChunkSize);
-            if (rna.Count > 0 && used < ChunkSize) rna[rna.Count - 1] = rna[rna.Count - 1].AsSpan(0, used).ToArray();
+            int used = (int)(Count - (long)(Chunks.Count - 1) * ChunkSize);
+            if (Chunks.Count > 0 && used < ChunkSize) Chunks[Chunks.Count - 1] = Chunks[Chunks.Count - 1].AsSpan(0, used).ToArray();
         }
     }
 }

@@ -24,7 +24,7 @@ namespace App.Geometry
         public float MinX, MinY, MinZ, MaxX, MaxY, MaxZ;
         /// <summary>Number of vertices.</summary>
         public int FaceCount { get; private set; }
-        public long TriangleCount => Triangles.rnb / 3;
+        public long TriangleCount => Triangles.Count / 3;
         public string Name { get; set; }
         /// <summary>The scene was built with light (coarse) meshes.</summary>
         public bool IsValid { get; set; }

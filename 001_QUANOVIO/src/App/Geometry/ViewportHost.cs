@@ -471,11 +471,11 @@ namespace App.Geometry
             GlNative.VertexAttribIPointerFn(2u, 1, 5125u, 20, 16);
             this.indexBuffer = GlNative.GenerateName(GlNative.GenBuffersFn);
             GlNative.BindBufferFn(34963u, this.indexBuffer);
-            // rnb counts indices. Each is 4 bytes, matching 5125 (GL_UNSIGNED_INT) in
+            // Triangles.Count counts indices. Each is 4 bytes, matching 5125 (GL_UNSIGNED_INT) in
             // DrawElements.
-            GlNative.BufferDataFn(34963u, (nint)(model.Triangles.rnb * 4L), IntPtr.Zero, 35044u);
+            GlNative.BufferDataFn(34963u, (nint)(model.Triangles.Count * 4L), IntPtr.Zero, 35044u);
             long indexOffset = 0L;
-            foreach (uint[] chunk in model.Triangles.rna)
+            foreach (uint[] chunk in model.Triangles.Chunks)
             {
                 GCHandle pin = GCHandle.Alloc(chunk, GCHandleType.Pinned);
                 try
@@ -488,7 +488,7 @@ namespace App.Geometry
                 }
                 indexOffset += chunk.Length * 4L;
             }
-            this.indexCount = (int)model.Triangles.rnb;
+            this.indexCount = (int)model.Triangles.Count;
             GlNative.BindVertexArrayFn(0u);
             this.stateBuffer = GlNative.GenerateName(GlNative.GenBuffersFn);
             GlNative.BindBufferFn(35882u, this.stateBuffer);
