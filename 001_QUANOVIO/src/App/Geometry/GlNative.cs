@@ -180,9 +180,9 @@ internal static class GlNative
 
     public const uint Texture0 = 33984u;
 
-    public const uint RedFormat = 33330u;
+    public const uint R8ui = 33330u;
 
-    public const uint SamplerBinding = 36220u;
+    public const uint Rgba8ui = 36220u;
 
     public const uint Texture2D = 3553u;
 
@@ -414,57 +414,57 @@ internal static class GlNative
     /// </summary>
     public static string LoadFunctions()
     {
-        ErrorHolder val = default(ErrorHolder);
-        GenBuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMV(), ref val);
-        GenVertexArraysFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMv(), ref val);
-        GenFramebuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMW(), ref val);
-        GenRenderbuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMw(), ref val);
-        DeleteBuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMX(), ref val);
-        DeleteVertexArraysFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMx(), ref val);
-        DeleteFramebuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMY(), ref val);
-        DeleteRenderbuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMy(), ref val);
-        BindBufferFn = LoadFunction<BindDelegate>(Resources.Strings.CMZ(), ref val);
-        BindFramebufferFn = LoadFunction<BindDelegate>(Resources.Strings.CMz(), ref val);
-        BindRenderbufferFn = LoadFunction<BindDelegate>(Resources.Strings.CmA(), ref val);
-        BindVertexArrayFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cma(), ref val);
-        EnableVertexAttribArrayFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmB(), ref val);
-        CompileShaderFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmb(), ref val);
-        LinkProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmC(), ref val);
-        UseProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmc(), ref val);
-        DeleteShaderFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmD(), ref val);
-        UnusedSingleHandleFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmd(), ref val);
-        BufferDataFn = LoadFunction<BufferDataDelegate>(Resources.Strings.CmE(), ref val);
-        BufferSubDataFn = LoadFunction<BufferSubDataDelegate>(Resources.Strings.Cme(), ref val);
-        VertexAttribPointerFn = LoadFunction<VertexAttribPointerDelegate>(Resources.Strings.CmF(), ref val);
-        VertexAttribIPointerFn = LoadFunction<VertexAttribIPointerDelegate>(Resources.Strings.Cmf(), ref val);
-        CreateShaderFn = LoadFunction<CreateShaderDelegate>(Resources.Strings.CmG(), ref val);
-        ShaderSourceFn = LoadFunction<ShaderSourceDelegate>(Resources.Strings.Cmg(), ref val);
-        GetShaderIvFn = LoadFunction<GetObjectIvDelegate>(Resources.Strings.CmH(), ref val);
-        GetProgramIvFn = LoadFunction<GetObjectIvDelegate>(Resources.Strings.Cmh(), ref val);
-        GetShaderInfoLogFn = LoadFunction<InfoLogDelegate>(Resources.Strings.CmI(), ref val);
-        GetProgramInfoLogFn = LoadFunction<InfoLogDelegate>(Resources.Strings.Cmi(), ref val);
-        CreateProgramFn = LoadFunction<CreateProgramDelegate>(Resources.Strings.CmJ(), ref val);
-        AttachShaderFn = LoadFunction<AttachDelegate>(Resources.Strings.Cmj(), ref val);
-        GetUniformLocationFn = LoadFunction<GetUniformLocationDelegate>(Resources.Strings.CmK(), ref val);
-        UniformMatrixFn = LoadFunction<UniformMatrixDelegate>(Resources.Strings.Cmk(), ref val);
-        Uniform3fFn = LoadFunction<Uniform3fDelegate>(Resources.Strings.CmL(), ref val);
-        Uniform4fFn = LoadFunction<Uniform4fDelegate>(Resources.Strings.Cml(), ref val);
-        Uniform1iFn = LoadFunction<Uniform1iDelegate>(Resources.Strings.CmM(), ref val);
-        TexBufferFn = LoadFunction<TexBufferDelegate>(Resources.Strings.Cmm(), ref val);
-        FramebufferRenderbufferFn = LoadFunction<FramebufferRenderbufferDelegate>(Resources.Strings.CmN(), ref val);
-        RenderbufferStorageFn = LoadFunction<RenderbufferStorageDelegate>(Resources.Strings.Cmn(), ref val);
-        CreateBufferFn = LoadFunction<CreateBufferDelegate>(Resources.Strings.CmO(), ref val);
-        ActiveTextureFn = LoadFunction<ActiveTextureDelegate>(Resources.Strings.Cmo(), ref val);
-        return val.ErrorMessage;
+        ErrorHolder holder = default(ErrorHolder);
+        GenBuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMV(), ref holder);
+        GenVertexArraysFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMv(), ref holder);
+        GenFramebuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMW(), ref holder);
+        GenRenderbuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMw(), ref holder);
+        DeleteBuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMX(), ref holder);
+        DeleteVertexArraysFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMx(), ref holder);
+        DeleteFramebuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMY(), ref holder);
+        DeleteRenderbuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMy(), ref holder);
+        BindBufferFn = LoadFunction<BindDelegate>(Resources.Strings.CMZ(), ref holder);
+        BindFramebufferFn = LoadFunction<BindDelegate>(Resources.Strings.CMz(), ref holder);
+        BindRenderbufferFn = LoadFunction<BindDelegate>(Resources.Strings.CmA(), ref holder);
+        BindVertexArrayFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cma(), ref holder);
+        EnableVertexAttribArrayFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmB(), ref holder);
+        CompileShaderFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmb(), ref holder);
+        LinkProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmC(), ref holder);
+        UseProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmc(), ref holder);
+        DeleteShaderFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmD(), ref holder);
+        UnusedSingleHandleFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmd(), ref holder);
+        BufferDataFn = LoadFunction<BufferDataDelegate>(Resources.Strings.CmE(), ref holder);
+        BufferSubDataFn = LoadFunction<BufferSubDataDelegate>(Resources.Strings.Cme(), ref holder);
+        VertexAttribPointerFn = LoadFunction<VertexAttribPointerDelegate>(Resources.Strings.CmF(), ref holder);
+        VertexAttribIPointerFn = LoadFunction<VertexAttribIPointerDelegate>(Resources.Strings.Cmf(), ref holder);
+        CreateShaderFn = LoadFunction<CreateShaderDelegate>(Resources.Strings.CmG(), ref holder);
+        ShaderSourceFn = LoadFunction<ShaderSourceDelegate>(Resources.Strings.Cmg(), ref holder);
+        GetShaderIvFn = LoadFunction<GetObjectIvDelegate>(Resources.Strings.CmH(), ref holder);
+        GetProgramIvFn = LoadFunction<GetObjectIvDelegate>(Resources.Strings.Cmh(), ref holder);
+        GetShaderInfoLogFn = LoadFunction<InfoLogDelegate>(Resources.Strings.CmI(), ref holder);
+        GetProgramInfoLogFn = LoadFunction<InfoLogDelegate>(Resources.Strings.Cmi(), ref holder);
+        CreateProgramFn = LoadFunction<CreateProgramDelegate>(Resources.Strings.CmJ(), ref holder);
+        AttachShaderFn = LoadFunction<AttachDelegate>(Resources.Strings.Cmj(), ref holder);
+        GetUniformLocationFn = LoadFunction<GetUniformLocationDelegate>(Resources.Strings.CmK(), ref holder);
+        UniformMatrixFn = LoadFunction<UniformMatrixDelegate>(Resources.Strings.Cmk(), ref holder);
+        Uniform3fFn = LoadFunction<Uniform3fDelegate>(Resources.Strings.CmL(), ref holder);
+        Uniform4fFn = LoadFunction<Uniform4fDelegate>(Resources.Strings.Cml(), ref holder);
+        Uniform1iFn = LoadFunction<Uniform1iDelegate>(Resources.Strings.CmM(), ref holder);
+        TexBufferFn = LoadFunction<TexBufferDelegate>(Resources.Strings.Cmm(), ref holder);
+        FramebufferRenderbufferFn = LoadFunction<FramebufferRenderbufferDelegate>(Resources.Strings.CmN(), ref holder);
+        RenderbufferStorageFn = LoadFunction<RenderbufferStorageDelegate>(Resources.Strings.Cmn(), ref holder);
+        CreateBufferFn = LoadFunction<CreateBufferDelegate>(Resources.Strings.CmO(), ref holder);
+        ActiveTextureFn = LoadFunction<ActiveTextureDelegate>(Resources.Strings.Cmo(), ref holder);
+        return holder.ErrorMessage;
     }
 
     private static T LoadFunction<T>(string name, ref ErrorHolder holder) where T : class
     {
         // Some drivers return 1, 2, 3 or -1 instead of 0 for an unknown name, so all of these
         // count as missing.
-        nint num = GetProcAddress(name);
-        long num2 = num.ToInt64();
-        if (num2 == 0 || num2 == 1 || num2 == 2 || num2 == 3 || num2 == -1)
+        nint address = GetProcAddress(name);
+        long addressValue = address.ToInt64();
+        if (addressValue == 0 || addressValue == 1 || addressValue == 2 || addressValue == 3 || addressValue == -1)
         {
             if (holder.ErrorMessage == null)
             {
@@ -474,7 +474,7 @@ internal static class GlNative
             return null;
         }
 
-        return Marshal.GetDelegateForFunctionPointer(num, typeof(T)) as T;
+        return Marshal.GetDelegateForFunctionPointer(address, typeof(T)) as T;
     }
 
     /// <summary>
@@ -483,9 +483,9 @@ internal static class GlNative
     /// </summary>
     public static uint GenerateName(GenNamesDelegate generator)
     {
-        uint[] array = new uint[1];
-        generator(1, array);
-        return array[0];
+        uint[] names = new uint[1];
+        generator(1, names);
+        return names[0];
     }
 
     /// <summary>
@@ -494,34 +494,31 @@ internal static class GlNative
     /// </summary>
     public static uint CompileProgram(string vertexSource, string fragmentSource)
     {
-        // 35633 and 35632 are the same values as VertexShader and FragmentShader.
-        uint num = CompileShader(35633u, vertexSource);
-        uint num2 = CompileShader(35632u, fragmentSource);
-        uint num3 = CreateProgramFn();
-        AttachShaderFn(num3, num);
-        AttachShaderFn(num3, num2);
+        uint vertexShader = CompileShader(VertexShader, vertexSource);
+        uint fragmentShader = CompileShader(FragmentShader, fragmentSource);
+        uint program = CreateProgramFn();
+        AttachShaderFn(program, vertexShader);
+        AttachShaderFn(program, fragmentShader);
         // Both shaders must be attached before this call; a shader attached later has no effect
         // until the program is linked again.
-        LinkProgramFn(num3);
-        // 35714 is the same value as LinkStatus; zero means the link failed.
-        GetProgramIvFn(num3, 35714u, out var status);
+        LinkProgramFn(program);
+        // Zero means the link failed.
+        GetProgramIvFn(program, LinkStatus, out var status);
         if (status == 0)
         {
             // The log is read into at most 4096 characters, so longer driver logs are cut off.
-            StringBuilder stringBuilder = new StringBuilder(4096);
-            GetProgramInfoLogFn(num3, stringBuilder.Capacity, out var _, stringBuilder);
-            string str = Resources.Strings.CmP();
-            StringBuilder stringBuilder2 = stringBuilder;
-            string message = str + ((stringBuilder2 != null) ? stringBuilder2.ToString() : null);
+            StringBuilder log = new StringBuilder(4096);
+            GetProgramInfoLogFn(program, log.Capacity, out var _, log);
+            string message = Resources.Strings.CmP() + log.ToString();
             throw new Exception(message);
         }
 
         // Deleting after a successful link only flags the shaders while they stay attached; the
         // linked program keeps working and the shader objects are freed once they are detached or
         // the program is deleted.
-        DeleteShaderFn(num);
-        DeleteShaderFn(num2);
-        return num3;
+        DeleteShaderFn(vertexShader);
+        DeleteShaderFn(fragmentShader);
+        return program;
     }
 
     /// <summary>
@@ -530,23 +527,21 @@ internal static class GlNative
     /// </summary>
     internal static uint CompileShader(uint shaderType, string source)
     {
-        uint num = CreateShaderFn(shaderType);
+        uint shader = CreateShaderFn(shaderType);
         // One source string with its length given explicitly, so the driver reads exactly
         // source.Length characters instead of looking for a terminator.
-        ShaderSourceFn(num, 1, new string[1] { source }, new int[1] { source.Length });
-        CompileShaderFn(num);
-        // 35713 is the same value as CompileStatus; zero means compilation failed.
-        GetShaderIvFn(num, 35713u, out var status);
+        ShaderSourceFn(shader, 1, new string[1] { source }, new int[1] { source.Length });
+        CompileShaderFn(shader);
+        // Zero means compilation failed.
+        GetShaderIvFn(shader, CompileStatus, out var status);
         if (status == 0)
         {
-            StringBuilder stringBuilder = new StringBuilder(4096);
-            GetShaderInfoLogFn(num, stringBuilder.Capacity, out var _, stringBuilder);
-            string str = Resources.Strings.Cmp();
-            StringBuilder stringBuilder2 = stringBuilder;
-            string message = str + ((stringBuilder2 != null) ? stringBuilder2.ToString() : null);
+            StringBuilder log = new StringBuilder(4096);
+            GetShaderInfoLogFn(shader, log.Capacity, out var _, log);
+            string message = Resources.Strings.Cmp() + log.ToString();
             throw new Exception(message);
         }
 
-        return num;
+        return shader;
     }
 }
