@@ -173,20 +173,20 @@ namespace QUANOVIO.CopyGrid
 
             // The handler reports back only through these callbacks, so they must be wired before
             // any event is raised.
-            eventHandler.OnFileOpened = new Action<Document, bool>(OnFileOpened); // (doc, isSource)
-            eventHandler.OnCopyDone = new Action<int>(OnCopyDone);
-            eventHandler.OnError = new Action<string>(OnError);
+            eventHandler.OnFileOpened = OnFileOpened; // (doc, isSource)
+            eventHandler.OnCopyDone = OnCopyDone;
+            eventHandler.OnError = OnError;
 
             // Browsing is blocked while busy so a second request cannot overwrite the handler's
             // fields before the first one runs.
-            browseSourceCommand = new RelayCommand(new Action(BrowseSource), () => !isBusy);
+            browseSourceCommand = new RelayCommand(BrowseSource, () => !isBusy);
             // While the active document is the target, browsing for another target is disabled.
-            browseTargetCommand = new RelayCommand(new Action(BrowseTarget), () => !isBusy && !useCurrentAsTarget);
+            browseTargetCommand = new RelayCommand(BrowseTarget, () => !isBusy && !useCurrentAsTarget);
             // Select and deselect are enabled only when the current tab has items. They are not
             // blocked while busy.
-            selectAllCommand = new RelayCommand(new Action(SelectAll), () => IsLevelTab ? LevelItems.Any() : GridItems.Any());
-            deselectAllCommand = new RelayCommand(new Action(DeselectAll), () => IsLevelTab ? LevelItems.Any() : GridItems.Any());
-            copyCommand = new RelayCommand(new Action(Copy), () => CanCopy());
+            selectAllCommand = new RelayCommand(SelectAll, () => IsLevelTab ? LevelItems.Any() : GridItems.Any());
+            deselectAllCommand = new RelayCommand(DeselectAll, () => IsLevelTab ? LevelItems.Any() : GridItems.Any());
+            copyCommand = new RelayCommand(Copy, () => CanCopy());
         }
 
         // --- Commands ---
@@ -265,8 +265,8 @@ namespace QUANOVIO.CopyGrid
             TargetFilePath = document.PathName;
             // PathName is empty for a document that has never been saved, so its Title is shown
             // instead.
-            string text = string.IsNullOrEmpty(document.PathName) ? document.Title : Path.GetFileName(document.PathName);
-            StatusMessage = T($"目標檔已確認：{text}", $"Target file confirmed: {text}");
+            string displayName = string.IsNullOrEmpty(document.PathName) ? document.Title : Path.GetFileName(document.PathName);
+            StatusMessage = T($"目標檔已確認：{displayName}", $"Target file confirmed: {displayName}");
         }
 
         // --- ExternalEvent 回調 ---
@@ -327,20 +327,20 @@ namespace QUANOVIO.CopyGrid
             foreach (Grid grid in new FilteredElementCollector(sourceDocument).OfClass(typeof(Grid)).Cast<Grid>()
                                 .OrderBy(g => g.Name, NaturalStringComparer.Instance).ToList())
             {
-                string text = GetCurveTypeName(grid.Curve);
-                string text2 = sourceDocument.GetElement(grid.GetTypeId())?.Name ?? "?";
-                string text3 = GetBubbleInfo(grid);
+                string curveType = GetCurveTypeName(grid.Curve);
+                string typeName = sourceDocument.GetElement(grid.GetTypeId())?.Name ?? "?";
+                string bubbleInfo = GetBubbleInfo(grid);
                 GridItem item = new GridItem
                 {
                     Id = grid.Id,
                     Name = grid.Name,
-                    CurveType = text,
-                    TypeName = text2,
-                    BubbleInfo = text3,
+                    CurveType = curveType,
+                    TypeName = typeName,
+                    BubbleInfo = bubbleInfo,
                     IsSelected = true
                 };
                 // Each row's IsSelected change updates the selected count and CanCopy.
-                item.PropertyChanged += new PropertyChangedEventHandler(OnGridItemPropertyChanged);
+                item.PropertyChanged += OnGridItemPropertyChanged;
                 GridItems.Add(item);
             }
             OnPropertyChanged(nameof(GridItems));
@@ -356,19 +356,19 @@ namespace QUANOVIO.CopyGrid
             foreach (Level level in (from lv in new FilteredElementCollector(sourceDocument).OfClass(typeof(Level)).Cast<Level>()
                                    orderby lv.Elevation select lv).ToList())
             {
-                double num = level.Elevation;
-                UnitUtils.ConvertFromInternalUnits(num, UnitTypeId.Millimeters);
-                string text = sourceDocument.GetElement(level.GetTypeId())?.Name ?? "?";
+                double elevation = level.Elevation;
+                UnitUtils.ConvertFromInternalUnits(elevation, UnitTypeId.Millimeters);
+                string typeName = sourceDocument.GetElement(level.GetTypeId())?.Name ?? "?";
                 LevelItem item = new LevelItem
                 {
                     Id = level.Id,
                     Name = level.Name,
-                    Elevation = Len(num, true),
-                    ElevationFt = num,
-                    TypeName = text,
+                    Elevation = Len(elevation, true),
+                    ElevationFt = elevation,
+                    TypeName = typeName,
                     IsSelected = true
                 };
-                item.PropertyChanged += new PropertyChangedEventHandler(OnLevelItemPropertyChanged);
+                item.PropertyChanged += OnLevelItemPropertyChanged;
                 LevelItems.Add(item);
             }
             OnPropertyChanged(nameof(LevelItems));
@@ -558,10 +558,10 @@ namespace QUANOVIO.CopyGrid
             {
                 // A null view is passed for both ends. If either call throws, the row shows "?"
                 // and the list still loads.
-                bool flag = grid.IsBubbleVisibleInView(DatumEnds.End0, null);
-                bool flag2 = grid.IsBubbleVisibleInView(DatumEnds.End1, null);
-                return T($"起點:{(flag ? "顯示" : "隱藏")}, 終點:{(flag2 ? "顯示" : "隱藏")}",
-                         $"S:{(flag ? "Shown" : "Hidden")}, E:{(flag2 ? "Shown" : "Hidden")}");
+                bool startShown = grid.IsBubbleVisibleInView(DatumEnds.End0, null);
+                bool endShown = grid.IsBubbleVisibleInView(DatumEnds.End1, null);
+                return T($"起點:{(startShown ? "顯示" : "隱藏")}, 終點:{(endShown ? "顯示" : "隱藏")}",
+                         $"S:{(startShown ? "Shown" : "Hidden")}, E:{(endShown ? "Shown" : "Hidden")}");
             }
             catch
             {
