@@ -63,10 +63,10 @@ namespace QUANOVIO.WhoDid
 				}
 				foreach (ElementId modifiedElementId in data.GetModifiedElementIds())
 				{
-					Element element2 = document.GetElement(modifiedElementId);
-					if (element2 != null)
+					Element modifiedElement = document.GetElement(modifiedElementId);
+					if (modifiedElement != null)
 					{
-						SetValue(element2, ModifiedGuid, value);
+						SetValue(modifiedElement, ModifiedGuid, value);
 					}
 				}
 			}
@@ -303,22 +303,22 @@ namespace QUANOVIO.WhoDid
 			}
 			try
 			{
-				UIApplication uIApplication = sender as UIApplication;
-				Document document = uIApplication?.ActiveUIDocument?.Document;
+				UIApplication uiApplication = sender as UIApplication;
+				Document document = uiApplication?.ActiveUIDocument?.Document;
 				// An open transaction makes the document modifiable, and a new one cannot start
 				// then. Linked and read-only documents cannot take bindings.
 				if (document == null || document.IsFamilyDocument || document.IsLinked || document.IsReadOnly || document.IsModifiable)
 				{
 					return;
 				}
-				string item = ((object)document).GetHashCode().ToString();
-				if (checkedDocuments.Contains(item))
+				string documentKey = document.GetHashCode().ToString();
+				if (checkedDocuments.Contains(documentKey))
 				{
 					return;
 				}
 				// Marked before the attempt, so a failing document is not retried on every idle
 				// tick; the error is kept in LastError.
-				checkedDocuments.Add(item);
+				checkedDocuments.Add(documentKey);
 				try
 				{
 					EnsureParameters(document);
@@ -353,13 +353,13 @@ namespace QUANOVIO.WhoDid
 			}
 			Autodesk.Revit.ApplicationServices.Application application = document.Application;
 			CategorySet categories = application.Create.NewCategorySet();
-			foreach (Category item in document.Settings.Categories)
+			foreach (Category category in document.Settings.Categories)
 			{
 				try
 				{
-					if (item.CategoryType == CategoryType.Model && item.AllowsBoundParameters)
+					if (category.CategoryType == CategoryType.Model && category.AllowsBoundParameters)
 					{
-						categories.Insert(item);
+						categories.Insert(category);
 					}
 				}
 				catch
