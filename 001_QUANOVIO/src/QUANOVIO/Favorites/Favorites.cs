@@ -55,11 +55,9 @@ namespace QUANOVIO.Favorites
                     // and entries with one pair each label variant with each parent variant.
                     foreach (string autodeskLabel in TextVariants(RawText))
                     {
-                        bool flag = ParentText == null;
-                        if (flag)
+                        if (ParentText == null)
                         {
-                            bool flag2 = TryCommandId(Resources.Strings.SD() + Tab + Resources.Strings.Sd() + Panel + Resources.Strings.Sd() + autodeskLabel);
-                            if (flag2)
+                            if (TryCommandId(Resources.Strings.SD() + Tab + Resources.Strings.Sd() + Panel + Resources.Strings.Sd() + autodeskLabel))
                             {
                                 commandIdResolved = true;
                                 return resolvedCommandId;
@@ -69,8 +67,7 @@ namespace QUANOVIO.Favorites
                         {
                             foreach (string parent in TextVariants(ParentText))
                             {
-                                bool flag3 = TryCommandId(Resources.Strings.SE() + Tab + Resources.Strings.Sd() + Panel + Resources.Strings.Sd() + parent + Resources.Strings.Sd() + autodeskLabel);
-                                if (flag3)
+                                if (TryCommandId(Resources.Strings.SE() + Tab + Resources.Strings.Sd() + Panel + Resources.Strings.Sd() + parent + Resources.Strings.Sd() + autodeskLabel))
                                 {
                                     commandIdResolved = true;
                                     return resolvedCommandId;
@@ -117,18 +114,16 @@ namespace QUANOVIO.Favorites
             }
             try
             {
-                UIApplication uaIApp = App.UIApp;
-                string flab = CommandId;
-                bool flag = uaIApp != null && !string.IsNullOrEmpty(flab);
-                if (flag)
+                UIApplication uiApp = App.UIApp;
+                string commandId = CommandId;
+                if (uiApp != null && !string.IsNullOrEmpty(commandId))
                 {
-                    RevitCommandId revitCommandId = RevitCommandId.LookupCommandId(flab);
-                    bool flag2 = revitCommandId != null;
-                    if (flag2)
+                    RevitCommandId revitCommandId = RevitCommandId.LookupCommandId(commandId);
+                    if (revitCommandId != null)
                     {
                         // Returns true once the command is posted, not when it has finished. Revit
                         // runs posted commands after the API call returns.
-                        uaIApp.PostCommand(revitCommandId);
+                        uiApp.PostCommand(revitCommandId);
                         return true;
                     }
                 }
@@ -150,17 +145,16 @@ namespace QUANOVIO.Favorites
             }
             return false;
         }
-        private bool TryCommandId(string fid)
+        private bool TryCommandId(string commandId)
         {
             try
             {
-                bool flag = RevitCommandId.LookupCommandId(fid) == null;
-                if (flag)
+                if (RevitCommandId.LookupCommandId(commandId) == null)
                 {
                     return false;
                 }
                 // The getter relies on this field being set here on success.
-                resolvedCommandId = fid;
+                resolvedCommandId = commandId;
                 return true;
             }
             catch
@@ -170,28 +164,22 @@ namespace QUANOVIO.Favorites
         }
 
         // The text itself and, for multi-line text, its line-break variants
-        private static IEnumerable<string> TextVariants(string postProcessStr)
+        private static IEnumerable<string> TextVariants(string text)
         {
-            bool flag = postProcessStr == null;
-            if (flag)
+            if (text == null)
             {
                 yield break;
             }
-            string PostProcessStr2 = postProcessStr;
             // The text unchanged comes first, so the exact label is tried before any variant.
             // Single-line text yields nothing else.
-            yield return PostProcessStr2;
-            bool flag2 = postProcessStr.IndexOf('\n') < 0;
-            if (flag2)
+            yield return text;
+            if (text.IndexOf('\n') < 0)
             {
                 yield break;
             }
-            PostProcessStr2 = postProcessStr.Replace(Resources.Strings.gh(), Resources.Strings.aC()).Replace(Resources.Strings.aC(), Resources.Strings.gh());
-            yield return PostProcessStr2;
-            PostProcessStr2 = postProcessStr.Replace(Resources.Strings.gh(), Resources.Strings.gI()).Replace(Resources.Strings.aC(), Resources.Strings.gI());
-            yield return PostProcessStr2;
-            PostProcessStr2 = postProcessStr.Replace(Resources.Strings.gh(), Resources.Strings.p()).Replace(Resources.Strings.aC(), Resources.Strings.p());
-            yield return PostProcessStr2;
+            yield return text.Replace(Resources.Strings.gh(), Resources.Strings.aC()).Replace(Resources.Strings.aC(), Resources.Strings.gh());
+            yield return text.Replace(Resources.Strings.gh(), Resources.Strings.gI()).Replace(Resources.Strings.aC(), Resources.Strings.gI());
+            yield return text.Replace(Resources.Strings.gh(), Resources.Strings.p()).Replace(Resources.Strings.aC(), Resources.Strings.p());
         }
     }
 
@@ -202,71 +190,62 @@ namespace QUANOVIO.Favorites
         /// This is the live list, not a copy. Add or Clear during a foreach over All throws
         /// InvalidOperationException.
         /// </summary>
-        public static IReadOnlyList<CommandEntry> All => A;
+        public static IReadOnlyList<CommandEntry> All => entries;
 
         public static void Clear()
         {
-            A.Clear();
+            entries.Clear();
         }
 
         public static void Add(CommandEntry e)
         {
             // Entries without a key are dropped. Duplicate keys are not checked, and Find returns
             // the first.
-            bool flag = e == null || string.IsNullOrEmpty(e.Key);
-            if (!flag)
+            if (e != null && !string.IsNullOrEmpty(e.Key))
             {
-                A.Add(e);
+                entries.Add(e);
             }
         }
 
         public static CommandEntry Find(string key)
         {
-            bool flag = string.IsNullOrEmpty(key);
-            CommandEntry result;
-            if (flag)
+            if (string.IsNullOrEmpty(key))
             {
-                result = null;
+                return null;
             }
-            else
+            foreach (CommandEntry commandEntry in entries)
             {
-                foreach (CommandEntry commandEntry in A)
+                if (string.Equals(commandEntry.Key, key, StringComparison.OrdinalIgnoreCase))
                 {
-                    bool flag2 = string.Equals(commandEntry.Key, key, StringComparison.OrdinalIgnoreCase);
-                    if (flag2)
-                    {
-                        return commandEntry;
-                    }
+                    return commandEntry;
                 }
-                result = null;
             }
-            return result;
+            return null;
         }
 
         // Consecutive entries of the same panel grouped together
         public static List<KeyValuePair<string, List<CommandEntry>>> ByPanel()
         {
-            List<KeyValuePair<string, List<CommandEntry>>> Dict = new List<KeyValuePair<string, List<CommandEntry>>>();
-            foreach (CommandEntry commandEntry in A)
+            List<KeyValuePair<string, List<CommandEntry>>> groups = new List<KeyValuePair<string, List<CommandEntry>>>();
+            foreach (CommandEntry commandEntry in entries)
             {
                 // Only adjacent entries merge, compared case-sensitively. A panel appearing again
                 // later starts a second group.
-                bool flag = Dict.Count > 0 && Dict[Dict.Count - 1].Key == commandEntry.Panel;
-                if (flag)
+                if (groups.Count > 0 && groups[groups.Count - 1].Key == commandEntry.Panel)
                 {
-                    Dict[Dict.Count - 1].Value.Add(commandEntry);
+                    groups[groups.Count - 1].Value.Add(commandEntry);
                 }
                 else
                 {
-                    Dict.Add(new KeyValuePair<string, List<CommandEntry>>(commandEntry.Panel, new List<CommandEntry>
+                    groups.Add(new KeyValuePair<string, List<CommandEntry>>(commandEntry.Panel, new List<CommandEntry>
                     {
                         commandEntry
                     }));
                 }
             }
-            return Dict;
+            return groups;
         }
 
-        private static readonly List<CommandEntry> A = new List<CommandEntry>();
+        private static readonly List<CommandEntry> entries = new List<CommandEntry>();
     }
 }
