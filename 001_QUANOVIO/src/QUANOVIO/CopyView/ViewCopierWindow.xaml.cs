@@ -92,13 +92,13 @@ namespace QUANOVIO.CopyView
             sortedKeys.Insert(0, Lang.None);
 
             // 문서별 마지막으로 사용한 그룹화 기준 복원 (문서 경로 변경 시에만)
-            var dk = ViewItem.DocKey;
+            var docKey = ViewItem.DocKey;
             // Stored grouping is reloaded only when the document key changes, so a plain refresh
             // keeps whatever the user picked this session.
-            if (!string.Equals(_lastGroupingDocKey, dk, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(_lastGroupingDocKey, docKey, StringComparison.OrdinalIgnoreCase))
             {
-                _lastGroupingDocKey = dk;
-                var saved = EntryStore.Find(dk);
+                _lastGroupingDocKey = docKey;
+                var saved = EntryStore.Find(docKey);
                 SelectedGroupingParameter = saved?.Item1 ?? Lang.None;
                 SelectedGroupingParameter2 = saved?.Item2 ?? Lang.None;
             }
@@ -167,9 +167,9 @@ namespace QUANOVIO.CopyView
                     // Views lacking the parameter are grouped under Lang.NoValue. Without grouping
                     // the old values are left in place but unused, since no group description
                     // reads them.
-                    v.GroupingValue = v.AllParameters.TryGetValue(g1, out string? val) ? val : Lang.NoValue;
+                    v.GroupingValue = v.AllParameters.TryGetValue(g1, out string? firstValue) ? firstValue : Lang.NoValue;
                     v.GroupingValue2 = useGrouping2
-                        ? (v.AllParameters.TryGetValue(g2, out string? val2) ? val2 : Lang.NoValue)
+                        ? (v.AllParameters.TryGetValue(g2, out string? secondValue) ? secondValue : Lang.NoValue)
                         : string.Empty;
                 }
             }
@@ -253,8 +253,8 @@ namespace QUANOVIO.CopyView
         {
             // The deepest browser folder level across all views decides how many grouping levels
             // exist; an empty list gives 0.
-            int total = _allViews.Count == 0 ? 0 : _allViews.Max(v => v.BrowserDepth);
-            if (total == 0)
+            int maxDepth = _allViews.Count == 0 ? 0 : _allViews.Max(v => v.BrowserDepth);
+            if (maxDepth == 0)
             {
                 var org = ViewItem.BrowserOrgName;
                 var msg = !string.IsNullOrEmpty(ViewItem.BrowserError)
@@ -267,7 +267,7 @@ namespace QUANOVIO.CopyView
             // runs after the suppress flag is cleared, so the choice is stored.
             groupingCombo.SelectedItem = ViewItem.BrowserKey(0);
             // The second level is used only when at least two folder levels exist.
-            groupingCombo2.SelectedItem = total >= 2 ? (object)ViewItem.BrowserKey(1) : Lang.None;
+            groupingCombo2.SelectedItem = maxDepth >= 2 ? ViewItem.BrowserKey(1) : Lang.None;
         }
 
         private void btnRefresh_Click(object sender, System.Windows.RoutedEventArgs e)
