@@ -46,11 +46,11 @@ namespace QUANOVIO.Beam
 
                     // The handle is created before Show so the Revit main window can become the
                     // owner, which keeps this modeless window above Revit.
-                    var hlp = new WindowInteropHelper(beamWindow);
-                    hlp.EnsureHandle();
-                    hlp.Owner = commandData.Application.MainWindowHandle;
+                    var interopHelper = new WindowInteropHelper(beamWindow);
+                    interopHelper.EnsureHandle();
+                    interopHelper.Owner = commandData.Application.MainWindowHandle;
                     // 窗口关了就把句柄清掉
-                    beamWindow.Closed += (s, a2) => { externalEvent?.Dispose(); externalEvent = null; eventHandler = null; beamWindow = null; };
+                    beamWindow.Closed += (s, args) => { externalEvent?.Dispose(); externalEvent = null; eventHandler = null; beamWindow = null; };
 
                     // Data loading goes through the external event, because the window cannot call
                     // the Revit API from its own handlers.
@@ -478,8 +478,7 @@ namespace QUANOVIO.Beam
                 // Non-line locations, such as arcs or points, are moved by the same delta measured
                 // on the center line. Only the translation is applied, so shape and length stay
                 // the same.
-                double dist = bestDelta;
-                XYZ delta = new XYZ(best.normal.X * dist, best.normal.Y * dist, 0);
+                XYZ delta = new XYZ(best.normal.X * bestDelta, best.normal.Y * bestDelta, 0);
                 ElementTransformUtils.MoveElement(el.Document, el.Id, delta);
                 return true;
             }
