@@ -107,30 +107,30 @@ public partial class WallEventHandler : IRevisionMatcher, IExternalEventHandler
     {
         add
         {
-            Action action = this.onCompleted;
-            Action action2;
+            Action current = this.onCompleted;
+            Action expected;
             do
             {
-                action2 = action;
-                Action value2 = (Action)global::System.Delegate.Combine(action2, value);
+                expected = current;
+                Action updated = (Action)global::System.Delegate.Combine(expected, value);
                 // Lock-free subscribe: if another thread swaps the delegate between the read and
                 // the exchange, the loop retries on the newer value, so no concurrent subscription
                 // is lost.
-                action = Interlocked.CompareExchange(ref this.onCompleted, value2, action2);
+                current = Interlocked.CompareExchange(ref this.onCompleted, updated, expected);
             }
-            while (action != action2);
+            while (current != expected);
         }
         remove
         {
-            Action action = this.onCompleted;
-            Action action2;
+            Action current = this.onCompleted;
+            Action expected;
             do
             {
-                action2 = action;
-                Action value2 = (Action)global::System.Delegate.Remove(action2, value);
-                action = Interlocked.CompareExchange(ref this.onCompleted, value2, action2);
+                expected = current;
+                Action updated = (Action)global::System.Delegate.Remove(expected, value);
+                current = Interlocked.CompareExchange(ref this.onCompleted, updated, expected);
             }
-            while (action != action2);
+            while (current != expected);
         }
     }
 
@@ -138,27 +138,27 @@ public partial class WallEventHandler : IRevisionMatcher, IExternalEventHandler
     {
         add
         {
-            global::System.Action<string> action = this.revisionAppliedHandler;
-            global::System.Action<string> action2;
+            global::System.Action<string> current = this.revisionAppliedHandler;
+            global::System.Action<string> expected;
             do
             {
-                action2 = action;
-                global::System.Action<string> value2 = (global::System.Action<string>)global::System.Delegate.Combine(action2, value);
-                action = global::System.Threading.Interlocked.CompareExchange(ref this.revisionAppliedHandler, value2, action2);
+                expected = current;
+                global::System.Action<string> updated = (global::System.Action<string>)global::System.Delegate.Combine(expected, value);
+                current = global::System.Threading.Interlocked.CompareExchange(ref this.revisionAppliedHandler, updated, expected);
             }
-            while (action != action2);
+            while (current != expected);
         }
         remove
         {
-            global::System.Action<string> action = this.revisionAppliedHandler;
-            global::System.Action<string> action2;
+            global::System.Action<string> current = this.revisionAppliedHandler;
+            global::System.Action<string> expected;
             do
             {
-                action2 = action;
-                global::System.Action<string> value2 = (global::System.Action<string>)global::System.Delegate.Remove(action2, value);
-                action = global::System.Threading.Interlocked.CompareExchange(ref this.revisionAppliedHandler, value2, action2);
+                expected = current;
+                global::System.Action<string> updated = (global::System.Action<string>)global::System.Delegate.Remove(expected, value);
+                current = global::System.Threading.Interlocked.CompareExchange(ref this.revisionAppliedHandler, updated, expected);
             }
-            while (action != action2);
+            while (current != expected);
         }
     }
 
