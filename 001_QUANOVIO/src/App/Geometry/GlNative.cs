@@ -91,11 +91,11 @@ internal static class GlNative
 
     public delegate void Uniform4fDelegate(int p0, float p1, float p2, float p3, float p4);
 
-    public delegate void BindAttribDelegate(uint p0, uint p1, uint p2);
+    public delegate void TexBufferDelegate(uint p0, uint p1, uint p2);
 
-    public delegate void VertexAttribDelegate(uint p0, uint p1, int p2, int p3);
+    public delegate void RenderbufferStorageDelegate(uint p0, uint p1, int p2, int p3);
 
-    public delegate void DeleteHandleDelegate(uint p0);
+    public delegate void ActiveTextureDelegate(uint p0);
 
     /// <summary>
     /// Holds only the first missing entry point name; later misses leave it unchanged.
@@ -110,7 +110,7 @@ internal static class GlNative
 
     public delegate void BufferSubDataDelegate(uint p0, nint p1, nint p2, nint p3);
 
-    public delegate void IndexedPointerDelegate(uint p0, int p1, uint p2, int p3, nint p4);
+    public delegate void VertexAttribIPointerDelegate(uint p0, int p1, uint p2, int p3, nint p4);
 
     public delegate uint CreateShaderDelegate(uint p0);
 
@@ -118,13 +118,13 @@ internal static class GlNative
 
     public delegate uint CreateProgramDelegate();
 
-    public delegate int GetAttribDelegate(uint p0, string p1);
+    public delegate int GetUniformLocationDelegate(uint p0, string p1);
 
     public delegate void Uniform3fDelegate(int p0, float p1, float p2, float p3);
 
     public delegate void Uniform1iDelegate(int p0, int p1);
 
-    public delegate void FramebufferTextureDelegate(uint p0, uint p1, uint p2, uint p3);
+    public delegate void FramebufferRenderbufferDelegate(uint p0, uint p1, uint p2, uint p3);
 
     public delegate uint CreateBufferDelegate(uint p0);
 
@@ -180,9 +180,9 @@ internal static class GlNative
 
     public const uint Texture0 = 33984u;
 
-    public const uint RedFormat = 33330u;
+    public const uint R8ui = 33330u;
 
-    public const uint SamplerBinding = 36220u;
+    public const uint Rgba8ui = 36220u;
 
     public const uint Texture2D = 3553u;
 
@@ -230,33 +230,33 @@ internal static class GlNative
 
     public static GenNamesDelegate GenRenderbuffersFn;
 
-    public static GenNamesDelegate GenQueriesFn;
+    public static GenNamesDelegate DeleteBuffersFn;
 
-    public static GenNamesDelegate GenSamplersFn;
+    public static GenNamesDelegate DeleteVertexArraysFn;
 
-    public static GenNamesDelegate GenListsFn;
+    public static GenNamesDelegate DeleteFramebuffersFn;
 
-    public static GenNamesDelegate GenFencesFn;
+    public static GenNamesDelegate DeleteRenderbuffersFn;
 
     public static BindDelegate BindBufferFn;
 
-    public static BindDelegate BindVertexArrayFn;
-
     public static BindDelegate BindFramebufferFn;
 
-    public static SingleHandleDelegate ValidateProgramFn;
+    public static BindDelegate BindRenderbufferFn;
 
-    public static SingleHandleDelegate UseProgramFn;
+    public static SingleHandleDelegate BindVertexArrayFn;
+
+    public static SingleHandleDelegate EnableVertexAttribArrayFn;
 
     public static SingleHandleDelegate CompileShaderFn;
 
     public static SingleHandleDelegate LinkProgramFn;
 
-    public static SingleHandleDelegate DeleteProgramFn;
+    public static SingleHandleDelegate UseProgramFn;
 
     public static SingleHandleDelegate DeleteShaderFn;
 
-    public static SingleHandleDelegate DeleteBuffersFn;
+    public static SingleHandleDelegate UnusedSingleHandleFn;
 
     public static BufferDataDelegate BufferDataFn;
 
@@ -264,7 +264,7 @@ internal static class GlNative
 
     public static VertexAttribPointerDelegate VertexAttribPointerFn;
 
-    public static IndexedPointerDelegate IndexedAttribPointerFn;
+    public static VertexAttribIPointerDelegate VertexAttribIPointerFn;
 
     public static CreateShaderDelegate CreateShaderFn;
 
@@ -282,7 +282,7 @@ internal static class GlNative
 
     public static AttachDelegate AttachShaderFn;
 
-    public static GetAttribDelegate GetAttribLocationFn;
+    public static GetUniformLocationDelegate GetUniformLocationFn;
 
     public static UniformMatrixDelegate UniformMatrixFn;
 
@@ -292,15 +292,15 @@ internal static class GlNative
 
     public static Uniform1iDelegate Uniform1iFn;
 
-    public static BindAttribDelegate BindAttribLocationFn;
+    public static TexBufferDelegate TexBufferFn;
 
-    public static FramebufferTextureDelegate FramebufferTextureFn;
+    public static FramebufferRenderbufferDelegate FramebufferRenderbufferFn;
 
-    public static VertexAttribDelegate VertexAttribFn;
+    public static RenderbufferStorageDelegate RenderbufferStorageFn;
 
     public static CreateBufferDelegate CreateBufferFn;
 
-    public static DeleteHandleDelegate DeleteHandleFn;
+    public static ActiveTextureDelegate ActiveTextureFn;
 
     [DllImport("opengl32.dll", EntryPoint = "glClear")]
     public static extern void Clear(uint mask);
@@ -414,57 +414,57 @@ internal static class GlNative
     /// </summary>
     public static string LoadFunctions()
     {
-        ErrorHolder val = default(ErrorHolder);
-        GenBuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMV(), ref val);
-        GenVertexArraysFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMv(), ref val);
-        GenFramebuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMW(), ref val);
-        GenRenderbuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMw(), ref val);
-        GenQueriesFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMX(), ref val);
-        GenSamplersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMx(), ref val);
-        GenListsFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMY(), ref val);
-        GenFencesFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMy(), ref val);
-        BindBufferFn = LoadFunction<BindDelegate>(Resources.Strings.CMZ(), ref val);
-        BindVertexArrayFn = LoadFunction<BindDelegate>(Resources.Strings.CMz(), ref val);
-        BindFramebufferFn = LoadFunction<BindDelegate>(Resources.Strings.CmA(), ref val);
-        ValidateProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cma(), ref val);
-        UseProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmB(), ref val);
-        CompileShaderFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmb(), ref val);
-        LinkProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmC(), ref val);
-        DeleteProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmc(), ref val);
-        DeleteShaderFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmD(), ref val);
-        DeleteBuffersFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmd(), ref val);
-        BufferDataFn = LoadFunction<BufferDataDelegate>(Resources.Strings.CmE(), ref val);
-        BufferSubDataFn = LoadFunction<BufferSubDataDelegate>(Resources.Strings.Cme(), ref val);
-        VertexAttribPointerFn = LoadFunction<VertexAttribPointerDelegate>(Resources.Strings.CmF(), ref val);
-        IndexedAttribPointerFn = LoadFunction<IndexedPointerDelegate>(Resources.Strings.Cmf(), ref val);
-        CreateShaderFn = LoadFunction<CreateShaderDelegate>(Resources.Strings.CmG(), ref val);
-        ShaderSourceFn = LoadFunction<ShaderSourceDelegate>(Resources.Strings.Cmg(), ref val);
-        GetShaderIvFn = LoadFunction<GetObjectIvDelegate>(Resources.Strings.CmH(), ref val);
-        GetProgramIvFn = LoadFunction<GetObjectIvDelegate>(Resources.Strings.Cmh(), ref val);
-        GetShaderInfoLogFn = LoadFunction<InfoLogDelegate>(Resources.Strings.CmI(), ref val);
-        GetProgramInfoLogFn = LoadFunction<InfoLogDelegate>(Resources.Strings.Cmi(), ref val);
-        CreateProgramFn = LoadFunction<CreateProgramDelegate>(Resources.Strings.CmJ(), ref val);
-        AttachShaderFn = LoadFunction<AttachDelegate>(Resources.Strings.Cmj(), ref val);
-        GetAttribLocationFn = LoadFunction<GetAttribDelegate>(Resources.Strings.CmK(), ref val);
-        UniformMatrixFn = LoadFunction<UniformMatrixDelegate>(Resources.Strings.Cmk(), ref val);
-        Uniform3fFn = LoadFunction<Uniform3fDelegate>(Resources.Strings.CmL(), ref val);
-        Uniform4fFn = LoadFunction<Uniform4fDelegate>(Resources.Strings.Cml(), ref val);
-        Uniform1iFn = LoadFunction<Uniform1iDelegate>(Resources.Strings.CmM(), ref val);
-        BindAttribLocationFn = LoadFunction<BindAttribDelegate>(Resources.Strings.Cmm(), ref val);
-        FramebufferTextureFn = LoadFunction<FramebufferTextureDelegate>(Resources.Strings.CmN(), ref val);
-        VertexAttribFn = LoadFunction<VertexAttribDelegate>(Resources.Strings.Cmn(), ref val);
-        CreateBufferFn = LoadFunction<CreateBufferDelegate>(Resources.Strings.CmO(), ref val);
-        DeleteHandleFn = LoadFunction<DeleteHandleDelegate>(Resources.Strings.Cmo(), ref val);
-        return val.ErrorMessage;
+        ErrorHolder holder = default(ErrorHolder);
+        GenBuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMV(), ref holder);
+        GenVertexArraysFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMv(), ref holder);
+        GenFramebuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMW(), ref holder);
+        GenRenderbuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMw(), ref holder);
+        DeleteBuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMX(), ref holder);
+        DeleteVertexArraysFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMx(), ref holder);
+        DeleteFramebuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMY(), ref holder);
+        DeleteRenderbuffersFn = LoadFunction<GenNamesDelegate>(Resources.Strings.CMy(), ref holder);
+        BindBufferFn = LoadFunction<BindDelegate>(Resources.Strings.CMZ(), ref holder);
+        BindFramebufferFn = LoadFunction<BindDelegate>(Resources.Strings.CMz(), ref holder);
+        BindRenderbufferFn = LoadFunction<BindDelegate>(Resources.Strings.CmA(), ref holder);
+        BindVertexArrayFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cma(), ref holder);
+        EnableVertexAttribArrayFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmB(), ref holder);
+        CompileShaderFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmb(), ref holder);
+        LinkProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmC(), ref holder);
+        UseProgramFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmc(), ref holder);
+        DeleteShaderFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.CmD(), ref holder);
+        UnusedSingleHandleFn = LoadFunction<SingleHandleDelegate>(Resources.Strings.Cmd(), ref holder);
+        BufferDataFn = LoadFunction<BufferDataDelegate>(Resources.Strings.CmE(), ref holder);
+        BufferSubDataFn = LoadFunction<BufferSubDataDelegate>(Resources.Strings.Cme(), ref holder);
+        VertexAttribPointerFn = LoadFunction<VertexAttribPointerDelegate>(Resources.Strings.CmF(), ref holder);
+        VertexAttribIPointerFn = LoadFunction<VertexAttribIPointerDelegate>(Resources.Strings.Cmf(), ref holder);
+        CreateShaderFn = LoadFunction<CreateShaderDelegate>(Resources.Strings.CmG(), ref holder);
+        ShaderSourceFn = LoadFunction<ShaderSourceDelegate>(Resources.Strings.Cmg(), ref holder);
+        GetShaderIvFn = LoadFunction<GetObjectIvDelegate>(Resources.Strings.CmH(), ref holder);
+        GetProgramIvFn = LoadFunction<GetObjectIvDelegate>(Resources.Strings.Cmh(), ref holder);
+        GetShaderInfoLogFn = LoadFunction<InfoLogDelegate>(Resources.Strings.CmI(), ref holder);
+        GetProgramInfoLogFn = LoadFunction<InfoLogDelegate>(Resources.Strings.Cmi(), ref holder);
+        CreateProgramFn = LoadFunction<CreateProgramDelegate>(Resources.Strings.CmJ(), ref holder);
+        AttachShaderFn = LoadFunction<AttachDelegate>(Resources.Strings.Cmj(), ref holder);
+        GetUniformLocationFn = LoadFunction<GetUniformLocationDelegate>(Resources.Strings.CmK(), ref holder);
+        UniformMatrixFn = LoadFunction<UniformMatrixDelegate>(Resources.Strings.Cmk(), ref holder);
+        Uniform3fFn = LoadFunction<Uniform3fDelegate>(Resources.Strings.CmL(), ref holder);
+        Uniform4fFn = LoadFunction<Uniform4fDelegate>(Resources.Strings.Cml(), ref holder);
+        Uniform1iFn = LoadFunction<Uniform1iDelegate>(Resources.Strings.CmM(), ref holder);
+        TexBufferFn = LoadFunction<TexBufferDelegate>(Resources.Strings.Cmm(), ref holder);
+        FramebufferRenderbufferFn = LoadFunction<FramebufferRenderbufferDelegate>(Resources.Strings.CmN(), ref holder);
+        RenderbufferStorageFn = LoadFunction<RenderbufferStorageDelegate>(Resources.Strings.Cmn(), ref holder);
+        CreateBufferFn = LoadFunction<CreateBufferDelegate>(Resources.Strings.CmO(), ref holder);
+        ActiveTextureFn = LoadFunction<ActiveTextureDelegate>(Resources.Strings.Cmo(), ref holder);
+        return holder.ErrorMessage;
     }
 
     private static T LoadFunction<T>(string name, ref ErrorHolder holder) where T : class
     {
         // Some drivers return 1, 2, 3 or -1 instead of 0 for an unknown name, so all of these
         // count as missing.
-        nint num = GetProcAddress(name);
-        long num2 = num.ToInt64();
-        if (num2 == 0 || num2 == 1 || num2 == 2 || num2 == 3 || num2 == -1)
+        nint address = GetProcAddress(name);
+        long addressValue = address.ToInt64();
+        if (addressValue == 0 || addressValue == 1 || addressValue == 2 || addressValue == 3 || addressValue == -1)
         {
             if (holder.ErrorMessage == null)
             {
@@ -474,7 +474,7 @@ internal static class GlNative
             return null;
         }
 
-        return Marshal.GetDelegateForFunctionPointer(num, typeof(T)) as T;
+        return Marshal.GetDelegateForFunctionPointer(address, typeof(T)) as T;
     }
 
     /// <summary>
@@ -483,9 +483,9 @@ internal static class GlNative
     /// </summary>
     public static uint GenerateName(GenNamesDelegate generator)
     {
-        uint[] array = new uint[1];
-        generator(1, array);
-        return array[0];
+        uint[] names = new uint[1];
+        generator(1, names);
+        return names[0];
     }
 
     /// <summary>
@@ -494,34 +494,31 @@ internal static class GlNative
     /// </summary>
     public static uint CompileProgram(string vertexSource, string fragmentSource)
     {
-        // 35633 and 35632 are the same values as VertexShader and FragmentShader.
-        uint num = CompileShader(35633u, vertexSource);
-        uint num2 = CompileShader(35632u, fragmentSource);
-        uint num3 = CreateProgramFn();
-        AttachShaderFn(num3, num);
-        AttachShaderFn(num3, num2);
+        uint vertexShader = CompileShader(VertexShader, vertexSource);
+        uint fragmentShader = CompileShader(FragmentShader, fragmentSource);
+        uint program = CreateProgramFn();
+        AttachShaderFn(program, vertexShader);
+        AttachShaderFn(program, fragmentShader);
         // Both shaders must be attached before this call; a shader attached later has no effect
         // until the program is linked again.
-        LinkProgramFn(num3);
-        // 35714 is the same value as LinkStatus; zero means the link failed.
-        GetProgramIvFn(num3, 35714u, out var status);
+        LinkProgramFn(program);
+        // Zero means the link failed.
+        GetProgramIvFn(program, LinkStatus, out var status);
         if (status == 0)
         {
             // The log is read into at most 4096 characters, so longer driver logs are cut off.
-            StringBuilder stringBuilder = new StringBuilder(4096);
-            GetProgramInfoLogFn(num3, stringBuilder.Capacity, out var _, stringBuilder);
-            string str = Resources.Strings.CmP();
-            StringBuilder stringBuilder2 = stringBuilder;
-            string message = str + ((stringBuilder2 != null) ? stringBuilder2.ToString() : null);
+            StringBuilder log = new StringBuilder(4096);
+            GetProgramInfoLogFn(program, log.Capacity, out var _, log);
+            string message = Resources.Strings.CmP() + log.ToString();
             throw new Exception(message);
         }
 
         // Deleting after a successful link only flags the shaders while they stay attached; the
         // linked program keeps working and the shader objects are freed once they are detached or
         // the program is deleted.
-        DeleteShaderFn(num);
-        DeleteShaderFn(num2);
-        return num3;
+        DeleteShaderFn(vertexShader);
+        DeleteShaderFn(fragmentShader);
+        return program;
     }
 
     /// <summary>
@@ -530,23 +527,21 @@ internal static class GlNative
     /// </summary>
     internal static uint CompileShader(uint shaderType, string source)
     {
-        uint num = CreateShaderFn(shaderType);
+        uint shader = CreateShaderFn(shaderType);
         // One source string with its length given explicitly, so the driver reads exactly
         // source.Length characters instead of looking for a terminator.
-        ShaderSourceFn(num, 1, new string[1] { source }, new int[1] { source.Length });
-        CompileShaderFn(num);
-        // 35713 is the same value as CompileStatus; zero means compilation failed.
-        GetShaderIvFn(num, 35713u, out var status);
+        ShaderSourceFn(shader, 1, new string[1] { source }, new int[1] { source.Length });
+        CompileShaderFn(shader);
+        // Zero means compilation failed.
+        GetShaderIvFn(shader, CompileStatus, out var status);
         if (status == 0)
         {
-            StringBuilder stringBuilder = new StringBuilder(4096);
-            GetShaderInfoLogFn(num, stringBuilder.Capacity, out var _, stringBuilder);
-            string str = Resources.Strings.Cmp();
-            StringBuilder stringBuilder2 = stringBuilder;
-            string message = str + ((stringBuilder2 != null) ? stringBuilder2.ToString() : null);
+            StringBuilder log = new StringBuilder(4096);
+            GetShaderInfoLogFn(shader, log.Capacity, out var _, log);
+            string message = Resources.Strings.Cmp() + log.ToString();
             throw new Exception(message);
         }
 
-        return num;
+        return shader;
     }
 }
