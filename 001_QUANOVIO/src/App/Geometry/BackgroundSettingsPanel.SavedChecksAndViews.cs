@@ -249,7 +249,7 @@ namespace App.Geometry
         /// which is the layout LoadChecks reads. Any failure is swallowed and the file may be left
         /// as it was.
         /// </summary>
-        private void ApplyFilterChanges(List<KeyValuePair<string, List<string>>> all)
+        private void SaveChecks(List<KeyValuePair<string, List<string>>> all)
         {
             try
             {
@@ -302,7 +302,7 @@ namespace App.Geometry
                     // The new group goes first, so the saved list shows the most recent entry at
                     // the top.
                     groups.Insert(0, new KeyValuePair<string, List<string>>(key, lines));
-                    this.ApplyFilterChanges(groups);
+                    this.SaveChecks(groups);
                     filterTextBox.Text = Strings.p();
                     this.RefreshSavedList();
                     countBlock.Text = Lang.T(Strings.CoX() + formatter.GroupName, Strings.Cox() + formatter.GroupName);
@@ -378,7 +378,7 @@ namespace App.Geometry
             {
                 List<KeyValuePair<string, List<string>>> groups = this.LoadChecks();
                 groups.RemoveAll(filter.MatchesAnyTag);
-                this.ApplyFilterChanges(groups);
+                this.SaveChecks(groups);
                 this.RefreshSavedList();
                 countBlock.Text = Lang.T(Strings.CPa() + string.Join(Strings.Bz(), filter.Tags), Strings.CPB() + string.Join(Strings.Bz(), filter.Tags));
             }
