@@ -34,16 +34,16 @@ internal sealed partial class BackgroundSettingsPanel
                     QUANOVIO.Shared.Lang.T(Resources.Strings.BR(), Resources.Strings.Br())
                 });
                 // A negative result (dialog dismissed) or the third button cancels. The picker
-                // then stays open and nothing is removed.
+                // then stays open and nothing is added.
                 if (choice < 0 || choice == 2)
                 {
                     return;
                 }
-                // Only the first button passes true to RemoveFilters. The second passes false.
+                // Only the first button passes true to AddOrUpdateEntries. The second passes false.
                 replace = choice == 0;
             }
             OwnerWindow.Close();
-            Dialog.RemoveFilters(checkedItems, replace);
+            Dialog.AddOrUpdateEntries(checkedItems, replace);
         }
         internal bool IsInSelection(ItemRecord item)
         {

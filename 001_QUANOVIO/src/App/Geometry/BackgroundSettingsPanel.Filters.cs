@@ -187,7 +187,7 @@ internal sealed partial class BackgroundSettingsPanel
 	/// replace is set. Only the appended or overwritten ids are passed on, and the List&lt;long&gt;
 	/// argument selects the other ApplyFilterChanges overload.
 	/// </summary>
-	private void RemoveFilters(List<ItemRecord> items, bool replace)
+	private void AddOrUpdateEntries(List<ItemRecord> items, bool replace)
 	{
 		List<long> changedIds = new List<long>();
 		foreach (ItemRecord item in items)
