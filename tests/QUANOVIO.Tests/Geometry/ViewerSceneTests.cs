@@ -62,7 +62,7 @@ public class ViewerSceneTests
         var scene = Scene(("Walls", 0, 0, 0, 2, 2, 2), ("Walls", 1, 1, 1, 3, 3, 3), ("Walls", 0.5, 0.5, 0.5, 2.5, 2.5, 2.5));
         var found = ClearanceFinder.FindClearancePairs(scene, new[] { 0 }, new[] { 1 }, false, 0.01, () => false, _ => { });
         var pair = Assert.Single(found);
-        Assert.Equal(new[] { 0, 1 }, new[] { pair.StartIndex, pair.ItemCount }.OrderBy(i => i));
+        Assert.Equal(new[] { 0, 1 }, new[] { pair.FirstIndex, pair.SecondIndex }.OrderBy(i => i));
     }
 
     [Fact]

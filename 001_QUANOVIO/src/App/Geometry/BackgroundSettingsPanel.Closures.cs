@@ -69,10 +69,10 @@ namespace App.Geometry
             internal CheckPair Candidate(RowItem row) => row.Element;
 
             /// <summary>
-            /// Yields the pair's two fields in the order StartIndex, ItemCount. These are the same
+            /// Yields the pair's two fields in the order FirstIndex, SecondIndex. These are the same
             /// two fields that FormatMatch reads as Bounds indices.
             /// </summary>
-            internal IEnumerable<int> IndexPair(CheckPair pair) => new int[] { pair.StartIndex, pair.ItemCount };
+            internal IEnumerable<int> IndexPair(CheckPair pair) => new int[] { pair.FirstIndex, pair.SecondIndex };
 
             internal string ItemTag(ListBoxItem item) => item.Tag as string;
 
@@ -419,10 +419,10 @@ namespace App.Geometry
 
             internal string FormatMatch(CheckPair pair)
             {
-                // StartIndex and ItemCount both serve as indices into Scene.Bounds here, one for
+                // FirstIndex and SecondIndex both serve as indices into Scene.Bounds here, one for
                 // each part of the pair.
-                PartBounds first = Scene.Bounds[pair.StartIndex];
-                PartBounds second = Scene.Bounds[pair.ItemCount];
+                PartBounds first = Scene.Bounds[pair.FirstIndex];
+                PartBounds second = Scene.Bounds[pair.SecondIndex];
                 return ((int)pair.Kind).ToString() + Resources.Strings.U()
                     + pair.Tolerance.ToString(Resources.Strings.bZ(), Culture) + Resources.Strings.U()
                     + GetNodeLabel(Scene.Sources[first.PartIndex]) + Resources.Strings.U() + first.FirstKey.ToString() + Resources.Strings.U()

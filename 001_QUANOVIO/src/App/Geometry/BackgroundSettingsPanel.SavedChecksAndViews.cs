@@ -38,10 +38,10 @@ namespace App.Geometry
                     // state keeps the row.
                     if (!(!item.IsExact ? (groupCheck != null && groupCheck.IsChecked == false) : (exactCheckBox != null && exactCheckBox.IsChecked == false)))
                     {
-                        // StartIndex and ItemCount are both used as indexes into scene.Bounds, so
+                        // FirstIndex and SecondIndex are both used as indexes into scene.Bounds, so
                         // each must be below Bounds.Count or the indexer throws.
-                        PartBounds first = scene.Bounds[item.StartIndex];
-                        PartBounds second = scene.Bounds[item.ItemCount];
+                        PartBounds first = scene.Bounds[item.FirstIndex];
+                        PartBounds second = scene.Bounds[item.SecondIndex];
                         rowItems.Add(new RowItem
                         {
                             Number = number,
@@ -89,8 +89,8 @@ namespace App.Geometry
                 // several pairs, so each is selected once.
                 this.sceneHost.SetSelection(shown.SelectMany((CheckPair check) => new int[]
                 {
-                    check.StartIndex,
-                    check.ItemCount
+                    check.FirstIndex,
+                    check.SecondIndex
                 }).Distinct(), false);
                 this.sceneHost.ExecuteSelectionCommand(LetterGroup.AlphaLower);
             }
@@ -144,8 +144,8 @@ namespace App.Geometry
                     }
                     foreach (RowItem row in rowItems)
                     {
-                        PartBounds first = scene.Bounds[row.Element.StartIndex];
-                        PartBounds second = scene.Bounds[row.Element.ItemCount];
+                        PartBounds first = scene.Bounds[row.Element.FirstIndex];
+                        PartBounds second = scene.Bounds[row.Element.SecondIndex];
                         dataTable.Rows.Add(new object[]
                         {
                             row.Number.ToString(),
@@ -438,8 +438,8 @@ namespace App.Geometry
                         {
                             pairs.Add(new CheckPair
                             {
-                                StartIndex = first,
-                                ItemCount = second,
+                                FirstIndex = first,
+                                SecondIndex = second,
                                 Kind = (GroupKind)int.Parse(fields[0]),
                                 Tolerance = double.Parse(fields[1], CultureInfo.InvariantCulture)
                             });

@@ -589,9 +589,9 @@ namespace App.Geometry
                         RowItem row = resultsGrid.SelectedItem as RowItem;
                         if (row != null)
                         {
-                                // SetSelection receives the row element's StartIndex and ItemCount
+                                // SetSelection receives the row element's FirstIndex and SecondIndex
                                 // as a two-element array.
-                                sceneHost.SetSelection(new int[2] { row.Element.StartIndex, row.Element.ItemCount }, true);
+                                sceneHost.SetSelection(new int[2] { row.Element.FirstIndex, row.Element.SecondIndex }, true);
                         }
                 }
                 private void OnCategoryClicked(object sender, MouseButtonEventArgs e)

@@ -2,8 +2,8 @@ namespace App.Geometry
 {
     internal sealed class CheckPair
     {
-        public int StartIndex;
-        public int ItemCount;
+        public int FirstIndex;
+        public int SecondIndex;
         public GroupKind Kind;
         public double Tolerance;
 

@@ -87,12 +87,12 @@ namespace App.Geometry
                     GroupKind? kind = ClassifyPair(mesh, vertices, other, current, tol);
                     if (kind != null)
                     {
-                        // StartIndex and ItemCount carry the two part numbers here, and Tolerance
+                        // FirstIndex and SecondIndex carry the two part numbers here, and Tolerance
                         // carries the overlap estimate, fixed at 100 for duplicates.
                         results.Add(new CheckPair
                         {
-                            StartIndex = other,
-                            ItemCount = current,
+                            FirstIndex = other,
+                            SecondIndex = current,
                             Kind = kind.Value,
                             Tolerance = kind.Value == GroupKind.Secondary ? 100.0 : EstimateOverlapPercent(mesh, vertices, other, current)
                         });
