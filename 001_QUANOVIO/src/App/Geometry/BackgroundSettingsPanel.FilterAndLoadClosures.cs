@@ -142,7 +142,7 @@ internal sealed partial class BackgroundSettingsPanel
         public ContextMenu Menu = null!;
         public BackgroundSettingsPanel Owner = null!;
         public List<int> Rows = null!;
-        internal void OnSelectNoneClick(object sender, RoutedEventArgs e)
+        internal void OnClearColorClick(object sender, RoutedEventArgs e)
         {
             // A null colour is passed so the selected rows lose their colour override.
             Owner.ApplyColor(Rows, null);

@@ -411,7 +411,7 @@ internal sealed partial class BackgroundSettingsPanel
 			Header = Lang.T(Strings.CpL(), Strings.Cpl()),
 			IsEnabled = handlers.Rows.Any(colorOverridesByIndex.ContainsKey)
 		};
-		clearSelectedItem.Click += handlers.OnSelectNoneClick;
+		clearSelectedItem.Click += handlers.OnClearColorClick;
 		handlers.Menu.Items.Add(clearSelectedItem);
 		MenuItem resetItem = new MenuItem
 		{
