@@ -119,7 +119,7 @@ namespace QUANOVIO.SchedulePlus
             return ResourceStrings.VN();
         }
 
-        private void OnSaveClick(object sender, RoutedEventArgs e)
+        private void OnExcelExportClick(object sender, RoutedEventArgs e)
         {
             // Refreshes first, so the emptiness checks and the dialog see the current grid.
             CommitGridEdits();

@@ -154,7 +154,7 @@ namespace QUANOVIO.SchedulePlus
                     return;
                 case 7:
                     ClearButton = (Button)target;
-                    ClearButton.Click += new RoutedEventHandler(OnSaveClick);
+                    ClearButton.Click += new RoutedEventHandler(OnExcelExportClick);
                     return;
                 case 8:
                     RefreshButton = (Button)target;

@@ -190,7 +190,7 @@ namespace QUANOVIO.SchedulePlus
             {
                 // Asks for an export folder when none is set. If the user still picks none, Excel
                 // stays off and the refresh unchecks its box.
-                this.OnSaveClick(null, null);
+                this.OnExcelExportClick(null, null);
                 doExcel = !string.IsNullOrEmpty(this.reservationPlan.ExcelExportPath);
                 if (!doExcel)
                 {
