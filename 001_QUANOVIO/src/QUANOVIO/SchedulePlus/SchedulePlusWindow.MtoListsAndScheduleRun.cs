@@ -81,7 +81,7 @@ namespace QUANOVIO.SchedulePlus
                 mtoParameterItems.Clear();
                 ApplyParameterFilter();
                 UpdateParameterCount();
-                UpdateStatusText();
+                UpdateCategorySelectionText();
                 return;
             }
             try
@@ -172,7 +172,7 @@ namespace QUANOVIO.SchedulePlus
                 }
                 ApplyParameterFilter();
                 UpdateParameterCount();
-                UpdateStatusText();
+                UpdateCategorySelectionText();
                 // Parameters are still listed when no materials were found; the message only tells
                 // the user that material parameters are absent.
                 if (materialIds.Count == 0)
@@ -218,7 +218,7 @@ namespace QUANOVIO.SchedulePlus
                 item.IsSelected = checkBox.IsChecked.GetValueOrDefault();
             }
             UpdateParameterCount();
-            UpdateStatusText();
+            UpdateCategorySelectionText();
         }
 
         private void OnSelectAllParameters(object sender, RoutedEventArgs e)
@@ -229,7 +229,7 @@ namespace QUANOVIO.SchedulePlus
                 item.IsSelected = true;
             }
             UpdateParameterCount();
-            UpdateStatusText();
+            UpdateCategorySelectionText();
         }
 
         private void OnDeselectAllParameters(object sender, RoutedEventArgs e)
@@ -240,7 +240,7 @@ namespace QUANOVIO.SchedulePlus
                 item.IsSelected = false;
             }
             UpdateParameterCount();
-            UpdateStatusText();
+            UpdateCategorySelectionText();
         }
 
         private void UpdateParameterCount()
@@ -248,7 +248,7 @@ namespace QUANOVIO.SchedulePlus
             ThirdLabelText.Text = mtoParameterItems.Count(p => p.IsSelected).ToString() + Strings.eP() + mtoParameterItems.Count.ToString();
         }
 
-        private void UpdateStatusText()
+        private void UpdateCategorySelectionText()
         {
             // Can be reached before the named controls exist, when the label field is still null.
             if (FourthLabelText == null)

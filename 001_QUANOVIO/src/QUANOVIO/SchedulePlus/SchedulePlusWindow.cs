@@ -482,7 +482,7 @@ namespace QUANOVIO.SchedulePlus
                 UpdateSelectedCount();
                 UpdateParameterCount();
                 UpdateSummary();
-                UpdateStatusText();
+                UpdateCategorySelectionText();
                 UpdateUnsavedMarker();
                 CountBadge.Visibility = Visibility.Collapsed;
                 EmptyStateBorderTwo.Visibility = Visibility.Collapsed;
