@@ -480,7 +480,7 @@ namespace QUANOVIO.SchedulePlus
                     return;
                 case 108:
                     SeventhButton = (Button)target;
-                    SeventhButton.Click += new RoutedEventHandler(OnApplyClick);
+                    SeventhButton.Click += new RoutedEventHandler(OnApplyPhaseContextClick);
                     return;
                 case 109:
                     FilterItems = (ItemsControl)target;

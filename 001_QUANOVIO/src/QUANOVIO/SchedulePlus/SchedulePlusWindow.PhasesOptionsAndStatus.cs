@@ -215,13 +215,13 @@ public partial class SchedulePlusWindow : Window
         if (pid == LastUpdateTicks && fid == LastCheckTicks) return;
         LastUpdateTicks = pid;
         LastCheckTicks = fid;
-        // Marks the choice as not yet applied, so the status prompts for Apply until OnApplyClick
-        // succeeds.
+        // Marks the choice as not yet applied, so the status prompts for Apply until
+        // OnApplyPhaseContextClick succeeds.
         isCancelled = true;
         UpdatePhaseStatusText();
     }
 
-    private void OnApplyClick(object sender, RoutedEventArgs e)
+    private void OnApplyPhaseContextClick(object sender, RoutedEventArgs e)
     {
         if (pendingAction == null) { SetMessage(Lang.T("Обработчик недоступен.", "Handler unavailable.")); return; }
         try
