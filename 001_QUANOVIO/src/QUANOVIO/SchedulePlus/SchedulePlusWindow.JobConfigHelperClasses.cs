@@ -552,7 +552,7 @@ namespace QUANOVIO.SchedulePlus
                         .Where(new Func<IGrouping<string, string>, bool>(DelegateCache2.Instance.HasMultipleValues))
                         .Select(new Func<IGrouping<string, string>, string>(DelegateCache2.Instance.GroupKey)));
 
-                    foreach (KeyValuePair<string, string> pair in tags.OrderBy(new Func<KeyValuePair<string, string>, string>(DelegateCache2.Instance.HasOpenCacheEntry)))
+                    foreach (KeyValuePair<string, string> pair in tags.OrderBy(new Func<KeyValuePair<string, string>, string>(DelegateCache2.Instance.PairKey)))
                     {
                         string label = !string.IsNullOrEmpty(pair.Value)
                             ? pair.Value

@@ -564,7 +564,7 @@ namespace QUANOVIO.SchedulePlus
             internal string OrEmptyString(string s) => s ?? Strings.p();
             internal bool HasMultipleValues(IGrouping<string, string> g) => g.Count() > 1;
             internal string GroupKey(IGrouping<string, string> g) => g.Key;
-            internal string HasOpenCacheEntry(KeyValuePair<string, string> pair) => pair.Key;
+            internal string PairKey(KeyValuePair<string, string> pair) => pair.Key;
             internal bool IsTotaledVisibleParameter(ParameterItem p) => p.Format != null && p.Format.CalculateTotals == true && p.Format.Hidden != true;
             internal string ParameterName(ParameterItem p) => p.Name;
             internal bool IsOpenCacheEntry(PreloadEntry e) => e != null && e.Path == null;
