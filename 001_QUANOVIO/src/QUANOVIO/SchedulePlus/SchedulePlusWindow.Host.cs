@@ -339,15 +339,15 @@ namespace QUANOVIO.SchedulePlus
         }
 
         private PreloadEntry BuildPreloadEntry(string title, DataTable dt,
-                                               int visibleCols, int keyedCols, int totalRows, DateTime generated)
+                                               int hostRows, int linkedRows, int totalRows, DateTime generated)
         {
             var pd = new PreloadEntry
             {
                 Key = title,
                 Table = dt,
-                RowCount = visibleCols,
-                ColumnCount = keyedCols,
-                Version = totalRows,
+                HostRows = hostRows,
+                LinkedRows = linkedRows,
+                TableRows = totalRows,
                 LoadedAt = generated,
             };
             try
@@ -481,7 +481,7 @@ namespace QUANOVIO.SchedulePlus
             return entry;
         }
 
-        private void PreloadSchedule(string vname, DataTable dt, int visibleCols, int keyedCols, int totalRows)
+        private void PreloadSchedule(string vname, DataTable dt, int hostRows, int linkedRows, int totalRows)
         {
             if (string.IsNullOrEmpty(vname) || dt == null) return;
             try
@@ -511,7 +511,7 @@ namespace QUANOVIO.SchedulePlus
                 }
                 // The table is copied so later changes to the caller's table do not reach the
                 // cached entry.
-                data = BuildPreloadEntry(vname, dt.Copy(), visibleCols, keyedCols, totalRows, DateTime.Now);
+                data = BuildPreloadEntry(vname, dt.Copy(), hostRows, linkedRows, totalRows, DateTime.Now);
                 data.Path = activeProfileKey;
                 _preload[vname] = data;
             }

@@ -89,8 +89,8 @@ namespace QUANOVIO.SchedulePlus
                     // DataTable.Copy gives the copy a fresh DefaultView, so the sort must be set
                     // again here. The copy also keeps later edits out of the preloaded table.
                     mtoTable.DefaultView.Sort = Strings.BJc();
-                    totalRows = preload.RowCount;
-                    linkedRows = preload.ColumnCount;
+                    totalRows = preload.HostRows;
+                    linkedRows = preload.LinkedRows;
                     reused = true;
                 }
 

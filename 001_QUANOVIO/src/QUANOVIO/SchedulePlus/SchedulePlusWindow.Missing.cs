@@ -601,9 +601,9 @@ namespace QUANOVIO.SchedulePlus
         {
             public string Key;
             public DataTable Table;
-            public int RowCount;
-            public int ColumnCount;
-            public int Version;
+            public int HostRows;
+            public int LinkedRows;
+            public int TableRows;
             public DateTime LoadedAt;
             public bool IsDirty;
             public HashSet<long> ElementIds;

@@ -208,7 +208,7 @@ public partial class SchedulePlusWindow : Window
                 {
                     continue;
                 }
-                bundle.Records.Add(new PreloadStore.Record() { Key = entry.Key, Table = entry.Table, HostRows = entry.RowCount, LinkedRows = entry.ColumnCount, TableRows = entry.Version, At = entry.LoadedAt });
+                bundle.Records.Add(new PreloadStore.Record() { Key = entry.Key, Table = entry.Table, HostRows = entry.HostRows, LinkedRows = entry.LinkedRows, TableRows = entry.TableRows, At = entry.LoadedAt });
             }
             bundle.Profiles.AddRange(DocumentCache.Keys);
             PreloadStore.Save(document, bundle);

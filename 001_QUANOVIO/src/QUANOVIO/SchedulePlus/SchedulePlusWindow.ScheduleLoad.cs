@@ -191,9 +191,9 @@ namespace QUANOVIO.SchedulePlus
                 {
                     // The cached table is copied so grid edits never change the cached one.
                     scheduleTable = preloaded.Table.Copy();
-                    elementRows = preloaded.RowCount;
-                    linkedRows = preloaded.ColumnCount;
-                    totalRows = preloaded.Version;
+                    elementRows = preloaded.HostRows;
+                    linkedRows = preloaded.LinkedRows;
+                    totalRows = preloaded.TableRows;
                     fromPreload = true;
                 }
                 if (!fromPreload)

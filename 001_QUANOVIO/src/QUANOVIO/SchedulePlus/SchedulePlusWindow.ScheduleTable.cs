@@ -62,8 +62,8 @@ namespace QUANOVIO.SchedulePlus
                 if (preloaded != null && ColumnNamesMatch(preloaded.Table, scheduleTable))
                 {
                     scheduleTable = preloaded.Table.Copy();
-                    hostRowCount = preloaded.RowCount;
-                    linkedRowCount = preloaded.ColumnCount;
+                    hostRowCount = preloaded.HostRows;
+                    linkedRowCount = preloaded.LinkedRows;
                     fromPreload = true;
                 }
 
