@@ -408,7 +408,7 @@ namespace QUANOVIO.AutoWall
         private string revisionSummaryText = Strings.p();
 
         // ── Wall Revision state ─────────────────────────────────────────────
-        private string blockName = Strings.p();
+        private string lastApplyMessage = Strings.p();
         private List<KeyValuePair<ElementId, WallRecord>> pendingUpdates =
             new List<KeyValuePair<ElementId, WallRecord>>();
         private List<Level> levels = new List<Level>();

@@ -99,8 +99,8 @@ public partial class WallEventHandler : IRevisionMatcher, IExternalEventHandler
 
     public string LastApplyMessage
     {
-        get { return this.blockName; }
-        private set { this.blockName = value; }
+        get { return this.lastApplyMessage; }
+        private set { this.lastApplyMessage = value; }
     }
 
     public event Action RevisionCompared
@@ -346,7 +346,7 @@ public partial class WallEventHandler : IRevisionMatcher, IExternalEventHandler
     /// label. The same label always gets the same id within one returned function, so unmatched
     /// walls sharing a label still group together.
     /// </summary>
-    private static Func<WallSegment, ElementId, ElementId> CaptureSettings(List<WallSegment> existing)
+    private static Func<WallSegment, ElementId, ElementId> CreateTypeIdMapper(List<WallSegment> existing)
     {
         if (existing == null || existing.Count == 0)
         {
@@ -377,7 +377,7 @@ public partial class WallEventHandler : IRevisionMatcher, IExternalEventHandler
         // The snapshot is restored first because the tolerance and distance properties used below
         // read from it. A null snapshot leaves the current settings as they are.
         this.RestoreSettings(settings);
-        Func<WallSegment, ElementId, ElementId> idMapper = CaptureSettings(existing);
+        Func<WallSegment, ElementId, ElementId> idMapper = CreateTypeIdMapper(existing);
         List<WallTypeItem> wallTypes = CollectWallTypes(doc, settings != null ? settings.layerNames : null);
         List<TraceResult> results = new List<TraceResult>();
         try
