@@ -44,4 +44,16 @@ public class AutoDetachTests
         Assert.Equal(-1, IfcExportJournal.CrashedDepth(file, "Level 1"));
         Assert.Equal(0, IfcExportJournal.CrashedDepth(file, "Level 2"));
     }
+
+    [Fact]
+    public void A_Revit_setup_sets_GUID_storing_and_parts_export_only_through_their_own_keys()
+    {
+        // Storing GUIDs keeps the export's changes in the model, so the internal property set switch must not turn it on.
+        var settings = new IfcExportSettings();
+        settings.ApplyRevitSetup("{\"IFCSettingExportInternalRevitPropertySets\": true, \"IFCSettingExportInstancePropertiesonlyVisibleElementsofCurrentView\": true}", out _);
+        Assert.Equal((false, false), (settings.StoreIfcGuid, settings.ExportPartsAsBuildingElements));
+
+        settings.ApplyRevitSetup("{\"IFCSettingStoreIFCGUID\": true, \"IFCSettingExportPartsAsBuildingElements\": true}", out _);
+        Assert.Equal((true, true), (settings.StoreIfcGuid, settings.ExportPartsAsBuildingElements));
+    }
 }

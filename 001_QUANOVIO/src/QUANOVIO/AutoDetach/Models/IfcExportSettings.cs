@@ -188,7 +188,7 @@ namespace QUANOVIO.AutoDetach.Models
             // Invariant culture writes 0.5 as "0.5" even where the current culture uses a decimal
             // comma.
             SetIfc(opts, "IFCSettingTessellationLevelOfDetail", LevelOfDetail.ToString(CultureInfo.InvariantCulture));
-            SetIfc(opts, "IFCSettingExportInstancePropertiesonlyVisibleElementsofCurrentView", ExportPartsAsBuildingElements);
+            SetIfc(opts, "IFCSettingExportPartsAsBuildingElements", ExportPartsAsBuildingElements);
             SetIfc(opts, "IFCSettingAllowMixedsolid", AllowMixedSolidModel);
             // Active-view geometry is requested only when a valid view id was passed. Otherwise it
             // is forced off.
@@ -196,7 +196,7 @@ namespace QUANOVIO.AutoDetach.Models
             SetIfc(opts, "IFCSettingUseFamilyandTypeName", UseFamilyAndTypeNameForReference);
             SetIfc(opts, "IFCSettingUse2DRoomBoundaryForVolume", Use2DRoomBoundaryForVolume);
             SetIfc(opts, "IFCSettingSiteLocalPlacement", IncludeSiteElevation);
-            SetIfc(opts, "IFCSettingExportInternalRevitPropertySets", StoreIfcGuid);
+            SetIfc(opts, "IFCSettingStoreIFCGUID", StoreIfcGuid);
             SetIfc(opts, "IFCSettingExportBoundingBox", ExportBoundingBox);
             SetIfc(opts, "IFCSettingUseOnlyTriangulation", UseOnlyTriangulation);
             SetIfc(opts, "IFCSettingUseTypeNameforTypecmb", UseTypeNameOnlyForIfcType);
@@ -368,13 +368,13 @@ namespace QUANOVIO.AutoDetach.Models
             if (lod != null && double.TryParse(lod.ToString(), NumberStyles.Any,
                 CultureInfo.InvariantCulture, out double dv)) { LevelOfDetail = dv; applied++; }
 
-            ApplyBool("IFCSettingExportInstancePropertiesonlyVisibleElementsofCurrentView", v => ExportPartsAsBuildingElements = v);
+            ApplyBool("IFCSettingExportPartsAsBuildingElements", v => ExportPartsAsBuildingElements = v);
             ApplyBool("IFCSettingAllowMixedsolid", v => AllowMixedSolidModel = v);
             ApplyBool("IFCSettingExportActiveViewGeometryOnly", v => UseActiveViewGeometry = v);
             ApplyBool("IFCSettingUseFamilyandTypeName", v => UseFamilyAndTypeNameForReference = v);
             ApplyBool("IFCSettingUse2DRoomBoundaryForVolume", v => Use2DRoomBoundaryForVolume = v);
             ApplyBool("IFCSettingSiteLocalPlacement", v => IncludeSiteElevation = v);
-            ApplyBool("IFCSettingExportInternalRevitPropertySets", v => StoreIfcGuid = v);
+            ApplyBool("IFCSettingStoreIFCGUID", v => StoreIfcGuid = v);
             ApplyBool("IFCSettingExportBoundingBox", v => ExportBoundingBox = v);
             ApplyBool("IFCSettingUseOnlyTriangulation", v => UseOnlyTriangulation = v);
             ApplyBool("IFCSettingUseTypeNameforTypecmb", v => UseTypeNameOnlyForIfcType = v);
