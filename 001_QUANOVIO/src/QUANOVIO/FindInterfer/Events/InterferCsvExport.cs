@@ -128,10 +128,10 @@ namespace QUANOVIO.FindInterfer.Events
         private static DataTable BuildTable(IList<InterferHit> hits)
         {
             var dt = new DataTable();
-            foreach (string col in new[] { Lang.T("Link/Host", "Link/Host"), "A ID",
-                                  Lang.T("หมวดหมู่เรขาคณิต A", "A Geometry Category"), Lang.T("หมวดหมู่หลัก A", "A Group Category"), Lang.T("ประเภท A", "A Type"),
+            foreach (string col in new[] { Lang.T("การทับ", "Match"), "A ID",
+                                  Lang.T("หมวดหมู่ A", "A Category"), Lang.T("ประเภท A", "A Type"), Lang.T("เอกสาร A", "A Document"),
                                   "B ID",
-                                  Lang.T("หมวดหมู่เรขาคณิต B", "B Geometry Category"), Lang.T("หมวดหมู่หลัก B", "B Group Category"), Lang.T("ประเภท B", "B Type"),
+                                  Lang.T("หมวดหมู่ B", "B Category"), Lang.T("ประเภท B", "B Type"), Lang.T("เอกสาร B", "B Document"),
                                   Lang.T("%ทับกัน", "% Overlap") })
             {
                 dt.Columns.Add(col, typeof(string));
