@@ -94,6 +94,22 @@ public class ParameterFillTests
     }
 
     // An MTEXT paragraph code with arguments (\pxqc;) is stripped whole, not left in front of the value.
+    // The picked elements' parameters, as the window lists them: a kind tag by the element that holds each one.
+    [Fact]
+    public void A_picked_parameter_is_tagged_instance_or_type_by_the_element_that_holds_it()
+    {
+        var doc = new Document(new Application());
+        Element slab = Box(doc, 0, 0, 10, 10), type = doc.GetElement(slab.GetTypeId());
+        slab.AddParameter(new Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String));
+        type.AddParameter(new Parameter(new InternalDefinition("Zone"), StorageType.String, System.Guid.NewGuid()));
+        var handler = new SelectElementsHandler { PresetElementIds = new() { slab.Id, type.Id } };
+
+        handler.Execute(new UIApplication(doc));
+
+        var kinds = handler.CollectedParameters.ToDictionary(p => p.Name, p => p.KindFlags);
+        Assert.Equal((ParameterKindFlags.Instance, ParameterKindFlags.Type), (kinds["ALL_MODEL_INSTANCE_COMMENTS"], kinds["Zone"]));
+    }
+
     [Fact]
     public void An_MTEXT_paragraph_code_is_removed_with_its_arguments()
     {

@@ -329,7 +329,7 @@ namespace QUANOVIO.ParameterFill.Handlers
                 foreach (var kv in grp.Skip(1))
                 {
                     var other = kv.Value;
-                    // The merged entry carries every identity kind its members had.
+                    // The merged entry carries every kind flag its members had.
                     primary.KindFlags |= other.KindFlags;
                     foreach (var id in other.ElementsWithParam)
                         if (!primary.ElementsWithParam.Contains(id)) primary.ElementsWithParam.Add(id);
@@ -389,9 +389,9 @@ namespace QUANOVIO.ParameterFill.Handlers
                     {
                         info.BuiltInParam = internalDef.BuiltInParameter;
                     }
-                    info.KindFlags = uid.StartsWith("guid:", StringComparison.Ordinal) ? Models.ParameterKindFlags.Instance
-                        : uid.StartsWith("bip:", StringComparison.Ordinal) ? Models.ParameterKindFlags.Type
-                        : Models.ParameterKindFlags.Name;
+                    info.KindFlags = uid.StartsWith("nam:", StringComparison.Ordinal) ? Models.ParameterKindFlags.Name
+                        : elem is ElementType ? Models.ParameterKindFlags.Type
+                        : Models.ParameterKindFlags.Instance;
                     // Entries are shared across host and linked scopes through the uid key, so one
                     // parameter collects host ids and linked references alike.
                     byName[uid] = info;
