@@ -93,8 +93,7 @@ public class ParameterFillTests
         Assert.True(string.IsNullOrEmpty(other.LookupParameter("Mark").AsString()));
     }
 
-    // An MTEXT paragraph code with arguments (\pxqc;) is stripped whole, not left in front of the value.
-    // The picked elements' parameters, as the window lists them: a kind tag by the element that holds each one.
+    // The picked elements' parameters: each gets its instance or type tag from the element that holds it.
     [Fact]
     public void A_picked_parameter_is_tagged_instance_or_type_by_the_element_that_holds_it()
     {
@@ -110,6 +109,7 @@ public class ParameterFillTests
         Assert.Equal((ParameterKindFlags.Instance, ParameterKindFlags.Type), (kinds["ALL_MODEL_INSTANCE_COMMENTS"], kinds["Zone"]));
     }
 
+    // An MTEXT paragraph code with arguments (\pxqc;) is stripped whole, not left in front of the value.
     [Fact]
     public void An_MTEXT_paragraph_code_is_removed_with_its_arguments()
     {
